@@ -1,0 +1,14 @@
+using FiveAvalonia.Formats;
+using FiveAvalonia.Formats.GtaFragments;
+using FiveAvalonia.Formats.Rpf7;
+using Microsoft.ML.OnnxRuntime.Tensors;
+
+namespace FiveAvalonia.Services;
+
+/// <summary>
+/// One plain image-export folder's outcome: file count and output directory.
+/// </summary>
+public sealed record HeadlessImageExportFolderResult(
+    string Folder,
+    int FilesWritten,
+    string OutputDirectory);

@@ -1,0 +1,8 @@
+namespace FiveAvalonia.Services;
+
+/// <summary>
+/// Has no members yet.
+/// </summary>
+public sealed class PhotoActivationService
+{
+}

@@ -1,0 +1,40 @@
+namespace FiveAvalonia.Services;
+
+/// <summary>
+/// Advanced segmentation settings.
+/// </summary>
+public sealed record SegmentationAdvancedSettingsOptions(
+    bool? AlsoAssignRegions = null,
+    double? ClassMinimumConfidence = null,
+    bool? AutoCorrelation = null,
+    bool? PearsonCorrelationWithinMask = null,
+    int? PearsonCorrelationWavelengthA = null,
+    int? PearsonCorrelationWavelengthB = null,
+    double? MinimumThreshold = null,
+    int? SegmentationBinFactor = null,
+    bool? ClipPostThreshold = null,
+    bool? Legacy8BitThresholding = null,
+    string? MinimumForegroundAboveBackground = null,
+    bool? RunWatershed = null,
+    double? SegmentationPaddingBudget = null,
+    bool? OnlyAssignRegions = null,
+    bool? SaveCroppedImages = null,
+    string? DenseNucleiBackgroundCorrection = null,
+    string? DenseNucleiEdgeDelta = null,
+    string? DenseNucleiCoreDelta = null,
+    string? DenseNucleiWells = null,
+    string? DenseNucleiFovs = null,
+    string? NeuralWells = null,
+    string? NeuralFovs = null,
+    bool? ExportHistogram = null,
+    int? SpotBinFactor = null,
+    int? AdaptiveOtsuWindow = null,
+    double? AdaptiveOtsuSmoothingScale = null,
+    double? AdaptiveOtsuCorrectionFactor = null,
+    double? AdaptiveOtsuLowerBound = null,
+    double? AdaptiveOtsuUpperBound = null,
+    double? AdaptiveOtsuClumpLimit = null,
+    double? AdaptiveOtsuFloorPercent = null,
+    bool? AdaptiveOtsuMultiLevel = null,
+    int? AdaptiveOtsuBackgroundSubtraction = null,
+    string? SplittingAlgorithm = null);

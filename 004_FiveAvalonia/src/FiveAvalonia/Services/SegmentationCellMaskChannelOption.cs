@@ -1,0 +1,9 @@
+using OpenCvSharp;
+using FiveCore.Services;
+
+namespace FiveAvalonia.Services;
+
+/// <summary>
+/// Threshold and Combine may be null, which means that channel was given no value.
+/// </summary>
+public sealed record SegmentationCellMaskChannelOption(int Wavelength, string? Threshold = null, string? Combine = null);
