@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
-using CoreImageLoader.CoreLogicMath;
+using static CoreImageLoader.CoreLogicMath;
 using FIVE.Geometry;
 
 namespace DORNEVIA.Seg;

@@ -65,7 +65,7 @@ namespace DORNEVIA.Seg
 
         internal int BinFactor = 1;
 
-        public DIResultAgg(VelveRia.XDCE_Image xI,
+        public DIResultAgg(FIVE.VelveRia.XDCE_Image xI,
                            string RaftID,
                            string Channel,
                            bool includeTimepoint = false)
@@ -75,7 +75,7 @@ namespace DORNEVIA.Seg
             IncludeTimepoint = includeTimepoint;
             KVPs = new Dictionary<string, double>();
         }
-        public DIResultAgg(VelveRia.XDCE_Image xI, string RaftID, string Channel,
+        public DIResultAgg(FIVE.VelveRia.XDCE_Image xI, string RaftID, string Channel,
                           DORNEVIA.Seg.BasicSegmentatioResults result,
                           bool includeTimepoint = false)
         {

@@ -13,7 +13,7 @@ namespace DORNEVIA.Seg;
 /// for its own stages to come back it starts the next field (load, normalization,
 /// resizing, CellPose) on threads that the tail left idle.
 /// </summary>
-internal sealed class FieldCommitBuffer
+internal sealed partial class FieldCommitBuffer
 {
     /// <summary>One unit of deferred commit work for one image, waiting for
     /// CellPose and the writer.</summary>
@@ -59,30 +59,14 @@ internal sealed class FieldCommitBuffer
         /// <summary>
         /// Rejected and ClassProbabilities are optional; ClassProbabilities is null when not given.
         /// </summary>
-        internal required byte[] Buffer { get; init; }
+        internal byte[] Buffer { get; init; }
         internal  bool Rejected { get; init; }
-        internal required string ClassName { get; init; }
-        internal required float Confidence { get; init; }
+        internal string ClassName { get; init; }
+        internal float Confidence { get; init; }
         internal  string ClassProbabilities { get; init; }
     }
-
-    /// <summary>
-    /// A plain List with no lock, so callers must serialize access across fields.
-    /// </summary>
-    internal List<Pass> Passes { get; } = new();
 
     /// <summary>Set by the segmenter; called when a pass's CellPose output has
     /// been processed.</summary>
     internal Action<FieldCommitBuffer>? PassCompleted { get; set; }
-
-    /// <summary>Per-result degeneration records, attributed to the XDCE whose
-    /// crop was judged.</summary>
-    internal List<DegenerationIndexEntry> DegenerationIndex { get; } = new();
-
-    /// <summary>
-    /// Keeps the image so a result can be traced back to the XDCE whose crop was judged, even after
-    /// the pass is gone.
-    /// </summary>
-    internal readonly record struct DegenerationIndexEntry(
-        XDCE_Image Image, string ChannelName, BasicSegmentatioResults Result);
 }

@@ -1,6 +1,5 @@
 using Microsoft.ML.OnnxRuntime;
 using OpenCvSharp;
-using OSuite_WPF.FoEclassifier12;
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -18,14 +17,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using FIVE.VelveRia;
-using DORNEVIA.Filters;
-using CoreImageLoader.Loaders;
 using ZstdSharp;
-using MaskingMethod = FIVE.SegmentationWorkflow.Control.Workflow.LoG_Mask.Option;
 
 namespace DORNEVIA.Seg
 {
-    internal sealed class FieldCommitBuffer : IDisposable
+    internal sealed partial class FieldCommitBuffer : IDisposable
     {
         /// <summary>
         /// The default is 32 MiB of encoded DI images held in memory before they are spilled to
@@ -140,32 +136,6 @@ namespace DORNEVIA.Seg
             diSpool = null;
         }
 
-        internal sealed class Pass
-        {
-            internal XDCE_Image Image { get; init; }
-            internal SegResultFovContext FovContext { get; set; }
-            internal SegResultsObj[] Rows { get; set; }
-            internal string[] RaftIds { get; set; }
-            internal bool AppendMasks { get; set; }
-            internal SegObject[] RegionObjects { get; set; }
-            internal SegObject.RaftContext RegionContext { get; set; }
-            internal SegObject[] Objects { get; init; } = Array.Empty<SegObject>();
-
-            internal PendingCrop[] Crops { get; set; }
-            internal bool CropsClassified { get; set; }
-        }
-
-        internal sealed class PendingCrop
-        {
-            internal byte[] Buffer { get; init; }
-            internal bool Rejected { get; init; }
-            internal string ClassName { get; init; }
-            internal float Confidence { get; init; }
-            internal string ClassProbabilities { get; init; }
-        }
-
-        internal Action<FieldCommitBuffer> PassCompleted { get; set; }
-
         internal readonly record struct DegenerationIndexEntry(
             XDCE_Image Image,
             string ChannelName,
@@ -174,168 +144,6 @@ namespace DORNEVIA.Seg
             byte[] ImageBuffer = null,
             long ImageOffset = -1,
             int ImageLength = 0);
-    }
-
-    // One copy of the pixels per path that several groups of a field read. Take returns null
-    // for a path that is not (or no longer) shared.
-    internal sealed class SharedFieldPixels
-    {
-        /// <summary>
-        /// Only paths seen more than once get a use count, compared case-insensitively. For
-        /// example, [a, A, b] gives {a: 2}. Returns null when nothing repeats.
-        /// </summary>
-        internal static SharedFieldPixels For(IReadOnlyList<string> imagePaths)
-        {
-            var counts =
-                new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            foreach (string path in imagePaths)
-                counts[path] = counts.TryGetValue(path, out int n) ? n + 1 : 1;
-            var shared = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            foreach (var kv in counts)
-                if (kv.Value > 1) shared[kv.Key] = kv.Value;
-            return shared.Count == 0 ? null : new SharedFieldPixels(shared);
-        }
-
-        private readonly Dictionary<string, int> remainingUses;
-        private readonly object gate = new();
-        private readonly Dictionary<string, Lazy<ushort[]>> loaded =
-            new(StringComparer.OrdinalIgnoreCase);
-
-        private SharedFieldPixels(Dictionary<string, int> remainingUses)
-        {
-            this.remainingUses = remainingUses;
-        }
-
-        internal bool IsShared(string path)
-        {
-            lock (gate) return remainingUses.ContainsKey(path);
-        }
-
-        /// <summary>
-        /// Each call uses up one of the path's counted uses. Concurrent callers share a single
-        /// load, and the last use drops the cached array from this object.
-        /// </summary>
-        internal ushort[] Take(string path, Func<ushort[]> load)
-        {
-            Lazy<ushort[]> lazy;
-            lock (gate)
-            {
-                if (!remainingUses.TryGetValue(path, out int left)) return null;
-
-                if (!loaded.TryGetValue(path, out lazy))
-                {
-                    lazy = new Lazy<ushort[]>(load, LazyThreadSafetyMode.ExecutionAndPublication);
-                    loaded[path] = lazy;
-                }
-                // With 2 uses, the first Take leaves 1 and the second removes both entries. Any
-                // later Take for the path returns null.
-                if (left <= 1)
-                {
-                    remainingUses.Remove(path);
-                    loaded.Remove(path);
-                }
-                else
-                {
-                    remainingUses[path] = left - 1;
-                }
-            }
-            try
-            {
-                // The value is forced outside the gate, so a slow load does not block callers for
-                // other paths.
-                return lazy.Value;
-            }
-            catch
-            {
-                // An ExecutionAndPublication Lazy caches its exception. Removing it, but only if
-                // it is still the current instance, lets a later taker start a fresh load. The
-                // failed taker's use stays consumed.
-                lock (gate)
-                {
-                    if (loaded.TryGetValue(path, out var current) && ReferenceEquals(current, lazy))
-                        loaded.Remove(path);
-                }
-                throw;
-            }
-        }
-    }
-
-    // Finite reader window: a slot is released when a timepoint finishes (TimepointDone).
-    internal sealed class TimepointPrefetcher : IDisposable
-    {
-        private readonly IReadOnlyList<FileInfo[]> filesByTimepoint;
-        private readonly HybridCache cache;
-        private readonly SemaphoreSlim window;
-        private readonly Task[] readers;
-        private readonly int[] finished;
-        private readonly CancellationTokenSource stop = new();
-        private int next = -1;
-
-        internal TimepointPrefetcher(IReadOnlyList<FileInfo[]> filesByTimepoint, HybridCache cache,
-                                     int lookahead, int readerCount)
-        {
-            this.filesByTimepoint = filesByTimepoint;
-            this.cache = cache;
-            finished = new int[filesByTimepoint.Count];
-            // The window bounds how many timepoints are claimed by readers but not yet reported
-            // done. It is at least 1.
-            window = new SemaphoreSlim(Math.Max(1, lookahead));
-            // There is always at least one reader, and never more readers than timepoints. With
-            // zero timepoints, one reader starts and exits immediately.
-            readers = new Task[Math.Clamp(readerCount, 1, Math.Max(1, filesByTimepoint.Count))];
-            var token = stop.Token;
-            for (int i = 0; i < readers.Length; i++)
-            {
-                readers[i] = Task.Factory.StartNew(() => Read(token), CancellationToken.None,
-                                                   TaskCreationOptions.LongRunning |
-                                                   TaskCreationOptions.DenyChildAttach,
-                                                   TaskScheduler.Default);
-            }
-        }
-
-        private void Read(CancellationToken token)
-        {
-            try
-            {
-                while (true)
-                {
-                    // A reader takes a slot before it claims an index, so the lookahead limits how
-                    // far ahead reading runs.
-                    window.Wait(token);
-                    // The shared counter hands each timepoint to exactly one reader, in ascending
-                    // order.
-                    int i = Interlocked.Increment(ref next);
-                    if (i >= filesByTimepoint.Count) return;
-                    // A timepoint that was already processed is not read, and its slot is given
-                    // back at once.
-                    if (Volatile.Read(in finished[i]) != 0) window.Release();
-                    else cache.Prefetch(filesByTimepoint[i]);
-                }
-            }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-            catch (Exception ex)
-            {
-                Trace.WriteLine("[Seg] Timepoint prefetch stopped: " + ex.Message);
-            }
-        }
-
-        internal void TimepointDone(int index)
-        {
-            // The done mark makes readers skip this timepoint if they have not reached it yet. A
-            // slot is released even for an out-of-range index.
-            if (index >= 0 && index < finished.Length) Volatile.Write(ref finished[index], 1);
-            window.Release();
-        }
-
-        public void Dispose()
-        {
-            // Cancelling wakes readers blocked on the window. Waiting for them before disposing
-            // the semaphore keeps them from touching a disposed object.
-            stop.Cancel();
-            try { Task.WaitAll(readers); } catch (AggregateException) { }
-            stop.Dispose();
-            window.Dispose();
-        }
     }
 
     // Bounded producer/consumer crop writer.

@@ -2,7 +2,6 @@ using DORNEVIA.Seg;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using FIVE.IO;
 using FIVE.VelveRia;
 using System.Globalization;
 using System.Linq;

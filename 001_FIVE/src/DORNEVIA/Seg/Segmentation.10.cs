@@ -14,9 +14,7 @@ using System.Runtime.CompilerServices;
 
 using FIVE.Geometry;
 
-using static FIVE.FOVtoRaftID.CalibrateRaftID;
 using static FIVE.VelveRia.XDCE_ImageGroup;
-using static DORNEVIA.Utilities.clsModalMsgBox;
 using static System.Math;
 using static System.Net.Mime.MediaTypeNames;
 

@@ -1,4 +1,3 @@
-using DORNEVIA.Analysis;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;
@@ -6,11 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using FIVE.VelveRia;
-using static FIVE.VelveRia.VelveRia;
 
-using FIVE.Logger;
-using FIVE.Analytics;
-using FIVE.Runtime;
 using OpenCvSharp;
 using static System.Math;
 using System.Diagnostics.Metrics;

@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using FIVE.VelveRia;
-using DORNEVIA.FormLoaders;
 using DORNEVIA.Utilities;
 using Microsoft.Extensions.Caching.Memory;
 using OpenCvSharp;

@@ -7,15 +7,11 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using FIVE.VelveRia;
-using DORNEVIA.VelveRia;
 using Microsoft.ML.OnnxRuntime;
 using OpenCvSharp;
 using System.Runtime.InteropServices;
 using CoreImageLoader;
-using FuzzySharp.Extensions.String;
 using Point = System.Drawing.Point;
-using FIVE.ACFExtractors;
-using FIVE.ACFExtractors.Morphology;
 using DORNEVIA.Utilities;
 
 namespace DORNEVIA.Seg

@@ -1,8 +1,6 @@
 using CoreImageLoader;
 using FIVE.VelveRia;
-using DORNEVIA.Processing;
 using FIVE;
-using DORNEVIA.UI;
 using DORNEVIA.Utilities;
 using Microsoft.VisualBasic.FileIO;
 using OpenCvSharp;
@@ -22,13 +20,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.Intrinsics.Arm;
 using static System.Runtime.Intrinsics.X86.Avx;
-using OpenCvSharp.Extensions;
 using System.Runtime.CompilerServices;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using System.Security.Cryptography.X509Certificates;
 using static System.Math;
-using static FIVE.FOVtoRaftID.io;
 using static System.Collections.Specialized.BitVector32;
 
 namespace DORNEVIA.Seg

@@ -1,6 +1,4 @@
 using FIVE.VelveRia;
-using DORNEVIA.ML;
-using DORNEVIA.ML.Interfaces;
 using DORNEVIA.Utilities;
 using OpenCvSharp;
 using System;
@@ -13,13 +11,10 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using DORNEVIA.IO.Rendering;
 using System.ComponentModel;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static FIVE.VelveRia.Helper;
 using static FIVE.VelveRia.XDCE_Image;
-using static DORNEVIA.AdiLib.MainAdiLib;
 using static System.Net.Mime.MediaTypeNames;
 using Rect = OpenCvSharp.Rect;
 

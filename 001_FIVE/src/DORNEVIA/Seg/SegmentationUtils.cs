@@ -1,8 +1,6 @@
 using FIVE;
-using FIVE.Utilities;
 using FIVE.VelveRia;
 using FIVE.Geometry;
-using DORNEVIA.Display.ContextMenu;
 using DORNEVIA.Utilities;
 using OpenCvSharp;
 using System;
