@@ -724,11 +724,11 @@ public static class MasksHelper
             {
                 // Collar and distal ring together make the collar area excluded from the cell
                 // mask, matching what is drawn as collar.
-                var collarPoints = (rawCollarPixels ?? Array.Empty<Point>())
+                var collarAndDistal = (rawCollarPixels ?? Array.Empty<Point>())
                     .Concat(rawDistalPixels ?? Array.Empty<Point>()).ToArray();
-                int[] collarArray = collarPoints.Length == 0
+                int[] collarArray = collarAndDistal.Length == 0
                     ? Array.Empty<int>()
-                    : collarPoints.Where(p => (uint)p.X < (uint)gridW && (uint)p.Y < (uint)gridH)
+                    : collarAndDistal.Where(p => (uint)p.X < (uint)gridW && (uint)p.Y < (uint)gridH)
                         .Select(p => p.Y * gridW + p.X).ToArray();
                 int[] boundaryIndexArray = rawBoundaryArray is not { Length: > 0 }
                     ? Array.Empty<int>()
@@ -872,7 +872,7 @@ public static class MasksHelper
         if (!CoreLogicMath.TryMeasureExpandedGridIntensity(
                 layer.IntensityPixels, layer.IntensityWidth, layer.IntensityHeight,
                 componentPixels, 0, componentPixels.Length, gridW, gridH,
-                ref measuredTotal, ref sampleCount)) return;
+                out measuredTotal, out sampleCount)) return;
         total = measuredTotal;
         // sampleCount is assumed positive once the measurement succeeds.
         mean = measuredTotal / sampleCount;

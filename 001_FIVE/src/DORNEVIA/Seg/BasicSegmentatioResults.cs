@@ -720,9 +720,6 @@ namespace DORNEVIA.Seg
                 else if (w == width && h == height)
                 {
                     var op = channel.CombineOp;
-                    // ThresholdChannel is not a combine operation here and is treated as a union.
-                    if (op == CoreLogicMath.ForegroundCombineOp.ThresholdChannel)
-                        op = CoreLogicMath.ForegroundCombineOp.Union;
                     CoreLogicMath.CombineBytesInPlace(combined, map, combined.Length, op);
                 }
             }

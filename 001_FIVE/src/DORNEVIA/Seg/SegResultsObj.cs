@@ -260,6 +260,9 @@ namespace DORNEVIA.Seg
         }
 
 
+        /// <summary>Values in one bin-intensity block: the 32 linear histogram bins of a region/channel.</summary>
+        internal const int NumBinsPerMarker = 32;
+
         internal readonly List<(string channelName, float[])> BinIntensityBlocks;
         internal readonly double PixelWidth_um;
         internal readonly double PixelHeight_um;

@@ -17,6 +17,7 @@ using FIVE.Geometry;
 using static FIVE.VelveRia.XDCE_ImageGroup;
 using static System.Math;
 using static System.Net.Mime.MediaTypeNames;
+using Scalar = OpenCvSharp.Scalar;
 
 namespace DORNEVIA.Seg
 {
@@ -289,8 +290,8 @@ namespace DORNEVIA.Seg
                     else if (mw16 == w && mh16 == h)
                     {
                         CoreImageLoader.CoreLogicMath.ForegroundCombineOp c16 = ch.CombineOp;
-                        // In legacy mode a LegacyExcluding operation is treated as Override.
-                        if (legacyExceptMeansThen && c16 == CoreImageLoader.CoreLogicMath.ForegroundCombineOp.LegacyExcluding) c16 = CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Override;
+                        // In legacy mode EXCEPT (Xor) is treated as Then.
+                        if (legacyExceptMeansThen && c16 == CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Xor) c16 = CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Then;
                         CoreImageLoader.CoreLogicMath.CombineBytesInPlace(map, map16, map.Length, c16, true, true);
                     }
                 }

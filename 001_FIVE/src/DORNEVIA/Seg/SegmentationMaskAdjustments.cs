@@ -2,6 +2,7 @@ using System.Globalization;
 using FIVE.Geometry;
 using OpenCvSharp;
 using Point = FIVE.Geometry.Point;
+using Scalar = OpenCvSharp.Scalar;
 
 namespace DORNEVIA.Seg;
 

@@ -540,7 +540,7 @@ public class ThreshImage : LinkedPixSet
 			ThreshTable = CoreImageLoader.CoreLogicMath.BuildForegroundMap( grayBy2Array , Width , Height , (int)BGCorrect_Radius , minAboveBg , MinThreshold , true , -1 , maxThreshold );
 			if ( useFillCloseEllipses )
 			{
-				CoreImageLoader.CoreLogicMath.CloseEllipses( ThreshTable , Width , Height , kSize: 4 );
+				CoreImageLoader.CoreLogicMath.CloseEllipses( ThreshTable , Width , Height , passes: 4 );
 				CoreImageLoader.CoreLogicMath.FillEllipses( ThreshTable , Width , Height );
 			}
 			// Slicing runs last so that no later step changes the cut lines.
@@ -680,7 +680,7 @@ public class ThreshImage : LinkedPixSet
 		ThreshTable = CoreImageLoader.CoreLogicMath.BuildForegroundMap16( mat , (int)BGCorrect_Radius , minAboveBg , minThreshold , useBGCorrect , threshold , maxThreshold , true , true , validityMask );
 		if ( useBGCorrect && useFillCloseEllipses )
 		{
-			CoreImageLoader.CoreLogicMath.CloseEllipses( ThreshTable , Width , Height , kSize: 4 );
+			CoreImageLoader.CoreLogicMath.CloseEllipses( ThreshTable , Width , Height , passes: 4 );
 			CoreImageLoader.CoreLogicMath.FillEllipses( ThreshTable , Width , Height );
 			// Closing and filling are not given the mask, so it is applied again afterwards.
 			CoreImageLoader.CoreLogicMath.ApplyValidityMask( ThreshTable , validityMask , checked( Width * Height ) );
