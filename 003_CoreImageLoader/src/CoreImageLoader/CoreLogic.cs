@@ -105,7 +105,7 @@ public static class CoreLogic
             }
             NotifyImageFolderChanged();
         }
-        catch(Exception ex) { ex.LogException();  }
+        catch(Exception ex) { ExceptionHelper.LogException(ex);  }
     }
 
     // ------------------------------------------------------------
@@ -1498,7 +1498,7 @@ public static class CoreLogic
         }
         catch (Exception ex)
         {
-            ex.LogException(lut, blackpoint, whitepoint);
+            ExceptionHelper.LogException(ex, new object[] { lut, blackpoint, whitepoint });
         }
     }
 

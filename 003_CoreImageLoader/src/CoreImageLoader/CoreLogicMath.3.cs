@@ -664,7 +664,7 @@ public static partial class CoreLogicMath
             validFloat,
             weightedValueFloat,
             1.0,
-            MatType.CV_32FC1);
+            MatType.CV_32FC1.Value);
 
         var targetSize = new OpenCvSharp.Size(
             targetWidth,

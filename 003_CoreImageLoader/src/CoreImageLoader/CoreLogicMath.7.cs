@@ -9,8 +9,6 @@ using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
 using System.Text.Json;
 using System.Threading;
-using CabinetIndexing.Core.ImageProcessing;
-using CoreImageLoader.Models.Projection;
 using CommunityToolkit.HighPerformance;
 using OpenCvSharp;
 
@@ -214,7 +212,7 @@ public static partial class CoreLogicMath
                 var compare = Vector256.GreaterThan(chunk, thresholdVector);
                 if (Scalar.hasUpperBound)
                     compare &= Vector256.LessThanOrEqual(chunk, maxVector);
-                if (!compare.EqualsAll(Vector256<byte>.Zero))
+                if (!Vector256.EqualsAll(compare, Vector256<byte>.Zero))
                 {
                     // Bit k of the mask is lane k, which is row y+k, so each set bit lands k rows
                     // below outIndex.
@@ -264,7 +262,7 @@ public static partial class CoreLogicMath
                 if (Scalar.hasUpperBound)
                     compare &= Vector128.LessThanOrEqual(chunk, maxVector);
 
-                if (!compare.EqualsAll(Vector128<byte>.Zero))
+                if (!Vector128.EqualsAll(compare, Vector128<byte>.Zero))
                 {
                     // Lanes are tested one by one here instead of through a bit mask.
                     for (int k = 0; k < count; k++)
@@ -497,7 +495,7 @@ public static partial class CoreLogicMath
                                 aboveMask = Vector256.BitwiseAnd(aboveMask, floorMask);
                             }
 
-                            if (!aboveMask.EqualsAll(vZero))
+                            if (!Vector256.EqualsAll(aboveMask, vZero))
                             {
                                 uint mask = aboveMask.ExtractMostSignificantBits();
                                 // Every lane in the block is written as 0 or 1, so lanes that fail

@@ -6,7 +6,6 @@ using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
 using System.Text.Json;
 using CommunityToolkit.HighPerformance;
-using CoreImageLoaderNamespace.Interfaces;
 using FIVE.Geometry;
 using OpenCvSharp;
 namespace CoreImageLoader
@@ -835,8 +834,8 @@ namespace CoreImageLoader
                                 Vector256<float> vE1  = Vector256.Exp(vD2 * vInvDenom1);           // .NET 9+
                                 Vector256<float> vE2  = Vector256.Exp(vD2 * vInvDenom2);
 
-                                vAcc1 = FMA_SIMD_OP(vE1, vW, vAcc1);
-                                vAcc2 = FMA_SIMD_OP(vE2, vW, vAcc2);
+                                vAcc1 = Vector256.FusedMultiplyAdd(vE1, vW, vAcc1);
+                                vAcc2 = Vector256.FusedMultiplyAdd(vE2, vW, vAcc2);
                             }
 
                             for (; k < augLen; k++)

@@ -103,7 +103,7 @@ public static class CpuBudget
             HasSmt: false,
             IsHybrid: false,
             ProcessArchitecture: RuntimeInformation.ProcessArchitecture,
-            Source: CpuTopologySource.DotNetFallback);
+            Source: CpuTopologySource.ManagedFallback);
     }
 
     private const int RelationProcessorCore = 0;
@@ -198,7 +198,7 @@ public static class CpuBudget
                 HasSmt: hasSmt,
                 IsHybrid: isHybrid,
                 ProcessArchitecture: RuntimeInformation.ProcessArchitecture,
-                Source: CpuTopologySource.Windows);
+                Source: CpuTopologySource.WindowsGetLogicalProcessorInformationEx);
             return true;
         }
         catch
@@ -271,7 +271,7 @@ public static class CpuBudget
             HasSmt: logical > physical,
             IsHybrid: isHybrid,
             ProcessArchitecture: RuntimeInformation.ProcessArchitecture,
-            Source: CpuTopologySource.MacOS);
+            Source: CpuTopologySource.MacSysctl);
         return true;
     }
 

@@ -25,7 +25,8 @@ public readonly record struct CpuTopologyInfo(
     CpuTopologySource Source)
 {
     /// <summary>
-    /// Physical cores when known; otherwise a logical-core estimate.
+    /// Physical cores when known; otherwise a logical-core estimate, so callers never get zero when
+    /// any processor is known; e.g. 0 physical, 8 logical gives 8.
     /// </summary>
     public int EffectivePhysicalCores =>
         PhysicalCores > 0 ? PhysicalCores : LogicalProcessors;

@@ -1,17 +1,5 @@
 namespace CoreImageLoader;
 
-/// <summary>
-/// Records where processor-layout information was obtained; DotNetFallback covers the case where no
-/// platform-specific source was used.
-/// </summary>
-public enum CpuTopologySource
-{
-    DotNetFallback,
-    Windows,
-    MacOS,
-    LinuxSysfs
-}
-
 internal enum AcfDiagnosticTransform
 {
     Disabled,
@@ -23,17 +11,17 @@ internal enum AcfDiagnosticTransform
 /// <summary>
 /// Tags each timing measurement with the processing stage it belongs to.
 /// </summary>
-internal enum AcfDiagnosticStage
+public enum AcfDiagnosticStage
 {
     NonzeroRowPacking,
     ForwardDft,
     PowerSpectrum,
     InverseDft,
     ResultCopy,
-    MaskRoiPreparation,
-    MaskNormalization,
-    MaskRadialAverage,
-    IntensityRoiPreparation,
-    IntensityCorrectionAndNormalization,
-    IntensityRadialAverage
+    ProfileROIBuild,
+    ProfileMaskNormalize,
+    ProfileMaskRadialReduce,
+    ProfileIntensityROIBuild,
+    ProfileIntensityNormalize,
+    ProfileIntensityRadial
 }
