@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static FIVE.Geometry;
+using FIVE.Geometry;
 
 namespace FIVE
 {

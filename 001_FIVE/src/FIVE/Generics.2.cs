@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static FIVE.Geometry;
+using FIVE.Geometry;
 
 namespace FIVE
 {
@@ -215,18 +215,42 @@ namespace FIVE
                 // Sets are identical if all elements match
                 return 0;
             }
+
+            public int Count => _values.Count;
+            public bool IsReadOnly => false;
+            public bool Add(T item) => _values.TryAdd(item, true);
+            void ICollection<T>.Add(T item) => Add(item);
+            public bool Remove(T item) => _values.TryRemove(item, out _);
+            public void Clear() => _values.Clear();
+            public bool Contains(T item) => _values.ContainsKey(item);
+            public void CopyTo(T[] array, int arrayIndex) => _values.Keys.CopyTo(array, arrayIndex);
+            public IEnumerator<T> GetEnumerator() => _values.Keys.GetEnumerator();
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+            public void ExceptWith(IEnumerable<T> other)
+            {
+                foreach (var item in other ?? throw new ArgumentNullException(nameof(other))) _values.TryRemove(item, out _);
+            }
+
+            public void IntersectWith(IEnumerable<T> other)
+            {
+                var keep = new HashSet<T>(other ?? throw new ArgumentNullException(nameof(other)));
+                foreach (var item in _values.Keys) if (!keep.Contains(item)) _values.TryRemove(item, out _);
+            }
+
+            public void SymmetricExceptWith(IEnumerable<T> other)
+            {
+                foreach (var item in new HashSet<T>(other ?? throw new ArgumentNullException(nameof(other))))
+                    if (!_values.TryRemove(item, out _)) _values.TryAdd(item, true);
+            }
+
+            public bool IsSubsetOf(IEnumerable<T> other) => new HashSet<T>(other).IsSupersetOf(_values.Keys);
+            public bool IsProperSubsetOf(IEnumerable<T> other) => new HashSet<T>(other).IsProperSupersetOf(_values.Keys);
+            public bool IsSupersetOf(IEnumerable<T> other) => (other ?? throw new ArgumentNullException(nameof(other))).All(_values.ContainsKey);
+            public bool Overlaps(IEnumerable<T> other) => (other ?? throw new ArgumentNullException(nameof(other))).Any(_values.ContainsKey);
+            public bool SetEquals(IEnumerable<T> other) => new HashSet<T>(other).SetEquals(_values.Keys);
         }
 
-            public enum RatioType
-            {
-                Levenshtein,
-                Partial,
-                TokenSort,
-                TokenSet,
-                TokenDifference,
-                Weighted,
-                LevenshteinExact
-            }
 
 
         

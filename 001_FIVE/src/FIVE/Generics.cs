@@ -8,7 +8,6 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using CoreImageLoader;
 using static OpenCvSharp.FileStorage;
-using static FIVE.PythonCode;
 using System.Threading;
 using System.Runtime.CompilerServices;
 namespace FIVE

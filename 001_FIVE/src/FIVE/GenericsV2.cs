@@ -793,6 +793,19 @@ namespace FIVE
                 public float MaxY { readonly get; set; }
             }
             private Node root;
+            private sealed class Node
+            {
+                public T Point;
+                public Node Left;
+                public Node Right;
+                public int Axis; // 0 for x-axis, 1 for y-axis
+
+                public Node(T point, int axis)
+                {
+                    Point = point;
+                    Axis = axis;
+                }
+            }
             public KDTree(int size = 0, bool allowDuplicates = false)
             {
                 // allowDuplicates picks a set that can hold repeated points. Otherwise repeats are

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using static FIVE.Geometry;
+using FIVE.Geometry;
 using static FIVE.sCoordinateSet;
 using Microsoft;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static FIVE.CellInfoS;
-using static FIVE.Geometry;
+using FIVE.Geometry;
 
 namespace FIVE
 {

@@ -1,4 +1,3 @@
-using FIVE.IMC.IO;
 using FIVE.VelveRia;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using FIVE.Geometry;
 using FIVE.VelveRia;
-using FlowAPI;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

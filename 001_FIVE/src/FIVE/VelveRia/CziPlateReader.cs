@@ -1,4 +1,3 @@
-using OmeTiffPlate.Metadata;
 using System;
 using System.Buffers;
 using System.Buffers.Binary;

@@ -1,4 +1,3 @@
-using CoreIL;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1186,7 +1186,7 @@ public static class ImageFolderMetadataWizard
                 "Filename pattern across all images", "high"));
     }
 
-    private static List<string> EnumerateImageFiles(string folder)
+    internal static List<string> EnumerateImageFiles(string folder)
     {
         var extensions = new HashSet<string>(ImageExtensions, StringComparer.OrdinalIgnoreCase);
         var result = new List<string>();

@@ -25,10 +25,10 @@ public static class IncucytePlateConverter
     // The TIFF tag that holds the Incucyte ImageInfo XML.
     internal const ushort ImageInfoTag = 60020;
 
-    const ushort TagWidth = TiffStructure.ImageWidthTag;                 // 256
-    const ushort TagHeight = TiffStructure.ImageHeightTag;               // 257
-    const ushort TagBitsPerSample = TiffStructure.BitsPerSampleTag;      // 258
-    const ushort TagSamplesPerPixel = TiffStructure.SamplesPerPixelTag;  // 277
+    const ushort TagWidth = 256;
+    const ushort TagHeight = 257;
+    const ushort TagBitsPerSample = 258;
+    const ushort TagSamplesPerPixel = 277;
 
     /// <summary>
     /// Caps the lines in a failure message; the rest are counted.
@@ -168,7 +168,7 @@ public static class IncucytePlateConverter
             Acquired = ParseTimeStamp(Text(root, "TimeStamp")),
             Labware = labware != null ? Text(labware, "Name") ?? "" : "",
             Hardware = device != null ? Text(device, "HardwareName") ?? "" : "",
-            Software = tiff.ReadAscii(directory, TiffStructure.SoftwareTag).Trim(),
+            Software = tiff.ReadAscii(directory, TiffStructure.TagSoftware).Trim(),
             Width = (int)tiff.ReadInteger(directory, TagWidth),
             Height = (int)tiff.ReadInteger(directory, TagHeight),
             Bits = (int)tiff.ReadInteger(directory, TagBitsPerSample),

@@ -221,7 +221,11 @@ namespace FIVE.VelveRia
             // is outside 0..63, end up not inverted.
             foreach (var w in _List) if (w != null) w.Invert = w.wvIdx >= 0 && w.wvIdx < MaxListedWavelength && (mask & (1UL << w.wvIdx)) != 0;
         }
-        public static string DefaultPath = Path.Combine(Path.GetTempPath(), "MidaDex_settings.xml");
+        /// <summary>
+        /// This is one shared static path in the temp folder, so every caller of Load() and Save() uses
+        /// the same file.
+        /// </summary>
+        public static string DefaultPath = Path.Combine(Path.GetTempPath(), "FIVToolsCal_settings.xml");
 
         public static wvDisplayParams Load()
         {

@@ -218,10 +218,10 @@ public static class TimeRegionDrift {
       // sizeable drift.
       searchRadiuses[r] = Math.Max(8, (int)Math.Ceiling(radius));
     }
-    // Whole scope uses a single frame-wide phase correlation, so per-region pixel registration is
+    // Per-well scope uses a single frame-wide phase correlation, so per-region pixel registration is
     // off for it.
     bool pixelRegistration = pixelsAt != null
-      && options.Scope != TimeRegionDriftScope.Whole;
+      && options.Scope != TimeRegionDriftScope.PerWell;
     TimeRegionImage reference1 = null;
     var registrationShifts = new (double Dx, double Dy)[regionCount];
     var baselines = new TimeRegionPoint?[regionCount];
@@ -273,9 +273,9 @@ public static class TimeRegionDrift {
           if (baselines[r] is TimeRegionPoint baseline) {
             double dx = detection.X - baseline.X;
             double dy = detection.Y - baseline.Y;
-            // Under Whole scope per-region shifts are not kept; they are overwritten with the
+            // Under per-well scope per-region shifts are not kept; they are overwritten with the
             // accepted well shift further down.
-            if (options.Scope != TimeRegionDriftScope.Whole)
+            if (options.Scope != TimeRegionDriftScope.PerWell)
               lastShifts[r] = (dx, dy);
             dxs.Add(dx); dys.Add(dy);
             // With pixel registration on, the region series come from registration rather than
@@ -319,7 +319,7 @@ public static class TimeRegionDrift {
         sampleDx = 0;
         sampleDy = 0;
         status = lastReference > 0 ? "reference" : "no_reference_matches";
-      } else if (options.Scope == TimeRegionDriftScope.Whole
+      } else if (options.Scope == TimeRegionDriftScope.PerWell
           && reference1 != null && image != null
           && TimeRegionRegistration.FieldShift(reference1, image) is (double phaseDx, double phaseDy, double phaseResponse)) {
         // A single phase correlation over the whole frame. Falls back to the median only if
@@ -339,7 +339,7 @@ public static class TimeRegionDrift {
         // rejected sample keeps the previous prediction.
         lastWellShift = (roundedX, roundedY);
         accepted.Add((timepoint, roundedX, roundedY));
-        if (options.Scope == TimeRegionDriftScope.Whole) {
+        if (options.Scope == TimeRegionDriftScope.PerWell) {
           for (int r = 0; r < lastShifts.Length; r++)
             lastShifts[r] = lastWellShift;
         }

@@ -29,8 +29,6 @@ public sealed class TimeRegionDriftOptions
     public TimeRegionDriftOptions Clone() => (TimeRegionDriftOptions)MemberwiseClone();
 }
 
-public readonly record struct TimeRegionDetection(double X, double Y);
-
 /// <summary>One timepoint's diagnostic.</summary>
 public sealed class TimeRegionDriftSample
 {

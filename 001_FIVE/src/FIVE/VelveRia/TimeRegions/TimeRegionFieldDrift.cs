@@ -111,7 +111,7 @@ namespace FIVE.VelveRia.TimeRegions
             var well = this.Evaluate(this.wellSeries, this.WellLine, timepoint);
             // A null region, an object without a fitted line, or Well scope falls back to the well
             // correction alone.
-            if (region is null || !this.objectLines.ContainsKey(region.Id) || this.options.Scope == TimeRegionDriftScope.Well)
+            if (region is null || !this.objectLines.ContainsKey(region.Id) || this.options.Scope == TimeRegionDriftScope.PerWell)
             {
                 return (well.X, well.Y);
             }
@@ -184,7 +184,7 @@ namespace FIVE.VelveRia.TimeRegions
         /// blend, or nothing.</summary>
         public string SourceOf(TimeRegion region)
         {
-            if (this.options.Scope == TimeRegionDriftScope.Well || !this.objectLines.ContainsKey(region.Id))
+            if (this.options.Scope == TimeRegionDriftScope.PerWell || !this.objectLines.ContainsKey(region.Id))
             {
                 // When the well series was rejected, the well correction is zero and the source is
                 // reported as none.

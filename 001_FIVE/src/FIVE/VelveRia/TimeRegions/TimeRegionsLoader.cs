@@ -1,4 +1,3 @@
-using MetaXpressTimeRegionXML;
 using System.Linq;
 
 namespace FIVE.VelveRia.TimeRegions;
