@@ -14,7 +14,6 @@ using FIVE.ImageCheck;
 using FIVE.VelveRia;
 using DORNEVIA;
 using FiveAvalonia;
-using FiveAvalonia.Infrastructure;
 using FuzzySharp;
 using CvRect = OpenCvSharp.Rect;
 

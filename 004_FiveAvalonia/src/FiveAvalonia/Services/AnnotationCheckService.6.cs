@@ -9,7 +9,6 @@ using FIVE;
 using FIVE.FOVtoRaftID;
 using FIVE.ImageCheck;
 using FIVE.VelveRia;
-using FIVE.Models;
 using OpenCvSharp;
 
 namespace FiveAvalonia.Services;

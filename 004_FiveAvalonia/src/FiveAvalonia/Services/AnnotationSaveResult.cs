@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using FIVE;
 using FIVE.ImageCheck;
-using FIVE.Extensions;
 
 namespace FiveAvalonia.Services;
 

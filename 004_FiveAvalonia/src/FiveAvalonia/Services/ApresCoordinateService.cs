@@ -2,8 +2,6 @@ using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FIVE.CellPhenoticDataTable;
-using FIVE.FIVE_Analysis;
 using FIVE.VelveRia;
 
 namespace FiveAvalonia.Services;

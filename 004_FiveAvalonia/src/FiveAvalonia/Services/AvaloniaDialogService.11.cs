@@ -5,7 +5,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using DORNEVIA.Analysis;
 using DORNEVIA.Seg;
 using FiveAvalonia.Controls;
 using System.Globalization;

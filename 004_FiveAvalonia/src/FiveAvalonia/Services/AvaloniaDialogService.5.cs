@@ -25,21 +25,6 @@ namespace FiveAvalonia.Services;
 /// </summary>
 public sealed partial class AvaloniaDialogService : IDialogService
 {
-    private readonly record struct ChannelEditorRow(
-        string Wavelength,
-        string Threshold,
-        string MaxThreshold,
-        string Background,
-        string Combine,
-        string Name,
-        string MinArea,
-        string MaxArea,
-        SpotCompartmentScope SpotCompartments,
-        bool DenseSpots,
-        string SpotMinAbove,
-        string MaxSeedGrowth,
-        string RawTail);
-
     /// <summary>
     /// Accepts "#RRGGBB". Characters after the sixth hex digit are ignored, so "#RRGGBBAA" parses
     /// to its RGB part. Input that is too short or not hex fails inside the try and returns false.

@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using FiveAvalonia.Dialogs;
 using DORNEVIA.Seg;
 
 namespace FiveAvalonia.Services

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using AvaloniaControlsApplication = Avalonia.Controls.Application;
 using DORNEVIA.Seg;
 
 namespace FiveAvalonia.Services;

@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using FiveAvalonia.Enums;
-using FiveAvalonia.Helpers;
 
 namespace FiveAvalonia.Services;
 

@@ -1,6 +1,4 @@
 using FiveCore;
-using FiveCore.Algorithm;
-using FiveCore.VolumeMaker;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

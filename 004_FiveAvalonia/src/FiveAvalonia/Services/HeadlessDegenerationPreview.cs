@@ -1,6 +1,5 @@
 using System.Text.Json;
 using FiveCore;
-using FiveCore.Services;
 using OpenCvSharp;
 
 namespace FiveAvalonia.Services;

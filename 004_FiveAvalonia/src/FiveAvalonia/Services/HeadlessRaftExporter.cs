@@ -1,6 +1,3 @@
-using FiveAvalonia.Formats;
-using FiveAvalonia.Formats.GtaFragments;
-using FiveAvalonia.Formats.Rpf7;
 using Microsoft.ML.OnnxRuntime.Tensors;
 
 namespace FiveAvalonia.Services;

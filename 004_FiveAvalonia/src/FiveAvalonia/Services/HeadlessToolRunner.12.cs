@@ -5,18 +5,11 @@ using DORNEVIA.Seg;
 using FIVE;
 using FIVE.VelveRia;
 using FIVE.Geometry;
-using FIVE.IO;
-using FIVE.Graphics;
-using FIVE.ML;
 using CoreImageLoader;
 using FiveAvalonia.ViewModels;
-using FIVE.VelveRia.Helpers;
 using FuzzySharp;
 using CommunityToolkit.HighPerformance;
 
-using ImageFiveLibraryCore;
-using InCellCoreLibrary;
-using DORNEVIA.ML;
 using System;
 using System.Buffers;
 using System.Buffers.Text;
@@ -32,7 +25,6 @@ using System.Numerics.Tensors;
 using System.Runtime.Intrinsics;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using static DORNEVIA.Seg.GainEstimate;
 using OpenCvSharp;
 
 #pragma warning disable 8632

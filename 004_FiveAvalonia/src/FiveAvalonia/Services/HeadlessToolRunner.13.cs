@@ -1,11 +1,7 @@
 using System.Collections.Concurrent;
 using CoreImageLoader;
-using DORNEVIA.Registration;
 using DORNEVIA.Seg;
 using FIVE.VelveRia;
-using FIVE.INCell_Analysis;
-using FIVE.NormalizationAndSpotPicking;
-using FIVE.TextFileReading;
 using Google.Apis.Services;
 using Google.Apis.Sheets.v4;
 using Google.Apis.Sheets.v4.Data;
@@ -21,7 +17,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Velopack;
-using DORNEVIA.Functions;
 
 namespace FiveAvalonia.Services;
 

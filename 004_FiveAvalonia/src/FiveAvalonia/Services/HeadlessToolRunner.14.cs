@@ -9,12 +9,9 @@ using DORNEVIA;
 using DORNEVIA.Seg;
 using DORNEVIA.Utilities;
 using FIVE.RaftCal.Services;
-using FIVE.RaftCal.Support;
 using FIVE.RaftCal.Primitives;
 using OpenCvSharp;
-using MutableCropRect = FIVE.VelveRia.Mutable_CropImageRectangle;
 using ImageBuffer = FIVE.RaftCal.Primitives.ImageBuffer;
-using ImageFormat = FIVE.RaftCal.Primitives.ImageFormat;
 
 namespace FiveAvalonia.Services;
 

@@ -10,15 +10,12 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using FIVE.DB;
 using FIVE.Geometry;
-using FIVE.GoogleDriveLibrary;
 using FIVE.VelveRia;
 using FIVE.RaftCal.Primitives;
 using FIVE.RaftCal.Services;
 using DORNEVIA;
 using DORNEVIA.Seg;
-using FIVEAnalytics;
 
 namespace FiveAvalonia.Services;
 

@@ -1,9 +1,7 @@
 using FIVE;
-using FIVE.Algorithms;
 using DORNEVIA;
 using DORNEVIA.Seg;
 using FIVE.VelveRia;
-using FIVE_NIO;
 using FiveCore;
 using FIVE.RaftCal.Primitives;
 using FIVE.RaftCal.Services;

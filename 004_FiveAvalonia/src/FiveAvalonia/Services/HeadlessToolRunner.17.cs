@@ -2,20 +2,10 @@ using System.Text.Json;
 using FIVE;
 using FIVE.Geometry;
 using FIVE.VelveRia;
-using FIVE.VelveRia.MultiWaveDisplayImage.Settings;
-using FIVE.VelveRia.WaveStates;
-using FIVE.Primitives;
 using FIVE.RaftCal.Services;
 using FiveCore;
-using FiveCore.ExternalTools.MACK;
 using DORNEVIA;
 using DORNEVIA.Seg;
-using NucleusId;
-using NucleusId.Image;
-using NucleusId.Models;
-using Features = FiveCore.Analysis.Features;
-using Nuclei = FiveCore.Analysis.Nuclei;
-using Tracking = FiveCore.Analysis.Tracking;
 
 namespace FiveAvalonia.Services;
 

@@ -3,16 +3,12 @@ using System.Text.Json;
 using System.Threading;
 using FuzzySharp;
 using OpenCvSharp;
-using FIVE.DataBase;
 using FIVE.VelveRia;
 using FIVE.Geometry;
 using FIVE.RaftCal.Services;
 using FIVE.RaftCal.Primitives;
-using FIVE.Settings;
-using FIVE.RaftCal.Processors;
 using DORNEVIA;
 using DORNEVIA.Seg;
-using DORNEVIA.Seg.SegObjectAnalysis;
 
 namespace FiveAvalonia.Services;
 

@@ -6,20 +6,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using FIVE;
-using FIVE.ImageLoader;        // CoreImageLoader interop
-using FIVE.Extensions;
-using FIVE.TissueDetector.NucleiFinder;
-using FIVE.MachineLearning.VisualEmbedding;
-using FiveAvalonia.Services.ExperimentalDesign;
-using FiveAvalonia.Services.NucleiContour;
-using FIVE.Collections;
 using DORNEVIA;
-using DORNEVIA.DataAggregation;
-using DORNEVIA.DataFeed;
-using DORNEVIA.Extensions;
 using DORNEVIA.Seg;
 using OpenCvSharp;
-using Image = FIVE.Image;
 using Point = FIVE.Geometry.Point;
 using RectangleF = FIVE.Geometry.RectangleF;
 

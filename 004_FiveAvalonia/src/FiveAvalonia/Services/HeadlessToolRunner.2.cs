@@ -1,6 +1,5 @@
 using FIVE;
 using FIVE_Tools_Main.FIVE;
-using FIVE.CoreImageLoader;
 using FIVE.VelveRia;
 using FIVE.RaftCal.Services;
 

@@ -9,7 +9,6 @@ using FuzzySharp;
 using OpenCvSharp;
 using FIVE;
 using FIVE.Geometry;
-using FIVE.Imaging;
 using Bitmap = Avalonia.Media.Imaging.Bitmap;
 using Point = FIVE.Geometry.Point;
 using SkiaSharp;

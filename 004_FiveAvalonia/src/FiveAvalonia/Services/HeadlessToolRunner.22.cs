@@ -5,23 +5,9 @@ using System.Globalization;
 using System.Linq;
 using CoreImageLoader;
 using DORNEVIA;
-using DORNEVIA.QC;
-using DORNEVIA.SArea;
-using FIVE.VelveRia.wvDisplayParam;
 using OpenCvSharp;
 using FiveAvalonia.ViewModels;
 using FiveAvalonia.Services;
-using DataFrame = DORNEVIA.Seg.DataFrame;
-using Wellfield = DORNEVIA.Seg.Wellfield;
-using PlateId = DORNEVIA.Seg.PlateId;
-using FOVName = DORNEVIA.Seg.FOVName;
-using Well = DORNEVIA.Seg.Well;
-using MappedCollection = DORNEVIA.Seg.MappedCollection;
-using String2 = DORNEVIA.Seg.String2;
-using LoadedWellfieldData = FiveAvalonia.ViewModels.LoadedWellfieldData;
-using NucleiAppearance = DORNEVIA.Seg.NucleiAppearance;
-using ImageCalculator = DORNEVIA.Seg.ImageCalculator;
-using ArrayUtils = DORNEVIA.Seg.ArrayUtils;
 
 namespace FiveAvalonia.Services;
 

@@ -5,7 +5,7 @@ using FIVE.VelveRia;
 using FiveAvalonia.Models;
 using FiveAvalonia.ViewModels;
 using DORNEVIA.Seg;
-using DORNEVIA.Seg.Segmentation;
+using static DORNEVIA.Seg.Segmentation;
 using FuzzySharp;
 using OpenCvSharp;
 

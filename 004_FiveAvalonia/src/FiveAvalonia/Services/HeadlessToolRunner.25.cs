@@ -397,5 +397,4 @@ public sealed partial class HeadlessToolRunner
 		};
 	}
 
-	private sealed partial record ThresholdEvaluation(int TotalObjects, int FilteredObjects, int FinalObjects, int ThresholdPixels, double ThresholdFraction, double MedianArea, FIVE.Geometry.RectangleF? CropRectangle, int CentralCropCount, int TotalCropCount, int FullSizeCropCount);
 }

@@ -2,7 +2,6 @@ using CoreImageLoader;
 using FiveAvalonia.Models;
 using OpenCvSharp;
 using System.Text.Json;
-using StitchingStep = FiveAvalonia.Models.StitchingStep;
 
 namespace FiveAvalonia.Services;
 

@@ -8,11 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using DORNEVIA.Seg;
 using Avalonia.Media.Imaging;
-using ColorPickler;
 using CoreImageLoader;
 using FIVE;
 using FIVE.VelveRia;
-using FiveRenamer;
 using FuzzySharp;
 using OpenCvSharp;
 

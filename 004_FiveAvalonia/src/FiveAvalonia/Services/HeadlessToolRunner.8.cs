@@ -1,14 +1,7 @@
 using FIVE;
-using FIVE.Analysis;
 using FIVE.Geometry;
-using FIVE.ImageOperations;
 using FIVE.VelveRia;
-using FIVE.Managers;
-using FIVE.Support;
-using FIVE.ViewModels;
-using DORNEVIA.Budding;
 using DORNEVIA.Seg;
-using FiveAvalonia.Gui;
 using FiveAvalonia.ViewModels;
 using Velopack;
 using OpenCvSharp;

@@ -11,8 +11,6 @@ using FIVE.Geometry;
 using FIVE.VelveRia;
 using FIVE.RaftCal.Primitives;
 using FIVE.RaftCal.Services;
-using FIVE.RaftCal.Services.Workflows;
-using FIVE.RaftCal.Tissue;
 using DORNEVIA;
 using DORNEVIA.Seg;
 using FiveAvalonia.ViewModels;

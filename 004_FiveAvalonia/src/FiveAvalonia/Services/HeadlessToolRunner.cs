@@ -11,20 +11,10 @@ using System.Xml.Serialization;
 using FIVE;
 using FIVE.VelveRia;
 using DORNEVIA;
-using DORNEVIA.Args;
-using DORNEVIA.Io;
-using DORNEVIA.Metadata;
 using DORNEVIA.Seg;
-using DORNEVIA.Seg.Cellpose;
-using DORNEVIA.Seg.ModelHub;
-using DORNEVIA.Seg.Segmentation;
-using DORNEVIA.Seg.Splitting;
-using DORNEVIA.Storage;
-using DORNEVIA.Tasks;
+using static DORNEVIA.Seg.Segmentation;
 using OpenCvSharp;
 using FIVE.RaftCal.Services;
-using Core = FIVE.RaftCal.Core.CoreRaftCalculations;
-using Cal = FIVE.RaftCal.Core.CalibrationRaftCalculations;
 
 namespace FiveAvalonia.Services;
 

@@ -80,12 +80,12 @@ internal sealed class ImageFolderMetadataPromptService
             var result = await dialogs.ShowFieldEditorAsync(
                 question.Prompt,
                 new[] { (ValueField, initial) },
-                options: question.Options.Count == 0 ? null : new Dictionary<string, IReadOnlyList<string>>
+                choices: question.Options.Count == 0 ? null : new Dictionary<string, IReadOnlyList<string>>
                 {
                     [ValueField] = question.Options
                 },
-                hints: new Dictionary<string, string> { [ValueField] = question.Reason },
-                validate: current => ValidateAnswer(question, current));
+                fieldToolTips: new Dictionary<string, string> { [ValueField] = question.Reason },
+                onValidate: current => ValidateAnswer(question, current));
             if (result is null)
                 return ImageFolderMetadataPromptResult.Cancelled;
             // A missing or null field is applied as an empty string.

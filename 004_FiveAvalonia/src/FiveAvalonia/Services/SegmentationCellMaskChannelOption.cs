@@ -1,5 +1,4 @@
 using OpenCvSharp;
-using FiveCore.Services;
 
 namespace FiveAvalonia.Services;
 

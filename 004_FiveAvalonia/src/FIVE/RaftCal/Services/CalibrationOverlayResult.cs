@@ -2,9 +2,7 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using FIVE;
 using FIVE.ImageCheck;
-using FIVE.Log;
 using FuzzySharp.Utils;
-using static FIVE.Surface.ImageCheck_Internal;
 using FIVE.RaftCal.Primitives;
 
 namespace FIVE.RaftCal.Services;
