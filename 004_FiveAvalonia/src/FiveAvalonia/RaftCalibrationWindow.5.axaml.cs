@@ -12,11 +12,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FiveAvalonia.Controls;
-using FIVE.Cropping;
-using FIVE.ExecutionPlan;
-using FIVE.HeadlessResources;
 using FIVE.RaftCal;
-using ImageCore.RuntimeImage;
 
 namespace FiveAvalonia;
 

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using ImageMat = OpenCvSharp.Mat;
-using ImageCode = CoreImageLoader.Image;
 using FiveCore;
 
 namespace FiveAvalonia;

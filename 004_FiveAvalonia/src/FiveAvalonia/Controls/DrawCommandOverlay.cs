@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using FIVE.RaftCal.Primitives;
 using OpenCvSharp;
+using Point = Avalonia.Point;
+using Size = Avalonia.Size;
 
 namespace FiveAvalonia.Controls
 {

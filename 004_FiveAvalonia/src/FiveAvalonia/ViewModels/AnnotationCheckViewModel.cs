@@ -16,7 +16,6 @@ using CoreImageLoader;
 using FIVE;
 using FIVE.ImageCheck;
 using FIVE.VelveRia;
-using FIVE.Utilities;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
 using DORNEVIA;

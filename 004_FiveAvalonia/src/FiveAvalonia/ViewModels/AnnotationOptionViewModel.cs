@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveAvalonia.Views;
 using FiveCore.Ai;
 using FiveCore.Cache;
 using FiveCore.Data;

@@ -3,7 +3,6 @@ using FiveAvalonia.Services;
 using FIVE;
 using DORNEVIA;
 using DORNEVIA.Seg;
-using SheetUpdater.Utils;
 using System.Diagnostics;
 using System.Threading;
 

@@ -1,6 +1,4 @@
-using FIVE.Compile;
 using FIVE.VelveRia;
-using FIVE.SEG;
 using DORNEVIA;
 using FIVE_Tools_Main;
 using FiveAvalonia.Mvvm;

@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
 using FiveAvalonia.ViewModels.MetadataEditor;
-using VelveRia = FIVE.VelveRia;
+using FVelveRia = FIVE.VelveRia;
 
 namespace FiveAvalonia.ViewModels;
 
@@ -23,8 +23,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var loaded = VelveRia.ScanLayout.LoadWithDiagnostics(folder.FullPath);
-        if (loaded.Status == VelveRia.ScanLayoutLoadStatus.NotConfigured)
+        var loaded = FVelveRia.ScanLayout.LoadWithDiagnostics(folder.FullPath);
+        if (loaded.Status == FVelveRia.ScanLayoutLoadStatus.NotConfigured)
         {
             StatusMessage = row!.PlateId + " has no saved PlateMap metadata to copy.";
             AppendOutput(StatusMessage);
@@ -231,12 +231,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private AnnotationCheckViewModel CreateAnnotationCheckViewModel(IReadOnlyList<VelveRia.INCELL_Folder> folders)
+    private AnnotationCheckViewModel CreateAnnotationCheckViewModel(IReadOnlyList<FVelveRia.INCELL_Folder> folders)
     {
         // Settings fall back from local settings to the session settings and then to new default
         // parameters. Display parameters come from the first folder only.
         var settings = _settings ?? _backend.Session.Settings ?? new DORNEVIA.Store_Validation_Parameters();
-        var displayParams = folders[0].InCell_Wavelength_Notes?.DisplayParams ?? VelveRia.wvDisplayParams.Load();
+        var displayParams = folders[0].InCell_Wavelength_Notes?.DisplayParams ?? FVelveRia.wvDisplayParams.Load();
         return new AnnotationCheckViewModel(
             folders,
             displayParams,
@@ -246,7 +246,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             AnnotationCatalog.Shared);
     }
 
-    private List<VelveRia.INCELL_Folder> GetSelectedFolders()
+    private List<FVelveRia.INCELL_Folder> GetSelectedFolders()
     {
         return SelectedPlates
             .Where(p => p.Folder is not null)
@@ -571,7 +571,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             if (row.Folder is null) continue;
             // Incarta analyses (cheap, no image load).
-            foreach (var af in row.Folder.AnalysisFolders ?? Enumerable.Empty<VelveRia.INCARTA_Analysis_Folder>())
+            foreach (var af in row.Folder.AnalysisFolders ?? Enumerable.Empty<FVelveRia.INCARTA_Analysis_Folder>())
             {
                 var item = new IncartaItem(af, _backend.Traversal.FormatIncarta(af));
                 item.IsSelected = previousIncarta.Contains(NormalizeAnalysisPath(af.FolderPath));
@@ -579,7 +579,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 IncartaItems.Add(item);
             }
             // Classic SEG analyses.
-            foreach (var sa in row.Folder.SegAnalysisFolders ?? Enumerable.Empty<VelveRia.SEG_Analysis_Folder>())
+            foreach (var sa in row.Folder.SegAnalysisFolders ?? Enumerable.Empty<FVelveRia.SEG_Analysis_Folder>())
             {
                 var item = new SegItem(sa, _backend.Traversal.FormatSeg(sa));
                 item.IsSelected = previousSeg.Contains(NormalizeAnalysisPath(sa.FolderPath));

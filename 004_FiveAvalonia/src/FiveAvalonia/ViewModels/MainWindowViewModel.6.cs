@@ -9,9 +9,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
-using FIVE.BioKit;
 using FIVE.VelveRia;
-using FIVE.WeakLinksFile;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
 

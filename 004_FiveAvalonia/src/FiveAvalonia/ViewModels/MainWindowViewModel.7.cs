@@ -17,7 +17,6 @@ using Avalonia.Threading;
 using CoreImageLoader;
 using FiveAvalonia.Services;
 using FiveAvalonia.Mvvm;
-using FiveAvalonia.Windows;
 using FIVE.VelveRia;
 
 namespace FiveAvalonia.ViewModels;

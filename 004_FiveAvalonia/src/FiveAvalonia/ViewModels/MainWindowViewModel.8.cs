@@ -7,13 +7,9 @@ using Avalonia.Platform.Storage;
 using CoreImageLoader;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FIVE.AnalysisPipeline;
 using FIVE.ImageCheck;
 using FIVE.VelveRia;
-using FIVE.NotesLibrary;
 using FIVE.Geometry;
-using FIVE.Logger;
-using FIVE.ChannelMap;
 using DORNEVIA.Seg;
 
 namespace FiveAvalonia.ViewModels;

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Avalonia.Controls;
-using FiveAvalonia.FeaturePanes;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
 using FIVE;

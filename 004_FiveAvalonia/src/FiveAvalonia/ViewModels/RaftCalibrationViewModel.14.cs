@@ -12,7 +12,6 @@ using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using DORNEVIA.Scan;
 using FIVE.VelveRia;
 using VelveRia;
 using FiveAvalonia.Mvvm;

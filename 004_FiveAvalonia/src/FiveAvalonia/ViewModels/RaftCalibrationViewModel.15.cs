@@ -12,14 +12,9 @@ using Avalonia.Threading;
 using CoreImageLoader;
 using FIVE;
 using FIVE.VelveRia;
-using FIVE.RControls;
-using FIVE.R_Objects.PreComputations;
 using DORNEVIA.Seg;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveAvalonia.Services.AutoSegmentationServices;
-using FiveAvalonia.Services.AutoSegmentationServices.Helpers;
-using FiveAvalonia.Services.Plots;
 using FuzzySharp;
 
 namespace FiveAvalonia.ViewModels

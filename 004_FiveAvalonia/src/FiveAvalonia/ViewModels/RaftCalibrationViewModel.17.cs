@@ -3,7 +3,6 @@ using CoreImageLoader;
 using FiveAvalonia.Services;
 using FIVE;
 using FIVE.Geometry;
-using FIVE_App_poc;
 using DORNEVIA.Seg;
 using System;
 using System.Collections.Generic;

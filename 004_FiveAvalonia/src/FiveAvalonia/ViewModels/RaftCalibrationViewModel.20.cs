@@ -5,18 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using FIVE.AICore.Interop;
-using FIVE.AICore.Interop.ONNX;
-using FIVE.AICore.Library;
-using FIVE.CellPose;
-using FIVE.CPYSeg;
-using FIVE.GenerativeAI;
 using FIVE.VelveRia;
 using FIVE.VelveRia.TimeRegions;
 using FIVE.RaftCal.Primitives;
-using FIVE.Render;
 using DORNEVIA.Seg;
-using FiveAvalonia.Interop;
 using FiveAvalonia.Mvvm;
 using OpenCvSharp;
 

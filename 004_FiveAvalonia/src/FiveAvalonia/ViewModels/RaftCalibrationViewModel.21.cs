@@ -11,13 +11,10 @@ using OpenCvSharp;
 using FiveAvalonia.Mvvm;
 using FIVE;
 using FIVE.VelveRia;
-using FIVE.Warp;
 using FIVE.RaftCal.Services;
-using FIVE.RaftCal.Helpers;
 using DORNEVIA;
 using DORNEVIA.Seg;
 using DORNEVIA.Utilities;
-using WarpRegisterLibrary;
 
 namespace FiveAvalonia.ViewModels;
 

@@ -16,14 +16,11 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CoreImageLoader;
 using FIVE.VelveRia;
-using FIVE.RaftCal.Models;
 using FIVE.RaftCal.Primitives;
 using FIVE.RaftCal.Services;
-using DORNEVIA.Overlays;
 using DORNEVIA.Utilities;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveAvalonia.Views;
 using SkiaSharp;
 
 namespace FiveAvalonia.ViewModels;

@@ -1,12 +1,7 @@
 using System.Text.Json;
-using FiveAvalonia.Executors;
-using FiveAvalonia.Models;
 using FiveAvalonia.Mvvm;
-using FiveAvalonia.Services.Logging;
 using FIVE;
-using FIVE.ImageCheck.Como;
 using FIVE.VelveRia;
-using FIVE.LENSID;
 using Avalonia.Media;
 
 namespace FiveAvalonia.ViewModels
@@ -91,23 +86,6 @@ namespace FiveAvalonia.ViewModels
             FIVE.VelveRia.XDCE_ImageGroup Well,
             FIVE.ImageCheck.ImageCheck_PointList PointList
         ) : ImageCheckUndoAction(Well, PointList);
-
-        private sealed partial record WavelengthRowSnapshot(
-            short WaveNumber,
-            string WaveName,
-            string ExcitationFilter,
-            string EmissionFilter,
-            string ExcitationFilter2,
-            string EmissionFilter2,
-            bool HardwareAutofocus,
-            bool ZstackEnabled,
-            bool HcsMask,
-            bool AutomaticWavelengths,
-            bool UsingConfocal,
-            bool LsrAfEnabled,
-            bool LedEnabled,
-            bool PfsEnabled,
-            bool BfEnabled);
 
         /// <summary>
         /// The rows are copied into a list when captured, so later changes to the source collection

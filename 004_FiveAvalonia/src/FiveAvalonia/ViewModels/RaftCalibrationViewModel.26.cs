@@ -5,8 +5,6 @@ using Avalonia.Platform.Storage;
 using FiveAvalonia.Mvvm;
 using FIVE.RaftCal.Services;
 using OpenCvSharp;
-using RaftWavelengthColors = FIVE.RaftCal.Services.WavelengthColors;
-using RaftWavelengths = FIVE.RaftCal.Services.WavelengthCatalog;
 namespace FiveAvalonia.ViewModels;
 public sealed partial class RaftCalibrationViewModel : ObservableObject
 {

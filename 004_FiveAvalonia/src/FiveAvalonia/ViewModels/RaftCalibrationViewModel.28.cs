@@ -7,57 +7,16 @@ using CommunityToolkit.HighPerformance;
 using CoreImageLoader;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveAvalonia.Services.Models;
-using FiveAvalonia.ViewModels.Calibration;
-using FiveAvalonia.Views;
-using FIVE.Analysis;
-using FIVE.Analysis.Nis;
-using FIVE.Calibration;
-using FIVE.Imaging;
 using FIVE.VelveRia.TimeRegions;
-using FIVE.Processing;
-using FIVE.Instruments.Nis;
-using FIVE.Services;
-using FIVE.Models.Raft;
-using FIVE.Models.Calibration;
 using OpenCvSharp;
 
 namespace FiveAvalonia.ViewModels
 {
     public sealed partial class RaftCalibrationViewModel : ObservableObject
     {
-        private readonly partial struct SegEllipseDrawCacheKey : IEquatable<SegEllipseDrawCacheKey>
-        {
-            /// <summary>
-            /// Key equality compares the well key with the default string comparer, so it is
-            /// ordinal and case-sensitive, and each of the six integers must match exactly. A
-            /// change in source or target size therefore gives a new cache entry.
-            /// </summary>
-            public bool Equals(SegEllipseDrawCacheKey other) =>
-                EqualityComparer<string>.Default.Equals(krw, other.krw) &&
-                krx == other.krx &&
-                kry == other.kry &&
-                krz == other.krz &&
-                ksa == other.ksa &&
-                ksb == other.ksb &&
-                ksc == other.ksc;
-
-            /// <summary>
-            /// Deconstruction reads the public properties, not the krw to ksc fields that Equals
-            /// compares. A new field must be added to Equals too, or keys differing only in that
-            /// field collide.
-            /// </summary>
-            public void Deconstruct(out string WellKey, out int Fov, out int Timepoint, out int SourceWidth, out int SourceHeight, out int TargetWidth, out int TargetHeight)
-            {
-                WellKey = this.WellKey;
-                Fov = this.Fov;
-                Timepoint = this.Timepoint;
-                SourceWidth = this.SourceWidth;
-                SourceHeight = this.SourceHeight;
-                TargetWidth = this.TargetWidth;
-                TargetHeight = this.TargetHeight;
-            }
-        }
+        // SegEllipseDrawCacheKey (RaftCalibrationViewModel.27.cs) is a positional record struct: its
+        // generated Equals compares the well key ordinally and each of the six integers exactly, so a
+        // change in source or target size gives a new cache entry.
 
         /// <summary>
         /// Unlike the ellipse key, this key has no well, so it covers a single well's masks at a

@@ -8,18 +8,14 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveAvalonia.ViewModels.Models;
 using FIVE.VelveRia;
 using FIVE.VelveRia.TimeRegions;
-using FIVE.VelveRia.Tabular;
 using FIVE.RaftCal;
 using FIVE.RaftCal.Primitives;
 using FIVE.RaftCal.Services;
 using DORNEVIA;
-using DORNEVIA.CropDetect;
 using System.Buffers;
-using DORNEVIA.MasksHelper;
-using DORNEVIA.MasksHelper.Seg;
+using static DORNEVIA.MasksHelper;
 using OpenCvSharp;
 using System.IO;
 using System.Text.Json;
@@ -29,12 +25,6 @@ namespace FiveAvalonia.ViewModels;
 
 public sealed partial class RaftCalibrationViewModel : ObservableObject
 {
-    private enum GridJumpEdge
-    {
-        First,
-        Last,
-    }
-
     private enum TimeRegionDragKind
     {
         Create,

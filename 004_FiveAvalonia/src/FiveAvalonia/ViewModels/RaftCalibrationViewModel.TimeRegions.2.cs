@@ -5,13 +5,10 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using FiveAvalonia.Mvvm;
-using FIVE.FileManagement;
 using FIVE.VelveRia;
 using FIVE.VelveRia.TimeRegions;
-using FIVE.RaftCal.Chart;
 using FIVE.RaftCal.Primitives;
 using OpenCvSharp;
-using FIVE.Messages;
 
 namespace FiveAvalonia.ViewModels;
 
@@ -151,8 +148,6 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
     }
 
-    private string _selectedTimeRegionShapeName = TimeRegionIO.DefaultClass;
-
     public string SelectedTimeRegionShapeName
     {
         get => _selectedTimeRegionShapeName;
@@ -167,8 +162,6 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
     /// <summary>Only an n-gon has a corner count to choose.</summary>
     public bool IsTimeRegionNGon => string.Equals(_selectedTimeRegionShapeName, TimeRegionNGon, StringComparison.Ordinal);
-
-    private int _timeRegionSides = 8;
 
     /// <summary>The corner count a new n-gon is drawn with, 3 through 64.</summary>
     public int TimeRegionSides
@@ -258,8 +251,6 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             if (SetProperty(ref _isSavingTimeRegions, value)) RaiseTimeRegionCountsChanged();
         }
     }
-
-    private string _timeRegionStatus = "";
 
     /// <summary>Plain-language progress for the ROI editing surface.</summary>
     public string TimeRegionStatus

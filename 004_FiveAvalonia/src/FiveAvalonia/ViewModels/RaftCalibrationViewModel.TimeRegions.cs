@@ -8,7 +8,6 @@ using Avalonia;
 using Avalonia.Threading;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveAvalonia.Views;
 using FIVE;
 using FIVE.FOVtoRaftID;
 using FIVE.ImageCheck;

@@ -17,7 +17,6 @@ using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using FiveAvalonia.Views;
 
 namespace FiveAvalonia.ViewModels;
 
@@ -614,8 +613,6 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     /// The set is kept sorted so the lowest freed region id is always available through Min.
     /// </summary>
     private readonly SortedSet<int> _reusableTimeRegionIds = new();
-    private bool _timeRegionsMode;
-    private bool _isSavingTimeRegions;
     /// <summary>
     /// The Triangle shape is selected by default.
     /// </summary>
@@ -624,19 +621,13 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     /// This sets the default number of sides for an N-Gon shape.
     /// </summary>
     private int _timeRegionSides = 8;
-    private double _timeRegionCollarPercent;
     private double _savedTimeRegionCollarPercent;
     private string _timeRegionStatus = TimeRegionCreateHint;
-    private string _timeRegionSavedFolder;
     private TimeRegionDrag _timeRegionDrag;
-    private IReadOnlyList<DrawCommand> _zoomTimeRegionCommands = Array.Empty<DrawCommand>();
     private AsyncRelayCommand _saveTimeRegionsCommand;
     private RelayCommand _resetTimeRegionsCommand;
     private RelayCommand _clearTimeRegionWellCommand;
-    private RelayCommand _openTimeRegionFolderCommand;
     private CancellationTokenSource _timeRegionOperationCancellation;
-    private RelayCommand _cancelTimeRegionOperationCommand;
-    private TimeRegionBatchProgress _timeRegionProgress;
     /// <summary>
     /// The preferred settings file name is declared next to an older one, so both names are known
     /// here.

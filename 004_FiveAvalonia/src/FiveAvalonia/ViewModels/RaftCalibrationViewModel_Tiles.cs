@@ -14,13 +14,10 @@ using FiveAvalonia.Services;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using FIVE;
-using FIVE.Analysis;
 using FIVE.Geometry;
 using FIVE.ImageCheck;
 using FIVE.VelveRia;
 using FIVE.FOVtoRaftID;
-using FIVE.FOVtoRaftID.Analysis;
-using FIVE.Tracker;
 using FIVE.RaftCal.Primitives;
 using FIVE.RaftCal.Services;
 
