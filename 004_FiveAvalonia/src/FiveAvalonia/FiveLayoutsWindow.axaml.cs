@@ -13,6 +13,7 @@ public partial class FiveLayoutsWindow : Window
     public FiveLayoutsWindow()
     {
         InitializeComponent();
+        BuildLayout();
         // The clipboard delegates are re-attached whenever the DataContext changes, because they
         // live on the view model instance.
         DataContextChanged += (_, _) => AttachClipboard();
