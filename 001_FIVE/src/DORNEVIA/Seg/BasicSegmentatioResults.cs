@@ -266,7 +266,7 @@ namespace DORNEVIA.Seg
                     {
                         if (!TryLoadPreviewIntensityPixels(spotWellImg, out ushort[] rawPixels, out int rw, out int rh))
                             continue;
-                        float rawPixelSizeUm = CropImageSettings.ReadPixelCalibration(spotWellImg.Parent).Item1;
+                        float rawPixelSizeUm = (float)CropImageSettings.ReadPixelCalibration(spotWellImg.Parent).Item1;
                         rawMaps = SpotDetection.Build(
                             rawPixels, rw, rh, spotBin, rawPixelSizeUm, ch, spotWvParam);
                         passes = rawMaps.Passes;
@@ -345,13 +345,13 @@ namespace DORNEVIA.Seg
                             ch.Wavelength, SpotCompartmentScopes.ForRun(ch.SpotCompartments, cs.Extended_Enabled),
                             ch.DenseSpots, spotPixels, spotIntW, spotIntH,
                             passes, hessian,
-                            DenseSpotSplitProminence: ch.DenseSpots
+                            SplitProminence: ch.DenseSpots
                                 ? (rawMaps == null ? Segmentation.SpotSplitProminence(spotWvParam, ch) : Math.Max(1, (int)Math.Round(rawMaps.ThresholdCounts))) : 0,
-                            DenseSeedGrowth: rawMaps == null ? Segmentation.CreateSpotSeedGrowth(spotWvParam, ch) : null,
-                            PreThresholdGrid: spotBin == Math.Max(1, bin)
+                            SeedGrowth: rawMaps == null ? Segmentation.CreateSpotSeedGrowth(spotWvParam, ch) : null,
+                            Grid: spotBin == Math.Max(1, bin)
                                 ? null
                                 : new SpotGrid(spotMapWidth, spotMapHeight, Math.Max(1, bin) / spotBin),
-                            Splitter: rawMaps?.Splitter,
+                            PeakSplit: rawMaps?.Splitter,
                             Outline: rawMaps?.Outline));
                     }
                 }
@@ -409,13 +409,13 @@ namespace DORNEVIA.Seg
                     results.AdaptiveOtsu = adaptiveOtsuDiagnostics;
                 }
                 ThreshImage ti = new ThreshImage(thresholdSource, Thresh, (float)BG_Radius, BG_MinAbove,
-                    NoiseThresh, BGCorrect_Use, true, (float)bin, false, denseMode: useDenseObjects,
+                    NoiseThresh, BGCorrect_Use, true, (float)bin, false, denseNucleiMode: useDenseObjects,
                     useFillCloseEllipses: cs.UseFillCloseEllipses, maxThreshold: MaxThresh,
-                    useErodeDilate: false, denseEdgeDelta: denseEdgeDelta,
-                    denseCoreDelta: denseCoreDelta, denseBgCorrectPercent: denseBgCorrectPercent,
-                    minAreaPixels: cs.MinAreaPixels, maxAreaPixels: cs.MaxAreaPixels,
-                    clippingValid: adaptiveClippingValid,
-                    preMapForeground: denseForeground);
+                    denseNucleiEdgeDelta: denseEdgeDelta,
+                    denseNucleiCoreDelta: denseCoreDelta, denseNucleiBackgroundCorrectionPercent: denseBgCorrectPercent,
+                    denseNucleiMinArea: cs.MinAreaPixels, denseNucleiMaxArea: cs.MaxAreaPixels,
+                    validityMask: adaptiveClippingValid,
+                    adaptiveOtsuForeground: denseForeground);
                 // Legacy dense splitting on an adaptive Otsu foreground splits on intensity
                 // centres before the general post-threshold splitting step.
                 if (useAdaptiveOtsu && splittingAlgorithm == NuclearSplittingAlgorithm.LegacyDense)
@@ -469,12 +469,12 @@ namespace DORNEVIA.Seg
                         var retryCoreDelta = Segmentation.ResolveDenseNucleiCoreDelta(cs, retryEdgeDelta);
                         ti = new ThreshImage(thresholdSource, adjusted.Threshold, adjusted.BackgroundRadius,
                             adjusted.BackgroundMinAbove, adjusted.MinimumThreshold,
-                            BGCorrect_Use, true, (float)bin, false, denseMode: useDenseObjects,
+                            BGCorrect_Use, true, (float)bin, false, denseNucleiMode: useDenseObjects,
                             useFillCloseEllipses: cs.UseFillCloseEllipses, maxThreshold: MaxThresh,
-                            useErodeDilate: false, denseEdgeDelta: retryEdgeDelta,
-                            denseCoreDelta: retryCoreDelta, denseBgCorrectPercent: denseBgCorrectPercent,
-                            minAreaPixels: cs.MinAreaPixels, maxAreaPixels: cs.MaxAreaPixels,
-                            clippingValid: adaptiveClippingValid);
+                            denseNucleiEdgeDelta: retryEdgeDelta,
+                            denseNucleiCoreDelta: retryCoreDelta, denseNucleiBackgroundCorrectionPercent: denseBgCorrectPercent,
+                            denseNucleiMinArea: cs.MinAreaPixels, denseNucleiMaxArea: cs.MaxAreaPixels,
+                            validityMask: adaptiveClippingValid);
                         if (cs.ClipPostThresh)
                         {
                             byte[] backproject = null;
@@ -486,7 +486,7 @@ namespace DORNEVIA.Seg
                         watershedCuts?.Clear();
                         shapeComponents = ti.ApplyPostThresholdSplitting(cs, splittingAlgorithm,
                             thresholdSource, adjusted.BackgroundRadius, retryEdgeDelta, retryCoreDelta,
-                            adaptiveClippingValid, watershedCuts: watershedCuts);
+                            adaptiveClippingValid, sizeRejected: watershedCuts);
                         results.Objs = FlushManager.SegExtractor.ExtractParallel(ti, xI, 1.0f);
                         if (shapeComponents != null) SegmentationUtils.MarkShapeSplitObjects(
                             results.Objs, shapeComponents, ti.Width, splittingAlgorithm, false);
@@ -517,7 +517,7 @@ namespace DORNEVIA.Seg
 
                 results.FilterObjs = filtered;
                 results.FilteredObjectsMat = MakeObjectImage ? MasksHelper.DrawMaskMat(results.FilterObjs, ti.Size.Width, ti.Size.Height,
-                    FinalWidth, FinalHeight, Filled: true) : null;
+                    FinalWidth, FinalHeight) : null;
                 results.FilteredObjectsOutlineMat = MakeObjectImage
                     ? MasksHelper.DrawObjectsOutlinesMat(results.FilterObjs, ti.Size.Width, ti.Size.Height,
                         FinalWidth, FinalHeight, 5)
@@ -775,8 +775,7 @@ namespace DORNEVIA.Seg
                 var packedCombined = ImgQueue.CombinedBMAPMat(
                     CurrentWell,
                     xI,
-                    wvPs,
-                    uk: null);
+                    wvPs);
                 combinedMat = packedCombined.Item1;
             }
             
@@ -905,10 +904,9 @@ namespace DORNEVIA.Seg
                     : matPreThresh;
                 // Crops are not pinned out when aggregates are masked.
                 ThreshImage tiDI = new ThreshImage(thresholdSource, Thresh, (float)BG_Radius, BG_MinAbove,
-                    NoiseThresh, BGCorrect_Use, true, (float)bin, pintOutCrop: !maskAggregates,
+                    NoiseThresh, BGCorrect_Use, true, (float)bin, Slice: !maskAggregates,
                     useFillCloseEllipses: cs.UseFillCloseEllipses, maxThreshold: MaxThresh,
-                    useErodeDilate: false,
-                    clippingValid: adaptiveClippingValid, sliceModulusFactor: diSliceModulus);
+                    validityMask: adaptiveClippingValid, sliceModulus: diSliceModulus);
                 if (cs.ClipPostThresh)
                     Segmentation.ApplyPostThresholdClipping(tiDI, matPreThresh, wvParams, currentWell, xI, ref onnxMask, bin);
 
@@ -945,17 +943,17 @@ namespace DORNEVIA.Seg
                     using var debrisSource = debrisWvIdx != xI.wavelength
                         ? DegenerationIndexDebris.LoadSearchChannel(
                             xI, debrisWvIdx, currentWell, wvParams,
-                            denseBackground: !ReferenceEquals(thresholdSource, matPreThresh),
-                            applyClipping: !cs.ClipPostThresh,
-                            width: thresholdSource.Width, height: thresholdSource.Height)
+                            sixteenBit: !ReferenceEquals(thresholdSource, matPreThresh),
+                            clipChannels: !cs.ClipPostThresh,
+                            expectedWidth: thresholdSource.Width, expectedHeight: thresholdSource.Height)
                         : null;
                     var roundSource = debrisSource ?? thresholdSource;
                     debrisRoundMask = DegenerationIndexDebris.BuildRoundCellMask(
                         roundSource, Thresh, bgRadiusAdjustedDownsampledPixels,
                         BG_MinAbove, NoiseThresh, BGCorrect_Use,
-                        onnxMask: adaptiveClippingValid, micronsPerDiPixel: DegenerationIndexAggregateMask.MicronsPerDiPixel(
+                        validityMask: adaptiveClippingValid, sourceMicronsPerPixel: DegenerationIndexAggregateMask.MicronsPerDiPixel(
                             xI, roundSource.Width, roundSource.Width),
-                        binnedWidth: tiDI.Width, binnedHeight: tiDI.Height,
+                        diWidth: tiDI.Width, diHeight: tiDI.Height,
                         out int roundCandidateCount);
                     results.DIRoundCells = roundCandidateCount;
                     results.DIDebrisRemoved = true;
@@ -998,7 +996,7 @@ namespace DORNEVIA.Seg
 
                 results.FilteredObjectsMat = MakeObjectImage
                     ? MasksHelper.DrawMaskMat(results.FilterObjs, tiDI.Size.Width, tiDI.Size.Height,
-                        FinalWidth, FinalHeight, Filled: true)
+                        FinalWidth, FinalHeight)
                     : null;
                 results.FilteredObjectsOutlineMat = MakeObjectImage
                     ? MasksHelper.DrawObjectsOutlinesMat(results.FilterObjs, tiDI.Size.Width, tiDI.Size.Height,

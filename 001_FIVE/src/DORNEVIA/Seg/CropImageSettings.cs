@@ -348,6 +348,30 @@ namespace DORNEVIA.Seg
         public double DI_MinPerimeterDensity { get; set; }
         public int DI_Max_Area_Bounding { get; set; }
         public int DI_Slice_ModulusFactor_PreBin { get; set; }
+        /// <summary>First timepoint of the DI baseline (0-based).</summary>
+        public int DI_Baseline_Start_Timepoint { get; set; }
+        /// <summary>Fragments centred in large aggregates are left out of the DI.</summary>
+        public bool DI_Mask_Aggregates { get; set; }
+        /// <summary>Round cells (debris) are detected and their fragments left out of the DI.</summary>
+        public bool DI_Remove_Debris { get; set; }
+        /// <summary>1-based wavelength round cells are detected on; 0 uses the DI wavelength.</summary>
+        public int DI_Debris_Wavelength { get; set; }
+        /// <summary>Small particles are left out of the DI; unset follows the particle cutoffs.</summary>
+        public bool? DI_Filter_Particles { get; set; }
+        /// <summary>Particle cutoff in image pixels before DI binning; 0 means the default of 4.</summary>
+        public int DI_Particle_Max_Pixels { get; set; }
+        /// <summary>Older particle cutoff in square microns, used while DI_Particle_Max_Pixels is unset.</summary>
+        public double DI_Debris_Max_Particle_um2 { get; set; }
+
+        /// <summary>Default minimum perimeter density of a DI fragment (the presets' 0.40).</summary>
+        public double ResolveDefaultDiMinPerimeterDensity() => 0.40;
+        /// <summary>Default largest bounding area of a DI fragment (the presets' 5000).</summary>
+        public int ResolveDefaultDiMaxAreaBounding() => 5000;
+        public int ResolveDiDebrisWavelengthIndex(int diWavelengthIndex) =>
+            DI_Debris_Wavelength > 0 ? DI_Debris_Wavelength - 1 : diWavelengthIndex;
+        public bool ResolveDiFilterParticles() =>
+            DI_Filter_Particles ?? (DI_Particle_Max_Pixels > 0 || DI_Debris_Max_Particle_um2 > 0);
+        public int ResolveDiParticleMaxPixels() => DI_Particle_Max_Pixels > 0 ? DI_Particle_Max_Pixels : 4;
         public bool OnlyForRegionAssignment { get; set; }
         public float RandomizeImageIntensity_Min { get; set; }
         public bool SaveCroppedImages { get; set; }

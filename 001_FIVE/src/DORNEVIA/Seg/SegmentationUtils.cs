@@ -2046,7 +2046,7 @@ namespace DORNEVIA.Seg
                         $"Adaptive Otsu expects unpadded image rows: '{imagePath}'.");
 
                 var mask = levels.Threshold((ushort*)loaded.Ptr, loaded.Width, loaded.Height, options, out diagnostics, thresholdProfiler);
-                return SplitForeground(mask, loaded.Width, loaded.Height, loaded.Ptr);
+                return SplitForeground(mask, loaded.Width, loaded.Height, (IntPtr)loaded.Ptr);
             }
             finally
             {

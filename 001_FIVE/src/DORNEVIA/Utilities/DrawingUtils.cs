@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using OpenCvSharp;
+using Microsoft.Extensions.Caching.Memory;
 using FIVE.VelveRia;
 using static FIVE.VelveRia.INCELL_Folder;
 
@@ -428,6 +429,38 @@ namespace DORNEVIA.Utilities
                     + xI.FileName + ". " + e.Message);
                 return new Mat();
             }
+        }
+
+        private static readonly MemoryCache AdjustedGray16Cache = new(new MemoryCacheOptions { SizeLimit = 8 });
+
+        /// <summary>
+        /// <see cref="GetAdjustedImageGray16Mat"/>, inverted when asked, kept for the last few
+        /// images and levels; each call returns a copy the caller owns.
+        /// </summary>
+        public static Mat GetCachedAdjustedImageGray16Mat(XDCE_Image xI, ushort blackPoint, ushort whitePoint, bool invert = false)
+        {
+            if (xI == null) return new Mat();
+            var key = (AdjustImagePath(xI), blackPoint, whitePoint, invert);
+            if (!AdjustedGray16Cache.TryGetValue(key, out Mat cached))
+            {
+                cached = GetAdjustedImageGray16Mat(xI, blackPoint, whitePoint);
+                // A failed load (empty Mat) is returned but not kept.
+                if (cached.Empty()) return cached;
+                if (invert) Cv2.BitwiseNot(cached, cached);
+                using var entry = AdjustedGray16Cache.CreateEntry(key);
+                entry.Size = 1;
+                entry.Value = cached;
+                entry.RegisterPostEvictionCallback((_, value, _, _) => (value as Mat)?.Dispose());
+            }
+            return cached.Clone();
+        }
+
+        /// <summary><see cref="GetAdjustedImageMat(XDCE_Image, float, wvDisplayParam, bool, bool)"/>, inverted when asked.</summary>
+        public static Mat GetAdjustedImageMat(XDCE_Image xI, float brightness, wvDisplayParam parameters, bool algorithmicBrightness, bool throwOnError, bool invert)
+        {
+            var mat = GetAdjustedImageMat(xI, brightness, parameters, algorithmicBrightness, throwOnError);
+            if (invert && mat != null && !mat.Empty()) Cv2.BitwiseNot(mat, mat);
+            return mat;
         }
 
         // Copies one contiguous Gray16 buffer into a new Mat and levels it; the caller owns the returned Mat.
