@@ -683,6 +683,56 @@ public static partial class CoreLogicMath
         return filledTotal;
     }
 
+    /// <summary>
+    /// Fills internal holes: every background (0) pixel that cannot reach the image border through
+    /// 4-connected background becomes 1. Background touching the border stays as it is. Returns the
+    /// number of pixels filled.
+    /// </summary>
+    public static int FillEllipses(byte[] fgMap, int width, int height)
+    {
+        int length = CheckedPixelCount(width, height);
+        EnsureMapLength(fgMap, length, "fgMap");
+        if (length == 0) return 0;
+
+        // 1 marks background reached from the border.
+        byte[] outside = ArrayPool<byte>.Shared.Rent(length);
+        int[] stack = ArrayPool<int>.Shared.Rent(length);
+        try
+        {
+            Array.Clear(outside, 0, length);
+            int top = 0;
+            void Seed(int i)
+            {
+                if (fgMap[i] == 0 && outside[i] == 0) { outside[i] = 1; stack[top++] = i; }
+            }
+
+            for (int x = 0; x < width; x++) { Seed(x); Seed((height - 1) * width + x); }
+            for (int y = 0; y < height; y++) { Seed(y * width); Seed(y * width + width - 1); }
+
+            while (top > 0)
+            {
+                int i = stack[--top];
+                int x = i % width;
+                if (x > 0) Seed(i - 1);
+                if (x < width - 1) Seed(i + 1);
+                if (i >= width) Seed(i - width);
+                if (i < length - width) Seed(i + width);
+            }
+
+            int filled = 0;
+            for (int i = 0; i < length; i++)
+            {
+                if (fgMap[i] == 0 && outside[i] == 0) { fgMap[i] = 1; filled++; }
+            }
+            return filled;
+        }
+        finally
+        {
+            ArrayPool<byte>.Shared.Return(outside);
+            ArrayPool<int>.Shared.Return(stack);
+        }
+    }
+
     #endregion
 
     #region Helpers
