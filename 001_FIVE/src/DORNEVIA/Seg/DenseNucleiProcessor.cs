@@ -165,25 +165,25 @@ public static partial class DenseNucleiProcessor
         stageStart = ProfileStart(profiler);
         var foreground = CoreLogicMath.BuildForegroundMap16(
             corrected,
-            practiceDelta: 0,
-            practiceOffset: 0f,
-            multiplier: 0f,
-            sharp: false,
-            threshold: resolvedEdgeDelta - 1,
-            backgroundValue: 0,
-            replaceUnusedPixels: true,
-            zeroIsInvalid: true,
+            bgRadius: 0,
+            minAboveBg: 0f,
+            absFloor: 0f,
+            useAdaptive: false,
+            trueThreshold: resolvedEdgeDelta - 1,
+            maxThreshold: 0,
+            allowVector256: true,
+            allowVector128: true,
             validityMask: validityMask);
         var coreSupport = CoreLogicMath.BuildForegroundMap16(
             corrected,
-            practiceDelta: 0,
-            practiceOffset: 0f,
-            multiplier: 0f,
-            sharp: false,
-            threshold: resolvedCoreDelta - 1,
-            backgroundValue: 0,
-            replaceUnusedPixels: true,
-            zeroIsInvalid: true,
+            bgRadius: 0,
+            minAboveBg: 0f,
+            absFloor: 0f,
+            useAdaptive: false,
+            trueThreshold: resolvedCoreDelta - 1,
+            maxThreshold: 0,
+            allowVector256: true,
+            allowVector128: true,
             validityMask: validityMask);
         ProfileStop(profiler, "Edge and core thresholds", stageStart);
         return CompleteForegroundMap(
@@ -1433,14 +1433,14 @@ public static partial class DenseNucleiProcessor
         var coreSupport = corrected.Type() == MatType.CV_16UC1
             ? CoreLogicMath.BuildForegroundMap16(
                 corrected,
-                practiceDelta: 0,
-                practiceOffset: 0f,
-                multiplier: 0f,
-                sharp: false,
-                threshold: Math.Clamp(coreDelta, edgeDelta + 1, 255) - 1,
-                backgroundValue: 0,
-                replaceUnusedPixels: true,
-                zeroIsInvalid: true,
+                bgRadius: 0,
+                minAboveBg: 0f,
+                absFloor: 0f,
+                useAdaptive: false,
+                trueThreshold: Math.Clamp(coreDelta, edgeDelta + 1, 255) - 1,
+                maxThreshold: 0,
+                allowVector256: true,
+                allowVector128: true,
                 validityMask: validityMask)
             : CoreLogicMath.BuildForegroundMapFromMat(corrected, Math.Clamp(coreDelta, edgeDelta + 1, 255) - 1);
         var scores = BuildPeakScoreMap(corrected, coreSupport, typicalArea, validityMask);
