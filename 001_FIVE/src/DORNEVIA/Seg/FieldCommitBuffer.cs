@@ -69,4 +69,23 @@ internal sealed partial class FieldCommitBuffer
     /// <summary>Set by the segmenter; called when a pass's CellPose output has
     /// been processed.</summary>
     internal Action<FieldCommitBuffer>? PassCompleted { get; set; }
+
+    /// <summary>
+    /// Takes over another buffer's work, in order after this one's: its passes, and its DI
+    /// records with their images (read back from its spool if spilled). The other buffer is left
+    /// empty and disposed.
+    /// </summary>
+    internal void Commit(FieldCommitBuffer other)
+    {
+        if (other == null || ReferenceEquals(other, this)) return;
+        Passes.AddRange(other.Passes);
+        other.Passes.Clear();
+        for (int i = 0; i < other.DegenerationIndex.Count; i++)
+        {
+            byte[] image = other.TakeDiImage(i);
+            AddDegenerationIndex(other.DegenerationIndex[i] with { ImageBuffer = image, ImageOffset = -1, ImageLength = 0 });
+        }
+        other.DegenerationIndex.Clear();
+        other.Dispose();
+    }
 }

@@ -190,7 +190,7 @@ namespace DORNEVIA.Seg
 							CoreImageLoader.ExceptionHelper.LogException(
 								$"16-bit threshold source for wavelength {wavelength + 1}",
 								ex,
-								log: null);
+								filePath: null);
 					}
 				}
 

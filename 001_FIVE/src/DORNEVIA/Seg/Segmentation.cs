@@ -543,13 +543,12 @@ namespace DORNEVIA.Seg
                         .ToString("R", CultureInfo.InvariantCulture),
             };
 
-            // The table is always built as aggregate output with no wavelength list. Channels may
+            // The table is built as the arguments dictionary with no argument array. Channels may
             // be null when the settings came from display parameters alone.
             var settingsObject = new Segmentation.RunSettings(
-                settings,
-                wavelengths: null,
-                wavelengthInfo: wv,
-                multiOutput: Segmentation.MultiOutput.Aggregate)
+                DictArgs: settings,
+                ArrArgs: null,
+                WavelengthInfo: wv)
             {
                 Channels = channels
             };
