@@ -216,6 +216,28 @@ namespace FIVE
                 }
             }
 
+            /// <summary>Random values of the primitive's type (numbers, bool, char, string), one per item.</summary>
+            private IEnumerable<object> GenerateRandomPrimitive(Type type)
+            {
+                for (int i = 0; i < NumberOfItems; i++)
+                {
+                    var r = Random.Value;
+                    yield return Type.GetTypeCode(type) switch
+                    {
+                        TypeCode.Boolean => r.Next(2) == 1,
+                        TypeCode.Char => (char)r.Next('a', 'z' + 1),
+                        TypeCode.Byte => (byte)r.Next(256),
+                        TypeCode.Int16 => (short)r.Next(short.MinValue, short.MaxValue),
+                        TypeCode.Int64 => r.NextInt64(),
+                        TypeCode.Single => r.NextSingle(),
+                        TypeCode.Double => r.NextDouble(),
+                        TypeCode.Decimal => (decimal)r.NextDouble(),
+                        TypeCode.String => Guid.NewGuid().ToString("N"),
+                        _ => Convert.ChangeType(r.Next(), type)
+                    };
+                }
+            }
+
             private IEnumerable<object> GenerateFromFactory()
             {
                 // The factory is invoked once per item, and its exceptions surface during

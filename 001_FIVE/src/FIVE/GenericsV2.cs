@@ -463,6 +463,12 @@ namespace FIVE
                 return charArray;
             }
 
+            public char this[int index]
+            {
+                get => sb[index];
+                set => sb[index] = value;
+            }
+
             public RString this[int start, int end]
             {
                 get => this[start..end];
@@ -781,6 +787,65 @@ namespace FIVE
             /// </summary>
             public static IEqualityComparer<RString> GetEqualityComparer = EqualityComparer<RString>.Default;
         }
+        /// <summary>
+        /// A set that keeps repeats: each Add counts one more copy, Remove takes one away, and
+        /// enumeration yields every copy. Set comparisons look at which items are present.
+        /// </summary>
+        public class MultiSet<T> : ISet<T>
+        {
+            private readonly Dictionary<T, int> _counts;
+            public MultiSet(int capacity = 0) => _counts = new Dictionary<T, int>(capacity);
+
+            public int Count { get; private set; }
+            public bool IsReadOnly => false;
+            public bool Add(T item)
+            {
+                _counts[item] = _counts.TryGetValue(item, out int n) ? n + 1 : 1;
+                Count++;
+                return true;
+            }
+            void ICollection<T>.Add(T item) => Add(item);
+            public bool Remove(T item)
+            {
+                if (!_counts.TryGetValue(item, out int n)) return false;
+                if (n == 1) _counts.Remove(item); else _counts[item] = n - 1;
+                Count--;
+                return true;
+            }
+            public void Clear() { _counts.Clear(); Count = 0; }
+            public bool Contains(T item) => _counts.ContainsKey(item);
+            public void CopyTo(T[] array, int arrayIndex) { foreach (var item in this) array[arrayIndex++] = item; }
+            public IEnumerator<T> GetEnumerator()
+            {
+                foreach (var pair in _counts)
+                    for (int i = 0; i < pair.Value; i++) yield return pair.Key;
+            }
+            IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+            public void UnionWith(IEnumerable<T> other) { foreach (var item in other) Add(item); }
+            public void ExceptWith(IEnumerable<T> other)
+            {
+                foreach (var item in other)
+                    if (_counts.Remove(item, out int n)) Count -= n;
+            }
+            public void IntersectWith(IEnumerable<T> other)
+            {
+                var keep = new HashSet<T>(other);
+                foreach (var item in _counts.Keys.Where(k => !keep.Contains(k)).ToList()) ExceptWith(new[] { item });
+            }
+            public void SymmetricExceptWith(IEnumerable<T> other)
+            {
+                foreach (var item in new HashSet<T>(other))
+                    if (Contains(item)) ExceptWith(new[] { item }); else Add(item);
+            }
+            public bool IsSubsetOf(IEnumerable<T> other) => new HashSet<T>(other).IsSupersetOf(_counts.Keys);
+            public bool IsProperSubsetOf(IEnumerable<T> other) => new HashSet<T>(other).IsProperSupersetOf(_counts.Keys);
+            public bool IsSupersetOf(IEnumerable<T> other) => other.All(Contains);
+            public bool IsProperSupersetOf(IEnumerable<T> other) => new HashSet<T>(other).IsProperSubsetOf(_counts.Keys);
+            public bool Overlaps(IEnumerable<T> other) => other.Any(Contains);
+            public bool SetEquals(IEnumerable<T> other) => new HashSet<T>(other).SetEquals(_counts.Keys);
+        }
+
         public partial class KDTree<T> where T : ICoordinate
         {
             private ISet<T> children;

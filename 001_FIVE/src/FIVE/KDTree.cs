@@ -82,6 +82,25 @@ namespace FIVE
             return group[start];
         }
 
+        /// <summary>
+        /// Moves every cell below pivotValue on the axis to the front of [start, end) and a cell
+        /// at pivotValue right after them; returns that cell's index.
+        /// </summary>
+        private static int PartitionInPlace(CellInfoS[] group, float pivotValue, int axis, int start, int end)
+        {
+            int low = start;
+            for (int j = start; j < end; j++)
+                if ((axis == 0 ? group[j].R.Left : group[j].R.Top) < pivotValue)
+                    Swap(ref group[low++], ref group[j]);
+            for (int j = low; j < end; j++)
+                if ((axis == 0 ? group[j].R.Left : group[j].R.Top) == pivotValue)
+                {
+                    Swap(ref group[low], ref group[j]);
+                    break;
+                }
+            return low;
+        }
+
         private static void Swap(ref CellInfoS a, ref CellInfoS b)
         {
             CellInfoS temp = a;

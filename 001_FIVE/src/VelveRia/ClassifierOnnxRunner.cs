@@ -315,6 +315,28 @@ public static partial class ClassifierOnnxRunner
     }
 
     /// <summary>
+    /// Writes a BGR 8-bit crop into dst as planar R, G, B (NCHW, batch 1) through the meta's
+    /// per-channel tables, so every one of the 3*H*W values is set.
+    /// </summary>
+    private static unsafe void PreprocessFromMat(Mat crop, float[] dst, ClsMeta meta)
+    {
+        EnsureLuts(meta);
+        float[] r = meta.RLut!, g = meta.GLut!, b = meta.BLut!;
+        int h = crop.Rows, w = crop.Cols, plane = h * w;
+        for (int y = 0; y < h; y++)
+        {
+            byte* row = (byte*)crop.Ptr(y);
+            int o = y * w;
+            for (int x = 0; x < w; x++, row += 3)
+            {
+                dst[o + x] = r[row[2]];
+                dst[plane + o + x] = g[row[1]];
+                dst[2 * plane + o + x] = b[row[0]];
+            }
+        }
+    }
+
+    /// <summary>
     /// Converts raw scores to probabilities according to the activation type
     /// (softmax, sigmoid, or a plain copy).
     /// </summary>

@@ -300,6 +300,8 @@ namespace FIVE.VelveRia
         public bool ObjectAnalysis { get; set; }
 
         public bool DI_Analysis { get; set; } = false;
+        /// <summary>Shown with dark and bright swapped.</summary>
+        public bool Invert { get; set; }
 
         [JsonIgnore]
         [System.Xml.Serialization.XmlIgnore]

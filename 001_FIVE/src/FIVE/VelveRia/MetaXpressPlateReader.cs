@@ -665,7 +665,7 @@ internal static class MetaXpressPlateReader
         switch (check.Verdict)
         {
             case PixelSizeVerdict.BinningAppliedTwice:
-            case PixelSizeVerdict.BinningNotApplied:
+            case PixelSizeVerdict.BinningMissing:
                 // Ratio of corrected to stored pixel width, applied to both axes, e.g. 2 when a 2x
                 // binning was never applied.
                 var factor = check.CorrectedUm / check.StoredUm;

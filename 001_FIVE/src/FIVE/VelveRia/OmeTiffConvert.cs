@@ -62,4 +62,6 @@ public sealed class OmeTiffConversionOffer
     public double? PixelWidthUm { get; init; }          // source um-per-pixel
     public double? PixelHeightUm { get; init; }
     public string? PixelSizeSource { get; init; }
+    /// <summary>True when converting only writes a plate file beside the source images instead of copying them.</summary>
+    public bool WritesPlateFileInPlace { get; init; }
 }

@@ -105,7 +105,7 @@ static internal class OmeTiffPlateReader
 		}
 	}
 
-	public static string? MetadataFileForFolder(string? folder, IReadOnlyList<string>? files)
+	public static string? MetadataFileForFolder(string? folder, IReadOnlyList<string>? files = null)
 	{
 		if (string.IsNullOrWhiteSpace(folder))
 		{
@@ -682,14 +682,14 @@ static internal class OmeTiffPlateReader
 			var directory = tiff.ReadDirectory(tiff.FirstDirectoryOffset);
 			// Without a ResolutionUnit tag, inches (2) are assumed, as the TIFF standard says;
 			// unit 1 (none) gives no pixel size.
-			var unitMicrons = tiff.ReadInteger(directory, TiffTag.ResolutionUnit, 2) switch
+			var unitMicrons = tiff.ReadInteger(directory, TiffStructure.TagResolutionUnit, 2) switch
 			{
 				2 => 25400.0, // inch
 				3 => 10000.0, // cm
 				_ => 0.0,
 			};
-			var xResolution = tiff.ReadRational(directory, TiffTag.XResolution);
-			var yResolution = tiff.ReadRational(directory, TiffTag.YResolution);
+			var xResolution = tiff.ReadRational(directory, TiffStructure.TagXResolution);
+			var yResolution = tiff.ReadRational(directory, TiffStructure.TagYResolution);
 			if (unitMicrons <= 0 || xResolution <= 0)
 			{
 				return false;
@@ -891,7 +891,7 @@ static internal class OmeTiffPlateReader
 		using var tiff = TiffStructure.Open(file, 4096);
 		// With no Compression tag, 1 (no compression) is assumed, as the TIFF standard says. Only
 		// the first listed file is checked, so all files are taken to share its compression.
-		var compression = tiff.ReadInteger(tiff.ReadDirectory(tiff.FirstDirectoryOffset), TiffTag.Compression, 1);
+		var compression = tiff.ReadInteger(tiff.ReadDirectory(tiff.FirstDirectoryOffset), TiffStructure.TagCompression, 1);
 		if (!TiffSingleImageWriter.IsDecodableCompression(compression))
 		{
 			throw new InvalidDataException($"'{Path.GetFileName(file)}' uses TIFF compression {compression}, which Five cannot decode.");

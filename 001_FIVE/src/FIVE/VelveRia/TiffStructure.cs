@@ -234,7 +234,7 @@ namespace FIVE.VelveRia {
             return DecodeIntegers(e.Type, ReadValueBytes(e), (long)e.Count);
         }
 
-        public long ReadInteger(TiffDirectory directory, ushort tag, long fallback)
+        public long ReadInteger(TiffDirectory directory, ushort tag, long fallback = 0)
         {
             var values = ReadIntegers(directory, tag);
             return values.Length > 0 ? values[0] : fallback;

@@ -207,29 +207,29 @@ public static class VendorPlateMetadata
         if (HarmonyPlateReader.IsHarmonyIndexFile(metadataPath))
         {
             var header = HarmonyPlateReader.PeekHeader(metadataPath);
-            return (header.PlateName, header.Acquired ?? DateTime.MinValue);
+            return (header.Item1, header.Item2 ?? DateTime.MinValue);
         }
         if (CellVoyagerPlateReader.IsMeasurementDetailFile(metadataPath))
         {
             var header = CellVoyagerPlateReader.PeekHeader(metadataPath);
-            return (header.PlateName, header.Acquired ?? DateTime.MinValue);
+            return (header.Item1, header.Item2 ?? DateTime.MinValue);
         }
         // The checks must follow the same order as Read so the peeked header comes from the reader
         // that would parse the file.
         if (OmeTiffPlateReader.IsCompanionName(metadataPath) || OmeTiffPlateReader.IsOmeTiffName(metadataPath))
         {
             var header = OmeTiffPlateReader.PeekHeader(metadataPath);
-            return (header.PlateName, header.Acquired ?? DateTime.MinValue);
+            return (header.Item1, header.Item2 ?? DateTime.MinValue);
         }
         if (CellomicsPlateReader.IsCellomicsImageName(metadataPath))
         {
             var header = CellomicsPlateReader.PeekHeader(metadataPath);
-            return (header.PlateName, header.Acquired ?? DateTime.MinValue);
+            return (header.Item1, header.Item2 ?? DateTime.MinValue);
         }
         if (CziPlateReader.IsCziName(metadataPath))
         {
             var header = CziPlateReader.PeekHeader(metadataPath);
-            return (header.PlateName, header.Acquired ?? DateTime.MinValue);
+            return (header.Item1, header.Item2 ?? DateTime.MinValue);
         }
         // Unrecognised files give an empty id and MinValue rather than throwing, so the probe
         // never fails on type.

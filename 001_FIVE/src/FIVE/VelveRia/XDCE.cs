@@ -1612,7 +1612,7 @@ namespace FIVE.VelveRia
             if (isVendorMetadataFile)
             {
                 // A plate name in the vendor header overrides the file name as the display name.
-                string plateName = VendorPlateMetadata.PeekHeader(FilePath).PlateName;
+                string plateName = VendorPlateMetadata.PeekHeader(FilePath).PlateId;
                 if (!string.IsNullOrWhiteSpace(plateName))
                     NameString = plateName;
             }
@@ -1834,7 +1834,7 @@ namespace FIVE.VelveRia
             if (temp != null)
             {
                 _ = temp.Element("UserComment")?.Value;
-              _KVPs = XDCE_Image.XML_Extract_KVPs(temp, null);
+              _KVPs = XDCE_Image.XML_Extract_KVPs(temp);
               // Keys are upper-cased so later lookups such as PLATE_NAME or SIZE_WIDTH do not
               // depend on the case used in the source. ToDictionary throws if two keys differ only
               // in case.
@@ -2037,9 +2037,9 @@ namespace FIVE.VelveRia
             foreach (XDCE_Image image in importedXdce.Images)
             {
                 image.Parent = this;
-                // Images are re-parented to this object and added without a range check. The well,
-                // raft and image-group dirty flags are set so they are rebuilt from the new list.
-                Add(image, rangeCheck: false);
+                // Images are re-parented to this object and added without marking dirty each time. The
+                // well, raft and image-group dirty flags are set so they are rebuilt from the new list.
+                Add(image, makeDirty: false);
             }
 
             Dirty = true;

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using static HybridCache;
 
 namespace FIVE.VelveRia.TimeRegions;
 
