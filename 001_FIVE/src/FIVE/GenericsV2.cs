@@ -965,10 +965,14 @@ namespace FIVE
             {
                 while (start < end)
                 {
-                    // The pivot is the value at start. With many equal coordinates, elements equal
-                    // to the pivot all stay to the right of the returned index.
-                    float pivotValue = axis == 0 ? group[start].X : group[start].Y;
+                    // The pivot is the value at start, parked at the end while the range is
+                    // partitioned and then put at the returned index, so everything before it is
+                    // smaller and everything after it is not. With many equal coordinates,
+                    // elements equal to the pivot all stay to the right of the returned index.
+                    Swap(ref group[start], ref group[end - 1]);
+                    float pivotValue = axis == 0 ? group[end - 1].X : group[end - 1].Y;
                     int pivotNewIndex = PartitionInPlace(group, pivotValue, axis, start, end);
+                    Swap(ref group[pivotNewIndex], ref group[end - 1]);
 
                     if (pivotNewIndex == k)
                         return group[k];

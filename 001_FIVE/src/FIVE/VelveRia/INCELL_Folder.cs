@@ -454,11 +454,12 @@ public class INCELL_Folder
                 folder.XDCE.AddWellClean(well);
             }
 
-            // Without an explicit plate position, fields are laid side by side along X. For
-            // example, field 3 with 2048 px at 0.325 µm sits at x = 3*2048*0.325 = 1996.8 µm, and
+            // Without an explicit plate position, fields are laid side by side along X and wells
+            // one image height apart along Y, in the order they first appear. For example, field 3
+            // with 2048 px at 0.325 µm sits at x = 3*2048*0.325 = 1996.8 µm, and the first well at
             // y = 0.
             double xUm = assignment.PlateXUm ?? assignment.Fov * imageWidth * pixelWidthUm;
-            double yUm = assignment.PlateYUm ?? 0;
+            double yUm = assignment.PlateYUm ?? wells.Keys.ToList().IndexOf(well.NameAtLevel) * imageHeight * pixelHeightUm;
             FIVE.Geometry.RectangleF imageBoundsUm = new FIVE.Geometry.RectangleF((float)xUm, (float)yUm, (float)(imageWidth * pixelWidthUm), (float)(imageHeight * pixelHeightUm));
             XDCE_Image image = new XDCE_Image(assignment.FilePath, folder.XDCE, well.NameAtLevel, assignment.Fov, assignment.Wavelength, imageBoundsUm);
             image.TimeSeriesOrder = Math.Max(1, assignment.TimePoint);
