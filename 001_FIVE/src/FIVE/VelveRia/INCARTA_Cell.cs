@@ -193,10 +193,12 @@ namespace FIVE.VelveRia
             FullFileNameSource = location;
             if (line == null) return;
             var values = line.Split(delimiter).ToList();
-            if (values.Count == headers.SourceCount && values.Count != headers.Count)
-                for (int d = headers.SourceDuplicateIndices.Count - 1; d >= 0; d--) values.RemoveAt(headers.SourceDuplicateIndices[d]);
+            int duplicates = headers.SourceDuplicateIndices.Count;
+            if (duplicates > 0 && values.Count == headers.SourceCount)
+                for (int d = duplicates - 1; d >= 0; d--) values.RemoveAt(headers.SourceDuplicateIndices[d]);
             _Values.AddRange(values);
-            IsValid = values.Count == headers.Count && !string.IsNullOrWhiteSpace(WellLabel);
+            // Columns added later by other cells are not in the row yet.
+            IsValid = values.Count == headers.SourceCount - duplicates && !string.IsNullOrWhiteSpace(WellLabel);
         }
 
         public INCARTA_Cell_Headers Headers { get; }
