@@ -4,7 +4,6 @@ using FIVE.ImageCheck;
 using DORNEVIA;
 using OpenCvSharp;
 using FuzzySharp;
-using FiveAvalonia.Models;
 
 namespace FiveAvalonia.Services;
 

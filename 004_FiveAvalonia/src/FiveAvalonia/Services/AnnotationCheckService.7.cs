@@ -3,7 +3,6 @@ using FIVE;
 using FIVE.FOVtoRaftID;
 using FIVE.ImageCheck;
 using FIVE.VelveRia;
-using FiveAvalonia.Models;
 using System.Runtime.InteropServices;
 
 namespace FiveAvalonia.Services;

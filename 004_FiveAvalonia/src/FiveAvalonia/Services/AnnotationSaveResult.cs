@@ -19,7 +19,7 @@ public sealed record AnnotationSaveItem(
     AnnotationCheckRecord Record,
     string CurrentAnnotation,
     bool Changed,
-    ImageCheckScope CurrentScope = ImageCheckScope.Unknown,
+    ImageCheckScope CurrentScope = ImageCheckScope.Auto,
     bool ScopeChanged = false);
 
 /// <summary>

@@ -16,11 +16,11 @@ namespace FiveAvalonia.Services;
 public sealed partial class AvaloniaDialogService : IDialogService
 {
     /// <summary>
-    /// Shows a modal editor for the given rows and returns the same list instances with edited
+    /// Shows a modal editor for the given rows and returns a copy of them with edited
     /// labels and colours, or null when cancelled, closed or not shown. Rows whose label is
     /// reserved keep their values.
     /// </summary>
-    public async Task<IReadOnlyList<SchemaRow>> ShowSchemaEditorAsync(
+    public async Task<IReadOnlyList<SchemaRow>?> ShowSchemaAsync(
         string title,
         IReadOnlyList<SchemaRow> rows,
         IReadOnlyList<SchemaColorChoice>? colorChoices = null)
@@ -226,19 +226,18 @@ public sealed partial class AvaloniaDialogService : IDialogService
         // Focusing Save on open lets Enter accept the dialog without the user touching a field.
         popup.Opened += (_, _) => saveButton.Focus();
 
-        var tcs = new TaskCompletionSource<IReadOnlyList<SchemaRow>>();
-        // Edits are written straight into the caller's row objects. The caller sees them even if
-        // it ignores the returned list.
+        var tcs = new TaskCompletionSource<IReadOnlyList<SchemaRow>?>();
+        // The rows are immutable records, so edits go into a copy of the list that is returned.
         saveButton.Click += (_, _) =>
         {
+            var edited = rows.ToList();
             for (int i = 0; i < rows.Count; i++) {
                 if (IsReservedSchemaLabel(rows[i].Label)) continue;
                 if (useColorDropdown)
                 {
                     var sel = colorCombos![i].SelectedIndex;
                     if (sel >= 0 && sel < colorChoices!.Count) {
-                        rows[i].ColorHex = colorChoices[sel].Hex;
-                        rows[i].ColorName = colorChoices[sel].Name;
+                        edited[i] = edited[i] with { ColorHex = colorChoices[sel].Hex, ColorName = colorChoices[sel].Name };
                     }
                 }
                 else
@@ -248,13 +247,13 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     // The hex is stored in its normalized form and only when it parses and
                     // normalizes to six characters. Any other input leaves the old colour.
                     if (TryParseHex(raw, out _) && normalized.Length == 6)
-                        rows[i].ColorHex = normalized;
+                        edited[i] = edited[i] with { ColorHex = normalized };
                 }
                 // Labels are trimmed. An empty box saves an empty label rather than keeping the
                 // old one.
-                rows[i].Label = (labelEditors[i].Text ?? string.Empty).Trim();
+                edited[i] = edited[i] with { Label = (labelEditors[i].Text ?? string.Empty).Trim() };
             }
-            tcs.TrySetResult(rows);
+            tcs.TrySetResult(edited);
             popup.Close();
         };
         cancelButton.Click += (_, _) => {

@@ -25,41 +25,6 @@ namespace FiveAvalonia.Services;
 /// </summary>
 public sealed partial class AvaloniaDialogService : IDialogService
 {
-    /// <summary>
-    /// Accepts "#RRGGBB". Characters after the sixth hex digit are ignored, so "#RRGGBBAA" parses
-    /// to its RGB part. Input that is too short or not hex fails inside the try and returns false.
-    /// </summary>
-    private static bool TryParseHex(string? hex, out Color color)
-    {
-        color = default;
-        if (hex is null || !hex.StartsWith('#'))
-            return false;
-        try
-        {
-            byte r = Convert.ToByte(hex.Substring(1, 2), 16);
-            byte g = Convert.ToByte(hex.Substring(3, 2), 16);
-            byte b = Convert.ToByte(hex.Substring(5, 2), 16);
-            color = Color.FromRgb(r, g, b);
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
-    private static string FormatHex(Color color) =>
-        $"#{color.R:X2}{color.G:X2}{color.B:X2}";
-
-    /// <summary>
-    /// Valid hex is rewritten in upper case, for example "#a1b2c3" becomes "#A1B2C3". Invalid text,
-    /// including null, is returned unchanged.
-    /// </summary>
-    private static string? NormalizeHexForDisplay(string? hex)
-    {
-        return TryParseHex(hex, out var color) ? FormatHex(color) : hex;
-    }
-
     public async Task<string?> BrowseForNewFolderAsync(string title, string? initialDir, CancellationToken cancellationToken = default)
     {
         var topLevel = GetTopLevel();

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using CommunityToolkit.HighPerformance;
 using DORNEVIA.Seg;
-using FiveAvalonia.Models;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Avalonia;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using FIVE.Geometry;
 using FIVE.VelveRia;
-using FiveAvalonia.Models;
 using FiveAvalonia.ViewModels;
 using DORNEVIA.Seg;
 using static DORNEVIA.Seg.Segmentation;

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Text.Json;
-using FiveAvalonia.Models;
 using FIVE.VelveRia;
 using FIVE.VelveRia.TimeRegions;
 using DORNEVIA.Seg;

@@ -1,5 +1,4 @@
 using CoreImageLoader;
-using FiveAvalonia.Models;
 using OpenCvSharp;
 using System.Text.Json;
 

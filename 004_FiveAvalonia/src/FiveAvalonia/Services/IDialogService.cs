@@ -37,7 +37,7 @@ public interface IDialogService
     /// <summary>Shows a multi-field editor; returns edited key→value pairs, or null if cancelled.</summary>
     Task<IReadOnlyDictionary<string, string>?> ShowFieldEditorAsync(
         string title,
-        IReadOnlyList<(string Key, string Value)> fields,
+        IReadOnlyList<(string Field, string Value)> fields,
         Action<IReadOnlyDictionary<string, string>>? onPreview = null,
         Action<IReadOnlyDictionary<string, string>>? onSave = null,
         Func<Task<IReadOnlyDictionary<string, string>?>>? onLoad = null,

@@ -725,7 +725,7 @@ public sealed class RaftDrawingService
         ImageCheck_PointList pointList,
         string? customAnnotationText = null,
         Scalar? customAnnotationColor = null,
-        ImageCheckScope annotationScope = ImageCheckScope.This_Image)
+        ImageCheckScope annotationScope = ImageCheckScope.FOV)
     {
         var point = new ImageCheck_Point
         {
