@@ -276,7 +276,7 @@ public sealed partial class HeadlessToolRunner
         progress?.Report("Converting " + Path.GetFileName(normalizedInput) + " to ONNX...");
         var result = await _modelConversion.ConvertAsync(new ModelConversionRequest(
             InputPath: normalizedInput,
-            OutputPath: output,
+            OutputOnnxPath: output,
             MetadataPath: resolvedMetadata,
             Kind: normalizedKind,
             InputShape: shape,
@@ -335,7 +335,7 @@ public sealed partial class HeadlessToolRunner
         progress?.Report("Quantizing " + Path.GetFileName(normalizedInput) + "...");
         var result = await _modelConversion.QuantizeAsync(new ModelQuantizationRequest(
             InputOnnxPath: normalizedInput,
-            OutputPath: output,
+            OutputOnnxPath: output,
             InputShape: shape,
             WarmupRuns: warmupRuns ?? 5,
             BenchmarkRuns: benchmarkRuns ?? 30,

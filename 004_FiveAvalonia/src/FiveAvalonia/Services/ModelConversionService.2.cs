@@ -48,7 +48,7 @@ public sealed record UltralyticsCheckpointInfo(
     public bool IsDetection => Task == "detect";
 }
 
-public sealed class UltralyticsCheckpointException : NotSupportedException
+public sealed partial class UltralyticsCheckpointException : NotSupportedException
 {
     /// <summary>
     /// Get-only with no constructor shown, so this stays null unless set elsewhere.
