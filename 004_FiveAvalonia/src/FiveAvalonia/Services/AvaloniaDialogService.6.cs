@@ -89,7 +89,7 @@ namespace FiveAvalonia.Services
                     MaxHeight = 22,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                // This is a single-handle slider, so only LowerValue carries the radius. It covers
+                // This is a single-handle slider, so only UpperValue carries the radius. It covers
                 // positions 0..6, which BackgroundRadiusToSlider and SliderToBackgroundRadius
                 // convert to and from a radius.
                 var bsSlider = new RangeSlider
@@ -324,7 +324,7 @@ namespace FiveAvalonia.Services
                     syncingBackground = true;
                     try
                     {
-                        bsRawBox.Text = SliderToBackgroundRadius(bsSlider.LowerValue);
+                        bsRawBox.Text = SliderToBackgroundRadius(bsSlider.UpperValue);
                     }
                     finally
                     {
@@ -340,8 +340,8 @@ namespace FiveAvalonia.Services
                     syncingBackground = true;
                     try
                     {
-                        bsSlider.LowerValue = BackgroundRadiusToSlider(radius);
-                        bsRawBox.Text = SliderToBackgroundRadius(bsSlider.LowerValue);
+                        bsSlider.UpperValue = BackgroundRadiusToSlider(radius);
+                        bsRawBox.Text = SliderToBackgroundRadius(bsSlider.UpperValue);
                     }
                     finally
                     {
@@ -351,7 +351,7 @@ namespace FiveAvalonia.Services
 
                 bsSlider.PropertyChanged += (_, e) =>
                 {
-                    if (!syncingBackground && e.Property == RangeSlider.LowerValueProperty)
+                    if (!syncingBackground && e.Property == RangeSlider.UpperValueProperty)
                         SyncBackgroundFromSlider();
                 };
                 bsRawBox.TextChanged += (_, _) =>
@@ -372,7 +372,7 @@ namespace FiveAvalonia.Services
                     syncingAdaptiveBackground = true;
                     try
                     {
-                        adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.LowerValue);
+                        adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
                     }
                     finally
                     {
@@ -386,8 +386,8 @@ namespace FiveAvalonia.Services
                     syncingAdaptiveBackground = true;
                     try
                     {
-                        adaptiveBsSlider.LowerValue = BackgroundRadiusToSlider(radius);
-                        adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.LowerValue);
+                        adaptiveBsSlider.UpperValue = BackgroundRadiusToSlider(radius);
+                        adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
                     }
                     finally
                     {
@@ -405,12 +405,12 @@ namespace FiveAvalonia.Services
                     {
                         if (TryParseBackgroundRadius(value, out var radius))
                         {
-                            adaptiveBsSlider.LowerValue = BackgroundRadiusToSlider(radius);
-                            adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.LowerValue);
+                            adaptiveBsSlider.UpperValue = BackgroundRadiusToSlider(radius);
+                            adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
                         }
                         else
                         {
-                            adaptiveBsSlider.LowerValue = 0;
+                            adaptiveBsSlider.UpperValue = 0;
                             adaptiveBsRawBox.Text = value;
                         }
                     }
@@ -424,7 +424,7 @@ namespace FiveAvalonia.Services
                     GetFieldValueFromValues("Adaptive Otsu Background Subtraction (px)", "0"));
                 adaptiveBsSlider.PropertyChanged += (_, e) =>
                 {
-                    if (!syncingAdaptiveBackground && e.Property == RangeSlider.LowerValueProperty)
+                    if (!syncingAdaptiveBackground && e.Property == RangeSlider.UpperValueProperty)
                         SyncAdaptiveBackgroundFromSlider();
                 };
                 adaptiveBsRawBox.TextChanged += (_, _) =>
@@ -565,12 +565,12 @@ namespace FiveAvalonia.Services
                     {
                         if (TryParseBackgroundRadius(backgroundValue, out var radius))
                         {
-                            bsSlider.LowerValue = BackgroundRadiusToSlider(radius);
-                            bsRawBox.Text = SliderToBackgroundRadius(bsSlider.LowerValue);
+                            bsSlider.UpperValue = BackgroundRadiusToSlider(radius);
+                            bsRawBox.Text = SliderToBackgroundRadius(bsSlider.UpperValue);
                         }
                         else
                         {
-                            bsSlider.LowerValue = 0;
+                            bsSlider.UpperValue = 0;
                             bsRawBox.Text = backgroundValue;
                         }
                     }
@@ -585,12 +585,12 @@ namespace FiveAvalonia.Services
                     {
                         if (TryParseBackgroundRadius(adaptiveValue, out var adaptiveRadius))
                         {
-                            adaptiveBsSlider.LowerValue = BackgroundRadiusToSlider(adaptiveRadius);
-                            adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.LowerValue);
+                            adaptiveBsSlider.UpperValue = BackgroundRadiusToSlider(adaptiveRadius);
+                            adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
                         }
                         else
                         {
-                            adaptiveBsSlider.LowerValue = 0;
+                            adaptiveBsSlider.UpperValue = 0;
                             adaptiveBsRawBox.Text = adaptiveValue;
                         }
                     }
@@ -665,7 +665,7 @@ namespace FiveAvalonia.Services
                 // The adaptive radius is read back from the slider position through
                 // SliderToBackgroundRadius, not from the raw text box.
                 readers["Adaptive Otsu Background Subtraction (px)"] = () =>
-                    SliderToBackgroundRadius(adaptiveBsSlider.LowerValue);
+                    SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
                 // Writing goes through the raw text box. Its TextChanged handler then parses the
                 // value and moves the slider when the text is valid.
                 writers["Adaptive Otsu Background Subtraction (px)"] = value =>
