@@ -310,7 +310,7 @@ namespace FIVE_Tools_Main.FIVE
                             // because no row could be keyed to them.
                             if (!IsCalibratedRaftId(raftId)) continue;
                             index = _raft; key = Key(well, timePoint, raftId); break;
-                        case ImageCheckScope.FieldOfView:
+                        case ImageCheckScope.FOV:
                             index = _fov; key = Key(well, fov, timePoint); break;
                         case ImageCheckScope.Well:
                             index = _well; key = Key(well, timePoint); break;
@@ -616,14 +616,14 @@ namespace FIVE_Tools_Main.FIVE
                 if (includeRaftInfo)
                 {
                     synths.Add(new SegByteProjectionCompiler.SynthFill(
-                        "CROPIMAGEFOLDER", "CROPIMAGENAME", "", trimQuotes: true));
+                        "CROPIMAGEFOLDER", "CROPIMAGENAME", "", DeriveFolder: true));
                 }
                 // The ImageCheck columns default to "-", matching what SetEffectiveImageCheck
                 // writes when no annotation applies.
                 synths.Add(new SegByteProjectionCompiler.SynthFill(
-                    "ImageCheck", null, EmptyImageCheckSentinel, trimQuotes: false));
+                    "ImageCheck", null, EmptyImageCheckSentinel, DeriveFolder: false));
                 synths.Add(new SegByteProjectionCompiler.SynthFill(
-                    "ImageCheckScope", null, EmptyImageCheckSentinel, trimQuotes: false));
+                    "ImageCheckScope", null, EmptyImageCheckSentinel, DeriveFolder: false));
 
                 specs.Add(new SegByteProjectionCompiler.FileSpec(file, synths));
             }
@@ -1162,9 +1162,9 @@ namespace FIVE_Tools_Main.FIVE
                             var synths = new[]
                             {
                                 new SegByteProjectionCompiler.SynthFill(
-                                    "PlateID", "PlateID", plate, trimQuotes: false),
+                                    "PlateID", "PlateID", plate, DeriveFolder: false),
                                 new SegByteProjectionCompiler.SynthFill(
-                                    "Plate", "PlateID", plate, trimQuotes: false),
+                                    "Plate", "PlateID", plate, DeriveFolder: false),
                             };
                             return new SegByteProjectionCompiler.FileSpec(c.Item2, synths);
                         })

@@ -188,8 +188,8 @@ public sealed partial class AnnotationCheckService
     internal static bool IsManualAnnotation(RaftInfoS raft) =>
         raft.Origin switch
         {
-            AnnotationOrigin.Classifier => false,
-            AnnotationOrigin.Manual or AnnotationOrigin.ManualAdded => true,
+            AnnotationOrigin.Model => false,
+            AnnotationOrigin.ManualNew or AnnotationOrigin.ManualOverride => true,
             _ => IsManualAnnotationLegacy(raft.ModelName, raft.Note),
         };
 

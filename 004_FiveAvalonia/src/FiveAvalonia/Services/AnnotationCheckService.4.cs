@@ -394,7 +394,7 @@ public sealed partial class AnnotationCheckService
             Name = PickedAnnotationName,
             Value = PickedAnnotationValue,
             Score = 1f,
-            Origin = AnnotationOrigin.Computer,
+            Origin = AnnotationOrigin.Model,
             Color = FIVE.Geometry.Scalar.Yellow,
             Note = "PickPlate=" + pickPlateName + "; PickedAt=" +
                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)

@@ -126,9 +126,9 @@ public sealed partial class AnnotationCheckService
             // heuristic on model name and note.
             return raft.Origin switch
             {
-                AnnotationOrigin.Automated => _wantAutomated,
-                AnnotationOrigin.Manual => _wantManual,
-                AnnotationOrigin.Overridden => _wantOverridden,
+                AnnotationOrigin.Model => _wantAutomated,
+                AnnotationOrigin.ManualNew => _wantManual,
+                AnnotationOrigin.ManualOverride => _wantOverridden,
                 _ => IsManualAnnotationLegacy(raft.ModelName, raft.Note) ? _wantManual : _wantAutomated,
             };
         }

@@ -1094,7 +1094,7 @@ public sealed class ImageExportService
     {
         try
         {
-            well?.LoadWellRegions(updateImages: false, force: false);
+            well?.LoadWellRegions(refreshFileCache: false, clearExisting: false);
         } catch
         {
             // A missing/malformed sidecar simply means this image has no raft geometry.

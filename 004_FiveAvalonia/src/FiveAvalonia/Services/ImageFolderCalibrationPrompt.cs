@@ -97,10 +97,10 @@ internal sealed class ImageFolderCalibrationPromptService
                 (WidthField, currentWidth),
                 (HeightField, currentHeight)
             },
-            onValuesChanged: linkedPixelFields.Apply,
-            validate: Validate,
-            description: _ => "No usable physical calibration was found in the image. Enter the acquisition pixel size; this value affects all micron-based measurements.",
-            fieldDescriptions: new Dictionary<string, string>
+            onChanged: linkedPixelFields.Apply,
+            onValidate: Validate,
+            onWarning: _ => "No usable physical calibration was found in the image. Enter the acquisition pixel size; this value affects all micron-based measurements.",
+            fieldToolTips: new Dictionary<string, string>
             {
                 [WidthField] = "Physical width represented by one image pixel, in micrometers.",
                 [HeightField] = "Physical height represented by one image pixel, in micrometers. It follows Pixel Width while editing unless changed directly."
@@ -125,7 +125,7 @@ internal sealed class ImageFolderCalibrationPromptService
             SourceFile = Path.GetFileName(metadataPath),
             NeedsJsonUpdate = true
         };
-        metadata.ApplyCalibration(resolved, confirmed: true);
+        metadata.ApplyCalibration(resolved, verified: true);
         metadata.Save(metadataPath);
         return new ImageFolderCalibrationPromptResult(true, true, "", resolved.Source);
     }

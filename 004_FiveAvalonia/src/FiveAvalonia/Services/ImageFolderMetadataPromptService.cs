@@ -68,7 +68,7 @@ internal sealed class ImageFolderMetadataPromptService
 
                 // Creation runs only after the user has confirmed the summary, and it is built
                 // from the same answers the preview used.
-                var created = ImageFolderMetadataWizard.Create(folderPath, answers, includeProvenance: false);
+                var created = ImageFolderMetadataWizard.Create(folderPath, answers);
                 return new ImageFolderMetadataPromptResult(
                     CanContinue: true,
                     Created: true,

@@ -44,8 +44,8 @@ internal static class LinuxUpdateService
                         $"FiveAvalonia {version} is available. You are running {runningVersion}.\n\n" +
                         "Updating now will download the new version and restart FiveAvalonia. Save any work before continuing.\n\n" +
                         "Choose Later to keep working -- you'll be asked again next time you start the app.",
-                        primaryText: "Update Now",
-                        secondaryText: "Later");
+                        confirmText: "Update Now",
+                        cancelText: "Later");
                     accepted = result;
                     return accepted;
                 },

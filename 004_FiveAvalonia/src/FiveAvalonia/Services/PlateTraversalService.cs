@@ -373,7 +373,7 @@ public sealed class PlateTraversalService
             var metadataFiles = FIVE.VelveRia.XDCE.GetXDCEPaths(
                 directory,
                 MetadataOptions,
-                metadataType: null,
+                xdce: null,
                 includeVendor: includeVendor);
 
             for (var i = 0; i < metadataFiles.Length; i++)

@@ -11,6 +11,8 @@ using FIVE.Geometry;
 using FIVE.VelveRia;
 using DORNEVIA.Utilities;
 using OpenCvSharp;
+using Size = OpenCvSharp.Size;
+using Scalar = OpenCvSharp.Scalar;
 
 namespace FiveAvalonia.Services;
 
@@ -301,7 +303,7 @@ public sealed class RaftExportService
         if (image.Rafts != null && image.Rafts.Count > 0)
             return;
 
-        image.RefreshRafts(well);
+        image.RefreshRafts(well, null);
     }
 
     /// <summary>

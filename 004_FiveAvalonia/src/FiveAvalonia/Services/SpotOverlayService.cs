@@ -407,7 +407,7 @@ public sealed class SpotOverlayService
             }
             // The rectangle arrays live on in the cache and are shared between frames, so the draw
             // command must not take ownership of them.
-            commands.Add(new DrawRectangleList(batch.Rects, batch.Color, null, 0f, ownsRects: false));
+            commands.Add(new DrawRectangleList(batch.Rects, batch.Color, null, 0f));
         }
         return commands;
     }
@@ -454,7 +454,7 @@ public sealed class SpotOverlayService
             }
 
             // Clipped arrays are new for each call.
-            commands.Add(new DrawRectangleList(clipped, batch.Color, null, 0f, ownsRects: false));
+            commands.Add(new DrawRectangleList(clipped, batch.Color, null, 0f));
         }
         return commands;
     }

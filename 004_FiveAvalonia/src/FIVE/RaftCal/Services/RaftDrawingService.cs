@@ -102,7 +102,7 @@ public sealed class RaftDrawingService
                     var labelSize = Math.Clamp(Math.Min(maxX - minX, maxY - minY) * 0.18f, 22f, 72f);
                     var labelInset = Math.Max(4f, labelSize * 0.25f);
                     var position = new Point2f(minX + labelInset, minY + labelInset);
-                    commands.Add(new DrawText(name!, position, isCalibrated ? ColorRgba.CalibrationGreen : ColorRgba.Red, labelSize, "Segoe UI", isBold: true));
+                    commands.Add(new DrawText(name!, position, isCalibrated ? ColorRgba.CalibrationGreen : ColorRgba.Red, labelSize, "Segoe UI", Bold: true));
                 }
             }
 
@@ -480,7 +480,7 @@ public sealed class RaftDrawingService
         if (image is null || pointList is null) return Array.Empty<DrawCommand>();
 
         // Only points for this image's well and field of view are drawn.
-        var points = pointList.FromDictionary(image.Well_Row, image.Well_Column, image.FOV);
+        var points = pointList.FromDictionary(image.Well_Row, image.Well_Column, image.FOV, 1);
         if (points.Count == 0) return Array.Empty<DrawCommand>();
 
         // Fallback colours are built from the whole list, not only the drawn points. Each custom
@@ -763,7 +763,7 @@ public sealed class RaftDrawingService
             return new ImageCheck_Annotation
             {
                 Name = "Manual",
-                Origin = AnnotationOrigin.Manual,
+                Origin = AnnotationOrigin.ManualNew,
                 Scope = annotationScope,
                 Value = customText,
                 Color = customAnnotationColor ?? Scalar.Yellow,
@@ -781,7 +781,7 @@ public sealed class RaftDrawingService
         return new ImageCheck_Annotation
         {
             Name = baseAnnotation.Name,
-            Origin = AnnotationOrigin.Manual,
+            Origin = AnnotationOrigin.ManualNew,
             Scope = annotationScope,
             Value = baseAnnotation.Value,
             Default_Key = baseAnnotation.Default_Key,
