@@ -28,9 +28,9 @@ public sealed partial class AnnotationCheckService
                 Array.Empty<string>(),
                 Array.Empty<string>(),
                 "No plate selected.",
-                TotalMatches: 0,
-                VisibleMatches: 0,
-                LoadOffset: 0,
+                TotalFound: 0,
+                FilteredCount: 0,
+                Offset: 0,
                 PickedCount: 0);
 
         // Expand all selected plates -> flat raft list.
@@ -70,9 +70,9 @@ public sealed partial class AnnotationCheckService
                 ImageCheckScope.Well,
                 ImageCheckScope.Plate,
                 ImageCheckScope.FOV,
-                ImageCheckScope.RaftAcrossFOV,
-                ImageCheckScope.RaftAcrossPlates,
-                ImageCheckScope.RaftAcrossWells
+                ImageCheckScope.Cell,
+                ImageCheckScope.Row,
+                ImageCheckScope.Column
             }
             .Where(scope => rafts.Any(x => ImageCheckScopeResolver.CanUse(scope, x.Raft.ObjectID, x.Raft.RaftID, x.Raft.WellLabel, x.Raft.FOV)))
             .ToArray();
