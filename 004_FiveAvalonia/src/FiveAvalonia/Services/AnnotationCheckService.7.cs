@@ -3,7 +3,6 @@ using FIVE;
 using FIVE.FOVtoRaftID;
 using FIVE.ImageCheck;
 using FIVE.VelveRia;
-using FiveAvalonia.Models;
 using System.Runtime.InteropServices;
 
 namespace FiveAvalonia.Services;
@@ -127,9 +126,9 @@ public sealed partial class AnnotationCheckService
             // heuristic on model name and note.
             return raft.Origin switch
             {
-                AnnotationOrigin.Automated => _wantAutomated,
-                AnnotationOrigin.Manual => _wantManual,
-                AnnotationOrigin.Overridden => _wantOverridden,
+                AnnotationOrigin.Model => _wantAutomated,
+                AnnotationOrigin.ManualNew => _wantManual,
+                AnnotationOrigin.ManualOverride => _wantOverridden,
                 _ => IsManualAnnotationLegacy(raft.ModelName, raft.Note) ? _wantManual : _wantAutomated,
             };
         }
