@@ -34,6 +34,16 @@ namespace FiveAvalonia
 
         internal int PendingDeferredEditCount => _deferredEditDelays.Count;
 
+        public RaftCalibrationWindow()
+        {
+            InitializeComponent();
+            _zoomRepeatTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ZoomRepeatDelayMs) };
+            _zoomRepeatTimer.Tick += ZoomRepeatTimer_Tick;
+            WireZoomRepeatButtons();
+            Loaded += FormRaftCal_Load;
+            Opened += FormRaftCal_Shown;
+        }
+
         /// <summary>
         /// The toggle state drives this handler. Unchecking closes the window, and checking while a
         /// window already exists only brings it forward. When the window closes by any path, the
