@@ -5,6 +5,7 @@ using FIVE.RaftCal.Primitives;
 using OpenCvSharp;
 using Point = Avalonia.Point;
 using Size = Avalonia.Size;
+using Rect = Avalonia.Rect;
 
 namespace FiveAvalonia.Controls
 {

@@ -4,9 +4,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using FiveAvalonia.Mvvm;
 using FiveAvalonia.Services;
-using FiveCore.Ai;
-using FiveCore.Cache;
-using FiveCore.Data;
 using OpenCvSharp;
 
 namespace FiveAvalonia.ViewModels;

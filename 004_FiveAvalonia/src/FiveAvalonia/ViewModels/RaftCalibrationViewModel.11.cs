@@ -181,7 +181,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     }
 
     private bool TryBeginCalibrationDrag(
-        VelveRia.XDCE_ImageGroup well,
+        XDCE_ImageGroup well,
         RaftTilePreview tile,
         ImageBuffer buffer,
         double imageX,
@@ -271,7 +271,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         return best;
     }
 
-    private void CommitCalibrationDrag(VelveRia.XDCE_ImageGroup well, CalibrationDragState drag, double fullX, double fullY)
+    private void CommitCalibrationDrag(XDCE_ImageGroup well, CalibrationDragState drag, double fullX, double fullY)
     {
         var calibration = well?.CalibrationRaftSettings ?? _session?.Calibration;
         if (calibration is null)
@@ -328,7 +328,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
     private ReturnRaft? ResolveRaftForImageCheck(
         XDCE_Image? image, double fullX, double fullY,
-        VelveRia.XDCE_ImageGroup well)
+        XDCE_ImageGroup well)
     {
         // A calibrated calibration always wins. Per-image raft info is used only without one, and
         // the first raft that contains the point is returned.
@@ -350,7 +350,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         return null;
     }
 
-    private void AddImageCheckPoint(RaftTilePreview tile, VelveRia.XDCE_ImageGroup well, double x, double y, double width, double height, double fullX, double fullY, bool rightClick, ImageCheckRegion? region = null)
+    private void AddImageCheckPoint(RaftTilePreview tile, XDCE_ImageGroup well, double x, double y, double width, double height, double fullX, double fullY, bool rightClick, ImageCheckRegion? region = null)
     {
         var pointList = well.ImageCheck_PointsList;
         if (pointList is null)
@@ -671,7 +671,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         UpdateTiles();
     }
 
-    private void UpdateImageCheckStatus(VelveRia.XDCE_ImageGroup well)
+    private void UpdateImageCheckStatus(XDCE_ImageGroup well)
     {
         var count = well?.ImageCheck_PointsList?.Count ?? 0;
         ImageCheckStatus = count > 0
@@ -679,7 +679,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             : "Default: left-click adds Good, right-click adds Bad. Dropdown/Custom overrides nearest point.";
     }
 
-    private ImageCheck_PointList GetOrCreateImageCheckPointList(VelveRia.XDCE_ImageGroup well)
+    private ImageCheck_PointList GetOrCreateImageCheckPointList(XDCE_ImageGroup well)
     {
         var pointList = well.ImageCheck_PointsList;
         if (pointList is null)
