@@ -38,7 +38,7 @@ public partial class AnnotationCheckWindow : Window
         items.Add(new Separator());
         // The removable common annotations are read once here, so the menu keeps the list it had
         // when the tile was set up.
-        items.AddRange(viewModel.CommonAnnotations.Where(option => option.CanRemove).Select(option =>
+        items.AddRange(tile.Options.Where(option => option.CanRemove).Select(option =>
         {
             var item = new MenuItem { Header = option.Label };
             // Removal goes by label, so it applies to the whole window's common list, not just
