@@ -386,4 +386,15 @@ public partial class RaftCalibrationWindow : Window
 
         return row;
     }
+
+    /// <summary>One colour choice in the wavelength colour list: its name on its swatch.</summary>
+    private static Control BuildWavelengthColorChoiceItem()
+    {
+        var name = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.ForegroundProperty, new Binding("TextBrush"));
+        var swatch = new Border { Padding = new Thickness(4, 1, 4, 1), CornerRadius = new CornerRadius(2), Child = name };
+        swatch.Bind(Border.BackgroundProperty, new Binding("Swatch"));
+        return swatch;
+    }
 }

@@ -434,7 +434,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         AppendOutput(StatusMessage);
     }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         // Values below 1 GiB are shown in whole MB, for example 524288000 bytes is 500 MB. Larger
         // values get one decimal in GB, for example 1610612736 bytes is 1.5 GB.

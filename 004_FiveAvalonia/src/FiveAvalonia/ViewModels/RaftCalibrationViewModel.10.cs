@@ -180,7 +180,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             $"This image export matches {estimate.SourceImageCount:N0} source image(s)" +
             (estimate.CompositeCount > 0 ? $" plus {estimate.CompositeCount:N0} composite image(s)" : "") +
             $" across {scope}.\n\n" +
-            $"Estimated uncompressed image work is ~{FormatBytes(estimate.EstimatedImageBytes)}. " +
+            $"Estimated uncompressed image work is ~{MainWindowViewModel.FormatBytes(estimate.EstimatedImageBytes)}. " +
             "Final disk usage depends on image format and compression, but broad exports can still reach gigabytes.\n\n" +
             "Progress will update in the lower-right status area while the export runs.\n\n" +
             "Continue?";

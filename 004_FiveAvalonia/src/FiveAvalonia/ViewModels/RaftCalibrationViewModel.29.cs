@@ -9,7 +9,7 @@ using FiveAvalonia.Services;
 using FIVE.VelveRia;
 using FIVE.RaftCal.Services;
 using static FiveAvalonia.Services.StitchedExportSettings;
-using static FIVE.FOVtoRaftID;
+using FIVE.FOVtoRaftID;
 
 namespace FiveAvalonia.ViewModels;
 
