@@ -48,7 +48,7 @@ internal static class Program
 
         var childExitCode = 0;
         // When PathProbe claims the arguments, its exit code is returned and nothing else runs.
-        if (PathProbe.TryRunChild(args, ref childExitCode))
+        if (PathProbe.TryRunChild(args, out childExitCode))
             return childExitCode;
 
         // Diagnostics run before the native OpenCV load and before any command parsing, so the
@@ -256,8 +256,8 @@ internal static class Program
                                 AdvancedSettings: BuildSegmentationAdvancedSettings(request.AdvancedSettings),
                                 SegmentationMode: request.SegmentationMode,
                                 ObjectName: request.SegmentationObjectName,
-                                ModelInputPath: request.ModelInputPath,
-                                ModelMetadataPath: request.ModelMetadataPath,
+                                SegmentationModel: request.ModelInputPath,
+                                SegmentationModelMetadata: request.ModelMetadataPath,
                                 SplittingAlgorithm: request.SplittingAlgorithm,
                                 NucleusAdjustment: request.NucleusAdjustment,
                                 CollarAdjustment: request.CollarAdjustment,
@@ -685,7 +685,7 @@ internal static class Program
             // empty string.
             var input = folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var output = outputFolder is null
-                ? OmeTiffConverter.DefaultOutputFor(input)
+                ? OmeTiffConverter.DefaultOutputFolder(input)
                 : folders.Count == 1 ? outputFolder : Path.Combine(outputFolder, Path.GetFileName(input) + "_Five");
 
             // The one pixel size is passed for both pixel-size parameters. An exception from one
@@ -2189,35 +2189,35 @@ internal static class Program
 
         return new SegmentationAdvancedSettingsOptions(
             alsoAssignRegions,
-            classMinimumConfidence: classMinimumConfidence,
-            autoCorrelation: autoCorrelation,
-            pearsonWithinMask: pearsonWithinMask,
-            pearsonWavelengthA: pearsonWavelengthA,
-            pearsonWavelengthB: pearsonWavelengthB,
-            minimumThreshold: minimumThreshold,
-            binFactor: binFactor,
-            clipPostThreshold: clipPostThreshold,
-            legacy8BitThresholding: legacy8Bit,
-            minimumForegroundAboveBackground: minimumForegroundAboveBackground,
-            runWatershed: runWatershed,
-            adaptiveOtsuWindow: adaptiveOtsuWindow,
-            splittingAlgorithm: splittingAlgorithm,
-            paddingBudget: paddingBudget,
-            onlyAssignRegions: onlyAssignRegions,
-            saveCroppedImages: saveCroppedImages,
-            denseNucleiBackgroundCorrection: denseBackgroundCorrection,
-            denseNucleiEdgeDelta: denseEdgeDelta,
-            denseNucleiCoreDelta: denseCoreDelta,
-            denseNucleiWells: denseWells,
-            denseNucleiFovs: denseFovs,
-            adaptiveOtsuUpperBound: adaptiveOtsuUpperBound,
-            adaptiveOtsuClumpLimit: adaptiveOtsuClumpLimit,
-            adaptiveOtsuFloor: adaptiveOtsuFloor,
-            adaptiveOtsuSmoothingScale: adaptiveOtsuSmoothingScale,
-            adaptiveOtsuCorrectionFactor: adaptiveOtsuCorrectionFactor,
-            adaptiveOtsuLowerBound: adaptiveOtsuLowerBound,
-            adaptiveOtsuMultiLevel: adaptiveOtsuMultiLevel,
-            adaptiveOtsuBackground: adaptiveOtsuBackground);
+            ClassMinimumConfidence: classMinimumConfidence,
+            AutoCorrelation: autoCorrelation,
+            PearsonCorrelationWithinMask: pearsonWithinMask,
+            PearsonCorrelationWavelengthA: pearsonWavelengthA,
+            PearsonCorrelationWavelengthB: pearsonWavelengthB,
+            MinimumThreshold: minimumThreshold,
+            SegmentationBinFactor: binFactor,
+            ClipPostThreshold: clipPostThreshold,
+            Legacy8BitThresholding: legacy8Bit,
+            MinimumForegroundAboveBackground: minimumForegroundAboveBackground,
+            RunWatershed: runWatershed,
+            AdaptiveOtsuWindow: adaptiveOtsuWindow,
+            SplittingAlgorithm: splittingAlgorithm,
+            SegmentationPaddingBudget: paddingBudget,
+            OnlyAssignRegions: onlyAssignRegions,
+            SaveCroppedImages: saveCroppedImages,
+            DenseNucleiBackgroundCorrection: denseBackgroundCorrection,
+            DenseNucleiEdgeDelta: denseEdgeDelta,
+            DenseNucleiCoreDelta: denseCoreDelta,
+            DenseNucleiWells: denseWells,
+            DenseNucleiFovs: denseFovs,
+            AdaptiveOtsuUpperBound: adaptiveOtsuUpperBound,
+            AdaptiveOtsuClumpLimit: adaptiveOtsuClumpLimit,
+            AdaptiveOtsuFloorPercent: adaptiveOtsuFloor,
+            AdaptiveOtsuSmoothingScale: adaptiveOtsuSmoothingScale,
+            AdaptiveOtsuCorrectionFactor: adaptiveOtsuCorrectionFactor,
+            AdaptiveOtsuLowerBound: adaptiveOtsuLowerBound,
+            AdaptiveOtsuMultiLevel: adaptiveOtsuMultiLevel,
+            AdaptiveOtsuBackgroundSubtraction: adaptiveOtsuBackground);
     }
 
     /// <summary>
