@@ -401,11 +401,10 @@ namespace DORNEVIA.Seg
                 if (useAdaptiveOtsu)
                 {
                     denseForeground = SegmentationUtils.BuildAdaptiveOtsuForeground(
-                        cs, xI, bin, diagnostics: out var adaptiveOtsuDiagnostics,
-                        watershedCuts: watershedCuts,
-                        onClumpsDetected: clumps => adaptiveClumps = clumps,
-                        clippingLowThreshold: lowThreshold, clippingHighThreshold: highThreshold,
-                        clippingInvert: Param.Invert);
+                        cs, xI, bin, null, 0, 0, diagnostics: out var adaptiveOtsuDiagnostics,
+                        sizeRejected: watershedCuts,
+                        onSplitOrigin: clumps => adaptiveClumps = clumps,
+                        blackPoint: lowThreshold, whitePoint: highThreshold);
                     results.AdaptiveOtsu = adaptiveOtsuDiagnostics;
                 }
                 ThreshImage ti = new ThreshImage(thresholdSource, Thresh, (float)BG_Radius, BG_MinAbove,

@@ -51,7 +51,8 @@ namespace DORNEVIA.Seg
 
         /// <summary>
         /// Registers this region in the image's rafts: the calibrated raft at its centre when the
-        /// plate has a raft calibration, otherwise the next region number of its well ("R0001" …).
+        /// plate has a raft calibration, otherwise the next region number of its well ("R0001" …), whose corners are the
+        /// region's crop box.
         /// The region's RaftID is set to that name.
         /// </summary>
         public void AddasRaftInfo(ConcurrentDictionary<string, xI_RaftInfo> rafts, XDCE_Image xI, RaftContext context)
@@ -68,7 +69,17 @@ namespace DORNEVIA.Seg
             {
                 string well = (xI.Parent?.PlateID ?? "") + "|" + (xI.WellLabel ?? "");
                 int number = RegionCounters.AddOrUpdate(well, 1, (_, n) => n + 1);
-                raft = new ReturnRaft(new UnknownRaft(plateX, plateY)) { RaftID = "R" + number.ToString("D4", System.Globalization.CultureInfo.InvariantCulture) };
+                // The region's extent is its crop box, kept as the raft's corners in plate microns.
+                double halfW = context.CropSize.Width / 2.0 * context.PixelWidthUm, halfH = context.CropSize.Height / 2.0 * context.PixelHeightUm;
+                raft = new ReturnRaft(new UnknownRaft(plateX, plateY))
+                {
+                    RaftID = "R" + number.ToString("D4", System.Globalization.CultureInfo.InvariantCulture),
+                    RaftCorners =
+                    [
+                        Tuple.Create(plateX - halfW, plateY - halfH), Tuple.Create(plateX + halfW, plateY - halfH),
+                        Tuple.Create(plateX + halfW, plateY + halfH), Tuple.Create(plateX - halfW, plateY + halfH),
+                    ],
+                };
             }
             RaftID = raft.RaftID;
             PointF fraction = xI.Fraction_FromPlateCoordinates(new PointF((float)plateX, (float)plateY));

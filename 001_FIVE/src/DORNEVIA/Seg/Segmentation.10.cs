@@ -532,7 +532,7 @@ namespace DORNEVIA.Seg
                         raftId,
                         exportRegionId,
                         obj,
-                        positiveObjectsPerChannel: Run.CheckedObjects.Length,
+                        totalObjects: Run.CheckedObjects.Length,
                         nearestNeighborID: obj.NearestNeighborID,
                         nearestNeighborDist: obj.NearestNeighborDist,
                         kde48: obj.KDE_48,

@@ -431,6 +431,14 @@ namespace DORNEVIA.Utilities
             }
         }
 
+        /// <summary><see cref="GetAdjustedImageGray16Mat(XDCE_Image, ushort, ushort)"/>, inverted when asked.</summary>
+        public static Mat GetAdjustedImageGray16Mat(XDCE_Image xI, ushort blackPoint, ushort whitePoint, bool invert)
+        {
+            var mat = GetAdjustedImageGray16Mat(xI, blackPoint, whitePoint);
+            if (invert && !mat.Empty()) Cv2.BitwiseNot(mat, mat);
+            return mat;
+        }
+
         private static readonly MemoryCache AdjustedGray16Cache = new(new MemoryCacheOptions { SizeLimit = 8 });
 
         /// <summary>
@@ -443,10 +451,9 @@ namespace DORNEVIA.Utilities
             var key = (AdjustImagePath(xI), blackPoint, whitePoint, invert);
             if (!AdjustedGray16Cache.TryGetValue(key, out Mat cached))
             {
-                cached = GetAdjustedImageGray16Mat(xI, blackPoint, whitePoint);
+                cached = GetAdjustedImageGray16Mat(xI, blackPoint, whitePoint, invert);
                 // A failed load (empty Mat) is returned but not kept.
                 if (cached.Empty()) return cached;
-                if (invert) Cv2.BitwiseNot(cached, cached);
                 using var entry = AdjustedGray16Cache.CreateEntry(key);
                 entry.Size = 1;
                 entry.Value = cached;
