@@ -448,7 +448,7 @@ public sealed partial class AnnotationCheckService
                 request.DisplayParams,
                 cropSize,
                 request.CancellationToken,
-                lightweight: false,
+                includePreview: false,
                 squareOnly: request.SquareOnly,
                 rotationDegrees: request.RotationDegrees);
 
@@ -538,7 +538,7 @@ public sealed partial class AnnotationCheckService
             work.FivId,
             request.CmsPickListRoot,
             work.ExperimentRoot,
-            timestampLocal: work.CmsTimestamp);
+            stamp: work.CmsTimestamp);
 
         var changedWells = new Dictionary<string, XDCE_ImageGroup>(StringComparer.OrdinalIgnoreCase);
         int taggedCount = 0;

@@ -513,7 +513,7 @@ namespace FiveAvalonia.Services
 
             var refreshList = new ImageCheck_PointList();
             // Last resort: rebuild points for this raft across all FOVs and take the first.
-            ImageCheck_PointList.FromRaft(folder, raft, refreshList, includeAllFOVs: true);
+            ImageCheck_PointList.FromRaft(folder, raft, refreshList, ExportMultiFieldsForSameRaft_ID: true);
             point = refreshList.Points.FirstOrDefault();
             return point ?? throw new InvalidOperationException($"Could not resolve annotation point for {raft.RaftID}.");
         }
