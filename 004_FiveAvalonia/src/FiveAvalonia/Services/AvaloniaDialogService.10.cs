@@ -236,7 +236,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 MinHeight = 25.0,
                 FontSize = 12.0,
                 Padding = new Thickness(5.0, 2.0),
-                PlaceholderText = "85..255"
+                Watermark = "85..255"
             };
             // Only one of the slider and the raw box is visible at a time; the handlers below
             // switch them.
@@ -316,7 +316,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 MinHeight = 25.0,
                 FontSize = 12.0,
                 Padding = new Thickness(5.0, 2.0),
-                PlaceholderText = "0"
+                Watermark = "0"
             };
             rowState.backgroundBox.IsVisible = false;
             ApplyFieldToolTip(rowState.backgroundBox, isSpotList ? "Raw background subtraction. Enter local+broad (for example 4+10) for two full-field passes, one radius for a single pass, or 0 for Off." : "Raw background-subtraction radius. Use 0 or blank for Off.");
@@ -391,7 +391,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     MinHeight = 25.0,
                     FontSize = 12.0,
                     Padding = new Thickness(5.0, 2.0),
-                    PlaceholderText = "1.0",
+                    Watermark = "1.0",
                     IsVisible = false
                 };
                 ApplyFieldToolTip(rowState.rawThresholdButton, "Threshold factor: ×1.0 is the suggested starting contrast. Puncta use raw detection + reshape: 10 × field texture at 20x-like resolution, or 45 × pixel noise at 40x-like resolution, independent of display levels. With Puncta unchecked, the existing display-leveled masks use this factor on the row's MinAbove (normally 8), plus conditional one-pixel tracing at 40x-like resolution. Lower factors find more and dimmer spots. Split clumps is independent. Click the label to type a factor from 0.1 to 10.");

@@ -385,7 +385,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             VerticalAlignment = VerticalAlignment.Top,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };
-        box.PlaceholderText = placeholder;
+        box.Watermark = placeholder;
         return box;
     }
 

@@ -113,7 +113,7 @@ namespace FiveAvalonia.Services
                     MinHeight = 24,
                     FontSize = 12,
                     Padding = new Thickness(5, 1),
-                    PlaceholderText = "85..120",
+                    Watermark = "85..120",
                     VerticalAlignment = VerticalAlignment.Center,
                     IsVisible = false
                 };
@@ -124,7 +124,7 @@ namespace FiveAvalonia.Services
                     MinHeight = 24,
                     FontSize = 12,
                     Padding = new Thickness(5, 1),
-                    PlaceholderText = "0",
+                    Watermark = "0",
                     VerticalAlignment = VerticalAlignment.Center,
                     IsVisible = false
                 };
@@ -227,7 +227,7 @@ namespace FiveAvalonia.Services
                     MinHeight = 24,
                     FontSize = 12,
                     Padding = new Thickness(5, 1),
-                    PlaceholderText = "0",
+                    Watermark = "0",
                     VerticalAlignment = VerticalAlignment.Center,
                     IsVisible = false
                 };

@@ -75,18 +75,18 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 amount.IsEnabled = !string.Equals(selectedOperation, "Off", StringComparison.Ordinal);
                 if (string.Equals(selectedOperation, "Expand", StringComparison.Ordinal))
                 {
-                    amount.PlaceholderText = "100";
+                    amount.Watermark = "100";
                 }
                 else if (string.Equals(selectedOperation, "Contract", StringComparison.Ordinal))
                 {
-                    amount.PlaceholderText = "6";
+                    amount.Watermark = "6";
                 }
                 else
                 {
                     // Choosing Off discards the amount, so switching back to Expand or Contract
                     // starts empty and shows the placeholder.
                     amount.Text = "";
-                    amount.PlaceholderText = null;
+                    amount.Watermark = null;
                 }
             }
 
@@ -432,7 +432,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             ApplyFieldToolTip(ctrl, fieldToolTip);
             if (String.Equals(label, "Spot_BinFactor", StringComparison.Ordinal))
             {
-                ctrl.PlaceholderText = "Same as SegDI_BinFactor";
+                ctrl.Watermark = "Same as SegDI_BinFactor";
             }
             // The diagnostic field is read-only but still registers a reader and writer, so it
             // takes part in ReadValues and can be updated.
