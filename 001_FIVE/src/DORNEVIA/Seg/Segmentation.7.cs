@@ -17,6 +17,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Size = FIVE.Geometry.Size;
+using Scalar = OpenCvSharp.Scalar;
+using FOVtoRaftID = FIVE.FOVtoRaftID;
 
 namespace DORNEVIA.Seg;
 
@@ -143,6 +145,15 @@ public static partial class Segmentation
         // Creates a 16-bit leveled source once per (wavelength, low, high) from the cached pixels.
         using LeveledGray16SourceCache leveled16Sources = new LeveledGray16SourceCache(pixelCache,
             (wavelength, ex) => Console.WriteLine($"[WARNING] leveled 16-bit source failed for wv{wavelength}: {ex.Message}"));
+        PartRun part = new PartRun
+        {
+            useNeuralObjects = useNeuralObjects, xI = xI, Settings = Settings, brightness = Brightness, n = n,
+            Results = Results, ChannelName = ChannelName, ThreshBinning = ThreshBinning, wvNotes = wvNotes,
+            CurrentWell = CurrentWell, leveled16Sources = leveled16Sources, pixelCache = pixelCache!,
+            SpotBinning = SpotBinning, extractorLocal = extractorLocal, cWidth = cWidth, cHeight = cHeight,
+            collarPixels = collarPixels, RaftID = RaftID, objectEngine = objectEngine,
+            Min_Class_Confidence = Min_Class_Confidence
+        };
 
         byte[]? onnxMask = null;
         // An ONNX mask prepared earlier for this image is fed into the composite. The cache entry
@@ -213,8 +224,8 @@ public static partial class Segmentation
         if (cellMaskEnabled)
         {
             cellMaskSources = [];
-            CellForeground = BuildBinaryThreshForWavelengthSet(
-                Settings.Cell_Mask_Channels, ruleSuffix: true, sources: cellMaskSources);
+            CellForeground = part.BuildCellForegroundMap(
+                Settings.Cell_Mask_Channels, sourceMaps: cellMaskSources);
             if (CellForeground == null)
             {
                 // A failed mask build disables the cell-mask features for this field without
@@ -237,16 +248,16 @@ public static partial class Segmentation
             int groupMax = Settings.Spot_Max_Area > 0 ? Settings.Spot_Max_Area : 50;
 
             spotGroups = [];
-            int sepCounter = 0;
+            ChannelGrouping grouping = new ChannelGrouping { fallbackName = fallbackName };
             // Channels sharing a result name collapse into one group, so each channel is computed once per field.
             foreach (IGrouping<string, (string Name, ChannelThreshold Ct)> grp in Settings.Spot_Channels
-                .Select(ct => (Name: SpotResultSemantics.ConstructionNameOrFallback(ct, () => fallbackName), Ct: ct))
+                .Select(ct => (Name: grouping.GroupOf(ct).group, Ct: ct))
                 .ToList()
                 .GroupBy(t => t.Name, StringComparer.Ordinal))
             {
                 List<ChannelThreshold> members = grp.Select(t => t.Ct).ToList();
 
-                List<(int wv, byte[] thresh)>? channelMaps = BuildSpotChannelMapsForGroup(
+                List<(int wv, byte[] thresh)>? channelMaps = part.BuildSpotForegroundMaps(
                     members, out Dictionary<int, IReadOnlyList<byte[]>> adaptiveChannelMaps,
                     out Dictionary<int, RawSpotMaps> rawSpotMaps);
                 // A group with no usable channel map is dropped silently.
@@ -257,18 +268,17 @@ public static partial class Segmentation
                 // done in place, so channelMaps change here.
                 if (channelMaps.Count > 1)
                 {
-                    byte[]? nuclearBin = BuildBinaryThreshForWavelengthSet(
-                        members, ruleSuffix: false, sources: null, binFactorOverride: SpotBinning);
+                    byte[]? nuclearBin = part.BuildCellForegroundMap(members, binning: SpotBinning);
                     if (nuclearBin != null)
                     {
                         foreach ((int _, byte[] bin) in channelMaps)
                             CoreLogicMath.CombineBytesInPlace(bin, nuclearBin, bin.Length,
-                                CoreLogicMath.ForegroundCombineOp.AndNot, true, true);
+                                CoreLogicMath.ForegroundCombineOp.Except, true, true);
 
                         foreach (IReadOnlyList<byte[]> sets in adaptiveChannelMaps.Values)
                             foreach (byte[] bin in sets)
                                 CoreLogicMath.CombineBytesInPlace(bin, nuclearBin, bin.Length,
-                                    CoreLogicMath.ForegroundCombineOp.AndNot, true, true);
+                                    CoreLogicMath.ForegroundCombineOp.Except, true, true);
                     }
                 }
 
@@ -397,18 +407,18 @@ public static partial class Segmentation
             ThreshImage Thresh = canSkipIndependentClippedThreshold
                 ? new ThreshImage(adaptiveThresholdMask!, thresholdWidth, thresholdHeight, ThreshBinning, false)
                 : new ThreshImage(nuclearDisplayMat, Threshold, Background_Radius, Background_MinAbove, MinimumThreshold,
-                    Background_Correct, Iterate: true, ThreshBinning, false, cellSearching: 1,
+                    Background_Correct, CreateLinks: true, ThreshBinning, false, ShorterDimSize: 1,
                     Settings?.UseFillCloseEllipses ?? false, MaxThreshold, useDenseNuclei,
                     denseLocalMaximumEdgeDelta, denseCoreDelta, backgroundCorrectionPercent,
                     Min_Displayed_Area, Max_Displayed_Area, postThreshInvalidMask,
-                    adaptiveMask: useAdaptiveOtsu ? adaptiveThresholdMask : null);
+                    adaptiveOtsuForeground: useAdaptiveOtsu ? adaptiveThresholdMask : null);
 
             if (useAdaptiveOtsu &&
                 nuclearSplittingAlgorithm == NuclearSplittingAlgorithm.LegacyDense)
             {
                 // Preserve legacy Adaptive plus dense behavior for a stored old note.
                 Thresh.SplitUsingIntensityCenters(Settings, nuclearDisplayMat, Background_Radius, denseLocalMaximumEdgeDelta,
-                    denseCoreDelta, postThreshInvalidMask, useObjectSizeBoundedSplitting: true);
+                    denseCoreDelta, postThreshInvalidMask, legacy: true);
             }
 
             // Post-threshold clipping acts on the finished threshold table, on the 8-bit composite
@@ -421,10 +431,10 @@ public static partial class Segmentation
 
             // A non-null result holds split labels that are not in the threshold table. They have
             // to be applied to the extracted objects below.
-            int[,]? replacementSplitTable = Thresh.ApplyPostThresholdSplitting(
+            int[]? replacementSplitTable = Thresh.ApplyPostThresholdSplitting(
                 Settings, nuclearSplittingAlgorithm, nuclearDisplayMat, Background_Radius,
                 denseLocalMaximumEdgeDelta, denseCoreDelta, postThreshInvalidMask,
-                previouslyMeasuredClumps: adaptiveClumps);
+                adaptiveClumps: adaptiveClumps);
 
             SegmentationStageProfile.Lap(SegmentationStage.ThresholdImage, ref stageStart);
             if (CancellationPending) return;
@@ -444,12 +454,12 @@ public static partial class Segmentation
                     All_Objects = ThreshImage.Extract(Thresh.ThreshTable, Thresh.Width, Thresh.Height, xI, 1f);
 
                     // Split sub-objects did not exist in the fresh threshold table; transfer their
-                    // parent-label ownership. Border exclusion applies only to adaptive shape-watershed splits.
+                    // parent-label ownership. Adaptive shape-watershed clumps are known split parents.
                     if (replacementSplitTable != null)
                     {
                         SegmentationUtils.MarkShapeSplitObjects(All_Objects, replacementSplitTable, Thresh.Width,
                             nuclearSplittingAlgorithm,
-                            useCellClippingBorderExclusion: useAdaptiveOtsu &&
+                            knownSplitParents: useAdaptiveOtsu &&
                                 nuclearSplittingAlgorithm == NuclearSplittingAlgorithm.ShapeWatershed);
                     }
                 }
@@ -485,8 +495,8 @@ public static partial class Segmentation
                         int retryDenseCoreDelta = ResolveDenseNucleiCoreDelta(Settings, retryBackgroundMinAbove);
                         Mat thresholdSource = bmap16 != null && !bmap16.Empty() ? bmap16 : bmap;
                         Thresh = new ThreshImage(thresholdSource, retry.Threshold, retry.BackgroundRadius,
-                            retry.BackgroundMinAbove, retry.MinimumThreshold, Background_Correct, Iterate: true,
-                            ThreshBinning, false, cellSearching: 1, Settings?.UseFillCloseEllipses ?? false,
+                            retry.BackgroundMinAbove, retry.MinimumThreshold, Background_Correct, CreateLinks: true,
+                            ThreshBinning, false, ShorterDimSize: 1, Settings?.UseFillCloseEllipses ?? false,
                             MaxThreshold, useDenseNuclei, retryBackgroundMinAbove, retryDenseCoreDelta,
                             backgroundCorrectionPercent, Min_Displayed_Area, Max_Displayed_Area,
                             postThreshInvalidMask);
@@ -503,7 +513,7 @@ public static partial class Segmentation
                         All_Objects = ThreshImage.Extract(Thresh.ThreshTable, Thresh.Width, Thresh.Height, xI, 1f);
                         if (replacementSplitTable != null)
                             SegmentationUtils.MarkShapeSplitObjects(All_Objects, replacementSplitTable, Thresh.Width,
-                                nuclearSplittingAlgorithm, useCellClippingBorderExclusion: false);
+                                nuclearSplittingAlgorithm, knownSplitParents: false);
                         if (useDenseNuclei)
                             Thresh.ApplyDenseOrigin(All_Objects);
                     }
@@ -583,32 +593,20 @@ public static partial class Segmentation
 
                     SegmentationStageProfile.Lap(SegmentationStage.FilterAndPrepare, ref stageStart);
 
-                    Parallel.ForEach(checkedObjects, ResolveMeasureIntensitiesParallelOptions(), (SegObject SO, ParallelLoopState pls) =>
+                    part.Thresh = Thresh;
+                    part.CellForegroundMap = cellMaskEnabled ? CellForeground : null;
+                    part.SpotGroups = spotGroups;
+                    part.cellMaskWavelengthRecipe = cellMaskWavelengthRecipe;
+                    part.cellMaskSources = cellMaskSources;
+                    part.adaptiveClumps = adaptiveClumps;
+                    PassRun run = new PassRun
                     {
-                        // Each worker is marked as off the main thread before the measurement code
-                        // runs.
-                        g_MainThread = false;
-
-                        SO.MeasureIntensitiesWithPixels(Thresh, pixelCache, IDPsImages, wvNotes.DisplayParams, backgroundCorrectionPercent,
-                            cellMaskEnabled ? CellForeground : null) ;
-
-                        if (!xI.Self_Adjust_MinMax)
-                        {
-                            // When the image does not self-adjust its min/max, the largest-object
-                            // area is reset to 0 for every object.
-                            SO.LargestSO.Area = 0;
-                        }
-
-                        if (spotGroups != null)
-                            SO.CalculateSpotMetrics(spotGroups, cellMaskEnabled ? CellForeground : null);
-
-                        // Cell-mask overlap is computed only for objects at or above the minimum
-                        // area, on the threshold grid.
-                        if (cellMaskEnabled && SO.Area >= Min_Displayed_Area)
-                            SO.SetCellMaskOverlap(CellForeground!, Thresh.Width, Thresh.Height);
-
-                        SO.PassedCheck = true;
-                    });
+                        Part = part, CheckedObjects = checkedObjects,
+                        localBackgroundContext = localBackgroundContext, ownership = ownership
+                    };
+                    // Each worker measures intensities, spot metrics and cell-mask overlap of one
+                    // object; PassedCheck is set only once its measurement returns.
+                    Parallel.ForEach(checkedObjects, ResolveMeasureIntensitiesParallelOptions(), run.MeasureObject);
 
                     SegmentationStageProfile.Lap(SegmentationStage.Measure, ref stageStart);
                     SegmentationStageProfile.AddObjects(checkedObjects.Length);
@@ -636,6 +634,8 @@ public static partial class Segmentation
                     };
                     // One unit per wavelength/channel segmentation.
                     fieldOutput.Passes.Add(pass);
+                    run.pass = pass;
+                    run.CheckedObjects = checkedObjects;
 
                     if (Settings.StoreResults)
                     {
@@ -662,8 +662,8 @@ public static partial class Segmentation
                             // The well origin is the smallest stage X and Y over all images in the
                             // well. Without a parent or well it stays at 0,0 and only a trace is
                             // written.
-                            imageX = well.Images.Min(img => img.Well_X_um);
-                            imageY = well.Images.Min(img => img.Well_Y_um);
+                            imageX = well.Images.Min(img => img.PlateX_um);
+                            imageY = well.Images.Min(img => img.PlateY_um);
                         }
                         else
                         {
@@ -671,7 +671,7 @@ public static partial class Segmentation
                         }
 
                         Exception? calibrationReadError = null;
-                        RaftCalibrationSettings? calibSettings = GetRaftCalibration(xI, out calibrationReadError);
+                        FOVtoRaftID.CalibrationRafts? calibSettings = GetRaftCalibration(xI, out calibrationReadError);
                         if (calibrationReadError != null)
                         {
                             // A calibration read failure is recorded but not fatal. Objects in
@@ -694,7 +694,7 @@ public static partial class Segmentation
                         double calibPlateOriginX = xI.PlateX_um;
                         double calibPlateOriginY = xI.PlateY_um;
 
-                        FovContext resultFovContext = Results.CreateFovContext(
+                        SegResultFovContext resultFovContext = Results.CreateFovContext(
                             xI,
                             imageX,
                             imageY,
@@ -704,129 +704,26 @@ public static partial class Segmentation
                             targetH,
                             gridW,
                             gridH,
-                            pixelWidth_um: calibPixelWidth,
-                            pixelHeight_um: calibPixelHeight,
-                            imagePlateOriginX_um: calibPlateOriginX,
-                            imagePlateOriginY_um: calibPlateOriginY);
+                            pixelWidthUm: calibPixelWidth,
+                            pixelHeightUm: calibPixelHeight,
+                            imagePlateOriginXUm: calibPlateOriginX,
+                            imagePlateOriginYUm: calibPlateOriginY);
                         pass.FovContext = resultFovContext;
                         pass.Rows = new SegResultsObj[checkedObjects.Length];
                         pass.RaftIds = new string[checkedObjects.Length];
 
                         // Each object writes only its own index into Rows and RaftIds, so the
                         // parallel writes never collide.
-                        Parallel.For(0, checkedObjects.Length, (i, pls) =>
+                        RowBuilder rows = new RowBuilder
                         {
-                            SegObject so = checkedObjects[i];
-                            double scX = IntensityGridSupplement.GridToSize(so.X, gridW, targetW);
-                            double scY = IntensityGridSupplement.GridToSize(so.Y, gridH, targetH);
-                            SizeF gridCenter = new SizeF((float)scX, (float)scY);
-                            string raftID = string.Empty;
-
-                            // First ask only for an explicit raft that really holds this point.
-                            // A known image/raft context is authoritative; grid fallback is for
-                            // ordinary calibrated wells with no segmented raft ID.
-                            if (explicitRaftContext
-                                && FOVtoRaftID.ReturnRaft.TryGetRaftID_ForPoint(
-                                    calibSettings!,
-                                    imageX, imageY,
-                                    xI.OverlapUp_Percent,
-                                    xI.OverlapDown_Percent,
-                                    xI.OverlapLeft_Percent,
-                                    xI.OverlapRight_Percent,
-                                    xI.PlateX_um, xI.PlateY_um,
-                                    out var raftIDFound,
-                                    pixelsX: scX,
-                                    pixelsY: scY,
-                                    correspondingImage: xI,
-                                    cropSettings: Settings,
-                                    source_DCE: xI.Parent))
-                            {
-                                raftID = raftIDFound ?? string.Empty;
-                            }
-                            else if (Settings.CalibratedRaftIDs
-                                && ShouldResolveRaftForSegObject(calibratedRaftGrid, hasImageRegions, so)
-                                && TryResolveRaftIDForSegObject(calibSettings, xI, source_DCE: xI.Parent, gridCenter,
-                                    so.YesExpandObject, Settings, out string? resolved))
-                            {
-                                // A successful lookup that returns a null ID is stored as
-                                // "Undefined".
-                                raftID = resolved ?? "Undefined";
-                            }
-
-                            FovContext perPassCtx;
-                            if (!string.IsNullOrWhiteSpace(raftID) && calibSettings != null)
-                            {
-                                so.NormalizeRaftCanvasWallPressedMaskGeometry(calibSettings, raftID);
-
-                                if (FOVtoRaftID.ReturnRaft.TryFindRaftGridIndices(
-                                        calibSettings,
-                                        raftID,
-                                        out int calRow,
-                                        out int calCol,
-                                        out RectangleF raftRectImg,
-                                        xI.RowCount > 0 ? xI.RowCount : 5,
-                                        xI.ColCount > 0 ? xI.ColCount : 5))
-                                {
-                                    perPassCtx = Results.CreateFovContext(
-                                        xI,
-                                        imageX,
-                                        imageY,
-                                        ChannelName,
-                                        ThreshBinning,
-                                        targetW,
-                                        targetH,
-                                        targetW,
-                                        targetH,
-                                        raftID,
-                                        calRow,
-                                        calCol,
-                                        raftRectImg.X,
-                                        raftRectImg.Y,
-                                        CalibrationRectLeft_um: null,
-                                        CalibrationRectTop_um: null,
-                                        pixelWidth_um: calibPixelWidth,
-                                        pixelHeight_um: calibPixelHeight,
-                                        imagePlateOriginX_um: calibPlateOriginX,
-                                        imagePlateOriginY_um: calibPlateOriginY);
-                                }
-                                else
-                                {
-                                    // A raft ID that cannot be placed on the grid gets a context
-                                    // with no canvas, no row or column, and a zero origin.
-                                    perPassCtx = Results.CreateFovContext(
-                                        xI,
-                                        0,
-                                        0,
-                                        ChannelName,
-                                        ThreshBinning,
-                                        canvasW: null,
-                                        canvasH: null,
-                                        targetW, targetH,
-                                        raftID,
-                                        CalibrationRaftRow: null,
-                                        CalibrationRaftColumn: null,
-                                        CalibrationRectLeft_um: null,
-                                        CalibrationRectTop_um: null,
-                                        pixelWidth_um: calibPixelWidth,
-                                        pixelHeight_um: calibPixelHeight,
-                                        imagePlateOriginX_um: calibPlateOriginX,
-                                        imagePlateOriginY_um: calibPlateOriginY);
-                                }
-
-                                so.ExpandRaftCompartmentToIdentityAnchor(
-                                    calibSettings,
-                                    xI,
-                                    raftID,
-                                    perPassCtx);
-                            }
-                            else
-                            {
-                                perPassCtx = resultFovContext;
-                            }
-
-                            pass.Rows[i] = so.TurnObjectToSegResult(perPassCtx);
-                            pass.RaftIds[i] = raftID;
-                        });
+                            measurementScaleX = measurementScaleX, measurementScaleY = measurementScaleY,
+                            pixelWidth_um = calibPixelWidth, pixelHeight_um = calibPixelHeight,
+                            imagePlateOriginX_um = calibPlateOriginX, imagePlateOriginY_um = calibPlateOriginY,
+                            calibratedRaftGrid = calibratedRaftGrid, calibrationSettings = calibSettings,
+                            explicitRaftContext = explicitRaftContext, hasImageRegions = hasImageRegions,
+                            resultFovContext = resultFovContext, Run = run
+                        };
+                        Parallel.For(0, checkedObjects.Length, rows.BuildRow);
 
                         // Region masks are appended only if cancellation has not been requested by
                         // now.
@@ -848,7 +745,7 @@ public static partial class Segmentation
                             : SegObjects.DeOverlap(
                                 checkedObjects,
                                 Settings.MaxOverlapAllowed,
-                                gridAreaOfInterest: new Size(
+                                RegionSize: new Size(
                                     Settings.CropSize.Width / Settings.SegDI_BinFactor,
                                     Settings.CropSize.Height / Settings.SegDI_BinFactor));
 
@@ -897,6 +794,15 @@ public static partial class Segmentation
                                 FieldCommitBuffer.PendingCrop[] crops = new FieldCommitBuffer.PendingCrop[validObjectCount];
                                 pass.Crops = crops;
                                 pass.CropsClassified = useClassificationModel;
+                                run.cropW = cropW; run.cropH = cropH;
+                                run.bmapWidth = bmapWidth; run.bmapHeight = bmapHeight;
+                                run.gridToSourceScaleX = gridToSourceScaleX;
+                                run.gridToSourceScaleY = gridToSourceScaleY;
+                                CropEncoder encoder = new CropEncoder
+                                {
+                                    clsModelPath = clsModelPath, clsMetaPath = clsMetaPath,
+                                    crops = crops, srcMat = srcMat, Run = run
+                                };
 
                                 if (useClassificationModel)
                                 {
@@ -911,151 +817,32 @@ public static partial class Segmentation
                                     int clsH = metaRef.Input.Height;
                                     int clsW = metaRef.Input.Width;
 
-                                    // Each worker owns private crop/resize Mats and a bound session;
-                                    // no Mat buffer is shared across threads.
+                                    // Each worker owns private crop/resize Mats and a rented bound
+                                    // session; no Mat buffer is shared across threads. Crops are
+                                    // stored in saved-image/grid order without sorting.
+                                    CropClassifier classifier = new CropClassifier
+                                    {
+                                        clsH = clsH, clsW = clsW, clsMeta = metaRef, Encoder = encoder
+                                    };
                                     Parallel.For(0, validObjectCount, popts,
-                                        () =>
-                                        {
-                                            var cropRect = new Mat(cropH, cropW, MatType.CV_8UC3);
-                                            var resized = new Mat(clsH, clsW, MatType.CV_8UC3);
-                                            var session = VelveRia.ClassifierOnnxRunner.BindPerWorker(clsModelPath!, clsMetaPath!);
-                                            return (cropRect, resized, session);
-                                        },
-                                        (j, pls, st) =>
-                                        {
-                                            FieldCommitBuffer.PendingCrop output = new FieldCommitBuffer.PendingCrop();
-                                            (Mat cropRect, Mat resized, VelveRia.ClassifierOnnxRunner.BoundSession session) = st;
-                                            // The slot is filled before the fields are set, so
-                                            // each index always ends up with its own crop.
-                                            crops[j] = output;
-
-                                            // Crops are stored in saved-image/grid order without sorting.
-                                            SegObject SO = checkedObjects[j];
-                                            int centerX = IntensityGridSupplement.GridToSize(SO.X, cropGridW, bmapWidth);
-                                            int centerY = IntensityGridSupplement.GridToSize(SO.Y, cropGridH, bmapHeight);
-                                            output.CenterX = centerX;
-                                            output.CenterY = centerY;
-                                            int left = centerX - (cropW / 2);
-                                            int top = centerY - (cropH / 2);
-
-                                            // The crop is shifted to fit inside the composite
-                                            // where possible. A crop larger than the image still
-                                            // extends past its edges.
-                                            ShiftCropWithinBounds(bmapWidth, bmapHeight, ref left, ref top, cropW, cropH);
-                                            SO.Crop_Left = left;
-                                            SO.Crop_Top = top;
-                                            SO.Crop_Row = (int)input_row;
-                                            SO.Crop_Col = (int)input_col;
-
-                                            Rect r = new Rect(left, top, cropW, cropH);
-                                            bool fullCrop = r.X >= 0 && r.Y >= 0
-                                                && r.Right <= bmapWidth && r.Bottom <= bmapHeight;
-                                            if (fullCrop)
-                                                srcMat.SubMat(r).CopyTo(cropRect);
-                                            else
-                                            {
-                                                // A partial crop is zero-filled, and then only the
-                                                // part that overlaps the image is copied to the
-                                                // matching offset.
-                                                cropRect.SetTo(Scalar.All(0));
-                                                Rect src = new Rect(
-                                                    Math.Max(0, r.X), Math.Max(0, r.Y),
-                                                    Math.Min(bmapWidth, r.Right) - Math.Max(0, r.X),
-                                                    Math.Min(bmapHeight, r.Bottom) - Math.Max(0, r.Y));
-                                                Rect dst = new Rect(
-                                                    src.X - r.X, src.Y - r.Y, src.Width, src.Height);
-                                                if (src.Width > 0 && src.Height > 0)
-                                                    srcMat.SubMat(src).CopyTo(cropRect.SubMat(dst));
-                                            }
-
-                                            // Predict on the BGR Mat directly.
-                                            var res = VelveRia.ClassifierOnnxRunner.InferBgrMat(cropRect, resized, session);
-                                            float[] raw = res.Probabilities;
-                                            string head = res.HeadName;
-                                            // The class at index 0 is read as "Bad" and index 1 as
-                                            // "Good", with ties going to "Bad". At least two
-                                            // probabilities are needed.
-                                            string pred = raw[0] >= raw[1] ? "Bad" : "Good";
-                                            float conf = Math.Max(raw[0], raw[1]);
-                                            output.Good = raw[1];
-                                            output.Head = head;
-                                            output.ClassProbabilities = raw;
-                                            output.Predicted = pred;
-                                            output.Confidence = conf;
-                                            output.SegObjHandle = SO.OwnSegObjHandle;
-
-                                            FieldCommitBuffer.CropObjectLink link = output.Link;
-                                            link.ExtObjID = SO.ObjID;
-                                            link.Metric = GetMetricFeature(SO);
-                                            link.Aspect = GetHWRatio(SO);
-                                            link.ColorMapA = 0f;
-
-                                            return st;
-                                        },
+                                        classifier.CreateWorkerState,
+                                        classifier.ClassifyCrop,
                                         st =>
                                         {
-                                            // Only the Mats are disposed here. The bound session
-                                            // is not disposed by this method.
-                                            st.Item1.Dispose();
-                                            st.Item2.Dispose();
+                                            // The Mats are disposed and the session goes back to
+                                            // the pool.
+                                            st.dest.Dispose();
+                                            st.resized.Dispose();
+                                            VelveRia.ClassifierOnnxRunner.ReturnBoundSession(st.sess);
                                         });
                                 }
                                 else
                                 {
                                     // Each worker owns its private crop source, so no crop buffer is shared.
                                     Parallel.For(0, validObjectCount, Poptions,
-                                        () =>
-                                        {
-                                            var rectSource = new Mat(cropH, cropW, MatType.CV_8UC3);
-                                            return rectSource;
-                                        },
-                                        (j, pls, rectSource) =>
-                                        {
-                                            FieldCommitBuffer.PendingCrop output = new FieldCommitBuffer.PendingCrop();
-                                            crops[j] = output;
-
-                                            // Crops are stored in saved-image/grid order without sorting.
-                                            SegObject SO = checkedObjects[j];
-                                            int centerX = IntensityGridSupplement.GridToSize(SO.X, cropGridW, bmapWidth);
-                                            int centerY = IntensityGridSupplement.GridToSize(SO.Y, cropGridH, bmapHeight);
-                                            output.CenterX = centerX;
-                                            output.CenterY = centerY;
-                                            int left = centerX - (cropW / 2);
-                                            int top = centerY - (cropH / 2);
-
-                                            ShiftCropWithinBounds(bmapWidth, bmapHeight, ref left, ref top, cropW, cropH);
-                                            SO.Crop_Left = left;
-                                            SO.Crop_Top = top;
-                                            SO.Crop_Row = (int)input_row;
-                                            SO.Crop_Col = (int)input_col;
-
-                                            Rect r = new Rect(left, top, cropW, cropH);
-                                            bool fullCrop = r.X >= 0 && r.Y >= 0
-                                                && r.Right <= bmapWidth && r.Bottom <= bmapHeight;
-                                            if (fullCrop)
-                                                srcMat.SubMat(r).CopyTo(rectSource);
-                                            else
-                                            {
-                                                rectSource.SetTo(Scalar.All(0));
-                                                Rect src = new Rect(
-                                                    Math.Max(0, r.X), Math.Max(0, r.Y),
-                                                    Math.Min(bmapWidth, r.Right) - Math.Max(0, r.X),
-                                                    Math.Min(bmapHeight, r.Bottom) - Math.Max(0, r.Y));
-                                                Rect dst = new Rect(
-                                                    src.X - r.X, src.Y - r.Y, src.Width, src.Height);
-                                                if (src.Width > 0 && src.Height > 0)
-                                                    srcMat.SubMat(src).CopyTo(rectSource.SubMat(dst));
-                                            }
-
-                                            FieldCommitBuffer.CropObjectLink link = output.Link;
-                                            link.ExtObjID = SO.ObjID;
-                                            link.Metric = GetMetricFeature(SO);
-                                            link.Aspect = GetHWRatio(SO);
-                                            link.ColorMapA = 0f;
-
-                                            return rectSource;
-                                        },
-                                        (_) => { });
+                                        run.CreateCropMat,
+                                        encoder.EncodeCrop,
+                                        rectSource => rectSource.Dispose());
                                 }
                             }
                             finally
