@@ -560,6 +560,154 @@ public static partial class DenseSpotProcessor
     }
 
     /// <summary>
+    /// Seed split of one labelled component: intensity maxima kept an expected spot radius apart
+    /// become seeds, the component is grown from them, and only when a real valley separates two
+    /// seeds are the pieces emitted. A piece below the minimum area cancels the split; an
+    /// oversized piece is handed back through splitCandidates (or dropped when that is null).
+    /// </summary>
+    private static void TryAppendSplitComponent(
+        int[] pixelIndices,
+        int start,
+        int end,
+        byte[] foregroundMap,
+        int gridWidth,
+        int gridHeight,
+        int minArea,
+        int maxArea,
+        int expectedArea,
+        ushort[] gridIntensity,
+        SpotComponentWorkspace workspace,
+        int[] outputPixels,
+        ref int outputCount,
+        List<int> starts,
+        List<double> centroidX,
+        List<double> centroidY,
+        List<int> rightAdjacentPairs,
+        List<int> downAdjacentPairs,
+        List<int[]>? splitCandidates)
+    {
+        int area = end - start;
+        // Two pieces of at least the minimum area must fit.
+        if (area < 2 * minArea)
+        {
+            return;
+        }
+        ReadOnlySpan<int> componentPixels = pixelIndices.AsSpan(start, area);
+        SpotComponentWorkspace.EnsureCapacity(ref workspace.Values, area);
+        int[] values = workspace.Values;
+        int minX = gridWidth, minY = gridHeight, maxX = -1, maxY = -1;
+        int lowest = int.MaxValue, highest = int.MinValue;
+        List<(int Local, int Score)> candidates = new();
+        for (int local = 0; local < area; local++)
+        {
+            int pixel = componentPixels[local];
+            int y = pixel / gridWidth;
+            int x = pixel - y * gridWidth;
+            if (x < minX) minX = x;
+            if (x > maxX) maxX = x;
+            if (y < minY) minY = y;
+            if (y > maxY) maxY = y;
+            int value = gridIntensity[pixel];
+            values[local] = value;
+            if (value < lowest) lowest = value;
+            if (value > highest) highest = value;
+            if (IsLocalMaximum(foregroundMap, pixel, value, gridIntensity, gridWidth, gridHeight))
+            {
+                candidates.Add((local, value));
+            }
+        }
+        if (candidates.Count < 2)
+        {
+            return;
+        }
+        // Strongest seeds first; equal scores keep raster order.
+        candidates.Sort(static (a, b) => a.Score != b.Score ? b.Score.CompareTo(a.Score) : a.Local.CompareTo(b.Local));
+        // Seeds closer than the radius of a typical spot belong to the same spot.
+        int minimumDistanceSquared = Math.Max(4, (int)Math.Round(expectedArea / Math.PI));
+        Span<int> seedX = stackalloc int[MaxSeedsPerComponent];
+        Span<int> seedY = stackalloc int[MaxSeedsPerComponent];
+        int[] seedLocals = new int[MaxSeedsPerComponent];
+        int[] seedScores = new int[MaxSeedsPerComponent];
+        int seedCount = 0;
+        foreach ((int local, int score) in candidates)
+        {
+            int pixel = componentPixels[local];
+            int x = pixel % gridWidth;
+            int y = pixel / gridWidth;
+            if (!IsFarEnoughFromSeeds(x, y, seedX, seedY, seedCount, minimumDistanceSquared))
+            {
+                continue;
+            }
+            seedX[seedCount] = x;
+            seedY[seedCount] = y;
+            seedLocals[seedCount] = local;
+            seedScores[seedCount] = score;
+            if (++seedCount == MaxSeedsPerComponent) break;
+        }
+        if (seedCount < 2)
+        {
+            return;
+        }
+        workspace.Prepare(componentPixels, gridWidth, minX, minY, maxX, maxY);
+        int[] assignment = ArrayPool<int>.Shared.Rent(area);
+        try
+        {
+            if (!AssignGeodesicallyAndFindValley(area, seedLocals.AsSpan(0, seedCount), seedScores, seedCount,
+                    workspace, highest - lowest, assignment))
+            {
+                return;
+            }
+            List<int>[] members = new List<int>[seedCount];
+            for (int local = 0; local < area; local++)
+            {
+                (members[assignment[local]] ??= new List<int>()).Add(componentPixels[local]);
+            }
+            List<int[]> pieces = new();
+            foreach (List<int> member in members)
+            {
+                // A duplicate seed grows nothing and leaves no piece.
+                if (member is null) continue;
+                if (member.Count < minArea) return;
+                int[] piece = member.ToArray();
+                Array.Sort(piece);
+                pieces.Add(piece);
+            }
+            pieces.Sort(static (left, right) => left[0].CompareTo(right[0]));
+            foreach (int[] piece in pieces)
+            {
+                if (piece.Length > maxArea)
+                {
+                    splitCandidates?.Add(piece);
+                    continue;
+                }
+                if (outputCount + piece.Length > outputPixels.Length)
+                {
+                    return;
+                }
+                int first = outputCount;
+                long sumX = 0;
+                long sumY = 0;
+                foreach (int pixel in piece)
+                {
+                    outputPixels[outputCount++] = pixel;
+                    sumX += pixel % gridWidth;
+                    sumY += pixel / gridWidth;
+                }
+                starts.Add(first);
+                centroidX.Add(sumX / (double)piece.Length);
+                centroidY.Add(sumY / (double)piece.Length);
+                CountCardinalPairs(outputPixels, first, piece.Length, gridWidth, gridHeight, out int rightPairs, out int downPairs);
+                rightAdjacentPairs.Add(rightPairs);
+                downAdjacentPairs.Add(downPairs);
+            }
+        }
+        finally
+        {
+            ArrayPool<int>.Shared.Return(assignment);
+        }
+    }
+
+    /// <summary>
     /// Counts right and down neighbour pairs within one extracted piece.
     /// The temporary pixel lookup uses primitive arrays rather than managed sorted collections.
     /// </summary>

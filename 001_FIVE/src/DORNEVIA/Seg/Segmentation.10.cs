@@ -533,7 +533,7 @@ namespace DORNEVIA.Seg
                         exportRegionId,
                         obj,
                         totalObjects: Run.CheckedObjects.Length,
-                        nearestNeighborID: obj.NearestNeighborID,
+                        nearestNeighborId: obj.NearestNeighborID,
                         nearestNeighborDist: obj.NearestNeighborDist,
                         kde48: obj.KDE_48,
                         kde96: obj.KDE_96,

@@ -234,6 +234,34 @@ namespace DORNEVIA.Seg
             }
             LastTimepointsInFlight = timelapse_plan?.TimepointsInFlight ?? 1;
 
+            // The field pipeline (prefetch, segment, ordered commit, well logging) runs on one
+            // shared run state.
+            var state = new FieldRunState
+            {
+                wellKeyIndices = wellKeyIndices,
+                cache = cache,
+                wvNotes = wvNotes,
+                onnxMaskCache = onnx_mask_cache,
+                usePooledOnnxClipping = use_pooled_onnx_clipping,
+                timelapsePlan = timelapse_plan,
+                OrderedArray = OrderedArray,
+                neuralBatchWindows = neural_batch_fields,
+                CropSettings = CropSettings,
+                neuralObjectResults = neural_objects,
+                onnxClipping = onnx_clipping,
+                prefetchTasks = prefetchTasks,
+                onnxLookaheadSlots = onnxLookaheadSlots,
+                ResA = ResA,
+                UseRafts = UseRafts,
+                BW = BW,
+                PlateCount = Math.Max(1, plateCount),
+                batch = batch,
+                AssignRegion = AssignRegion,
+                PreviousKVP = PreviousKVP,
+                wellRegionsTask = wellRegionsTask,
+                singleWellRun = singleWellRun
+            };
+
             if (OrderedArray.Length != 0)
             {
                 if (onnx_clipping)
@@ -244,13 +272,13 @@ namespace DORNEVIA.Seg
                 }
                 else
                 {
-                    PrefetchField(OrderedArray[0]);
+                    state.PrefetchDispatchedField(OrderedArray[0]);
                 }
             }
 
             for (int i = 0; onnx_clipping && i < onnxLookaheadSlots && i + 1 < OrderedArray.Length; i++)
             {
-                prefetchTasks[i] = StartClipPrefetch(OrderedArray[i + 1]);
+                prefetchTasks[i] = state.StartLookahead(OrderedArray[i + 1]);
             }
 
             TaskCompletionSource<bool>[] prefetchReady = null;
@@ -271,10 +299,17 @@ namespace DORNEVIA.Seg
                 prefetchWindow = new SemaphoreSlim(fieldWindow, fieldWindow);
                 prefetchCancellation = new CancellationTokenSource();
 
-                CancellationToken prefetchToken = prefetchCancellation.Token;
-                var ready = prefetchReady;
-                var window = prefetchWindow;
-                int nextPrefetchIndex = 0;
+                state.prefetchReady = prefetchReady;
+                state.prefetchWindow = prefetchWindow;
+                state.prefetchCancellation = prefetchCancellation;
+                var producer = new PrefetchProducer
+                {
+                    window = prefetchWindow,
+                    prefetchToken = prefetchCancellation.Token,
+                    nextPrefetchIndex = 0,
+                    ready = prefetchReady,
+                    state = state
+                };
 
                 // There are never more reader workers than fields left to prefetch. They are
                 // LongRunning so blocking image reads do not tie up pool threads.
@@ -282,24 +317,13 @@ namespace DORNEVIA.Seg
                 for (int i = 0; i < workers.Length; i++)
                 {
                     workers[i] = Task.Factory.StartNew(
-                        RunPrefetchWorker,
+                        producer.Run,
                         CancellationToken.None,
                         TaskCreationOptions.LongRunning | TaskCreationOptions.DenyChildAttach,
                         TaskScheduler.Default);
                 }
                 prefetchWorkers = Task.WhenAll(workers);
             }
-
-            var cumulative_ms = 0L;
-            long cumulative_prefetch_wait_ms = 0;
-            long cumulative_crop_write_ms = 0;
-            long cumulative_cpu = 0;
-            var processed_FOVs = 0;
-            int PlateCount = Math.Max(1, plateCount);
-
-            string current_well = null;
-            int well_FOVCount = 0;
-            long well_ms = 0;
 
             bool completed = false;
             bool prefetchStopped = false;
@@ -344,20 +368,21 @@ namespace DORNEVIA.Seg
                             : " Segmenting one timepoint at a time with each field loaded whole.");
                 ReportProgress(BW, 0, progress);
 
+                var dispatcher = new FieldDispatcher { timelapseCheckpoints = timelapseCheckpoints, state = state };
                 if (fieldsInFlight == 1)
                 {
                     for (int i = 0; i < OrderedArray.Length; i++)
                     {
                         // The sequential path stops at the first cancellation or at a field that
                         // fails to prepare or commit. Later fields are left unprocessed.
-                        if (CancellationPending || !PrepareField(i, out long waitMs))
+                        if (CancellationPending || !state.PrepareDispatch(i, out long waitMs))
                         {
                             break;
                         }
 
-                        FieldCommitBuffer commit = SegmentField(i, out long segmentMs);
+                        FieldCommitBuffer commit = dispatcher.ComputeDispatchedField(i, out long segmentMs);
 
-                        if (CancellationPending || !CommitField(i, commit, waitMs, segmentMs, -1L))
+                        if (CancellationPending || !state.CommitDispatchedField(i, commit, waitMs, segmentMs, -1L))
                         {
                             break;
                         }
@@ -365,27 +390,27 @@ namespace DORNEVIA.Seg
                 }
                 else
                 {
-                    ProcessFieldsConcurrently(fieldsInFlight);
+                    dispatcher.DispatchAndCommit(fieldsInFlight);
                 }
 
-                if (current_well != null)
+                if (state.currentWell != null)
                 {
-                    ReportWellSummary(
-                        current_well, well_FOVCount, well_ms, processed_FOVs,
-                        cumulative_ms, cumulative_cpu, cumulative_prefetch_wait_ms,
-                        cumulative_crop_write_ms, ResA.TotalCountToProcess,
-                        PlateCount, batch, BW);
+                    ReportEtaProgress(
+                        state.currentWell, state.wellFOVCount, state.wellMs, state.processedFOVs,
+                        state.cumulativeMs, state.cumulativeCpuMs, state.cumulativePrefetchWaitMs,
+                        state.cumulativeCropWriteMs, ResA.TotalCountToProcess,
+                        state.PlateCount, batch, BW);
                 }
 
                 // The last well's regions are saved only after the previous write has finished, so
                 // at most one well-region write runs at a time.
-                if (AssignRegion && PreviousKVP.Value != null)
+                if (AssignRegion && state.PreviousKVP.Value != null)
                 {
-                    wellRegionsTask.GetAwaiter().GetResult();
-                    wellRegionsTask = PreviousKVP.Value.SaveWellRegions(RegionsFolder);
+                    state.wellRegionsTask.GetAwaiter().GetResult();
+                    state.wellRegionsTask = state.PreviousKVP.Value.SaveWellRegions(RegionsFolder);
                 }
 
-                wellRegionsTask.GetAwaiter().GetResult();
+                state.wellRegionsTask.GetAwaiter().GetResult();
                 ResA.CompleteObjectMaskExport(!CancellationPending);
 
                 if (!degenerationIndexOnly && !CancellationPending && ShouldExportSpots(CropSettings, wvNotes))
@@ -510,7 +535,7 @@ namespace DORNEVIA.Seg
 
                     try
                     {
-                        wellRegionsTask.GetAwaiter().GetResult();
+                        state.wellRegionsTask.GetAwaiter().GetResult();
                     }
                     catch (Exception ex)
                     {

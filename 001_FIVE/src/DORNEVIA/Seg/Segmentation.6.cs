@@ -339,9 +339,8 @@ namespace DORNEVIA.Seg
                             // had been abandoned, and the run would finish with the timepoint merely
                             // absent. Record it here and release a null so that await sees nothing
                             // left to trust.
-                            FieldName(timepoints[t]).Image(DrawingUtils.FileNameLabel(timepoints[t]))
-                                .FieldStageFailed(
-                                    "running segmentation for this timepoint",
+                            LastRunResults?.Problems.FieldStageFailed(
+                                    $"{FieldContext(timepoints[t])} image {timepoints[t].FileName}: running segmentation for this timepoint",
                                     "the timepoint was not measured",
                                     ex);
                             finished[t].TrySetResult(null);

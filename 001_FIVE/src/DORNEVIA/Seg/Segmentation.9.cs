@@ -362,7 +362,7 @@ namespace DORNEVIA.Seg
                 // relies on acquisition order, which keeps each well's fields contiguous.
                 if (currentWell != null && well != currentWell)
                 {
-                    LogWellCompleted(currentWell, wellFOVCount, wellMs,
+                    ReportEtaProgress(currentWell, wellFOVCount, wellMs,
                         processedFOVs, cumulativeMs, cumulativeCpuMs, cumulativePrefetchWaitMs, cumulativeCropWriteMs,
                         ResA!.TotalCountToProcess, PlateCount, batch, BW);
                     wellFOVCount = 0;
@@ -409,7 +409,7 @@ namespace DORNEVIA.Seg
 
                 if (singleWellRun)
                 {
-                    LogSingleWellProgress(currentWell, wellFOVCount, wellMs,
+                    ReportCompactProgress(currentWell, wellFOVCount, wellMs,
                         processedFOVs, cumulativeMs, cumulativeCpuMs, cumulativePrefetchWaitMs, cumulativeCropWriteMs,
                         ResA!.TotalCountToProcess, PlateCount, batch, BW);
                 }
@@ -712,7 +712,7 @@ namespace DORNEVIA.Seg
                 {
                     Parallel.For(
                         0, workItems.Count, new ParallelOptions { MaxDegreeOfParallelism = consumerCount },
-                        PrepareOne);
+                        new NeuralBatchPreparation(preparationSlots, workItems, settings, manifest!, prepared).PrepareItem);
                 }
                 finally
                 {
