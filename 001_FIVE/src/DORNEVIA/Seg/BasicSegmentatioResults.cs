@@ -580,6 +580,7 @@ namespace DORNEVIA.Seg
                 // Threshold-image coordinates are scaled up to the full display resolution.
                 var toDisplayX = (double)FinalWidth / (double)Math.Max(1, ti.Size.Width);
                 var toDisplayY = (double)FinalHeight / (double)Math.Max(1, ti.Size.Height);
+                foreach (var obj in finalList) obj.MeasureMaxIntensity(matPreThresh, toDisplayX, toDisplayY);
 
                 // Rejected-object overlays (segmented but discarded by the filters above).
                 var rejected = CollectRejectedRectangles(results.Objs, finalList, toDisplayX, toDisplayY);

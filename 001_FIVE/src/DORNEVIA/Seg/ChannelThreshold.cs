@@ -190,7 +190,7 @@ public sealed class ChannelThreshold
             "THEN" => CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Then,
             // EXCEPT is the human name; XOR1 is the typed compatibility alias.
             // Both subtract later foregrounds from the first.
-            "EXCEPT" => CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Xor,
+            "EXCEPT" => CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Except,
             _ => CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Or,
         };
 

@@ -43,6 +43,8 @@ namespace DORNEVIA.Seg {
 
        
         public int Count => _count;
+        /// <summary>Number of pixels in the set (the object's area).</summary>
+        public int Size => _count;
 
         public FIVE.Geometry.Point this[int index] => _Points[index];
 

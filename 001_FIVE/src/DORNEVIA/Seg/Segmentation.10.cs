@@ -290,8 +290,8 @@ namespace DORNEVIA.Seg
                     else if (mw16 == w && mh16 == h)
                     {
                         CoreImageLoader.CoreLogicMath.ForegroundCombineOp c16 = ch.CombineOp;
-                        // In legacy mode EXCEPT (Xor) is treated as Then.
-                        if (legacyExceptMeansThen && c16 == CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Xor) c16 = CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Then;
+                        // In legacy mode EXCEPT is treated as Then.
+                        if (legacyExceptMeansThen && c16 == CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Except) c16 = CoreImageLoader.CoreLogicMath.ForegroundCombineOp.Then;
                         CoreImageLoader.CoreLogicMath.CombineBytesInPlace(map, map16, map.Length, c16, true, true);
                     }
                 }

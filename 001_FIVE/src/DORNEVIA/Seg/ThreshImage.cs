@@ -444,6 +444,8 @@ public class ThreshImage : LinkedPixSet
 						SegObject? segObject = objects[ ci ];
 						if ( segObject == null )
 							continue;
+						segObject.IsBorder = segObject.Rect.X <= 0 || segObject.Rect.Y <= 0
+							|| segObject.Rect.Right >= width - 1 || segObject.Rect.Bottom >= height - 1;
 						SegChildObjects.Add( segObject );
 					}
 					return SegChildObjects;
