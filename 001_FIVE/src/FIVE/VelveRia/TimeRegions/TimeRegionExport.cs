@@ -555,7 +555,7 @@ public static class TimeRegionExport
   public static List<TimeRegionChannel> BuildChannels(INCELL_Folder folder)
   {
     // A plate can have more acquired channels than its notes list.
-    var count = Math.Max(1, folder.XDCE?.Wavelength_Count ?? 1);
+    var count = Math.Max(1, (int)(folder.XDCE?.Wavelength_Count ?? 1));
     INCELL_WV_Notes? notes = null;
     // Reading the notes can throw. That is treated as having no notes, and numeric suffixes are
     // used.
@@ -627,7 +627,7 @@ public static class TimeRegionExport
     return null;
   }
 
-  private static TimeRegionBuffer? LoadBuffer(XDCE_Image image)
+  private static unsafe TimeRegionBuffer? LoadBuffer(XDCE_Image image)
   {
     var path = DrawingUtils.AdjustImagePath(image);
     if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;
@@ -636,7 +636,7 @@ public static class TimeRegionExport
     {
       // An empty or unallocated decode is treated like a missing file. The decoder buffer is
       // released here because no buffer object will own it.
-      if (unmanaged.Width <= 0 || unmanaged.Height <= 0 || unmanaged.Ptr == IntPtr.Zero)
+      if (unmanaged.Width <= 0 || unmanaged.Height <= 0 || unmanaged.Ptr == null)
       {
         unmanaged.Dispose();
         return null;
@@ -666,7 +666,7 @@ public static class TimeRegionExport
       var width = unmanaged.Width;
       var height = unmanaged.Height;
       var stride = unmanaged.StrideUShort;
-      if (width <= 0 || height <= 0 || unmanaged.Ptr == IntPtr.Zero) return null;
+      if (width <= 0 || height <= 0 || unmanaged.Ptr == null) return null;
 
       // The destination array is packed, with width × height elements and no padding.
       var pixels = GC.AllocateUninitializedArray<ushort>(width * height);

@@ -275,7 +275,7 @@ public static class TimeRegionMasks
                 // A mask is skipped when its centre falls inside any region of the same field.
                 // That includes regions added earlier in this loop, so duplicate masks at one spot
                 // yield one region.
-                var covered = list.Any(r => TimeRegionGeometry.Contains(r.Shape, r.Vertices, ellipse.Cx, ellipse.Cy));
+                var covered = list.Any(r => TimeRegionGeometry.Contains(r.Shape, r.Vertices, ellipse.Cx, ellipse.Cy, 0));
                 if (covered) continue;
                 // The image width and height are set to 0 here.
                 var region = ToRegion(ellipse, nextId++, field.Image.WellLabel, field.Image.FOV, 0, 0);
@@ -443,19 +443,14 @@ public static class TimeRegionMasks
                     && (clip.NegativeClip_WavelengthIndex >= 0 || clip.PositiveClip_WavelengthIndex >= 0))))
                 source = DrawingUtils.ClipChannels(source, displayParams, well, image);
             var segmented = BasicSegmentatioResults.BasicSegmentation(
-                settings: adaptiveSettings,
-                wvDispObj: disp,
-                wvDisplayParamsTemp: displayParams,
-                inputImage: image,
-                wellObj: well,
-                adjusted: source,
-                predictions: null,
-                binMod: bin,
-                includeBackgroundRegions: false,
-                computeMarkerSummary: false,
-                computeMeasSummary: false,
-                generateNuclearOverlay: true,
-                displayClipping: false);
+                cs: adaptiveSettings,
+                Param: disp,
+                Wvps: displayParams,
+                xI: image,
+                CurrentWell: well,
+                matPreThresh: source,
+                matCombined: null,
+                bin: bin);
             if (segmented?.DeOverlap is null) return ellipses;
             foreach (var item in segmented.DeOverlap)
             {

@@ -83,6 +83,47 @@ public sealed class TimeRegionStatistics
         return Complete(count, min, max, sum, sumSquared, saturationLevel, out result);
     }
 
+    /// <summary>
+    /// Statistics over the pixels of a run-length region whose raster starts at (offsetX, offsetY)
+    /// in an image with the given row stride. Pixels outside the image are skipped. Without
+    /// countSaturatedPixels no pixel is counted as saturated. The region's shape is carried by the
+    /// runs themselves, so includeShape changes nothing here.
+    /// </summary>
+    internal bool TryComputeRuns(
+        ReadOnlySpan<ushort> pixels,
+        TimeRegionRuns runs,
+        int stride,
+        int offsetX,
+        int offsetY,
+        out TimeRegionIntensity result,
+        int saturationLevel = ushort.MaxValue,
+        bool countSaturatedPixels = true,
+        bool includeShape = true)
+    {
+        result = default;
+        double sum = 0, sumSquared = 0;
+        int max = -1, min = int.MaxValue, count = 0;
+        foreach (TimeRegionRun run in runs.Runs)
+        {
+            int y = run.Y + offsetY, x0 = run.X + offsetX;
+            if (y < 0 || x0 < 0 || x0 + run.Length > stride) continue;
+            long start = (long)y * stride + x0;
+            if (start + run.Length > pixels.Length) continue;
+            foreach (int v in pixels.Slice((int)start, run.Length))
+            {
+                sum += v;
+                sumSquared = Math.FusedMultiplyAdd(v, (double)v, sumSquared);
+                if (v < min) min = v;
+                if (v > max) max = v;
+                _histogram[v]++;
+                count++;
+            }
+        }
+        if (max == -1)
+            return false;
+        return Complete(count, min, max, sum, sumSquared, countSaturatedPixels ? saturationLevel : int.MaxValue, out result);
+    }
+
     private bool Complete(int count, int min, int max, double sum, double sumSquared, int saturationLevel, out TimeRegionIntensity result)
     {
         double mean = sum / count;
