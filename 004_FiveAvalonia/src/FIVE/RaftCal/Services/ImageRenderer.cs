@@ -204,13 +204,13 @@ public sealed class ImageRenderer
         ?? image;
 
     /// <summary>
-    /// Parsing is case-insensitive. Any unrecognised name falls back to ColorBlend.
+    /// Parsing is case-insensitive. Any unrecognised name falls back to Add, the additive blend.
     /// </summary>
     private static CoreLogic.ColorCalculationType ParseColorCalculation(string value)
     {
         return Enum.TryParse<CoreLogic.ColorCalculationType>(value, true, out var parsed)
             ? parsed
-            : CoreLogic.ColorCalculationType.ColorBlend;
+            : CoreLogic.ColorCalculationType.Add;
     }
 
     private static ImageBuffer MatToImageBuffer(Mat source)
@@ -451,7 +451,7 @@ public sealed class ImageRenderer
                 var br = blend.Pixels[bi + 2];
                 switch (calculationType)
                 {
-                    case CoreLogic.ColorCalculationType.MeanBlend:
+                    case CoreLogic.ColorCalculationType.Average:
                         // This averages with half rounded up; for example, 3 and 4 give 4.
                         source.Pixels[si] = (byte)((sb + bb + 1) >> 1);
                         source.Pixels[si + 1] = (byte)((sg + bg + 1) >> 1);
@@ -459,10 +459,10 @@ public sealed class ImageRenderer
                         break;
                     // The subtract and difference modes change only the red byte. Blue and green
                     // keep the source values.
-                    case CoreLogic.ColorCalculationType.Subtract:
+                    case CoreLogic.ColorCalculationType.SubtractLeft:
                         source.Pixels[si + 2] = (byte)Math.Max(0, sr - br);
                         break;
-                    case CoreLogic.ColorCalculationType.SubtractFLIPPED:
+                    case CoreLogic.ColorCalculationType.SubtractRight:
                         source.Pixels[si + 2] = (byte)Math.Max(0, br - sr);
                         break;
                     case CoreLogic.ColorCalculationType.Difference:
