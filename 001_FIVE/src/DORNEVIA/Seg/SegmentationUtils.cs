@@ -1522,6 +1522,35 @@ namespace DORNEVIA.Seg
                    || t.Equals("1", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>Debris Removal wavelength as stored in DI_Debris_Wavelength: "DI" or 0 gives 0 (the DI wavelength), else 1-8.</summary>
+        public static int ParseDiDebrisWavelength(string value)
+        {
+            var t = (value ?? "").Trim();
+            if (t.Equals("DI", StringComparison.OrdinalIgnoreCase)) return 0;
+            if (int.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out var wv) && wv is >= 0 and <= 8) return wv;
+            throw new ArgumentException($"Debris removal wavelength must be DI, 0 or 1-8, not '{value}'.");
+        }
+
+        /// <summary>Particle Filter cutoff (DI_Particle_Max_Pixels), image pixels before DI binning; 0 means the default.</summary>
+        public static int ParseDiParticleMaxPixels(string value)
+            => int.TryParse((value ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var px) && px >= 0
+                ? px : throw new ArgumentException($"Particle max pixels must be a whole number of 0 or more, not '{value}'.");
+
+        /// <summary>Save DI Images format: PNG, TIFF or JPEG (tif and jpg accepted).</summary>
+        public static string ParseDiImageFormat(string value)
+            => (value ?? "").Trim().TrimStart('.').ToUpperInvariant() switch
+            {
+                "PNG" => "PNG",
+                "TIF" or "TIFF" => "TIFF",
+                "JPG" or "JPEG" => "JPEG",
+                _ => throw new ArgumentException($"DI image format must be PNG, TIFF or JPEG, not '{value}'.")
+            };
+
+        /// <summary>DI baseline start timepoint (DI_Baseline_Start_Timepoint), 0 or more.</summary>
+        public static int ParseDiBaselineStartTimepoint(string value)
+            => int.TryParse((value ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var tp) && tp >= 0
+                ? tp : throw new ArgumentException($"Baseline start timepoint must be EARLIEST or a whole number of 0 or more, not '{value}'.");
+
         public static string GetTrimmedValueOrEmpty(IReadOnlyDictionary<string, string> args, string key)
             => args.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value)
                 ? value.Trim()
