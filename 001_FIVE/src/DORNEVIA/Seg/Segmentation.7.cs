@@ -615,12 +615,12 @@ public static partial class Segmentation
                         return;
                     }
 
-                    bool anyRemeasure = checkedObjects.Any(o => o.CellMask_Needs_Remeasure);
+                    bool anyRemeasure = checkedObjects.Any(o => o.CellMask_Needs_Remeasure || !o.PassedCheck);
                     if (anyRemeasure)
                     {
-                        // Objects that need remeasuring are dropped. The survivors are renumbered
-                        // 0..n-1 so that ObjID matches their array index.
-                        checkedObjects = checkedObjects.Where(o => !o.CellMask_Needs_Remeasure).ToArray();
+                        // Objects that need remeasuring, or whose measurement failed, are dropped.
+                        // The survivors are renumbered 0..n-1 so that ObjID matches their array index.
+                        checkedObjects = checkedObjects.Where(o => !o.CellMask_Needs_Remeasure && o.PassedCheck).ToArray();
                         for (int k = 0; k < checkedObjects.Length; k++)
                             checkedObjects[k].ObjID = k;
                     }
