@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using CoreImageLoader;
 using Point = System.Drawing.Point;
 using DORNEVIA.Utilities;
+using VelveRia;
 
 namespace DORNEVIA.Seg
 {
@@ -50,195 +51,40 @@ namespace DORNEVIA.Seg
             var manifest = YoloOnnxRunner.LoadManifest(settings.Seg_Object_Detection_Metadata);
 
             // Consumers are capped by both the item count and the runner's session limit. The
-            // queue holds at most 2 tensors. Example: 5 items with a limit of 4 gives 4 consumers,
-            // a capacity of 2 and 6 slots.
+            // queue holds at most 2 prepared inputs. Example: 5 items with a limit of 4 gives 4
+            // consumers, a capacity of 2 and 6 slots.
             int consumerCount = Math.Min(workItems.Count, YoloOnnxRunner.MaximumParallelSessions);
             int queueCapacity = Math.Min(workItems.Count, 2);
             using var prepared = new BlockingCollection<PreparedNeuralBatchItem>(queueCapacity);
-            // One slot covers a tensor from the start of its preparation until a consumer finishes
-            // with it. So at most consumerCount + queueCapacity tensors exist at once, counting
-            // those being built, queued and being segmented.
+            // One slot covers an input from the start of its preparation until a consumer finishes
+            // with it, so at most consumerCount + queueCapacity inputs exist at once.
             using var preparationSlots = new SemaphoreSlim(
                 consumerCount + queueCapacity,
                 consumerCount + queueCapacity);
+            var pipeline = new NeuralBatchPipeline
+            {
+                prepared = prepared,
+                settings = settings,
+                results = results,
+                preparationSlots = preparationSlots,
+                workItems = workItems,
+                consumerCount = Math.Max(1, consumerCount),
+                manifest = manifest
+            };
 
             // The producer runs off the calling thread so that the caller can act as a consumer
             // straight away.
-            var producer = Task.Run(() =>
-            {
-                int next = 0;
-                var drainPrepared = false;
-                // Math.Max keeps at least one preparation worker even if the session limit yields
-                // zero.
-                var workers = new Task[Math.Max(1, consumerCount)];
-                try
-                {
-                    for (int w = 0; w < workers.Length; w++)
-                    {
-                        workers[w] = Task.Run(() =>
-                        {
-                            while (true)
-                            {
-                                // The shared counter gives each item to exactly one worker. A
-                                // worker stops once the counter passes the item count.
-                                int i = Interlocked.Increment(ref next) - 1;
-                                if (i >= workItems.Count)
-                                    break;
-
-                                // A worker takes a slot before it builds a tensor. This blocks
-                                // preparation while every slot is held downstream.
-                                preparationSlots.Wait();
-                                // When draining or cancelling, the slot just taken is handed back
-                                // so the count stays balanced.
-                                if (Volatile.Read(ref drainPrepared) || CancellationPending)
-                                {
-                                    preparationSlots.Release();
-                                    break;
-                                }
-
-                                var img = workItems[i];
-                                NeuralObjectSegmentation.PreparedYoloImage prepared0 = null;
-                                bool ready = false;
-                                try
-                                {
-                                    prepared0 = NeuralObjectSegmentation.PrepareAdjustedYoloImage(img, wvNotes);
-                                    int displayWidth = prepared0.Width;
-                                    int displayHeight = prepared0.Height;
-
-                                    // The source pixels are released as soon as the tensor exists.
-                                    // This happens before Add, which may block on a full queue
-                                    // while holding the tensor.
-                                    ready = CreateYoloLetterboxFloatTensor(prepared0.Image, manifest, out var tensor);
-                                    prepared0.ReleaseImage();
-                                    // An image whose tensor cannot be built is skipped. No result
-                                    // is stored for it, and finally returns its slot.
-                                    if (!ready)
-                                        continue;
-
-                                    // Once Add succeeds, the consumer owns the item and its slot,
-                                    // and releases the slot in its own finally.
-                                    prepared.Add(new PreparedNeuralBatchItem(
-                                        img, tensor, displayWidth, displayHeight), CancellationToken.None);
-                                }
-                                finally
-                                {
-                                    prepared0?.Dispose();
-                                    // The slot is released here only when the item never reached
-                                    // the queue. Otherwise it would be released twice.
-                                    if (!ready)
-                                        preparationSlots.Release();
-                                }
-                            }
-                        });
-                    }
-                    // The producer waits for every preparation worker before it closes the queue.
-                    Task.WaitAll(workers);
-                }
-                catch (InvalidOperationException) when (Volatile.Read(ref drainPrepared))
-                {
-                    // Preparation was asked to drain; stop feeding the consumers.
-                }
-                finally
-                {
-                    // CompleteAdding runs on every path, so the consumers' enumerations end even
-                    // after a failure or a drain.
-                    prepared.CompleteAdding();
-                }
-            });
-
+            var producer = Task.Run(pipeline.ProducePrepared);
             // One fewer task than consumerCount is started, because the calling thread is itself a
             // consumer.
             var consumers = new Task[Math.Max(0, consumerCount - 1)];
             for (int i = 0; i < consumers.Length; i++)
-                consumers[i] = Task.Run(ConsumeWorkItems);
-            ConsumeWorkItems();
+                consumers[i] = Task.Run(pipeline.ConsumePrepared);
+            pipeline.ConsumePrepared();
             // The producer is awaited before the consumer tasks, so a preparation fault surfaces
             // first.
             producer.GetAwaiter().GetResult();
             Task.WaitAll(consumers);
-
-            void ConsumeWorkItems()
-            {
-                // This drain flag is local to each consumer. It is separate from the producer's
-                // flag of the same name.
-                var drainPrepared = false;
-                try
-                {
-                    foreach (var item in prepared.GetConsumingEnumerable(CancellationToken.None))
-                    {
-                        using (item)
-                        {
-                            if (Volatile.Read(ref drainPrepared) || CancellationPending)
-                                break;
-
-                            try
-                            {
-                                // The manifest, tensor and display size are injected, so Segment
-                                // does not repeat the preparation done above.
-                                var result = NeuralObjectSegmentation.Segment(item.Image, settings, wvNotes,
-                                    injectedManifest: manifest, injectedTensor: item.Tensor,
-                                    injectedDisplayWidth: item.DisplayWidth, injectedDisplayHeight: item.DisplayHeight);
-                                // The result is stored before the tensor is disposed. The item's
-                                // using block disposes everything else.
-                                results[item.Image] = result;
-                                item.DisposeTensor();
-                            }
-                            catch (Exception ex) when (ex is AssertionFailedException
-                                || ex is DegenerateImageException
-                                || IsCancellationCascade(ex))
-                            {
-                                // Recoverable: store the empty Result the same way Segment's own
-                                // catch-and-return does, so the image is not treated as rejected.
-                                results[item.Image] = new NeuralObjectSegmentation.Result(
-                                    null, "{}", item.DisplayWidth, item.DisplayHeight);
-                            }
-                            catch (Exception ex)
-                            {
-                                // A bad model session sets this consumer's drain flag. The rethrow
-                                // is then absorbed by the outer catch, which ends this consumer's
-                                // loop.
-                                if (YoloOnnxRunner.IsBadSessionForModel(ex))
-                                {
-                                    // Do not cache a bad session result as if the image
-                                    // were unavailable. Drain preparation and rethrow.
-                                    Volatile.Write(ref drainPrepared, true);
-                                    throw;
-                                }
-
-                                // When a test fault hook is set, the failure is logged and debug
-                                // images are written, then the exception propagates instead of
-                                // being stored.
-                                if (Segmentation.FaultInjectionForTests != null)
-                                {
-                                    YoloOnnxRunner.HandleFailure(ex);
-                                    NeuralObjectSegmentation.WriteDebugImages(
-                                        item.Image, (Mat)null, wvNotes, settings, ex);
-                                    throw;
-                                }
-                                // Any other failure is recorded. The image gets an empty Result
-                                // that carries the exception, so it counts as failed rather than
-                                // missing.
-                                YoloOnnxRunner.RecordHardFailure(ex);
-                                NeuralObjectSegmentation.WriteDebugImages(
-                                    item.Image, (Mat)null, wvNotes, settings, ex);
-                                results[item.Image] = new NeuralObjectSegmentation.Result(
-                                    null, "{}", item.DisplayWidth, item.DisplayHeight, ex);
-                                item.DisposeTensor();
-                            }
-                            finally
-                            {
-                                // Every dequeued item returns its slot here, whether it succeeded
-                                // or failed. This lets preparation continue.
-                                preparationSlots.Release();
-                            }
-                        }
-                    }
-                }
-                catch (Exception ex) when (IsCancellationCascade(ex) || Volatile.Read(ref drainPrepared))
-                {
-                    // Cancellation or an already-requested drain ends the batch.
-                }
-            }
         }
 
         /// <summary>
@@ -406,14 +252,6 @@ namespace DORNEVIA.Seg
             ConcurrentDictionary<XDCE_Image, NeuralObjectSegmentation.Result> neuralObjectResults = null,
             TimelapseFieldPlan timelapse = null)
         {
-            // These are passed through to PopulateCompletedPassCommitWork for every completed pass
-            // of this field.
-            object cropsClassifiedKey = null;
-            bool cropsClassifiedPrepared = false;
-            // Structured field/sink preparation is already the FOV unit, so keep the detection
-            // policy explicit instead of spending a fixed task split inside every worker.
-            const int minimumParallelPassObjects = int.MaxValue;
-
             try
             {
                 // A cancel that arrives before any work leaves the field untouched.
@@ -432,16 +270,27 @@ namespace DORNEVIA.Seg
                 if (!wvNotes.HasAllAbbreviations)
                     FlushManager.SetAbbreviations(ref wvNotes);
 
+                var well = new WellRun
+                {
+                    settings = settings,
+                    neuralObjectResults = neuralObjectResults,
+                    Results = Results,
+                    wvNotes = wvNotes,
+                    rafts = rafts,
+                    raftOrWell = raftOrWell,
+                    onnxMaskCache = onnxMaskCache,
+                    timelapse = timelapse
+                };
                 // Each thread gets its own extractor, created lazily from settings and disposed
                 // with the field.
-                using var extractorLocal = new ThreadLocal<ACFProfileExtractor>(settings.CreateExtractor);
+                using var extractorLocal = new ThreadLocal<ACFProfileExtractor>(well.CreateExtractor);
 
                 SharedFieldPixels sharedPixels = null;
 
                 // Time-series fields group their TIFFs by timepoint; the per-wavelength
                 // image sets are resolved separately below.
                 List<List<XDCE_Image>> timepoints = null;
-                Dictionary<FieldCommitBuffer.FieldFileKey, int> ownFilesByTimepoint = null;
+                Dictionary<int, FileInfo[]> ownFilesByTimepoint = null;
                 Dictionary<int, int> positionByTimepoint = null;
                 if (timelapse != null)
                 {
@@ -467,6 +316,18 @@ namespace DORNEVIA.Seg
                         FilesByTimepoint(timepoints), timelapse.Cache,
                         timelapse.PrefetchTimepoints, timelapse.PrefetchReaders)
                     : null;
+                var field = new FieldRun
+                {
+                    Imgs = Imgs,
+                    extractorLocal = extractorLocal,
+                    sharedPixels = sharedPixels,
+                    ownFilesByTimepoint = ownFilesByTimepoint,
+                    positionByTimepoint = positionByTimepoint,
+                    prefetcher = prefetcher,
+                    Well = well
+                };
+                field.ZeroBasedNoteMatch = field.IsZeroBasedNote;
+                field.OneBasedNoteMatch = field.IsOneBasedNote;
                 // A null prefetcher is allowed in using and is simply not disposed.
                 using (prefetcher)
                 {
@@ -474,14 +335,14 @@ namespace DORNEVIA.Seg
                 {
                     if (CancellationPending)
                         return;
-                    var idx = wvParam.wvIdx;
-                    // Falls back to the false-colour note. First throws if neither note exists,
-                    // and the outer catch reports that.
-                    var note = wvNotes.List.FirstOrDefault(x => x.wavelength == idx) ??
-                               wvNotes.List.First(x => x.Device_Note?.ToLower() == WaveLengths.FALSE_COLOR);
+                    var channel = new ChannelRun { wvParam = wvParam, idx = wvParam.wvIdx, Field = field };
+                    // The zero-based note of this wavelength, else a one-based one. First throws if
+                    // neither exists, and the outer catch reports that.
+                    channel.note = wvNotes.List.FirstOrDefault(channel.IsZeroBasedNote) ??
+                                   wvNotes.List.First(channel.IsOneBasedNote);
                     // Resolve this wavelength's TIFF layers, ordered by timepoint so the pass is stable.
                     var wvImages = Imgs.Images
-                        .Where(t => t.wavelength == idx)
+                        .Where(channel.IsChannelImage)
                         .OrderBy(t => t.TimeSeriesOrder)
                         .ToList();
                     // A tracing with no matching wavelength segments the field's first image
@@ -489,247 +350,13 @@ namespace DORNEVIA.Seg
                     if (wvImages.Count == 0 && Imgs.Images.Count > 0)
                         wvImages.Add(Imgs.Images[0]);
 
-                    // Segments one image, either a tracing pass or basic segmentation, and hands
-                    // the results to output.
-                    void SegmentImage(XDCE_Image xI, FieldCommitBuffer output)
-                    {
-                        SegResults timepointResults = null;
-                        void ProcessCurrentBasic(BasicSegmentatioResults baseResults)
-                        {
-                            if (baseResults == null)
-                            {
-                                Trace.WriteLine($"[Segmentation] No regions found for {xI.WellField} T{xI.TimeSeriesOrder:D3} WV{xI.wavelength}.");
-                                return;
-                            }
-
-                            // Removed regions start empty for every pass.
-                            baseResults.RemovedRegions = [];
-                            var wvIdx = xI.wavelength;
-                            var fileNames = new string[] { };
-
-                            // In that mode no per-timepoint results are created here, so nothing
-                            // below runs for this pass.
-                            if (TimelapseFieldPlan.ProcessesOnlyOwnedTimepoints(wvImages.Count))
-                            {
-                                // Temporal artifacts are written once per bounded timepoint batch.
-                            }
-                            else
-                            {
-                                timepointResults = SegResults.CreateSegmentationTimepointResults(
-                                    Results, raftOrWell.Key, xI, wvNotes);
-                                // Only external rerun analysis persists these derived objects.
-                                if (Results.WritesDerivedObjects)
-                                    timepointResults.EnableSecondaryApKbSegmentationResults();
-                                try
-                                {
-                                timepointResults.SharedFieldPixels = sharedPixels;
-                                timepointResults.NeuralObjectResults = neuralObjectResults;
-                                timepointResults.CurrentTimepointOrder = xI.TimeSeriesOrder;
-                                // The flag is cleared so that the next field sets the
-                                // abbreviations again.
-                                if (wvNotes.HasAllAbbreviations)
-                                    wvNotes.HasAllAbbreviations = false;
-                                if (timelapse != null && raftOrWell.Value?.Images?.FirstOrDefault() is { } timelapseImage)
-                                    timepointResults.TimepointFolderName =
-                                        timepointResults.LogFolderPath ?? GetFormattedTimePointFolderName(timelapseImage, settings);
-                                timepointResults.ChannelName = 
-                                    wvNotes.List.FirstOrDefault(x => x.wavelength == wvIdx);
-                                if (Results.IsTracing && CancellationPending)
-                                    return;
-                                // A validated bundle is an internal per-field transport. External and
-                                // append-sink writes retain staged row/mask/raw publication.
-                                bool internalFieldBundle = output.PassObjectRows != null
-                                    && timepointResults.TransportOwnsObjects;
-                                var passSort = SegObject.CurrentMeasurementSort;
-                                switch (settings.SegmentationMethod)
-                                {
-                                    case 1:
-                                        // Method 1 overwrites the detection metadata on the shared
-                                        // settings.
-                                        settings.Seg_Object_Detection_Metadata = SimpleOnnxRunner.FileName;
-                                        var segResults = SimpleOnnxRunner.Segment(baseResults.DeOverlap, settings);
-                                        foreach (var s in segResults)
-                                            s.ChanName = note.ToString();
-                                        foreach (var region in baseResults.DeOverlap)
-                                        {
-                                            bool IsNegativeControl = false;
-                                            WriteFillInformation.WriteDataAndImagesToDestination(
-                                                region, baseResults.FileNameSuffix, timepointResults, ImageFolder,
-                                                raftOrWell, IsNegativeControl, wvNotes, settings, xI, Imgs);
-                                        }
-
-                                        break;
-                                    case 2:
-                                        GaussianSeg.Segment(settings, baseResults.DeOverlap,
-                                            baseResults.FileNameSuffix,
-                                            wvNotes.DisplayParams.GetListOfDIChannels().Count, out fileNames,
-                                            out double tcurv,
-                                            out _, extractorLocal, minimumParallelPassObjects, xI, wvNotes.DisplayParams,
-                                            Imgs);
-                                        // Gaussian keeps the curvature as a double, while Otsu
-                                        // below stores it as a float difference.
-                                        baseResults.DifferenceOfCurvature = (tcurv);
-                                        // Gaussian writes only when object finding is on. Otsu
-                                        // writes regardless of that setting.
-                                        if (settings.Find_Objects && !internalFieldBundle)
-                                            WriteFillInformation.WriteDataAndImagesToDestination(
-                                                baseResults.DeOverlap, baseResults.FileNameSuffix, timepointResults,
-                                                ImageFolder, raftOrWell, rafts, wvNotes,
-                                                settings, xI, Imgs);
-
-                                        break;
-                                    case 3:
-                                        Otsu.Segment(settings, baseResults.DeOverlap, baseResults.FileNameSuffix,
-                                            wvNotes.DisplayParams.GetListOfDIChannels().Count,
-                                            out fileNames, out tcurv, out _, extractorLocal,
-                                            minimumParallelPassObjects, xI, wvNotes.DisplayParams, Imgs);
-                                        baseResults.Difference = (float)tcurv;
-                                        if (!internalFieldBundle)
-                                            WriteFillInformation.WriteDataAndImagesToDestination(
-                                                baseResults.DeOverlap, baseResults.FileNameSuffix, timepointResults,
-                                                ImageFolder, raftOrWell, rafts, wvNotes,
-                                                settings, xI, Imgs);
-                                        break;
-                                }
-
-                                if (settings.NeuralObject)
-                                {
-                                    // File names from neural regions are appended after those from
-                                    // the chosen method.
-                                    var regions = NeuralObject_Parts(settings, timepointResults, extractorLocal,
-                                        minimumParallelPassObjects, xI, wvNotes, Imgs, raftOrWell, rafts);
-                                    if (regions != null)
-                                        fileNames = fileNames.Concat(regions).ToArray();
-                                }
-                                if (internalFieldBundle)
-                                {
-                                    // The taken output is disposed only after the pass has been
-                                    // built and added.
-                                    using var passOutput = timepointResults.TakeOutput();
-                                    var completedPass = new FieldCommitBuffer.Pass(
-                                        regions: passOutput.NeuralObject,
-                                        baseRegions: baseResults.DeOverlap,
-                                        objects: passOutput.Apertures.DeOverlap,
-                                        fileNameSuffix: baseResults.FileNameSuffix,
-                                        destination: ImageFolder,
-                                        folder: raftOrWell,
-                                        rafts: rafts,
-                                        wvNotes: wvNotes,
-                                        settings: settings,
-                                        image: xI,
-                                        images: Imgs,
-                                        seedImageBytes: passOutput.GetSeedImageBytes(),
-                                        objectRows: passOutput.ObjectRows,
-                                        fovStatistics: passOutput.FieldStatistics,
-                                        assaySummaryRows: passOutput.AssayRows,
-                                        regionSummaryRows: passOutput.RegionRows,
-                                        masks: passOutput.Masks,
-                                        neuralObjectCrops: passOutput.NeuralObjectCrops,
-                                        activeAperture: passOutput.ActiveAperture);
-                                    // Passed by ref so that the crop classification state prepared
-                                    // by the first pass carries to later ones.
-                                    PopulateCompletedPassCommitWork(
-                                        ref completedPass, Results, settings, passSort,
-                                        cropsClassifiedKey, ref cropsClassifiedPrepared);
-                                    output.AddPass(completedPass);
-                                }
-                                }
-                                finally
-                                {
-                                    // Asynchronous work is finished before capture ends, on
-                                    // success and on an early return alike.
-                                    timepointResults?.FinishAsynchronousWork();
-                                    timepointResults?.EndStructuredCapture();
-                                }
-                            }
-                        }
-
-                        if (Results.IsTracing)
-                        {
-                            // The pass count is the largest final timepoint order across FOV
-                            // paths, or 1 if not a time series. Example: orders 1 to 3 give 3
-                            // passes, and t + 1 matches orders 1 to 3.
-                            var traceTimes = xI.IsTimeSeries
-                                ? wvImages.GroupBy(t => t.FOVPath)
-                                    .Select(g => g.OrderBy(t => t.TimeSeriesOrder).Last().TimeSeriesOrder)
-                                    .DefaultIfEmpty(1)
-                                    .Max()
-                                : 1;
-                            for (int t = 0; t < traceTimes; t++)
-                            {
-                                string fileName = $"NPT_MS{t}_T{xI.TimeStamp}";
-                                timepointResults = SegResults.CreateSegmentationTimepointResults(
-                                    Results, raftOrWell.Key, xI, wvNotes);
-                                try
-                                {
-                                // Picks the highest-z image at timepoint t + 1 and falls back to
-                                // this image's own path.
-                                string traceImage = xI.IsTimeSeries
-                                    ? wvImages
-                                        .Where(x => x.wavelength == xI.wavelength
-                                                    && x.TimeSeriesOrder == t + 1)
-                                        .OrderByDescending(x => x.zIndex)
-                                        .FirstOrDefault()?.FOVPath
-                                      ?? xI.FOVPath
-                                    : xI.FOVPath;
-                                var trace = ACFProfileExtractor.ExtractAll(traceImage, ImageFolder,
-                                    settings, wvNotes.DisplayParams);
-                                // A null trace skips only this timepoint. The finally block still
-                                // closes its results.
-                                if (trace.Result == null)
-                                {
-                                    Trace.WriteLine($"Trace result is null! File name='{fileName}'");
-                                    continue;
-                                }
-                                ProcessCurrentBasic(new BasicSegmentatioResults(trace.HeuristicHashValue,
-                                    trace.Objects.ToList(),
-                                    new KeyValuePair<CR_Float64_OpenCvSharp, double>(trace.CurvatureFilteredImage,
-                                        trace.MaxCurvatureValue), 0, 0, 0, "", fileName));
-                                }
-                                finally
-                                {
-                                    timepointResults?.FinishAsynchronousWork();
-                                    timepointResults.EndStructuredCapture();
-                                }
-                            }
-
-                            return;
-                        }
-
-                        // Method 4 runs two passes, above and below, told apart by the suffix ""
-                        // and "_b".
-                        if (settings.SegmentationMethod == 4)
-                        {
-                            EntityAboveBelowSegmentation.SplitSegment(settings, ref wvNotes,
-                                out BasicSegmentatioResults above, out BasicSegmentatioResults below, xI, Imgs,
-                                ImgQueue,
-                                extractorLocal);
-                            above.FileNameSuffix = "";
-                            below.FileNameSuffix = "_b";
-                            ProcessCurrentBasic(above);
-                            ProcessCurrentBasic(below);
-                            return;
-                        }
-                        var baseResultsCurrent = BasicSegmentatioResults.BasicSegmentation(settings,
-                            wvNotes.DisplayParams,
-                            xI, Imgs, ImgQueue,
-                            settings.SegDI_BinFactor, rafts, doPostDeOverlapThresh: false, checkSmallest: false);
-                        if (baseResultsCurrent == null)
-                        {
-                            Trace.WriteLine(
-                                $"[Segmentation] No regions found for {xI.WellField} T{xI.TimeSeriesOrder:D3} WV{xI.wavelength}.");
-                            return;
-                        }
-                        ProcessCurrentBasic(baseResultsCurrent);
-                    }
-
                     // Timepoints run concurrently only in streaming mode, with more than one in
                     // flight and more than one image.
                     if (ownFilesByTimepoint != null && timelapse.TimepointsInFlight > 1
                         && wvImages.Count > 1)
                     {
                         SegmentTimepointsInFlight(
-                            wvImages, _ => fieldOutput, fieldOutput,
+                            wvImages, channel.Segment, fieldOutput,
                             timelapse.TimepointsInFlight);
                     }
                     else
@@ -738,7 +365,7 @@ namespace DORNEVIA.Seg
                         {
                             if (CancellationPending)
                                 return;
-                            SegmentImage(image, fieldOutput);
+                            channel.SegmentInto(image, fieldOutput);
                             // Notified after every image, so that buffered passes can be committed
                             // as they complete.
                             fieldOutput.PassCompleted?.Invoke(fieldOutput);
@@ -793,12 +420,11 @@ namespace DORNEVIA.Seg
                         // is computed at the display size of the adjusted image.
                         if (seedImg != null && seedMask == null)
                         {
-                            using var m0 = seedImg
-                                .GetAdjustedImageMat(Brightness: seedParam.Brightness, drawForFilter: true);
+                            using var m0 = DrawingUtils.GetAdjustedImageMat(seedImg, seedParam.Brightness, null, true, false);
                             seedMask = DrawingUtils.TryRunOnnxMask(
                                 Imgs, seedImg, wvNotes.DisplayParams, wvNotes.DisplayParams.ClipConfig,
-                                dateNumber: 0f,
-                                displayWidth: m0.Width, displayHeight: m0.Height);
+                                nonAlgorithmicBrightness: 0f,
+                                outputWidth: m0.Width, outputHeight: m0.Height);
                         }
                     }
 
@@ -836,9 +462,7 @@ namespace DORNEVIA.Seg
                             continue;
                         }
 
-                        var probeMat =
-                            xI.GetAdjustedImageMat(Brightness: diParam.Brightness,
-                                drawForFilter: true);
+                        var probeMat = DrawingUtils.GetAdjustedImageMat(xI, diParam.Brightness, null, true, false);
                         // Each early exit disposes probeMat, which this loop owns.
                         if (CancellationPending)
                         {
@@ -861,12 +485,12 @@ namespace DORNEVIA.Seg
                             return;
                         }
 
+                        field.xI = xI;
                         fieldOutput.DegenerationIndex.Add(
                             new FieldCommitBuffer.DegenerationIndexEntry(
                                 xI,
-                                wvNotes.List.FirstOrDefault(x => x.wavelength == xI.wavelength)?.ToString()
-                                ?? wvNotes.List.FirstOrDefault(x =>
-                                    x.Device_Note?.ToLower() == WaveLengths.GRYSCALE_ACQ_AS_IS)?.ToString(),
+                                wvNotes.List.FirstOrDefault(field.ZeroBasedNoteMatch)?.ToString()
+                                ?? wvNotes.List.FirstOrDefault(field.OneBasedNoteMatch)?.ToString(),
                                 resultsDI));
                         probeMat.Dispose();
 
