@@ -13,7 +13,7 @@ namespace FIVE.ImageCheck
     /// Reviewer points for one imaging run, indexed three ways: by well and field key, by raft id
     /// and by field number.
     /// </summary>
-    public class ImageCheck_PointList
+    public partial class ImageCheck_PointList
     {
         public static string DefaultSaveName = "ImageCheckList";
         public static string DefaultExtension = "XML";

@@ -23,24 +23,23 @@ namespace FIVE.VelveRia
             RecentError = "";
             string path = Path.Combine(basePath ?? "", DefaultDBXMLName);
             if (!File.Exists(path)) return null;
-            INCELL_DB db = Load(path);
-            db?.ReAssociateAfterLoad(basePath);
-            return db;
-        }
-
-        public static INCELL_DB Load(string path)
-        {
-            RecentError = "";
-            try
-            {
-                using var stream = File.OpenRead(path);
-                return (INCELL_DB)new XmlSerializer(typeof(INCELL_DB)).Deserialize(stream);
-            }
+            INCELL_DB db;
+            try { db = Load(path); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
                 RecentError = "Could not read " + path + ": " + (ex.InnerException ?? ex).Message;
                 return null;
             }
+            db?.ReAssociateAfterLoad(basePath);
+            return db;
+        }
+
+        /// <summary>Reads the database at path; throws when the file cannot be read or parsed.</summary>
+        public static INCELL_DB Load(string path)
+        {
+            RecentError = "";
+            using var stream = File.OpenRead(path);
+            return (INCELL_DB)new XmlSerializer(typeof(INCELL_DB)).Deserialize(stream);
         }
 
         public bool Save() => Save(Path.Combine(BasePath, DefaultDBXMLName));

@@ -833,7 +833,8 @@ namespace FIVE.VelveRia
         {
             if (xParent.HasRaftCalibration == false)
             {
-                //not vital for maskless raft calc
+                //not vital for maskless raft calc; callers without a raft dictionary have nothing to register
+                if (ParentRaftsInternal == null) return;
                 foreach (var ra in Rafts.Values)
                 {
                     if (!ParentRaftsInternal.ContainsKey(ra.RaftID))
