@@ -725,15 +725,35 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OperationProgressLine = "";
     }
 
-    private void AppendOutput(string message, bool preserveTitle = false)
+    private void AppendOutput(string message, bool preserveTitle = false, bool record = false, bool autoTab = false,
+        bool addBlankLine = false, bool isProgress = false)
     {
         if (string.IsNullOrWhiteSpace(message))
             return;
 
+        // A progress message replaces the live progress line instead of growing the log.
+        if (isProgress)
+        {
+            UpdateProgressLine(message);
+            return;
+        }
+
         if (!preserveTitle)
             OperationOutputTitle = "Activity log";
+        if (autoTab)
+            ShowOutputView();
 
-        OperationOutputText = $"{OperationOutputText}[{DateTime.Now:HH:mm:ss}] {message}\r\n";
+        OperationOutputText = $"{OperationOutputText}[{DateTime.Now:HH:mm:ss}] {message}\r\n{(addBlankLine ? "\r\n" : "")}";
+        // Recorded lines also go to the trace, which the persistent recent-trace log keeps for issue reports.
+        if (record)
+            System.Diagnostics.Trace.WriteLine(message);
+    }
+
+    /// <summary>The activity log is in the Library view, so that view is brought forward.</summary>
+    private void ShowOutputView()
+    {
+        if (!IsLibraryView && NavigationItems.Count > 0)
+            SelectedNavItem = NavigationItems[0];
     }
 
     private void ReplaceOutput(string message)
@@ -754,8 +774,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// Cancels and disposes any previous work token before creating a new one. The status line
     /// replaces the log while in "Current task" mode and is appended otherwise.
     /// </summary>
-    private void BeginWork(string status, bool showLoadingSplash = false, bool indeterminate = true)
+    private void BeginWork(string status, bool showLoadingSplash = false, bool indeterminate = true, bool autoTab = false)
     {
+        if (autoTab)
+            ShowOutputView();
         _activeWorkCts?.Cancel();
         _activeWorkCts?.Dispose();
         _activeWorkCts = new CancellationTokenSource();
