@@ -50,4 +50,21 @@ public class TimeRegionGeometryTests
         Assert.Equal(new TimeRegionPoint[] { new(100, 100), new(200, 100), new(200, 300) }, region.VerticesFor(500, 500));
         Assert.Same(region.Vertices, region.VerticesFor(2000, 1000));
     }
+
+    [Fact]
+    public void Drift_samples_keep_the_last_timepoint_and_small_regions_still_match()
+    {
+        Assert.Equal(new[] { 1, 5, 9, 10 }, TimeRegionDrift.SampleTimepoints(Enumerable.Range(1, 10).ToList(), 4));
+        Assert.Equal(new[] { 1, 2, 3 }, TimeRegionDrift.SampleTimepoints(new[] { 1, 2, 3 }, 0));
+
+        var box = new TimeRegion { Shape = TimeRegionShape.Rectangle, Vertices = TimeRegionGeometry.CreateShape(TimeRegionShape.Rectangle, 0, 0, 0, 20, 10) };
+        var options = new TimeRegionDriftOptions();
+        // Half the shorter side is 5, and three quarters of it is raised to the 6 pixel floor.
+        Assert.Equal(6, TimeRegionDrift.MatchDistance(box, options));
+        var circle = new TimeRegion { Shape = TimeRegionShape.Circle, Vertices = TimeRegionGeometry.CreateShape(TimeRegionShape.Circle, 0, 0, 0, 40, 40) };
+        Assert.Equal(15, TimeRegionDrift.MatchDistance(circle, options));
+        Assert.Equal(new TimeRegionPoint(20, 20), TimeRegionDrift.ReferenceCenter(circle));
+        options.MatchDistancePixels = 3;
+        Assert.Equal(3, TimeRegionDrift.MatchDistance(circle, options));
+    }
 }
