@@ -84,7 +84,7 @@ public sealed partial class AnnotationCheckService
         var records = classified.Records;
 
         var classCounts = records
-            .GroupBy(x => NormalizeAnnotation(x.Raft.ClassLabel))
+            .GroupBy(x => NormalizeAnnotation(x.Raft.ClassLabel), StringComparer.OrdinalIgnoreCase)
             .Select(g => (ClassName: g.Key, Count: g.Count()))
             .OrderByDescending(x => x.Count)
             .ThenBy(x => x.ClassName, StringComparer.OrdinalIgnoreCase)
