@@ -40,4 +40,5 @@ public sealed record SegmentationSettingsCreatorOptions(
     string? ExtendedUnits = null,
     string? SplittingAlgorithm = null,
     SegmentationMaskAdjustmentOptions? NucleusAdjustment = null,
-    SegmentationMaskAdjustmentOptions? CollarAdjustment = null);
+    SegmentationMaskAdjustmentOptions? CollarAdjustment = null,
+    WavelengthDisplayOptions? WavelengthDisplay = null);
