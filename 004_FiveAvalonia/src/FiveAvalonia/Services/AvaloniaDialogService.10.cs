@@ -14,7 +14,7 @@ namespace FiveAvalonia.Services;
 
 public sealed partial class AvaloniaDialogService : IDialogService
 {
-    private sealed partial class mz
+    private sealed partial class ChannelListEditor
     {
         /// <summary>
         /// Builds one channel row: creates every editor, places it in the row grid by list kind,
@@ -468,7 +468,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 FontSize = 11.0,
                 Padding = new Thickness(3.0, 2.0),
                 VerticalAlignment = VerticalAlignment.Top,
-                IsEnabled = duw.onSpotMaskPreview != null
+                IsEnabled = session.onSpotMaskPreview != null
             });
             if (previewButton != null)
             {
@@ -617,14 +617,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     duz();
                     dve();
                     dvb(previousActiveRows);
-                    duw.drv();
+                    session.DynamicValidationChanged();
                 }
             };
             combineBox.SelectionChanged += delegate
             {
                 if (!suppressRowEvents)
                 {
-                    duw.drv();
+                    session.DynamicValidationChanged();
                 }
             };
             rowState.nameBox.TextChanged += rowState.dws;
@@ -632,14 +632,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 if (!suppressRowEvents)
                 {
-                    duw.drv();
+                    session.DynamicValidationChanged();
                 }
             };
             maxAreaBox.TextChanged += delegate
             {
                 if (!suppressRowEvents)
                 {
-                    duw.drv();
+                    session.DynamicValidationChanged();
                 }
             };
             spotMinAboveUp.Click += rowState.dwu;
@@ -648,7 +648,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 if (!suppressRowEvents)
                 {
-                    duw.drv();
+                    session.DynamicValidationChanged();
                 }
             };
             maxGrowUp.Click += rowState.dwx;
@@ -657,7 +657,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 if (!suppressRowEvents)
                 {
-                    duw.drv();
+                    session.DynamicValidationChanged();
                 }
             };
             // The sync flags are cleared before their handlers are attached, so the first change

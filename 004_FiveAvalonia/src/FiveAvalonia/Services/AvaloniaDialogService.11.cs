@@ -29,14 +29,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
             RebuildRows();
             RecountActiveRows();
             RefreshColumnHighlights(knownBeforeChange);
-            duw.RaiseChanged();
+            session.DynamicValidationChanged();
         }
 
         internal void OnCombineSelectionChanged(object? sender, SelectionChangedEventArgs e)
         {
             if (!suppressRowEvents)
             {
-                duw.RaiseChanged();
+                session.DynamicValidationChanged();
             }
         }
 
@@ -44,7 +44,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         {
             if (!suppressRowEvents)
             {
-                duw.RaiseChanged();
+                session.DynamicValidationChanged();
             }
         }
 
@@ -52,7 +52,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         {
             if (!suppressRowEvents)
             {
-                duw.RaiseChanged();
+                session.DynamicValidationChanged();
             }
         }
 
@@ -60,7 +60,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         {
             if (!suppressRowEvents)
             {
-                duw.RaiseChanged();
+                session.DynamicValidationChanged();
             }
         }
 
@@ -68,7 +68,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         {
             if (!suppressRowEvents)
             {
-                duw.RaiseChanged();
+                session.DynamicValidationChanged();
             }
         }
 
@@ -85,15 +85,15 @@ public sealed partial class AvaloniaDialogService : IDialogService
         internal string DefaultSpotBackgroundText(SpotOrganelle organelle = SpotOrganelle.Puncta)
         {
             // A missing or unparsable pixel width leaves 0, and that value is still passed on.
-            double.TryParse(duw.GetParam("Extended_PixelWidth_um"), NumberStyles.Float, CultureInfo.InvariantCulture, out double pixelWidthUm);
-            int segBinFactor = int.TryParse(duw.GetParam("SegDI_BinFactor"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedSegBin)
+            double.TryParse(session.GetParam("Extended_PixelWidth_um"), NumberStyles.Float, CultureInfo.InvariantCulture, out double pixelWidthUm);
+            int segBinFactor = int.TryParse(session.GetParam("SegDI_BinFactor"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedSegBin)
                 ? parsedSegBin
                 : 1;
             // An explicit Spot_BinFactor is resolved against the segmentation bin factor. Without
             // one, segmentation binning is reused only when some binning source exists, and the
             // factor is at least 1.
             int spotBinFactor;
-            if (int.TryParse(duw.GetParam("Spot_BinFactor"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedSpotBin))
+            if (int.TryParse(session.GetParam("Spot_BinFactor"), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedSpotBin))
             {
                 spotBinFactor = CropImageSettings.ResolveSpotBinFactor(parsedSpotBin, segBinFactor);
             }
@@ -160,7 +160,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             RebuildRows();
             RecountActiveRows();
             RefreshColumnHighlights(knownBeforeAdd);
-            duw.RaiseChanged();
+            session.DynamicValidationChanged();
         }
 
         internal string GetValue()
@@ -440,7 +440,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 row.SpotCompartments = scope;
             }
-            editor.duw.RaiseChanged();
+            editor.session.DynamicValidationChanged();
         }
         public void onPrimaryChanged(object? s, RoutedEventArgs e) => scopeChanged(primary);
         public void onCollarChanged(object? s, RoutedEventArgs e) => scopeChanged(collar);
@@ -453,7 +453,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 row.DenseSpots = denseSpots;
             }
-            editor.duw.RaiseChanged();
+            editor.session.DynamicValidationChanged();
         }
         public void onPunctaToggled(object? s, RoutedEventArgs e)
         {
@@ -477,7 +477,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 // the name.
                 row.SpotTypeFollowsName = false;
             }
-            editor.duw.RaiseChanged();
+            editor.session.DynamicValidationChanged();
         }
     }
 
@@ -506,12 +506,12 @@ public sealed partial class AvaloniaDialogService : IDialogService
 
         public void onPreviewSpotMask(object? s, RoutedEventArgs e)
         {
-            IReadOnlyDictionary<string, string> parameters = editor.duw.GetParams();
+            IReadOnlyDictionary<string, string> parameters = editor.session.GetParams();
             // A preview is shown only for a positive numeric wavelength, so OFF and non-numeric
             // items never trigger one.
-            if (int.TryParse(wavelengthBox.SelectedItem?.ToString(), out int illumination) && illumination > 0 && editor.duw.CanPreviewSpotMask(parameters))
+            if (int.TryParse(wavelengthBox.SelectedItem?.ToString(), out int illumination) && illumination > 0 && editor.session.CanPreviewSpotMask(parameters))
             {
-                editor.duw.onSpotMaskPreview?.Invoke(parameters, illumination);
+                editor.session.onSpotMaskPreview?.Invoke(parameters, illumination);
             }
         }
         public void onRawThresholdFormatToggle(object? s, RoutedEventArgs e)
@@ -539,7 +539,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 controls.Mitochondria = nameOrganelle == SpotOrganelle.Mitochondria;
             }
             editor.RefreshColumnHighlights();
-            editor.duw.RaiseChanged();
+            editor.session.DynamicValidationChanged();
         }
         public void adjustSpotMinAbove(int direction)
         {
@@ -601,7 +601,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // The button text and change notification run after the guard is cleared, so they
             // happen once per user edit.
             syncThresholdButtonText();
-            if (!editor.suppressRowEvents) editor.duw.RaiseChanged();
+            if (!editor.suppressRowEvents) editor.session.DynamicValidationChanged();
         }
         public void onThresholdTextChanged(object? s, TextChangedEventArgs e)
         {
@@ -619,7 +619,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingThreshold = false;
             }
             syncThresholdButtonText();
-            if (!editor.suppressRowEvents) editor.duw.RaiseChanged();
+            if (!editor.suppressRowEvents) editor.session.DynamicValidationChanged();
         }
         public void onThresholdFormatToggle(object? s, RoutedEventArgs e)
         {
@@ -677,7 +677,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingBackground = false;
             }
             syncBackgroundButtonTexts();
-            if (!editor.suppressRowEvents) editor.duw.RaiseChanged();
+            if (!editor.suppressRowEvents) editor.session.DynamicValidationChanged();
         }
         public void onBackgroundTextChanged(object? s, TextChangedEventArgs e)
         {
@@ -694,7 +694,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingBackground = false;
             }
             syncBackgroundButtonTexts();
-            if (!editor.suppressRowEvents) editor.duw.RaiseChanged();
+            if (!editor.suppressRowEvents) editor.session.DynamicValidationChanged();
         }
 
         public void onBackgroundFormatToggle(object? sender, RoutedEventArgs e)
@@ -720,7 +720,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             editor.RebuildRows();
             editor.RecountActiveRows();
             editor.RefreshColumnHighlights(knownBeforeRemove);
-            editor.duw.RaiseChanged();
+            editor.session.DynamicValidationChanged();
         }
     }
 
@@ -749,7 +749,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingRawThreshold = false;
             }
             rowEditor.rawThresholdButton.Content = FormatThresholdButtonText(rowEditor.controls.RawScale);
-            if (!rowEditor.editor.suppressRowEvents) rowEditor.editor.duw.RaiseChanged();
+            if (!rowEditor.editor.suppressRowEvents) rowEditor.editor.session.DynamicValidationChanged();
         }
         public void onRawThresholdTextChanged(object? a, TextChangedEventArgs b)
         {
@@ -770,7 +770,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
                 rowEditor.rawThresholdButton.Content = FormatThresholdButtonText(scale);
             }
-            if (!rowEditor.editor.suppressRowEvents) rowEditor.editor.duw.RaiseChanged();
+            if (!rowEditor.editor.suppressRowEvents) rowEditor.editor.session.DynamicValidationChanged();
         }
     }
 

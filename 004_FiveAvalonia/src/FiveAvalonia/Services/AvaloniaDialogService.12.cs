@@ -73,19 +73,19 @@ public sealed partial class AvaloniaDialogService : IDialogService
         internal void OnClick(object sender, RoutedEventArgs e)
         {
             UpdateResolvedReach();
-            extendedScope.form.Revalidate();
+            extendedScope.form.DynamicValidationChanged();
         }
 
         internal void OnTextChanged(object sender, TextChangedEventArgs e)
         {
             UpdateResolvedReach();
-            extendedScope.form.Revalidate();
+            extendedScope.form.DynamicValidationChanged();
         }
 
         internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateResolvedReach();
-            extendedScope.form.Revalidate();
+            extendedScope.form.DynamicValidationChanged();
         }
     }
 
@@ -124,7 +124,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         public List<string> extensionOptions = null!;
         public TextBox segCollarBox = null!;
         public TextBox maxRatioBox = null!;
-        public FieldFormScope formScope = null!;
+        public DialogSession formScope = null!;
 
         internal bool MatchesExtensionValue(string option)
         {
@@ -138,11 +138,11 @@ public sealed partial class AvaloniaDialogService : IDialogService
         /// </summary>
         internal string ThresholdTextFromSlider()
         {
-            int lower = RoundSliderValue(threshSlider.LowerValue);
-            int upper = RoundSliderValue(threshSlider.UpperValue);
+            int lower = ClampSensitivity(threshSlider.LowerValue);
+            int upper = ClampSensitivity(threshSlider.UpperValue);
             int minThreshold = WavelengthRow.SensitivityToThreshold(lower);
             int maxThreshold = WavelengthRow.SensitivityToThreshold(upper);
-            if (!IsMaxOff(lower, upper) && maxThreshold > minThreshold && maxThreshold < 255)
+            if (!IsMaximumSensitivity(lower, upper) && maxThreshold > minThreshold && maxThreshold < 255)
                 return FormatThresholdRange(minThreshold, maxThreshold);
             return FormatThresholdRange(minThreshold, 0);
         }
@@ -157,14 +157,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
 
         internal void UpdateToggleLabels()
         {
-            int lower = RoundSliderValue(threshSlider.LowerValue);
-            int upper = RoundSliderValue(threshSlider.UpperValue);
+            int lower = ClampSensitivity(threshSlider.LowerValue);
+            int upper = ClampSensitivity(threshSlider.UpperValue);
             int maxThreshold = WavelengthRow.SensitivityToThreshold(upper);
             // The raw-text label reparses the box, so it shows the normalised range rather than
             // the typed text.
             threshButton.Content = threshRawBox.IsVisible
                 ? "Threshold " + FormatThresholdRange(ParseThresholdRange(threshRawBox.Text).Item1, ParseThresholdRange(threshRawBox.Text).Item2)
-                : $"Sens {lower} / " + (IsMaxOff(lower, upper) ? "Max Off" : $"Max {maxThreshold}");
+                : $"Sens {lower} / " + (IsMaximumSensitivity(lower, upper) ? "Max Off" : $"Max {maxThreshold}");
 
             string background = bsRawBox.Text?.Trim() ?? "";
             // Both modes show Off for blank or "0". In raw mode the word "Off" is put after "BS ".
@@ -252,7 +252,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
             }
             UpdateToggleLabels();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingThreshold = false;
             }
             UpdateToggleLabels();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             threshRawBox.IsVisible = showRaw;
             threshSlider.IsVisible = !showRaw;
             UpdateToggleLabels();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         internal void OnBackgroundSliderChanged(object sender, AvaloniaPropertyChangedEventArgs e)
@@ -310,7 +310,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
             }
             UpdateToggleLabels();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         internal void OnBackgroundRawTextChanged(object sender, TextChangedEventArgs e)
@@ -327,7 +327,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingBackground = false;
             }
             UpdateToggleLabels();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             bsRawBox.IsVisible = showRaw;
             bsSlider.IsVisible = !showRaw;
             UpdateToggleLabels();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         internal void UpdateAdaptiveBackgroundLabel()
@@ -389,7 +389,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingAdaptiveBackground = false;
             }
             UpdateAdaptiveBackgroundLabel();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         internal void OnAdaptiveBackgroundRawTextChanged(object sender, TextChangedEventArgs e)
@@ -406,7 +406,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 syncingAdaptiveBackground = false;
             }
             UpdateAdaptiveBackgroundLabel();
-            formScope.Revalidate();
+            formScope.DynamicValidationChanged();
         }
 
         /// <summary>
@@ -446,15 +446,15 @@ public sealed partial class AvaloniaDialogService : IDialogService
         /// </summary>
         internal string ReadNucleiValue()
         {
-            int lower = RoundSliderValue(threshSlider.LowerValue);
-            int upper = RoundSliderValue(threshSlider.UpperValue);
+            int lower = ClampSensitivity(threshSlider.LowerValue);
+            int upper = ClampSensitivity(threshSlider.UpperValue);
             int minThreshold = WavelengthRow.SensitivityToThreshold(lower);
             int maxThreshold = WavelengthRow.SensitivityToThreshold(upper);
             string range;
             // Same rule as ThresholdTextFromSlider: the value is a bare minimum unless the maximum
             // is a real cap below 255. Example: minimum 20 and maximum 180 give "20..180", and
             // maximum 255 gives "20".
-            if (IsMaxOff(lower, upper) || maxThreshold <= minThreshold || maxThreshold >= 255)
+            if (IsMaximumSensitivity(lower, upper) || maxThreshold <= minThreshold || maxThreshold >= 255)
                 range = minThreshold.ToString(CultureInfo.InvariantCulture);
             else
                 range = $"{minThreshold}..{maxThreshold}";

@@ -66,9 +66,9 @@ public sealed partial class AvaloniaDialogService : IDialogService
             ColumnSpacing = 10,
         };
         grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        AddHeader(grid, "", 0);
-        AddHeader(grid, "Condition", 1);
-        AddHeader(grid, "Annotation", 2);
+        AddColumnHeader(grid, "", 0);
+        AddColumnHeader(grid, "Condition", 1);
+        AddColumnHeader(grid, "Annotation", 2);
 
         List<CheckBox> enabledEditors = new(rules.Count);
         List<TextBox> labelEditors = new(rules.Count);
@@ -258,11 +258,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 });
             }
 
-            Close(new AutoRaftAnnotationOptions
-            {
-                Rules = mergedRules,
-                ColonyThreshold = resolvedThreshold,
-            });
+            Close(new AutoRaftAnnotationOptions(mergedRules, resolvedThreshold));
         };
 
         // Closing the window any other way, such as the title-bar button or Escape, completes the
@@ -282,6 +278,13 @@ public sealed partial class AvaloniaDialogService : IDialogService
         void Cleanup()
         {
             tcs.TrySetResult(null);
+        }
+
+        // The first whole number in the typed text, or null when it holds none.
+        static int? ReadThreshold(string? text)
+        {
+            var match = global::System.Text.RegularExpressions.Regex.Match(text ?? "", "-?[0-9]+");
+            return match.Success && int.TryParse(match.Value, out int value) ? value : null;
         }
     }
 

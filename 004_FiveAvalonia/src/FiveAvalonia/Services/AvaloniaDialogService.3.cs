@@ -46,22 +46,24 @@ public sealed partial class AvaloniaDialogService : IDialogService
             return null;
         }
 
-        var tcs = new TaskCompletionSource<IReadOnlyDictionary<string, string>?>();
+        var session = new DialogSession
+        {
+            service = this, title = title, fields = fields, onPreview = onPreview, onSave = onSave,
+            onLoad = onLoad, choices = choices, onChanged = onChanged, onValidate = onValidate,
+            onWarning = onWarning, computeHiddenFields = computeHiddenFields, fieldToolTips = fieldToolTips,
+            onCellMaskPreview = onCellMaskPreview, onLoadModel = onLoadModel,
+            onSpotMaskPreview = onSpotMaskPreview, onShowRejectedChanged = onShowRejectedChanged
+        };
+        var tcs = session.tcs;
         // Readers and writers are keyed ordinally by field name. Values reads through the readers,
         // and Load writes through the writers.
-        var readers = new Dictionary<string, Func<string>>(StringComparer.Ordinal);
-        var writers = new Dictionary<string, Action<string>>(StringComparer.Ordinal);
-        Action? refreshSegmentationThresholdEditors = null;
+        var readers = session.readers;
+        var writers = session.writers;
         // This flag is checked elsewhere to skip change notifications while values are being
         // written programmatically.
-        var suppressChangeNotifications = false;
-        CheckBox? autoPreviewToggle = null;
-        CheckBox? showRejectedToggle = null;
-        Slider? transparencySlider = null;
-        DispatcherTimer? autoPreviewTimer = null;
         // The freshness label exists only when a preview callback is given. Its text starts out
         // telling the user to run Preview.
-        TextBlock? previewFreshness = onPreview is null
+        var previewFreshness = session.previewFreshness = onPreview is null
             ? null
             : new TextBlock
             {
@@ -70,28 +72,21 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 FontSize = 11,
                 VerticalAlignment = VerticalAlignment.Center
             };
-        var previewHasRun = false;
-        TextBlock? validationError = null;
-        TextBlock? warningNotice = null;
-        var contextualRefreshers = new List<Action>();
-        var internalValidators = new List<Func<string?>>();
-        var internalWarnings = new List<Func<string?>>();
-        var fieldsGrid = new Grid
+        var fieldsGrid = session.fieldsGrid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             RowSpacing = 4,
             ColumnSpacing = 18
         };
-        var advanced = advancedFields is null
+        var advanced = session.advanced = advancedFields is null
             ? new HashSet<string>(StringComparer.Ordinal)
             : new HashSet<string>(advancedFields, StringComparer.Ordinal);
-        var pinnedBottom = alwaysBottomFields is null
+        var pinnedBottom = session.pinnedBottom = alwaysBottomFields is null
             ? new HashSet<string>(StringComparer.Ordinal)
             : new HashSet<string>(alwaysBottomFields, StringComparer.Ordinal);
-        var lastHidden = (IReadOnlyCollection<string>?)null;
         // The Advanced toggle exists only when some field is marked advanced. Its initial state
         // comes from ShouldStartAdvancedExpanded.
-        var advancedToggle = advanced.Count > 0
+        var advancedToggle = session.advancedToggle = advanced.Count > 0
             ? new CheckBox
             {
                 Content = "Advanced",
@@ -107,7 +102,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         // preview callback is supplied. Show Rejected also needs its own change callback.
         if (onPreview is not null)
         {
-            autoPreviewToggle = new CheckBox
+            session.autoPreviewToggle = new CheckBox
             {
                 Content = "Auto-Preview",
                 IsChecked = false,
@@ -116,11 +111,11 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 Margin = new Thickness(0, 0, 0, 4)
             };
             ToolTip.SetTip(
-                autoPreviewToggle,
+                session.autoPreviewToggle,
                 "Re-run Preview automatically a moment after each change — rapid prototyping without clicking Preview.");
             if (onShowRejectedChanged is not null)
             {
-                showRejectedToggle = new CheckBox
+                var rejectedToggle = session.showRejectedToggle = new CheckBox
                 {
                     Content = "Show Rejected",
                     IsChecked = showRejected,
@@ -129,12 +124,12 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     Margin = new Thickness(0, 0, 0, 4)
                 };
                 ToolTip.SetTip(
-                    showRejectedToggle,
+                    rejectedToggle,
                     "Outline detected objects that segmentation rejected (size, shape, fill, or overlap) with a red box on the preview.");
-                showRejectedToggle.IsCheckedChanged += (_, _) =>
-                    onShowRejectedChanged(showRejectedToggle.IsChecked == true);
+                rejectedToggle.IsCheckedChanged += (_, _) =>
+                    onShowRejectedChanged(rejectedToggle.IsChecked == true);
             }
-            transparencySlider = new Slider
+            session.transparencySlider = new Slider
             {
                 Minimum = 0d,
                 Maximum = 0.85d,
@@ -143,18 +138,22 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 VerticalAlignment = VerticalAlignment.Center
             };
             ToolTip.SetTip(
-                transparencySlider,
+                session.transparencySlider,
                 "Fade this window so the preview behind it shows through. Slide back left to restore it.");
-            autoPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            session.autoPreviewTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         }
 
+        var autoPreviewToggle = session.autoPreviewToggle;
+        var showRejectedToggle = session.showRejectedToggle;
+        var transparencySlider = session.transparencySlider;
+        var autoPreviewTimer = session.autoPreviewTimer;
         Control? segmentationAlgorithmControl = null;
         Control? nuclearSplittingAlgorithmControl = null;
         // When Segmentation_Wavelength is present, the extended segmentation group is active, and
         // some fields are then left out of the form.
         var hasExtendedSegmentationGroup = fields.Any(
             static f => f.Field.Equals("Segmentation_Wavelength", StringComparison.Ordinal));
-        var built = new List<(string Field, bool Visible, Control Control)>(fields.Count);
+        var built = session.built;
         foreach (var field in fields)
         {
             // Fields starting with "Extended_" never get a control here, so they have no reader
@@ -162,24 +161,24 @@ public sealed partial class AvaloniaDialogService : IDialogService
             if (field.Field.StartsWith("Extended_", StringComparison.Ordinal))
                 continue;
             if (hasExtendedSegmentationGroup &&
-                IsHiddenInExtendedSegmentationGroup(field.Field))
+                IsNarrowField(field.Field))
                 continue;
-            var built2 = BuildControl(field.Field, field.Value);
+            var built2 = session.BuildFieldControl(field.Field, field.Value);
             // These two algorithm selectors go into the top controls row instead of the grid.
             if (field.Field.Equals("Segmentation Algorithm", StringComparison.Ordinal))
                 segmentationAlgorithmControl = built2;
             else if (field.Field.Equals("Nuclear Splitting Algorithm", StringComparison.Ordinal))
                 nuclearSplittingAlgorithmControl = built2;
             else
-                built.Add((field.Field, IsAlwaysVisibleField(field.Field), built2));
+                built.Add((field.Field, IsWideField(field.Field), built2));
         }
         if (advancedToggle is not null)
         {
-            // Rebuilding needs the last hidden-field set. Before the first BuildGrid call it is
-            // null, so toggling the checkbox at that point does nothing.
+            // Rebuilding needs the last hidden-field set. Before the first layout it is null, so
+            // toggling the checkbox at that point does nothing.
             advancedToggle.IsCheckedChanged += (_, _) =>
             {
-                if (lastHidden is not null) BuildGrid(lastHidden);
+                if (session.lastHidden is not null) session.RefreshVisibleFields();
             };
         }
 
@@ -285,14 +284,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
             MaxHeight = 720
         };
 
-        validationError = new TextBlock
+        var validationError = session.validationError = new TextBlock
         {
             Foreground = Brushes.OrangeRed,
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
             IsVisible = false,
             Margin = new Thickness(0, 8, 0, 0)
         };
-        warningNotice = new TextBlock
+        var warningNotice = session.warningNotice = new TextBlock
         {
             Foreground = Brushes.Gold,
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,
@@ -310,10 +309,10 @@ public sealed partial class AvaloniaDialogService : IDialogService
         dialogBody.Children.Add(validationError);
         dialogBody.Children.Add(warningNotice);
         dialogBody.Children.Add(scrollViewer);
-        var dialogChrome = new Border { Child = dialogBody };
+        var dialogChrome = session.dialogChrome = new Border { Child = dialogBody };
         // The dialog sizes its height to the content, up to 900. The 720 cap on the scroll viewer
         // keeps the buttons and messages visible within that limit.
-        var dialog = new Window
+        var dialog = session.dialog = new Window
         {
             Title = title,
             Width = 1060,
@@ -350,7 +349,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
             };
         }
-        previewButton.Click += (_, _) => TryPreview();
+        previewButton.Click += (_, _) => session.TryPreview();
         if (autoPreviewToggle is not null && autoPreviewTimer is not null)
         {
             // The timer is single-shot. Stopping it before previewing means each change restarts
@@ -358,9 +357,9 @@ public sealed partial class AvaloniaDialogService : IDialogService
             autoPreviewTimer.Tick += (_, _) =>
             {
                 autoPreviewTimer.Stop();
-                TryPreview();
+                session.TryPreview();
             };
-            autoPreviewToggle.IsCheckedChanged += (_, _) => ApplyPreviewFreshness();
+            autoPreviewToggle.IsCheckedChanged += (_, _) => session.ApplyPreviewFreshness();
         }
         saveButton.Click += async (_, _) =>
         {
@@ -382,7 +381,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 // The picked file is not passed on, so onSave receives only the current values. A
                 // cancelled picker returns before onSave is called.
-                onSave(Values());
+                onSave(session.ReadValues());
             }
             catch (Exception ex)
             {
@@ -435,15 +434,12 @@ public sealed partial class AvaloniaDialogService : IDialogService
         {
             // OK runs two checks in order, and a failure in either keeps the dialog open with no
             // result set.
-            if (!TryCurrentValuesAreValid())
-                return;
-
-            if (!PassesGeneralParameterRules())
+            if (!session.Validate(session.ReadValues()))
                 return;
 
             // The result is set before Close, so the Closed handler's null cannot replace the
             // accepted values.
-            tcs.TrySetResult(Values());
+            tcs.TrySetResult(session.ReadValues());
             dialog.Close();
         };
         cancelButton.Click += (_, _) => dialog.Close();
@@ -451,8 +447,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
         ((TopLevel)dialog).Closed += (_, _) => tcs.TrySetResult(null);
         // The freshness label and the grid are initialised before the dialog is shown. The first
         // build passes an empty hidden set.
-        ApplyPreviewFreshness();
-        BuildGrid(Array.Empty<string>());
+        session.ApplyPreviewFreshness();
+        session.RefreshVisibleFields();
         // In modeless mode the owner window stays usable while the dialog is open. Show returns at
         // once, so the method waits on the completion source, which completes on OK or on close.
         if (keepOwnerInteractive)

@@ -11,7 +11,7 @@ namespace FiveAvalonia.Services
 {
     public sealed partial class AvaloniaDialogService : IDialogService
     {
-        private sealed partial class FieldFormBuilder
+        private sealed partial class DialogSession
         {
             /// <summary>
             /// Builds the segmentation-channel settings block: a header row and an editor row that
@@ -470,15 +470,15 @@ namespace FiveAvalonia.Services
                     ColumnSpacing = 8,
                     Margin = new Thickness(0, 0, 0, 2)
                 };
-                AddHeader(headerGrid, "Name", 0);
-                AddHeader(headerGrid, "Thresh", 1);
-                AddHeader(headerGrid, "BS", 2);
-                AddHeader(headerGrid, "Min Area\n(px)", 3);
-                AddHeader(headerGrid, "Max Area\n(px)", 4);
-                AddHeader(headerGrid, "Crop W", 5);
-                AddHeader(headerGrid, "Crop H", 6);
-                AddHeader(headerGrid, "Max H/W", 7);
-                AddHeader(headerGrid, "Extension", 8);
+                AddColumnHeader(headerGrid, "Name", 0);
+                AddColumnHeader(headerGrid, "Thresh", 1);
+                AddColumnHeader(headerGrid, "BS", 2);
+                AddColumnHeader(headerGrid, "Min Area\n(px)", 3);
+                AddColumnHeader(headerGrid, "Max Area\n(px)", 4);
+                AddColumnHeader(headerGrid, "Crop W", 5);
+                AddColumnHeader(headerGrid, "Crop H", 6);
+                AddColumnHeader(headerGrid, "Max H/W", 7);
+                AddColumnHeader(headerGrid, "Extension", 8);
 
                 var grid = new Grid
                 {
@@ -625,10 +625,10 @@ namespace FiveAvalonia.Services
                     ColumnDefinitions = new ColumnDefinitions("84,110,80,100"),
                     ColumnSpacing = 8
                 };
-                AddHeader(adjustmentHeaderGrid, "Region", 0);
-                AddHeader(adjustmentHeaderGrid, "Operation", 1);
-                AddHeader(adjustmentHeaderGrid, "Amount", 2);
-                AddHeader(adjustmentHeaderGrid, "Units", 3);
+                AddColumnHeader(adjustmentHeaderGrid, "Region", 0);
+                AddColumnHeader(adjustmentHeaderGrid, "Operation", 1);
+                AddColumnHeader(adjustmentHeaderGrid, "Amount", 2);
+                AddColumnHeader(adjustmentHeaderGrid, "Units", 3);
                 list.Children.Add(adjustmentHeaderGrid);
                 list.Children.Add(BuildMaskAdjustmentRow("Nucleus", "Seg_Nucleus_Offset", "Seg_Nucleus_Units", "0"));
                 // The collar adjustment row takes its default from the collar box text as it

@@ -11,7 +11,7 @@ namespace FiveAvalonia.Services;
 /// </summary>
 public sealed partial class AvaloniaDialogService : IDialogService
 {
-    private sealed partial class PipelineConfigurationForm
+    private sealed partial class DialogSession
     {
         internal string GetFieldValue(string label, string fallback = "")
         {
@@ -121,7 +121,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
 
             void WriteUnits(string value)
             {
-                var (unit, _) = NormalizeOffsetUnitValue(value);
+                var unit = DORNEVIA.Seg.SegmentationMaskAdjustments.NormalizeUnits(value);
                 // The normalized unit codes are mapped back to the display names used in the
                 // dropdown. Any other code shows as Pixels.
                 units.SelectedItem = unit == "um" ? "µm" : unit == "%" ? "%" : "Pixels";

@@ -21,7 +21,7 @@ namespace FiveAvalonia.Services
         {
             /// <summary>
             /// Writers run with change notifications suppressed so each loaded value does not
-            /// trigger its own preview refresh; one drv() call at the end covers the whole batch.
+            /// trigger its own preview refresh; one DynamicValidationChanged() call at the end covers the whole batch.
             /// </summary>
             internal void ApplyValues(IReadOnlyDictionary<string, string> values) {
                 suppressChangeNotifications = true;
@@ -37,10 +37,10 @@ namespace FiveAvalonia.Services
                 // expanded it keeps it open after a load.
                 if (advancedToggle != null
                     && advancedToggle.IsChecked != true
-                    && ShouldStartAdvancedExpanded(title, dsz(), advanced)) {
+                    && ShouldStartAdvancedExpanded(title, ReadValues(), advanced)) {
                     advancedToggle.IsChecked = true;
                 }
-                drv();
+                DynamicValidationChanged();
             }
 
             /// <summary>
@@ -89,7 +89,7 @@ namespace FiveAvalonia.Services
             /// after onPreview returns without throwing.
             /// </summary>
             internal void OnPreviewClick(object sender, RoutedEventArgs e) {
-                var snapshot = dsz();
+                var snapshot = ReadValues();
                 if (Validate(snapshot)) {
                     onPreview?.Invoke(snapshot);
                     previewHasRun = true;
@@ -106,7 +106,7 @@ namespace FiveAvalonia.Services
             /// </summary>
             internal void OnAutoPreviewTick(object sender, EventArgs e) {
                 autoPreviewTimer.Stop();
-                var snapshot = dsz();
+                var snapshot = ReadValues();
                 if (Validate(snapshot)) {
                     onPreview?.Invoke(snapshot);
                     previewHasRun = true;
@@ -123,11 +123,11 @@ namespace FiveAvalonia.Services
             /// </summary>
             internal void OnAutoPreviewToggled(object sender, RoutedEventArgs e) {
                 if (autoPreviewToggle.IsChecked == true)
-                    drv();
+                    DynamicValidationChanged();
             }
 
             internal void OnSaveClick(object sender, RoutedEventArgs e) {
-                var snapshot = dsz();
+                var snapshot = ReadValues();
                 if (Validate(snapshot))
                     onSave?.Invoke(snapshot);
             }
@@ -149,7 +149,7 @@ namespace FiveAvalonia.Services
             /// TrySetResult leaves the first result in place.
             /// </summary>
             internal void OnOkClick(object sender, RoutedEventArgs e) {
-                var snapshot = dsz();
+                var snapshot = ReadValues();
                 if (!Validate(snapshot))
                     return;
                 tcs.TrySetResult(snapshot);
@@ -203,7 +203,7 @@ namespace FiveAvalonia.Services
 
             internal void OnOperationChanged(object sender, SelectionChangedEventArgs e) {
                 UpdateEnabled();
-                session.drv();
+                session.DynamicValidationChanged();
             }
 
             /// <summary>
@@ -299,10 +299,10 @@ namespace FiveAvalonia.Services
                     return;
                 }
                 string picked;
-                if (dog(label))
-                    picked = await session.dru.PickFolderAsync("Choose " + label, tb.Text);
+                if (IsFolderField(label))
+                    picked = await session.service.PickFolderAsync("Choose " + label, tb.Text);
                 else
-                    picked = await session.dru.PickFileAsync("Choose " + label, null, null);
+                    picked = await session.service.PickFileAsync("Choose " + label, null, null);
                 if (!string.IsNullOrEmpty(picked))
                     tb.Text = picked;
             }
@@ -360,12 +360,12 @@ namespace FiveAvalonia.Services
                 if (updatingInteger)
                     return;
                 automatic = automaticCheck.IsChecked.GetValueOrDefault();
-                field.session.drv();
+                field.session.DynamicValidationChanged();
             }
 
             /// <summary>
             /// A manual change to the number always turns automatic off. The checkbox is unticked
-            /// under the guard so OnAutomaticChanged does not run drv() a second time.
+            /// under the guard so OnAutomaticChanged does not run DynamicValidationChanged() a second time.
             /// </summary>
             internal void OnNumericChanged(object sender, NumericUpDownValueChangedEventArgs e) {
                 if (updatingInteger)
@@ -376,7 +376,7 @@ namespace FiveAvalonia.Services
                     automaticCheck.IsChecked = false;
                     updatingInteger = false;
                 }
-                field.session.drv();
+                field.session.DynamicValidationChanged();
             }
         }
 
@@ -411,7 +411,7 @@ namespace FiveAvalonia.Services
             }
         }
 
-        private sealed partial class ChannelListState
+        private sealed partial class ChannelListEditor
         {
             public List<string> baseOptions;
             public List<ChannelRowControls> rows;
@@ -532,7 +532,7 @@ namespace FiveAvalonia.Services
                     row.SpotColorBadge.IsVisible = active;
                     if (!active)
                         continue;
-                    var (colorName, fill, border) = dnj(colorIndex++);
+                    var (colorName, fill, border) = SpotBadgeStyle(colorIndex++);
                     row.SpotColorBadge.Background = fill;
                     row.SpotColorBadge.BorderBrush = border;
                     ToolTip.SetTip(row.SpotColorBadge, (row.Name.Text?.Trim() ?? "Spot") + " overlay color: " + colorName);

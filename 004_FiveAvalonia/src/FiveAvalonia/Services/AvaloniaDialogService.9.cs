@@ -16,7 +16,7 @@ namespace FiveAvalonia.Services
 {
     public sealed partial class AvaloniaDialogService : IDialogService
     {
-        private sealed partial class mz
+        private sealed partial class ChannelListEditor
         {
             /// <summary>
             /// Rebuilds the per-group rows from scratch on every call, so the host never holds
@@ -55,7 +55,7 @@ namespace FiveAvalonia.Services
                 // This only changes the Distal label and tooltip. The Distal flag is never cleared
                 // here, so a saved Distal choice survives while no mask is set.
                 bool cellMaskConfigured =
-                    duw.readers.TryGetValue("Cell_Mask_Channels", out var maskReader) &&
+                    session.readers.TryGetValue("Cell_Mask_Channels", out var maskReader) &&
                     AvaloniaDialogService.ParseChannelListEditorValue(maskReader()).Count > 0;
                 foreach (var group in spotGroups)
                 {

@@ -22,7 +22,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
     }
 
     internal static (SpotCompartmentScope Scope, bool UseGiantScreen) NewSpotChannelDefaults() =>
-        (SpotCompartmentScope.ExtendedNucleusOrCrop, true);
+        (SpotCompartmentScopes.NewRowDefault, true);
 
     /// <summary>
     /// Returns true when any field listed in advancedFields holds a non-default value. The
