@@ -21,13 +21,13 @@ public sealed partial class AvaloniaDialogService : IDialogService
         /// records it in rows and rowsHost, then wires events. Spot lists lay out twelve columns;
         /// cell-mask lists use five.
         /// </summary>
-        internal void dvo(string wavelength, string threshold, string maxThreshold, string background, string combine, string name, string minArea, string maxArea, DORNEVIA.Seg.SpotCompartmentScope spotCompartments, bool denseSpots = false, string? spotMinAbove = null, string? maxSeedGrowth = null, string? rawTail = null, bool spotTypeFollowsName = false)
+        internal void AddRow(string wavelength, string threshold, string maxThreshold, string background, string combine, string name, string minArea, string maxArea, DORNEVIA.Seg.SpotCompartmentScope spotCompartments, bool denseSpots = false, string? spotMinAbove = null, string? maxSeedGrowth = null, string? rawTail = null, bool spotTypeFollowsName = false)
         {
-            nd rowState = new nd();
-            rowState.dwp = this;
-            // A blank or whitespace wavelength falls back to duy(); a given one is trimmed so it
+            ChannelRowEditor rowState = new ChannelRowEditor();
+            rowState.editor = this;
+            // A blank or whitespace wavelength falls back to NextFreeChannel(); a given one is trimmed so it
             // matches the single-item list bound below.
-            string selectedWavelength = string.IsNullOrWhiteSpace(wavelength) ? duy() : wavelength.Trim();
+            string selectedWavelength = string.IsNullOrWhiteSpace(wavelength) ? NextFreeChannel() : wavelength.Trim();
             bool rawMode;
             double rawScale;
             bool mitochondria;
@@ -46,16 +46,16 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 (rawMode, rawScale, mitochondria, extraTail) = ParseSpotRawTail(rawTail);
             }
             // In raw mode an empty background string is replaced by the organelle-specific value
-            // from dvw, so the sliders below never start from a blank radius pair.
+            // from DefaultSpotBackgroundText, so the sliders below never start from a blank radius pair.
             if (rawMode && string.IsNullOrWhiteSpace(background))
             {
-                background = dvw(mitochondria ? DORNEVIA.Seg.SpotOrganelle.Mitochondria : DORNEVIA.Seg.SpotOrganelle.Puncta);
+                background = DefaultSpotBackgroundText(mitochondria ? DORNEVIA.Seg.SpotOrganelle.Mitochondria : DORNEVIA.Seg.SpotOrganelle.Puncta);
             }
 
-            (int thresholdMin, int thresholdMax) = dnv(threshold);
+            (int thresholdMin, int thresholdMax) = ParseThresholdRange(threshold);
             // A cap of zero or less means no explicit max, and the upper bound parsed from the
             // threshold string is used instead.
-            int thresholdCap = dnq(maxThreshold);
+            int thresholdCap = int.TryParse(maxThreshold, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsedCap) ? parsedCap : 0;
             if (thresholdCap <= 0)
             {
                 thresholdCap = thresholdMax;
@@ -71,11 +71,11 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // The list holds only the selected wavelength here; the choices offered are filled in
             // later by the wavelength-change handlers.
             ApplyFieldToolTip(rowState.wavelengthBox, "Display wavelength for this row. Wavelengths used by another row in this same list are not offered; segmentation and the other analysis roles may reuse it.");
-            rowState.nameBox = dnx(name, 66.0, "Mito");
+            rowState.nameBox = ThresholdEntryBox(name, 66.0, "Mito");
             ApplyFieldToolTip(rowState.nameBox, "Spot group name. Rows with the same name are combined; SEPARATE rows stay independent even if names match.");
-            TextBox minAreaBox = dnx(minArea, 44.0, "Min");
+            TextBox minAreaBox = ThresholdEntryBox(minArea, 44.0, "Min");
             ApplyFieldToolTip(minAreaBox, "Minimum spot area for this row/group, in pixels.");
-            TextBox maxAreaBox = dnx(maxArea, 44.0, "Max");
+            TextBox maxAreaBox = ThresholdEntryBox(maxArea, 44.0, "Max");
             ApplyFieldToolTip(maxAreaBox, "Maximum spot area for this row/group, in spot-map pixels. Larger components are rejected, or split into peaks when Dense is on.");
             // Default MinAbove is 12 when the input is null or not an integer. A parsed value is
             // kept unclamped, so values above the recommended 30, or below 5, pass through.
@@ -231,7 +231,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // range slider.
             rowState.thresholdBox = new TextBox
             {
-                Text = dnu(thresholdMin, thresholdCap),
+                Text = FormatRawRange(thresholdMin, thresholdCap),
                 Width = 82.0,
                 MinHeight = 25.0,
                 FontSize = 12.0,
@@ -243,7 +243,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             rowState.thresholdBox.IsVisible = false;
             ApplyFieldToolTip(rowState.thresholdBox, "Raw foreground threshold range. Use min..max, e.g. 85..255. Omit max for legacy high-pass behavior.");
 
-            (double lowerValue, double upperValue) = dnr(thresholdMin, thresholdCap);
+            (double lowerValue, double upperValue) = RawRangeToSensitivity(thresholdMin, thresholdCap);
             rowState.thresholdRange = new RangeSlider
             {
                 Minimum = 0.0,
@@ -264,7 +264,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // shows what the slider will apply.
             rowState.thresholdButton = new Button
             {
-                Content = dnw(rowState.thresholdRange.LowerValue, rowState.thresholdRange.UpperValue),
+                Content = RawRangeSummary(rowState.thresholdRange.LowerValue, rowState.thresholdRange.UpperValue),
                 MinHeight = 24.0,
                 FontSize = 11.0,
                 Padding = new Thickness(5.0, 1.0),
@@ -272,15 +272,15 @@ public sealed partial class AvaloniaDialogService : IDialogService
             };
             ApplyFieldToolTip(rowState.thresholdButton, "Click to switch between the sensitivity/max sliders and the raw threshold range.");
 
-            (int localRadius, int broadRadius) = dvj(background);
+            (int localRadius, int broadRadius) = ParseBackgroundSliderValues(background);
             // LowerValue stays 0 with SingleHandle on, so only UpperValue carries the radius.
-            // Maximum comes from dvf of the shared minimum radius.
+            // Maximum comes from BackgroundSliderMaximum of the shared minimum radius.
             rowState.backgroundSlider = new RangeSlider
             {
                 Name = (isSpotList ? "SpotBroadBackground" : "CellMaskBackground"),
                 SingleHandle = true,
                 Minimum = 0.0,
-                Maximum = dvf(backgroundMinRadius),
+                Maximum = BackgroundSliderMaximum(backgroundMinRadius),
                 TickFrequency = 1.0,
                 IsSnapToTickEnabled = true,
                 LowerValue = 0.0,
@@ -298,7 +298,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 Name = "SpotLocalBackground",
                 SingleHandle = true,
                 Minimum = 0.0,
-                Maximum = dvf(localBackgroundMinRadius),
+                Maximum = BackgroundSliderMaximum(localBackgroundMinRadius),
                 TickFrequency = 1.0,
                 IsSnapToTickEnabled = true,
                 LowerValue = 0.0,
@@ -311,7 +311,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             } : null);
             rowState.backgroundBox = new TextBox
             {
-                Text = dvl(background),
+                Text = NormalizeBackgroundForEditor(background),
                 Width = (isSpotList ? 92 : 64),
                 MinHeight = 25.0,
                 FontSize = 12.0,
@@ -323,7 +323,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
 
             rowState.backgroundButton = new Button
             {
-                Content = dvn(rowState.backgroundBox.Text),
+                Content = FormatBackgroundSummary(rowState.backgroundBox.Text),
                 MinHeight = 24.0,
                 FontSize = 11.0,
                 Padding = new Thickness(5.0, 1.0),
@@ -359,7 +359,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 rowState.rawThresholdButton = new Button
                 {
                     Name = "RawThresholdLabel",
-                    Content = dnn(rawScale),
+                    Content = SpotRawScaleLabel(rawScale),
                     MinHeight = 24.0,
                     FontSize = 11.0,
                     Padding = new Thickness(5.0, 1.0),
@@ -473,7 +473,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             if (previewButton != null)
             {
                 ApplyFieldToolTip(previewButton, "Preview this row with unsaved settings: yellow detected pixels, red rejections (including spots outside the selected compartments), and green added growth. Uses current cell segmentation; before channel combinations.");
-                previewButton.Click += rowState.dwq;
+                previewButton.Click += rowState.onPreviewSpotMask;
             }
 
             Border? spotColorBadge = ((!isSpotList) ? null : new Border
@@ -591,14 +591,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // This check mirrors rawMode. All three controls are set together or all are null.
             if (rowState.rawThresholdButton != null && rowState.rawThresholdSlider != null && rowState.rawThresholdBox != null)
             {
-                ne rawThresholdState = new ne();
-                rawThresholdState.dxj = rowState;
+                RawThresholdSync rawThresholdState = new RawThresholdSync();
+                rawThresholdState.rowEditor = rowState;
                 // This flag keeps the slider and box updates in the raw-threshold handlers from
                 // feeding back into each other.
                 rawThresholdState.syncingRawThreshold = false;
-                rowState.rawThresholdSlider.PropertyChanged += rawThresholdState.dxk;
-                rowState.rawThresholdBox.TextChanged += rawThresholdState.dxl;
-                rowState.rawThresholdButton.Click += rowState.dwr;
+                rowState.rawThresholdSlider.PropertyChanged += rawThresholdState.onRawThresholdSliderChanged;
+                rowState.rawThresholdBox.TextChanged += rawThresholdState.onRawThresholdTextChanged;
+                rowState.rawThresholdButton.Click += rowState.onRawThresholdFormatToggle;
             }
 
             // Setting the source and selection before subscribing keeps this first selection from
@@ -608,15 +608,15 @@ public sealed partial class AvaloniaDialogService : IDialogService
             rowState.wavelengthBox.SelectionChanged += delegate
             {
                 // suppressRowEvents stops bulk updates from starting a rebuild for each change.
-                // Every handler below checks it before calling drv.
+                // Every handler below checks it before calling DynamicValidationChanged.
                 if (!suppressRowEvents)
                 {
-                    // knownActiveRows is read before duz and dve run, so dvb can compare the old
-                    // active-row count with the new one.
+                    // knownActiveRows is read before the options and layout are refreshed, so
+                    // SyncExtendedEnabled can compare the old active-row count with the new one.
                     int previousActiveRows = knownActiveRows;
-                    duz();
-                    dve();
-                    dvb(previousActiveRows);
+                    RefreshWavelengthOptions();
+                    UpdateChannelLayout();
+                    SyncExtendedEnabled(previousActiveRows);
                     session.DynamicValidationChanged();
                 }
             };
@@ -627,7 +627,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     session.DynamicValidationChanged();
                 }
             };
-            rowState.nameBox.TextChanged += rowState.dws;
+            rowState.nameBox.TextChanged += rowState.onNameTextChanged;
             minAreaBox.TextChanged += delegate
             {
                 if (!suppressRowEvents)
@@ -642,8 +642,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     session.DynamicValidationChanged();
                 }
             };
-            spotMinAboveUp.Click += rowState.dwu;
-            spotMinAboveDown.Click += rowState.dwv;
+            spotMinAboveUp.Click += rowState.onSpotMinAboveUp;
+            spotMinAboveDown.Click += rowState.onSpotMinAboveDown;
             rowState.spotMinAboveValue.TextChanged += delegate
             {
                 if (!suppressRowEvents)
@@ -651,8 +651,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     session.DynamicValidationChanged();
                 }
             };
-            maxGrowUp.Click += rowState.dwx;
-            maxGrowDown.Click += rowState.dwy;
+            maxGrowUp.Click += rowState.onSpotMaxGrowUp;
+            maxGrowDown.Click += rowState.onSpotMaxGrowDown;
             rowState.maxGrowValue.TextChanged += delegate
             {
                 if (!suppressRowEvents)
@@ -663,29 +663,30 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // The sync flags are cleared before their handlers are attached, so the first change
             // is not taken for a programmatic echo.
             rowState.syncingThreshold = false;
-            rowState.thresholdRange.PropertyChanged += rowState.dxb;
-            rowState.thresholdBox.TextChanged += rowState.dxc;
-            rowState.thresholdButton.Click += rowState.dxd;
+            rowState.thresholdRange.PropertyChanged += rowState.onThresholdRangeChanged;
+            rowState.thresholdBox.TextChanged += rowState.onThresholdTextChanged;
+            rowState.thresholdButton.Click += rowState.onThresholdFormatToggle;
             rowState.syncingBackground = false;
-            rowState.backgroundSlider.PropertyChanged += rowState.dxf;
+            rowState.backgroundSlider.PropertyChanged += rowState.onBackgroundRangeChanged;
             if (rowState.localBackgroundSlider != null)
             {
                 // The local and broad sliders share one handler, so moving either rebuilds the
                 // combined local+broad value.
-                rowState.localBackgroundSlider.PropertyChanged += rowState.dxf;
+                rowState.localBackgroundSlider.PropertyChanged += rowState.onBackgroundRangeChanged;
             }
 
-            rowState.backgroundBox.TextChanged += rowState.dxg;
-            rowState.backgroundButton.Click += rowState.dxh;
+            rowState.backgroundBox.TextChanged += rowState.onBackgroundTextChanged;
+            rowState.backgroundButton.Click += rowState.onBackgroundFormatToggle;
             if (rowState.localBackgroundButton != null)
             {
-                rowState.localBackgroundButton.Click += rowState.dxh;
+                rowState.localBackgroundButton.Click += rowState.onBackgroundFormatToggle;
             }
 
-            // dxe runs after all handlers are attached, so the first sync of the labels and
-            // visibility runs through the same handlers that later edits use.
-            rowState.dxe();
-            removeButton.Click += rowState.dxi;
+            // The labels are synced after all handlers are attached, the same way later edits sync
+            // them.
+            rowState.syncThresholdButtonText();
+            rowState.syncBackgroundButtonTexts();
+            removeButton.Click += rowState.onRemoveClick;
         }
     }
 }

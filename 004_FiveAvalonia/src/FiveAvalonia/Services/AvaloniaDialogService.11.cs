@@ -26,9 +26,9 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // The active-row count is captured before the rebuild so RefreshColumnHighlights can
             // compare it with the new count.
             int knownBeforeChange = knownActiveRows;
-            RebuildRows();
-            RecountActiveRows();
-            RefreshColumnHighlights(knownBeforeChange);
+            RefreshWavelengthOptions();
+            UpdateChannelLayout();
+            SyncExtendedEnabled(knownBeforeChange);
             session.DynamicValidationChanged();
         }
 
@@ -138,7 +138,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             // Spot rows get MinArea 2, MaxArea 3200, MinAbove 8, MaxGrow 0 and the default
             // raw-mode token. Other lists leave these fields empty or at their defaults.
             AddRow(
-                NextUnusedWavelength(),
+                NextFreeChannel(),
                 threshold,
                 "",
                 background,
@@ -157,9 +157,9 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 lastActive.Combine.SelectedItem = NormalizeChannelCombine(previousCombine, isSpotList);
             }
             int knownBeforeAdd = knownActiveRows;
-            RebuildRows();
-            RecountActiveRows();
-            RefreshColumnHighlights(knownBeforeAdd);
+            RefreshWavelengthOptions();
+            UpdateChannelLayout();
+            SyncExtendedEnabled(knownBeforeAdd);
             session.DynamicValidationChanged();
         }
 
@@ -264,8 +264,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
             rows.Clear();
             rowsHost.Children.Clear();
             AddRowsFromParsed(ParseChannelListEditorValue(nextValue));
-            RebuildRows();
-            RecountActiveRows();
+            RefreshWavelengthOptions();
+            UpdateChannelLayout();
         }
 
         internal string? ValidateSpotMinAbove()
@@ -538,7 +538,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
                 controls.Mitochondria = nameOrganelle == SpotOrganelle.Mitochondria;
             }
-            editor.RefreshColumnHighlights();
+            editor.SyncExtendedEnabled();
             editor.session.DynamicValidationChanged();
         }
         public void adjustSpotMinAbove(int direction)
@@ -717,9 +717,9 @@ public sealed partial class AvaloniaDialogService : IDialogService
             int knownBeforeRemove = editor.knownActiveRows;
             editor.rows.Remove(controls);
             editor.rowsHost.Children.Remove(row);
-            editor.RebuildRows();
-            editor.RecountActiveRows();
-            editor.RefreshColumnHighlights(knownBeforeRemove);
+            editor.RefreshWavelengthOptions();
+            editor.UpdateChannelLayout();
+            editor.SyncExtendedEnabled(knownBeforeRemove);
             editor.session.DynamicValidationChanged();
         }
     }

@@ -23,7 +23,7 @@ namespace FiveAvalonia.Services
             {
                 var segCollarBox = new TextBox
                 {
-                    Text = GetFieldValueFromValues("Seg Collar Pixels", "6"),
+                    Text = GetFieldValue("Seg Collar Pixels", "6"),
                     Width = 46,
                     MinWidth = 0,
                     Height = 25,
@@ -51,7 +51,7 @@ namespace FiveAvalonia.Services
                         .Distinct(StringComparer.OrdinalIgnoreCase)
                         .ToList()
                     : new List<string> { "jpeg", "tiff", "png" };
-                var extensionValue = GetFieldValueFromValues("Extension", "jpeg");
+                var extensionValue = GetFieldValue("Extension", "jpeg");
                 // A saved extension that is not among the options is put at the front of the list.
                 // This keeps it selectable and preserved instead of being silently replaced.
                 if (!string.IsNullOrWhiteSpace(extensionValue) &&
@@ -164,7 +164,7 @@ namespace FiveAvalonia.Services
                 };
                 var cropWidthBox = new TextBox
                 {
-                    Text = GetFieldValueFromValues("Crop Width", "96"),
+                    Text = GetFieldValue("Crop Width", "96"),
                     Width = 46,
                     MinWidth = 0,
                     Height = 25,
@@ -175,7 +175,7 @@ namespace FiveAvalonia.Services
                 };
                 var cropHeightBox = new TextBox
                 {
-                    Text = GetFieldValueFromValues("Crop Height", GetFieldValueFromValues("Crop Width", "96")),
+                    Text = GetFieldValue("Crop Height", GetFieldValue("Crop Width", "96")),
                     Width = 46,
                     MinWidth = 0,
                     Height = 25,
@@ -186,7 +186,7 @@ namespace FiveAvalonia.Services
                 };
                 var maxRatioBox = new TextBox
                 {
-                    Text = GetFieldValueFromValues("Max Height/Width Ratio", "0.25"),
+                    Text = GetFieldValue("Max Height/Width Ratio", "0.25"),
                     Width = 52,
                     MinWidth = 0,
                     Height = 25,
@@ -200,7 +200,7 @@ namespace FiveAvalonia.Services
                 var multiLevelBox = new CheckBox
                 {
                     Content = "Multi-Level",
-                    IsChecked = IsYesFieldValue(GetFieldValueFromValues("Adaptive Otsu Multi-Level(y)", "")),
+                    IsChecked = IsYesFieldValue(GetFieldValue("Adaptive Otsu Multi-Level(y)", "")),
                     FontSize = 12,
                     Foreground = Brushes.WhiteSmoke,
                     MinHeight = 22,
@@ -421,7 +421,7 @@ namespace FiveAvalonia.Services
                 }
 
                 ApplyAdaptiveBackgroundValue(
-                    GetFieldValueFromValues("Adaptive Otsu Background Subtraction (px)", "0"));
+                    GetFieldValue("Adaptive Otsu Background Subtraction (px)", "0"));
                 adaptiveBsSlider.PropertyChanged += (_, e) =>
                 {
                     if (!syncingAdaptiveBackground && e.Property == RangeSlider.UpperValueProperty)
@@ -442,15 +442,15 @@ namespace FiveAvalonia.Services
 
                 // Every plain editor pushes its change into the shared field pairs straight away.
                 // The threshold and background editors are not hooked here.
-                multiLevelBox.IsCheckedChanged += (_, _) => syncFieldPairsFromRows();
-                nameBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                minBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                maxBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                cropWidthBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                cropHeightBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                maxRatioBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                segCollarBox.TextChanged += (_, _) => syncFieldPairsFromRows();
-                extensionBox.SelectionChanged += (_, _) => syncFieldPairsFromRows();
+                multiLevelBox.IsCheckedChanged += (_, _) => DynamicValidationChanged();
+                nameBox.TextChanged += (_, _) => DynamicValidationChanged();
+                minBox.TextChanged += (_, _) => DynamicValidationChanged();
+                maxBox.TextChanged += (_, _) => DynamicValidationChanged();
+                cropWidthBox.TextChanged += (_, _) => DynamicValidationChanged();
+                cropHeightBox.TextChanged += (_, _) => DynamicValidationChanged();
+                maxRatioBox.TextChanged += (_, _) => DynamicValidationChanged();
+                segCollarBox.TextChanged += (_, _) => DynamicValidationChanged();
+                extensionBox.SelectionChanged += (_, _) => DynamicValidationChanged();
 
                 var threshCell = new StackPanel { Spacing = 1 };
                 threshCell.Children.Add(threshSlider);
@@ -630,10 +630,10 @@ namespace FiveAvalonia.Services
                 AddColumnHeader(adjustmentHeaderGrid, "Amount", 2);
                 AddColumnHeader(adjustmentHeaderGrid, "Units", 3);
                 list.Children.Add(adjustmentHeaderGrid);
-                list.Children.Add(BuildMaskAdjustmentRow("Nucleus", "Seg_Nucleus_Offset", "Seg_Nucleus_Units", "0"));
+                list.Children.Add(BuildAdjustmentEditor("Nucleus", "Seg_Nucleus_Offset", "Seg_Nucleus_Units", "0"));
                 // The collar adjustment row takes its default from the collar box text as it
                 // stands at build time. Later edits to the box do not change that default.
-                list.Children.Add(BuildMaskAdjustmentRow("Collar", "Seg_Collar_Offset", "Seg_Collar_Units", segCollarBox.Text ?? "6"));
+                list.Children.Add(BuildAdjustmentEditor("Collar", "Seg_Collar_Offset", "Seg_Collar_Units", segCollarBox.Text ?? "6"));
 
                 ApplyFieldToolTip(nameBox, "Name for the segmented object region (default Nuclei). Becomes the output column prefix, e.g. NUCLEI / SOMA.");
                 ApplyFieldToolTip(threshSlider, "Sensitivity threshold range for the segmented wavelength. Left handle is the minimum accepted value; right handle caps bright pixels (drag fully right for Max Off).");

@@ -195,7 +195,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
 
             if (label.Equals("Segmentation_Wavelength", StringComparison.Ordinal))
             {
-                return BuildSegmentationWavelengthControl(label, value);
+                return BuildSegmentationChannelRow(label, value);
             }
 
             // Labels ending in "(y)" become checkboxes stored as "y" or empty. This is checked

@@ -223,7 +223,7 @@ namespace FiveAvalonia.Services
             internal void UpdateChannelLayout()
         {
             // Counts active rows once. The same count is stored in knownActiveRows at the end.
-            var activeRows = dva();
+            var activeRows = CountActiveRows();
             var hasAnyActive = activeRows > 0;
             var multipleActive = activeRows > 1;
             var hasSpotRow = false;
@@ -354,7 +354,7 @@ namespace FiveAvalonia.Services
             }
             // The spot section is rebuilt after the layout pass, so it sees each row's current
             // wavelength.
-            dvc();
+            RefreshSpotBadges();
             RebuildSpotCompartmentRows();
             knownActiveRows = activeRows;
             }
