@@ -262,7 +262,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var folder = await _dialogs.PickFolderAsync("Select InCarta results folder", start);
         if (string.IsNullOrWhiteSpace(folder)) { StatusMessage = "Convert from InCarta: no folder selected."; AppendOutput(StatusMessage); return; }
         ResetOutput("Convert from InCarta", false);
-        BeginWork("Converting InCarta results to seg.json . .", surfaceOperationConsole: true);
+        BeginWork("Converting InCarta results to seg.json . .", autoTab: true);
         try
         {
             // Without active work the call uses CancellationToken.None, so it cannot be cancelled.

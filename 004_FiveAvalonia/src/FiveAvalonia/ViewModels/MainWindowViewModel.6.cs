@@ -604,10 +604,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         };
     }
 
-    private void SetSelectedSourceFolder(string folderPath, bool remember)
+    private void SetSelectedSourceFolder(string folderPath, bool remember = true, bool logSelection = false)
     {
         var normalized = DORNEVIA.Store_Validation_Parameters.NormalizeFolderPathForMRU(folderPath);
         SelectedFolderPath = normalized;
+        if (logSelection)
+            AppendOutput("Source folder: " + normalized);
 
         if (remember && !string.IsNullOrWhiteSpace(normalized))
         {

@@ -418,9 +418,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Set before changing the folder so the empty text pushed by the ComboBox during this
         // switch cannot wipe out the folder just chosen.
         _suppressEmptySourceFolderTextFromRecentSelection = true;
-        // persist is false here, so picking an existing recent entry does not write settings
+        // remember is false here, so picking an existing recent entry does not write settings
         // again.
-        SetSelectedSourceFolder(normalized, persist: false);
+        SetSelectedSourceFolder(normalized, remember: false);
         QueueLoadDatabaseForRecentSourceFolder(normalized);
         // The guard is lifted at ContextIdle priority, after the binding updates queued by this
         // selection have run, so the transient empty text lands while the flag is still set.
