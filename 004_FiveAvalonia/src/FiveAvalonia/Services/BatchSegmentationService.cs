@@ -136,16 +136,16 @@ public sealed class BatchSegmentationService
                         ?? meta?.ParentFolder
                         ?? folder;
                     SegmentationPlateRunResult run = _segmentationRuns.RunPlate(new SegmentationPlateRunRequest(
-                        SetSkip: setSkip,
-                        StartedAt: startedAt,
+                        UseRafts: setSkip,
+                        Start: startedAt,
                         ImageParts: imageParts,
                         CropSettings: cropSettings,
-                        Notes: notes,
-                        IQ: null,
+                        WvNotes: notes,
+                        ImageQueue: null,
                         Worker: worker,
-                        FolderForOutput: folderForOutput,
-                        AllowClassification: true,
-                        PlateCount: sortedFolders.Count,
+                        AnnotationFolder: folderForOutput,
+                        Batch: true,
+                        BatchPlateCount: sortedFolders.Count,
                         CancellationToken: cancellationToken));
                     ReportProgress(worker, 0, run.Summary);
                     ReportProgress(worker, 0, $"Segmentation of plate {run.PlateId} Completed.");
@@ -303,13 +303,13 @@ public sealed class BatchSegmentationService
         // a detection model is configured.
         if (NeuralObjectSegmentation.IsConfigured(crop))
             return SegmentationObjectEngine.NeuralNetwork;
-        return crop.AdaptiveOtsuMode ? SegmentationObjectEngine.Adaptive : SegmentationObjectEngine.Traditional;
+        return crop.AdaptiveOtsuMode ? SegmentationObjectEngine.AdaptiveOtsu : SegmentationObjectEngine.Core;
     }
 
     private static string FormatEngineName(SegmentationObjectEngine engine) => engine switch
     {
         SegmentationObjectEngine.NeuralNetwork => "Neural Network",
-        SegmentationObjectEngine.Adaptive => "Adaptive Otsu",
+        SegmentationObjectEngine.AdaptiveOtsu => "Adaptive Otsu",
         _ => engine.ToString(),
     };
 

@@ -275,13 +275,13 @@ public sealed class SegmentationRunService
             if (request.PreferredPreviewImage == null)
             {
                 selectedEngine = NeuralObjectSegmentation.IsConfigured(request.CropSettings)
-                    ? SegmentationObjectEngine.ConventionalWithNeural
+                    ? SegmentationObjectEngine.NeuralNetwork
                     : request.CropSettings.AdaptiveOtsuMode
                         ? SegmentationObjectEngine.AdaptiveOtsu
-                        : NuclearSplitting.Resolve(request.CropSettings) == NuclearSplittingAlgorithm.LocalWatershed
-                            ? SegmentationObjectEngine.LocalWatershed
-                            : SegmentationObjectEngine.Conventional;
-                if (selectedEngine != SegmentationObjectEngine.Conventional)
+                        : NuclearSplitting.Resolve(request.CropSettings) == NuclearSplittingAlgorithm.LegacyDense
+                            ? SegmentationObjectEngine.Dense
+                            : SegmentationObjectEngine.Core;
+                if (selectedEngine != SegmentationObjectEngine.Core)
                 {
                     source = SegmentationSettingsPreviewArtifactService.FindAutomaticPreviewSource(
                         request.AnnotationFolder.XDCE!.Wells,
