@@ -612,11 +612,11 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 if (!suppressRowEvents)
                 {
                     // knownActiveRows is read before the options and layout are refreshed, so
-                    // SyncExtendedEnabled can compare the old active-row count with the new one.
+                    // RefreshColumnHighlights can compare the old active-row count with the new one.
                     int previousActiveRows = knownActiveRows;
                     RefreshWavelengthOptions();
                     UpdateChannelLayout();
-                    SyncExtendedEnabled(previousActiveRows);
+                    RefreshColumnHighlights(previousActiveRows);
                     session.DynamicValidationChanged();
                 }
             };

@@ -28,7 +28,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             int knownBeforeChange = knownActiveRows;
             RefreshWavelengthOptions();
             UpdateChannelLayout();
-            SyncExtendedEnabled(knownBeforeChange);
+            RefreshColumnHighlights(knownBeforeChange);
             session.DynamicValidationChanged();
         }
 
@@ -75,9 +75,9 @@ public sealed partial class AvaloniaDialogService : IDialogService
         internal string FormatCompactRadiusEnd(double value, int minimumRadius)
         {
             // A bound at step 0 is shown as "Off" instead of a radius.
-            if (BackgroundBoundStep(value, minimumRadius) != 0)
+            if (ClampBackgroundSliderValue(value, minimumRadius) != 0)
             {
-                return BackgroundBoundStorageFromSliderValue(value, minimumRadius).ToString(CultureInfo.InvariantCulture);
+                return BackgroundSliderValueToRadius(value, minimumRadius).ToString(CultureInfo.InvariantCulture);
             }
             return "Off";
         }
@@ -99,7 +99,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             }
             else
             {
-                spotBinFactor = BinningSourceCount() > 0 ? Math.Max(1, segBinFactor) : 1;
+                spotBinFactor = CountActiveRows() > 0 ? Math.Max(1, segBinFactor) : 1;
             }
             return RawSpotDetection.DefaultBackgroundText(pixelWidthUm, spotBinFactor, organelle);
         }
@@ -117,7 +117,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             }
             string background = isSpotList
                 ? DefaultSpotBackgroundText()
-                : rows.Count > 0 ? NormalizeThresholdField(rows[0].BackgroundRaw.Text ?? "") : "";
+                : rows.Count > 0 ? NormalizeBackgroundForEditor(rows[0].BackgroundRaw.Text ?? "") : "";
             // In the cell-mask list, the row that was last active becomes THEN-linked to the new
             // row. In all other lists it becomes SEPARATE.
             string previousCombine = label.Equals("Cell_Mask_Channels", StringComparison.Ordinal) ? "THEN" : "SEPARATE";
@@ -159,7 +159,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             int knownBeforeAdd = knownActiveRows;
             RefreshWavelengthOptions();
             UpdateChannelLayout();
-            SyncExtendedEnabled(knownBeforeAdd);
+            RefreshColumnHighlights(knownBeforeAdd);
             session.DynamicValidationChanged();
         }
 
@@ -177,7 +177,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 {
                     continue;
                 }
-                string background = NormalizeThresholdField(row.BackgroundRaw.Text);
+                string background = NormalizeBackgroundForEditor(row.BackgroundRaw.Text);
                 // In raw mode an empty background field is serialized explicitly as 0.
                 if (row.RawMode && background.Length == 0)
                 {
@@ -280,15 +280,15 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
                 if (!int.TryParse(row.SpotMinAboveValue.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int minAbove))
                 {
-                    return "MinAbove for " + DescribeRow(row) + " must be a whole number.";
+                    return "MinAbove for " + SpotChannelName(row) + " must be a whole number.";
                 }
                 if (minAbove < 5)
                 {
-                    return $"MinAbove for {DescribeRow(row)} cannot be below 5.";
+                    return $"MinAbove for {SpotChannelName(row)} cannot be below 5.";
                 }
                 if (minAbove > 255)
                 {
-                    return $"MinAbove for {DescribeRow(row)} cannot exceed 255.";
+                    return $"MinAbove for {SpotChannelName(row)} cannot exceed 255.";
                 }
             }
             return null;
@@ -304,7 +304,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
                 if (!int.TryParse(row.SpotMinAboveValue.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int minAbove))
                 {
-                    return "MinAbove for " + DescribeRow(row) + " must be a whole number.";
+                    return "MinAbove for " + SpotChannelName(row) + " must be a whole number.";
                 }
                 if (minAbove < 5)
                 {
@@ -335,11 +335,11 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 }
                 if (!int.TryParse(row.MaxGrowValue.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int maxGrow))
                 {
-                    return "MaxGrow for " + DescribeRow(row) + " must be a whole number.";
+                    return "MaxGrow for " + SpotChannelName(row) + " must be a whole number.";
                 }
                 if (maxGrow < 0 || maxGrow > 20)
                 {
-                    return $"MaxGrow for {DescribeRow(row)} must be from 0 through 20.";
+                    return $"MaxGrow for {SpotChannelName(row)} must be from 0 through 20.";
                 }
             }
             return null;
@@ -356,7 +356,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                     && row.RawThresholdValue is not null
                     && !TryParseRawThresholdScale(row.RawThresholdValue.Text, out _))
                 {
-                    return "Threshold × for " + DescribeRow(row) + " must be a number from "
+                    return "Threshold × for " + SpotChannelName(row) + " must be a number from "
                         + 0.1.ToString(CultureInfo.InvariantCulture) + " to "
                         + 10d.ToString(CultureInfo.InvariantCulture) + " (1.0 = Auto).";
                 }
@@ -425,7 +425,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             if (primary.IsChecked == true) scope |= SpotCompartmentScope.Primary;
             if (collar.IsChecked == true) scope |= SpotCompartmentScope.Collar;
             if (distal.IsChecked == true) scope |= SpotCompartmentScope.Distal;
-            if (bounding.IsChecked == true) scope |= SpotCompartmentScope.PrimaryCollarConnection;
+            if (bounding.IsChecked == true) scope |= SpotCompartmentScope.Bounding;
             // At least one compartment must stay checked. When the change would clear all of them,
             // the box is re-checked under the updatingScope guard so the nested event does not
             // recurse.
@@ -466,7 +466,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 {
                     // A raw-mode background is replaced only when it still equals the default for
                     // the old organelle, so values the user edited are kept.
-                    if (editor.NormalizeThresholdField(row.BackgroundRaw.Text ?? "")
+                    if (editor.NormalizeBackgroundForEditor(row.BackgroundRaw.Text ?? "")
                         == editor.DefaultSpotBackgroundText(row.Mitochondria ? SpotOrganelle.Mitochondria : SpotOrganelle.Puncta))
                     {
                         row.BackgroundRaw.Text = editor.DefaultSpotBackgroundText(useSmall ? SpotOrganelle.Mitochondria : SpotOrganelle.Puncta);
@@ -531,14 +531,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 // The background follows the guessed organelle only while it still matches the
                 // default for the current type.
                 if (controls.RawMode
-                    && editor.NormalizeThresholdField(controls.BackgroundRaw.Text ?? "")
+                    && editor.NormalizeBackgroundForEditor(controls.BackgroundRaw.Text ?? "")
                         == editor.DefaultSpotBackgroundText(defaultOrganelle))
                 {
                     controls.BackgroundRaw.Text = editor.DefaultSpotBackgroundText(nameOrganelle);
                 }
                 controls.Mitochondria = nameOrganelle == SpotOrganelle.Mitochondria;
             }
-            editor.SyncExtendedEnabled();
+            editor.RefreshColumnHighlights();
             editor.session.DynamicValidationChanged();
         }
         public void adjustSpotMinAbove(int direction)
@@ -570,14 +570,14 @@ public sealed partial class AvaloniaDialogService : IDialogService
         public void syncThresholdButtonText()
         {
             thresholdButton.Content = thresholdBox.IsVisible
-                ? FormatThresholdFieldText(thresholdBox.Text)
-                : FormatThresholdRangeButtonText(thresholdRange.LowerValue, thresholdRange.UpperValue);
+                ? SpotLevelLabel(thresholdBox.Text)
+                : RawRangeSummary(thresholdRange.LowerValue, thresholdRange.UpperValue);
         }
 
         public void syncThresholdFieldFromRange()
         {
-            var (lower, upper) = ThresholdFieldFromRange(thresholdRange.LowerValue, thresholdRange.UpperValue);
-            thresholdBox.Text = FormatChannelThresholdField(lower, upper);
+            var (lower, upper) = SensitivityToRawRange(thresholdRange.LowerValue, thresholdRange.UpperValue);
+            thresholdBox.Text = FormatRawRange(lower, upper);
         }
 
         public void onThresholdRangeChanged(object? s, AvaloniaPropertyChangedEventArgs e)
@@ -609,8 +609,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
             syncingThreshold = true;
             try
             {
-                var (lower, upper) = ThresholdValues(thresholdBox.Text);
-                var (rangeLower, rangeUpper) = ThresholdRangeFromValues(lower, upper);
+                var (lower, upper) = ParseThresholdRange(thresholdBox.Text);
+                var (rangeLower, rangeUpper) = RawRangeToSensitivity(lower, upper);
                 thresholdRange.LowerValue = rangeLower;
                 thresholdRange.UpperValue = rangeUpper;
             }
@@ -633,7 +633,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
         {
             if (localBackgroundSlider is null)
             {
-                backgroundButton.Content = editor.FormatBackgroundButtonText(backgroundBox.Text);
+                backgroundButton.Content = editor.FormatBackgroundSummary(backgroundBox.Text);
                 return;
             }
             localBackgroundButton.Content = "Local BS " + editor.FormatCompactRadiusEnd(localBackgroundSlider.UpperValue, editor.localBackgroundMinRadius);
@@ -655,22 +655,22 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 // compared.
                 if (localBackgroundSlider is not null && backgroundSlider.UpperValue > 0 && localBackgroundSlider.UpperValue > 0)
                 {
-                    int localMax = editor.BackgroundBoundStorageFromSliderValue(localBackgroundSlider.UpperValue, editor.localBackgroundMinRadius);
-                    int broadMax = editor.BackgroundBoundStorageFromSliderValue(backgroundSlider.UpperValue, editor.backgroundMinRadius);
+                    int localMax = editor.BackgroundSliderValueToRadius(localBackgroundSlider.UpperValue, editor.localBackgroundMinRadius);
+                    int broadMax = editor.BackgroundSliderValueToRadius(backgroundSlider.UpperValue, editor.backgroundMinRadius);
                     if (localMax > broadMax)
                     {
                         if (ReferenceEquals(sender, localBackgroundSlider))
                         {
-                            backgroundSlider.UpperValue = editor.BackgroundBoundUpperFromRadius(localMax, editor.backgroundMinRadius);
+                            backgroundSlider.UpperValue = editor.BackgroundRadiusToSliderValue(localMax, editor.backgroundMinRadius);
                         }
                         else
                         {
-                            localBackgroundSlider.UpperValue = editor.BackgroundBoundUpperFromRadius(broadMax, editor.localBackgroundMinRadius);
+                            localBackgroundSlider.UpperValue = editor.BackgroundRadiusToSliderValue(broadMax, editor.localBackgroundMinRadius);
                         }
                     }
                 }
                 // Without a local slider, the broad slider's lower handle acts as the local bound.
-                backgroundBox.Text = editor.BackgroundTripletSegmentFromRangeSel(localBackgroundSlider?.UpperValue ?? backgroundSlider.LowerValue, backgroundSlider.UpperValue);
+                backgroundBox.Text = editor.FormatBackgroundFromSliders(localBackgroundSlider?.UpperValue ?? backgroundSlider.LowerValue, backgroundSlider.UpperValue);
             }
             finally
             {
@@ -685,7 +685,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             syncingBackground = true;
             try
             {
-                var (localStorage, broadStorage) = editor.BackgroundRangeStorageFromField(backgroundBox.Text);
+                var (localStorage, broadStorage) = editor.ParseBackgroundSliderValues(backgroundBox.Text);
                 if (localBackgroundSlider is not null) localBackgroundSlider.UpperValue = localStorage;
                 backgroundSlider.UpperValue = broadStorage;
             }
@@ -719,7 +719,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             editor.rowsHost.Children.Remove(row);
             editor.RefreshWavelengthOptions();
             editor.UpdateChannelLayout();
-            editor.SyncExtendedEnabled(knownBeforeRemove);
+            editor.RefreshColumnHighlights(knownBeforeRemove);
             editor.session.DynamicValidationChanged();
         }
     }
@@ -748,7 +748,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
             {
                 syncingRawThreshold = false;
             }
-            rowEditor.rawThresholdButton.Content = FormatThresholdButtonText(rowEditor.controls.RawScale);
+            rowEditor.rawThresholdButton.Content = SpotRawScaleLabel(rowEditor.controls.RawScale);
             if (!rowEditor.editor.suppressRowEvents) rowEditor.editor.session.DynamicValidationChanged();
         }
         public void onRawThresholdTextChanged(object? a, TextChangedEventArgs b)
@@ -768,7 +768,7 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 {
                     syncingRawThreshold = false;
                 }
-                rowEditor.rawThresholdButton.Content = FormatThresholdButtonText(scale);
+                rowEditor.rawThresholdButton.Content = SpotRawScaleLabel(scale);
             }
             if (!rowEditor.editor.suppressRowEvents) rowEditor.editor.session.DynamicValidationChanged();
         }

@@ -107,7 +107,7 @@ namespace FiveAvalonia.Services
                     {
                         Name = "SpotCompartmentBounding",
                         Content = "Bounding",
-                        IsChecked = scope.HasFlag(SpotCompartmentScope.CellBoundingOutsideMask)
+                        IsChecked = scope.HasFlag(SpotCompartmentScope.Bounding)
                     };
                     var dense = new CheckBox
                     {
@@ -141,7 +141,7 @@ namespace FiveAvalonia.Services
                     var updatingScope = false;
 
                     // Builds the new scope from the group's first row, not from the other boxes,
-                    // so each click flips only its own flag. The result is encoded once and copied
+                    // so each click flips only its own flag. The result is copied
                     // to every row in the group, which keeps them in step for the next Effective
                     // read.
                     void setScopeFlag(SpotCompartmentScope flag, bool value)
@@ -151,14 +151,12 @@ namespace FiveAvalonia.Services
                             return;
                         }
                         updatingScope = true;
-                        var next = SpotCompartmentScopes.Sanitize(
-                            SpotCompartmentScopes.Effective(groupRows[0].SpotCompartments));
+                        var next = SpotCompartmentScopes.Effective(groupRows[0].SpotCompartments);
                         if (value) next |= flag;
                         else next &= ~flag;
-                        var encoded = SpotCompartmentScopes.Encode(next);
                         foreach (var row in groupRows)
                         {
-                            row.SpotCompartments = encoded;
+                            row.SpotCompartments = next;
                         }
                         updatingScope = false;
                     }
@@ -166,7 +164,7 @@ namespace FiveAvalonia.Services
                     collar.Click += (_, _) => setScopeFlag(SpotCompartmentScope.Collar, collar.IsChecked == true);
                     distal.Click += (_, _) => setScopeFlag(SpotCompartmentScope.Distal, distal.IsChecked == true);
                     bounding.Click += (_, _) => setScopeFlag(
-                        SpotCompartmentScope.CellBoundingOutsideMask, bounding.IsChecked == true);
+                        SpotCompartmentScope.Bounding, bounding.IsChecked == true);
                     // Dense and Puncta are stored per row but shown per group, so each click
                     // writes every row in the group.
                     dense.Click += (_, _) =>
