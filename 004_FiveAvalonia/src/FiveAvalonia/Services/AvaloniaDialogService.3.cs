@@ -432,8 +432,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
         };
         okButton.Click += (_, _) =>
         {
-            // OK runs two checks in order, and a failure in either keeps the dialog open with no
-            // result set.
+            // OK runs two checks in order (the form's own validators, then onValidate), and a
+            // failure in either keeps the dialog open with no result set.
             if (!session.Validate(session.ReadValues()))
                 return;
 
