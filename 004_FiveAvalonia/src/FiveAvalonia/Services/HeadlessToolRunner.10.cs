@@ -35,7 +35,7 @@ public sealed partial class HeadlessToolRunner
             "Which wavelength carries the Degeneration Index signal? Choose by user-facing number and JDCE-derived abbreviation/name.",
             (diParam.wvIdx + 1).ToString(ci),
             (diParam.wvIdx + 1).ToString(ci),
-            options: questionWaveLabels));
+            Options: questionWaveLabels));
         questions.Add(new SegmentationPreviewQuestion(
             "crop-basics",
             "Confirm the basic crop fields (Crop Width, Min Area, Max Area, Max Overlap) or accept the defaults.",
@@ -53,19 +53,19 @@ public sealed partial class HeadlessToolRunner
             $"Pick the detection Sensitivity for the DI threshold (Incarta-style, 1-100; the single thresholding decision). Options are shown as 'Sensitivity N T(threshold/255)' and power users can name an exact threshold. When creating the settings, pass the threshold value (the number inside T(.../255)), not the Sensitivity number. DI by option: {diRows}.",
             suggestedThresholdText,
             suggestedThresholdText,
-            options: diScores.Select(s => WavelengthSettingsBuilder.SensitivityLabel(s.Threshold)).ToArray()));
+            Options: diScores.Select(s => WavelengthSettingsBuilder.SensitivityLabel(s.Threshold)).ToArray()));
         questions.Add(new SegmentationPreviewQuestion(
             "di-background-subtraction",
             "After accepting the DI threshold, compare local background subtraction on the same threshold: OFF, /8 (small radius, light subtraction), /10 (medium, usual balance), and /12 (large, aggressive). Answer OFF/NONE to keep the threshold without a background suffix, or pass threshold/radius such as 90/10 to degeneration-index-settings-create.",
             suggestedBackground?.ThresholdText ?? bestOff?.ThresholdText ?? suggestedThresholdText,
             suggestedBackground?.ThresholdText ?? bestOff?.ThresholdText ?? suggestedThresholdText,
-            options: BuildBackgroundQuestionOptions(backgroundOptions)));
+            Options: BuildBackgroundQuestionOptions(backgroundOptions)));
         questions.Add(new SegmentationPreviewQuestion(
             "advanced-settings",
             "Are there any Advanced Settings you would like to change? This decision is a required step; ask it explicitly and do not infer or skip it.",
             "No",
             "No",
-            options: ["No", "Yes"]));
+            Options: ["No", "Yes"]));
         // This question is only asked when "advanced-settings" is answered "Yes". Its default
         // shows the current values, while its recommended text prompts the user to pick overrides.
         questions.Add(new SegmentationPreviewQuestion(
@@ -73,9 +73,9 @@ public sealed partial class HeadlessToolRunner
             "The user answered Yes to Advanced Settings. Now show these six choices and ask which values to change. Unselected values must remain exactly as they are in the template.",
             FormatDegenerationIndexAdvancedSettings(crop),
             "Choose one or more overrides",
-            options: BuildDegenerationIndexAdvancedSettingOptions(crop),
-            dependsOnQuestionId: "advanced-settings",
-            dependsOnAnswer: "Yes"));
+            Options: BuildDegenerationIndexAdvancedSettingOptions(crop),
+            DependsOnQuestion: "advanced-settings",
+            ShowWhenAnswer: "Yes"));
         // The default answer is empty so the preview has to be confirmed explicitly; "yes" is only
         // the suggested answer.
         questions.Add(new SegmentationPreviewQuestion(
@@ -83,7 +83,7 @@ public sealed partial class HeadlessToolRunner
             "Does the Degeneration Index preview (threshold + background comparison sheets) look correct for this plate?",
             "",
             "yes",
-            options: ["yes", "no"]));
+            Options: ["yes", "no"]));
         // Questions are returned in asking order, and the advanced overrides question depends on
         // the one just before it.
         return questions;

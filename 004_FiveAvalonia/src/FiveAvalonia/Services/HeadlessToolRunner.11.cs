@@ -356,8 +356,7 @@ public sealed partial class HeadlessToolRunner
                 new RectangleF(0, 0, representative.Image.Width_Pixels, representative.Image.Height_Pixels),
                 representative.Image.Width_Pixels,
                 representative.Image.Height_Pixels,
-                Math.Max(480, MinimumSegmentationPreviewComparisonPanelWidth),
-                forceLayout: true);
+                Math.Max(480, MinimumSegmentationPreviewComparisonPanelWidth));
             imageSet = imageSet with { AlgorithmComparisonPath = algorithmComparisonPath };
 
             var splittingPanels = new List<(string Label, ImageBuffer Buffer, IReadOnlyList<DrawCommand>? Overlay)>();
@@ -368,8 +367,8 @@ public sealed partial class HeadlessToolRunner
                 cancellationToken.ThrowIfCancellationRequested();
                 var splitCrop = BuildObjectOnlyCrop(suggestedCrop);
                 splitCrop.SplittingAlgorithm = NuclearSplitting.Parse(splitter);
-                splitCrop.DenseNucleiMode = splitCrop.SplittingAlgorithm == NuclearSplittingAlgorithm.TrackFirst;
-                splitCrop.Run_Watershed = splitCrop.SplittingAlgorithm == NuclearSplittingAlgorithm.WatershedFirst;
+                splitCrop.DenseNucleiMode = splitCrop.SplittingAlgorithm == NuclearSplittingAlgorithm.LegacyDense;
+                splitCrop.Run_Watershed = splitCrop.SplittingAlgorithm == NuclearSplittingAlgorithm.ShapeWatershed;
                 var result = _segmentationPreview.PreviewSegmentation(
                     splitCrop, selectedParams, representative.Image, representative.Well, queue);
                 var label = $"{splitter} n={result.FilteredObjectCount}";
@@ -390,8 +389,7 @@ public sealed partial class HeadlessToolRunner
                 new RectangleF(0, 0, representative.Image.Width_Pixels, representative.Image.Height_Pixels),
                 representative.Image.Width_Pixels,
                 representative.Image.Height_Pixels,
-                Math.Max(480, MinimumSegmentationPreviewComparisonPanelWidth),
-                forceLayout: true);
+                Math.Max(480, MinimumSegmentationPreviewComparisonPanelWidth));
             imageSet = imageSet with { SegmentationModeComparisonPath = splittingComparisonPath };
 
             var adaptiveComparison = suggestedCrop.AdaptiveOtsuMode
@@ -512,10 +510,10 @@ public sealed partial class HeadlessToolRunner
                     representative.Well,
                     Path.Combine(plateFolder, "spot_tuning"),
                     new SpotTuningOptions(
-                        SpotWavelength: spotWavelengthOverride > 0 ? spotWavelengthOverride : null,
-                        SpotName: "all",
-                        SpotMinAreaPixels: spotMinAreaOverride,
-                        SpotMaxAreaPixels: spotMaxAreaOverride),
+                        Wavelength: spotWavelengthOverride > 0 ? spotWavelengthOverride : null,
+                        Stage: "all",
+                        MinArea: spotMinAreaOverride,
+                        MaxArea: spotMaxAreaOverride),
                     progress,
                     cancellationToken);
                 // The spot tuning settings replace suggested-settings.json, so the file on disk
@@ -583,12 +581,12 @@ public sealed partial class HeadlessToolRunner
                 featureExamples,
                 questions,
                 fieldOptions,
-                contactSheetPath: algorithmComparisonPath ?? imageSet.ContactSheetPath,
-                presentationHint: PreviewPresentationHint,
-                cellMaskVisualization: cellMaskVisualization,
-                spotDetails: preview.SpotDetails ?? Array.Empty<DORNEVIA.MasksHelper.SpotPreviewDetail>(),
-                segmentationModeComparison: adaptiveComparison,
-                spotTuning: spotTuning);
+                algorithmComparisonPath ?? imageSet.ContactSheetPath,
+                PreviewPresentationHint,
+                cellMaskVisualization,
+                preview.SpotDetails ?? Array.Empty<DORNEVIA.MasksHelper.SpotPreviewDetail>(),
+                spotTuning,
+                adaptiveComparison);
             File.WriteAllText(representativeReportPath, JsonSerializer.Serialize(representativeReportResult, HeadlessJsonOptions));
             progress?.Report($"{plateId}: preview written to {plateFolder}");
             return representativeReportResult;

@@ -247,7 +247,7 @@ namespace FiveAvalonia.Services
                     {
                         var compartments = DefaultSpotCompartments(HasUsableCellMaskForSpotQuestions(crop));
                         if (preserveLegacyRotatedSpot)
-                            compartments &= ~SpotCompartmentScope.Outside;
+                            compartments &= ~SpotCompartmentScope.Extended;
                         row = CreateChannelThreshold(
                             effectiveSpotWavelength,
                             crop.Spot_Detection_Threshold_Raw,
@@ -440,7 +440,7 @@ namespace FiveAvalonia.Services
             }
             else if (hadSpots && !hadRows && wavelength == wasSpotWavelength)
             {
-                row.SpotCompartments &= ~SpotCompartmentScope.Outside;
+                row.SpotCompartments &= ~SpotCompartmentScope.Extended;
             }
             // Raw-count mode is used only for a wholly new spot with no threshold given; existing
             // spots keep display-level detection.
@@ -460,7 +460,7 @@ namespace FiveAvalonia.Services
         private static void MakeNewRawSpotRow(
             ChannelThreshold row, int? requestedMaxArea, bool backgroundFromPlate = true)
         {
-            row.ThresholdMode = SpotThresholdMode.SparseRaw;
+            row.ThresholdMode = SpotThresholdMode.RawNoise;
             row.RawThresholdScale = null;
             row.Organelle = RawSpotDetection.GuessOrganelle(row.Name);
             // A MaxArea the caller gave is kept; otherwise the area cap is raised to 3200, or to

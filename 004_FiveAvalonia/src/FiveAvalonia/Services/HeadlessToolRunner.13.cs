@@ -210,16 +210,17 @@ public sealed partial class HeadlessToolRunner
             .OrderBy(p => p.wvIdx)
             .Select(p =>
             {
-                // Label precedence: the channel editor label, then the friendly name, then the
-                // parameter's text form.
-                string display = (string?)notes?.GetChannelEditorLabel(p.wvIdx)
-                                 ?? p.FriendlyName(0, notes)
-                                 ?? p.ToString();
+                // Name precedence: the plate's wavelength name, then the parameter's text form.
+                var note = notes?.List != null && p.wvIdx >= 0 && p.wvIdx < notes.List.Count ? notes.List[p.wvIdx] : null;
                 return new SegmentationPreviewWavelengthOption(
-                    p.wvIdx,
                     p.wvIdx + 1,
-                    display,
-                    p.ObjectAnalysis);
+                    p.wvIdx,
+                    note?.Abbrev ?? "",
+                    DORNEVIA.Seg.SegmentationUtils.GetWavelengthQuickName(notes, p.wvIdx),
+                    note?.WAVELENGTH_NAME ?? p.ToString(),
+                    p.Active,
+                    p.ObjectAnalysis,
+                    p.DI_Analysis);
             })
             .ToArray();
     }

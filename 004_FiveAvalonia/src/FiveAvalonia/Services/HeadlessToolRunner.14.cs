@@ -304,12 +304,8 @@ public sealed partial class HeadlessToolRunner
                 imageMat,
                 null,
                 Math.Max(1, cropClone.SegDI_BinFactor),
-                makeThresholdImage: makeThresholdImage,
-                useDI: false,
-                showProgress: false,
-                makeImages: true,
-                getDetails: false,
-                keepPost_WS_Threshold_CropImageStats: false);
+                MakeThreshImage: makeThresholdImage,
+                MakeObjectImage: true);
         }
         finally
         {

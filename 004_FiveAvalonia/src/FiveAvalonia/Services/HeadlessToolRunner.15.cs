@@ -146,8 +146,7 @@ public sealed partial class HeadlessToolRunner
             cropRectangle,
             candidate.Image.Width_Pixels,
             candidate.Image.Height_Pixels,
-            DefaultSegmentationPreviewCropWidth,
-            includeMedianFeatureArea: false);
+            DefaultSegmentationPreviewCropWidth);
         // A blank comparison path is treated as failure, even though the individual panel files
         // may already have been written.
         return string.IsNullOrWhiteSpace(comparisonPath)
@@ -290,7 +289,7 @@ public sealed partial class HeadlessToolRunner
             displayParams,
             queue,
             cancellationToken,
-            includeThresholdComparison: true);
+            dedicatedCellMaskPreview: true);
     }
 
     private IReadOnlyList<SegmentationPreviewParameterOption> BuildSpotThresholdOptions(
@@ -400,7 +399,7 @@ public sealed partial class HeadlessToolRunner
             displayParams,
             queue,
             cancellationToken,
-            includeThresholdComparison: false);
+            dedicatedCellMaskPreview: false);
     }
     /// <summary>
     /// Compares background-subtraction settings at one fixed cell-mask threshold. Every returned
@@ -500,8 +499,7 @@ public sealed partial class HeadlessToolRunner
             cropRectangleForSavedComparison,
             candidateForSavedSize.Image.Width_Pixels,
             candidateForSavedSize.Image.Height_Pixels,
-            DefaultSegmentationPreviewCropWidth,
-            includeMedianFeatureArea: false);
+            DefaultSegmentationPreviewCropWidth);
         return options
             .Select(option => option with { ComparisonPath = comparisonPath })
             .ToArray();

@@ -171,7 +171,7 @@ public sealed partial class HeadlessToolRunner
                         ("2. Binary cell mask", maskPreview.Thresholded, maskPreview.ThresholdCommands),
                         ($"{onLabel(baseOption)} (green mask)", maskPreview.Fourth, maskPreview.FourthCommands)
                     }, sharedCropRectangle, sharedDisplayedWidth, sharedDisplayedHeight,
-                        DefaultSegmentationPreviewCropWidth, includeDefaultLabels: false);
+                        DefaultSegmentationPreviewCropWidth);
                 }
                 else
                 {
@@ -192,7 +192,7 @@ public sealed partial class HeadlessToolRunner
                     {
                         (offLabel(baseOption), offPreview.Fourth, offPreview.FourthCommands),
                         (onLabel(baseOption), maskImage, maskCommands)
-                    }, sharedCropRectangle, null, null, 0, includeDefaultLabels: false);
+                    }, sharedCropRectangle, null, null, 0);
                 }
             }
             catch
@@ -208,7 +208,7 @@ public sealed partial class HeadlessToolRunner
         var optionsPath = previews.Count == 0 ? null : WritePreviewCropComparison(
             Path.Combine(outputDirectory, fileStem + "_options.png"), previews,
             sharedCropRectangle, sharedDisplayedWidth, sharedDisplayedHeight,
-            dedicatedCellMaskPreview ? DefaultSegmentationPreviewCropWidth : 0, includeDefaultLabels: false);
+            dedicatedCellMaskPreview ? DefaultSegmentationPreviewCropWidth : 0);
         return options.Select(o => o with { OptionsPath = optionsPath }).ToArray();
     }
 

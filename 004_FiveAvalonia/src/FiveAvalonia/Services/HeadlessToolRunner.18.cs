@@ -205,7 +205,7 @@ public sealed partial class HeadlessToolRunner
                 objectParam.Threshold_Raw,
                 image,
                 well,
-                clearBorders: true);
+                false);
 
             // Only interior, non-highly-convex objects with area over 1 and peak intensity over
             // 200 count. If none survive, the field is not a candidate.
@@ -247,9 +247,9 @@ public sealed partial class HeadlessToolRunner
                 cellForegroundPixels = 0;
                 foreach (CellRegionOwnership.Cell ownedCell in segResults.Ownership.Cells)
                 {
-                    cellArea += ownedCell.Pixels[WvpCs.Cell].Length;
-                    collarPixels += ownedCell.Pixels[WvpCs.Collar].Length;
-                    cellForegroundPixels += ownedCell.Pixels[WvpCs.Collar].Length + ownedCell.Pixels[WvpCs.Nucleus].Length + ownedCell.Pixels[WvpCs.Cell].Length;
+                    cellArea += ownedCell.Pixels[CellRegionOwnership.Primary].Length;
+                    collarPixels += ownedCell.Pixels[CellRegionOwnership.Collar].Length;
+                    cellForegroundPixels += ownedCell.Pixels[CellRegionOwnership.Collar].Length + ownedCell.Pixels[CellRegionOwnership.Distal].Length + ownedCell.Pixels[CellRegionOwnership.Primary].Length;
                 }
                 // Collar percent is taken relative to cell plus collar pixels. Example: 300 collar
                 // and 700 cell pixels give 30%.

@@ -24,8 +24,8 @@ public sealed partial class HeadlessToolRunner
         var displayParams = ResolveDisplayParams(folders);
 
         var result = _annotationCheck.ExportAnnotations(new AnnotationExportRequest(
-            Records: query.Records,
-            WellPlateTypesByPath: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
+            Sources: query.Records,
+            EditedAnnotations: new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
             OutputFolder: settings.OutputFolder,
             ExportManualImages: settings.ExportManualImages,
             ExportAutomatedImages: settings.ExportAutomatedImages,
@@ -86,13 +86,13 @@ public sealed partial class HeadlessToolRunner
         }
 
         return new HeadlessFiveLayoutMixPlanResult(
-            formFieldsJsonPath: jsonPath,
-            randomized: filled.Settings.RandomizeOrdered,
-            outputPath: resolvedOutput,
-            rowsApplied: filled.FillHash.Count,
-            mixRows: CountDelimitedDataRows(mixPlan),
-            stats: filled.Table.Stats,
-            mixPlanText: mixPlan);
+            jsonPath,
+            filled.Settings.RandomizeOrdered,
+            resolvedOutput,
+            filled.FillHash.Count,
+            CountDelimitedDataRows(mixPlan),
+            filled.Table.Stats,
+            mixPlan);
     }
 
     public HeadlessFiveLayoutExportResult ExportFiveLayoutArrangement(
@@ -129,16 +129,16 @@ public sealed partial class HeadlessToolRunner
         progress?.Report("Exporting Five Layout arrangement...");
         var exported = service.Export(filled, resolvedOutput, overwrite);
         return new HeadlessFiveLayoutExportResult(
-            formFieldsJsonPath: jsonPath,
-            randomized: filled.Settings.RandomizeOrdered,
-            outputFolder: exported.OutputFolder,
-            plateMapPath: exported.PlateMapPath,
-            setupPath: Path.Combine(exported.OutputFolder, filled.Settings.ExpName + "_PlatingSetup.txt"),
-            scriptPath: Path.Combine(exported.OutputFolder, filled.Settings.ExpName + "_script.vb"),
-            mixPlanPath: exported.MixPlanPath,
-            rowsApplied: filled.FillHash.Count,
-            mixRows: CountDelimitedDataRows(mixPlan),
-            stats: filled.Table.Stats);
+            jsonPath,
+            filled.Settings.RandomizeOrdered,
+            exported.OutputFolder,
+            exported.PlateMapPath,
+            Path.Combine(exported.OutputFolder, filled.Settings.ExpName + "_PlatingSetup.txt"),
+            Path.Combine(exported.OutputFolder, filled.Settings.ExpName + "_script.vb"),
+            exported.MixPlanPath,
+            filled.FillHash.Count,
+            CountDelimitedDataRows(mixPlan),
+            filled.Table.Stats);
     }
 
     public HeadlessSegAnnotationImportResult ImportSegAnnotations(
@@ -551,7 +551,7 @@ public sealed partial class HeadlessToolRunner
         // The bridge turns progress and cancellation into the worker object the compiler expects.
         // The using keeps it alive for the whole compile and disposes it afterwards.
         using var workerBridge = new FormMainCompilationProgressBridge(progress, cancellationToken);
-        var result = SegCompiler.Compile(new SegCompilationRequest
+        var result = SegCompiler.Compile(new FIVE_Tools_Main.FIVE.SegCompilationRequest
         {
             OutputFolder = resolvedOutput,
             CompileCell = true,

@@ -89,9 +89,9 @@ public sealed partial class HeadlessToolRunner
             selectedSegmentationMode,
             // Only the four Traditional thresholds plus Adaptive.
             new[] { "Traditional T80/255", "Traditional T90/255", "Traditional T100/255", "Traditional T110/255", "Adaptive" },
-            boundVariableName: null,
-            boundVariableValue: null,
-            requiredAnswer: true));
+            DependsOnQuestion: null,
+            ShowWhenAnswer: null,
+            Required: true));
 
         // The suggestion comes from the loaded settings, not a fixed default, so an explicit None
         // in saved settings is kept as the suggestion.
@@ -103,9 +103,9 @@ public sealed partial class HeadlessToolRunner
             splittingDisplay,
             splittingDisplay,
             NuclearSplitting.Choices,
-            boundVariableName: null,
-            boundVariableValue: null,
-            requiredAnswer: true));
+            DependsOnQuestion: null,
+            ShowWhenAnswer: null,
+            Required: true));
         // A limit of zero or less is shown as "off". For example, 20 becomes "20x largest
         // nucleus".
         var adaptiveClumpText = crop.AdaptiveOtsuClumpLimit > 0
@@ -128,18 +128,18 @@ public sealed partial class HeadlessToolRunner
             adaptiveSummary,
             adaptiveSummary,
             new[] { "Keep defaults", "Change settings" },
-            boundVariableName: "segmentation-mode",
-            boundVariableValue: "Adaptive",
-            requiredAnswer: true));
+            DependsOnQuestion: "segmentation-mode",
+            ShowWhenAnswer: "Adaptive",
+            Required: true));
         questions.Add(new SegmentationPreviewQuestion(
             "segmentation-wavelength",
             "Choose the original wavelength for segmentation/object detection. The channel currently marked Seg is suggested; the user may choose any available wavelength.",
             objectWavelength.ToString(CultureInfo.InvariantCulture),
             objectWavelength.ToString(CultureInfo.InvariantCulture),
             BuildObjectWavelengthQuestionOptions(wavelengths),
-            boundVariableName: null,
-            boundVariableValue: null,
-            requiredAnswer: true));
+            DependsOnQuestion: null,
+            ShowWhenAnswer: null,
+            Required: true));
 
         // Traditional path only. In Adaptive mode the bounding box and object filters are covered
         // by adaptive-defaults, so asking them here would repeat that step.
@@ -149,18 +149,18 @@ public sealed partial class HeadlessToolRunner
             questions.Add(new SegmentationPreviewQuestion(
                 "crop-box-and-filters",
                 "Now set the crop box, object filters, AND the saved-crop output format for the segmentation wavelength in one step: Crop Width, Min Area, Max Area, Max Overlap, Max Height/Width Ratio, and Output Format (PNG/JPG/TIFF). Start with Min Area 100, Max Area 2000, Max Overlap 99% (0.99), and Max Height/Width Ratio 0.25 (rejects objects more elongated than 4:1 and helps reject tray). Change them only if the preview is accepting debris, excluding real objects, or showing overlapping/elongated false positives. Max Area MUST be greater than Min Area — if Min >= Max the run silently rejects every object (empty result), so always keep Max strictly above Min.",
-                acceptedAnswerSummary: $"crop={crop.CropSize.Width}; min={crop.MinAreaPixels}; max={crop.MaxAreaPixels}; maxOverlap={formattedMaxOverlap}; maxHeightWidthRatio={formattedHeightWidthRatio}; format={outputFormat}",
-                allAnswerSummary: $"crop={crop.CropSize.Width}; min={DefaultSegmentationPreviewMinArea}; max={DefaultSegmentationPreviewMaxArea}; maxOverlap=99%; maxHeightWidthRatio=0.25 (4:1); format={outputFormat}",
-                requiredAnswer: true));
+                CurrentValue: $"crop={crop.CropSize.Width}; min={crop.MinAreaPixels}; max={crop.MaxAreaPixels}; maxOverlap={formattedMaxOverlap}; maxHeightWidthRatio={formattedHeightWidthRatio}; format={outputFormat}",
+                SuggestedValue: $"crop={crop.CropSize.Width}; min={DefaultSegmentationPreviewMinArea}; max={DefaultSegmentationPreviewMaxArea}; maxOverlap=99%; maxHeightWidthRatio=0.25 (4:1); format={outputFormat}",
+                Required: true));
             // Background-subtraction radius — mirrors the cell-mask stage: compare the three
             // radii first, then apply.
             questions.Add(new SegmentationPreviewQuestion(
                 "threshold-background-subtraction",
                 "After choosing the object threshold, compare three local background-subtraction radii: /8 (small radius, light subtraction that trims only the immediate halo), /10 (medium, the usual balance that helps split touching objects), and /12 (large, aggressive subtraction that removes broad gradients but can erode objects). Answer NONE to skip background subtraction entirely.",
-                acceptedAnswerSummary: suggestedBackground?.ThresholdText ?? objectBackgroundOptions.FirstOrDefault(o => !o.BackgroundSubtraction)?.ThresholdText ?? "",
-                allAnswerSummary: suggestedBackground?.ThresholdText ?? SelectSuggestedBackgroundOption(objectBackgroundOptions)?.ThresholdText ?? objectBackgroundOptions.FirstOrDefault()?.ThresholdText ?? "",
+                CurrentValue: suggestedBackground?.ThresholdText ?? objectBackgroundOptions.FirstOrDefault(o => !o.BackgroundSubtraction)?.ThresholdText ?? "",
+                SuggestedValue: suggestedBackground?.ThresholdText ?? SelectSuggestedBackgroundOption(objectBackgroundOptions)?.ThresholdText ?? objectBackgroundOptions.FirstOrDefault()?.ThresholdText ?? "",
                 BuildBackgroundQuestionOptions(objectBackgroundOptions),
-                requiredAnswer: true));
+                Required: true));
         }
         else
         {
@@ -168,9 +168,9 @@ public sealed partial class HeadlessToolRunner
             questions.Add(new SegmentationPreviewQuestion(
                 "crop-output",
                 "Confirm the saved-crop output format. Bounding Box Size and Adaptive object filters were confirmed in the defaults step.",
-                acceptedAnswerSummary: $"crop={crop.CropSize.Width}; format={outputFormat}",
-                allAnswerSummary: $"crop={crop.CropSize.Width}; format={outputFormat}",
-                requiredAnswer: true));
+                CurrentValue: $"crop={crop.CropSize.Width}; format={outputFormat}",
+                SuggestedValue: $"crop={crop.CropSize.Width}; format={outputFormat}",
+                Required: true));
         }
 
         // The same formatted offset is both accepted and suggested, which implements "keep the
@@ -181,7 +181,7 @@ public sealed partial class HeadlessToolRunner
             FormatMaskAdjustment(crop.Seg_Nucleus_Offset, crop.Seg_Nucleus_Units),
             FormatMaskAdjustment(crop.Seg_Nucleus_Offset, crop.Seg_Nucleus_Units),
             ["Off", "Expand", "Contract"],
-            requiredAnswer: true));
+            Required: true));
         // Each option is numbered from 1 in the order the collar previews arrive. Entries with no
         // Adjustment fall back to the legacy pixel label, so older pixel-only previews still
         // display.
@@ -196,15 +196,15 @@ public sealed partial class HeadlessToolRunner
                 crop.Seg_Collar_Units),
             collars.Select((c, i) =>
                 $"{i + 1}. {(c.Adjustment == null ? FormatCollarPreviewLabel(c.CollarPixels) : FormatMaskAdjustment(c.Adjustment))} collarMass={c.CollarMassPercent:0.0}% crop={c.PreviewPath} sheet={c.ComparisonPath}").ToArray(),
-            requiredAnswer: true));
+            Required: true));
         // A wavelength of zero or less is treated as no cell mask and shown as "No".
         questions.Add(new SegmentationPreviewQuestion(
             "cell-mask-wavelength",
             "Choose the PRIMARY cell-mask wavelength by abbreviation/name, or NONE. It may be the segmentation wavelength when a different threshold should define the inflated whole-cell region. A cell mask enables DISTAL/cytoplasmic spot searches. Without one, spots may still be measured in PRIMARY and COLLAR, so skip only the cell-mask threshold/rescue questions. If a cell-mask wavelength is chosen, its threshold is required.",
             crop.Cell_Mask_Wavelength > 0 ? crop.Cell_Mask_Wavelength.ToString(CultureInfo.InvariantCulture) : "No",
             crop.Cell_Mask_Wavelength > 0 ? crop.Cell_Mask_Wavelength.ToString(CultureInfo.InvariantCulture) : "No",
-            BuildWavelengthQuestionOptions(wavelengths, includeNone: true),
-            requiredAnswer: true));
+            BuildWavelengthQuestionOptions(wavelengths, includeNo: true),
+            Required: true));
 
         // The cell-mask follow-up questions appear only when a cell-mask wavelength is set and
         // threshold previews exist. With no previews there is nothing to choose from, so the whole
@@ -217,7 +217,7 @@ public sealed partial class HeadlessToolRunner
                 suggestedNeural?.ThresholdText ?? "",
                 suggestedNeural?.ThresholdText ?? "",
                 cellMaskOptions.Select(o => $"{o.Choice}. {o.WavelengthLabel} {WavelengthSettingsBuilder.SensitivityLabel(o.Threshold)} score={o.Score:0.000} {o.Summary} sheet={o.OptionsPath} crop={o.ComparisonPath}").ToArray(),
-                requiredAnswer: true));
+                Required: true));
 
             // The background step for the cell mask is skipped when no subtraction previews were
             // generated.
@@ -241,7 +241,7 @@ public sealed partial class HeadlessToolRunner
                     ?? suggestedNeural?.ThresholdText
                     ?? "",
                     BuildBackgroundQuestionOptions(cellMaskBackgroundOptions),
-                    requiredAnswer: true));
+                    Required: true));
             }
 
             // The rescue channel is limited to one second wavelength. The options exclude nothing
@@ -252,7 +252,7 @@ public sealed partial class HeadlessToolRunner
                 "No",
                 "No; if needed use THEN with a different cell-mask/cytoplasm wavelength",
                 BuildSecondCellMaskQuestionOptions(wavelengths, crop.Cell_Mask_Wavelength),
-                requiredAnswer: true));
+                Required: true));
         }
 
         // Added before the spot questions so the compartment choice precedes spot tuning.
@@ -266,12 +266,12 @@ public sealed partial class HeadlessToolRunner
             "spot-wavelength-and-size-range",
             // Puncta vs Mito must come from the USER, never from reasoning on the wavelength.
             "Choose the FIRST spot row: wavelength, Name, whether the spots are Puncta (round dots such as lysosomes, vesicles or peroxisomes) or not (networks such as mitochondria), Min/Max Area, Dense splitting, and compartments. Ask whether these are Puncta (round dots) or Mito (networks/tubules), and pass their answer as SpotType=Puncta or SpotType=Mito; never decide it from the wavelength. Puncta selects raw-count detection + reshape at both resolutions. Mito selects the existing display-leveled masks, optional DoG splitting and conditional one-pixel tracing at 40x-like resolution. Pixel metadata selects the resolution; do not ask about binning or microns. DenseSpots controls split clumps independently of SpotType. Spot search uses BinFactor=1; areas and background radii are in unbinned spot-map pixels. New rows use automatic method selection (RawCounts=true is the compatibility API flag). Puncta contrast comes from field noise or texture and is independent of display brightness. Mito uses the channel's display levels and a ThresholdScale factor on its existing MinAbove, normally 8; correctly level that channel first. Puncta background defaults to 2+8 at 40x-like pixel sizes or 4+16 at 20x-like pixel sizes; Mito defaults to 4+16 at either resolution. They default to Min/Max Area 2-3200, Dense on, Threshold ×1.0 (Auto, tuned later), and Puncta unless the name starts with Mito; pass the answer as SpotType (Puncta or Mito). Rows that already exist keep their own mode; changing SpotType alone does not migrate a legacy display-level row. Dense splitting is per row, independent of nuclear Dense mode. Then tune the row with segmentation_spot_preview, one stage at a time; stages cannot be skipped. Valid compartments are PRIMARY and COLLAR" + (neuralAvailable ? ", plus DISTAL or ALL" : "; DISTAL is unavailable without a cell mask") + ". BOUNDING (On by default for new rows; saved choices are preserved; never part of ALL) adds spots inside a cell's bounding box that no mask covers (the box minus nucleus, collar and cell mask); compare Off and On for every row, especially when the crop box is large or there is no cell mask, since that area is otherwise never searched. The name must come from the user. If NONE, skip the remaining spot questions.",
-            acceptedAnswerSummary: spotTuning?.RowToken
+            CurrentValue: spotTuning?.RowToken
                                    ?? (crop.Spot_Detection_Wavelength > 0 ? $"{crop.Spot_Detection_Wavelength}:{crop.Spot_Name} min={crop.Spot_Min_Area} max={crop.Spot_Max_Area}" : "No"),
-            allAnswerSummary: spotTuning?.RowToken
+            SuggestedValue: spotTuning?.RowToken
                                ?? $"No; if enabled, provide Name, Puncta or not, area limits (default 2-3200), Dense splitting (default on), and compartments",
-            BuildWavelengthQuestionOptions(wavelengths, includeNone: true),
-            requiredAnswer: true));
+            BuildWavelengthQuestionOptions(wavelengths, includeNo: true),
+            Required: true));
         // Spot tuning questions apply if either the legacy single spot wavelength or any spot
         // channel is configured.
         if (crop.Spot_Detection_Wavelength > 0 || crop.Spot_Channels.Count > 0)
@@ -298,7 +298,7 @@ public sealed partial class HeadlessToolRunner
                 crop.UseFillCloseEllipses ? "Spherical/Elliptical" : "Elongated",
                 crop.UseFillCloseEllipses ? "Spherical/Elliptical" : "Elongated",
                 new[] { "Spherical/Elliptical - use Fill/Close Ellipses", "Elongated - do not use Fill/Close Ellipses" },
-                requiredAnswer: true));
+                Required: true));
         }
 
         questions.Add(new SegmentationPreviewQuestion(
@@ -307,7 +307,7 @@ public sealed partial class HeadlessToolRunner
             "No",
             "No",
             new[] { "No", "Yes" },
-            requiredAnswer: true));
+            Required: true));
         // Bound to advanced-settings = "Yes", so answering "No" to the previous question skips it.
         questions.Add(new SegmentationPreviewQuestion(
             "advanced-settings-overrides",
@@ -315,9 +315,9 @@ public sealed partial class HeadlessToolRunner
             FormatSegmentationAdvancedSettings(crop),
             "Choose one or more overrides",
             BuildSegmentationAdvancedSettingOptions(crop),
-            boundVariableName: "advanced-settings",
-            boundVariableValue: "Yes",
-            requiredAnswer: true));
+            DependsOnQuestion: "advanced-settings",
+            ShowWhenAnswer: "Yes",
+            Required: true));
 
         // On Windows a fixed C:\Temp folder is used; elsewhere a folder under the user temp
         // directory is used.
@@ -331,7 +331,7 @@ public sealed partial class HeadlessToolRunner
             "Finally, choose WHERE to save the final FiveAvalonia Segmentation settings JSON (the saved-crop output format was already chosen with the crop box in the crop-box-and-filters step). The settings creator command also returns the JSON text directly.",
             "json=",
             "json=" + suggestedJsonSavePath,
-            requiredAnswer: true));
+            Required: true));
 
         return questions;
     }

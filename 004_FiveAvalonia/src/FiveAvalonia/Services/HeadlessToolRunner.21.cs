@@ -426,7 +426,7 @@ public sealed partial class HeadlessToolRunner
                 break;
             case "DENSENUCLEI" or "DENSE":
                 crop.DenseNucleiMode = true;
-                crop.SplittingAlgorithm = DORNEVIA.Seg.NuclearSplittingAlgorithm.LegacyDenseIntensity;
+                crop.SplittingAlgorithm = DORNEVIA.Seg.NuclearSplittingAlgorithm.LegacyDense;
                 crop.Seg_Object_Detection_Model = "";
                 crop.Seg_Object_Detection_Metadata = "";
                 break;
@@ -445,7 +445,7 @@ public sealed partial class HeadlessToolRunner
                     || string.IsNullOrWhiteSpace(crop.Seg_Object_Detection_Metadata))
                     throw new ArgumentException("DENSE+NEURAL segmentation mode requires both the model and metadata paths in the template settings JSON.", nameof(mode));
                 crop.DenseNucleiMode = true;
-                crop.SplittingAlgorithm = DORNEVIA.Seg.NuclearSplittingAlgorithm.LegacyDenseIntensity;
+                crop.SplittingAlgorithm = DORNEVIA.Seg.NuclearSplittingAlgorithm.LegacyDense;
                 break;
             default:
                 throw new ArgumentException("Algorithm must be Traditional, Adaptive, or Neural Network. Choose Legacy Dense Intensity or Hybrid Watershed with splittingAlgorithm. Older CORE, OTSU, NEURAL, DENSE, and DENSE+NEURAL aliases are still accepted.", nameof(mode));
@@ -502,5 +502,6 @@ public sealed partial class HeadlessToolRunner
     }
 
     private static DORNEVIA.Seg.SpotCompartmentScope DefaultSpotCompartments(bool hasCellMask)
-        => hasCellMask ? DORNEVIA.Seg.SpotCompartmentScope.WholeCells : DORNEVIA.Seg.SpotCompartmentScope.Object;
+        => hasCellMask ? DORNEVIA.Seg.SpotCompartmentScope.Primary | DORNEVIA.Seg.SpotCompartmentScope.Collar | DORNEVIA.Seg.SpotCompartmentScope.Distal
+            : DORNEVIA.Seg.SpotCompartmentScope.Primary | DORNEVIA.Seg.SpotCompartmentScope.Collar;
 }

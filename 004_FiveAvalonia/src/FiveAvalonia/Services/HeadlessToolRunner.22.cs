@@ -8,6 +8,7 @@ using DORNEVIA;
 using OpenCvSharp;
 using FiveAvalonia.ViewModels;
 using FiveAvalonia.Services;
+using ThresholdBgParser = FIVE.VelveRia.wvDisplayParam.ThresholdBgParser;
 
 namespace FiveAvalonia.Services;
 
@@ -97,14 +98,14 @@ public sealed partial class HeadlessToolRunner
 
         ApplyMinimumForegroundAboveBackgroundOverride(crop, options.MinimumForegroundAboveBackground, "Minimum foreground above background");
 
-        // RunWatershed also picks the splitting algorithm: Watershed when true, Proportional when
+        // RunWatershed also picks the splitting algorithm: ShapeWatershed when true, None when
         // false.
         if (options.RunWatershed.HasValue)
         {
             crop.Run_Watershed = options.RunWatershed.Value;
             crop.SplittingAlgorithm = options.RunWatershed.Value
-                ? DORNEVIA.Seg.NuclearSplittingAlgorithm.Watershed
-                : DORNEVIA.Seg.NuclearSplittingAlgorithm.Proportional;
+                ? DORNEVIA.Seg.NuclearSplittingAlgorithm.ShapeWatershed
+                : DORNEVIA.Seg.NuclearSplittingAlgorithm.None;
         }
 
         // This runs after the watershed step, so an explicit algorithm name wins over the one
@@ -468,7 +469,7 @@ public sealed partial class HeadlessToolRunner
             0,
             0,
             DORNEVIA.Seg.SpotCompartmentScope.None,
-            defaultWithBackground: true);
+            useSpotDefaults: true);
         SetSpotThreshold(
             crop,
             threshold.Thresh,

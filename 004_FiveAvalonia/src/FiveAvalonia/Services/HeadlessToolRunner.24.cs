@@ -135,7 +135,7 @@ public sealed partial class HeadlessToolRunner
             // versus "PNG" is not reported as a change.
             var valueChanged = !string.Equals((before ?? "").Trim(), (kv.Value ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
             if (valueChanged)
-                differences.Add($"{kv.Key}: {DisplayValue(before)} → {DisplayValue(kv.Value)}");
+                differences.Add($"{kv.Key}: {FormatOrBlank(before)} → {FormatOrBlank(kv.Value)}");
         }
 
         // The object wavelength is the first entry flagged for object or DI analysis; later
@@ -146,7 +146,7 @@ public sealed partial class HeadlessToolRunner
         {
             // WV numbers are shown one-based: wvIdx 0 prints as WV1.
             if (!string.Equals((sourceObj?.Threshold_Raw ?? "").Trim(), (resultObj.Threshold_Raw ?? "").Trim(), StringComparison.OrdinalIgnoreCase))
-                differences.Add($"Threshold (WV{resultObj.wvIdx + 1}): {DisplayValue(sourceObj?.Threshold_Raw)} → {DisplayValue(resultObj.Threshold_Raw)}");
+                differences.Add($"Threshold (WV{resultObj.wvIdx + 1}): {FormatOrBlank(sourceObj?.Threshold_Raw)} → {FormatOrBlank(resultObj.Threshold_Raw)}");
 
             // A missing source object counts as a wavelength change, so a first-time selection is
             // reported alongside its threshold.

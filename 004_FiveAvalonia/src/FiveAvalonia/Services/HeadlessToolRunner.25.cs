@@ -103,8 +103,8 @@ public sealed partial class HeadlessToolRunner
 			array[i] = new global::OpenCvSharp.Point((int)Math.Round(list[i].X), (int)Math.Round(list[i].Y));
 		}
 
-		// Text shapes are drawn as an open polyline; every other shape is closed.
-		Cv2.Polylines(canvas, [array], shape != TimeRegionShape.Text, color, 1, LineTypes.AntiAlias);
+		// Lines are drawn as an open polyline; every other shape is closed.
+		Cv2.Polylines(canvas, [array], shape != TimeRegionShape.Line, color, 1, LineTypes.AntiAlias);
 	}
 
 	private sealed class FormMainCompilationProgressBridge : IDisposable
@@ -361,7 +361,7 @@ public sealed partial class HeadlessToolRunner
 			var slash = threshold.IndexOf('/');
 			// The organelle-compartment bit is masked out of the scope, so toggling it alone never
 			// forces tuning steps to be shown again.
-			var spotScope = SpotCompartmentScopes.Effective(row.SpotCompartments) & (SpotCompartmentScope)~SpotCompartmentScope.OrganelleCompartment;
+			var spotScope = SpotCompartmentScopes.Effective(row.SpotCompartments);
 			var settingSignature = $"{(slash >= 0 ? threshold[..slash] : threshold)}|{row.MinArea}|{row.MaxArea}|{row.DenseSpots}|{spotScope}";
 			if (row.RawCountMode)
 			{

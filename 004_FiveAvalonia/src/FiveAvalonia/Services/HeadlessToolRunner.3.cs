@@ -44,7 +44,7 @@ public sealed partial class HeadlessToolRunner
             0,
             1000000,
             analysisFolders,
-            collapseToPlateID: false);
+            false);
         _compilation.RunCompilation(request, (percent, message) =>
         {
             // Throwing inside the progress callback is what stops a running compilation on cancel.

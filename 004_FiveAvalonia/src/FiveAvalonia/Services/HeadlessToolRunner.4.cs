@@ -516,7 +516,7 @@ public sealed partial class HeadlessToolRunner
         var sample = SampleSpread(eligible, 8);
         var wvDisplay = ResolveDisplayParams(folders);
         var rendered = _annotationCheck.RenderRecords(sample, wvDisplay, PickPlateThumbnailCell,
-            cancellationToken, preferActiveField: true);
+            cancellationToken);
 
         var cells = new List<Mat>();
         try

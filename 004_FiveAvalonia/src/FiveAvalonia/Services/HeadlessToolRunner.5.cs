@@ -74,7 +74,7 @@ public sealed partial class HeadlessToolRunner {
         // made.
         if ((requestedStage == "extended" || options.ExtendedEnabled == true) && !hasCellMask)
             throw new ArgumentException("An Extended compartment requires a configured cell mask. Choose the cell-mask wavelength and threshold first.");
-        var pixelScale = DORNEVIA.Seg.CropImageSettings.ReadPixelCalibration(objectImage.Parent).PixelSize_um;
+        var pixelScale = DORNEVIA.Seg.CropImageSettings.ReadPixelCalibration(objectImage.Parent).Width;
         // Automatic rows that have no parseable background radii get the plate default before
         // steps are read, so the background comparison and the saved settings start from a defined
         // value.

@@ -20,9 +20,9 @@ public sealed partial class HeadlessToolRunner
         var maxParallel = TimeRegionBatch.ResolveParallelism(options.MaxParallel);
         var drift = ComputeTimePointDrift(folder, definition, settings, progress, token, maxParallel);
         var rows = TimeRegionExport.Measure(folder, definition.Regions, maxParallel: maxParallel,
-            progressCallback: null, token: token, drift: drift,
+            cancellationToken: token, drift: drift,
             driftOptions: definition.Drift, collarPercent: definition.CollarPercent,
-            progress: new ActionProgress<TimeRegionBatchProgress>(p => progress?.Report(p.ToString())),
+            batchProgress: new ActionProgress<TimeRegionBatchProgress>(p => progress?.Report(p.ToString())),
             prefetchParallelism: options.PrefetchParallelism);
         // Rows are disposed whether saving succeeds or fails. Measure runs outside the try, so if
         // it throws there is nothing to dispose.
@@ -33,7 +33,7 @@ public sealed partial class HeadlessToolRunner
             rows.SizeLimits = definition.SizeLimits;
             rows.Classes = TimeRegionClasses.Build(definition.Classes, definition.Regions);
             progress?.Report("Writing ROI, collar and drift results...");
-            var output = TimeRegionExport.Save(folder, definition.Regions, rows, sourceFolder: options.OutputFolder,
+            var output = TimeRegionExport.Save(folder, definition.Regions, rows, outputRoot: options.OutputFolder,
                 progress: new ActionProgress<TimeRegionBatchProgress>(p => progress?.Report(p.ToString())));
             if (settings is not null)
             {
@@ -174,7 +174,7 @@ public sealed partial class HeadlessToolRunner
                             ? (roi.ImageWidth, roi.ImageHeight) : FieldPixelSize(editImage);
                         // An NGon keeps its current vertex count. Other shapes pass 5, the same
                         // default as draw, and that value only matters to shapes that use it.
-                        var count = roi.Shape == TimeRegionShape.NGon ? roi.Vertices.Count : 5;
+                        var count = roi.Shape == TimeRegionShape.Polygon ? roi.Vertices.Count : 5;
                         roi.Vertices = BoxVertices(roi.Shape, count, options, roiWidth, roiHeight);
                     }
                     // The move comes after the redraw, so when both are given the offset applies
@@ -206,14 +206,14 @@ public sealed partial class HeadlessToolRunner
         // as another name for NGon.
         var key = (shape ?? nameof(TimeRegionShape.Ellipse)).Replace(" ", "").Replace("-", "");
         if (key.Equals("NGon", StringComparison.OrdinalIgnoreCase) || key.Equals("Polygon", StringComparison.OrdinalIgnoreCase))
-            return TimeRegionShape.NGon;
+            return TimeRegionShape.Polygon;
         foreach (var candidate in new[] { TimeRegionShape.Ellipse, TimeRegionShape.Rectangle, TimeRegionShape.Triangle,
             TimeRegionShape.Circle, TimeRegionShape.Line })
             if (key.Equals(candidate.ToString(), StringComparison.OrdinalIgnoreCase)) return candidate;
         throw new ArgumentException("Shape must be Ellipse, Rectangle, Triangle, NGon, Circle or Line.");
     }
 
-    private static string ShapeName(TimeRegionShape shape) => shape == TimeRegionShape.NGon ? "NGon" : shape.ToString();
+    private static string ShapeName(TimeRegionShape shape) => shape == TimeRegionShape.Polygon ? "NGon" : shape.ToString();
 
     private static List<TimeRegionPoint> BoxVertices(TimeRegionShape shape, int sides, TimePointWizardOptions options,
         int fieldWidth, int fieldHeight)
@@ -330,7 +330,7 @@ public sealed partial class HeadlessToolRunner
         // This requires a settings object whenever drift is enabled.
         return TimeRegionDrift.ComputePlate(folder, definition.Regions, definition.Drift, (int)channel.wvIdx,
             image => TimeRegionMasks.FindCentres(crop, settings!.WavelengthInfo, image, folder.XDCE.Wells[image.WellLabel]),
-            cancellationToken: token, progress: new ActionProgress<TimeRegionBatchProgress>(p => progress?.Report(p.ToString())),
+            cancellationToken: token, batchProgress: new ActionProgress<TimeRegionBatchProgress>(p => progress?.Report(p.ToString())),
             maxParallel: maxParallel);
     }
 

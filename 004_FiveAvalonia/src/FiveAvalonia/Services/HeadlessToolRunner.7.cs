@@ -35,7 +35,7 @@ public sealed partial class HeadlessToolRunner
         string path,
         int rotateDegrees = 0)
     {
-        using var source = DrawingUtils.GetAdjustedImageMat(image, channel?.Brightness ?? 1f, enableAutoMinMax: true);
+        using var source = DrawingUtils.GetAdjustedImageMat(image, channel?.Brightness ?? 1f, algorithmicBrightness: true);
         // An empty result means the image could not be read or adjusted, so the preview fails here
         // instead of writing a blank file.
         if (source.Empty())

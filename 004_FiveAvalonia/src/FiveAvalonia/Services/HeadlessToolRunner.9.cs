@@ -173,13 +173,13 @@ public sealed partial class HeadlessToolRunner
             representative.well,
             queue,
             selectedDiParam);
-        var suggestedBundle = WritePreviewImageSet(outputDirectory, "suggested", previewResult);
+        var suggestedBundle = WritePreviewImageSet(outputDirectory, "suggested", previewResult, null);
 
         // The whole threshold ladder on one image; each panel is labelled with its threshold,
         // object count and DI.
         var allThresholdsPath = Path.Combine(outputDirectory, "di_binary_threshold_sweep.png");
         // A null result from the writer is stored as an empty path in the report.
-        var allThresholdsComparison = WritePreviewCropComparison(allThresholdsPath, panels) ?? "";
+        var allThresholdsComparison = WritePreviewCropComparison(allThresholdsPath, panels, null) ?? "";
 
         // A few DI results spread across the object-count range.
         var visibleSamples = sampledCandidates.OrderBy(c => c.FinalObjects).ToList();
@@ -231,7 +231,7 @@ public sealed partial class HeadlessToolRunner
             backgroundOptions.Add(new SegmentationPreviewBackgroundOption("DI", backgroundPanels.Count, backgroundSensitivity, bgTextThreshold, binary, capacity, bindingBackgroundThreshold, bgDegeneration, $"DI {bgDegeneration:0.00}, n={bgObjects}", null));
         }
         var backgroundComparisonFile = Path.Combine(outputDirectory, "di_background_comparison.png");
-        var backgroundComparisonPath = WritePreviewCropComparison(backgroundComparisonFile, backgroundPanels) ?? "";
+        var backgroundComparisonPath = WritePreviewCropComparison(backgroundComparisonFile, backgroundPanels, null) ?? "";
         // The comparison file path is only known after all panels are written, so each option
         // record is copied with the path filled in.
         backgroundOptions = backgroundOptions

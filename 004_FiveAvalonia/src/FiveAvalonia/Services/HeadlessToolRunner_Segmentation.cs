@@ -8,6 +8,7 @@ using OpenCvSharp;
 using Point = OpenCvSharp.Point;
 using Rect = OpenCvSharp.Rect;
 using Size = OpenCvSharp.Size;
+using Scalar = OpenCvSharp.Scalar;
 
 namespace FiveAvalonia.Services
 {
@@ -196,13 +197,13 @@ namespace FiveAvalonia.Services
             if (normalized.Equals("Mito", StringComparison.OrdinalIgnoreCase) ||
                 normalized.Equals("Mitochondria", StringComparison.OrdinalIgnoreCase) ||
                 normalized.Equals("Network", StringComparison.OrdinalIgnoreCase))
-                return DORNEVIA.Seg.SpotOrganelle.Mito;
+                return DORNEVIA.Seg.SpotOrganelle.Mitochondria;
             throw new ArgumentException(
                 "SpotType must be Puncta (round spots such as lysosomes) or Mito (networks such as mitochondria).");
         }
 
         internal static string SpotTypeName(DORNEVIA.Seg.SpotOrganelle organelle) =>
-            organelle == DORNEVIA.Seg.SpotOrganelle.Mito ? "Mito" : "Puncta";
+            organelle == DORNEVIA.Seg.SpotOrganelle.Mitochondria ? "Mito" : "Puncta";
 
         private static bool HasBounding(DORNEVIA.Seg.ChannelThreshold row) =>
             SpotCompartmentScopes.Effective(row.SpotCompartments).HasFlag(SpotCompartmentScope.Bounding);
@@ -341,11 +342,7 @@ namespace FiveAvalonia.Services
             geometrySettings.OnlyForRegionAssignment = true;
             return DORNEVIA.Seg.BasicSegmentatioResults.BasicSegmentation(
                 geometrySettings, display, image, well,
-                queue, Math.Max(1, crop.SegDI_BinFactor),
-                writeSegOut: false, OnlyRunExecXform: false,
-                debugExecutionXform: false, debugSpotConnected: false,
-                cleanSmallObjects: false, useWSL_CSharp: true,
-                createGeometrySegmentation: false) ??
+                queue, Math.Max(1, crop.SegDI_BinFactor)) ??
                 throw new InvalidOperationException(
                     "The spot wizard requires a configured Seg wavelength and its source image.");
         }
@@ -534,8 +531,8 @@ namespace FiveAvalonia.Services
             return new SegmentationPreviewQuestion(
                 "spot-additional-channels",
                 "After approving this row, would you like to configure another spot channel? If Yes, choose a new wavelength or an existing row to tune, and its name, whether its spots are Puncta or Mito, area limits, Dense splitting, and compartments. New rows use automatic routing (RawCounts=true) with Combine=SEPARATE; do not duplicate a wavelength unless requested. Repeat the FOV/crop review and that row's stages (Bounding Off/On, then automatic rows: fine+broad backgrounds, Threshold ×; legacy display-level rows: fine+broad backgrounds, MinAbove, growth), then the final review, showing both views at every step. Preserve all completed rows and the shared Extended choice. When adding through segmentation_settings_create, supply the complete SpotChannels list including completed rows: this override replaces the list. If No, finish spot setup and return to the remaining segmentation-wizard questions using the latest SettingsJson; keep existing rows.",
-                answer: "",
-                matchedValue: "",
+                CurrentValue: "",
+                SuggestedValue: "",
                 options ?? new[] { "Yes - configure another spot channel", "No - finish spot setup and continue" });
         }
     }
