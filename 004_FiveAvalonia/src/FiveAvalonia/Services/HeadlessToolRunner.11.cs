@@ -186,7 +186,7 @@ public sealed partial class HeadlessToolRunner
                             displayParams,
                             objectParam,
                             imageGroup.Value.Image,
-                            imageGroup.Value.Well);
+                            imageGroup.Value.ImageGroup);
                         if (requested is not null)
                         {
                             var augmented = new List<SegmentationFeatureCandidate>(featureCandidates.Count + 1);
@@ -345,7 +345,7 @@ public sealed partial class HeadlessToolRunner
             foreach (var algorithm in BuildAlgorithmPreviewCandidates(suggestedCrop, selectedParams, objectParam.wvIdx))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var result = _segmentationPreview.PreviewSegmentation(algorithm.Crop, algorithm.DisplayParams, representative.Image, representative.Well, queue);
+                var result = _segmentationPreview.PreviewSegmentation(algorithm.Settings, algorithm.DisplayParams, representative.Image, representative.Well, queue);
                 var label = $"{algorithm.Label} n={result.FilteredObjectCount}";
                 algorithmPanels.Add((label, result.Thresholded, null));
                 progress?.Report($"Algorithm comparison, splitting None ({representative.Image.WellLabel}/s{representative.Image.FOV}): {label}");

@@ -349,7 +349,7 @@ public sealed partial class HeadlessToolRunner
             return Array.Empty<SegmentationPreviewBackgroundOption>();
 
         var backgroundChoices = BuildBackgroundComparisonChoices()
-            .Select((choice, index) => new { Number = index + 1, choice.Options, choice.FeatureLabel, choice.Description })
+            .Select((choice, index) => new { Number = index + 1, Options = choice.BackgroundSubtraction, FeatureLabel = choice.Radius, Description = choice.Label })
             .ToArray();
 
         // Degree of parallelism is 1, and AsOrdered keeps the choice numbering stable.

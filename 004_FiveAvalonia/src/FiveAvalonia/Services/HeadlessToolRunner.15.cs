@@ -421,7 +421,7 @@ public sealed partial class HeadlessToolRunner
 
         // Choice numbers are 1-based and follow the order the comparison choices are built in.
         var choices = BuildBackgroundComparisonChoices()
-            .Select((choice, index) => (Choice: index + 1, choice.Enabled, choice.Radius, choice.Settings))
+            .Select((choice, index) => (Choice: index + 1, Enabled: choice.BackgroundSubtraction, choice.Radius, Settings: choice.Label))
             .ToArray();
         var comparisonInputs = choices
             .AsParallel()

@@ -31,7 +31,7 @@ public sealed partial class HeadlessToolRunner
             return Array.Empty<SegmentationPreviewBackgroundOption>();
 
         var scoredChoices = BuildSpotBackgroundComparisonChoices()
-            .Select((choice, index) => (Index: index + 1, choice.Enabled, choice.Radius, choice.Label))
+            .Select((choice, index) => (Index: index + 1, Enabled: choice.BackgroundSubtraction, choice.Radius, choice.Label))
             .ToArray()
             .AsParallel()
             .AsOrdered()
@@ -237,7 +237,7 @@ public sealed partial class HeadlessToolRunner
         // input order at the end.
         var candidates = new ConcurrentBag<(int Index, SegmentationFeatureCandidate Candidate)>();
         var skipped = new ConcurrentBag<string>();
-        Parallel.ForEach(candidateFields.Select((item, index) => (item.Src, item.ImageGroup, Index: index)), new ParallelOptions
+        Parallel.ForEach(candidateFields.Select((item, index) => (Src: item.Image, ImageGroup: item.Well, Index: index)), new ParallelOptions
         {
             CancellationToken = cancellationToken,
             MaxDegreeOfParallelism = GetPreviewScoringDegreeOfParallelism()

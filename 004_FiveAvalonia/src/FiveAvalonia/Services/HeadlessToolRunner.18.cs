@@ -234,8 +234,8 @@ public sealed partial class HeadlessToolRunner
                 fullCropCellForegroundRows,
                 crop.Seg_Collar_Pixels);
             var collarMass = MeasureCollarMassFromObjects(objects, segDiCropWidth, segDiCropHeight, crop.Seg_Collar_Pixels);
-            int collarPixels = collarMass.Pixels;
-            double collarPercent = collarMass.Percent;
+            int collarPixels = collarMass.MaskPixels;
+            double collarPercent = collarMass.PercentMask;
             // With adjusted compartments, the totals are rebuilt from per-cell ownership. This
             // replaces the object-based figures, so cell area, collar and foreground all come from
             // the same pixel assignment.
