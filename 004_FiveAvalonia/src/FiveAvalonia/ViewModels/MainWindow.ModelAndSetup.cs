@@ -487,7 +487,7 @@ public sealed partial class MainWindowViewModel
         _settings.ClassDef = classDefinition;
         // CropSettings is created only when absent; the well lookup string is then copied from the
         // new definition in either case.
-        _settings.CropSettings ??= new CropImageSettings(SaveSelectionRects: true, AutoDownsize: false);
+        _settings.CropSettings ??= new CropImageSettings(true, false);
         _settings.CropSettings.WellLookUp_WellLabel_Comma_Folder_Semicolon =
             classDefinition.WellLookUp_WellLabel_Comma_Folder_Semicolon;
 
@@ -789,7 +789,7 @@ public sealed partial class MainWindowViewModel
     private async Task LoadDatabaseAsync()
     {
         // The source folder is normalized first so the empty check below sees the resolved path.
-        NormalizeSelectedSourceFolder(preferStoredRootWhenParentEmpty: true);
+        NormalizeSelectedSourceFolder(remember: true);
 
         if (string.IsNullOrWhiteSpace(SelectedFolderPath))
         {

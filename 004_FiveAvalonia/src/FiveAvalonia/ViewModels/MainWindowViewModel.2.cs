@@ -496,7 +496,7 @@ namespace FiveAvalonia.ViewModels
                     "User Interface Change: layout, labels, defaults, or workflow friction."
             };
 
-            Dictionary<string, string>? values = await _dialogs.ShowFieldEditorAsync(
+            IReadOnlyDictionary<string, string>? values = await _dialogs.ShowFieldEditorAsync(
                 "Report Issue",
                 new (string Label, string Value)[]
                 {
@@ -505,9 +505,9 @@ namespace FiveAvalonia.ViewModels
                     ("Type", "Error Report"),
                     ("Description", "")
                 },
-                suggestions: suggestions,
-                validate: ValidateIssueReport,
-                inlineTooltips: tooltips).ConfigureAwait(true);
+                choices: suggestions,
+                onValidate: ValidateIssueReport,
+                fieldToolTips: tooltips).ConfigureAwait(true);
             // A null result means the dialog was cancelled, so nothing is logged or sent.
             if (values == null)
             {

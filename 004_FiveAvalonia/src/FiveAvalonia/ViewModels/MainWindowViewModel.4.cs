@@ -98,13 +98,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     // because the session could have unloaded it while the dialog was open.
                     var db = _backend.Session.Database ?? throw new InvalidOperationException("INCARTA compile needs a loaded database.");
                     var renameWavelengths = ShouldRenameIncartaWavelengths(selectedIncarta);
-                    // The Progress instance is created on the background thread, so its callbacks
-                    // have no UI synchronization context and run on the thread pool. They set
-                    // ProgressValue, StatusMessage and output from there.
-                    var incartaResult = _backend.Compilation.CompileIncarta(selectedIncarta, db, effectiveOutput, new Progress<CompilationProgress>(p =>
+                    // The progress callback runs on the background thread. It sets ProgressValue,
+                    // StatusMessage and output from there.
+                    _backend.Compilation.RunCompilation(_backend.Compilation.CreateIncartaCompilationRequest(db, effectiveOutput, 0, 1000000, selectedIncarta, renameWavelengths), (percent, message) =>
                     {
-                        ProgressValue = p.Percent;
-                        var incartaProgress = p.Message?.Trim() ?? "";
+                        ProgressValue = percent;
+                        var incartaProgress = message?.Trim() ?? "";
                         if (!string.IsNullOrWhiteSpace(incartaProgress))
                         {
                             StatusMessage = incartaProgress;
@@ -120,19 +119,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
                                 AppendOutput(incartaProgress);
                             }
                         }
-                    }), renameWavelengths);
-                    // The INCARTA result is registered before SEG starts. If SEG then fails, the
-                    // INCARTA source stays registered even though the overall status reports
-                    // failure.
-                    _backend.Session.AddIncartaCompilationSource(incartaResult);
+                    });
                 }
 
                 if (selectedSeg.Count > 0)
                 {
-                    var segProgress = new Progress<CompilationProgress>(p =>
+                    Action<int, string> segProgress = (percent, message) =>
                     {
-                        ProgressValue = p.Percent;
-                        var msg = p.Message?.Trim() ?? "";
+                        ProgressValue = percent;
+                        var msg = message?.Trim() ?? "";
                         // The plain completion line is dropped so that only the final "Compile
                         // complete -> folder" message announces the end of the run.
                         if (string.IsNullOrWhiteSpace(msg) || msg == "SEG compilation complete.") return;
@@ -145,9 +140,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         {
                             AppendOutput(msg);
                         }
-                    });
-                    var segResult = _backend.Compilation.CompileSeg(selectedSeg, effectiveOutput, segProgress);
-                    _backend.Session.AddSegCompilationSource(segResult);
+                    };
+                    _backend.Compilation.RunCompilation(_backend.Compilation.CreateSegCompilationRequest(selectedSeg, effectiveOutput), segProgress);
                 }
             }, token).ConfigureAwait(true);
 
@@ -216,6 +210,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
             string.Join(", ", plateIdsMissingAbbreviations) + ".");
         return false;
     }
+
+    // The plate's wavelength abbreviations, one per channel ("-" is the unset mark); null when the
+    // plate has no wavelength notes.
+    private static WavelengthAbbreviationColumn? FindWavelengthColumn(INCARTA_Analysis_Folder folder)
+    {
+        var notes = folder.Parent?.InCell_Wavelength_Notes;
+        return notes is null || notes.Count == 0
+            ? null
+            : new(notes.List.Select(n => n.Abbrev == "-" ? "" : n.Abbrev).ToArray());
+    }
+
+    private sealed record WavelengthAbbreviationColumn(string[] Array);
 
     /// <summary>
     /// Folder shared by the parent folders of the given analyses (an INCARTA plate's
@@ -362,7 +368,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var jsonFiles = await _dialogs.PickFilesAsync(
             $"Select 1 or {selectedFolders.Count} segmentation JSON file(s) — one primary engine per batch",
             "Segmentation JSON",
-            "json").ConfigureAwait(true);
+            new[] { "json" }).ConfigureAwait(true);
 
         if (jsonFiles.Count == 0)
         {

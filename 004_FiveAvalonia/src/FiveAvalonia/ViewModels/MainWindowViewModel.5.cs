@@ -24,7 +24,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         var loaded = FVelveRia.ScanLayout.LoadWithDiagnostics(folder.FullPath);
-        if (loaded.Status == FVelveRia.ScanLayoutLoadStatus.NotConfigured)
+        if (loaded.Status == FVelveRia.ScanLayoutLoadStatus.Missing)
         {
             StatusMessage = row!.PlateId + " has no saved PlateMap metadata to copy.";
             AppendOutput(StatusMessage);
@@ -298,7 +298,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private async Task TecanDecodeAsync()
     {
         if (_dialogs is null) { StatusMessage = "Dialog service not available."; return; }
-        var path = await _dialogs.PickFileAsync("Select Tecan Data Document", "Tecan Data Document", "tdd", "xml");
+        var path = await _dialogs.PickFileAsync("Select Tecan Data Document", "Tecan Data Document", new[] { "tdd", "xml" });
         if (string.IsNullOrWhiteSpace(path)) { StatusMessage = "Tecan: no file selected."; AppendOutput(StatusMessage); return; }
         ResetOutput("Tecan Decode", false);
         BeginWork("Decoding Tecan file: " + System.IO.Path.GetFileName(path));
@@ -306,7 +306,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             // The token only prevents a queued decode from starting. DecodeToCsv receives no
             // token, so a decode that is already running finishes.
-            var result = await Task.Run(() => _backend.Tecan.DecodeToCsv(path), _activeWorkCts!.Token).ConfigureAwait(true);
+            var result = await Task.Run(() => _backend.Tecan.DecodeToCsv(path, null), _activeWorkCts!.Token).ConfigureAwait(true);
             StatusMessage = "Tecan decoded -> " + result.PreCsvPath + "; " + result.PostCsvPath;
             AppendOutput(StatusMessage);
         }
@@ -565,7 +565,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // Large checksum dictionaries are only a cache. Reset between big operations so previous
         // datasets do not keep the GC/native memory high while the next one rebuilds.
-        _backend.Traversal.ResetLookupsIfLarge();
+        _backend.Traversal.ResetLookupsIfLarge(Math.Max(4096, rows.Count * 3));
 
         foreach (var row in rows)
         {

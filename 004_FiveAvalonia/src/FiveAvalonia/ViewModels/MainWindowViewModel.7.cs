@@ -331,13 +331,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var linked = new LinkedPixelCalibrationFields("1", "1");
         var values = await _dialogs.ShowFieldEditorAsync($"Pixel size for {plateId}",
             new[] { ("Pixel Width (um/pixel)", "1"), ("Pixel Height (um/pixel)", "1") },
-            bulkFields: null,
-            bulkNavigateField: null, bulkNavigateText: null, onBulkNavigate: null,
-            apply: linked.Apply, validate: ValidatePixelSize,
-            message: _ => $"{plateId} records no pixel size: Five checked the OME-XML, the original vendor " +
+            onChanged: linked.Apply, onValidate: ValidatePixelSize,
+            onWarning: _ => $"{plateId} records no pixel size: Five checked the OME-XML, the original vendor " +
                          "metadata and the TIFF resolution tags. Enter the acquisition pixel size; it affects " +
                          "all micron-based measurements. 1 µm per pixel is only a placeholder.",
-            hints: new Dictionary<string, string>
+            fieldToolTips: new Dictionary<string, string>
             {
                 ["Pixel Width (um/pixel)"] = "Physical width represented by one image pixel, in micrometers.",
                 ["Pixel Height (um/pixel)"] = "Physical height represented by one image pixel, in micrometers. " +
