@@ -426,8 +426,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             converted,
             _backend,
             _dialogs,
-            showRaftOverlaysImmediately: false,
-            refreshAnalysesAction: RefreshAnalysesAfterSegmentationAsync));
+            applyOnlyMode: false,
+            onSegmentationFinishedAsync: RefreshAnalysesAfterSegmentationAsync));
         StatusMessage = $"Opened raft calibration for {converted.PlateID} (converted copy).";
         AppendOutput(StatusMessage);
     }
