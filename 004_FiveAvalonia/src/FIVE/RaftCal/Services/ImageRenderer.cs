@@ -213,7 +213,7 @@ public sealed class ImageRenderer
             : CoreLogic.ColorCalculationType.Add;
     }
 
-    private static ImageBuffer MatToImageBuffer(Mat source)
+    internal static ImageBuffer MatToImageBuffer(Mat source)
     {
         if (source == null || source.Empty())
             return CreatePlaceholder(64, 64);
