@@ -31,7 +31,7 @@ public sealed partial class HeadlessToolRunner
             return Array.Empty<SegmentationPreviewBackgroundOption>();
 
         var scoredChoices = BuildSpotBackgroundComparisonChoices()
-            .Select((choice, index) => (Index: index + 1, choice.Enabled, choice.Radius, choice.Label))
+            .Select((choice, index) => (Index: index + 1, Enabled: choice.BackgroundSubtraction, choice.Radius, choice.Label))
             .ToArray()
             .AsParallel()
             .AsOrdered()
@@ -171,7 +171,7 @@ public sealed partial class HeadlessToolRunner
                         ("2. Binary cell mask", maskPreview.Thresholded, maskPreview.ThresholdCommands),
                         ($"{onLabel(baseOption)} (green mask)", maskPreview.Fourth, maskPreview.FourthCommands)
                     }, sharedCropRectangle, sharedDisplayedWidth, sharedDisplayedHeight,
-                        DefaultSegmentationPreviewCropWidth, includeDefaultLabels: false);
+                        DefaultSegmentationPreviewCropWidth);
                 }
                 else
                 {
@@ -192,7 +192,7 @@ public sealed partial class HeadlessToolRunner
                     {
                         (offLabel(baseOption), offPreview.Fourth, offPreview.FourthCommands),
                         (onLabel(baseOption), maskImage, maskCommands)
-                    }, sharedCropRectangle, null, null, 0, includeDefaultLabels: false);
+                    }, sharedCropRectangle, null, null, 0);
                 }
             }
             catch
@@ -208,7 +208,7 @@ public sealed partial class HeadlessToolRunner
         var optionsPath = previews.Count == 0 ? null : WritePreviewCropComparison(
             Path.Combine(outputDirectory, fileStem + "_options.png"), previews,
             sharedCropRectangle, sharedDisplayedWidth, sharedDisplayedHeight,
-            dedicatedCellMaskPreview ? DefaultSegmentationPreviewCropWidth : 0, includeDefaultLabels: false);
+            dedicatedCellMaskPreview ? DefaultSegmentationPreviewCropWidth : 0);
         return options.Select(o => o with { OptionsPath = optionsPath }).ToArray();
     }
 
@@ -237,7 +237,7 @@ public sealed partial class HeadlessToolRunner
         // input order at the end.
         var candidates = new ConcurrentBag<(int Index, SegmentationFeatureCandidate Candidate)>();
         var skipped = new ConcurrentBag<string>();
-        Parallel.ForEach(candidateFields.Select((item, index) => (item.Src, item.ImageGroup, Index: index)), new ParallelOptions
+        Parallel.ForEach(candidateFields.Select((item, index) => (Src: item.Image, ImageGroup: item.Well, Index: index)), new ParallelOptions
         {
             CancellationToken = cancellationToken,
             MaxDegreeOfParallelism = GetPreviewScoringDegreeOfParallelism()
