@@ -134,8 +134,8 @@ public sealed class SegmentationDIService
     }
 
     /// <summary>
-    /// The spots found on one (one-based) wavelength: its image, the spot mask, and the spots over
-    /// the image. metrics is an earlier run of the same field whose spot layers are reused; showCrop
+    /// The spots found on one (one-based) wavelength of image's field: that wavelength's image, the
+    /// spot mask, and the spots over the image. metrics is an earlier run of the same field whose spot layers are reused; showCrop
     /// adds its object crop rectangles.
     /// </summary>
     public SegmentationPreviewResult PreviewSpotMask(
@@ -160,7 +160,7 @@ public sealed class SegmentationDIService
             if (layer.Map is null)
                 throw new InvalidOperationException($"No spot channel is set on wavelength {wavelength}.");
             var grid = layer.GridOn(r.ForegroundMapWidth, r.ForegroundMapHeight);
-            using Mat spotSource = DrawingUtils.GetAdjustedImageMat(image, param.Brightness, null, true, false, param.Invert);
+            using Mat spotSource = DrawingUtils.GetAdjustedImageMat(FieldImage(well, image, param.wvIdx), param.Brightness, null, true, false, param.Invert);
             using Mat mask = Mat.FromPixelData(grid.Height, grid.Width, MatType.CV_8UC1, layer.Map);
             using Mat binary = new();
             Cv2.Threshold(mask, binary, 0, 255, ThresholdTypes.Binary);
