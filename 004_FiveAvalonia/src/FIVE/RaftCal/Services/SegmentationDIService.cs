@@ -99,19 +99,28 @@ public sealed class SegmentationDIService
         finally { DisposeMats(r); }
     }
 
-    /// <summary>The cell mask the run builds around the objects: the source, the binary mask, and the mask in green over the source.</summary>
+    /// <summary>
+    /// The cell mask the run builds around the objects: the (first) cell-mask channel's image, the
+    /// binary mask, and the mask in green over that image.
+    /// </summary>
     public SegmentationPreviewResult PreviewCellMask(
         CropImageSettings cs, wvDisplayParams wvParams, XDCE_Image image, XDCE_ImageGroup well, ImageQueue queue)
     {
-        var objects = PreviewSegmentation(cs, wvParams, image, well, queue, includeThirdPanel: false);
-        wvDisplayParam param = wvParams.List.First(p => p != null && p.ObjectAnalysis);
-        using Mat source = LoadSource(cs, param, wvParams, image, well, preProcess: true);
-        BasicSegmentatioResults r = BasicSegmentatioResults.BasicSegmentation(cs, param, wvParams, image, well, source, null,
-            Math.Max(1, cs.SegDI_BinFactor));
+        wvDisplayParam param = wvParams?.List?.FirstOrDefault(p => p != null && p.ObjectAnalysis)
+            ?? throw new InvalidOperationException("No wavelength is checked for object analysis.");
+        using Mat objectSource = LoadSource(cs, param, wvParams, image, well, preProcess: true);
+        BasicSegmentatioResults r = BasicSegmentatioResults.BasicSegmentation(cs, param, wvParams, image, well, objectSource, null,
+            Math.Max(1, cs.SegDI_BinFactor))
+            ?? throw new InvalidOperationException("Cell mask preview could not run on " + image.FileName + ".");
         try
         {
-            if (r?.CellForegroundMap is not { } map || r.ForegroundMapWidth <= 0 || r.ForegroundMapHeight <= 0)
+            if (r.CellForegroundMap is not { } map || r.ForegroundMapWidth <= 0 || r.ForegroundMapHeight <= 0)
                 throw new InvalidOperationException("These settings build no cell mask (set a cell-mask channel).");
+            int maskWavelength = cs.Cell_Mask_Channels?.FirstOrDefault(c => c != null && c.Wavelength > 0 && (c.Thresh > 0 || c.BgUse))?.Wavelength
+                ?? cs.Cell_Mask_Wavelength;
+            wvDisplayParam? maskParam = wvParams.List.FirstOrDefault(p => p != null && p.wvIdx == maskWavelength - 1);
+            using Mat source = maskParam is null ? objectSource.Clone()
+                : DrawingUtils.GetAdjustedImageMat(FieldImage(well, image, maskParam.wvIdx), maskParam.Brightness, null, true, false, maskParam.Invert);
             using Mat mask = Mat.FromPixelData(r.ForegroundMapHeight, r.ForegroundMapWidth, MatType.CV_8UC1, map);
             using Mat binary = new();
             Cv2.Threshold(mask, binary, 0, 255, ThresholdTypes.Binary);
@@ -119,18 +128,23 @@ public sealed class SegmentationDIService
             Cv2.Resize(binary, full, new Size(source.Width, source.Height), 0, 0, InterpolationFlags.Nearest);
             using Mat overlay = ToBgr8(source);
             overlay.SetTo(CellMaskGreen, full);
-            int cellPixels = Cv2.CountNonZero(binary);
-            return objects with
-            {
-                Original = MatToImageBuffer(source),
-                Thresholded = MatToImageBuffer(full),
-                Fourth = MatToImageBuffer(overlay),
-                Report = objects.Report + $"\nCell mask: {cellPixels} of {binary.Width * binary.Height} grid pixels ({100.0 * cellPixels / Math.Max(1, binary.Width * binary.Height):0.0}%)",
-                ThresholdTileTitle = "Cell Mask",
-                FourthTileTitle = "Cell Mask over source"
-            };
+            int cellPixels = Cv2.CountNonZero(binary), gridPixels = Math.Max(1, binary.Width * binary.Height);
+            int kept = r.DeOverlap?.Count() ?? 0;
+            return new SegmentationPreviewResult(
+                MatToImageBuffer(source),
+                MatToImageBuffer(full),
+                null,
+                MatToImageBuffer(overlay),
+                $"{image.WellLabel} FOV {image.FOV + 1}: cell mask WV{maskWavelength} covers {cellPixels} of {gridPixels} grid pixels ({100.0 * cellPixels / gridPixels:0.0}%) around {kept} object(s)",
+                FilteredObjectCount: kept,
+                OriginalTileTitle: "Cell Mask source",
+                ThresholdTileTitle: "Cell Mask",
+                FourthTileTitle: "Cell Mask over source",
+                ThresholdMilliseconds: r.ThreshTime,
+                ObjectDetectionMilliseconds: r.ObjTime,
+                OwnershipMilliseconds: r.OwnershipTime);
         }
-        finally { if (r != null) DisposeMats(r); }
+        finally { DisposeMats(r); }
     }
 
     /// <summary>
