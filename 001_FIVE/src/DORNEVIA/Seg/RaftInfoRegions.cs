@@ -2,13 +2,13 @@ using FIVE.VelveRia;
 
 namespace DORNEVIA.Seg;
 
-internal static class RaftInfoRegions
+public static class RaftInfoRegions
 {
     /// <summary>
     /// Whether a plate position (µm) lies inside the raft's corner rectangle (corners 0 and 2,
     /// in either order); a raft without corners contains nothing.
     /// </summary>
-    internal static bool ContainsPoint(this xI_RaftInfo raft, double x, double y)
+    public static bool ContainsPoint(this xI_RaftInfo raft, double x, double y)
     {
         var corners = raft?.RR?.RaftCorners;
         if (corners == null || corners.Count < 3) return false;

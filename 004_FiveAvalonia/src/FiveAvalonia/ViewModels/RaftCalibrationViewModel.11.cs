@@ -76,7 +76,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         var compartment = nearest.AssignedCompartment switch
         {
-            SpotCompartmentScope.Nucleus => SpotPreviewPrimaryLabel,
+            SpotCompartmentScope.Primary => SpotPreviewPrimaryLabel,
             SpotCompartmentScope.Collar => "Collar",
             SpotCompartmentScope.Distal => "Distal",
             SpotCompartmentScope.Extended => "Extended",
@@ -382,7 +382,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
         var evt = new PointerEvent(
             rightClick ? PointerButton.Right : PointerButton.Left,
-            new Point2f((float)x, (float)y));
+            new Point2f((float)x, (float)y),
+            PointerModifiers.None);
         try
         {
             var hasAnnotation = HasSelectedSchemaAnnotation(out var selectedAnnotation);
@@ -429,10 +430,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
             var result = _drawing.AddImageCheckPoint(fullX, fullY,
                 new Size((int)Math.Round(width), (int)Math.Round(height)),
-                tile.SourceImage, raft, evt, startNewRegion: true, pointList: pointList,
-                annotationText: hasAnnotation ? annotationText : null,
-                annotationColor: hasAnnotation ? annotationColor : null,
-                scope: scope);
+                tile.SourceImage, raft, evt, mouseModifierIgnore: true, mouseModifierKey: '\0', pointList: pointList,
+                customAnnotationText: hasAnnotation ? annotationText : null,
+                customAnnotationColor: hasAnnotation ? annotationColor : null,
+                annotationScope: scope);
             var markerText = annotationText;
             if (result.Point is not null)
             {
@@ -594,7 +595,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         {
             return false;
         }
-        objectId = region.ObjectID?.Trim() ?? string.Empty;
+        objectId = region.RaftID?.Trim() ?? string.Empty;
         plateX = region.FullX;
         plateY = region.FullY;
         return true;
@@ -654,12 +655,13 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 var raft = ResolveRaftForImageCheck(requestedImage, fullX, fullY, well);
                 var evt = new PointerEvent(
                     PointerButton.Right,
-                    new Point2f((float)rawX, (float)rawY));
+                    new Point2f((float)rawX, (float)rawY),
+                    PointerModifiers.None);
                 // No annotation text is passed, so each point falls back to the right-click
                 // default. This matches the "Bad" count bumped below.
                 _drawing.AddImageCheckPoint(fullX, fullY,
                     new Size(tile.ImageBuffer.Width, tile.ImageBuffer.Height),
-                    requestedImage, raft, evt, startNewRegion: true, pointList: pointList);
+                    requestedImage, raft, evt, mouseModifierIgnore: true, mouseModifierKey: '\0', pointList: pointList);
                 count++;
             }
         }

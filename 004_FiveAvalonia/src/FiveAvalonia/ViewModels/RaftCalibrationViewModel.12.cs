@@ -102,8 +102,8 @@ namespace FiveAvalonia.ViewModels {
             bool hasActiveSpotCompartment =
                 c.Spot_Channels?.Any(ch => ch != null && ch.Wavelength > 0
                     && (SpotCompartmentScopes.Effective(ch.SpotCompartments)
-                        & (uint)(SpotCompartment.Primary | SpotCompartment.Collar
-                            | SpotCompartment.Bounding)) != 0) == true;
+                        & (SpotCompartmentScope.Primary | SpotCompartmentScope.Collar
+                            | SpotCompartmentScope.Bounding)) != 0) == true;
             // Spots without a cell mask are rejected only when no enabled spot channel uses one of
             // those compartments.
             if (spotDetectionConfigured

@@ -222,9 +222,7 @@ namespace FiveAvalonia.ViewModels
                 var selected = await _dialogs.PickFileAsync(
                     "Load neural-network segmentation model",
                     "Model",
-                    "onnx",
-                    "pt",
-                    "pth");
+                    ["onnx", "pt", "pth"]);
                 if (string.IsNullOrWhiteSpace(selected))
                 {
                     return null;
@@ -244,7 +242,7 @@ namespace FiveAvalonia.ViewModels
                         var selectedMetadata = await _dialogs.PickFileAsync(
                             "Choose Five model metadata",
                             "JSON metadata",
-                            "json");
+                            ["json"]);
                         if (string.IsNullOrWhiteSpace(selectedMetadata))
                         {
                             Status = "Segmentation model load cancelled because its metadata was not selected.";

@@ -487,7 +487,7 @@ namespace FiveAvalonia.ViewModels
                     n != null && n.Index1 == displayWavelength);
                 // The first non-blank of quick name, staining, label and name is used, in that
                 // order.
-                label = firstNonBlank(
+                label = FirstNonBlank(
                     note?.QuickName,
                     note?.Staining,
                     note?.WAVELENGTH_LABEL,

@@ -130,7 +130,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         var hasSpotMinAbove = channel.SpotMinAbove > 0;
         var hasMaxSeedGrowth = channel.MaxSeedGrowth.HasValue;
         var hasRaw = channel.RawCountMode;
-        var hasMito = channel.Organelle == SpotOrganelle.Mito;
+        var hasMito = channel.Organelle == SpotOrganelle.Mitochondria;
         // A channel with no extra settings is written as just the head, with no trailing colon.
         if (!hasName && !hasMin && !hasMax && !hasCompartment && !channel.DenseSpots && !channel.HessianFilter
             && !hasSpotMinAbove && !hasMaxSeedGrowth && !hasRaw && !hasMito)
@@ -193,9 +193,9 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // 0. An explicit seventh field overrides either default.
         var spotMinAbove = useSpotDefaults ? ZoomHoverMovementTolerancePixels : 0;
         int? maxSeedGrowth = null;
-        var thresholdMode = SpotThresholdMode.Absolute;
+        var thresholdMode = SpotThresholdMode.Display;
         double? rawModeScale = null;
-        var organelle = SpotOrganelle.Cell;
+        var organelle = SpotOrganelle.Puncta;
         // The suffix is split off first, at the first colon, so the combine and threshold parsing
         // below only sees the "wavelength[=threshold][~combine]" head. A name containing ':' would
         // shift every later field.
@@ -215,7 +215,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             if (parts.Length >= 5)
                 dense = parts[4].Trim().Equals("DENSE", StringComparison.OrdinalIgnoreCase);
             if (parts.Length >= 6)
-                hessian = HessianSpotFilter.TryParseStrengthToken(parts[5], ref hessianStrength);
+                hessian = HessianSpotFilter.TryParseStrengthToken(parts[5], out hessianStrength);
             // Values below 5 are ignored and the default is kept. Larger values are capped at 255,
             // so "300" is read as 255.
             if (parts.Length >= 7 && int.TryParse(parts[6].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var sma) && sma >= 5)
@@ -226,13 +226,13 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             if (parts.Length >= 9
                 && ChannelThreshold.TryParseRawModeToken(parts[8], out var rawScale))
             {
-                thresholdMode = SpotThresholdMode.RawCount;
+                thresholdMode = SpotThresholdMode.RawNoise;
                 rawModeScale = rawScale;
             }
 
             if (parts.Length >= 10
                 && parts[9].Trim().Equals("MITO", StringComparison.OrdinalIgnoreCase))
-                organelle = SpotOrganelle.Mito;
+                organelle = SpotOrganelle.Mitochondria;
         }
 
         var combine = "OR";
@@ -264,9 +264,9 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             HessianStrength = hessianStrength,
             SpotMinAbove = spotMinAbove,
             MaxSeedGrowth = useSpotDefaults ? maxSeedGrowth : null,
-            ThresholdMode = useSpotDefaults ? thresholdMode : SpotThresholdMode.Absolute,
+            ThresholdMode = useSpotDefaults ? thresholdMode : SpotThresholdMode.Display,
             RawThresholdScale = useSpotDefaults ? rawModeScale : null,
-            Organelle = useSpotDefaults ? organelle : SpotOrganelle.Cell
+            Organelle = useSpotDefaults ? organelle : SpotOrganelle.Puncta
         };
         if (!string.IsNullOrWhiteSpace(threshPart))
         {

@@ -132,7 +132,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             // catch.
             SegmentationMaskAdjustments.ReadSettings(values, c);
             var (settingsPixelXY, settingsPixelZ) = CropImageSettings.ReadPixelCalibration(Folder?.XDCE);
-            SegmentationMaskAdjustments.Validate(c, settingsPixelXY, settingsPixelZ, enforceXMatchesYWhenLocked: true);
+            SegmentationMaskAdjustments.Validate(c, settingsPixelXY, settingsPixelZ);
             if (values.TryGetValue("Max Height/Width Ratio", out var ratio) && float.TryParse(ratio, out var ratioFloat))
                 c.Height_Width_Ratio = ratioFloat;
             if (values.TryGetValue("Minimum Nuclei Fill", out var minNucleiFill))
@@ -194,7 +194,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             if (values.TryGetValue(CellMaskChannelsField, out var channelsRaw))
             {
                 // The list is authoritative even when empty - clearing the rows disables the mask.
-                c.Cell_Mask_Channels = ParseChannelThresholdList(channelsRaw, asSpotChannels: false);
+                c.Cell_Mask_Channels = ParseChannelThresholdList(channelsRaw, useSpotDefaults: false);
                 // This mirrors the list back into the single-wavelength fields, so the emptiness
                 // check on the next line can read Cell_Mask_Wavelength.
                 MirrorCellMaskFromChannels(c);
@@ -240,7 +240,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             if (values.TryGetValue(SpotChannelsField, out var spotChannelsRaw))
             {
                 // The list is authoritative even when empty - clearing the rows disables spot export.
-                c.Spot_Channels = ParseChannelThresholdList(spotChannelsRaw, asSpotChannels: true);
+                c.Spot_Channels = ParseChannelThresholdList(spotChannelsRaw, useSpotDefaults: true);
                 MirrorSpotFromChannels(c);
                 emptySpot = c.Spot_Channels.Count == 0 || c.Spot_Detection_Wavelength <= 0;
             }
@@ -396,8 +396,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 !string.IsNullOrWhiteSpace(splittingAlgorithm))
             {
                 c.SplittingAlgorithm = NuclearSplitting.Parse(splittingAlgorithm);
-                c.DenseNucleiMode = c.SplittingAlgorithm == NuclearSplittingAlgorithm.LegacyDenseIntensity;
-                c.Run_Watershed = c.SplittingAlgorithm == NuclearSplittingAlgorithm.Watershed;
+                c.DenseNucleiMode = c.SplittingAlgorithm == NuclearSplittingAlgorithm.LegacyDense;
+                c.Run_Watershed = c.SplittingAlgorithm == NuclearSplittingAlgorithm.ShapeWatershed;
             }
             if (values.TryGetValue("Minimum_Threshold", out var minimumThreshold))
             {
@@ -544,7 +544,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             // The dense choices force legacy dense intensity splitting.
             case DenseAlgorithm:
                 settings.DenseNucleiMode = true;
-                settings.SplittingAlgorithm = NuclearSplittingAlgorithm.LegacyDenseIntensity;
+                settings.SplittingAlgorithm = NuclearSplittingAlgorithm.LegacyDense;
                 settings.Seg_Object_Detection_Model = "";
                 settings.Seg_Object_Detection_Metadata = "";
                 break;
@@ -559,7 +559,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 break;
             case DenseNeuralAlgorithm:
                 settings.DenseNucleiMode = true;
-                settings.SplittingAlgorithm = NuclearSplittingAlgorithm.LegacyDenseIntensity;
+                settings.SplittingAlgorithm = NuclearSplittingAlgorithm.LegacyDense;
                 break;
         }
     }

@@ -140,7 +140,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
 
         Segmentation.SanitizeCropSettings(_cropSettings);
-        NormalizeSegmentationWavelengthChoices(_cropSettings, updateExisting: true);
+        NormalizeSegmentationWavelengthChoices(_cropSettings, reportChanges: true);
         _cropSettings.WellDictionary_Refresh_FromString();
         // A bin factor of 0 is replaced with 2 before the run starts. DoWork repeats the same
         // default in case the shared settings object was changed between scheduling and execution.
@@ -225,7 +225,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 // false. Cancellation reaches the run through the worker itself, and an
                 // OperationCanceledException is turned into e.Cancel so RunWorkerCompleted reports
                 // it as cancelled instead of failed.
-                var result = _backend.SegmentationRuns.RunPlate(new(cancelled, start, wells, crop, wv, _imageQueue, worker, folder, preferredPreviewImage: preferredPreviewImage));
+                var result = _backend.SegmentationRuns.RunPlate(new(cancelled, start, wells, crop, wv, _imageQueue, worker, folder, false, 1, PreferredPreviewImage: preferredPreviewImage));
                 e.Result = result.Summary;
             }
             catch (OperationCanceledException)

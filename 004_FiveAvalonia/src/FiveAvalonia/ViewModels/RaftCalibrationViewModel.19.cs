@@ -193,7 +193,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
         // The cache is bypassed so the preview is redrawn at the new anchor even if the same tile
         // was rendered before.
-        RenderZoomPreview(tile, buffer, pixelX, pixelY, bypassCache: true);
+        RenderZoomPreview(tile, buffer, pixelX, pixelY, force: true);
         UpdateZoomLockStatus();
     }
 
@@ -216,7 +216,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         int sides = shape switch
         {
             TimeRegionShape.Triangle => 3,
-            TimeRegionShape.Square => 4,
+            TimeRegionShape.Rectangle => 4,
             _ => Math.Clamp(polygonSides, 3, 64),
         };
 
@@ -461,11 +461,11 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 TimeRegionMeasurementSet set = TimeRegionExport.Measure(
                     folder,
                     regions,
-                    cancellation: cancellation.Token,
-                    driftResults: driftResults,
+                    cancellationToken: cancellation.Token,
+                    drift: driftResults,
                     driftOptions: driftResults == null ? null : driftOptions,
                     collarPercent: collarPercent,
-                    progress: progress);
+                    batchProgress: progress);
                 try
                 {
                     // Cancellation is checked once before writing; after this point the save runs

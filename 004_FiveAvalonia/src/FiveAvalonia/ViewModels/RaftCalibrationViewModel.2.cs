@@ -145,7 +145,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     /// see-calibration mode is active.
     /// </summary>
     private bool CanEditAnnotationRegions =>
-        SelectedAnnotationShape != ImageCheckShape.None
+        SelectedAnnotationShape != ImageCheckShape.Point
         && ViewAnnotatedMode && !TimeRegionsMode && !CalibrationMode && !SeeCalibrationMode;
 
     public ImageCheckShape SelectedAnnotationShape
@@ -153,10 +153,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         get => _selectedAnnotationShape;
         set
         {
-            // An out-of-range enum value, for example from a binding, is treated as None rather
+            // An out-of-range enum value, for example from a binding, is treated as Point rather
             // than stored.
             if (!Enum.IsDefined(value))
-                value = ImageCheckShape.None;
+                value = ImageCheckShape.Point;
             // Setting the same shape again changes nothing and does not cancel an in-progress
             // drag.
             if (!SetProperty(ref _selectedAnnotationShape, value))
@@ -165,7 +165,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             CancelAnnotationShape();
             OnPropertyChanged(nameof(IsAnnotationPolygon));
             // Picking a shape switches to annotated view, where regions are drawn.
-            if (value != ImageCheckShape.None)
+            if (value != ImageCheckShape.Point)
                 ViewAnnotatedMode = true;
             RefreshAnnotationShapePreview();
         }
@@ -252,7 +252,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     {
         if (_annotationShapeDrag is null)
             return false;
-        if (TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out _, clamp: true))
+        if (TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out _, clampToImage: true))
             UpdateAnnotationShapeDrag(point);
         RefreshAnnotationShapePreview();
         return true;
@@ -339,7 +339,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         double height,
         bool rightClick)
     {
-        if (SelectedAnnotationShape == ImageCheckShape.None || TimeRegionsMode
+        if (SelectedAnnotationShape == ImageCheckShape.Point || TimeRegionsMode
             || CalibrationMode || SeeCalibrationMode
             || !TryGetSelectedWell(out XDCE_ImageGroup? well) || well is null)
             return false;
@@ -377,7 +377,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     {
         if (!CanEditAnnotationRegions || _annotationShapeDrag is not null
             || !TryTileToField(tile, x, y, width, height,
-                out TimeRegionPoint point, out double fullPerScreen, clamp: false))
+                out TimeRegionPoint point, out double fullPerScreen, clampToImage: false))
             return null;
         return AnnotationHintAt(tile!, point, fullPerScreen);
     }

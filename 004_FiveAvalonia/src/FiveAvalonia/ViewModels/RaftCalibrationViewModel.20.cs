@@ -48,9 +48,9 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
 
         List<TimeRegionPoint> outline = TimeRegionGeometry.Outline(region.Shape, region.Vertices);
-        // Freeform multi-segment regions stay open. Every other shape gets one extra point that
+        // Line regions stay open. Every other shape gets one extra point that
         // repeats the first, so the polyline closes.
-        bool closes = region.Shape != TimeRegionShape.MultiSegmentFreeform;
+        bool closes = region.Shape != TimeRegionShape.Line;
         Point2f[] screenPoints = new Point2f[outline.Count + (closes ? 1 : 0)];
         for (int i = 0; i < outline.Count; i++)
         {
@@ -120,8 +120,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         string name = region.DisplayName;
         // The shadow text is drawn first, so the colored name paints over it.
         commands.Add(new DrawText(name, new Point2f(labelOrigin.X + shadowOffset, labelOrigin.Y + shadowOffset),
-            TimeRegionHaloColor, fontSize, "Segoe UI", bold: true));
-        commands.Add(new DrawText(name, labelOrigin, color, fontSize, "Segoe UI", bold: true));
+            TimeRegionHaloColor, fontSize, "Segoe UI", Bold: true));
+        commands.Add(new DrawText(name, labelOrigin, color, fontSize, "Segoe UI", Bold: true));
     }
 
     private void RaiseTimeRegionCountsChanged()
@@ -487,7 +487,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // When the wavelength undo is dropped, the shared undo target falls back to manual-check
         // undo if that stack has entries.
         if (_lastUndoContext == UndoContext.Wavelength)
-            _lastUndoContext = _imageCheckUndoStack.Count > 0 ? UndoContext.ManualCheck : UndoContext.None;
+            _lastUndoContext = _imageCheckUndoStack.Count > 0 ? UndoContext.ImageCheck : UndoContext.None;
         UndoWavelengthInfoCommand.RaiseCanExecuteChanged();
         UndoContextCommand.RaiseCanExecuteChanged();
     }
@@ -604,7 +604,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         if (wavelengths.Count == 0)
         {
             // At least one wavelength, and never more than eight.
-            int count = Math.Max(1, folder?.XDCE?.Wavelength_Count ?? 1);
+            int count = Math.Max(1, (int)(folder?.XDCE?.Wavelength_Count ?? 1));
             for (short i = 0; i < count && i < 8; i++)
                 wavelengths.Add(i);
         }

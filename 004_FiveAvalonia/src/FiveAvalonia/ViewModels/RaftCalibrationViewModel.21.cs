@@ -359,7 +359,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 ? WavelengthRow.StepGainUp(currentWhite, modifier)
                 : WavelengthRow.StepGainDown(currentWhite, modifier);
         else
-            proposedBlack = WavelengthRow.StepBlackPoint(currentBlack, direction, modifier);
+            proposedBlack = (int)Math.Round(WavelengthRow.StepBlackPoint(currentBlack, direction, modifier));
 
         if (!TryResolveSafeDisplayStep(row, currentWhite, currentBlack, proposedWhite, proposedBlack, whiteLevel, direction,
                 out var safeWhite, out var safeBlack, out var blockedReason))
@@ -763,7 +763,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             GetBrightnessState().CopyMeasurementsFrom(measured);
             AppendOutput(FormatAutoBrightnessMeasurementSummary(measured, rowsToMeasure, CameraMaxIntensity));
 
-            if (TryApplyCollectedAlgorithmicBrightness(rowsToMeasure, logDetails: false, updateDrawingUtils: false))
+            if (TryApplyCollectedAlgorithmicBrightness(rowsToMeasure, requireAlgorithmicText: false, captureDrawingState: false))
             {
                 Status = "Algorithmic brightness calculated.";
                 AppendOutput(Status);

@@ -135,7 +135,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             source,
             drawSourceLeft,
             drawSourceTop,
-            includeCrosshair: false);
+            includeCrosshairs: false);
         // ImageName takes priority. Label is the fallback when no name is set.
         label = tile.ImageName ?? tile.Label;
         return true;
@@ -502,7 +502,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             zoomTile.ImageBuffer,
             _zoomSourceLeft,
             _zoomSourceTop,
-            includeCrosshair: true);
+            includeCrosshairs: true);
     }
 
     public void ToggleTileFullscreen(RaftTilePreview? tile)

@@ -82,28 +82,28 @@ public sealed partial class RaftCalibrationViewModel : Mvvm.ObservableObject
     private void MoveRowDownAlternate() => MoveSquareRow(1);
 
     /// <summary>
-    /// Single-column steps keep the current band, but the five-column page steps pass preserveBand
+    /// Single-column steps keep the current band, but the five-column page steps pass rememberDirection
     /// false.
     /// </summary>
-    private void MoveColumnLeftAlternate() => MoveSquareColumn(-1, preserveBand: true);
+    private void MoveColumnLeftAlternate() => MoveSquareColumn(-1, rememberDirection: true);
 
-    private void MoveColumnRightAlternate() => MoveSquareColumn(1, preserveBand: true);
+    private void MoveColumnRightAlternate() => MoveSquareColumn(1, rememberDirection: true);
 
     private void MoveRowUp() => MoveSquareRow(-1);
 
     private void MoveRowDown() => MoveSquareRow(1);
 
-    private void MoveColumnLeft() => MoveSquareColumn(-1, preserveBand: true);
+    private void MoveColumnLeft() => MoveSquareColumn(-1, rememberDirection: true);
 
-    private void MoveColumnRight() => MoveSquareColumn(1, preserveBand: true);
+    private void MoveColumnRight() => MoveSquareColumn(1, rememberDirection: true);
 
     private void PageRowUp() => MoveSquareRow(-5);
 
     private void PageRowDown() => MoveSquareRow(5);
 
-    private void PageColumnLeft() => MoveSquareColumn(-5, preserveBand: false);
+    private void PageColumnLeft() => MoveSquareColumn(-5, rememberDirection: false);
 
-    private void PageColumnRight() => MoveSquareColumn(5, preserveBand: false);
+    private void PageColumnRight() => MoveSquareColumn(5, rememberDirection: false);
 
     private void JumpToFirstRowFirstColumn() => JumpSquareGrid(GridJumpEdge.First, GridJumpEdge.First);
 
@@ -123,7 +123,11 @@ public sealed partial class RaftCalibrationViewModel : Mvvm.ObservableObject
 
     private void CommitDegenerationIndexParams() => CommitWavelengthParams("DI");
 
-    private void RestoreDefaultClipping() => ApplyClippingConfig(clearMetadata: false, restoreDefaults: true);
+    private void RestoreDefaultClipping()
+    {
+        ApplyLoadedClippingConfigToUi(null);
+        ApplyClippingConfig();
+    }
 
     /// <summary>
     /// Zoom stays between 0.1 and 8; both ends are exclusive, so at exactly 8 zooming in is
@@ -135,9 +139,9 @@ public sealed partial class RaftCalibrationViewModel : Mvvm.ObservableObject
 
     private bool CanResetZoom() => IsZoomAdjusted;
 
-    private Task SegmentObjectsSettingsAsync() => OpenSegSettingsAsync(diOnly: false);
+    private Task SegmentObjectsSettingsAsync() => OpenSegSettingsAsync(diMode: false);
 
-    private Task DegenerationIndexSettingsAsync() => OpenSegSettingsAsync(diOnly: true);
+    private Task DegenerationIndexSettingsAsync() => OpenSegSettingsAsync(diMode: true);
 
     private bool CanAcquireSegmentationAndDegenerationIndex() =>
         Folder?.XDCE?.Images?.Count > 0 && !IsSegmentationDiRunning;
@@ -324,7 +328,7 @@ public sealed partial class RaftCalibrationViewModel : Mvvm.ObservableObject
 
         public double MinimumSize { get; init; }
 
-        public ValueTuple<double, double, double> DefaultBox { get; init; }
+        public (double Left, double Top, double SizeInField) DefaultBox { get; init; }
 
         public FIVE.ImageCheck.ImageCheck_Point? Target { get; init; }
 

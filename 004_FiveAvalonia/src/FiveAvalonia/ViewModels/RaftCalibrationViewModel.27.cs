@@ -213,8 +213,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
             if (_image != null)
             {
-                _image.Source = RaftCalibrationViewModel.BuildStitchedPreviewBuffer(representative, drawRectangles)
-                    .ToWriteableBitmap();
+                _image.Source = ImageBufferWriteableBitmapAdapter.ToWriteableBitmap(
+                    RaftCalibrationViewModel.BuildStitchedPreviewBuffer(representative, drawRectangles));
             }
         }
 
@@ -236,8 +236,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             }
             if (_image != null)
             {
-                _image.Source = RaftCalibrationViewModel.BuildStitchedPreviewErrorBuffer(message)
-                    .ToWriteableBitmap();
+                _image.Source = ImageBufferWriteableBitmapAdapter.ToWriteableBitmap(
+                    RaftCalibrationViewModel.BuildStitchedPreviewErrorBuffer(message));
             }
         }
 

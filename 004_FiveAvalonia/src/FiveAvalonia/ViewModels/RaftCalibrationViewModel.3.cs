@@ -926,18 +926,18 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     public string SelectedAnnotationLabel
     {
         get => ResolveAnnotationChoice(_selectedAnnotationLabel);
-        set => SetSelectedAnnotationLabel(value, notifyVisual: true);
+        set => SetSelectedAnnotationLabel(value, forceNotify: true);
     }
 
     public ImageCheckScope SelectedAnnotationScope
     {
         get => _selectedAnnotationScope;
-        // A scope not in the current choice list falls back to Field.
-        set => SetProperty(ref _selectedAnnotationScope, AnnotationScopeChoices.Contains(value) ? value : ImageCheckScope.Field);
+        // A scope not in the current choice list falls back to FOV.
+        set => SetProperty(ref _selectedAnnotationScope, AnnotationScopeChoices.Contains(value) ? value : ImageCheckScope.FOV);
     }
 
-    // The scope choice list, in display order: Field, Well, Corner, MetadataTile, Column, Row,
-    // then Raft (when rafts are calibrated) and Region (when a region run is active).
+    // The scope choice list, in display order: FOV, Well, Column, Row,
+    // then Raft (when rafts are calibrated) and Cell (when a region run is active).
     private void RefreshAnnotationScopeChoices()
     {
         if (AnnotationScopeChoices is null)
@@ -947,10 +947,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         var order = new List<ImageCheckScope>
         {
-            ImageCheckScope.Field,
+            ImageCheckScope.FOV,
             ImageCheckScope.Well,
-            ImageCheckScope.Corner,
-            ImageCheckScope.MetadataTile,
             ImageCheckScope.Column,
             ImageCheckScope.Row
         };
@@ -961,14 +959,14 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         if (SegRegionsMode && SelectedSegRegionRun is not null)
         {
-            order.Add(ImageCheckScope.Region);
+            order.Add(ImageCheckScope.Cell);
         }
 
         // The selection is reset before the list changes, so it never points at a scope that is
         // about to be removed.
         if (!order.Contains(_selectedAnnotationScope))
         {
-            SelectedAnnotationScope = ImageCheckScope.Field;
+            SelectedAnnotationScope = ImageCheckScope.FOV;
         }
 
         // In-place reorder: Add/Remove would reset the list and collapse the open ComboBox.

@@ -37,7 +37,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 if (!value)
                 {
                     bool applyEffects = _currentWvParams?.UseClipping ?? false;
-                    ApplyClippingConfig(turnOff: true, applyEffects: applyEffects);
+                    ApplyClippingConfig(silent: false, refreshTiles: applyEffects);
                 }
             }
         }
@@ -486,7 +486,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         _renderer.ClearCache();
         Array.Clear(_tileBitmapSourcePool);
         _imageCheckUndoStack.Clear();
-        InvalidateAnnotationCountCache(clearPlateCount: false);
+        InvalidateAnnotationCountCache(warm: false);
         // On an empty folder the lists stay cleared and no wavelength, settings or annotation
         // loading runs.
         if (folder?.XDCE?.Wells is null || folder.XDCE.Wells.Count == 0)
@@ -512,7 +512,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         AutoRaftAnnotationsCommand.RaiseCanExecuteChanged();
         // This runs after the wavelength rows are built so that loaded values apply to existing
         // rows. Errors are suppressed so that a missing source does not fail startup.
-        LoadWavelengthsFromBestSource(suppressErrors: true);
+        LoadWavelengthsFromBestSource(silent: true);
         TryAutoLoadLatestSegSettingsFromFolder(folder);
         RefreshAnnotationChoicesFromLoadedAnnotations();
         StartImportAnnotationsProbe(folder);
@@ -575,7 +575,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         Wavelengths.Clear();
         Tiles.Clear();
         _imageCheckUndoStack.Clear();
-        InvalidateAnnotationCountCache(clearPlateCount: false);
+        InvalidateAnnotationCountCache(warm: false);
         if (folder?.XDCE?.Wells is null || folder.XDCE.Wells.Count == 0)
         {
             Status = "No XDCE wells were loaded for this plate.";
@@ -593,7 +593,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         ExportImageCommand.RaiseCanExecuteChanged();
         ExportHistogramsCommand.RaiseCanExecuteChanged();
         AutoRaftAnnotationsCommand.RaiseCanExecuteChanged();
-        LoadWavelengthsFromBestSource(suppressErrors: true);
+        LoadWavelengthsFromBestSource(silent: true);
         TryAutoLoadLatestSegSettingsFromFolder(folder);
         RefreshAnnotationChoicesFromLoadedAnnotations();
         StartImportAnnotationsProbe(folder);
@@ -616,9 +616,9 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         try
         {
-            // touchWindowCounts is false so that auto-loading does not count as a user edit, and
+            // markSessionTouched is false so that auto-loading does not count as a user edit, and
             // later folder loads can still auto-load.
-            ApplySegRunSettings(latestMetaPath, touchWindowCounts: false, suppressErrors: true);
+            ApplySegRunSettings(latestMetaPath, markSessionTouched: false, refreshTiles: true);
             Status = $"Loaded latest SEG settings from {latestMetaPath}";
             AppendOutput(Status);
         }

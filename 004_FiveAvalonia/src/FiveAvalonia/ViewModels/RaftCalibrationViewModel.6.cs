@@ -591,7 +591,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // A preview started by hand cancels any debounced one still waiting.
         StopSegmentationPreviewRefresh();
         IsViewLockEnabled = true;
-        PreviewSegmentation();
+        PreviewSegmentation(PreviewMode.Auto);
     }
 
     private void ResetSegmentationPreviewOverlay()

@@ -393,7 +393,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         bool raftMode = UsesSquareNavigation;
         Task.Run(async () =>
         {
-            IReadOnlyList<BackgroundFovPage> pages = await TileCallbackThrottle.RunAsync(() =>
+            IReadOnlyList<BackgroundFovPage> pages = await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 XDCE_ImageGroup? currentWell = GetSelectedWellSilently();
                 if (currentWell is null)
@@ -410,7 +410,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                     timePoint,
                     raftMode,
                     fullCoverage: raftMode && !immediatePreloadRunning));
-            }, TileCallbackPriority.Preload);
+            }, DispatcherPriority.Background);
             // With no pages, or after cancellation, the source is released here because the
             // preload call is skipped.
             if (pages.Count == 0 || token.IsCancellationRequested)
@@ -419,11 +419,12 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 preloadCts.Dispose();
                 return;
             }
-            await _backend.BackgroundPreloadFovAsync(
+            await _preloader.LoadPagesAsync(
                 pages,
                 wavelength,
                 timePoint,
                 referenceForPreload,
+                _imageQueue,
                 nonAlgorithmicBrightness,
                 token);
         }, token).ContinueWith(_ =>

@@ -339,7 +339,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
 
         // Negative row indices are clamped to 0, so they edit the first note.
-        int targetIndex = Math.Max(0, row.Index);
+        int targetIndex = Math.Max(0, (int)row.Index);
         // Placeholder notes are added until the target position exists, so notes.List[targetIndex]
         // below cannot go out of range.
         while (notes.List.Count <= targetIndex)

@@ -48,10 +48,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             // Without a dialog host the initial settings are used as they are, with no
             // file-destination or composite fields, so no prompt ever blocks.
             IReadOnlyDictionary<string, string>? values = _dialogs is null
-                ? initialSettings.ToFieldValues(includeFileDestinations: false, includeComposite: false)
+                ? initialSettings.ToFieldValues()
                 : await _dialogs.ShowFieldEditorAsync(
                     "Raft Export",
-                    initialSettings.ToFieldList(includeFileDestinations: true, includeComposite: true),
+                    initialSettings.ToFieldList(),
                     null,
                     async currentValues =>
                     {
@@ -67,7 +67,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                             // The timestamp in the default name keeps repeated saves in one folder
                             // from overwriting each other.
                             string defaultName = $"RaftExport_{DateTime.Now:yyyyMMdd_HHmmss}.json";
-                            string? chosen = await _dialogs.SaveFileAsync("Save raft export JSON", defaultName, defaultDirectory, "JSON", "json").ConfigureAwait(true);
+                            string? chosen = await _dialogs.SaveFileAsync("Save raft export JSON", defaultName, defaultDirectory, "JSON", ["json"]).ConfigureAwait(true);
                             if (string.IsNullOrWhiteSpace(chosen))
                                 return;
                             // The extension is added when missing, so a name typed without ".json"
@@ -90,13 +90,13 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                         // the pick is cancelled and when the load fails.
                         try
                         {
-                            string? chosen = await _dialogs.PickFileAsync("Load raft export JSON", "JSON", "json").ConfigureAwait(true);
+                            string? chosen = await _dialogs.PickFileAsync("Load raft export JSON", "JSON", ["json"]).ConfigureAwait(true);
                             if (string.IsNullOrWhiteSpace(chosen))
                                 return null;
                             var settings = RaftExportSettings.Load(chosen);
                             Status = $"Loaded raft export settings JSON: {chosen}";
                             AppendOutput(Status);
-                            return settings.ToFieldValues(includeFileDestinations: true, includeComposite: true);
+                            return settings.ToFieldValues();
                         }
                         catch (Exception ex)
                         {
@@ -137,8 +137,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                     $"This exports every raft at {wavelengthCount} wavelengths without compositing.\n\n" +
                     $"Raft exports run roughly 5-20 GB per wavelength, so this could reach about {wavelengthCount * 5}-{wavelengthCount * 20} GB.\n\n" +
                     "Set \"Include Composite\" to true to combine the wavelengths into one image per raft, or continue anyway?",
-                    confirmLabel: "OK",
-                    cancelLabel: "Cancel").ConfigureAwait(true);
+                    confirmText: "OK",
+                    cancelText: "Cancel").ConfigureAwait(true);
                 if (!proceed)
                 {
                     Status = "Raft export cancelled.";
@@ -166,7 +166,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             var result = await Task.Run(() => _raftExport.ExportRafts(
                 Folder,
                 exportSettings,
-                BuildCurrentWvParams(clearRegionOverlays: true),
+                BuildCurrentWvParams(),
                 progress,
                 token), token).ConfigureAwait(true);
             // The exporter can return normally after cancellation. Throwing here reports
@@ -224,10 +224,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             var initialSettings = BuildInitialImageExportSettings(destinationRoot, defaultTimeSeriesOrder);
 
             IReadOnlyDictionary<string, string>? values = _dialogs is null
-                ? initialSettings.ToFieldValues(includeFileDestinations: false)
+                ? initialSettings.ToFieldValues()
                 : await _dialogs.ShowFieldEditorAsync(
                     "Image Export",
-                    initialSettings.ToFieldList(includeFileDestinations: true),
+                    initialSettings.ToFieldList(),
                     null,
                     async currentValues =>
                     {
@@ -240,7 +240,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                                 ? destinationRoot
                                 : settings.OutputFolder!;
                             string defaultName = $"ImageExport_{DateTime.Now:yyyyMMdd_HHmmss}.json";
-                            string? chosen = await _dialogs.SaveFileAsync("Save image export JSON", defaultName, defaultDirectory, "JSON", "json").ConfigureAwait(true);
+                            string? chosen = await _dialogs.SaveFileAsync("Save image export JSON", defaultName, defaultDirectory, "JSON", ["json"]).ConfigureAwait(true);
                             if (string.IsNullOrWhiteSpace(chosen))
                                 return;
                             if (!chosen.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
@@ -259,13 +259,13 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                     {
                         try
                         {
-                            string? chosen = await _dialogs.PickFileAsync("Load image export JSON", "JSON", "json").ConfigureAwait(true);
+                            string? chosen = await _dialogs.PickFileAsync("Load image export JSON", "JSON", ["json"]).ConfigureAwait(true);
                             if (string.IsNullOrWhiteSpace(chosen))
                                 return null;
                             var settings = ImageExportSettings.Load(chosen);
                             Status = $"Loaded image export settings JSON: {chosen}";
                             AppendOutput(Status);
-                            return settings.ToFieldValues(includeFileDestinations: true);
+                            return settings.ToFieldValues();
                         }
                         catch (Exception ex)
                         {
@@ -291,8 +291,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 var proceed = await _dialogs.ConfirmAsync(
                     "Image Export - large export",
                     preflightWarning!,
-                    confirmLabel: "OK",
-                    cancelLabel: "Cancel").ConfigureAwait(true);
+                    confirmText: "OK",
+                    cancelText: "Cancel").ConfigureAwait(true);
                 if (!proceed)
                 {
                     Status = "Image export cancelled.";
@@ -321,7 +321,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             var result = await Task.Run(() => _imageExport.ExportImages(
                 Folder,
                 exportSettings,
-                BuildCurrentWvParams(clearRegionOverlays: true),
+                BuildCurrentWvParams(),
                 progress,
                 token,
                 ImageExportSchedulingMode.Auto), token).ConfigureAwait(true);

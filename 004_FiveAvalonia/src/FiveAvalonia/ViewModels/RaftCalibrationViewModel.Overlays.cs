@@ -349,11 +349,11 @@ public sealed partial class RaftCalibrationViewModel : FiveAvalonia.Mvvm.Observa
                 // Otherwise each mode is checked on its own. A mode the plate no longer has any
                 // runs for is switched off and reported.
                 bool haveRegions = !regions
-                    || DiscoverSegOverlayRuns(Folder, regions: true, masks: false, ellipses: false).Count > 0;
+                    || DiscoverSegOverlayRuns(Folder, requireRegions: true, requireMasks: false, requireEllipses: false).Count > 0;
                 bool haveMasks = !masks
-                    || DiscoverSegOverlayRuns(Folder, regions: false, masks: true, ellipses: false).Count > 0;
+                    || DiscoverSegOverlayRuns(Folder, requireRegions: false, requireMasks: true, requireEllipses: false).Count > 0;
                 bool haveEllipses = !ellipses
-                    || DiscoverSegOverlayRuns(Folder, regions: false, masks: false, ellipses: true).Count > 0;
+                    || DiscoverSegOverlayRuns(Folder, requireRegions: false, requireMasks: false, requireEllipses: true).Count > 0;
 
                 // The backing fields are set directly and the change is raised by hand. This
                 // clears the mode without running its setter.
@@ -805,7 +805,7 @@ public sealed partial class RaftCalibrationViewModel : FiveAvalonia.Mvvm.Observa
         var settings = _segmentationSettingsChosen
             ? _cropSettings
             : TimeRegionMasks.AdaptiveSettings(_cropSettings, null, null);
-        Segmentation.CreateRunSettings(settings, BuildCurrentWvParams(forNewRun: false)).Save(definition.SettingsJson);
+        Segmentation.CreateRunSettings(settings, BuildCurrentWvParams()).Save(definition.SettingsJson);
         var definitionPath = Path.Combine(Path.GetFullPath(outputFolder), "ROI_Definition.json");
         definition.Save(definitionPath);
         return definitionPath;
@@ -850,7 +850,7 @@ public sealed partial class RaftCalibrationViewModel : FiveAvalonia.Mvvm.Observa
 
         // A definition records the settings it was measured with; apply them before the ROIs.
         if (loadSettings && !string.IsNullOrWhiteSpace(definition.SettingsJson))
-            ApplySegRunSettingsCore(definition.SettingsJson, apply: true, persist: false, commitCanonical: false);
+            ApplySegRunSettingsCore(definition.SettingsJson, markSessionTouched: true, refreshTiles: true, persistWavelengths: false);
         if (replace)
         {
             // On replace, ROIs already saved with outlines are marked for deletion rather than
@@ -889,7 +889,7 @@ public sealed partial class RaftCalibrationViewModel : FiveAvalonia.Mvvm.Observa
                 : definition.Drift.Scope == TimeRegionDriftScope.Hybrid
                     ? TimeRegionDriftHybrid
                     : "Per Well";
-        SelectedTimeRegionDriftModel = definition.Drift.Model == TimeRegionDriftModel.StraightLine
+        SelectedTimeRegionDriftModel = definition.Drift.Model == TimeRegionDriftModel.Line
             ? TimeRegionDriftStraightLine
             : TimeRegionDriftFollowSamples;
 

@@ -235,7 +235,7 @@ public sealed partial class RaftCalibrationViewModel
         {
             loaded = well.LoadRegionsFromFile(
                 regionFilePath,
-                attachToImages: true);
+                clearExisting: true);
             foreach (XDCE_Image image in well.Images)
             {
                 XDCE_Image wellImage = image;
@@ -764,25 +764,33 @@ public sealed partial class RaftCalibrationViewModel
         IReadOnlyDictionary<string, string>? values = await _dialogs.ShowFieldEditorAsync(
             dialogTitle,
             fields,
-            BuildSegmentationPreviewPair,
-            LoadSegDefaultImagePair,
-            LoadSegSettingsJsonAsync,
-            choices,
-            ApplySegSettingsDialogChanged,
-            DescribeSegSettingsApplySummary,
-            DescribeSegSettingsRunSummary,
+            onPreview: current =>
+            {
+                if (SegSettingsFromDialogValues(current) is { } settings)
+                    PreviewSegmentation(diMode ? PreviewMode.DI : PreviewMode.Segmentation, null, settings,
+                        TryGetSegmentationWavelengthThresholdRaw(current));
+            },
+            onSave: SaveSegSettingsJson,
+            onLoad: LoadSegSettingsJsonAsync,
+            choices: choices,
+            onChanged: ApplySegSettingsDialogChanged,
             advancedFields: diMode ? DegenerationIndexAdvancedFields : SegmentationAdvancedFields,
             computeHiddenFields: ComputeSegHiddenFields,
             fieldToolTips: BuildNeuralObjectFieldToolTips(),
-            allowMultipleSelect: true,
-            onValuesApplied: diMode ? null : OnSegSettingsValuesApplied,
-            loadExtraAsync: fields.Any(field => string.Equals(field.Field, NeuralModelField, StringComparison.Ordinal))
+            onCellMaskPreview: diMode ? null : current =>
+            {
+                if (SegSettingsFromDialogValues(current) is { } settings) PreviewCellMask(settings);
+            },
+            onLoadModel: fields.Any(field => string.Equals(field.Field, NeuralModelField, StringComparison.Ordinal))
                 ? LoadNeuralObjectModelAsync
                 : null,
-            alwaysShownFields: SegmentationBottomFields,
-            choiceProvider: diMode ? null : OnSegSettingsFieldChoicesNeeded,
-            objectsRejectedProvider: ShowRejectedSegmentationObjects,
-            onMethodApplied: diMode ? null : OnSegSettingsMethodApplied);
+            alwaysBottomFields: SegmentationBottomFields,
+            onSpotMaskPreview: diMode ? null : (current, wavelength) =>
+            {
+                if (SegSettingsFromDialogValues(current) is { } settings) PreviewSpotMask(settings, wavelength);
+            },
+            showRejected: ShowRejectedSegmentationObjects,
+            onShowRejectedChanged: show => ShowRejectedSegmentationObjects = show);
 
         // Restore live binding now that the dialog closed.
         RefreshAdaptiveThresholdVisibility(_cropSettings.AdaptiveOtsuMode);
@@ -800,7 +808,7 @@ public sealed partial class RaftCalibrationViewModel
             return;
         // Wavelength parameters are rebuilt, sanitized and saved only when the field values were
         // applied. Only the plain segmentation mode marks segmentation settings as chosen.
-        if (TryApplyFieldValues(appliedValues, overwriteExisting: true))
+        if (TryApplyFieldValues(appliedValues, _cropSettings, updateViewModelPaths: true))
         {
             if (!diMode)
                 _segmentationSettingsChosen = true;
@@ -812,5 +820,16 @@ public sealed partial class RaftCalibrationViewModel
             AppendOutput(Status);
             UpdateTiles();
         }
+    }
+
+    /// <summary>
+    /// The crop settings the dialog's current values describe, applied to a copy of the current
+    /// settings; null when the values are rejected.
+    /// </summary>
+    private DORNEVIA.Seg.CropImageSettings? SegSettingsFromDialogValues(IReadOnlyDictionary<string, string>? values)
+    {
+        if (values is null) return null;
+        var settings = new DORNEVIA.Seg.CropImageSettings(_cropSettings);
+        return TryApplyFieldValues(values, settings, false) ? settings : null;
     }
 }

@@ -54,7 +54,7 @@ public sealed partial class RaftCalibrationViewModel
                     suggested,
                     dir,
                     "JSON",
-                    "json");
+                    ["json"]);
             var path = picked;
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -73,7 +73,7 @@ public sealed partial class RaftCalibrationViewModel
             if (!TryApplyFieldValues(values, settings, false)) return;
             var thresholdRaw = TryGetSegmentationWavelengthThresholdRaw(values);
             if (!string.IsNullOrWhiteSpace(thresholdRaw)) ApplySegThresholdToGrid(thresholdRaw);
-            var displayParams = BuildCurrentWvParams(listTouched: true);
+            var displayParams = BuildCurrentWvParams();
             ApplySegThresholdToDisplayParams(displayParams, thresholdRaw);
             Segmentation.SanitizeWavelengthInfo(displayParams);
             // Channel labels come from the folder's wavelength notes rather than from the
@@ -322,7 +322,7 @@ public sealed partial class RaftCalibrationViewModel
                 latest = await _dialogs.PickFileAsync(
                     "Load Segmentation/DI settings JSON",
                     "JSON settings",
-                    "json");
+                    ["json"]);
             }
 
             if (string.IsNullOrWhiteSpace(latest))
@@ -456,16 +456,16 @@ public sealed partial class RaftCalibrationViewModel
         }
         else if (algorithm == AdaptiveOtsuAlgorithm)
         {
-            splitting = NuclearSplittingAlgorithm.Adaptive;
+            splitting = NuclearSplittingAlgorithm.ShapeWatershed;
         }
         else if (algorithm == DenseAlgorithm || algorithm == DenseNeuralAlgorithm)
         {
-            splitting = NuclearSplittingAlgorithm.Dense;
+            splitting = NuclearSplittingAlgorithm.LegacyDense;
         }
         else
         {
             splitting = values.TryGetValue("Run_Watershed(y)", out var runWs) && IsYesValue(runWs)
-                ? NuclearSplittingAlgorithm.Adaptive
+                ? NuclearSplittingAlgorithm.ShapeWatershed
                 : NuclearSplittingAlgorithm.None;
         }
         values["Nuclear Splitting Algorithm"] = DORNEVIA.Seg.NuclearSplitting.DisplayName(splitting);
@@ -736,10 +736,10 @@ public sealed partial class RaftCalibrationViewModel
     {
         if (!TryGetSelectedWell(out var selectedWell)) return;
 
-        var displayParams = BuildCurrentWvParams(listTouched: false);
+        var displayParams = BuildCurrentWvParams();
         Segmentation.SanitizeCropSettings(previewSettings);
         Segmentation.SanitizeWavelengthInfo(displayParams);
-        NormalizeSegmentationWavelengthChoices(previewSettings, notifyUnavailableSelections: false);
+        NormalizeSegmentationWavelengthChoices(previewSettings, reportChanges: false);
 
         FIVE.VelveRia.XDCE_Image? selectedImage = GetCurrentPreviewImage(
             selectedWell,

@@ -412,11 +412,11 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     private TimeRegionShape SelectedTimeRegionShape => _selectedTimeRegionShapeName switch
     {
         TimeRegionTriangle => TimeRegionShape.Triangle,
-        TimeRegionNGon => TimeRegionShape.NGon,
+        TimeRegionNGon => TimeRegionShape.Polygon,
         TimeRegionCircle => TimeRegionShape.Circle,
         TimeRegionEllipse => TimeRegionShape.Ellipse,
         TimeRegionLine => TimeRegionShape.Line,
-        _ => TimeRegionShape.Quad
+        _ => TimeRegionShape.Rectangle
     };
 
     private string TimeRegionIdleHint()
@@ -475,7 +475,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     {
         if (!TimeRegionsMode) return false;
         // A press outside the field is refused so the tile can pan as usual.
-        if (!TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out double fullPerScreen, allowOutside: false)) return false;
+        if (!TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out double fullPerScreen, clampToImage: false)) return false;
 
         return BeginTimeRegionGesture(tile, point, fullPerScreen, rightClick, fromTile: true);
     }
@@ -488,7 +488,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         // Outside points are accepted during a drag so a shape can be dragged to the field's edge;
         // a point that still cannot be mapped skips the update but the gesture stays open.
-        if (TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out _, allowOutside: true)) ContinueTimeRegionGesture(point);
+        if (TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out _, clampToImage: true)) ContinueTimeRegionGesture(point);
         return true;
     }
 
@@ -497,7 +497,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     {
         if (_timeRegionDrag == null) return false;
 
-        if (TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out _, allowOutside: true)) ContinueTimeRegionGesture(point);
+        if (TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out _, clampToImage: true)) ContinueTimeRegionGesture(point);
         // The gesture always ends on release, even when the last point could not be mapped.
         EndTimeRegionGesture();
         return true;
@@ -507,7 +507,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     public string? TimeRegionTileHint(RaftTilePreview tile, double x, double y, double width, double height)
     {
         if (!TimeRegionsMode || _timeRegionDrag != null || _isSavingTimeRegions) return null;
-        if (!TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out double fullPerScreen, allowOutside: false)) return null;
+        if (!TryTileToField(tile, x, y, width, height, out TimeRegionPoint point, out double fullPerScreen, clampToImage: false)) return null;
 
         return TimeRegionHintAt(tile.SourceImage!, point, fullPerScreen);
     }

@@ -283,11 +283,11 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             Scope = _selectedTimeRegionDriftScope switch
             {
                 TimeRegionDriftPerObject => TimeRegionDriftScope.PerObject,
-                TimeRegionDriftHybrid => TimeRegionDriftScope.WellWithObjectCorrection,
+                TimeRegionDriftHybrid => TimeRegionDriftScope.Hybrid,
                 _ => TimeRegionDriftScope.PerWell
             },
             Model = string.Equals(_selectedTimeRegionDriftModel, TimeRegionDriftStraightLine, StringComparison.Ordinal)
-                ? TimeRegionDriftModel.StraightLine
+                ? TimeRegionDriftModel.Line
                 : TimeRegionDriftModel.FollowSamples
         };
     }
@@ -303,10 +303,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         SelectedTimeRegionDriftScope = !saved.Enabled ? TimeRegionDriftNone : saved.Scope switch
         {
             TimeRegionDriftScope.PerObject => TimeRegionDriftPerObject,
-            TimeRegionDriftScope.WellWithObjectCorrection => TimeRegionDriftHybrid,
+            TimeRegionDriftScope.Hybrid => TimeRegionDriftHybrid,
             _ => "Per Well"
         };
-        SelectedTimeRegionDriftModel = saved.Model == TimeRegionDriftModel.StraightLine
+        SelectedTimeRegionDriftModel = saved.Model == TimeRegionDriftModel.Line
             ? TimeRegionDriftStraightLine : TimeRegionDriftFollowSamples;
         RaiseTimeRegionCountsChanged();
     }
@@ -323,7 +323,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         ClearTimeRegionSaveResult();
         if (!TimeRegionsMode || Folder == null || !CanFindMasks) return 0;
         var selection = GetSelectedWellSilently();
-        // A null scope means the whole plate; it is only used for the status text.
+        // A null scope means the whole plate.
         var scope = SelectedFindMasksScope == FindMasksGlobally ? null : SelectedWell;
         // Only the Per Well scope needs a selected well; a global search runs without one.
         if (SelectedFindMasksScope == "Per Well" && selection == null)
@@ -370,16 +370,11 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             var progress = CreateTimeRegionBatchProgress();
             try
             {
-                var (discovered, backgroundRadius, splitCount) = await Task.Run(() =>
-                {
-                    var found = TimeRegionMasks.Discover(folder, objectParam, adaptive, wvParams, out var raw,
-                        cancellationToken: cancellation.Token, subtractBackground: sizes.SubtractBackground, contourCorrection: ContourCorrection.Classic, progress: progress);
-                    // The smallest minor radius among the raw ellipses is reported as the
-                    // background radius; with no ellipses it is 0, which selects the "no objects"
-                    // note.
-                    return (found, raw.Ellipses.Select(el => Math.Min(el.xRadius, el.yRadius)).OrderBy(r => r).FirstOrDefault(),
-                        raw.DiscardedByBackgroundSubtraction);
-                });
+                // Subtract Background uses the find that also returns the background radius and
+                // the number of split objects; a radius of 0 selects the "no objects" note.
+                var (discovered, backgroundRadius, splitCount) = await Task.Run(() => sizes.SubtractBackground
+                    ? TimeRegionMasks.FindPlateWithBackground(folder, objectParam.wvIdx, adaptive, wvParams, scope, progress, cancellation.Token)
+                    : (TimeRegionMasks.FindPlate(folder, objectParam.wvIdx, adaptive, wvParams, scope, progress, cancellation.Token), 0, 0));
                 var note = !sizes.SubtractBackground
                     ? ""
                     : backgroundRadius > 0
@@ -445,7 +440,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             if (!_timeRegionsPendingDelete.Contains(existing)) currentFinished.Add(existing);
         }
         var plan = TimeRegionMasks.PlanReplacement(fields, currentFinished, _nextTimeRegionId, token);
-        foreach (var stale in plan.Removed)
+        foreach (var stale in plan.Replace)
         {
             // A region with a saved outline is queued for deletion and also recorded as replaced
             // instead of being dropped, so the stored copy can be removed on the next save.
@@ -456,10 +451,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             }
             else _timeRegions.Remove(stale);
         }
-        _timeRegions.AddRange(plan.Added);
+        _timeRegions.AddRange(plan.Add);
         // The next ID always moves past every added region, so later ROIs never reuse an ID.
-        foreach (var region in plan.Added) _nextTimeRegionId = Math.Max(_nextTimeRegionId, region.Id + 1);
-        return (plan.Removed.Count, plan.Added.Count);
+        foreach (var region in plan.Add) _nextTimeRegionId = Math.Max(_nextTimeRegionId, region.Id + 1);
+        return (plan.Replace.Count, plan.Add.Count);
     }
 
     /// <summary>
@@ -484,10 +479,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         var scope = options.Scope switch
         {
             TimeRegionDriftScope.PerObject => "per object",
-            TimeRegionDriftScope.WellWithObjectCorrection => $"per well plus up to {options.MaxObjectCorrectionPixels:0.#} px per object",
+            TimeRegionDriftScope.Hybrid => $"per well plus up to {options.MaxObjectCorrectionPixels:0.#} px per object",
             _ => "per well"
         };
-        var model = options.Model == TimeRegionDriftModel.StraightLine ? "straight line" : "following the samples";
+        var model = options.Model == TimeRegionDriftModel.Line ? "straight line" : "following the samples";
         // The share is left out when nothing was sampled, which avoids a division by zero.
         var holds = sampled > 0 ? $"; objects found at {100.0 * found / sampled:0}% of sampled timepoints" : "";
         return $"Drift followed {scope} every {options.EveryTimepoints} timepoints ({model}): largest well shift {worst:0.0} px{holds}.";

@@ -315,7 +315,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     private bool _spotAssignmentsAvailable;
     private bool _showSpotLabels;
     private bool _spotPreviewLabelsAvailable;
-    private string _spotPreviewPrimaryLabel = SpotOverlayService.PrimaryLabel;
+    private string _spotPreviewPrimaryLabel = "Primary";
     private string _selectedSpotPreviewText = "Select a detected spot to view its ROI data.";
     private bool _showPrimarySpotMarkers = true;
     private bool _showCollarSpotMarkers;
@@ -433,9 +433,9 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     // Pre-built crosshair overlay (two full-width red lines meeting at the center).
     private static readonly IReadOnlyList<DrawCommand> ZoomCrosshairCommands = new[]
     {
-        DrawCommand.MakeLine(0, ZoomPreviewHeight / 2f, ZoomPreviewWidth - 1, ZoomPreviewHeight / 2f,
+        new DrawPolyline([new(0, ZoomPreviewHeight / 2f), new(ZoomPreviewWidth - 1, ZoomPreviewHeight / 2f)],
             new ColorRgba(255, 0, 0, 255), 1),
-        DrawCommand.MakeLine(ZoomPreviewWidth / 2f, 0, ZoomPreviewWidth / 2f, ZoomPreviewHeight - 1,
+        new DrawPolyline([new(ZoomPreviewWidth / 2f, 0), new(ZoomPreviewWidth / 2f, ZoomPreviewHeight - 1)],
             new ColorRgba(255, 0, 0, 255), 1),
     };
 
