@@ -54,13 +54,13 @@ public partial class AnnotationCheckWindow : Window
     {
         var items = new List<MenuItem>();
         var scale = new MenuItem { Header = Loc.Get("image_check_show_scale") };
-        scale.Click += (_, _) => tile.SelectScope(ImageCheckScope.Object);
+        scale.Click += (_, _) => tile.SelectScope(ImageCheckScope.Cell);
         items.Add(scale);
-        // Object already has the scale entry above, so it is skipped to avoid a second entry;
+        // Cell already has the scale entry above, so it is skipped to avoid a second entry;
         // every other enum value gets its own item, labelled with its name.
         foreach (var scope in Enum.GetValues<ImageCheckScope>())
         {
-            if (scope == ImageCheckScope.Object)
+            if (scope == ImageCheckScope.Cell)
             {
                 continue;
             }

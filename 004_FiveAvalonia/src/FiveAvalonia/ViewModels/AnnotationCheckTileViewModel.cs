@@ -44,7 +44,7 @@ namespace FiveAvalonia.ViewModels
             _annotations = new List<string>();
             _annotation = headerText;
             _effectiveAnnotation = headerText;
-            _scope = ImageCheckScope.Automatic;
+            _scope = ImageCheckScope.Auto;
             ToggleExportSelectionCommand = new RelayCommand(() => { });
             _options = Array.Empty<AnnotationOptionViewModel>();
         }
@@ -197,19 +197,19 @@ namespace FiveAvalonia.ViewModels
         }
 
         /// <summary>
-        /// Header tiles report Cropped. Otherwise the scope is inferred from the object and raft
+        /// Header tiles report Auto. Otherwise the scope is inferred from the object and raft
         /// IDs.
         /// </summary>
         public ImageCheckScope AutomaticScope =>
-            Record is null ? ImageCheckScope.Cropped
+            Record is null ? ImageCheckScope.Auto
                 : ImageCheckScopeResolver.Infer(Record.Raft.ObjectID, Record.Raft.RaftID);
 
         public ImageCheckScope EffectiveScope =>
-            Record is null ? ImageCheckScope.Cropped
+            Record is null ? ImageCheckScope.Auto
                 : ImageCheckScopeResolver.Resolve(Scope, Record.Raft.ObjectID, Record.Raft.RaftID);
 
         public string ScopeDisplay =>
-            Scope == ImageCheckScope.Automatic
+            Scope == ImageCheckScope.Auto
                 ? $"Auto → {EffectiveScope}"
                 : EffectiveScope.ToString();
 

@@ -623,7 +623,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
 
         // This queries every record from offset 0 and pages it locally. The whole filtered set is
         // cached, so Previous/Next and the pending-edit re-filter only slice it.
-        var result = _service.Query(_folders, maxToInspect: int.MaxValue, offset: 0, filter);
+        var result = _service.Query(_folders, maxToLoad: int.MaxValue, offset: 0, filter);
         _queryCache = new AnnotationQueryCache(key, result);
         return result;
     }
@@ -747,9 +747,8 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                             _displayParams,
                             cropSize,
                             token,
-                            allowSkiaBackedRendering: true,
-                            imageLoaderMaxConcurrency: 1,
-                            omitPngPayload: true)
+                            includePreview: true,
+                            maxDegreeOfParallelism: 1)
                             .Select((record, index) => new AnnotationRenderResult(
                                 chunk.Sources[index].DisplayIndex,
                                 record))
@@ -944,7 +943,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
             var filter = BuildFilter();
             // This queries from offset 0 with no limit, so the save covers the whole filtered set
             // and not just the page on screen.
-            var query = await Task.Run(() => _service.Query(_folders, maxToInspect: int.MaxValue, offset: 0, filter)).ConfigureAwait(true);
+            var query = await Task.Run(() => _service.Query(_folders, maxToLoad: int.MaxValue, offset: 0, filter)).ConfigureAwait(true);
             var editedAnnotations = _edits.Values.ToDictionary(
                 edit => AnnotationCheckService.BuildRecordKey(edit.Record),
                 edit => edit.CurrentAnnotation,
@@ -956,16 +955,16 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                     query.Records,
                     editedAnnotations,
                     outputFolder,
-                    exportManual: ExportManualImages,
-                    exportAutomated: ExportPredictedImages,
-                    saveBack: SaveBackAnnotations,
-                    singleFolder: ExportSingleFolder,
-                    displayParams: _displayParams,
-                    cropSize: ParseCropSize(),
-                    progress: progress,
-                    cancellationToken: default,
-                    squareOnly: SquareOnly,
-                    rotationDegrees: ParseRotationDegrees()))).ConfigureAwait(true);
+                    ExportManualImages: ExportManualImages,
+                    ExportAutomatedImages: ExportPredictedImages,
+                    SaveBackAnnotations: SaveBackAnnotations,
+                    ExportSingleFolder: ExportSingleFolder,
+                    DisplayParams: _displayParams,
+                    CropSize: ParseCropSize(),
+                    Progress: progress,
+                    CancellationToken: default,
+                    SquareOnly: SquareOnly,
+                    RotationDegrees: ParseRotationDegrees()))).ConfigureAwait(true);
             StatusText = saveResult.Report;
             // Save-back may rewrite annotation files even when no label changed, so the cached
             // query is dropped whenever it is on.
@@ -1097,7 +1096,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
         var values = await _dialogs.ShowFieldEditorAsync(
                 "Add annotation",
                 new[] { ("Annotation", "") },
-                validate: fields =>
+                onValidate: fields =>
                 {
                     var result = fields.TryGetValue("Annotation", out var value)
                         ? AnnotationCatalog.NormalizeLabel(value)
@@ -1114,7 +1113,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                     }
                     return null;
                 },
-                fieldHelps: new Dictionary<string, string>
+                fieldToolTips: new Dictionary<string, string>
                 {
                     ["Annotation"] = "Existing names are reused without regard to capitalization or extra spaces."
                 }).ConfigureAwait(true);
@@ -1345,11 +1344,11 @@ public sealed class AnnotationCheckViewModel : ObservableObject
             var result = await Task.Run(() => _service.ExportAnnotations(
                 new AnnotationExportRequest(
                     sources, editedAnnotations, outputFolder,
-                    exportManual: true, exportAutomated: true,
-                    saveBack: SaveBackAnnotations, singleFolder: ExportSingleFolder,
-                    displayParams: _displayParams, cropSize: ParseCropSize(),
-                    progress: progress, cancellationToken: default, squareOnly: SquareOnly,
-                    rotationDegrees: ParseRotationDegrees()))).ConfigureAwait(true);
+                    ExportManualImages: true, ExportAutomatedImages: true,
+                    SaveBackAnnotations: SaveBackAnnotations, ExportSingleFolder: ExportSingleFolder,
+                    DisplayParams: _displayParams, CropSize: ParseCropSize(),
+                    Progress: progress, CancellationToken: default, SquareOnly: SquareOnly,
+                    RotationDegrees: ParseRotationDegrees()))).ConfigureAwait(true);
             StatusText = result.Report;
             if (result.ChangedAnnotations > 0 || SaveBackAnnotations)
             {
@@ -1396,12 +1395,12 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                     _folders,
                     filter,
                     IncludePickedRafts,
-                    PickPlateBatchSize: 96,
+                    WellsPerPlate: 96,
                     OutputFolder: null,
                     CmsPickListRoot: cmsPickRoot,
-                    PickPlateNameOverride: null,
+                    PickPlateName: null,
                     CmsTimestamp: cmsTimestamp,
-                    RecordsOverride: broad.Records));
+                    CandidateRecords: broad.Records));
                 return (Plan: preview, Records: broad.Records);
             }).ConfigureAwait(true);
             plan = planning.Plan;
@@ -1442,12 +1441,12 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                 _folders,
                 filter,
                 IncludePickedRafts,
-                PickPlateBatchSize: 96,
+                WellsPerPlate: 96,
                 OutputFolder: confirmation.OutputFolder,
                 CmsPickListRoot: confirmation.CmsPickListRoot,
-                PickPlateNameOverride: confirmation.PickPlateName,
+                PickPlateName: confirmation.PickPlateName,
                 CmsTimestamp: cmsTimestamp,
-                RecordsOverride: pickCandidateRecords))).ConfigureAwait(true);
+                CandidateRecords: pickCandidateRecords))).ConfigureAwait(true);
             if (!string.IsNullOrWhiteSpace(result.OutputFolder))
             {
                 ExportFolder = result.OutputFolder!;
@@ -1735,7 +1734,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
         var values = await _dialogs.ShowFieldEditorAsync(
                 "Review Pick Plate",
                 fields,
-                onFieldChanged: (current, write) =>
+                onChanged: (current, write) =>
                 {
                     var updated = BuildPickPlateConfirmation(
                         plan,
@@ -1746,7 +1745,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                     write("Pick Plate Summary", updated.Summary);
                     write("Output Files", updated.Files);
                 },
-                validate: current =>
+                onValidate: current =>
                 {
                     var message = ValidatePickPlateConfirmation(
                         plan,
@@ -2193,11 +2192,10 @@ public sealed class AnnotationCheckViewModel : ObservableObject
             ImageCheckScope.Raft,
             ImageCheckScope.Well,
             ImageCheckScope.FOV,
-            ImageCheckScope.LQ,
-            ImageCheckScope.Experiment,
-            ImageCheckScope.External,
-            ImageCheckScope.Prediction1,
-            ImageCheckScope.Prediction2
+            ImageCheckScope.Cell,
+            ImageCheckScope.Row,
+            ImageCheckScope.Column,
+            ImageCheckScope.Plate
         };
         var available = (availableScopes ?? Array.Empty<ImageCheckScope>()).ToHashSet();
         // Raft is always offered. The other scopes appear in fixed order only when the query found
@@ -2396,7 +2394,8 @@ public sealed class AnnotationCheckViewModel : ObservableObject
         options.AddRange(_annotationOptionOrder.Select(label => new AnnotationOptionDefinition(
             label,
             usageCounts[label],
-            _annotationCatalog.Labels.Contains(label, StringComparer.OrdinalIgnoreCase))));
+            _annotationCatalog.Labels.Contains(label, StringComparer.OrdinalIgnoreCase),
+            null)));
         return options.Select((option, index) => option with
         {
             Shortcut = AnnotationOptionDefinition.ShortcutForIndex(index)

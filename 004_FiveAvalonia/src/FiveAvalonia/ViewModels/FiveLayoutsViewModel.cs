@@ -284,7 +284,7 @@ public sealed class FiveLayoutsViewModel : ObservableObject
         {
             var path = _dialogs is null
                 ? null
-                : await _dialogs.PickFileAsync("Import FIV Layout form fields", "JSON", "json").ConfigureAwait(true);
+                : await _dialogs.PickFileAsync("Import FIV Layout form fields", "JSON", new[] { "json" }).ConfigureAwait(true);
             if (string.IsNullOrWhiteSpace(path))
             {
                 StatusText = "Import fields canceled.";
@@ -320,7 +320,7 @@ public sealed class FiveLayoutsViewModel : ObservableObject
             var suggested = SanitizeFileName(string.IsNullOrWhiteSpace(ExpName) ? "FIVLayout" : ExpName.Trim()) + "_FormFields.json";
             var path = _dialogs is null
                 ? Path.Combine(folder, suggested)
-                : await _dialogs.SaveFileAsync("Export FIV Layout form fields", suggested, folder, "JSON", "json").ConfigureAwait(true);
+                : await _dialogs.SaveFileAsync("Export FIV Layout form fields", suggested, folder, "JSON", new[] { "json" }).ConfigureAwait(true);
             if (string.IsNullOrWhiteSpace(path))
             {
                 StatusText = "Export form fields canceled.";
@@ -405,7 +405,7 @@ public sealed class FiveLayoutsViewModel : ObservableObject
                 : ExportFolder;
             var path = _dialogs is null
                 ? Path.Combine(folder, "MixPlan.json")
-                : await _dialogs.SaveFileAsync("Export MixPlan JSON", "MixPlan.json", folder, "JSON", "json").ConfigureAwait(true);
+                : await _dialogs.SaveFileAsync("Export MixPlan JSON", "MixPlan.json", folder, "JSON", new[] { "json" }).ConfigureAwait(true);
             if (string.IsNullOrWhiteSpace(path))
             {
                 StatusText = "MixPlan JSON export canceled.";

@@ -294,7 +294,7 @@ namespace FiveAvalonia.ViewModels.MetadataEditor
                         PlateId = folder.PlateID ?? "",
                         Columns = new List<string>()
                     };
-                    if (loaded.Status == ScanLayoutLoadStatus.Corrupt)
+                    if (loaded.Status == ScanLayoutLoadStatus.Invalid)
                         _loadErrors[folder] = loaded.ErrorMessage;
                 }
 

@@ -150,7 +150,7 @@ public sealed class PlateMapPasteViewModel : ObservableObject
         {
             var loadedLayout = ScanLayout.LoadWithDiagnostics(target.FullPath);
             if (loadedLayout.Status ==
-                ScanLayoutLoadStatus.ExistingLayoutCouldNotBeParsed)
+                ScanLayoutLoadStatus.Invalid)
             {
                 issues.Add(
                     $"{DisplayName(target)} has an unreadable existing PlateMap: " +
