@@ -229,28 +229,28 @@ public partial class AnnotationCheckWindow : Window
         var autoItem = new MenuItem
         {
             Header = $"Auto (currently {tile.AutomaticScope})",
-            FontWeight = tile.IsCurrentScope(ImageCheckScope.Automatic) ? FontWeight.Bold : FontWeight.Normal
+            FontWeight = tile.IsCurrentScope(ImageCheckScope.Auto) ? FontWeight.Bold : FontWeight.Normal
         };
-        autoItem.Click += (_, _) => tile.SelectScope(ImageCheckScope.Automatic);
+        autoItem.Click += (_, _) => tile.SelectScope(ImageCheckScope.Auto);
         items.Add(autoItem);
         items.Add(new Separator());
 
         // Fixed display order of the explicit scopes, listed after the Auto entry.
         foreach (var scope in new[]
         {
-            ImageCheckScope.Object,
+            ImageCheckScope.Cell,
             ImageCheckScope.Raft,
-            ImageCheckScope.Fov,
-            ImageCheckScope.SitePosition5,
-            ImageCheckScope.SitePosition16,
-            ImageCheckScope.SitePosition25,
-            ImageCheckScope.Global
+            ImageCheckScope.FOV,
+            ImageCheckScope.Well,
+            ImageCheckScope.Row,
+            ImageCheckScope.Column,
+            ImageCheckScope.Plate
         })
         {
             var enabled = tile.CanUseScope(scope);
             var reason = scope switch
             {
-                ImageCheckScope.Object => "requires Object ID",
+                ImageCheckScope.Cell => "requires Object ID",
                 ImageCheckScope.Raft => "requires physical RaftID",
                 _ => ""
             };
