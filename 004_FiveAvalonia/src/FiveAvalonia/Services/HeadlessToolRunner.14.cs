@@ -304,12 +304,8 @@ public sealed partial class HeadlessToolRunner
                 imageMat,
                 null,
                 Math.Max(1, cropClone.SegDI_BinFactor),
-                makeThresholdImage: makeThresholdImage,
-                useDI: false,
-                showProgress: false,
-                makeImages: true,
-                getDetails: false,
-                keepPost_WS_Threshold_CropImageStats: false);
+                MakeThreshImage: makeThresholdImage,
+                MakeObjectImage: true);
         }
         finally
         {
@@ -353,7 +349,7 @@ public sealed partial class HeadlessToolRunner
             return Array.Empty<SegmentationPreviewBackgroundOption>();
 
         var backgroundChoices = BuildBackgroundComparisonChoices()
-            .Select((choice, index) => new { Number = index + 1, choice.Options, choice.FeatureLabel, choice.Description })
+            .Select((choice, index) => new { Number = index + 1, Options = choice.BackgroundSubtraction, FeatureLabel = choice.Radius, Description = choice.Label })
             .ToArray();
 
         // Degree of parallelism is 1, and AsOrdered keeps the choice numbering stable.
