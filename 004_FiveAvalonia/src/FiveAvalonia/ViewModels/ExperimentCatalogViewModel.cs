@@ -266,7 +266,8 @@ public sealed class ExperimentCatalogViewModel : ObservableObject
                 _outputFolder(),
                 Roots,
                 StorePath,
-                BuildGoogleOptions()).ConfigureAwait(true);
+                BuildGoogleOptions(),
+                CancellationToken.None).ConfigureAwait(true);
             // The cache is re-read from disk after the run rather than using the run result, so
             // the grid shows what was written. This load runs on the calling thread.
             var snapshot = ExperimentCatalogStore.TryLoad(EffectiveStorePath(), out var error);
