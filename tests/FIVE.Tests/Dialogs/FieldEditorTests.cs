@@ -9,6 +9,7 @@ using Xunit;
 
 namespace FIVE.Tests.Dialogs;
 
+[Collection("Avalonia headless")]
 public class FieldEditorTests
 {
     public sealed class HeadlessApp : Application
