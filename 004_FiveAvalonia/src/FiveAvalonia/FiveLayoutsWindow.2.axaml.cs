@@ -26,7 +26,7 @@ public partial class FiveLayoutsWindow : Window
         MinHeight = 660;
         // The title comes from the window's DataContext, like every other binding here, so it
         // stays empty until a view model is set.
-        this.Bind(TitleProperty, new Binding("WindowTitle"));
+        this.Bind(TitleProperty, new Binding("Title"));
         Background = ResourceBrush("BrandBackgroundBrush");
         // The style is registered on the window, so any Border carrying the "entryListSelected"
         // class gets this look, not just the entry list.
@@ -60,11 +60,11 @@ public partial class FiveLayoutsWindow : Window
             ColumnSpacing = 8,
             RowSpacing = 5,
         };
-        experimentGrid.Children.Add(LabeledField("Exp Name", mutedBrush, "ExperimentName",
+        experimentGrid.Children.Add(LabeledField("Exp Name", mutedBrush, "ExpName",
             "Experiment name used in generated layout and export filenames.", 0, 0));
-        experimentGrid.Children.Add(LabeledField("Plate Start", mutedBrush, "PlateStart",
+        experimentGrid.Children.Add(LabeledField("Plate Start", mutedBrush, "PlateStartText",
             "First destination plate number to generate.", 0, 1));
-        experimentGrid.Children.Add(LabeledField("Count", mutedBrush, "PlateCount",
+        experimentGrid.Children.Add(LabeledField("Count", mutedBrush, "PlateCountText",
             "Number of destination plates to fill/export.", 0, 2));
 
         // The export folder row sits under the three experiment fields and spans all three
@@ -75,7 +75,7 @@ public partial class FiveLayoutsWindow : Window
         var exportRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 6 };
         exportRow.Children.Add(Place(BoundTextBox("ExportFolder",
             "Folder where arrangement files, form-field JSON, and mix-plan JSON are written."), 0, 0));
-        exportRow.Children.Add(Place(CommandButton("ghost", "Browse", "BrowseExportFolderCommand",
+        exportRow.Children.Add(Place(CommandButton("ghost", "Browse", "PickExportFolderCommand",
             new Thickness(9, 4), "Choose the Five Layouts export folder."), 0, 1));
         exportPanel.Children.Add(exportRow);
         experimentGrid.Children.Add(exportPanel);
@@ -94,21 +94,21 @@ public partial class FiveLayoutsWindow : Window
             ColumnSpacing = 6,
             RowSpacing = 5,
         };
-        destinationGrid.Children.Add(LabeledField("First Row", rowBrush, "FirstRow",
+        destinationGrid.Children.Add(LabeledField("First Row", rowBrush, "RowFirstText",
             "First destination row included in the layout, such as A.", 0, 0));
-        destinationGrid.Children.Add(LabeledField("First Column", columnBrush, "FirstColumn",
+        destinationGrid.Children.Add(LabeledField("First Column", columnBrush, "ColFirstText",
             "First destination column included in the layout, such as 1.", 0, 1));
-        destinationGrid.Children.Add(LabeledField("Last Row", rowBrush, "LastRow",
+        destinationGrid.Children.Add(LabeledField("Last Row", rowBrush, "RowLastText",
             "Last destination row included in the layout.", 1, 0));
-        destinationGrid.Children.Add(LabeledField("Last Column", columnBrush, "LastColumn",
+        destinationGrid.Children.Add(LabeledField("Last Column", columnBrush, "ColLastText",
             "Last destination column included in the layout.", 1, 1));
-        destinationGrid.Children.Add(Place(CommandButton("ghost", "96 Mote", "Use96MoteCommand",
+        destinationGrid.Children.Add(Place(CommandButton("ghost", "96 Mote", "Set96MoteCommand",
             new Thickness(6, 4), "Use the standard 96-well mote destination range."), 2, 0));
-        destinationGrid.Children.Add(Place(CommandButton("ghost", "96 Full", "Use96FullCommand",
+        destinationGrid.Children.Add(Place(CommandButton("ghost", "96 Full", "Set96FullCommand",
             new Thickness(6, 4), "Use the full 96-well destination range."), 2, 1));
         // The 384 button gets a row of its own and spans both columns, below the two 96-well
         // presets.
-        var fullButton = Place(CommandButton("ghost", "384 Full", "Use384FullCommand",
+        var fullButton = Place(CommandButton("ghost", "384 Full", "Set384FullCommand",
             new Thickness(6, 4), "Use the full 384-well destination range."), 3, 0);
         Grid.SetColumnSpan(fullButton, 2);
         destinationGrid.Children.Add(fullButton);
@@ -126,21 +126,21 @@ public partial class FiveLayoutsWindow : Window
             ColumnSpacing = 6,
             RowSpacing = 5,
         };
-        sourceGrid.Children.Add(Place(CommandButton("ghost", "12 Well", "Source12WellCommand",
+        sourceGrid.Children.Add(Place(CommandButton("ghost", "12 Well", "Set12WellSourceCommand",
             new Thickness(6, 4), "Set the source plate dimensions for a 12-well plate."), 0, 0));
-        sourceGrid.Children.Add(Place(CommandButton("ghost", "24 Well", "Source24WellCommand",
+        sourceGrid.Children.Add(Place(CommandButton("ghost", "24 Well", "Set24WellSourceCommand",
             new Thickness(6, 4), "Set the source plate dimensions for a 24-well plate."), 0, 1));
-        sourceGrid.Children.Add(Place(CommandButton("ghost", "48 Well", "Source48WellCommand",
+        sourceGrid.Children.Add(Place(CommandButton("ghost", "48 Well", "Set48WellSourceCommand",
             new Thickness(6, 4), "Set the source plate dimensions for a 48-well plate."), 1, 0));
-        sourceGrid.Children.Add(Place(CommandButton("ghost", "96 Well", "Source96WellCommand",
+        sourceGrid.Children.Add(Place(CommandButton("ghost", "96 Well", "Set96WellSourceCommand",
             new Thickness(6, 4), "Set the source plate dimensions for a 96-well plate."), 1, 1));
-        sourceGrid.Children.Add(LabeledField("Physical Rows", rowBrush, "PhysicalRows",
+        sourceGrid.Children.Add(LabeledField("Physical Rows", rowBrush, "SourcePlateActualRowsText",
             "Physical row count on the source plate.", 2, 0));
-        sourceGrid.Children.Add(LabeledField("Physical Cols", rowBrush, "PhysicalColumns",
+        sourceGrid.Children.Add(LabeledField("Physical Cols", rowBrush, "SourcePlateActualColsText",
             "Physical column count on the source plate.", 2, 1));
-        sourceGrid.Children.Add(LabeledField("Virtual Rows", columnBrush, "VirtualRows",
+        sourceGrid.Children.Add(LabeledField("Virtual Rows", columnBrush, "SourcePlateMappedRowsText",
             "Virtual row count used when mapping source wells into the destination layout.", 3, 0));
-        sourceGrid.Children.Add(LabeledField("Virtual Cols", columnBrush, "VirtualColumns",
+        sourceGrid.Children.Add(LabeledField("Virtual Cols", columnBrush, "SourcePlateMappedColsText",
             "Virtual column count used when mapping source wells into the destination layout.", 3, 1));
         sourcePanel.Children.Add(sourceGrid);
         platesGrid.Children.Add(sourcePanel);
@@ -153,40 +153,40 @@ public partial class FiveLayoutsWindow : Window
             ColumnSpacing = 8,
             RowSpacing = 5,
         };
-        optionsGrid.Children.Add(Place(BoundRadioButton("Randomize", "IsRandomized",
+        optionsGrid.Children.Add(Place(BoundRadioButton("Randomize", "IsRandomize",
             "Randomly assign source entries into available destination wells."), 0, 0));
         optionsGrid.Children.Add(Place(BoundRadioButton("Ordered", "IsOrdered",
             "Assign source entries in order instead of shuffling."), 0, 1));
-        optionsGrid.Children.Add(LabeledField("Rand Empty", mutedBrush, "RandomEmptyCount",
+        optionsGrid.Children.Add(LabeledField("Rand Empty", mutedBrush, "RandomEmptyText",
             "Number of destination wells to intentionally leave empty when randomizing.", 0, 2));
-        optionsGrid.Children.Add(LabeledField("Tips", mutedBrush, "TipCount",
+        optionsGrid.Children.Add(LabeledField("Tips", mutedBrush, "ActiveTipsText",
             "Number of active liquid-handler tips used for the transfer plan.", 1, 0));
-        optionsGrid.Children.Add(LabeledField("Wells/Aspirate", mutedBrush, "WellsPerAspirate",
+        optionsGrid.Children.Add(LabeledField("Wells/Aspirate", mutedBrush, "WellsPerAspirateText",
             "How many wells one aspiration should dispense into before the next aspiration.", 1, 1));
-        optionsGrid.Children.Add(LabeledField("F Factor", mutedBrush, "FFactor",
+        optionsGrid.Children.Add(LabeledField("F Factor", mutedBrush, "FFactorText",
             "Volume planning factor used when calculating source draw and reserve volume.", 1, 2));
-        optionsGrid.Children.Add(LabeledField("Dispense Vol", mutedBrush, "DispenseVolume",
+        optionsGrid.Children.Add(LabeledField("Dispense Vol", mutedBrush, "DispenseVolumeText",
             "Base dispense volume per destination well, in uL.", 2, 0));
-        optionsGrid.Children.Add(LabeledField("+/- Rand uL", mutedBrush, "RandomVolumeRange",
+        optionsGrid.Children.Add(LabeledField("+/- Rand uL", mutedBrush, "DispenseVolRandText",
             "Maximum random volume offset around the base dispense volume, in uL.", 2, 1));
-        optionsGrid.Children.Add(LabeledField("Min Src uL", mutedBrush, "MinSourceVolume",
+        optionsGrid.Children.Add(LabeledField("Min Src uL", mutedBrush, "MinSourceVolumeText",
             "Minimum source-well volume to leave available after planning, in uL.", 2, 2));
-        optionsGrid.Children.Add(LabeledField("Ab Reps", mutedBrush, "AbReplicates",
+        optionsGrid.Children.Add(LabeledField("Ab Reps", mutedBrush, "AbPlateRepsText",
             "Number of antibody-plate replicate placements to generate.", 3, 0));
-        optionsGrid.Children.Add(LabeledField("Ab Start Col", mutedBrush, "AbStartColumn",
+        optionsGrid.Children.Add(LabeledField("Ab Start Col", mutedBrush, "AbPlateStartColText",
             "First antibody-plate source column used for antibody layout generation.", 3, 1));
-        optionsGrid.Children.Add(LabeledField("Cells per Well", mutedBrush, "CellsPerWell",
+        optionsGrid.Children.Add(LabeledField("Cells per Well", mutedBrush, "CellsPerWellText",
             "Expected cell count per destination well for layout planning.", 3, 2));
         settings.Children.Add(optionsGrid);
 
         var flags = new WrapPanel();
-        flags.Children.Add(BoundCheckBox("Ab Plate", "UseAbPlate",
+        flags.Children.Add(BoundCheckBox("Ab Plate", "AbPlateUse",
             "Enable antibody-plate layout rules using the Ab fields above.", new Thickness(0, 0, 12, 0)));
-        flags.Children.Add(BoundCheckBox("Vol Rand Balance", "VolumeRandomBalance",
+        flags.Children.Add(BoundCheckBox("Vol Rand Balance", "BalancedRandomVolumes",
             "Shuffle an even volume list instead of drawing independent random volumes.", new Thickness(0, 0, 12, 0)));
         flags.Children.Add(BoundCheckBox("Auto Mixes", "AutoMixes",
             "Recognize Mix## rows and export a first-pass mix plan.", new Thickness(0, 0, 12, 0)));
-        flags.Children.Add(BoundCheckBox("Top/Bottom Balance", "TopBottomBalance",
+        flags.Children.Add(BoundCheckBox("Top/Bottom Balance", "BalanceTopBottom",
             "Balance each replicate set across the upper and lower destination halves.", new Thickness(0)));
         settings.Children.Add(flags);
 
@@ -196,7 +196,7 @@ public partial class FiveLayoutsWindow : Window
             new Thickness(10, 7), "Generate the plate arrangement preview from the current fields."), 0, 0));
         actionGrid.Children.Add(Place(CommandButton("ghost", "Import Fields", "ImportFieldsCommand",
             new Thickness(10, 7), "Load saved Five Layouts form fields from JSON."), 0, 1));
-        actionGrid.Children.Add(Place(CommandButton("ghost", "Export Fields", "ExportFieldsCommand",
+        actionGrid.Children.Add(Place(CommandButton("ghost", "Export Fields", "ExportFormFieldsCommand",
             new Thickness(10, 7), "Save the current Five Layouts form fields as JSON."), 0, 2));
         actions.Children.Add(actionGrid);
         // The 1.45* to * ratio splits the row about 59% to 41%, giving the longer "Export
@@ -204,7 +204,7 @@ public partial class FiveLayoutsWindow : Window
         var exportGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("1.45*,*"), ColumnSpacing = 8 };
         exportGrid.Children.Add(Place(CommandButton("ghost", "Export Arrangement", "ExportArrangementCommand",
             new Thickness(10, 7), "Write the generated plate arrangement files to the export folder."), 0, 0));
-        exportGrid.Children.Add(Place(CommandButton("ghost", "MixPlan JSON", "ExportMixPlanCommand",
+        exportGrid.Children.Add(Place(CommandButton("ghost", "MixPlan JSON", "ExportMixPlanJsonCommand",
             new Thickness(10, 7), "Export the first-pass mix plan JSON for automated mixing workflows."), 0, 1));
         actions.Children.Add(exportGrid);
         settings.Children.Add(actions);
@@ -228,14 +228,14 @@ public partial class FiveLayoutsWindow : Window
         var topImages = Place(new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 10 }, 0, 0);
         // The top images are capped at 165px high, while the images below pass no height and so
         // size to their cell.
-        topImages.Children.Add(Place(ImagePanel("SourcePreviewImage", 165), 0, 0));
-        topImages.Children.Add(Place(ImagePanel("DestinationPreviewImage", 165), 0, 1));
+        topImages.Children.Add(Place(ImagePanel("Plate1Image", 165), 0, 0));
+        topImages.Children.Add(Place(ImagePanel("Plate2Image", 165), 0, 1));
         previewGrid.Children.Add(topImages);
 
         // The legend keeps a fixed 220px and the arrangement preview takes the rest of the width.
         var bottomImages = Place(new Grid { ColumnDefinitions = new ColumnDefinitions("*,220"), ColumnSpacing = 10 }, 1, 0);
-        bottomImages.Children.Add(Place(ImagePanel("ArrangementPreviewImage"), 0, 0));
-        bottomImages.Children.Add(Place(ImagePanel("LegendPreviewImage"), 0, 1));
+        bottomImages.Children.Add(Place(ImagePanel("Plate3Image"), 0, 0));
+        bottomImages.Children.Add(Place(ImagePanel("LegendImage"), 0, 1));
         previewGrid.Children.Add(bottomImages);
 
         // The status box is read-only but still a TextBox, so users can select and copy the status

@@ -29,9 +29,9 @@ public partial class FiveLayoutsWindow : Window
 
         grid.Children.Add(CreateEntryBox(0, "Name",
             "Entry or reagent name to place into destination wells."));
-        grid.Children.Add(CreateEntryBox(1, "SourceWell",
+        grid.Children.Add(CreateEntryBox(1, "Well",
             "Source well for this entry, such as A1."));
-        grid.Children.Add(CreateEntryBox(2, "Weight",
+        grid.Children.Add(CreateEntryBox(2, "RelativeRepresentationText",
             "Relative representation or weight used when distributing this entry."));
 
         return grid;
