@@ -139,7 +139,7 @@ namespace DORNEVIA.Seg
             // well key missing from the table gets index 0 and sorts first. Neural batch windows
             // depend on this grouping.
             var OrderedArray = ImageParts
-                .OrderBy(kvp => { wellKeyIndices.TryGetValue(kvp.Key, out var index); return index; })
+                .OrderBy(kvp => { wellKeyIndices.TryGetValue(kvp.Value.Images[0].WellLabel, out var index); return index; })
                 .ThenBy(kvp => kvp.Value.Images[0].FOV)
                 .ToArray();
 
