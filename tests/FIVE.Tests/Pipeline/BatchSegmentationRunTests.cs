@@ -43,8 +43,8 @@ public sealed class BatchSegmentationRunTests : IDisposable
               <Images>{string.Concat(images)}</Images>
             </ImageStack>
             """);
-        // Conventional engine: one object channel thresholded on the display-leveled image.
-        var channel = new wvDisplayParam { wvIdx = 0, Active = true, ObjectAnalysis = true, Brightness = 1, Color = "0000FF" };
+        // Conventional engine: one object and DI channel thresholded on the display-leveled image.
+        var channel = new wvDisplayParam { wvIdx = 0, Active = true, ObjectAnalysis = true, DI_Analysis = true, Brightness = 1, Color = "0000FF" };
         channel.Threshold = 4;
         string jsonPath = Path.Combine(_dir, "seg.json");
         Seg.CreateRunSettings(new DORNEVIA.Seg.CropImageSettings(true), new wvDisplayParams { List = [channel] }).Save(jsonPath);
@@ -70,5 +70,9 @@ public sealed class BatchSegmentationRunTests : IDisposable
         // origin plus pixel position times 0.5 um.
         Assert.Equal(["B - 3", "B - 3", "C - 4", "C - 4"], rows.Where((_, i) => i % 3 == 0).Select(r => r[header.IndexOf("WELL LABEL")]));
         Assert.Equal([135, 190, 160, 1135, 1190, 1160], rows.Take(6).Select(r => Math.Round(double.Parse(r[header.IndexOf("PLATE X UM")]) / 5) * 5));
+        // One DI row per field; compact discs count as fragments, so all accepted area is fragmented.
+        var di = File.ReadAllLines(Directory.GetFiles(_dir, Seg.NameDI("*"), SearchOption.AllDirectories).Single()).Skip(1).ToList();
+        Assert.Equal(4, di.Count);
+        Assert.All(di, line => Assert.Equal("1", line.Split('\t')[^1]));
     }
 }
