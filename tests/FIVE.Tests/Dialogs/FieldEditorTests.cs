@@ -19,7 +19,7 @@ public class FieldEditorTests
             AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+    private static readonly HeadlessUnitTestSession Session = FIVE.Tests.App.MainWindowStartupTests.Session;
 
     /// <summary>Opens the field editor over a window, lets act edit it, presses OK and returns the values.</summary>
     private static Task<(IReadOnlyDictionary<string, string>? Values, string[] Messages)> RunEditor(

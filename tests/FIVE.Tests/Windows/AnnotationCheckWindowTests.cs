@@ -27,7 +27,7 @@ public class AnnotationCheckWindowTests
             AppBuilder.Configure<HeadlessApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+    private static readonly HeadlessUnitTestSession Session = FIVE.Tests.App.MainWindowStartupTests.Session;
 
     [Fact]
     public Task Window_opens_with_its_view_model_and_its_named_controls_follow_it() =>
