@@ -55,7 +55,10 @@ public sealed partial class HeadlessToolRunner
         int? adaptiveBackgroundOverride = null,
         string? splittingAlgorithmOverride = null,
         SegmentationMaskAdjustmentOptions? nucleusAdjustment = null,
-        SegmentationMaskAdjustmentOptions? collarAdjustment = null)
+        SegmentationMaskAdjustmentOptions? collarAdjustment = null,
+        WavelengthDisplayOptions? wavelengthDisplay = null,
+        SegmentationAdvancedSettingsOptions? advancedSettings = null,
+        bool? fillCloseEllipses = null)
     {
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -91,6 +94,8 @@ public sealed partial class HeadlessToolRunner
 
         ApplyCreatorSegmentationModel(crop, segmentationModelOverride, segmentationModelMetadataOverride);
         ApplyCreatorSegmentationMode(crop, segmentationModeOverride);
+        ApplyCreatorSegmentationAdvancedOptions(crop, advancedSettings);
+        crop.UseFillCloseEllipses = fillCloseEllipses ?? crop.UseFillCloseEllipses;
         if (splittingAlgorithmOverride is not null)
         {
             // Overrides the splitting algorithm only when given. Parse handles unknown names.
@@ -109,6 +114,7 @@ public sealed partial class HeadlessToolRunner
         Directory.CreateDirectory(plateFolder);
 
         var displayParams = ResolveSegmentationPreviewDisplayParams(folder, runSettings);
+        ApplyWavelengthDisplayOptions(displayParams, wavelengthDisplay);
         var objectParam = ResolveObjectAnalysisParam(displayParams, folder);
         objectParam = ApplyObjectAnalysisWavelength(displayParams, objectWavelengthOverride, objectParam);
         NormalizePreviewWavelengthChoices(crop, displayParams, folder);

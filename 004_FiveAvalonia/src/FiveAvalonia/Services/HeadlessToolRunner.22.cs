@@ -318,6 +318,27 @@ public sealed partial class HeadlessToolRunner
         ApplyMinimumForegroundAboveBackgroundOverride(crop, options.MinimumForegroundAboveBackground, "Minimum foreground above background");
     }
 
+    /// <summary>Applies the DI debris, particle-filter and wavelength-display choices of a DI run.</summary>
+    private static void ApplyDegenerationIndexSourceOptions(DORNEVIA.Seg.CropImageSettings crop, FIVE.VelveRia.wvDisplayParams display, DegenerationIndexSettingsCreatorOptions? options)
+    {
+        ApplyCreatorDegenerationIndexAdvancedOptions(crop, options?.AdvancedSettings);
+        crop.DI_Remove_Debris = options?.DebrisRemovalSeg ?? crop.DI_Remove_Debris;
+        crop.DI_Filter_Particles = options?.FilterParticles ?? crop.DI_Filter_Particles;
+        crop.DI_Debris_Wavelength = options?.DebrisWavelength ?? crop.DI_Debris_Wavelength;
+        ApplyWavelengthDisplayOptions(display, options?.WavelengthDisplay);
+    }
+
+    /// <summary>Sets the inverted wavelengths from "1,3", "1...5", "All" or "None"; null keeps the saved flags.</summary>
+    private static void ApplyWavelengthDisplayOptions(FIVE.VelveRia.wvDisplayParams display, WavelengthDisplayOptions? options)
+    {
+        var text = options?.InvertPixels?.Trim();
+        if (string.IsNullOrEmpty(text)) return;
+        ulong mask = 0;
+        if (!text.Equals("None", StringComparison.OrdinalIgnoreCase) && !FIVE.VelveRia.wvDisplayParams.TryParseWavelengthList(text, out mask, out _, out var error))
+            throw new ArgumentException(error, nameof(options.InvertPixels));
+        display.ApplyInvertMask(mask);
+    }
+
     /// <summary>
     /// Emits a named argument only for options the caller supplied. Each value is read back from
     /// the crop, so it reflects normalization and overrides applied above. Key lookup ignores case.

@@ -97,6 +97,7 @@ public sealed partial class HeadlessToolRunner
                 options.MinimumForegroundAboveBackground,
                 "Minimum foreground above background");
             ApplyCreatorSegmentationAdvancedOptions(settings, options.AdvancedSettings);
+            ApplyWavelengthDisplayOptions(displayParams, options.WavelengthDisplay);
             if (options.SplittingAlgorithm != null)
             {
                 settings.SplittingAlgorithm = DORNEVIA.Seg.NuclearSplitting.Parse(options.SplittingAlgorithm);
@@ -220,7 +221,7 @@ public sealed partial class HeadlessToolRunner
         settings.DI_Max_Area_Bounding = maxBounding;
         settings.DI_MinPerimeterDensity = minPerimeterDensity;
         settings.DI_Slice_ModulusFactor_PreBin = sliceModulus;
-        ApplyCreatorDegenerationIndexAdvancedOptions(settings, options.AdvancedSettings);
+        ApplyDegenerationIndexSourceOptions(settings, displayParams, options);
         settings.SaveTypeExtension_NoDot = NormalizePreviewOutputFormat(options.OutputFormat ?? settings.SaveTypeExtension_NoDot);
 
         var culture = System.Globalization.CultureInfo.InvariantCulture;
@@ -386,7 +387,12 @@ public sealed partial class HeadlessToolRunner
         int? sliceModulusOverride = null,
         string? preferredFieldOverride = null,
         IProgress<string>? progress = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        bool? debrisRemovalSeg = null,
+        bool? filterParticles = null,
+        WavelengthDisplayOptions? wavelengthDisplay = null,
+        DegenerationIndexAdvancedSettingsOptions? advancedSettings = null,
+        int? debrisWavelength = null)
     {
         // Validation and folder loading run on the caller's thread, so bad input throws straight
         // away instead of inside the returned task.
@@ -424,7 +430,9 @@ public sealed partial class HeadlessToolRunner
                         sliceModulusOverride,
                         preferredFieldOverride,
                         progress,
-                        cancellationToken));
+                        cancellationToken,
+                        new DegenerationIndexSettingsCreatorOptions(AdvancedSettings: advancedSettings, DebrisRemovalSeg: debrisRemovalSeg,
+                            FilterParticles: filterParticles, WavelengthDisplay: wavelengthDisplay, DebrisWavelength: debrisWavelength)));
                 }
 
                 return new HeadlessDegenerationIndexPreviewResult(results.Count, results);

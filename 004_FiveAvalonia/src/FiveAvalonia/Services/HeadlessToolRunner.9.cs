@@ -35,7 +35,8 @@ public sealed partial class HeadlessToolRunner
         int? sliceModulusOverride,
         string? preferredFieldOverride,
         IProgress<string>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        DegenerationIndexSettingsCreatorOptions? sourceOptions = null)
     {
         // This stops before any cache work or folder creation if the run is already cancelled.
         cancellationToken.ThrowIfCancellationRequested();
@@ -54,6 +55,7 @@ public sealed partial class HeadlessToolRunner
         var cropSettings = Segmentation.CreateCropSettings(settings);
         NormalizePreviewCropSettings(cropSettings);
         var displayParams = ResolveSegmentationPreviewDisplayParams(folder, settings);
+        ApplyDegenerationIndexSourceOptions(cropSettings, displayParams, sourceOptions);
         var diParam = ResolveDegenerationIndexParam(displayParams, diWavelengthOverride);
         NormalizePreviewWavelengthChoices(cropSettings, displayParams, folder);
         // Leveling is validated before any field is sampled, so a bad state stops the run before

@@ -658,7 +658,10 @@ public sealed partial class HeadlessToolRunner
         int? adaptiveBackgroundOverride = null,
         string? splittingAlgorithmOverride = null,
         SegmentationMaskAdjustmentOptions? nucleusAdjustment = null,
-        SegmentationMaskAdjustmentOptions? collarAdjustment = null)
+        SegmentationMaskAdjustmentOptions? collarAdjustment = null,
+        WavelengthDisplayOptions? wavelengthDisplay = null,
+        SegmentationAdvancedSettingsOptions? advancedSettings = null,
+        bool? fillCloseEllipses = null)
     {
         var settingsPath = ValidateJsonFile(settingsJsonPath, "Segmentation preview settings JSON");
         var folders = LoadMetadataFolders(folderPaths);
@@ -690,7 +693,8 @@ public sealed partial class HeadlessToolRunner
                         segmentationModelOverride, segmentationModelMetadataOverride,
                         preferredFieldOverride, progress, cancellationToken,
                         segmentationModeOverride, adaptiveBackgroundOverride,
-                        splittingAlgorithmOverride, nucleusAdjustment, collarAdjustment));
+                        splittingAlgorithmOverride, nucleusAdjustment, collarAdjustment,
+                        wavelengthDisplay, advancedSettings, fillCloseEllipses));
                 }
 
                 return new HeadlessSegmentationPreviewResult(previews.Count, previews);
