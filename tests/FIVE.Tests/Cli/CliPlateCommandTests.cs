@@ -1,0 +1,150 @@
+using System.Text.Json;
+using FiveAvalonia.Cli;
+
+namespace FIVE.Tests.Cli;
+
+/// <summary>Runs the CLI's commands on a small generated plate through Program.Main.</summary>
+[Collection("Cli console")]
+public sealed class CliPlateCommandTests : IDisposable
+{
+    private readonly CliPlate _plate = new();
+
+    public void Dispose() => _plate.Dispose();
+
+    private static (int Code, JsonElement Json, string Err) Run(params string[] args)
+    {
+        var (oldOut, oldErr) = (Console.Out, Console.Error);
+        var (o, e) = (new StringWriter(), new StringWriter());
+        Console.SetOut(o);
+        Console.SetError(e);
+        int code;
+        try { code = Program.Main([.. args, "--json-only"]).GetAwaiter().GetResult(); }
+        finally { Console.SetOut(oldOut); Console.SetError(oldErr); }
+        return (code, JsonDocument.Parse(o.ToString()).RootElement.Clone(), e.ToString());
+    }
+
+    [Fact]
+    public void SegmentationSettingsCreate_WritesOverridesIntoNewJson()
+    {
+        string output = Path.Combine(_plate.Dir, "out", "created.json");
+        var (code, json, err) = Run("segmentation-settings-create", _plate.Json, "--output", output, "--crop-width", "64", "--min-area", "150", "--object-threshold", "80");
+        Assert.True(code == 0, json.ToString() + err);
+        var data = json.GetProperty("data");
+        Assert.Equal(output, data.GetProperty("OutputSettingsJson").GetString());
+        Assert.Contains("Min Area: 70 \u2192 150", data.GetProperty("ChangedSettings").EnumerateArray().Select(e => e.GetString()));
+        Assert.Equal(64, data.GetProperty("CropWidth").GetInt32());
+        var saved = DORNEVIA.Seg.Segmentation.CreateCropSettings(DORNEVIA.Seg.Segmentation.RunSettings.Load(output));
+        Assert.Equal((64, 150), (saved.CropSize.Width, saved.MinAreaPixels));
+
+        (code, json, _) = Run("segmentation-settings-create", Path.Combine(_plate.Dir, "missing.json"), "--output", output);
+        Assert.Equal(1, code);
+        Assert.Equal("Segmentation settings JSON file was not found.", json.GetProperty("error").GetString());
+    }
+
+    private static string[] Lines(string dir, string pattern) =>
+        File.ReadAllLines(Directory.GetFiles(dir, pattern, SearchOption.AllDirectories).Single()).Skip(1).ToArray();
+
+    [Fact]
+    public void CreateWavelengthSettings_WriteOpSavesXml()
+    {
+        var (code, json, err) = Run("create-wavelength-settings", _plate.Dir, "--settings", WriteSpec());
+        Assert.True(code == 0, json.ToString() + err);
+        var written = json.GetProperty("data").GetProperty("writtenFile").GetString()!;
+        Assert.Equal(Path.Combine(_plate.Dir, "WavelengthSettings.XML"), written);
+        var saved = FIVE.VelveRia.wvDisplayParams.Load(written).List.Single();
+        Assert.Equal((20f, 200f, "0000FF", true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active));
+
+        string missing = Path.Combine(_plate.Dir, "nope");
+        (code, json, _) = Run("create-wavelength-settings", missing);
+        Assert.Equal(1, code);
+        Assert.Equal($"Provide the plate or timepoint folder with the raw .tif files: {missing}", json.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void BatchSegmentation_ThenCompileSeg_GatherOneRowPerNucleus()
+    {
+        var (code, json, err) = Run("batch-segmentation", _plate.Json, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var folder = json.GetProperty("data").GetProperty("Folders")[0];
+        Assert.Equal(4, folder.GetProperty("ProcessedCount").GetInt32());
+        Assert.Equal(12, Lines(folder.GetProperty("OutputFolder").GetString()!, "SegObjsCell_*").Length);
+
+        string output = Path.Combine(_plate.Dir, "comp");
+        (code, json, err) = Run("compile-seg", "--output", output, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(12, Lines(output, "SEG_Compilation_*").Length);
+        Assert.Equal(4, Lines(output, "SEG_DI_Compilation_*").Length);
+
+        (code, json, _) = Run("batch-segmentation", _plate.Json, Path.Combine(_plate.Dir, "nope"));
+        Assert.Equal($"Input folder or metadata path was not found: {Path.Combine(_plate.Dir, "nope")}", json.GetProperty("error").GetString());
+        (code, json, _) = Run("compile-seg", "--output", output, Path.GetTempPath());
+        Assert.StartsWith("Could not resolve a SEG analysis folder from:", json.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void DegenerationIndexSettingsCreate_ThenBatchDi_UsesTheNewCompactness()
+    {
+        string di = Path.Combine(_plate.Dir, "di.json");
+        var (code, json, err) = Run("degeneration-index-settings-create", _plate.Json, "--output", di, "--di-compactness", "0.5");
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(["DI_Fragmented_CompactnessThresh: 0.3 \u2192 0.5"], json.GetProperty("data").GetProperty("ChangedSettings").EnumerateArray().Select(e => e.GetString()));
+
+        (code, json, err) = Run("batch-degeneration-index", di, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        // Three discs of 110 px at bin 2; the stricter compactness counts 66 px of them as fragmented.
+        var rows = Lines(json.GetProperty("data").GetProperty("Folders")[0].GetProperty("OutputFolder").GetString()!, "SegDI_*");
+        Assert.Equal(4, rows.Length);
+        Assert.All(rows, r => Assert.EndsWith("\t66\t110\t0.6", r));
+
+        (code, json, _) = Run("batch-di", di);
+        Assert.Equal("Provide one folder path, multiple folder paths, or a .txt/.lst folder-list file.", json.GetProperty("error").GetString());
+    }
+
+    private void WriteWavelengthXml() =>
+        Assert.Equal(0, Run("create-wavelength-settings", _plate.Dir, "--settings", WriteSpec()).Code);
+
+    private string WriteSpec()
+    {
+        string spec = Path.Combine(_plate.Dir, "wv.json");
+        File.WriteAllText(spec, """{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#0000FF","active":true}]}""");
+        return spec;
+    }
+
+    [Fact]
+    public void SegmentationPreview_NeedsLeveledXml_AndAppliesAdvancedSettings()
+    {
+        string output = Path.Combine(_plate.Dir, "prev");
+        var (code, json, _) = Run("segmentation-preview", _plate.Json, "--output", output, _plate.Dir);
+        Assert.Equal(1, code);
+        Assert.StartsWith($"Plate folder '{_plate.Dir}' has no leveled wavelength XML.", json.GetProperty("error").GetString());
+
+        WriteWavelengthXml();
+        // The Adaptive comparison's default 150 px window does not fit a 256 px field; the
+        // advanced setting must reach the preview.
+        (code, json, _) = Run("segmentation-preview", _plate.Json, "--output", output, _plate.Dir);
+        Assert.StartsWith("Adaptive window cannot exceed 50% of an image dimension. Window of 150px", json.GetProperty("error").GetString());
+        (code, json, var err) = Run("segmentation-preview", _plate.Json, "--output", output, "--advanced-setting", "AdaptiveOtsuWindow=64", _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var folder = json.GetProperty("data").GetProperty("Folders")[0];
+        Assert.Equal("B - 3", folder.GetProperty("RepresentativeWell").GetString());
+        Assert.Contains("3 object(s) kept of 3 found", folder.GetProperty("PreviewReport").GetString());
+        Assert.True(File.Exists(folder.GetProperty("SuggestedSettingsJson").GetString()));
+    }
+
+    [Fact]
+    public void DegenerationIndexPreview_DebrisRemovalDropsRoundDiscs()
+    {
+        WriteWavelengthXml();
+        string output = Path.Combine(_plate.Dir, "diprev");
+        var (code, json, err) = Run("degeneration-index-preview", _plate.Json, "--output", output, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(1, json.GetProperty("data").GetProperty("Folders")[0].GetProperty("SuggestedDegenerationIndex").GetDouble());
+        // The round discs count as debris once removal is on, so nothing is left fragmented.
+        (code, json, err) = Run("degeneration-index-preview", _plate.Json, "--output", output, "--di-debris-removal-seg", "true", _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(0, json.GetProperty("data").GetProperty("Folders")[0].GetProperty("SuggestedDegenerationIndex").GetDouble());
+
+        (code, json, _) = Run("degeneration-index-preview", _plate.Json, "--di-debris-wavelength", "9", _plate.Dir);
+        Assert.Equal("Debris removal wavelength must be DI, 0 or 1-8, not '9'.", json.GetProperty("error").GetString());
+    }
+}
