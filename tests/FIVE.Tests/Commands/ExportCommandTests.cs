@@ -48,8 +48,9 @@ public sealed class ExportCommandTests : IDisposable
 
         foreach (var tif in Directory.GetFiles(plate, "*.tif"))
             File.Delete(tif);
-        var ex = await Assert.ThrowsAnyAsync<Exception>(() => _runner.ExportHistogramsAsync([plate], output));
-        Assert.Equal("No existing source image files were found for histogram export.", ex.Message);
+        // Rows whose files are missing are dropped when the plate loads, which leaves no images.
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => _runner.ExportHistogramsAsync([plate], output));
+        Assert.Equal("No XDCE images are loaded.", ex.Message);
     }
 
     [Fact]
