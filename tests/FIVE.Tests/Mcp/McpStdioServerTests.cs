@@ -84,4 +84,38 @@ public sealed class McpStdioServerTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    /// <summary>The default HTTP transport on 127.0.0.1 serves the same tools; a TimePoint job id this server never issued is a tool error.</summary>
+    [Fact]
+    public async Task Http_OnLoopback_ListsToolsAndAnswers()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { CliDll(), "serve-mcp", "--port", port.ToString() }, RedirectStandardError = true,
+        })!;
+        try
+        {
+            McpClient? client = null;
+            for (var attempt = 0; client is null; attempt++)
+            {
+                try
+                {
+                    client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
+                        { Endpoint = new Uri($"http://127.0.0.1:{port}") }));
+                }
+                catch (Exception) when (attempt < 60) { await Task.Delay(250); }
+            }
+            await using (client)
+            {
+                Assert.Contains((await client.ListToolsAsync()), t => t.Name == "timepoint_wizard_start");
+                var unknown = await client.CallToolAsync("timepoint_job", new Dictionary<string, object?> { ["jobId"] = "nope" });
+                Assert.True(unknown.IsError);
+            }
+        }
+        finally { server.Kill(true); }
+    }
 }
