@@ -169,8 +169,8 @@ public sealed class TimePointDefinition
             regions.Add(new
             {
                 region.Id, region.Name, Label = region.Name, region.Class, Shape = region.Shape.ToString(),
-                region.WellLabel, region.Fov, region.ImageWidth, region.ImageHeight, Vertices = vertices,
-                Outline = region.GeneratedOutline
+                Well = region.WellLabel, region.Fov, region.ImageWidth, region.ImageHeight, Vertices = vertices,
+                region.GeneratedOutline
             });
         }
 
@@ -179,7 +179,7 @@ public sealed class TimePointDefinition
         {
             PlateFolder, SettingsJson,
             Classes = TimeRegionClasses.Build(Classes, Regions),
-            SizeLimits,
+            MaskFinding = SizeLimits,
             FrameMetadata = "Full-resolution image pixels at the earliest acquired timepoint of each field. "
                 + "Fov is zero-based metadata FOV; wavelength inputs are one-based. "
                 + "No correspondence between different FOVs is assumed.",
