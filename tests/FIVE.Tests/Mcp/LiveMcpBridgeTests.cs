@@ -2,6 +2,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using FiveAvalonia.ViewModels;
+using FiveAvalonia.Services.LiveMcp;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using static FIVE.Tests.App.MainWindowStartupTests;
@@ -14,7 +15,8 @@ public sealed class LiveMcpBridgeTests
     /// <summary>
     /// App starts the bridge and publishes its session file; the CLI's live server reads it, and
     /// five_main_status reaches the main window's view model on the UI thread. A command that
-    /// fails in the app comes back as a tool error.
+    /// fails in the app comes back as a tool error. five_open_plate opens a made plate's window
+    /// and five_set_channel_brightness sets its first channel's white gain.
     /// </summary>
     [Fact]
     public async Task LiveServer_ReachesMainWindowViewModel_ThroughAppBridge()
@@ -25,6 +27,8 @@ public sealed class LiveMcpBridgeTests
             var desktop = new ClassicDesktopStyleApplicationLifetime();
             app.ConfigureDesktopLifetime(desktop, enableUpdateCheck: false);
             var vm = Assert.IsType<MainWindowViewModel>(desktop.MainWindow!.DataContext);
+            desktop.MainWindow.Show();
+            for (var wait = 0; wait < 100 && (vm.IsBusy || vm.StatusMessage != "Ready."); wait++) await Task.Delay(50);
             vm.StatusMessage = "live-probe";
             var sessionFile = FiveAvalonia.Services.LiveMcp.LiveMcpSessionInfo.DefaultSessionPath;
             Assert.True(File.Exists(sessionFile));
@@ -45,9 +49,25 @@ public sealed class LiveMcpBridgeTests
                 var missing = await client.CallToolAsync("five_select_plate",
                     new Dictionary<string, object?> { ["plateIdOrPath"] = "no-such-plate" });
                 Assert.True(missing.IsError);
+
+                var plate = Directory.CreateTempSubdirectory("five-live-").FullName;
+                TimePointCommandTests.WritePlate(plate);
+                var opened = await client.CallToolAsync("five_open_plate", new Dictionary<string, object?> { ["path"] = plate });
+                Assert.True(opened.IsError != true, opened.Content.OfType<TextContentBlock>().First().Text);
+                for (var wait = 0; wait < 100 && LiveMcpAppRegistry.ActiveCalibrationViewModel?.Wavelengths.Any(w => w.Exists) != true; wait++)
+                    await Task.Delay(50);
+                var bright = await client.CallToolAsync("five_set_channel_brightness",
+                    new Dictionary<string, object?> { ["displayWavelength"] = 1, ["whiteGain"] = 7.5 });
+                text = bright.Content.OfType<TextContentBlock>().First().Text;
+                Assert.True(bright.IsError != true, text);
+                var row = JsonDocument.Parse(text).RootElement;
+                Assert.Equal(1, row.GetProperty("DisplayWavelength").GetInt32());
+                Assert.Equal(7.5, row.GetProperty("WhiteGain").GetDouble());
+                Directory.Delete(plate, true);
             }
-            finally { app.LiveMcpBridge?.Dispose(); }
+            finally { app.LiveMcpBridge?.Dispose(); desktop.MainWindow.Close(); }
             Assert.False(File.Exists(sessionFile));
+            return true; // Dispatch(Func<Task<T>>) awaits the whole body; a plain Func<Task> would not.
         }, CancellationToken.None);
     }
 }

@@ -12,7 +12,10 @@ public sealed class TimePointCommandTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("five-tp-").FullName;
     string SegJson => Path.Combine(_dir, "seg.json");
 
-    public TimePointCommandTests()
+    public TimePointCommandTests() => WritePlate(_dir);
+
+    /// <summary>Writes the plate (TL1.xdce, three time points) and seg.json into dir.</summary>
+    internal static void WritePlate(string _dir)
     {
         var images = new List<string>();
         for (int t = 0; t < 3; t++)
@@ -40,7 +43,7 @@ public sealed class TimePointCommandTests : IDisposable
             </ImageStack>
             """);
         var channel = new wvDisplayParam { wvIdx = 0, Active = true, ObjectAnalysis = true, Brightness = 20, Brightness_Low = 200, Color = "0000FF", Threshold = 4 };
-        Seg.CreateRunSettings(new DORNEVIA.Seg.CropImageSettings(true), new wvDisplayParams { List = [channel] }).Save(SegJson);
+        Seg.CreateRunSettings(new DORNEVIA.Seg.CropImageSettings(true), new wvDisplayParams { List = [channel] }).Save(Path.Combine(_dir, "seg.json"));
     }
 
     public void Dispose() => Directory.Delete(_dir, true);

@@ -270,6 +270,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // replaced.
         ClearWavelengthRows();
         ClearWavelengthInfoUndo();
+        ApplyLoadedClippingConfigToUi(_currentWvParams);
         short[] availableWavelengths = ResolveAvailableImageWavelengths();
         HashSet<short> availableSet = new(availableWavelengths);
         IEnumerable<short> settingsWavelengths = _currentWvParams?.List == null
