@@ -1,4 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using FiveAvalonia;
 using FiveAvalonia.ViewModels;
 using Xunit;
@@ -87,6 +90,47 @@ public class WindowOpeningTests
                 first.IsSelected = false;
                 second.IsSelected = true;
                 await Open<PlateMapPasteWindow, FiveAvalonia.ViewModels.MetadataEditor.PlateMapPasteViewModel>(vm.PastePlateMapCommand);
+            }
+            finally { main.Close(); }
+            return true;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Raft_calibration_window_opens_its_ai_connection_and_fov_histogram_windows()
+    {
+        using var plate = new TestPlate();
+        await Session.Dispatch(async () =>
+        {
+            var main = new MainWindow();
+            var vm = (MainWindowViewModel)main.DataContext!;
+            main.Show();
+            try
+            {
+                vm.Plates.Clear();
+                vm.Plates.Add(new PlateRow(plate.Open()) { IsSelected = true });
+                vm.CalibrateCommand.Execute(null);
+                var window = await Opened<RaftCalibrationWindow>(main, 0);
+                var raft = (RaftCalibrationViewModel)window.DataContext!;
+                await Until(() => raft.Tiles.Count > 0);
+                Assert.True(raft.Tiles.Count > 0, raft.Status);
+
+                var ai = window.FindControl<ToggleButton>("ConnectAiButton")!;
+                ai.IsChecked = true;
+                ai.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await Until(() => window.OwnedWindows.Count > 0);
+                Assert.IsType<AiConnectionWindow>(Assert.Single(window.OwnedWindows));
+
+                // Lock the zoom on the first field, then View FOV Histogram reads its 16-bit source.
+                await Until(() => raft.Tiles[0].ImageBuffer is not null);
+                raft.IsViewLockEnabled = true;
+                raft.UpdateZoomPreview(raft.Tiles[0], 10, 10, 64, 64);
+                raft.AdvanceZoomHoverLock(DateTime.UtcNow.AddMinutes(1));
+                var item = window.GetLogicalDescendants().OfType<MenuItem>().First(m => m.Header as string == "View FOV Histogram");
+                item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                await Until(() => window.OwnedWindows.Count > 1);
+                Assert.True(window.OwnedWindows.Count > 1, $"{raft.Status} {raft.IsViewLockEnabled} {raft.Tiles[0].ImageBuffer?.Width}");
+                Assert.IsType<HistogramWindow>(window.OwnedWindows[1]);
             }
             finally { main.Close(); }
             return true;

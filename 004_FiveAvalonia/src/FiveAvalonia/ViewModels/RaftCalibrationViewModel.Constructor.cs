@@ -144,6 +144,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         RebuildAnnotationChoices();
         RefreshAnnotationScopeChoices();
+        // Clipping inputs start from the default config; building a session reads them.
+        ApplyLoadedClippingConfigToUi(null);
     }
 
     /// <summary>
