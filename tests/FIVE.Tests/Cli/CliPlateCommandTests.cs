@@ -147,4 +147,26 @@ public sealed class CliPlateCommandTests : IDisposable
         (code, json, _) = Run("degeneration-index-preview", _plate.Json, "--di-debris-wavelength", "9", _plate.Dir);
         Assert.Equal("Debris removal wavelength must be DI, 0 or 1-8, not '9'.", json.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public void IncartaToSeg_ConvertsNucleiTargetAndAreaFilters()
+    {
+        string protocol = Path.Combine(_plate.Dir, "protocolInfo.json");
+        File.WriteAllText(protocol, """
+            {"targets":[{"channel":1,"type":"Nuclei","segmentation":{"operationType":"WBNS","parameters":{"DetectionSensitivity":50}},
+              "postprocessing":[{"operationType":"BFLT","parameters":{"minimumArea":25,"maximumArea":250}}]},
+             {"channel":0,"segmentation":{"operationType":"COLL","parameters":{"collarRadius":2}}}]}
+            """);
+        string output = Path.Combine(_plate.Dir, "inc.json");
+        var (code, json, err) = Run("incarta-to-seg", protocol, "--output", output, "--pixel-size-um", "0.5");
+        Assert.True(code == 0, json.ToString() + err);
+        var data = json.GetProperty("data");
+        Assert.Equal((2, "80/9", 4), (data.GetProperty("ObjectWavelength1Based").GetInt32(), data.GetProperty("ObjectThreshold").GetString(), data.GetProperty("CollarPixels").GetInt32()));
+        // 25..250 um2 at 0.5 um/px is 100..1000 px2, and it reaches the saved settings.
+        var saved = DORNEVIA.Seg.Segmentation.CreateCropSettings(DORNEVIA.Seg.Segmentation.RunSettings.Load(output));
+        Assert.Equal((100, 1000), (saved.MinAreaPixels, saved.MaxAreaPixels));
+
+        (code, json, _) = Run("incarta-to-seg", Path.Combine(_plate.Dir, "none.json"));
+        Assert.Equal("INCARTA protocol JSON file was not found.", json.GetProperty("error").GetString());
+    }
 }
