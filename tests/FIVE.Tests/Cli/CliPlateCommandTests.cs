@@ -169,4 +169,23 @@ public sealed class CliPlateCommandTests : IDisposable
         (code, json, _) = Run("incarta-to-seg", Path.Combine(_plate.Dir, "none.json"));
         Assert.Equal("INCARTA protocol JSON file was not found.", json.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public void CompileIncarta_JoinsObjectRowsToThePlatesFields()
+    {
+        string analysis = Directory.CreateDirectory(Path.Combine(_plate.Dir, "Results", "An1")).FullName;
+        File.WriteAllText(Path.Combine(analysis, "PLATE1_Cells_ObjectData.csv"), "WELL LABEL,FOV,Nuclei Area\nB - 3,1,450\nB - 3,2,460\n");
+        string output = Path.Combine(_plate.Dir, "icomp");
+        var (code, json, err) = Run("compile-incarta", "--output", output, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var lines = File.ReadAllLines(json.GetProperty("data").GetProperty("CsvFiles")[0].GetString()!);
+        var header = lines[0].Split(',').ToList();
+        // INCARTA's 1-based FOV meets the plate's field 1 and 2: their images and stage x.
+        Assert.Equal(["B - 3(fld 1 wv DAPI).tif", "B - 3(fld 2 wv DAPI).tif"], lines.Skip(1).Select(l => l.Split(',')[header.IndexOf("IMAGENAME")]));
+        Assert.Equal(["100", "1100"], lines.Skip(1).Select(l => l.Split(',')[header.IndexOf("PLATE X UM")]));
+
+        (code, json, _) = Run("compile-incarta", "--output", output, Path.Combine(_plate.Dir, "nope"));
+        Assert.Equal(1, code);
+        Assert.Equal($"Input folder or metadata path was not found: {Path.Combine(_plate.Dir, "nope")}", json.GetProperty("error").GetString());
+    }
 }
