@@ -52,7 +52,14 @@ public sealed class CliPlateCommandTests : IDisposable
         var written = json.GetProperty("data").GetProperty("writtenFile").GetString()!;
         Assert.Equal(Path.Combine(_plate.Dir, "WavelengthSettings.XML"), written);
         var saved = FIVE.VelveRia.wvDisplayParams.Load(written).List.Single();
-        Assert.Equal((20f, 200f, "0000FF", true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active));
+        Assert.Equal((20f, 200f, "FF0000", true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active));
+
+        // The written XML's colour and the inverted wavelength reach a new settings file.
+        string created = Path.Combine(_plate.Dir, "wvseg.json");
+        (code, json, err) = Run("segmentation-settings-create", _plate.Json, "--output", created, "--wavelength-settings", written, "--invert-pixels", "1");
+        Assert.True(code == 0, json.ToString() + err);
+        var channel = DORNEVIA.Seg.Segmentation.RunSettings.Load(created).WavelengthInfo.List.Single();
+        Assert.Equal(("FF0000", true, true), (channel.Color, channel.Invert, channel.ObjectAnalysis));
 
         string missing = Path.Combine(_plate.Dir, "nope");
         (code, json, _) = Run("create-wavelength-settings", missing);
@@ -106,7 +113,7 @@ public sealed class CliPlateCommandTests : IDisposable
     private string WriteSpec()
     {
         string spec = Path.Combine(_plate.Dir, "wv.json");
-        File.WriteAllText(spec, """{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#0000FF","active":true}]}""");
+        File.WriteAllText(spec, """{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#FF0000","active":true}]}""");
         return spec;
     }
 

@@ -328,9 +328,20 @@ public sealed partial class HeadlessToolRunner
         ApplyWavelengthDisplayOptions(display, options?.WavelengthDisplay);
     }
 
-    /// <summary>Sets the inverted wavelengths from "1,3", "1...5", "All" or "None"; null keeps the saved flags.</summary>
+    /// <summary>
+    /// Imports gain, black, colour and inversion per wavelength from a reviewed wavelength settings
+    /// XML (analysis roles and thresholds stay), then sets the inverted wavelengths from "1,3",
+    /// "1...5", "All" or "None"; null keeps the saved flags.
+    /// </summary>
     private static void ApplyWavelengthDisplayOptions(FIVE.VelveRia.wvDisplayParams display, WavelengthDisplayOptions? options)
     {
+        if (!string.IsNullOrWhiteSpace(options?.WavelengthSettingsPath))
+        {
+            var imported = FIVE.VelveRia.wvDisplayParams.Load(options.WavelengthSettingsPath);
+            foreach (var p in display.List)
+                if (p != null && imported.List.FirstOrDefault(i => i?.wvIdx == p.wvIdx) is { } src)
+                    (p.Brightness, p.Brightness_Low, p.Color, p.Invert) = (src.Brightness, src.Brightness_Low, src.Color, src.Invert);
+        }
         var text = options?.InvertPixels?.Trim();
         if (string.IsNullOrEmpty(text)) return;
         ulong mask = 0;
