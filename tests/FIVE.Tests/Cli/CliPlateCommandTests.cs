@@ -195,4 +195,24 @@ public sealed class CliPlateCommandTests : IDisposable
         Assert.Equal(1, code);
         Assert.Equal($"Input folder or metadata path was not found: {Path.Combine(_plate.Dir, "nope")}", json.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public void SegmentationSpotPreview_ComparesEachStageOnTheSpotRow()
+    {
+        WriteWavelengthXml();
+        string options = Path.Combine(_plate.Dir, "spot.json");
+        File.WriteAllText(options, """{"wavelength":1}""");
+        var (code, json, _) = Run("segmentation-spot-preview", _plate.Json, "--spot-options", options, _plate.Dir);
+        Assert.Equal("Choose a configured spot wavelength first.", json.GetProperty("error").GetString());
+
+        string spotJson = Path.Combine(_plate.Dir, "spotseg.json");
+        Assert.Equal(0, Run("segmentation-settings-create", _plate.Json, "--output", spotJson, "--spot-wavelength", "1", "--spot-threshold", "90").Code);
+        (code, json, var err) = Run("segmentation-spot-preview", spotJson, "--output", Path.Combine(_plate.Dir, "spot"), "--spot-options", options, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var data = json.GetProperty("data");
+        Assert.StartsWith("1=90~SEPARATE:Spot:2:200:", data.GetProperty("RowToken").GetString());
+        var comparisons = data.GetProperty("Comparisons").EnumerateArray().ToList();
+        Assert.Equal(["bounding", "background", "min-above", "growth"], comparisons.Select(c => c.GetProperty("Stage").GetString()).Take(4));
+        Assert.All(comparisons, c => Assert.True(File.Exists(c.GetProperty("DisplayImage").GetString())));
+    }
 }

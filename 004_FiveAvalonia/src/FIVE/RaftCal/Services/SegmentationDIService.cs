@@ -159,6 +159,8 @@ public sealed class SegmentationDIService
         wvDisplayParam param = wvParams?.List?.FirstOrDefault(p => p != null && p.wvIdx == wavelength - 1)
             ?? throw new InvalidOperationException($"Wavelength {wavelength} is not in the display settings.");
         BasicSegmentatioResults? owned = null;
+        // A geometry-only run (spot rows removed) has no layer for this wavelength; the spots of cs are then found afresh.
+        if (metrics?.SpotLayers?.Any(l => l.Wavelength == wavelength) != true) metrics = null;
         if (metrics is null)
         {
             wvDisplayParam objectParam = wvParams.List.FirstOrDefault(p => p != null && p.ObjectAnalysis)
