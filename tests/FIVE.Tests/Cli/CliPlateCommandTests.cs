@@ -150,6 +150,9 @@ public sealed class CliPlateCommandTests : IDisposable
         (code, json, err) = Run("degeneration-index-preview", _plate.Json, "--output", output, "--di-debris-removal-seg", "true", _plate.Dir);
         Assert.True(code == 0, json.ToString() + err);
         Assert.Equal(0, json.GetProperty("data").GetProperty("Folders")[0].GetProperty("SuggestedDegenerationIndex").GetDouble());
+        (code, json, err) = Run("degeneration-index-preview", _plate.Json, "--output", output, "--advanced-setting", "RemoveDebris=true", _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(0, json.GetProperty("data").GetProperty("Folders")[0].GetProperty("SuggestedDegenerationIndex").GetDouble());
 
         (code, json, _) = Run("degeneration-index-preview", _plate.Json, "--di-debris-wavelength", "9", _plate.Dir);
         Assert.Equal("Debris removal wavelength must be DI, 0 or 1-8, not '9'.", json.GetProperty("error").GetString());

@@ -316,6 +316,11 @@ public sealed partial class HeadlessToolRunner
             crop.Legacy8BitThresholding = options.Legacy8BitThresholding.Value;
 
         ApplyMinimumForegroundAboveBackgroundOverride(crop, options.MinimumForegroundAboveBackground, "Minimum foreground above background");
+        crop.DI_Mask_Aggregates = options.MaskAggregates ?? crop.DI_Mask_Aggregates;
+        crop.DI_Baseline_Start_Timepoint = options.BaselineStartTimepoint ?? crop.DI_Baseline_Start_Timepoint;
+        crop.DI_Remove_Debris = options.RemoveDebris ?? crop.DI_Remove_Debris;
+        crop.DI_Particle_Max_Pixels = options.ParticleMaxPixels ?? crop.DI_Particle_Max_Pixels;
+        crop.DI_Filter_Particles = options.FilterParticles ?? crop.DI_Filter_Particles;
     }
 
     /// <summary>Applies the DI debris, particle-filter and wavelength-display choices of a DI run.</summary>
