@@ -74,4 +74,31 @@ public sealed class ExportCommandTests : IDisposable
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => _runner.ExportStitchesAsync([plate], json));
         Assert.Equal("No images matched the selected wavelength/FOV filters.", ex.Message);
     }
+
+    [Fact]
+    public async Task Raft_export_crops_the_calibrated_rafts_of_each_field()
+    {
+        string plate = TestPlate.Write(_dir);
+        // Ten 10 um rafts between corners 100 um apart, from the first field's stage origin; raft
+        // rows run along the image's x axis.
+        new FIVE.FOVtoRaftID.CalibrationRafts(
+            new FIVE.FOVtoRaftID.KnownRaft("A0B0", 100, 300), new FIVE.FOVtoRaftID.KnownRaft("B0A0", 200, 200),
+            new FIVE.FOVtoRaftID.KnownRaft("A0A0", 100, 200), new FIVE.FOVtoRaftID.KnownRaft("B0B0", 200, 300)) { Well = "B - 3" }
+            .SaveDefault(plate);
+        string json = Path.Combine(_dir, "rafts.json");
+        string output = Path.Combine(_dir, "out");
+        new RaftExportSettings { OutputFolder = output, Wells = ["B3"], Fovs = [0], Wavelengths = [0], UseCalibratedRaftSize = false, CropSize = 32 }.Save(json);
+
+        var result = await _runner.ExportRaftsAsync([plate], json);
+
+        // The 32 um field holds rafts A0..A3 each way; the corner raft A0A0 would need too much padding.
+        var files = Directory.GetFiles(Path.Combine(output, "RaftExport", "PLATE1"));
+        Assert.Equal((15, 15), (files.Length, result.FilesWritten));
+        using var crop = Cv2.ImRead(Path.Combine(output, "RaftExport", "PLATE1", "PLATE1_B-3_FOV0000_WV0_T001_A1A1_R0.png"));
+        Assert.Equal((32, 32), (crop.Width, crop.Height));
+
+        new RaftExportSettings { OutputFolder = output, Fovs = [7] }.Save(json);
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => _runner.ExportRaftsAsync([plate], json));
+        Assert.Equal("No images matched the selected raft export filters.", ex.Message);
+    }
 }

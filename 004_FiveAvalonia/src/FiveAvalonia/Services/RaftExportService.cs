@@ -177,7 +177,7 @@ public sealed class RaftExportService
                     // The first image in the group supplies the rafts, the file name and the well;
                     // the rest only add their wavelengths to the composite.
                     var refImage = group.First();
-                    var well = refImage.Parent ?? ResolveWell(folder, refImage);
+                    var well = ResolveWell(folder, refImage);
                     if (well == null)
                     {
                         Interlocked.Add(ref processed, imageCount);
@@ -231,7 +231,7 @@ public sealed class RaftExportService
             System.Threading.Tasks.Parallel.ForEach(candidateImages, parallelOptions, image =>
             {
                 parallelOptions.CancellationToken.ThrowIfCancellationRequested();
-                var well = image.Parent ?? ResolveWell(folder, image);
+                var well = ResolveWell(folder, image);
                 if (well == null)
                 {
                     Interlocked.Increment(ref processed);
@@ -330,7 +330,7 @@ public sealed class RaftExportService
             token.ThrowIfCancellationRequested();
             // Any failure for an image (no well, no rafts, an exception while rendering) moves on
             // to the next image rather than ending the search.
-            var well = image.Parent ?? ResolveWell(folder, image);
+            var well = ResolveWell(folder, image);
             if (well == null) continue;
             try
             {
