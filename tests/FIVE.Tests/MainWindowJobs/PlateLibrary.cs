@@ -40,7 +40,7 @@ internal sealed class PlateLibrary : IDisposable
 
     public void Dispose()
     {
-        if (_savedSettings is null) File.Delete(_settings); else File.WriteAllText(_settings, _savedSettings);
+        if (_savedSettings is null) { if (File.Exists(_settings)) File.Delete(_settings); } else File.WriteAllText(_settings, _savedSettings);
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }

@@ -3,6 +3,7 @@ using FiveAvalonia.ViewModels;
 
 namespace FIVE.Tests.MainWindowJobs;
 
+[Collection("MainWindowJobs")]
 public sealed class PlateLibraryJobsTests
 {
     [Fact]
