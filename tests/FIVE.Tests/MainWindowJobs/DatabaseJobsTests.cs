@@ -1,5 +1,4 @@
 using DORNEVIA;
-using FIVE.Tests.App;
 
 namespace FIVE.Tests.MainWindowJobs;
 
@@ -13,7 +12,7 @@ public sealed class DatabaseJobsTests
         lib.AddPlate("PLATE1", "B - 3");
         lib.AddPlate("PLATE2", "C - 4");
         string empty = Directory.CreateDirectory(Path.Combine(lib.Root, "..", Path.GetFileName(lib.Root) + "-empty")).FullName;
-        await MainWindowStartupTests.Session.Dispatch(async () =>
+        await CommandRun.OnUi(async () =>
         {
             var vm = PlateLibrary.NewViewModel();
             // No catalogue in the folder yet: the load fails and lists nothing.
@@ -30,14 +29,14 @@ public sealed class DatabaseJobsTests
             second.SelectedFolderPath = lib.Root;
             await second.LoadDatabaseCommand.RunAsync();
             Assert.True(second.Plates.Count == 2, second.StatusMessage);
-            Assert.StartsWith("Loaded 2 plates", second.StatusMessage);
+            Assert.Equal(["PLATE1", "PLATE2"], second.Plates.Select(p => p.PlateId).Order());
 
             second.DefaultFolderPath = lib.Root;
             second.SaveSettingsCommand.Execute(null);
             var saved = Store_Validation_Parameters.Load()!;
             Assert.Equal(lib.Root, saved.HCS_Image_SourceFolder.TrimEnd(Path.DirectorySeparatorChar));
             Assert.Equal(lib.Root, saved.DefaultFolder.TrimEnd(Path.DirectorySeparatorChar));
-        }, CancellationToken.None);
+        });
         Directory.Delete(empty, true);
     }
 }

@@ -16,14 +16,14 @@ internal sealed class PlateLibrary : IDisposable
         foreach (var well in wells)
         {
             string file = $"{well}(fld 1 wv DAPI).tif";
-            using var image = new Mat(64, 64, MatType.CV_16UC1, new Scalar(200));
-            Cv2.Circle(image, new Point(32, 32), 8, new Scalar(3000), -1);
+            using var image = new Mat(256, 256, MatType.CV_16UC1, new Scalar(200));
+            Cv2.Circle(image, new Point(120, 120), 12, new Scalar(3000), -1);
             Cv2.ImWrite(Path.Combine(dir, file), image);
             int row = well[0] - 'A' + 1, col = int.Parse(well[4..]);
             images.Add($"""<Image filename="{file}" timestamp_sec="1"><Well label="{well}"><Row number="{row}"/><Column number="{col}"/></Well><FocusPosition unit="um" z="10"/><PlatePosition_um x="100" y="200"/><Identifier field_index="0" time_index="0" wave_index="0" z_index="0"/></Image>""");
         }
         File.WriteAllText(Path.Combine(dir, plateId + ".xdce"), $"""
-            <ImageStack PlateID="{plateId}"><AutoLeadAcquisitionProtocol><Camera><Size height="64" width="64"/></Camera>
+            <ImageStack PlateID="{plateId}"><AutoLeadAcquisitionProtocol><Camera><Size height="256" width="256"/></Camera>
             <ObjectiveCalibration pixel_width="0.5" pixel_height="0.5" unit="um"/></AutoLeadAcquisitionProtocol>
             <Images>{string.Concat(images)}</Images></ImageStack>
             """);
@@ -50,9 +50,10 @@ internal sealed class NoDialogs : IDialogService
 {
     public bool Confirm { get; set; }
     public string? Folder { get; set; }
+    public IReadOnlyList<string> Files { get; set; } = [];
     public Task<string?> PickFolderAsync(string title, string? initialPath = null) => Task.FromResult(Folder);
     public Task<string?> PickFileAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult<string?>(null);
-    public Task<IReadOnlyList<string>> PickFilesAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult<IReadOnlyList<string>>([]);
+    public Task<IReadOnlyList<string>> PickFilesAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult(Files);
     public Task<string?> SaveFileAsync(string title, string? suggestedFileName = null, string? initialDirectory = null, string? filterName = null, string[]? extensions = null) => Task.FromResult<string?>(null);
     public Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", string cancelText = "Cancel") => Task.FromResult(Confirm);
     public Task<IReadOnlyDictionary<string, string>?> ShowFieldEditorAsync(string title, IReadOnlyList<(string Field, string Value)> fields,
@@ -72,6 +73,10 @@ internal sealed class NoDialogs : IDialogService
 
 internal static class CommandRun
 {
+    /// <summary>Runs an async body on the shared headless UI thread and waits for it (an async lambda alone binds to Action).</summary>
+    public static Task OnUi(Func<Task> body) =>
+        FIVE.Tests.App.MainWindowStartupTests.Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
     /// <summary>Runs an async command as a click does and waits (on the UI thread) until it ends.</summary>
     public static async Task RunAsync(this FiveAvalonia.Mvvm.AsyncRelayCommand command)
     {

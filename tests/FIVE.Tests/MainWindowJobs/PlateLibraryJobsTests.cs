@@ -1,4 +1,3 @@
-using FIVE.Tests.App;
 using FiveAvalonia.ViewModels;
 
 namespace FIVE.Tests.MainWindowJobs;
@@ -12,7 +11,7 @@ public sealed class PlateLibraryJobsTests
         using var lib = new PlateLibrary();
         string p2 = lib.AddPlate("PLATE2", "B - 3", "C - 4");
         string p1 = lib.AddPlate("PLATE1", "B - 3");
-        await MainWindowStartupTests.Session.Dispatch(async () =>
+        await CommandRun.OnUi(async () =>
         {
             var vm = PlateLibrary.NewViewModel();
             vm.SelectedFolderPath = lib.Root;
@@ -31,6 +30,6 @@ public sealed class PlateLibraryJobsTests
             vm.SelectOnlyPlate(vm.Plates.Single(p => p.PlateId == "PLATE1"));
             await vm.CopySelectedPlateFolderPathsCommand.RunAsync();
             Assert.Equal(p1, copied?.TrimEnd(Path.DirectorySeparatorChar));
-        }, CancellationToken.None);
+        });
     }
 }

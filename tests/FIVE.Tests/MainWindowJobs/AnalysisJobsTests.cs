@@ -1,0 +1,51 @@
+using FIVE.VelveRia;
+using Seg = DORNEVIA.Seg.Segmentation;
+
+namespace FIVE.Tests.MainWindowJobs;
+
+[Collection("MainWindowJobs")]
+public sealed class AnalysisJobsTests
+{
+    [Fact]
+    public async Task Batch_segmentation_adds_a_seg_analysis_that_refreshes_compiles_and_deletes()
+    {
+        using var lib = new PlateLibrary();
+        lib.AddPlate("PLATE1", "B - 3", "C - 4");
+        var channel = new wvDisplayParam { wvIdx = 0, Active = true, ObjectAnalysis = true, Brightness = 1, Color = "0000FF" };
+        channel.Threshold = 4;
+        string json = Path.Combine(lib.Root, "seg.json");
+        Seg.CreateRunSettings(new DORNEVIA.Seg.CropImageSettings(false), new wvDisplayParams { List = [channel] }).Save(json);
+        string compiled = Directory.CreateDirectory(Path.Combine(lib.Root, "compiled")).FullName;
+        var dialogs = new NoDialogs { Files = [json], Folder = compiled, Confirm = true };
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel(dialogs);
+            vm.SelectedFolderPath = lib.Root;
+            vm.OutputFolderPath = Path.Combine(lib.Root, "out");
+            await vm.RefreshLibraryCommand.RunAsync();
+            vm.SelectOnlyPlate(vm.Plates.Single());
+
+            await vm.BatchSegmentationCommand.RunAsync();
+            Assert.True(vm.StatusMessage.Contains("1 processed"), vm.StatusMessage + "\n" + vm.OperationOutputText);
+            Assert.Single(vm.SegItems);
+
+            await vm.RefreshAnalysesCommand.RunAsync();
+            var seg = Assert.Single(vm.SegItems);
+            vm.ClearSegSelCommand.Execute(null);
+            Assert.False(vm.CompileSelectedCommand.CanExecute(null));
+            vm.SelectAllSegCommand.Execute(null);
+            Assert.True(seg.IsSelected);
+
+            await vm.CompileSelectedCommand.RunAsync();
+            // The tables go beside the analyses (their common parent), the picked folder is only reported.
+            Assert.StartsWith("Compile complete", vm.StatusMessage);
+            var cells = File.ReadAllLines(Directory.GetFiles(lib.Root, "SEG_Compilation_*.txt", SearchOption.AllDirectories).Single());
+            Assert.Equal(2, cells.Length - 1); // one nucleus in each of the two wells
+
+            string segFolder = seg.Folder.FolderPath;
+            await vm.DeleteSelectedCommand.RunAsync();
+            Assert.False(Directory.Exists(segFolder), vm.StatusMessage);
+            Assert.Empty(vm.SegItems);
+        });
+    }
+}
