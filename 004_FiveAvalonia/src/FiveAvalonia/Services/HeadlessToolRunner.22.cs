@@ -316,6 +316,11 @@ public sealed partial class HeadlessToolRunner
             crop.Legacy8BitThresholding = options.Legacy8BitThresholding.Value;
 
         ApplyMinimumForegroundAboveBackgroundOverride(crop, options.MinimumForegroundAboveBackground, "Minimum foreground above background");
+        crop.DI_Mask_Aggregates = options.MaskAggregates ?? crop.DI_Mask_Aggregates;
+        crop.DI_Baseline_Start_Timepoint = options.BaselineStartTimepoint ?? crop.DI_Baseline_Start_Timepoint;
+        crop.DI_Remove_Debris = options.RemoveDebris ?? crop.DI_Remove_Debris;
+        crop.DI_Particle_Max_Pixels = options.ParticleMaxPixels ?? crop.DI_Particle_Max_Pixels;
+        crop.DI_Filter_Particles = options.FilterParticles ?? crop.DI_Filter_Particles;
     }
 
     /// <summary>Applies the DI debris, particle-filter and wavelength-display choices of a DI run.</summary>
@@ -328,9 +333,20 @@ public sealed partial class HeadlessToolRunner
         ApplyWavelengthDisplayOptions(display, options?.WavelengthDisplay);
     }
 
-    /// <summary>Sets the inverted wavelengths from "1,3", "1...5", "All" or "None"; null keeps the saved flags.</summary>
+    /// <summary>
+    /// Imports gain, black, colour and inversion per wavelength from a reviewed wavelength settings
+    /// XML (analysis roles and thresholds stay), then sets the inverted wavelengths from "1,3",
+    /// "1...5", "All" or "None"; null keeps the saved flags.
+    /// </summary>
     private static void ApplyWavelengthDisplayOptions(FIVE.VelveRia.wvDisplayParams display, WavelengthDisplayOptions? options)
     {
+        if (!string.IsNullOrWhiteSpace(options?.WavelengthSettingsPath))
+        {
+            var imported = FIVE.VelveRia.wvDisplayParams.Load(options.WavelengthSettingsPath);
+            foreach (var p in display.List)
+                if (p != null && imported.List.FirstOrDefault(i => i?.wvIdx == p.wvIdx) is { } src)
+                    (p.Brightness, p.Brightness_Low, p.Color, p.Invert) = (src.Brightness, src.Brightness_Low, src.Color, src.Invert);
+        }
         var text = options?.InvertPixels?.Trim();
         if (string.IsNullOrEmpty(text)) return;
         ulong mask = 0;
