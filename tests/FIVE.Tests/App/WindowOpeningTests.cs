@@ -131,9 +131,31 @@ public class WindowOpeningTests
                 await Until(() => window.OwnedWindows.Count > 1);
                 Assert.True(window.OwnedWindows.Count > 1, $"{raft.Status} {raft.IsViewLockEnabled} {raft.Tiles[0].ImageBuffer?.Width}");
                 Assert.IsType<HistogramWindow>(window.OwnedWindows[1]);
+
+                // With one annotated point on the plate, Check Annotations opens its window over the calibration.
+                raft.Folder!.XDCE.Wells.Values.First().ImageCheck_PointsList = new() { Points = { new() } };
+                raft.CheckAnnotationsCommand.Execute(null);
+                await Until(() => window.OwnedWindows.Count > 2);
+                Assert.IsType<AnnotationCheckViewModel>(Assert.IsType<AnnotationCheckWindow>(window.OwnedWindows[2]).DataContext);
             }
             finally { main.Close(); }
             return true;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task Debug_image_viewer_shows_its_window_once_registered()
+    {
+        var shown = new List<Window>();
+        await Session.Dispatch(() =>
+        {
+            using var _ = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => shown.Add(w));
+            FiveAvalonia.Services.DebugImageWindow.Register();
+            using var mat = new OpenCvSharp.Mat(8, 8, OpenCvSharp.MatType.CV_8UC1, new OpenCvSharp.Scalar(9));
+            Assert.True(DORNEVIA.DebugImageViewer.ShowWindow!("mask", [("a", mat.ToBytes(".png"))]));
+            var window = Assert.Single(shown);
+            Assert.Equal("mask", window.Title);
+            window.Close();
         }, CancellationToken.None);
     }
 
