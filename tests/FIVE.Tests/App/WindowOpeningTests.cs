@@ -159,5 +159,38 @@ public class WindowOpeningTests
         }, CancellationToken.None);
     }
 
+    [Fact]
+    public async Task Roi_labels_open_on_a_time_series_with_a_region_in_the_selected_well()
+    {
+        using var plate = new TestPlate(timePoints: 2);
+        string roiPath = Path.Combine(plate.Dir, "rois.json");
+        File.WriteAllText(roiPath, """{"Regions":[{"Id":1,"Well":"B - 3","Fov":0,"ImageWidth":64,"ImageHeight":64,"Shape":"Rectangle","Vertices":[[5,5],[30,5],[30,30],[5,30]]}]}""");
+        await Session.Dispatch(async () =>
+        {
+            var main = new MainWindow();
+            var vm = (MainWindowViewModel)main.DataContext!;
+            main.Show();
+            try
+            {
+                vm.Plates.Clear();
+                vm.Plates.Add(new PlateRow(plate.Open()) { IsSelected = true });
+                vm.CalibrateCommand.Execute(null);
+                var window = await Opened<RaftCalibrationWindow>(main, 0);
+                var raft = (RaftCalibrationViewModel)window.DataContext!;
+                await Until(() => raft.HasTimeSeries && raft.SelectedWell is not null);
+                raft.TimeRegionsMode = true;
+                raft.ImportTimeRegionDefinition(roiPath, replace: true, loadSettings: false);
+                Assert.True(raft.CanEditTimeRegionLabels, raft.Status);
+
+                var item = window.GetLogicalDescendants().OfType<MenuItem>().First(m => m.Header as string == "ROI Labels...");
+                item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                await Until(() => window.OwnedWindows.Count > 0);
+                Assert.IsType<TimeRegionLabelsViewModel>(Assert.IsType<TimeRegionLabelsWindow>(Assert.Single(window.OwnedWindows)).DataContext);
+            }
+            finally { main.Close(); }
+            return true;
+        }, CancellationToken.None);
+    }
+
     private static Avalonia.Headless.HeadlessUnitTestSession Session => MainWindowStartupTests.Session;
 }
