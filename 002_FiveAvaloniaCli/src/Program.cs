@@ -684,6 +684,12 @@ internal static class Program
             // "C:\Plates\P1\" gives "P1" and so "P1_Five". Without the trim it would return an
             // empty string.
             var input = folder.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // An Incucyte export gets its XDCE in place, or beside a copy of its images with --output.
+            if (IncucytePlateConverter.IsIncucyteFolder(input))
+            {
+                results.Add(IncucytePlateConverter.Convert(input, outputFolder ?? "", progress, null, cancellationToken, MaxSupportedWavelength, pixelSizeUm));
+                continue;
+            }
             var output = outputFolder is null
                 ? OmeTiffConverter.DefaultOutputFolder(input)
                 : folders.Count == 1 ? outputFolder : Path.Combine(outputFolder, Path.GetFileName(input) + "_Five");
