@@ -52,7 +52,14 @@ public sealed class CliPlateCommandTests : IDisposable
         var written = json.GetProperty("data").GetProperty("writtenFile").GetString()!;
         Assert.Equal(Path.Combine(_plate.Dir, "WavelengthSettings.XML"), written);
         var saved = FIVE.VelveRia.wvDisplayParams.Load(written).List.Single();
-        Assert.Equal((20f, 200f, "0000FF", true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active));
+        Assert.Equal((20f, 200f, "FF0000", true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active));
+
+        // The written XML's colour and the inverted wavelength reach a new settings file.
+        string created = Path.Combine(_plate.Dir, "wvseg.json");
+        (code, json, err) = Run("segmentation-settings-create", _plate.Json, "--output", created, "--wavelength-settings", written, "--invert-pixels", "1");
+        Assert.True(code == 0, json.ToString() + err);
+        var channel = DORNEVIA.Seg.Segmentation.RunSettings.Load(created).WavelengthInfo.List.Single();
+        Assert.Equal(("FF0000", true, true), (channel.Color, channel.Invert, channel.ObjectAnalysis));
 
         string missing = Path.Combine(_plate.Dir, "nope");
         (code, json, _) = Run("create-wavelength-settings", missing);
@@ -106,7 +113,7 @@ public sealed class CliPlateCommandTests : IDisposable
     private string WriteSpec()
     {
         string spec = Path.Combine(_plate.Dir, "wv.json");
-        File.WriteAllText(spec, """{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#0000FF","active":true}]}""");
+        File.WriteAllText(spec, """{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#FF0000","active":true}]}""");
         return spec;
     }
 
@@ -143,8 +150,72 @@ public sealed class CliPlateCommandTests : IDisposable
         (code, json, err) = Run("degeneration-index-preview", _plate.Json, "--output", output, "--di-debris-removal-seg", "true", _plate.Dir);
         Assert.True(code == 0, json.ToString() + err);
         Assert.Equal(0, json.GetProperty("data").GetProperty("Folders")[0].GetProperty("SuggestedDegenerationIndex").GetDouble());
+        (code, json, err) = Run("degeneration-index-preview", _plate.Json, "--output", output, "--advanced-setting", "RemoveDebris=true", _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(0, json.GetProperty("data").GetProperty("Folders")[0].GetProperty("SuggestedDegenerationIndex").GetDouble());
 
         (code, json, _) = Run("degeneration-index-preview", _plate.Json, "--di-debris-wavelength", "9", _plate.Dir);
         Assert.Equal("Debris removal wavelength must be DI, 0 or 1-8, not '9'.", json.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void IncartaToSeg_ConvertsNucleiTargetAndAreaFilters()
+    {
+        string protocol = Path.Combine(_plate.Dir, "protocolInfo.json");
+        File.WriteAllText(protocol, """
+            {"targets":[{"channel":1,"type":"Nuclei","segmentation":{"operationType":"WBNS","parameters":{"DetectionSensitivity":50}},
+              "postprocessing":[{"operationType":"BFLT","parameters":{"minimumArea":25,"maximumArea":250}}]},
+             {"channel":0,"segmentation":{"operationType":"COLL","parameters":{"collarRadius":2}}}]}
+            """);
+        string output = Path.Combine(_plate.Dir, "inc.json");
+        var (code, json, err) = Run("incarta-to-seg", protocol, "--output", output, "--pixel-size-um", "0.5");
+        Assert.True(code == 0, json.ToString() + err);
+        var data = json.GetProperty("data");
+        Assert.Equal((2, "80/9", 4), (data.GetProperty("ObjectWavelength1Based").GetInt32(), data.GetProperty("ObjectThreshold").GetString(), data.GetProperty("CollarPixels").GetInt32()));
+        // 25..250 um2 at 0.5 um/px is 100..1000 px2, and it reaches the saved settings.
+        var saved = DORNEVIA.Seg.Segmentation.CreateCropSettings(DORNEVIA.Seg.Segmentation.RunSettings.Load(output));
+        Assert.Equal((100, 1000), (saved.MinAreaPixels, saved.MaxAreaPixels));
+
+        (code, json, _) = Run("incarta-to-seg", Path.Combine(_plate.Dir, "none.json"));
+        Assert.Equal("INCARTA protocol JSON file was not found.", json.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void CompileIncarta_JoinsObjectRowsToThePlatesFields()
+    {
+        string analysis = Directory.CreateDirectory(Path.Combine(_plate.Dir, "Results", "An1")).FullName;
+        File.WriteAllText(Path.Combine(analysis, "PLATE1_Cells_ObjectData.csv"), "WELL LABEL,FOV,Nuclei Area\nB - 3,1,450\nB - 3,2,460\n");
+        string output = Path.Combine(_plate.Dir, "icomp");
+        var (code, json, err) = Run("compile-incarta", "--output", output, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var lines = File.ReadAllLines(json.GetProperty("data").GetProperty("CsvFiles")[0].GetString()!);
+        var header = lines[0].Split(',').ToList();
+        // INCARTA's 1-based FOV meets the plate's field 1 and 2: their images and stage x.
+        Assert.Equal(["B - 3(fld 1 wv DAPI).tif", "B - 3(fld 2 wv DAPI).tif"], lines.Skip(1).Select(l => l.Split(',')[header.IndexOf("IMAGENAME")]));
+        Assert.Equal(["100", "1100"], lines.Skip(1).Select(l => l.Split(',')[header.IndexOf("PLATE X UM")]));
+
+        (code, json, _) = Run("compile-incarta", "--output", output, Path.Combine(_plate.Dir, "nope"));
+        Assert.Equal(1, code);
+        Assert.Equal($"Input folder or metadata path was not found: {Path.Combine(_plate.Dir, "nope")}", json.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void SegmentationSpotPreview_ComparesEachStageOnTheSpotRow()
+    {
+        WriteWavelengthXml();
+        string options = Path.Combine(_plate.Dir, "spot.json");
+        File.WriteAllText(options, """{"wavelength":1}""");
+        var (code, json, _) = Run("segmentation-spot-preview", _plate.Json, "--spot-options", options, _plate.Dir);
+        Assert.Equal("Choose a configured spot wavelength first.", json.GetProperty("error").GetString());
+
+        string spotJson = Path.Combine(_plate.Dir, "spotseg.json");
+        Assert.Equal(0, Run("segmentation-settings-create", _plate.Json, "--output", spotJson, "--spot-wavelength", "1", "--spot-threshold", "90").Code);
+        (code, json, var err) = Run("segmentation-spot-preview", spotJson, "--output", Path.Combine(_plate.Dir, "spot"), "--spot-options", options, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var data = json.GetProperty("data");
+        Assert.StartsWith("1=90~SEPARATE:Spot:2:200:", data.GetProperty("RowToken").GetString());
+        var comparisons = data.GetProperty("Comparisons").EnumerateArray().ToList();
+        Assert.Equal(["bounding", "background", "min-above", "growth"], comparisons.Select(c => c.GetProperty("Stage").GetString()).Take(4));
+        Assert.All(comparisons, c => Assert.True(File.Exists(c.GetProperty("DisplayImage").GetString())));
     }
 }
