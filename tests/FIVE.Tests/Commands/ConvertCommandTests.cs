@@ -46,4 +46,33 @@ public sealed class ConvertCommandTests : IDisposable
         var ex = Assert.Throws<IOException>(() => OmeTiffConverter.Convert(plate, output, (IProgress<string>?)null, default, 8, null, null));
         Assert.Equal($"The output folder '{output}' is not empty.", ex.Message);
     }
+
+    /// <summary>A Cellomics .DIB: the 52-byte bitmap header, then 16-bit pixels all set to <paramref name="value"/>.</summary>
+    private static void WriteDib(string path, int size, ushort value)
+    {
+        using var w = new BinaryWriter(File.Create(path));
+        w.Write(40); w.Write(size); w.Write(size); w.Write((short)1); w.Write((short)16); w.Write(0); w.Write(0);
+        w.Write(2_000_000); w.Write(2_000_000); w.Write(new byte[20]);
+        for (int i = 0; i < size * size; i++) w.Write(value);
+    }
+
+    [Fact]
+    public void Convert_cellomics_writes_one_tiff_per_well_field_and_channel()
+    {
+        string plate = Directory.CreateDirectory(Path.Combine(_dir, "CELLO")).FullName;
+        WriteDib(Path.Combine(plate, "CELLO_B02f00d0.DIB"), 8, 100);
+        WriteDib(Path.Combine(plate, "CELLO_B02f00d1.DIB"), 8, 200);
+        WriteDib(Path.Combine(plate, "CELLO_C03f00d0.DIB"), 8, 300);
+        string output = Path.Combine(_dir, "out");
+
+        var result = OmeTiffConverter.Convert(plate, output, (IProgress<string>?)null, default, 8, null, null);
+
+        Assert.Equal((3, 3), (result.ImagesWritten, result.ImagesFiveLoads));
+        var means = Directory.GetFiles(output, "*.tif*").Select(f => { using var m = Cv2.ImRead(f, ImreadModes.Unchanged); return m.Mean().Val0; });
+        Assert.Equal([100.0, 200.0, 300.0], means.Order());
+
+        WriteDib(Path.Combine(plate, "CELLO_C03f00d1.DIB"), 4, 400);
+        var ex = Assert.Throws<AggregateException>(() => OmeTiffConverter.Convert(plate, Path.Combine(_dir, "out2"), (IProgress<string>?)null, default, 8, null, null));
+        Assert.Equal("'CELLO_C03f00d1.DIB' is 4 x 4 x 1 at 16 bits; the plate is 8 x 8 x 1 at 16 bits.", Assert.IsType<InvalidDataException>(ex.InnerException).Message);
+    }
 }
