@@ -11,6 +11,7 @@ public sealed class AnalysisJobsTests
     {
         using var lib = new PlateLibrary();
         lib.AddPlate("PLATE1", "B - 3", "C - 4");
+        lib.AddPlate("PLATE0", "B - 3");
         var channel = new wvDisplayParam { wvIdx = 0, Active = true, ObjectAnalysis = true, Brightness = 1, Color = "0000FF" };
         channel.Threshold = 4;
         string json = Path.Combine(lib.Root, "seg.json");
@@ -23,11 +24,17 @@ public sealed class AnalysisJobsTests
             vm.SelectedFolderPath = lib.Root;
             vm.OutputFolderPath = Path.Combine(lib.Root, "out");
             await vm.RefreshLibraryCommand.RunAsync();
-            vm.SelectOnlyPlate(vm.Plates.Single());
+            vm.SelectOnlyPlate(vm.Plates.Single(p => p.PlateId == "PLATE1"));
 
             await vm.BatchSegmentationCommand.RunAsync();
             Assert.True(vm.StatusMessage.Contains("1 processed"), vm.StatusMessage + "\n" + vm.OperationOutputText);
             Assert.Single(vm.SegItems);
+            // Analyses and Latest Event sort descending first: the analysed plate leads the one, the newest
+            // plate file (ties by plate id) the other.
+            vm.SortByAnalysesCommand.Execute(null);
+            Assert.Equal(["PLATE1", "PLATE0"], vm.Plates.Select(p => p.PlateId));
+            vm.SortByLatestEventCommand.Execute(null);
+            Assert.Equal(vm.Plates.OrderByDescending(p => p.LatestEventValue).ThenByDescending(p => p.PlateId).Select(p => p.PlateId), vm.Plates.Select(p => p.PlateId));
 
             await vm.RefreshAnalysesCommand.RunAsync();
             var seg = Assert.Single(vm.SegItems);

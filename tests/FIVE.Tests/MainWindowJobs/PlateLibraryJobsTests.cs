@@ -13,9 +13,10 @@ public sealed class PlateLibraryJobsTests
         string p1 = lib.AddPlate("PLATE1", "B - 3");
         await CommandRun.OnUi(async () =>
         {
-            var vm = PlateLibrary.NewViewModel();
-            vm.SelectedFolderPath = lib.Root;
-            vm.DefaultFolderPath = lib.Root;
+            var vm = PlateLibrary.NewViewModel(new NoDialogs { Folder = lib.Root });
+            await vm.PickSourceFolderCommand.RunAsync();
+            await vm.PickDefaultFolderCommand.RunAsync();
+            Assert.Equal(lib.Root, vm.DefaultFolderPath);
             vm.OutputFolderPath = Path.Combine(lib.Root, "out");
             await vm.RefreshLibraryCommand.RunAsync();
             Assert.True(vm.Plates.Count == 2, vm.StatusMessage + "\n" + vm.OperationOutputText);
@@ -24,6 +25,8 @@ public sealed class PlateLibraryJobsTests
             Assert.Equal(["PLATE1", "PLATE2"], vm.Plates.Select(p => p.PlateId));
             vm.SortByPlateIdCommand.Execute(null);
             Assert.Equal(["PLATE2", "PLATE1"], vm.Plates.Select(p => p.PlateId));
+            vm.SortByAqpCommand.Execute(null); // no AQP on either plate: ties fall back to plate id
+            Assert.Equal(["PLATE1", "PLATE2"], vm.Plates.Select(p => p.PlateId));
 
             string? copied = null;
             vm.CopyTextRequested += text => { copied = text; return Task.FromResult(true); };
