@@ -38,6 +38,7 @@ public sealed class AnalysisJobsTests
 
             await vm.RefreshAnalysesCommand.RunAsync();
             var seg = Assert.Single(vm.SegItems);
+            Assert.Equal(1, await SavedSegCountAsync(lib.Root)); // refresh saves the database with the analysis
             vm.ClearSegSelCommand.Execute(null);
             Assert.False(vm.CompileSelectedCommand.CanExecute(null));
             vm.SelectAllSegCommand.Execute(null);
@@ -53,6 +54,16 @@ public sealed class AnalysisJobsTests
             await vm.DeleteSelectedCommand.RunAsync();
             Assert.False(Directory.Exists(segFolder), vm.StatusMessage);
             Assert.Empty(vm.SegItems);
+            Assert.Equal(0, await SavedSegCountAsync(lib.Root));
         });
+    }
+
+    private static async Task<int> SavedSegCountAsync(string root)
+    {
+        // Its own backend, as a second program start would have, so the job's session stays untouched.
+        var vm = new FiveAvalonia.ViewModels.MainWindowViewModel(new FiveAvalonia.Services.BackendServices(null), new NoDialogs());
+        vm.SelectedFolderPath = root;
+        await vm.LoadDatabaseCommand.RunAsync();
+        return vm.Plates.Single(p => p.PlateId == "PLATE1").SegCount;
     }
 }
