@@ -43,6 +43,10 @@ public sealed class AnalysisJobsTests
             Assert.False(vm.CompileSelectedCommand.CanExecute(null));
             vm.SelectAllSegCommand.Execute(null);
             Assert.True(seg.IsSelected);
+            string? copied = null;
+            vm.CopyTextRequested += text => { copied = text; return Task.FromResult(true); };
+            await vm.CopySelectedAnalysisPathsCommand.RunAsync();
+            Assert.Equal(seg.Folder.FolderPath, copied);
 
             await vm.CompileSelectedCommand.RunAsync();
             // The tables go beside the analyses (their common parent), the picked folder is only reported.
