@@ -36,6 +36,12 @@ public sealed class DatabaseJobsTests
             var saved = Store_Validation_Parameters.Load()!;
             Assert.Equal(lib.Root, saved.HCS_Image_SourceFolder.TrimEnd(Path.DirectorySeparatorChar));
             Assert.Equal(lib.Root, saved.DefaultFolder.TrimEnd(Path.DirectorySeparatorChar));
+
+            // The next program start reads the saved source folder and loads its database.
+            var restarted = new FiveAvalonia.ViewModels.MainWindowViewModel(new FiveAvalonia.Services.BackendServices(null), new NoDialogs());
+            Assert.Equal(lib.Root, restarted.SelectedFolderPath);
+            await restarted.LoadFormAsync();
+            Assert.True(restarted.Plates.Count == 2, restarted.StatusMessage);
         });
         Directory.Delete(empty, true);
     }
