@@ -70,4 +70,27 @@ public sealed class LiveMcpBridgeTests
             return true; // Dispatch(Func<Task<T>>) awaits the whole body; a plain Func<Task> would not.
         }, CancellationToken.None);
     }
+
+    /// <summary>live-mcp-setup --json names the server command a client must start; started as printed, it serves the live tools.</summary>
+    [Fact]
+    public async Task Setup_PrintsACommandThatServesTheLiveTools()
+    {
+        var apphost = Path.ChangeExtension(McpStdioServerTests.CliDll(), OperatingSystem.IsWindows() ? ".exe" : null);
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(apphost, "live-mcp-setup --json") { RedirectStandardOutput = true })!;
+        var setup = JsonDocument.Parse(process.StandardOutput.ReadToEnd()).RootElement;
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+        Assert.Equal(Path.GetFullPath(apphost), setup.GetProperty("command").GetString());
+        var server = setup.GetProperty("mcpConfig").GetProperty("mcpServers").GetProperty("fiveavalonia-live");
+
+        await using var client = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
+        {
+            Command = server.GetProperty("command").GetString()!,
+            Arguments = server.GetProperty("args").EnumerateArray().Select(a => a.GetString()!).ToArray(),
+        }));
+        var names = (await client.ListToolsAsync()).Select(t => t.Name).ToList();
+        Assert.Contains("five_main_status", names);
+        Assert.Contains("five_set_channel_brightness", names);
+        Assert.DoesNotContain("timepoint_wizard", names);
+    }
 }
