@@ -45,14 +45,16 @@ internal sealed class PlateLibrary : IDisposable
     }
 }
 
-/// <summary>Dialog double: every prompt is declined, confirmations answer <see cref="Confirm"/>.</summary>
+/// <summary>Dialog double: prompts answer the set file/folder/fields (none by default), confirmations answer <see cref="Confirm"/>.</summary>
 internal sealed class NoDialogs : IDialogService
 {
     public bool Confirm { get; set; }
     public string? Folder { get; set; }
     public IReadOnlyList<string> Files { get; set; } = [];
+    public string? PickedFile { get; set; }
+    public IReadOnlyDictionary<string, string>? FieldValues { get; set; }
     public Task<string?> PickFolderAsync(string title, string? initialPath = null) => Task.FromResult(Folder);
-    public Task<string?> PickFileAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult<string?>(null);
+    public Task<string?> PickFileAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult(PickedFile);
     public Task<IReadOnlyList<string>> PickFilesAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult(Files);
     public Task<string?> SaveFileAsync(string title, string? suggestedFileName = null, string? initialDirectory = null, string? filterName = null, string[]? extensions = null) => Task.FromResult<string?>(null);
     public Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", string cancelText = "Cancel") => Task.FromResult(Confirm);
@@ -65,7 +67,7 @@ internal sealed class NoDialogs : IDialogService
         bool keepOwnerInteractive = false, Action<IReadOnlyDictionary<string, string>>? onCellMaskPreview = null,
         Func<Task<IReadOnlyDictionary<string, string>?>>? onLoadModel = null, IReadOnlyCollection<string>? alwaysBottomFields = null,
         Action<IReadOnlyDictionary<string, string>, int>? onSpotMaskPreview = null, bool showRejected = false, Action<bool>? onShowRejectedChanged = null)
-        => Task.FromResult<IReadOnlyDictionary<string, string>?>(null);
+        => Task.FromResult(FieldValues);
     public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
     public Task<IReadOnlyList<SchemaRow>?> ShowSchemaAsync(string title, IReadOnlyList<SchemaRow> rows, IReadOnlyList<SchemaColorChoice>? colorChoices = null) => Task.FromResult<IReadOnlyList<SchemaRow>?>(null);
     public Task<AutoRaftAnnotationOptions?> ShowAutoRaftAnnotationOptionsAsync(AutoRaftAnnotationOptions options) => Task.FromResult<AutoRaftAnnotationOptions?>(null);

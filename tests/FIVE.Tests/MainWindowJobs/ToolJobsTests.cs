@@ -1,0 +1,53 @@
+using CoreImageLoader;
+
+namespace FIVE.Tests.MainWindowJobs;
+
+[Collection("MainWindowJobs")]
+public sealed class ToolJobsTests
+{
+    [Fact]
+    public async Task Tecan_decode_writes_the_layout_csvs_beside_the_picked_document()
+    {
+        using var lib = new PlateLibrary();
+        string protocol = Path.Combine(lib.Root, "run.tdd");
+        File.WriteAllText(protocol, """
+            <Root><Protocol>
+              <Fluids><Fluid ID="1"><Name>DrugA</Name></Fluid></Fluids>
+              <Plates><Plate><Rows>1</Rows><Cols>2</Cols><Name>P1</Name>
+                <Wells><Well Row="0" Col="0"><Fluid ID="1">1.5</Fluid></Well></Wells>
+                <Randomize><Well R="0" C="0" ToR="0" ToC="1" /></Randomize>
+              </Plate></Plates>
+            </Protocol></Root>
+            """);
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel();
+            await vm.TecanDecodeCommand.RunAsync();
+            Assert.Equal("Tecan: no file selected.", vm.StatusMessage);
+
+            vm = PlateLibrary.NewViewModel(new NoDialogs { PickedFile = protocol });
+            await vm.TecanDecodeCommand.RunAsync();
+            Assert.StartsWith("Tecan decoded -> ", vm.StatusMessage);
+            var csvs = Directory.GetFiles(lib.Root, "*.csv", SearchOption.AllDirectories);
+            Assert.True(csvs.Length == 2, vm.StatusMessage);
+            Assert.Contains(csvs.SelectMany(File.ReadAllLines), l => l.StartsWith("A, 2, DrugA"));
+        });
+    }
+
+    [Fact]
+    public async Task Report_issue_writes_the_report_to_the_local_file_without_an_upload_target()
+    {
+        string marker = "report-" + Guid.NewGuid().ToString("N");
+        var dialogs = new NoDialogs
+        {
+            FieldValues = new Dictionary<string, string> { ["Name"] = "Tester", ["Email"] = "", ["Type"] = "Error Report", ["Description"] = marker }
+        };
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel(dialogs);
+            await vm.ReportIssueCommand.RunAsync();
+            Assert.Equal("Issue report saved locally; cloud upload is not configured.", vm.StatusMessage);
+        });
+        Assert.Contains(marker, File.ReadAllText(ExceptionHelper.ExceptionUploadLocalPath));
+    }
+}
