@@ -50,4 +50,37 @@ public sealed class ToolJobsTests
         });
         Assert.Contains(marker, File.ReadAllText(ExceptionHelper.ExceptionUploadLocalPath));
     }
+
+    [Fact]
+    public async Task Send_to_apres_asks_for_the_missing_apres_then_launches_it_with_the_manifest()
+    {
+        using var lib = new PlateLibrary();
+        string plate = lib.AddPlate("PLATE1", "B - 3");
+        string textData = Directory.CreateDirectory(Path.Combine(plate, "Seg", "Seg_1.0_1", "TextData")).FullName;
+        File.WriteAllText(Path.Combine(textData, "PLATE1_SegObjsCell.txt"), "PlateID\tWELL LABEL\nPLATE1\tB - 3\n");
+        var stubs = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(stubs!.FullName, "stubs"))) stubs = stubs.Parent;
+        string apres = Path.Combine(Directory.CreateDirectory(Path.Combine(lib.Root, "apres")).FullName, "Apres.Avalonia");
+        File.Copy(Path.Combine(stubs.FullName, "stubs", "Apres", "Apres.Avalonia"), apres);
+        File.SetUnixFileMode(apres, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel(new NoDialogs { PickedFile = apres });
+            vm.SelectedFolderPath = lib.Root;
+            vm.OutputFolderPath = Path.Combine(lib.Root, "out");
+            vm.ApresExecutablePath = "";
+            await vm.RefreshLibraryCommand.RunAsync();
+            vm.SelectOnlyPlate(vm.Plates.Single());
+            await vm.RefreshAnalysesCommand.RunAsync();
+            Assert.True(vm.SegItems.Count == 1, vm.StatusMessage + "\n" + vm.OperationOutputText);
+            vm.SelectAllSegCommand.Execute(null);
+            await vm.SendToApresCommand.RunAsync();
+            Assert.Equal(apres, vm.ApresExecutablePath);
+            string launched = Path.Combine(lib.Root, "apres", "launched.txt");
+            for (int i = 0; i < 50 && !File.Exists(launched); i++) await Task.Delay(100);
+            Assert.True(File.Exists(launched), vm.StatusMessage + "\n" + vm.OperationOutputText);
+            string manifest = File.ReadAllText(launched).Trim();
+            Assert.Contains("\"PLATE1\"", File.ReadAllText(manifest));
+        });
+    }
 }
