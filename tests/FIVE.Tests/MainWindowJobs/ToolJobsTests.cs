@@ -83,4 +83,28 @@ public sealed class ToolJobsTests
             Assert.Contains("\"PLATE1\"", File.ReadAllText(manifest));
         });
     }
+
+    [Fact]
+    public async Task Model_conversion_then_quantization_run_the_python_runtime_on_the_picked_model()
+    {
+        using var lib = new PlateLibrary();
+        string model = Path.Combine(lib.Root, "net.h5");
+        File.WriteAllText(model, "weights");
+        string output = Directory.CreateDirectory(Path.Combine(lib.Root, "onnx")).FullName;
+        var stubs = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(stubs!.FullName, "stubs"))) stubs = stubs.Parent;
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel(new NoDialogs { PickedFile = model, Folder = output });
+            vm.PythonRuntimePath = Path.Combine(stubs.FullName, "stubs", "Python", "python3");
+            await vm.BrowseModelConversionInputCommand.RunAsync();
+            await vm.RunModelConversionCommand.RunAsync();
+            Assert.Equal("Done: net.onnx", vm.ModelConversionStatus);
+            Assert.StartsWith($"stand-in model: keras {model} {Path.Combine(output, "net.onnx")}", File.ReadAllText(vm.ModelConversionOutputPath));
+
+            await vm.RunModelQuantizationCommand.RunAsync();
+            Assert.StartsWith("Quantized: 2x speed", vm.ModelConversionStatus);
+            Assert.True(File.Exists(vm.ModelConversionOutputPath) && vm.ModelConversionOutputPath != Path.Combine(output, "net.onnx"));
+        });
+    }
 }
