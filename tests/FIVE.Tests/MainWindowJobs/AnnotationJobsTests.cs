@@ -4,7 +4,7 @@ namespace FIVE.Tests.MainWindowJobs;
 public sealed class AnnotationJobsTests
 {
     [Fact]
-    public async Task Seg_annotations_import_then_get_and_save_from_the_main_window()
+    public async Task Seg_annotations_import_then_get_check_and_save_from_the_main_window()
     {
         using var lib = new PlateLibrary();
         string plate = lib.AddPlate("PLATE1", "B - 3");
@@ -28,6 +28,12 @@ public sealed class AnnotationJobsTests
             vm.GetAnnotationsCommand.Execute(null);
             Assert.Equal("Annotation report loaded for 1 plate(s).", vm.StatusMessage);
             Assert.Contains("Live", vm.OperationOutputText);
+
+            FiveAvalonia.ViewModels.AnnotationCheckViewModel? check = null;
+            vm.OpenAnnotationCheckRequested += c => check = c;
+            await vm.CheckAnnotationsCommand.RunAsync();
+            Assert.Equal("Annotation check loaded for PLATE1.", vm.StatusMessage);
+            Assert.Equal(2, check!.Entries.Count(e => !e.IsHeader));
 
             await vm.SaveAnnotationsCommand.RunAsync();
             Assert.True(vm.StatusMessage.StartsWith("Saved annotation crops: 2 image(s)"), vm.StatusMessage + "\n" + vm.OperationOutputText);
