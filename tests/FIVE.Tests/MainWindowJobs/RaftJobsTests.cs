@@ -1,0 +1,87 @@
+using FIVE.RaftCal.Primitives;
+using FiveAvalonia;
+using FiveAvalonia.ViewModels;
+using OpenCvSharp;
+
+namespace FIVE.Tests.MainWindowJobs;
+
+[Collection("MainWindowJobs")]
+public sealed class RaftJobsTests
+{
+    [Fact]
+    public async Task Raft_calibration_from_three_picks_shows_the_raft_grid_saves_and_exports_raft_crops()
+    {
+        using var lib = new PlateLibrary();
+        string plate = lib.AddPlate("PLATE1", "B - 3");
+        // The field shows raft walls every 48 px (24 um) from 16 px: whole rafts 1-5 with centres at 40, 88 ... 232 px.
+        // The raft row index runs along x and the column index along y, the layout XDCE_Image.RefreshRafts probes for.
+        using (var rafts = new Mat(256, 256, MatType.CV_16UC1, new Scalar(300)))
+        {
+            for (int wall = 16; wall < 256; wall += 48)
+            {
+                Cv2.Line(rafts, new Point(wall, 0), new Point(wall, 255), new Scalar(4000), 3);
+                Cv2.Line(rafts, new Point(0, wall), new Point(255, wall), new Scalar(4000), 3);
+            }
+            Cv2.ImWrite(Path.Combine(plate, "B - 3(fld 1 wv DAPI).tif"), rafts);
+        }
+        string output = Path.Combine(lib.Root, "out");
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel(new NoDialogs { FieldValues = new Dictionary<string, string> { ["Output Folder"] = output } });
+            vm.SelectedFolderPath = lib.Root;
+            vm.OutputFolderPath = output;
+            await vm.RefreshLibraryCommand.RunAsync();
+            vm.SelectOnlyPlate(vm.Plates.Single());
+            RaftCalibrationViewModel? raft = null;
+            vm.OpenRaftCalibrationRequested += r => raft = r;
+            await vm.CalibrateCommand.RunAsync();
+            var window = new RaftCalibrationWindow { DataContext = raft };
+            window.Show();
+            try
+            {
+                async Task<RaftTilePreview> Loaded(Func<RaftTilePreview, bool> done)
+                {
+                    for (int i = 0; i < 400 && !raft!.Tiles.Any(t => t.ImageBuffer is not null && done(t)); i++) await Task.Delay(25);
+                    return raft!.Tiles.First(t => t.ImageBuffer is not null && done(t));
+                }
+                var tile = await Loaded(_ => true);
+
+                // Calibrate: click the lower left, upper left and upper right raft centres with their IDs; the fourth is
+                // inferred. A third raft off the upper left's axis (A5A5) is refused.
+                raft.CalibrationMode = true;
+                var said = new List<string>();
+                foreach (var (id, x, y) in new[] { ("A1A5", 40, 232), ("A1A1", 40, 40), ("A5A5", 232, 232), ("A5A1", 232, 40) })
+                {
+                    raft.RaftIdToSave = id;
+                    raft.HandleTilePointer(tile, x, y, tile.ImageBuffer!.Width, tile.ImageBuffer.Height, rightClick: false);
+                    said.Add(raft.Status);
+                }
+                Assert.StartsWith("Please select a raft above the previous point", said[2]);
+                Assert.True(raft.HasCompletedCalibration, raft.Status);
+
+                // The overlay (See Calibration) labels every raft of the field from the calibration.
+                Assert.True(raft.SeeCalibrationMode, raft.Status);
+                tile = await Loaded(t => t.DrawCommands.OfType<DrawText>().Any());
+                var labels = tile.DrawCommands.OfType<DrawText>().Select(t => t.Value).ToList();
+                Assert.Contains("A3A3", labels);
+                Assert.Contains("A5A5", labels);
+
+                raft.SaveCalibrationCommand.Execute(null);
+                string saved = Path.Combine(plate, "RaftCalibration B - 3.XML");
+                Assert.True(File.Exists(saved) && FIVE.FOVtoRaftID.CalibrationRafts.Load(saved).Calibrated, raft.Status);
+
+                await raft.ExportRaftsCommand.RunAsync();
+                var crops = Directory.GetFiles(Path.Combine(output, "RaftExport", "PLATE1")).Select(Path.GetFileName).ToList();
+                // Every whole raft is cut out but A5A5, a corner fiducial (left out by default).
+                for (int r = 1; r <= 5; r++)
+                    for (int c = 1; c <= 5; c++)
+                        Assert.True(crops.Any(f => f!.Contains($"_A{r}A{c}_")) != (r == 5 && c == 5), $"A{r}A{c}: {raft.Status}\n{string.Join("\n", crops)}");
+                // A whole raft is cut at its calibrated size (48 px), walls at its edges, dark inside.
+                using var crop = Cv2.ImRead(Path.Combine(output, "RaftExport", "PLATE1", crops.Single(f => f!.Contains("_A3A3_"))!), ImreadModes.Grayscale);
+                Assert.Equal((48, 48), (crop.Width, crop.Height));
+                Assert.True(crop.At<byte>(24, 0) > 4 * crop.At<byte>(24, 24), $"{crop.At<byte>(24, 0)} {crop.At<byte>(24, 24)}");
+            }
+            finally { window.Close(); }
+        });
+    }
+}
