@@ -50,4 +50,28 @@ public sealed class CliSmokeCommandTests
             Assert.Contains(json.GetProperty("marker").GetString()!, File.ReadAllText(ExceptionHelper.ExceptionUploadLocalPath));
         }
     }
+
+    [Fact]
+    public void Upload_smokes_write_the_session_log_to_the_share_the_sas_url_names()
+    {
+        string dir = Directory.CreateTempSubdirectory("five-share-").FullName;
+        try
+        {
+            using var share = new Stubs.AzureFiles.AzureFilesReceiver(dir);
+            Environment.SetEnvironmentVariable("FIVE_EXCEPTION_LOG_SAS_URL", share.DirectoryUrl);
+            foreach (var command in new[] { "exception-upload-smoke", "issue-upload-smoke" })
+            {
+                var json = Run(command);
+                Assert.True(json.GetProperty("remoteWriteSucceeded").GetBoolean(), json.ToString());
+                string uploaded = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Single();
+                Assert.Contains(json.GetProperty("marker").GetString()!, File.ReadAllText(uploaded));
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FIVE_EXCEPTION_LOG_SAS_URL", null);
+            ExceptionHelper.InitExceptionUploadFromConfig(Path.Combine(dir, "none.json"), "FiveTests");
+            Directory.Delete(dir, true);
+        }
+    }
 }

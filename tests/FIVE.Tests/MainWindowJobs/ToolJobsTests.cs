@@ -35,20 +35,42 @@ public sealed class ToolJobsTests
     }
 
     [Fact]
-    public async Task Report_issue_writes_the_report_to_the_local_file_without_an_upload_target()
+    public async Task Report_issue_writes_the_report_locally_and_uploads_it_to_the_configured_share()
     {
         string marker = "report-" + Guid.NewGuid().ToString("N");
         var dialogs = new NoDialogs
         {
             FieldValues = new Dictionary<string, string> { ["Name"] = "Tester", ["Email"] = "", ["Type"] = "Error Report", ["Description"] = marker }
         };
-        await CommandRun.OnUi(async () =>
+        string dir = Directory.CreateTempSubdirectory("five-share-").FullName;
+        try
         {
-            var vm = PlateLibrary.NewViewModel(dialogs);
-            await vm.ReportIssueCommand.RunAsync();
-            Assert.Equal("Issue report saved locally; cloud upload is not configured.", vm.StatusMessage);
-        });
-        Assert.Contains(marker, File.ReadAllText(ExceptionHelper.ExceptionUploadLocalPath));
+            await CommandRun.OnUi(async () =>
+            {
+                var vm = PlateLibrary.NewViewModel(dialogs);
+                await vm.ReportIssueCommand.RunAsync();
+                Assert.Equal("Issue report saved locally; cloud upload is not configured.", vm.StatusMessage);
+            });
+            Assert.Contains(marker, File.ReadAllText(ExceptionHelper.ExceptionUploadLocalPath));
+
+            using var share = new Stubs.AzureFiles.AzureFilesReceiver(dir);
+            Environment.SetEnvironmentVariable("FIVE_EXCEPTION_LOG_SAS_URL", share.DirectoryUrl);
+            // As FiveAvalonia.Program does at start.
+            ExceptionHelper.InitExceptionUploadFromConfig(appName: "FiveAvalonia");
+            await CommandRun.OnUi(async () =>
+            {
+                var vm = PlateLibrary.NewViewModel(dialogs);
+                await vm.ReportIssueCommand.RunAsync();
+                Assert.Equal("Issue Report Successful.", vm.StatusMessage);
+            });
+            Assert.Contains(marker, File.ReadAllText(Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Single()));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("FIVE_EXCEPTION_LOG_SAS_URL", null);
+            ExceptionHelper.InitExceptionUploadFromConfig(Path.Combine(dir, "none.json"), "FiveTests");
+            Directory.Delete(dir, true);
+        }
     }
 
     [Fact]
