@@ -38,4 +38,44 @@ public sealed class MetadataJobsTests
         Assert.True(pasted.IsLoaded, pasted.ErrorMessage);
         Assert.Equal("Treated", pasted.Layout!.Wells["B3"]["Group"]);
     }
+
+    [Fact]
+    public async Task Edit_metadata_saves_a_typed_well_value_then_a_plate_map_read_from_a_file()
+    {
+        using var lib = new PlateLibrary();
+        string plate = lib.AddPlate("PLATE1", "B - 3", "C - 4");
+        string map = Path.Combine(lib.Root, "map.csv");
+        File.WriteAllText(map, "Plate,Well,Treatment,Dose\nPLATE1,B3,DMSO,0\nPLATE1,C04,Drug,10\n");
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel();
+            vm.SelectedFolderPath = lib.Root;
+            vm.OutputFolderPath = Path.Combine(lib.Root, "out");
+            await vm.RefreshLibraryCommand.RunAsync();
+            MetadataEditorViewModel? editor = null;
+            vm.OpenMetadataEditorRequested += e => editor = e;
+            vm.SelectOnlyPlate(vm.Plates.Single());
+            vm.EditMetadataCommand.Execute(null);
+            Assert.NotNull(editor);
+            // Two wells, no saved layout: one row a well under the default field. Type into C4, then OK.
+            Assert.Equal(2, editor.Rows.Count);
+            editor.Rows[1].Cells[0].Value = "Ctrl";
+            Assert.True(editor.SaveAllWithResult().IsSuccess, editor.StatusText);
+            Assert.Equal("Ctrl", ScanLayout.LoadWithDiagnostics(plate).Layout!.ResolveValuesForWell("C - 4")["mlClassSimple"]);
+
+            vm.EditMetadataCommand.Execute(null); // reopened on the saved layout
+            Assert.Equal("Ctrl", editor.Rows[1].Cells[0].Value);
+            editor.SharedPlateMapPath = map; // the path Browse... puts in the box, then "Read columns"
+            editor.ReadPlateMapCommand.Execute(null);
+            Assert.Equal(["Treatment", "Dose"], editor.IncludedPlateMapColumns.Where(c => c.IsIncluded).Select(c => c.Name));
+            editor.IncludedPlateMapColumns[3].IsIncluded = false;
+            editor.ApplyPlateMapReferenceCommand.Execute(null);
+            Assert.True(editor.SaveAllWithResult().IsSuccess, editor.StatusText);
+        });
+        var saved = ScanLayout.LoadWithDiagnostics(plate);
+        Assert.True(saved.IsLoaded, saved.ErrorMessage);
+        Assert.Equal(map, saved.Layout!.Reference!.FilePath);
+        Assert.Equal(["Treatment"], saved.Layout.Columns);
+        Assert.Equal("Drug", saved.Layout.ResolveValuesForWell("C - 4")["Treatment"]);
+    }
 }
