@@ -1,11 +1,12 @@
 using FiveAvalonia.Services;
+using static FIVE.Tests.Commands.CliMain;
 
 namespace FIVE.Tests.Commands;
 
+[Collection("Cli console")]
 public sealed class AnnotationCommandTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("five-anno-").FullName;
-    private readonly HeadlessToolRunner _runner = new();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -21,20 +22,21 @@ public sealed class AnnotationCommandTests : IDisposable
             "PLATE1\tC - 4\t0\t3\t32\t32\tLive\t0.7",
             "OTHER\tC - 4\t0\t4\t32\t32\tLive\t0.7"]);
 
-        var imported = _runner.ImportSegAnnotations([plate], seg);
+        var imported = Data("import-seg-annotations", "--seg-objects", seg, plate);
 
-        Assert.Equal((1, 4, 3, 2, 1), (imported.SuccessfulFolders, imported.RowsRead, imported.PointsWritten, imported.WellsWritten, imported.SkippedRows));
+        Assert.Equal((1, 4, 3, 2, 1), (imported.GetProperty("SuccessfulFolders").GetInt32(), imported.GetProperty("RowsRead").GetInt32(),
+            imported.GetProperty("PointsWritten").GetInt32(), imported.GetProperty("WellsWritten").GetInt32(), imported.GetProperty("SkippedRows").GetInt32()));
         Assert.True(File.Exists(Path.Combine(plate, "ImageCheckList B - 3.XML")));
 
         string output = Path.Combine(_dir, "annos");
         string json = Path.Combine(_dir, "annos.json");
         new AnnotationExportSettings { OutputFolder = output, CropSize = 16, SaveBackAnnotations = false }.Save(json);
-        var exported = _runner.ExportAnnotations([plate], json);
-        Assert.Equal(3, exported.MatchedAnnotations);
+        var exported = Data("annotations", json, plate);
+        Assert.Equal(3, exported.GetProperty("MatchedAnnotations").GetInt32());
         var crops = Directory.GetFiles(output, "*.*", SearchOption.AllDirectories);
-        Assert.True(exported.Export.ImagesWritten == 3, string.Join("\n", crops));
+        Assert.True(exported.GetProperty("Export").GetProperty("ImagesWritten").GetInt32() == 3, string.Join("\n", crops));
 
-        var ex = Assert.Throws<FileNotFoundException>(() => _runner.ImportSegAnnotations([plate], Path.Combine(_dir, "missing.txt")));
-        Assert.Equal("SegObjsCell file, TextData folder, or SEG run folder was not found.", ex.Message);
+        Assert.Equal("SegObjsCell file, TextData folder, or SEG run folder was not found.",
+            Error("seg-annos", "-s", Path.Combine(_dir, "missing.txt"), plate));
     }
 }

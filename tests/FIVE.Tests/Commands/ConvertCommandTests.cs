@@ -1,8 +1,9 @@
-using FIVE.VelveRia;
 using OpenCvSharp;
+using static FIVE.Tests.Commands.CliMain;
 
 namespace FIVE.Tests.Commands;
 
+[Collection("Cli console")]
 public sealed class ConvertCommandTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("five-convert-").FullName;
@@ -35,16 +36,15 @@ public sealed class ConvertCommandTests : IDisposable
             """);
         string output = Path.Combine(_dir, "out");
 
-        var result = OmeTiffConverter.Convert(plate, output, (IProgress<string>?)null, default, 8, null, null);
+        var result = Data("split-ome-tiff", plate, "--output", output)[0];
 
-        Assert.Equal((2, 2, "OMEPLATE"), (result.ImagesWritten, result.ImagesFiveLoads, result.PlateId));
+        Assert.Equal((2, 2, "OMEPLATE"), (result.GetProperty("ImagesWritten").GetInt32(), result.GetProperty("ImagesFiveLoads").GetInt32(), result.GetProperty("PlateId").GetString()));
         var tiffs = Directory.GetFiles(output, "*.tif*").Order().ToArray();
         Assert.Equal(2, tiffs.Length);
         using var second = Cv2.ImRead(tiffs[1], ImreadModes.Unchanged);
         Assert.Equal((32, 2000.0), (second.Width, second.Mean().Val0));
 
-        var ex = Assert.Throws<IOException>(() => OmeTiffConverter.Convert(plate, output, (IProgress<string>?)null, default, 8, null, null));
-        Assert.Equal($"The output folder '{output}' is not empty.", ex.Message);
+        Assert.Equal($"The output folder '{output}' is not empty.", Error("convert-ome-tiff", plate, "--output", output));
     }
 
     /// <summary>A Cellomics .DIB: the 52-byte bitmap header, then 16-bit pixels all set to <paramref name="value"/>.</summary>
@@ -65,14 +65,13 @@ public sealed class ConvertCommandTests : IDisposable
         WriteDib(Path.Combine(plate, "CELLO_C03f00d0.DIB"), 8, 300);
         string output = Path.Combine(_dir, "out");
 
-        var result = OmeTiffConverter.Convert(plate, output, (IProgress<string>?)null, default, 8, null, null);
+        var result = Data("convert-cellomics", plate, "--output", output)[0];
 
-        Assert.Equal((3, 3), (result.ImagesWritten, result.ImagesFiveLoads));
+        Assert.Equal((3, 3), (result.GetProperty("ImagesWritten").GetInt32(), result.GetProperty("ImagesFiveLoads").GetInt32()));
         var means = Directory.GetFiles(output, "*.tif*").Select(f => { using var m = Cv2.ImRead(f, ImreadModes.Unchanged); return m.Mean().Val0; });
         Assert.Equal([100.0, 200.0, 300.0], means.Order());
 
         WriteDib(Path.Combine(plate, "CELLO_C03f00d1.DIB"), 4, 400);
-        var ex = Assert.Throws<AggregateException>(() => OmeTiffConverter.Convert(plate, Path.Combine(_dir, "out2"), (IProgress<string>?)null, default, 8, null, null));
-        Assert.Equal("'CELLO_C03f00d1.DIB' is 4 x 4 x 1 at 16 bits; the plate is 8 x 8 x 1 at 16 bits.", Assert.IsType<InvalidDataException>(ex.InnerException).Message);
+        Assert.Contains("('CELLO_C03f00d1.DIB' is 4 x 4 x 1 at 16 bits; the plate is 8 x 8 x 1 at 16 bits.)", Error("convert-plate", plate, "--output", Path.Combine(_dir, "out2")));
     }
 }

@@ -1,8 +1,6 @@
 using System.Text;
-using System.Text.Json;
-using FIVE.VelveRia;
-using FiveAvalonia.Cli;
 using OpenCvSharp;
+using static FIVE.Tests.Commands.CliMain;
 
 namespace FIVE.Tests.Commands;
 
@@ -45,14 +43,8 @@ public sealed class CziCommandTests : IDisposable
         WriteCzi(Path.Combine(plate, "a.czi"), 100, 200);
         string output = Path.Combine(_dir, "out");
 
-        var (oldOut, oldErr) = (Console.Out, Console.Error);
-        var console = new StringWriter();
-        Console.SetOut(console);
-        Console.SetError(new StringWriter());
-        try { Assert.Equal(0, Program.Main(["convert-czi", plate, "--output", output, "--json-only"]).GetAwaiter().GetResult()); }
-        finally { Console.SetOut(oldOut); Console.SetError(oldErr); }
+        var result = Data("convert-czi", plate, "--output", output)[0];
 
-        var result = JsonDocument.Parse(console.ToString()).RootElement.GetProperty("data")[0];
         Assert.Equal(2, result.GetProperty("ImagesWritten").GetInt32());
         var means = Directory.GetFiles(output, "*.tif*").Order().Select(f => { using var m = Cv2.ImRead(f, ImreadModes.Unchanged); return (m.Width, m.Mean().Val0); });
         Assert.Equal([(4, 100.0), (4, 200.0)], means);
@@ -62,7 +54,6 @@ public sealed class CziCommandTests : IDisposable
         Assert.Contains("Row=\"2\" Column=\"2\"", companion);
 
         File.WriteAllText(Path.Combine(plate, "b.czi"), new string('x', 200));
-        var ex = Assert.ThrowsAny<Exception>(() => OmeTiffConverter.Convert(plate, Path.Combine(_dir, "out2"), (IProgress<string>?)null, default, 8, null, null));
-        Assert.Equal("'b.czi' is not a CZI file.", (ex.InnerException ?? ex).Message);
+        Assert.Contains("'b.czi' is not a CZI file.", Error("convert-czi", plate, "--output", Path.Combine(_dir, "out2")));
     }
 }

@@ -1,6 +1,5 @@
-using System.Text.Json;
 using FIVE.VelveRia;
-using FiveAvalonia.Cli;
+using static FIVE.Tests.Commands.CliMain;
 
 namespace FIVE.Tests.Commands;
 
@@ -43,27 +42,11 @@ public sealed class IncucyteCommandTests : IDisposable
         WriteIncucyteTiff(Path.Combine(plate, "VID1_B2_1_2026y01m02d_03h04m.tif"), "B2", 1);
         WriteIncucyteTiff(Path.Combine(plate, "VID1_C3_1_2026y01m02d_03h04m.tif"), "C3", 10);
 
-        var (code, json) = Run("convert-incucyte", plate);
+        var result = Data("convert-incucyte", plate)[0];
 
-        Assert.True(code == 0, json.ToString());
-        var result = json.GetProperty("data")[0];
         Assert.Equal(2, result.GetProperty("ImagesFiveLoads").GetInt32());
         Assert.True(INCELL_Helper.TryLoadXDCE(plate, out var xdce, out _) && xdce!.Images.Count == 2);
 
-        (code, json) = Run("convert-incucyte", plate);
-        Assert.Equal(1, code);
-        Assert.StartsWith($"'{plate}' already has plate metadata", json.GetProperty("error").GetString());
-    }
-
-    private static (int, JsonElement) Run(params string[] args)
-    {
-        var (oldOut, oldErr) = (Console.Out, Console.Error);
-        var output = new StringWriter();
-        Console.SetOut(output);
-        Console.SetError(new StringWriter());
-        int code;
-        try { code = Program.Main([.. args, "--json-only"]).GetAwaiter().GetResult(); }
-        finally { Console.SetOut(oldOut); Console.SetError(oldErr); }
-        return (code, JsonDocument.Parse(output.ToString()).RootElement.Clone());
+        Assert.StartsWith($"'{plate}' already has plate metadata", Error("convert-incucyte", plate));
     }
 }

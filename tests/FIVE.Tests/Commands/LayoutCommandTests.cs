@@ -1,12 +1,13 @@
 using System.Text.Json;
 using FiveAvalonia.Services;
+using static FIVE.Tests.Commands.CliMain;
 
 namespace FIVE.Tests.Commands;
 
+[Collection("Cli console")]
 public sealed class LayoutCommandTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("five-layout-").FullName;
-    private readonly HeadlessToolRunner _runner = new();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -24,7 +25,7 @@ public sealed class LayoutCommandTests : IDisposable
     public void Five_layout_mixplan_writes_one_row_per_mix_well_split_by_percent()
     {
         string output = Path.Combine(_dir, "plan.txt");
-        var result = _runner.BuildFiveLayoutMixPlan(WriteFormFields(true), output, false);
+        var result = Data("five-layout-mixplan", WriteFormFields(true), "--output", output, "--ordered");
 
         var lines = File.ReadAllLines(output);
         Assert.StartsWith("Mix\tPercent G2\tPlate", lines[0]);
@@ -32,22 +33,20 @@ public sealed class LayoutCommandTests : IDisposable
         Assert.NotEmpty(rows);
         Assert.All(rows, r => Assert.Equal(("Mix50", "50", "FIV123P1"), (r[0], r[1], r[2])));
         Assert.All(rows, r => Assert.Equal(r[5], r[7]));
-        Assert.Equal(rows.Count, result.MixPlanRows);
+        Assert.Equal(rows.Count, result.GetProperty("MixPlanRows").GetInt32());
 
-        var ex = Assert.Throws<InvalidOperationException>(() => _runner.BuildFiveLayoutMixPlan(WriteFormFields(false), output));
-        Assert.StartsWith("No MixPlan was generated.", ex.Message);
+        Assert.StartsWith("No MixPlan was generated.", Error("layout-mixplan", WriteFormFields(false), output));
     }
 
     [Fact]
     public void Five_layout_export_writes_the_plate_map_into_the_experiment_folder()
     {
-        var result = _runner.ExportFiveLayoutArrangement(WriteFormFields(true), null, false);
+        var result = Data("five-layout-export", WriteFormFields(true), "--ordered");
 
-        Assert.Equal(Path.Combine(_dir, "export", "FIV123"), result.OutputFolder);
-        Assert.True(File.Exists(result.PlateMapPath));
-        Assert.Contains("G1", File.ReadAllText(result.PlateMapPath));
+        Assert.Equal(Path.Combine(_dir, "export", "FIV123"), result.GetProperty("OutputFolder").GetString());
+        string plateMap = result.GetProperty("PlateMapPath").GetString()!;
+        Assert.Contains("G1", File.ReadAllText(plateMap));
         // Three destination columns cannot be shared out over the default two tips.
-        var ex = Assert.Throws<InvalidDataException>(() => _runner.ExportFiveLayoutArrangement(WriteFormFields(true, 3), null));
-        Assert.Contains("Requested destination columns (3) are not divisible by active tips (2).", ex.Message);
+        Assert.Contains("Requested destination columns (3) are not divisible by active tips (2).", Error("layout-export", WriteFormFields(true, 3)));
     }
 }

@@ -1,11 +1,11 @@
-using FiveAvalonia.Services;
+using static FIVE.Tests.Commands.CliMain;
 
 namespace FIVE.Tests.Commands;
 
+[Collection("Cli console")]
 public sealed class PlateCommandTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("five-cmd-").FullName;
-    private readonly HeadlessToolRunner _runner = new();
 
     public void Dispose() => Directory.Delete(_dir, true);
 
@@ -16,15 +16,15 @@ public sealed class PlateCommandTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_dir, "notaplate"));
         string output = Path.Combine(_dir, "out");
 
-        var result = _runner.TraversePlates([_dir], "", false, false, null, null, null, null, 0, output);
+        var result = Data("plate-traverse", "--output", output, _dir);
 
-        var item = Assert.Single(result.Plates);
-        Assert.Equal((1, 1, "PLATE1"), (result.RootCount, result.PlateCount, item.PlateId));
-        Assert.Equal(Path.GetFullPath(plate), Path.GetFullPath(item.Path));
-        Assert.True(File.Exists(result.OutputJsonPath) && File.Exists(result.OutputListPath));
-        Assert.Contains(plate, File.ReadAllText(result.OutputListPath!));
-        var ex = Assert.Throws<InvalidOperationException>(() => _runner.TraversePlates([], "", false, false, null, null, null, null, 0, null));
-        Assert.Equal("Provide at least one root folder to traverse.", ex.Message);
+        var item = Assert.Single(result.GetProperty("Plates").EnumerateArray());
+        Assert.Equal((1, 1, "PLATE1"), (result.GetProperty("RootCount").GetInt32(), result.GetProperty("PlateCount").GetInt32(), item.GetProperty("PlateId").GetString()));
+        Assert.Equal(Path.GetFullPath(plate), Path.GetFullPath(item.GetProperty("Path").GetString()!));
+        Assert.True(File.Exists(result.GetProperty("OutputJsonPath").GetString()));
+        Assert.Contains(plate, File.ReadAllText(result.GetProperty("OutputListPath").GetString()!));
+        string missing = Path.Combine(_dir, "missing");
+        Assert.Equal("Traversal root was not found: " + missing, Error("find-plates", missing));
     }
 
     [Fact]
@@ -41,15 +41,14 @@ public sealed class PlateCommandTests : IDisposable
             </Protocol></Root>
             """);
 
-        var result = _runner.DecodeTecan(tdd, Path.Combine(_dir, "out"));
+        var result = Data("tecan-decode", tdd, "--output", Path.Combine(_dir, "out"));
 
-        var pre = File.ReadAllLines(result.PreCsvPath).Where(l => l.Length > 0).ToArray();
-        var post = File.ReadAllLines(result.PostCsvPath).Where(l => l.Length > 0).ToArray();
+        var pre = File.ReadAllLines(result.GetProperty("PreCsvPath").GetString()!).Where(l => l.Length > 0).ToArray();
+        var post = File.ReadAllLines(result.GetProperty("PostCsvPath").GetString()!).Where(l => l.Length > 0).ToArray();
         Assert.StartsWith("A, 1, DrugA,  2.5", pre[1]);
         Assert.StartsWith("A, 2, Diluent,  0", pre[2]);
         Assert.StartsWith("A, 1, Diluent,  0", post[1]);
         Assert.StartsWith("A, 2, DrugA,  2.5", post[2]);
-        var ex = Assert.Throws<InvalidDataException>(() => _runner.DecodeTecan(" ", ""));
-        Assert.Equal("Provide a Tecan .tdd/.xml file.", ex.Message);
+        Assert.Equal("Tecan file was not found.", Error("decode-tecan", "--input", Path.Combine(_dir, "missing.tdd")));
     }
 }
