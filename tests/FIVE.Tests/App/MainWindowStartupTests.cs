@@ -10,7 +10,7 @@ namespace FIVE.Tests.App;
 public class MainWindowStartupTests
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<FiveAvalonia.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<FiveAvalonia.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     /// <summary>Avalonia allows one Application a process, so every headless test dispatches here.</summary>
     internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(MainWindowStartupTests));

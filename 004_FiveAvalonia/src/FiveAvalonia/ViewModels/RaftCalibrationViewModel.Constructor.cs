@@ -146,6 +146,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         RefreshAnnotationScopeChoices();
         // Clipping inputs start from the default config; building a session reads them.
         ApplyLoadedClippingConfigToUi(null);
+        // The window binds its size, rails and tiles to these; it opens in the windowed layout.
+        ApplyWindowedViewPreset();
     }
 
     /// <summary>

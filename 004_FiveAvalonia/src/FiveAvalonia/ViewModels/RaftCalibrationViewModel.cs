@@ -608,7 +608,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     private readonly HashSet<TimeRegion> _timeRegionsPendingDelete = new();
     private readonly HashSet<TimeRegion> _timeRegionsReplaced = new();
     private bool _savedTimeRegionsLoaded;
-    private int _nextTimeRegionId;
+    private int _nextTimeRegionId = 1;
     /// <summary>
     /// The set is kept sorted so the lowest freed region id is always available through Min.
     /// </summary>
