@@ -407,7 +407,7 @@ public sealed partial class HeadlessToolRunner
                 cmsPlateMap = clsPreview.CmsPlateMapPaths.FirstOrDefault() ?? "",
                 prepMap = clsPreview.PrepMapPath,
                 outputFolder = clsPreview.OutputFolder,
-                montageImagePath = montagePath
+                displayImage = montagePath
             };
         }
 

@@ -153,7 +153,7 @@ public sealed partial class HeadlessToolRunner
                 var wellFov = !string.IsNullOrWhiteSpace(spec.Well) && spec.Fov.HasValue
                     ? new WvFieldRef(spec.Well!, spec.Fov.Value) : null;
                 var analysis = WavelengthSettingsBuilder.Analyze(imageDir, excludedFields, wellFov);
-                var panels = analysis.Channels.Select(c => (new WvGrayPanel(c.WvIdx, c.Gain, c.Black, PanelLabel(c.WvIdx, c.Abbrev, c.Name, c.Gain, c.Black)), $"w{c.FileWavelength}", c.EmissionNm)).ToList();
+                var panels = analysis.Channels.Select(c => (new WvGrayPanel(c.WvIdx, c.Gain, c.Black, PanelLabel(c.WvIdx, c.Abbrev, c.Name, c.Gain, c.Black)), c.SourceWell, c.SourceFov)).ToList();
                 var montage = WavelengthSettingsBuilder.RenderLeveledChannelsPerField(imageDir, panels, outDir, 560);
                 var montageFile = Path.Combine(outDir, "wv_leveled_montage.jpg");
                 // Channels that were rescued or lack enough signal are listed together so the
@@ -171,7 +171,7 @@ public sealed partial class HeadlessToolRunner
                 return new
                 {
                     op,
-                    displayImagePath = montageFile,
+                    displayImage = montageFile,
                     standardDisplayImagePath = montageFile,
                     presentationHint = PreviewPresentationHint,
                     reshuffled = analysis.Reshuffled,
@@ -221,7 +221,7 @@ public sealed partial class HeadlessToolRunner
                 return new
                 {
                     op,
-                    displayImagePath = cMontage,
+                    displayImage = cMontage,
                     standardDisplayImagePath = cMontage,
                     presentationHint = PreviewPresentationHint,
                     updatedImagePaths = previews,
@@ -242,7 +242,7 @@ public sealed partial class HeadlessToolRunner
                 return new
                 {
                     op,
-                    displayImagePath = luMontage,
+                    displayImage = luMontage,
                     standardDisplayImagePath = luMontage,
                     presentationHint = PreviewPresentationHint,
                     updatedImagePaths = rendered,
@@ -264,7 +264,7 @@ public sealed partial class HeadlessToolRunner
                     {
                         op,
                         imagePaths = images,
-                        displayImagePath = cMontage,
+                        displayImage = cMontage,
                         standardDisplayImagePath = cMontage,
                         presentationHint = PreviewPresentationHint,
                         fields = batchFields.Select(f => new { well = f.Well, fov = f.Fov }).ToList(),
@@ -275,7 +275,7 @@ public sealed partial class HeadlessToolRunner
                 var cOut = spec.Out ?? Path.Combine(outDir, "wv_composite.jpg");
                 WavelengthSettingsBuilder.RenderComposite(imageDir, well, fov, choices, cOut);
                 progress?.Report($"Composite rendered for {well}/s{fov}: {cOut}");
-                return new { op, displayImagePath = cOut, standardDisplayImagePath = cOut, presentationHint = PreviewPresentationHint, field = new { well, fov } };
+                return new { op, displayImage = cOut, standardDisplayImagePath = cOut, presentationHint = PreviewPresentationHint, field = new { well, fov } };
             }
             case "write":
             {

@@ -238,7 +238,7 @@ public static class WavelengthSettingsBuilder
             if (chosen.Fracs[wv] >= WavelengthSignalFloor)
             {
                 var (black, white) = chosen.Levels[wv];
-                channels.Add(new WvChannelLevel(widx, wv, name, abbrev, emission,
+                channels.Add(new WvChannelLevel(wv, wv, name, abbrev, emission,
                     FiveAvalonia.ViewModels.WavelengthRow.ResolveAutoGain(white, cameraMaxIntensity), RoundBlack(black), chosen.Well, chosen.Fov, false, true));
             }
             else
@@ -252,13 +252,13 @@ public static class WavelengthSettingsBuilder
                 if (donor is not null)
                 {
                     var (black, white) = donor.Levels[wv];
-                    channels.Add(new WvChannelLevel(widx, wv, name, abbrev, emission,
+                    channels.Add(new WvChannelLevel(wv, wv, name, abbrev, emission,
                         FiveAvalonia.ViewModels.WavelengthRow.ResolveAutoGain(white, cameraMaxIntensity), RoundBlack(black), donor.Well, donor.Fov, true, true));
                 }
                 else
                 {
                     var (black, white) = chosen.Levels[wv];
-                    channels.Add(new WvChannelLevel(widx, wv, name, abbrev, emission,
+                    channels.Add(new WvChannelLevel(wv, wv, name, abbrev, emission,
                         FiveAvalonia.ViewModels.WavelengthRow.ResolveAutoGain(white, cameraMaxIntensity), RoundBlack(black), chosen.Well, chosen.Fov, false, false));
                 }
             }
