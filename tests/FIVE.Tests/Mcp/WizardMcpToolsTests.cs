@@ -38,6 +38,8 @@ public sealed class WizardMcpToolsTests
     async Task Refused(McpClient client, string tool, Dictionary<string, object?> args, string message)
     {
         Assert.True((await client.CallToolAsync(tool, args)).IsError);
+        // The console logger writes stderr from its own queue, so the line may trail the answer.
+        for (var wait = 0; wait < 100 && !_log.Any(l => l.Contains(message)); wait++) await Task.Delay(50);
         Assert.Contains(_log, l => l.Contains(message));
     }
 
