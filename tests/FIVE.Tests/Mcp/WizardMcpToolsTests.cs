@@ -116,6 +116,10 @@ public sealed class WizardMcpToolsTests
         Assert.Equal((3, 7), (made.GetProperty("raftsWritten").GetInt32(), made.GetProperty("randomSeed").GetInt32()));
         var pickFile = Path.Combine(made.GetProperty("outputFolder").GetString()!, made.GetProperty("pickPlateName").GetString() + ".txt");
         Assert.Equal(4, File.ReadAllLines(pickFile).Length);
+        // The CMS plate map is filled from the template shipped beside the program: a header row, then one row a destination well.
+        using (var cms = System.IO.Compression.ZipFile.OpenRead(made.GetProperty("cmsPlateMaps")[0].GetString()!))
+        using (var reader = new StreamReader(cms.GetEntry("xl/sharedStrings.xml")!.Open()))
+            Assert.Contains("<t>Array Row</t>", reader.ReadToEnd());
         // The rafts are tagged picked on disk: a new server leaves them out unless asked to include them.
         await using var again = await Start();
         (pick, _) = await Call(again, "pick_plate_preview", new() { ["plates"] = plate.Dir, ["className"] = "Live" });
