@@ -185,6 +185,7 @@ public sealed class LiveMcpToolsTests
         var capture = await client.CallToolAsync("five_capture_window");
         Assert.True(capture.IsError != true);
         var png = Assert.IsType<ImageContentBlock>(capture.Content[1]);
+        File.Delete(JsonDocument.Parse(((TextContentBlock)capture.Content[0]).Text).RootElement.GetProperty("OutputPath").GetString()!);
         using (var image = Cv2.ImDecode(png.DecodedData.ToArray(), ImreadModes.Unchanged))
             Assert.True(image.Width > 1000 && image.Height > 600, $"{image.Width}x{image.Height}");
         Assert.True((await Call(client, "five_slideshow", new() { ["run"] = true })).GetProperty("Running").GetBoolean());
