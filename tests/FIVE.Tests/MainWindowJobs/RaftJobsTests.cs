@@ -1,3 +1,4 @@
+using Avalonia.VisualTree;
 using FIVE.RaftCal.Primitives;
 using FiveAvalonia;
 using FiveAvalonia.ViewModels;
@@ -65,6 +66,13 @@ public sealed class RaftJobsTests
                 var labels = tile.DrawCommands.OfType<DrawText>().Select(t => t.Value).ToList();
                 Assert.Contains("A3A3", labels);
                 Assert.Contains("A5A5", labels);
+
+                // A plate of one field a well opens that field at full size, in place of the 2x2 grid.
+                Assert.True(raft.IsFullscreen, raft.Status);
+                window.UpdateLayout();
+                var full = window.GetVisualDescendants().OfType<Avalonia.Controls.ContentControl>().Single(c => c.Content is RaftTilePreview);
+                Assert.True(full.IsEffectivelyVisible && full.GetVisualDescendants().OfType<Avalonia.Controls.Image>().Any(i => i.Source is not null));
+                raft.ExitFullscreen();
 
                 raft.SaveCalibrationCommand.Execute(null);
                 string saved = Path.Combine(plate, "RaftCalibration B - 3.XML");
