@@ -104,9 +104,15 @@ public sealed class CheckJobsTests
                 Assert.True(list.Contains("B2C3") && list.Contains("B4C2") && !list.Contains("nr0"), list);
                 string map = Assert.Single(Directory.GetFiles(picks, "CMSPlateMap__A1_P1_*.xlsx"));
                 Assert.True(File.Exists(Path.Combine(cms, "A1", Path.GetFileName(map))), check.StatusText);
+                Assert.Contains("PickPlate=PLATE1P1", File.ReadAllText(Path.Combine(plate, "ImageCheckList B - 3.XML")));
                 Assert.Equal(2, check.Entries.Count(e => !e.IsHeader));
                 await check.MakePickPlateCommand.RunAsync();
                 Assert.Equal("No eligible unpicked CMS rafts matched the current filter.", check.StatusText);
+                // Clear Picked Markers (confirmed) takes the tags off and the two rafts come back.
+                dialogs.Confirm = true;
+                await check.ClearPickedCommand.RunAsync();
+                Assert.Equal(4, check.Entries.Count(e => !e.IsHeader));
+                Assert.DoesNotContain("PickPlate=", File.ReadAllText(Path.Combine(plate, "ImageCheckList B - 3.XML")));
             }
             finally { window.Close(); }
         });
