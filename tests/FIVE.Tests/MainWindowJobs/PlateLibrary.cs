@@ -52,11 +52,12 @@ internal sealed class NoDialogs : IDialogService
     public string? Folder { get; set; }
     public IReadOnlyList<string> Files { get; set; } = [];
     public string? PickedFile { get; set; }
+    public string? SavedFile { get; set; }
     public IReadOnlyDictionary<string, string>? FieldValues { get; set; }
     public Task<string?> PickFolderAsync(string title, string? initialPath = null) => Task.FromResult(Folder);
     public Task<string?> PickFileAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult(PickedFile);
     public Task<IReadOnlyList<string>> PickFilesAsync(string title, string? filterName = null, string[]? extensions = null) => Task.FromResult(Files);
-    public Task<string?> SaveFileAsync(string title, string? suggestedFileName = null, string? initialDirectory = null, string? filterName = null, string[]? extensions = null) => Task.FromResult<string?>(null);
+    public Task<string?> SaveFileAsync(string title, string? suggestedFileName = null, string? initialDirectory = null, string? filterName = null, string[]? extensions = null) => Task.FromResult(SavedFile);
     public Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK", string cancelText = "Cancel") => Task.FromResult(Confirm);
     public Task<IReadOnlyDictionary<string, string>?> ShowFieldEditorAsync(string title, IReadOnlyList<(string Field, string Value)> fields,
         Action<IReadOnlyDictionary<string, string>>? onPreview = null, Action<IReadOnlyDictionary<string, string>>? onSave = null,
