@@ -107,7 +107,10 @@ public sealed class LayoutJobsTests
                 catalog = await OpenCatalog();
                 Assert.Equal((lib.Root, store), (catalog.Roots, catalog.StorePath));
                 Assert.Equal(["FAB123P1", "FAB123P2"], catalog.Results.Select(r => r.Plates));
-                var shown = window.OwnedWindows[^1].GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().Select(t => t.Text).ToList();
+                var catalogWindow = window.OwnedWindows[^1];
+                List<string?> Shown() { catalogWindow.UpdateLayout(); return catalogWindow.GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().Select(t => t.Text).ToList(); }
+                await Until(() => Shown().Contains("FAB123P2")); // the list lays its rows out after the results arrive
+                var shown = Shown();
                 Assert.True(shown.Contains("FAB123P1") && shown.Contains("FAB123P2") && shown.Contains(catalog.SnapshotDetails), string.Join("|", shown));
                 Assert.StartsWith("1 experiments; updated", catalog.SnapshotDetails);
 
