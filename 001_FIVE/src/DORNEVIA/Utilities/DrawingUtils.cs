@@ -449,17 +449,20 @@ namespace DORNEVIA.Utilities
         {
             if (xI == null) return new Mat();
             var key = (AdjustImagePath(xI), blackPoint, whitePoint, invert);
-            if (!AdjustedGray16Cache.TryGetValue(key, out Mat cached))
-            {
-                cached = GetAdjustedImageGray16Mat(xI, blackPoint, whitePoint, invert);
-                // A failed load (empty Mat) is returned but not kept.
-                if (cached.Empty()) return cached;
-                using var entry = AdjustedGray16Cache.CreateEntry(key);
-                entry.Size = 1;
-                entry.Value = cached;
-                entry.RegisterPostEvictionCallback((_, value, _, _) => (value as Mat)?.Dispose());
-            }
-            return cached.Clone();
+            // Eviction disposes a cached Mat on a pool thread (also right away when a full cache
+            // rejects a new entry), so a hit is copied under the lock that eviction takes, and a
+            // fresh load is copied before it goes into the cache.
+            lock (AdjustedGray16Cache)
+                if (AdjustedGray16Cache.TryGetValue(key, out Mat hit)) return hit.Clone();
+            Mat cached = GetAdjustedImageGray16Mat(xI, blackPoint, whitePoint, invert);
+            // A failed load (empty Mat) is returned but not kept.
+            if (cached.Empty()) return cached;
+            Mat copy = cached.Clone();
+            using var entry = AdjustedGray16Cache.CreateEntry(key);
+            entry.Size = 1;
+            entry.Value = cached;
+            entry.RegisterPostEvictionCallback((_, value, _, _) => { lock (AdjustedGray16Cache) (value as Mat)?.Dispose(); });
+            return copy;
         }
 
         /// <summary><see cref="GetAdjustedImageMat(XDCE_Image, float, wvDisplayParam, bool, bool)"/>, inverted when asked.</summary>
