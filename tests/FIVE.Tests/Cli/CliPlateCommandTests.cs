@@ -217,5 +217,17 @@ public sealed class CliPlateCommandTests : IDisposable
         var comparisons = data.GetProperty("Comparisons").EnumerateArray().ToList();
         Assert.Equal(["bounding", "background", "min-above", "growth"], comparisons.Select(c => c.GetProperty("Stage").GetString()).Take(4));
         Assert.All(comparisons, c => Assert.True(File.Exists(c.GetProperty("DisplayImage").GetString())));
+
+        // A spot row with no threshold is automatic; its background and threshold stages look up the shipped FIW152 table.
+        Assert.Equal(0, Run("segmentation-settings-create", _plate.Json, "--output", spotJson, "--spot-wavelength", "1").Code);
+        foreach (var stage in new[] { "bounding", "background", "threshold", "all" })
+        {
+            File.WriteAllText(options, $$"""{"wavelength":1,"stage":"{{stage}}"}""");
+            (code, json, err) = Run("segmentation-spot-preview", spotJson, "--output", Path.Combine(_plate.Dir, stage), "--spot-options", options, _plate.Dir);
+            Assert.True(code == 0, json.ToString() + err);
+            spotJson = json.GetProperty("data").GetProperty("SettingsJson").GetString()!;
+            Assert.All(json.GetProperty("data").GetProperty("Comparisons").EnumerateArray(), c => Assert.NotEmpty(c.GetProperty("Choices").EnumerateArray()));
+        }
+        Assert.Equal(["bounding", "background", "threshold"], json.GetProperty("data").GetProperty("Comparisons").EnumerateArray().Select(c => c.GetProperty("Stage").GetString()));
     }
 }
