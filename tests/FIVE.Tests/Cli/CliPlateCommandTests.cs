@@ -47,12 +47,12 @@ public sealed class CliPlateCommandTests : IDisposable
     [Fact]
     public void CreateWavelengthSettings_WriteOpSavesXml()
     {
-        var (code, json, err) = Run("create-wavelength-settings", _plate.Dir, "--settings", WriteSpec());
+        var (code, json, err) = Run("create-wavelength-settings", _plate.Dir, "--settings", WriteSpec(invert: true));
         Assert.True(code == 0, json.ToString() + err);
         var written = json.GetProperty("data").GetProperty("writtenFile").GetString()!;
         Assert.Equal(Path.Combine(_plate.Dir, "WavelengthSettings.XML"), written);
         var saved = FIVE.VelveRia.wvDisplayParams.Load(written).List.Single();
-        Assert.Equal((20f, 200f, "FF0000", true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active));
+        Assert.Equal((20f, 200f, "FF0000", true, true), (saved.Brightness, saved.Brightness_Low, saved.Color, saved.Active, saved.Invert));
 
         // The written XML's colour and the inverted wavelength reach a new settings file.
         string created = Path.Combine(_plate.Dir, "wvseg.json");
@@ -103,6 +103,17 @@ public sealed class CliPlateCommandTests : IDisposable
         Assert.Equal(4, rows.Length);
         Assert.All(rows, r => Assert.EndsWith("\t66\t110\t0.6", r));
 
+        // The debris and particle options reach the file, and its batch run leaves the round discs out as debris.
+        string debris = Path.Combine(_plate.Dir, "debris.json");
+        (code, json, err) = Run("degeneration-index-settings-create", di, "--output", debris, "--di-debris-removal-seg", "true", "--di-debris-wavelength", "1", "--di-particle-filter", "true");
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(["DI_Debris_Wavelength: 0 \u2192 1", "DI_Filter_Particles: (blank) \u2192 True", "DI_Remove_Debris: False \u2192 True"], json.GetProperty("data").GetProperty("ChangedSettings").EnumerateArray().Select(e => e.GetString()));
+        (code, json, err) = Run("batch-degeneration-index", debris, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var table = File.ReadAllLines(Directory.GetFiles(json.GetProperty("data").GetProperty("Folders")[0].GetProperty("OutputFolder").GetString()!, "SegDI_*", SearchOption.AllDirectories).Single());
+        Assert.EndsWith("\tDI\tDEBRIS AREA\tROUND CELLS", table[0]);
+        Assert.All(table.Skip(1), r => Assert.EndsWith("\t0\t0\t0\t110\t3", r));
+
         (code, json, _) = Run("batch-di", di);
         Assert.Equal("Provide one folder path, multiple folder paths, or a .txt/.lst folder-list file.", json.GetProperty("error").GetString());
     }
@@ -110,10 +121,10 @@ public sealed class CliPlateCommandTests : IDisposable
     private void WriteWavelengthXml() =>
         Assert.Equal(0, Run("create-wavelength-settings", _plate.Dir, "--settings", WriteSpec()).Code);
 
-    private string WriteSpec()
+    private string WriteSpec(bool invert = false)
     {
         string spec = Path.Combine(_plate.Dir, "wv.json");
-        File.WriteAllText(spec, """{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#FF0000","active":true}]}""");
+        File.WriteAllText(spec, $$"""{"op":"write","channels":[{"wv":1,"gain":20,"black":200,"hex":"#FF0000","active":true,"invert":{{(invert ? "true" : "false")}}}]}""");
         return spec;
     }
 

@@ -1203,6 +1203,11 @@ namespace DORNEVIA.Seg
             if (TryGetInt(args, "DI_Max_Area_Bounding", out var diMaxArea)) crop.DI_Max_Area_Bounding = diMaxArea;
             if (TryGetDouble(args, "DI_MinPerimeterDensity", out var fragmentedArea)) crop.DI_MinPerimeterDensity = fragmentedArea;
             if (TryGetInt(args, "DI_Slice_ModulusFactor_PreBin", out var incrementModulus)) crop.DI_Slice_ModulusFactor_PreBin = incrementModulus;
+            if (args.TryGetValue("DI_Remove_Debris", out var removeDebris)) crop.DI_Remove_Debris = ParseYesTrue(removeDebris);
+            if (TryGetInt(args, "DI_Debris_Wavelength", out var debrisWavelength)) crop.DI_Debris_Wavelength = debrisWavelength;
+            // Blank leaves Filter Particles unset, so it follows the particle cutoffs.
+            if (args.TryGetValue("DI_Filter_Particles", out var filterParticles) && !string.IsNullOrWhiteSpace(filterParticles)) crop.DI_Filter_Particles = ParseYesTrue(filterParticles);
+            if (TryGetInt(args, "DI_Particle_Max_Pixels", out var particleMaxPixels)) crop.DI_Particle_Max_Pixels = particleMaxPixels;
             if (args.TryGetValue("Only Assign Regions(y)", out var onlyAssign)) crop.OnlyForRegionAssignment = ParseYesTrue(onlyAssign);
             if (args.TryGetValue("Also Assign Regions(y)", out var alsoAssign)) crop.AlsoAssignRegions = ParseYesTrue(alsoAssign);
             if (args.TryGetValue("Save Cropped Images(y)", out var saveImg)) crop.SaveCroppedImages = ParseYesTrue(saveImg);

@@ -344,6 +344,6 @@ public sealed partial class HeadlessToolRunner
         if (channels == null || channels.Count == 0)
             throw new ArgumentException("This op requires a \"channels\" array in the spec.");
         // A channel without a hex colour is rendered and written as white.
-        return channels.Select(c => new WvChannelChoice(c.Wv, c.Gain, c.Black, c.Hex ?? "FFFFFF", c.Active)).ToList();
+        return channels.Select(c => new WvChannelChoice(c.Wv, c.Gain, c.Black, c.Hex ?? "FFFFFF", c.Active, c.Invert)).ToList();
     }
 }

@@ -232,7 +232,11 @@ public sealed partial class HeadlessToolRunner
             ["DI_Fragmented_CompactnessThresh"] = fragmentedCompactness.ToString(culture),
             ["DI_Max_Area_Bounding"] = maxBounding.ToString(culture),
             ["DI_MinPerimeterDensity"] = minPerimeterDensity.ToString(culture),
-            ["DI_Slice_ModulusFactor_PreBin"] = sliceModulus.ToString(culture)
+            ["DI_Slice_ModulusFactor_PreBin"] = sliceModulus.ToString(culture),
+            ["DI_Remove_Debris"] = settings.DI_Remove_Debris.ToString(culture),
+            ["DI_Debris_Wavelength"] = settings.DI_Debris_Wavelength.ToString(culture),
+            ["DI_Filter_Particles"] = settings.DI_Filter_Particles?.ToString(culture) ?? "",
+            ["DI_Particle_Max_Pixels"] = settings.DI_Particle_Max_Pixels.ToString(culture)
         };
         // This may add or replace entries for advanced DI options; the dictionary keys ignore
         // case, so a differently cased key overwrites rather than duplicates.

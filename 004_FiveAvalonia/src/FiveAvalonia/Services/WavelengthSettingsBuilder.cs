@@ -614,6 +614,7 @@ public static class WavelengthSettingsBuilder
                 Brightness = (float)channel.Gain,
                 Brightness_Low = (float)channel.Black,
                 Active = channel.Active,
+                Invert = channel.Invert,
                 ObjectAnalysis = false,
             });
         }
