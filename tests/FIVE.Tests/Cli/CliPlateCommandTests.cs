@@ -89,6 +89,20 @@ public sealed class CliPlateCommandTests : IDisposable
     }
 
     [Fact]
+    public void BatchSegmentation_ThenImportSegAnnotations_AgreeOnThePlateId()
+    {
+        // The plate folder is not named PLATE1, the xdce's PlateID.
+        var (code, json, err) = Run("batch-segmentation", _plate.Json, _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        string objs = Directory.GetFiles(_plate.Dir, "SegObjsCell_*", SearchOption.AllDirectories).Single();
+        File.WriteAllLines(objs, File.ReadAllLines(objs).Select((l, i) => l + (i == 0 ? "\tCLASS NAME\tCLASS PROBABILITY" : "\tLive\t0.9")));
+
+        (code, json, err) = Run("import-seg-annotations", _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal((12, 0), (json.GetProperty("data").GetProperty("PointsWritten").GetInt32(), json.GetProperty("data").GetProperty("SkippedRows").GetInt32()));
+    }
+
+    [Fact]
     public void DegenerationIndexSettingsCreate_ThenBatchDi_UsesTheNewCompactness()
     {
         string di = Path.Combine(_plate.Dir, "di.json");

@@ -881,7 +881,8 @@ public class INCELL_Folder
         {
             XDCE = new XDCE(inputPath);
             XDCE.ParentFolder = this;
-            ResolveIdentity(inputPath);
+            // A folder's identity is read from the metadata file it holds, as for a file input.
+            ResolveIdentity(Directory.Exists(inputPath) ? XDCE.GetXDCEPaths(inputPath, INCELL_Helper.Recurse_Seg).FirstOrDefault() : inputPath);
             if (Directory.Exists(Path.Combine(FullPath, "Results")))
                 AnalysisFolders = INCARTA_Analysis_Folder.GetAnalysesFromFolder(Path.Combine(FullPath, "Results"), this);
             else
