@@ -15,8 +15,9 @@ public sealed class LiveMcpBridgeTests
     /// <summary>
     /// App starts the bridge and publishes its session file; the CLI's live server reads it, and
     /// five_main_status reaches the main window's view model on the UI thread. A command that
-    /// fails in the app comes back as a tool error. five_open_plate opens a made plate's window
-    /// and five_set_channel_brightness sets its first channel's white gain.
+    /// fails in the app comes back as a tool error. five_open_plate answers once a made plate's window
+    /// has loaded, so five_select_field straight after holds; five_set_channel_brightness sets its first
+    /// channel's white gain and refuses a channel name the plate lacks.
     /// </summary>
     [Fact]
     public async Task LiveServer_ReachesMainWindowViewModel_ThroughAppBridge()
@@ -53,9 +54,11 @@ public sealed class LiveMcpBridgeTests
                 var plate = Directory.CreateTempSubdirectory("five-live-").FullName;
                 TimePointCommandTests.WritePlate(plate);
                 var opened = await client.CallToolAsync("five_open_plate", new Dictionary<string, object?> { ["path"] = plate });
-                Assert.True(opened.IsError != true, opened.Content.OfType<TextContentBlock>().First().Text);
-                for (var wait = 0; wait < 100 && LiveMcpAppRegistry.ActiveCalibrationViewModel?.Wavelengths.Any(w => w.Exists) != true; wait++)
-                    await Task.Delay(50);
+                text = opened.Content.OfType<TextContentBlock>().First().Text;
+                Assert.True(opened.IsError != true, text);
+                Assert.Equal("B - 3", JsonDocument.Parse(text).RootElement.GetProperty("Plate").GetProperty("SelectedWell").GetString());
+                var field = await client.CallToolAsync("five_select_field", new Dictionary<string, object?> { ["well"] = "B03", ["timepoint"] = 2 });
+                Assert.True(field.IsError != true, field.Content.OfType<TextContentBlock>().First().Text);
                 var bright = await client.CallToolAsync("five_set_channel_brightness",
                     new Dictionary<string, object?> { ["displayWavelength"] = 1, ["whiteGain"] = 7.5 });
                 text = bright.Content.OfType<TextContentBlock>().First().Text;
@@ -63,6 +66,9 @@ public sealed class LiveMcpBridgeTests
                 var row = JsonDocument.Parse(text).RootElement;
                 Assert.Equal(1, row.GetProperty("DisplayWavelength").GetInt32());
                 Assert.Equal(7.5, row.GetProperty("WhiteGain").GetDouble());
+                Assert.True((await client.CallToolAsync("five_set_channel_brightness",
+                    new Dictionary<string, object?> { ["channel"] = "nosuchdye" })).IsError);
+                Assert.Equal(2, LiveMcpAppRegistry.ActiveCalibrationViewModel!.TimePoint);
                 Directory.Delete(plate, true);
             }
             finally { app.LiveMcpBridge?.Dispose(); desktop.MainWindow.Close(); }

@@ -190,7 +190,8 @@ internal static class LiveMcpChannelTools
                 score += 10;
         }
 
-        if (row.Visible)
+        // Visibility only orders rows that matched; a row no word matched stays at 0 and is not picked.
+        if (row.Visible && score > 0)
             score += 1;
 
         return score;

@@ -82,7 +82,11 @@ internal sealed class LiveMcpController
                 var folder = main.ResolvePlateForLiveMcp(path, plateId)
                     ?? throw new InvalidOperationException("No plate found for " + (path ?? plateId ?? "an empty path and plate id") + ".");
                 main.OpenPlateForLiveMcp(folder);
-                return new { Reused = false, folder.PlateID, FolderPath = folder.FullPath };
+                // The new window registers itself and starts its load (LoadFormAsync) as it opens; the
+                // answer waits for that load to end, so the next command finds the plate's wells.
+                var opened = LiveMcpAppRegistry.ActiveCalibrationViewModel!;
+                while (opened.ShowLoadingSplash) await Task.Delay(50, cancellationToken);
+                return new { Reused = false, folder.PlateID, FolderPath = folder.FullPath, Plate = LiveMcpAppRegistry.BuildSnapshot(opened) };
             }
         }
 
