@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.Json;
 using FIVE.VelveRia;
 using OpenCvSharp;
@@ -85,7 +86,10 @@ public sealed class TimePointCommandTests : IDisposable
         Assert.True(runCode == 0, run.ToString());
         var result = run.GetProperty("result");
         Assert.Equal(3 * 3, result.GetProperty("rows").GetInt32());
-        Assert.True(File.Exists(result.GetProperty("textFiles")[0].GetString()));
+        var lines = File.ReadAllLines(result.GetProperty("textFiles")[0].GetString()!);
+        int radius = Array.IndexOf(lines[0].Split('\t'), "ROI EQUIVALENT RADIUS PX");
+        // Each found ROI has about the nucleus's radius of 12 px.
+        Assert.All(lines.Skip(1), l => Assert.InRange(double.Parse(l.Split('\t')[radius], CultureInfo.InvariantCulture), 10, 14));
 
         var (measureCode, measure) = Cli("timepoint-measure", new { DefinitionJson = result.GetProperty("definition").GetString(), OutputFolder = Path.Combine(_dir, "again") });
         Assert.True(measureCode == 0, measure.ToString());

@@ -55,7 +55,7 @@ public static partial class DenseNucleiProcessor
         var shape = component.GetPrimaryMaskShapeFeatureSnapshot();
         double cx = shape.Centroid.X, cy = shape.Centroid.Y;
         double dx = Math.Cos(shape.MajorAxisAngleRadians), dy = Math.Sin(shape.MajorAxisAngleRadians);
-        double length = shape.MajorAxisLength;
+        double length = 4 * shape.MajorAxisLength;
         for (int k = 0; k < count; k++)
         {
             double t = -length / 2 + length * (k + 0.5) / count;

@@ -217,7 +217,7 @@ namespace DORNEVIA.Seg
             mxx = mxx / n + 1.0 / 12; myy = myy / n + 1.0 / 12; mxy /= n;
             double common = Math.Sqrt((mxx - myy) * (mxx - myy) + 4 * mxy * mxy);
             double l1 = (mxx + myy + common) / 2, l2 = Math.Max(0, (mxx + myy - common) / 2);
-            double major = 4 * Math.Sqrt(l1), minor = 4 * Math.Sqrt(l2);
+            double major = Math.Sqrt(l1), minor = Math.Sqrt(l2);
             double angle = 0.5 * Math.Atan2(2 * mxy, mxx - myy);
             // Fill = area / (4 pi sqrt(l1) sqrt(l2)), the share of the second-moment ellipse.
             double fill = l1 > 0 && l2 > 0 ? n / (4 * Math.PI * Math.Sqrt(l1) * Math.Sqrt(l2)) : 0;

@@ -6,8 +6,8 @@ namespace FiveAvalonia.Services;
 /// <summary>
 /// Finds and reads the SEG object table (TextData/SegObjsCell_PLATE.txt, tab separated, one row an
 /// object) into a <see cref="SegEllipseGeometryTable"/>. The segmentation writes each object's
-/// centroid in source pixels and its second-moment ellipse as full axis lengths (4 sigma) and a
-/// major-axis angle in radians; the table keeps 1-sigma radii and draws them at 2 sigma.
+/// centroid in source pixels and its second-moment ellipse as 1-sigma radii and a major-axis
+/// angle in radians; the table keeps those radii and draws them at 2 sigma.
 /// </summary>
 internal static class SegEllipseGeometryLoader
 {
@@ -16,7 +16,6 @@ internal static class SegEllipseGeometryLoader
     private const string MajorSuffix = " MAJOR AXIS WVH";
     private const string MinorSuffix = " MINOR AXIS WVH";
     private const string AngleSuffix = " MAJOR AXIS ANGLE WVH";
-    private const float AxisLengthToSigma = 0.25f;
 
     /// <summary>Same rule as the region files' well keys: no white space, upper case (" b 02 " gives "B02").</summary>
     internal static string CanonicalWellKey(string? wellLabel)
@@ -103,8 +102,8 @@ internal static class SegEllipseGeometryLoader
                 builders[key] = lists = [new(), new(), new(), new(), new()];
             lists[0].Add(cx);
             lists[1].Add(cy);
-            lists[2].Add(major * AxisLengthToSigma);
-            lists[3].Add(minor * AxisLengthToSigma);
+            lists[2].Add(major);
+            lists[3].Add(minor);
             lists[4].Add(angle);
             rowsLoaded++;
         }
