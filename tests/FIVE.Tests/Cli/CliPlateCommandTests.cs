@@ -217,5 +217,8 @@ public sealed class CliPlateCommandTests : IDisposable
         var comparisons = data.GetProperty("Comparisons").EnumerateArray().ToList();
         Assert.Equal(["bounding", "background", "min-above", "growth"], comparisons.Select(c => c.GetProperty("Stage").GetString()).Take(4));
         Assert.All(comparisons, c => Assert.True(File.Exists(c.GetProperty("DisplayImage").GetString())));
+        // Each choice's accepted spots are the spots its preview drew, not the field's 3 nuclei.
+        Assert.All(comparisons.SelectMany(c => c.GetProperty("Choices").EnumerateArray()), c =>
+            Assert.Contains($": {c.GetProperty("AcceptedSpots").GetInt32()} spot(s) drawn", c.GetProperty("Report").GetString()));
     }
 }

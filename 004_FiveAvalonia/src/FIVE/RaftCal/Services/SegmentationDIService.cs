@@ -193,7 +193,7 @@ public sealed class SegmentationDIService
                 MatToImageBuffer(overlay),
                 report,
                 FourthCommands: showCrop || !draw ? CropCommands(r.CropRectangles?.Values) : null,
-                FilteredObjectCount: r.DeOverlap?.Count() ?? 0,
+                FilteredObjectCount: details.Count,
                 FourthSpotLabelCommands: BuildSpotLabelCommands(details),
                 SpotDetails: details,
                 SpotPrimaryLabel: layer.Name,
