@@ -7,12 +7,12 @@ namespace FIVE.Tests.MainWindowJobs;
 public sealed class MetadataJobsTests
 {
     [Fact]
-    public async Task Copy_plate_map_then_paste_saves_its_fields_into_the_other_selected_plate()
+    public async Task Copy_plate_map_then_paste_saves_its_fields_into_the_other_selected_plate_and_its_editor_shows_them()
     {
         using var lib = new PlateLibrary();
-        string source = lib.AddPlate("PLATE1", "B - 3");
-        string target = lib.AddPlate("PLATE2", "B - 3");
-        new ScanLayout { PlateId = "PLATE1", Columns = ["Group"], Wells = { ["B3"] = new() { ["Group"] = "Treated" } } }.Save(source);
+        string source = lib.AddPlate("PLATE1", "B - 3", "B - 4");
+        string target = lib.AddPlate("PLATE2", "B - 3", "B - 4");
+        new ScanLayout { PlateId = "PLATE1", Columns = ["Group"], Wells = { ["B - 3"] = new() { ["Group"] = "Treated" }, ["B - 4"] = new() { ["Group"] = "Ctrl" } } }.Save(source);
         await CommandRun.OnUi(async () =>
         {
             var vm = PlateLibrary.NewViewModel();
@@ -33,10 +33,20 @@ public sealed class MetadataJobsTests
             vm.PastePlateMapCommand.Execute(null);
             Assert.NotNull(paste);
             Assert.True(paste.Paste(), paste.StatusText);
+            Assert.Equal("Treated", ScanLayout.LoadWithDiagnostics(target).Layout!.Wells["B3"]["Group"]);
+
+            // Edit Metadata on PLATE2 shows the pasted values (stored as "B3", "B4"); one is changed, then OK.
+            MetadataEditorViewModel? editor = null;
+            vm.OpenMetadataEditorRequested += e => editor = e;
+            vm.EditMetadataCommand.Execute(null);
+            Assert.Equal(["Treated", "Ctrl"], editor!.Rows.Select(r => r.Cells[0].Value));
+            editor.Rows[0].Cells[0].Value = "Mock";
+            Assert.True(editor.SaveAllWithResult().IsSuccess, editor.StatusText);
         });
-        var pasted = ScanLayout.LoadWithDiagnostics(target);
-        Assert.True(pasted.IsLoaded, pasted.ErrorMessage);
-        Assert.Equal("Treated", pasted.Layout!.Wells["B3"]["Group"]);
+        var saved = ScanLayout.LoadWithDiagnostics(target).Layout!;
+        Assert.Equal(["B3", "B4"], saved.Wells.Keys); // saved over the pasted entries, no "B - 3" beside them
+        Assert.Equal("Mock", saved.ResolveValuesForWell("B - 3")["Group"]);
+        Assert.Equal("Ctrl", saved.ResolveValuesForWell("B - 4")["Group"]);
     }
 
     [Fact]

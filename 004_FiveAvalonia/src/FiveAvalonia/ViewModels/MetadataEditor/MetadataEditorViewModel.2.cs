@@ -647,6 +647,11 @@ namespace FiveAvalonia.ViewModels.MetadataEditor
             string rowScope,
             bool isReadOnly = false)
         {
+            // A pasted plate map stores a well as "B3"; a row labelled "B - 3" with no entry of its
+            // own reads and saves that entry, so its cells show and no second entry shadows it.
+            string storedKey = ScanLayout.KeyForScope(rowScope, key);
+            if (!layout.Wells.ContainsKey(key) && layout.Wells.ContainsKey(storedKey))
+                key = storedKey;
             var row = new MetadataRowViewModel(folder, plateId, key, wellDisplay, rowScope);
 
             foreach (var column in Columns)
