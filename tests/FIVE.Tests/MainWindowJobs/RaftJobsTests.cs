@@ -1,3 +1,5 @@
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.VisualTree;
 using FIVE.RaftCal.Primitives;
 using FiveAvalonia;
@@ -47,14 +49,34 @@ public sealed class RaftJobsTests
                 }
                 var tile = await Loaded(_ => true);
 
-                // Calibrate: click the lower left, upper left and upper right raft centres with their IDs; the fourth is
-                // inferred. A third raft off the upper left's axis (A5A5) is refused.
-                raft.CalibrationMode = true;
+                // Calibrate: tick Calibrate, then type each raft's ID in the window's raft-ID box and click its centre on
+                // the field: the lower left, upper left and upper right; the fourth is inferred. A third raft off the
+                // upper left's axis (A5A5) is refused.
+                void Click(Avalonia.Controls.Control control, Avalonia.Point at)
+                {
+                    var p = Avalonia.VisualExtensions.TranslatePoint(control, at, window)!.Value;
+                    window.MouseDown(p, MouseButton.Left);
+                    window.MouseUp(p, MouseButton.Left);
+                }
+                window.UpdateLayout();
+                var calibrate = window.GetVisualDescendants().OfType<Avalonia.Controls.CheckBox>().Single(c => c.Content as string == "Calibrate");
+                Click(calibrate, new Avalonia.Point(8, calibrate.Bounds.Height / 2));
+                Assert.True(raft.CalibrationMode, raft.Status);
                 var said = new List<string>();
                 foreach (var (id, x, y) in new[] { ("A1A5", 40, 232), ("A1A1", 40, 40), ("A5A5", 232, 232), ("A5A1", 232, 40) })
                 {
-                    raft.RaftIdToSave = id;
-                    raft.HandleTilePointer(tile, x, y, tile.ImageBuffer!.Width, tile.ImageBuffer.Height, rightClick: false);
+                    window.UpdateLayout();
+                    var box = window.GetVisualDescendants().OfType<Avalonia.Controls.TextBox>().Single(t => t.Name == "RaftIdToSaveBox");
+                    box.Focus();
+                    box.SelectAll();
+                    window.KeyTextInput(id);
+                    // The field the window shows (the full-size tile of this one-field well).
+                    var surface = window.GetVisualDescendants().OfType<Avalonia.Controls.Border>()
+                        .Single(b => b.Classes.Contains("tileSurface") && b.IsEffectivelyVisible);
+                    var image = ((RaftTilePreview)surface.DataContext!).ImageBuffer!;
+                    double scale = Math.Min(surface.Bounds.Width / image.Width, surface.Bounds.Height / image.Height);
+                    Click(surface, new Avalonia.Point((surface.Bounds.Width - image.Width * scale) / 2 + x * scale,
+                                                      (surface.Bounds.Height - image.Height * scale) / 2 + y * scale));
                     said.Add(raft.Status);
                 }
                 Assert.StartsWith("Please select a raft above the previous point", said[2]);
