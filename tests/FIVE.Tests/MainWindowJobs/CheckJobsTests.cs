@@ -169,6 +169,10 @@ public sealed class CheckJobsTests
                 // Apply, then Measure & Save keeps the name and class with the plate.
                 await Until(() => raft.HasTimeSeries && raft.SelectedWell is not null);
                 raft.TimeRegionsMode = true;
+                // Reset Time Regions with nothing saved yet drops the unsaved ROI.
+                raft.ImportTimeRegionDefinition(roiPath, replace: true, loadSettings: false);
+                raft.ResetTimeRegionsCommand.Execute(null);
+                Assert.Empty(raft.TimeRegions);
                 raft.ImportTimeRegionDefinition(roiPath, replace: true, loadSettings: false);
                 Click("ROI Labels...");
                 await Until(() => window.OwnedWindows.Count > 0);

@@ -51,6 +51,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         _hybridCacheWarmer = new BackgroundHybridCacheWarmService();
         _spots = new SpotOverlayService();
         _cropSettings = new CropImageSettings();
+        // Nothing saved yet: Reset Time Regions goes back to blank size limits.
+        _savedTimeRegionSizeLimits = new();
 
         Wells = new ObservableCollection<string>();
         MetadataConditions = new ObservableCollection<MetadataWellFilterOption>();
