@@ -278,19 +278,23 @@ namespace FIVE.VelveRia
         private void EnsureParsed()
         {
             if (_parsed) return;
-            _parsed = true;
-            if (string.IsNullOrWhiteSpace(Threshold_Raw))
+            lock (_parseLock)
             {
-                _threshold = 0f;
-                _maxThreshold = 0;
-                _bgCorrectUse = false;
-                _bgRadius = 0f;
-                _bg_MinAbove = 0f;
-                return;
+                if (_parsed) return;
+                if (string.IsNullOrWhiteSpace(Threshold_Raw))
+                {
+                    _threshold = 0f;
+                    _maxThreshold = 0;
+                    _bgCorrectUse = false;
+                    _bgRadius = 0f;
+                    _bg_MinAbove = 0f;
+                }
+                else
+                    ThresholdBgParser.ParsePrecise(Threshold_Raw, out _threshold, out _maxThreshold, out _bgCorrectUse, out _bgRadius, out _bg_MinAbove);
+                _parsed = true;
             }
-
-            ThresholdBgParser.ParsePrecise(Threshold_Raw, out _threshold, out _maxThreshold, out _bgCorrectUse, out _bgRadius, out _bg_MinAbove);
         }
+        private readonly object _parseLock = new();
 
         /// <summary>
         /// Object analysis field for ROI Filtering,
