@@ -1,3 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using FiveAvalonia;
+using FiveAvalonia.ViewModels;
+
 namespace FIVE.Tests.MainWindowJobs;
 
 [Collection("MainWindowJobs")]
@@ -39,6 +44,41 @@ public sealed class AnnotationJobsTests
             Assert.True(vm.StatusMessage.StartsWith("Saved annotation crops: 2 image(s)"), vm.StatusMessage + "\n" + vm.OperationOutputText);
             var crops = Directory.GetFiles(Path.Combine(lib.Root, "crops"), "*.*", SearchOption.AllDirectories);
             Assert.True(crops.Any(f => f.Contains("Live")) && crops.Any(f => f.Contains("Dead")), string.Join("\n", crops));
+        });
+    }
+
+    [Fact]
+    public async Task Plate_window_class_box_shows_an_added_custom_annotation_and_sets_the_click_class()
+    {
+        using var lib = new PlateLibrary();
+        lib.AddPlate("PLATE1", "B - 3");
+        await CommandRun.OnUi(async () =>
+        {
+            var dialogs = new NoDialogs();
+            var vm = PlateLibrary.NewViewModel(dialogs);
+            vm.SelectedFolderPath = lib.Root;
+            await vm.RefreshLibraryCommand.RunAsync();
+            vm.SelectOnlyPlate(vm.Plates.Single());
+            RaftCalibrationViewModel? raft = null;
+            vm.OpenRaftCalibrationRequested += r => raft = r;
+            await vm.CalibrateCommand.RunAsync();
+            var window = new RaftCalibrationWindow { DataContext = raft };
+            window.Show();
+            try
+            {
+                var combo = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "AnnotationChoiceCombo");
+                // Calibration > Add Custom Annotation, typing each class in its prompt.
+                foreach (var added in new[] { "Pcls", "Qcls" })
+                {
+                    dialogs.FieldValues = new Dictionary<string, string> { ["Annotation"] = added };
+                    await raft!.AddCustomAnnotationCommand.RunAsync();
+                    Assert.Equal(added, raft.SelectedAnnotationLabel);
+                    Assert.Equal(added, combo.SelectedItem);
+                }
+                combo.SelectedItem = "Pcls";
+                Assert.Equal("Pcls", raft!.SelectedAnnotationLabel);
+            }
+            finally { window.Close(); }
         });
     }
 }

@@ -105,7 +105,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     private void SetSelectedAnnotationLabel(string value, bool forceNotify = false)
     {
         string normalized = ResolveAnnotationChoice(value);
-        bool changed = SetProperty(ref _selectedAnnotationLabel, normalized);
+        bool changed = SetProperty(ref _selectedAnnotationLabel, normalized, nameof(SelectedAnnotationLabel));
         if (!changed && forceNotify)
             OnPropertyChanged(nameof(SelectedAnnotationLabel));
     }
