@@ -362,6 +362,12 @@ namespace DORNEVIA.Seg
         public int DI_Particle_Max_Pixels { get; set; }
         /// <summary>Older particle cutoff in square microns, used while DI_Particle_Max_Pixels is unset.</summary>
         public double DI_Debris_Max_Particle_um2 { get; set; }
+        /// <summary>DI analysis bin; unset follows SegDI_BinFactor.</summary>
+        public int? DI_BinFactor { get; set; }
+        /// <summary>Batch DI writes each field's DI result image to TextData/DI_Images.</summary>
+        public bool DI_Save_Images { get; set; }
+        /// <summary>Format of the saved DI images: PNG, TIFF or JPEG; blank is PNG.</summary>
+        public string? DI_Image_Format { get; set; }
 
         /// <summary>Default minimum perimeter density of a DI fragment (the presets' 0.40).</summary>
         public double ResolveDefaultDiMinPerimeterDensity() => 0.40;
@@ -372,6 +378,7 @@ namespace DORNEVIA.Seg
         public bool ResolveDiFilterParticles() =>
             DI_Filter_Particles ?? (DI_Particle_Max_Pixels > 0 || DI_Debris_Max_Particle_um2 > 0);
         public int ResolveDiParticleMaxPixels() => DI_Particle_Max_Pixels > 0 ? DI_Particle_Max_Pixels : 4;
+        public int ResolveDiBinFactor() => DI_BinFactor is > 0 ? DI_BinFactor.Value : SegDI_BinFactor;
         public bool OnlyForRegionAssignment { get; set; }
         public float RandomizeImageIntensity_Min { get; set; }
         public bool SaveCroppedImages { get; set; }

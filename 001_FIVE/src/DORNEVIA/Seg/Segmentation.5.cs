@@ -477,7 +477,7 @@ namespace DORNEVIA.Seg
                                 probeMat,
                                 wvNotes.DisplayParams, Imgs, xI, ref seedMask);
                         var resultsDI = BasicSegmentatioResults.DegenerationIndex(settings, diParam, xI,
-                            probeMat, null, settings.SegDI_BinFactor,
+                            probeMat, null, settings.ResolveDiBinFactor(),
                             false, false, false, true, wvNotes.DisplayParams, Imgs, seedMask);
                         if (CancellationPending)
                         {

@@ -1208,6 +1208,12 @@ namespace DORNEVIA.Seg
             // Blank leaves Filter Particles unset, so it follows the particle cutoffs.
             if (args.TryGetValue("DI_Filter_Particles", out var filterParticles) && !string.IsNullOrWhiteSpace(filterParticles)) crop.DI_Filter_Particles = ParseYesTrue(filterParticles);
             if (TryGetInt(args, "DI_Particle_Max_Pixels", out var particleMaxPixels)) crop.DI_Particle_Max_Pixels = particleMaxPixels;
+            if (args.TryGetValue("DI_Mask_Aggregates", out var maskAggregates)) crop.DI_Mask_Aggregates = ParseYesTrue(maskAggregates);
+            if (TryGetInt(args, "DI_Baseline_Start_Timepoint", out var baselineStart)) crop.DI_Baseline_Start_Timepoint = baselineStart;
+            // Blank leaves the DI bin unset, so it follows SegDI_BinFactor.
+            if (TryGetInt(args, "DI_BinFactor", out var diBinFactor)) crop.DI_BinFactor = diBinFactor;
+            if (args.TryGetValue("DI_Save_Images", out var saveDiImages)) crop.DI_Save_Images = ParseYesTrue(saveDiImages);
+            if (args.TryGetValue("DI_Image_Format", out var diImageFormat)) crop.DI_Image_Format = diImageFormat;
             if (args.TryGetValue("Only Assign Regions(y)", out var onlyAssign)) crop.OnlyForRegionAssignment = ParseYesTrue(onlyAssign);
             if (args.TryGetValue("Also Assign Regions(y)", out var alsoAssign)) crop.AlsoAssignRegions = ParseYesTrue(alsoAssign);
             if (args.TryGetValue("Save Cropped Images(y)", out var saveImg)) crop.SaveCroppedImages = ParseYesTrue(saveImg);

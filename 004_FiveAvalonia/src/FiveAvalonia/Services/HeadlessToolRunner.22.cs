@@ -321,6 +321,9 @@ public sealed partial class HeadlessToolRunner
         crop.DI_Remove_Debris = options.RemoveDebris ?? crop.DI_Remove_Debris;
         crop.DI_Particle_Max_Pixels = options.ParticleMaxPixels ?? crop.DI_Particle_Max_Pixels;
         crop.DI_Filter_Particles = options.FilterParticles ?? crop.DI_Filter_Particles;
+        crop.DI_BinFactor = options.DiBinFactor ?? crop.DI_BinFactor;
+        crop.DI_Save_Images = options.SaveImages ?? crop.DI_Save_Images;
+        crop.DI_Image_Format = options.ImageFormat is { } imageFormat ? DORNEVIA.Seg.SegmentationUtils.ParseDiImageFormat(imageFormat) : crop.DI_Image_Format;
     }
 
     /// <summary>Applies the DI debris, particle-filter and wavelength-display choices of a DI run.</summary>

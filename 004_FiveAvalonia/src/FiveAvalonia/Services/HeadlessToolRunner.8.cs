@@ -236,7 +236,12 @@ public sealed partial class HeadlessToolRunner
             ["DI_Remove_Debris"] = settings.DI_Remove_Debris.ToString(culture),
             ["DI_Debris_Wavelength"] = settings.DI_Debris_Wavelength.ToString(culture),
             ["DI_Filter_Particles"] = settings.DI_Filter_Particles?.ToString(culture) ?? "",
-            ["DI_Particle_Max_Pixels"] = settings.DI_Particle_Max_Pixels.ToString(culture)
+            ["DI_Particle_Max_Pixels"] = settings.DI_Particle_Max_Pixels.ToString(culture),
+            ["DI_Mask_Aggregates"] = settings.DI_Mask_Aggregates.ToString(culture),
+            ["DI_Baseline_Start_Timepoint"] = settings.DI_Baseline_Start_Timepoint.ToString(culture),
+            ["DI_BinFactor"] = settings.DI_BinFactor?.ToString(culture) ?? "",
+            ["DI_Save_Images"] = settings.DI_Save_Images.ToString(culture),
+            ["DI_Image_Format"] = settings.DI_Image_Format ?? ""
         };
         // This may add or replace entries for advanced DI options; the dictionary keys ignore
         // case, so a differently cased key overwrites rather than duplicates.

@@ -77,7 +77,7 @@ public sealed class SegmentationDIService
     {
         ArgumentNullException.ThrowIfNull(diParam);
         using Mat source = LoadSource(cs, diParam, wvParams, image, well, preProcess: true);
-        BasicSegmentatioResults r = BasicSegmentatioResults.DegenerationIndex(cs, diParam, image, source, null, Math.Max(1, cs.SegDI_BinFactor),
+        BasicSegmentatioResults r = BasicSegmentatioResults.DegenerationIndex(cs, diParam, image, source, null, Math.Max(1, cs.ResolveDiBinFactor()),
             MakeThreshImage: true, MakeObjectImage: true, MakeRectBitmap: false, actuallyAssign: true,
             wvParams: wvParams, currentWell: well, makeResultImage: true)
             ?? throw new InvalidOperationException("Degeneration index preview could not run on " + image.FileName + ".");
