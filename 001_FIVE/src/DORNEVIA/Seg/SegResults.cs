@@ -47,6 +47,7 @@ namespace DORNEVIA.Seg
         }
         public void ExportDIs(string ExportFilePath)
         {
+            DIResultAgg.FillIntactRetained(DIAgg.Values.ToList());
             StringBuilder s = new StringBuilder();
             bool first = true;
             foreach (KeyValuePair<string, DIResultAgg> KVP in DIAgg)
