@@ -379,6 +379,7 @@ namespace DORNEVIA.Seg
             DI_Filter_Particles ?? (DI_Particle_Max_Pixels > 0 || DI_Debris_Max_Particle_um2 > 0);
         public int ResolveDiParticleMaxPixels() => DI_Particle_Max_Pixels > 0 ? DI_Particle_Max_Pixels : 4;
         public int ResolveDiBinFactor() => DI_BinFactor is > 0 ? DI_BinFactor.Value : SegDI_BinFactor;
+        public string ResolveDiImageExtension() => DI_Image_Format switch { "TIFF" => ".tif", "JPEG" => ".jpg", _ => ".png" };
         public bool OnlyForRegionAssignment { get; set; }
         public float RandomizeImageIntensity_Min { get; set; }
         public bool SaveCroppedImages { get; set; }

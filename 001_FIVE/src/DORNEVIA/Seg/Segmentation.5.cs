@@ -478,7 +478,7 @@ namespace DORNEVIA.Seg
                                 wvNotes.DisplayParams, Imgs, xI, ref seedMask);
                         var resultsDI = BasicSegmentatioResults.DegenerationIndex(settings, diParam, xI,
                             probeMat, null, settings.ResolveDiBinFactor(),
-                            false, false, false, true, wvNotes.DisplayParams, Imgs, seedMask);
+                            false, false, false, true, wvNotes.DisplayParams, Imgs, seedMask, settings.DI_Save_Images);
                         if (CancellationPending)
                         {
                             probeMat.Dispose();
@@ -486,12 +486,22 @@ namespace DORNEVIA.Seg
                         }
 
                         field.xI = xI;
-                        fieldOutput.DegenerationIndex.Add(
+                        string diImageExtension = settings.ResolveDiImageExtension();
+                        byte[] diImage = null;
+                        if (resultsDI.FragmentPreviewMat != null)
+                        {
+                            Cv2.ImEncode(diImageExtension, resultsDI.FragmentPreviewMat, out diImage);
+                            resultsDI.FragmentPreviewMat.Dispose();
+                            resultsDI.FragmentPreviewMat = null;
+                        }
+                        fieldOutput.AddDegenerationIndex(
                             new FieldCommitBuffer.DegenerationIndexEntry(
                                 xI,
                                 wvNotes.List.FirstOrDefault(field.ZeroBasedNoteMatch)?.ToString()
                                 ?? wvNotes.List.FirstOrDefault(field.OneBasedNoteMatch)?.ToString(),
-                                resultsDI));
+                                resultsDI,
+                                diImage == null ? null : Path.Combine(TextDataFolder, "DI_Images", Path.GetFileNameWithoutExtension(xI.FileName) + diImageExtension),
+                                diImage));
                         probeMat.Dispose();
 
                         // Seed used for this timepoint is no longer needed once the DI pass
@@ -559,8 +569,17 @@ namespace DORNEVIA.Seg
                     crops += CommitCrops(pass, results, settings);
             }
             // DI entries are appended after every pass of the field has been committed.
-            foreach (var degen in field.DegenerationIndex)
+            for (int i = 0; i < field.DegenerationIndex.Count; i++)
+            {
+                var degen = field.DegenerationIndex[i];
                 results.AppendDI(degen.Image, "", degen.ChannelName, degen.Result);
+                if (field.TakeDiImage(i) is { } diImage)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(degen.ImagePath));
+                    File.WriteAllBytes(degen.ImagePath, diImage);
+                }
+            }
+            field.Dispose();
             SegmentationStageProfile.Lap(SegmentationStage.Commit, ref stageStart);
             return crops;
         }
