@@ -132,6 +132,53 @@ public sealed class CliPlateCommandTests : IDisposable
         Assert.Equal("Provide one folder path, multiple folder paths, or a .txt/.lst folder-list file.", json.GetProperty("error").GetString());
     }
 
+    private static readonly string[] AdvancedDiSettings = ["--advanced-setting", "MaskAggregates=true", "--advanced-setting", "BaselineStartTimepoint=2",
+        "--advanced-setting", "DiBinFactor=1", "--advanced-setting", "SaveImages=true", "--advanced-setting", "ImageFormat=tiff"];
+
+    [Fact]
+    public void DegenerationIndexSettingsCreate_KeepsTheAdvancedDiSettings()
+    {
+        string di = Path.Combine(_plate.Dir, "di.json");
+        var (code, json, err) = Run(["degeneration-index-settings-create", _plate.Json, "--output", di, .. AdvancedDiSettings]);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(["DI_Baseline_Start_Timepoint: 0 \u2192 2", "DI_BinFactor: (blank) \u2192 1", "DI_Image_Format: (blank) \u2192 TIFF", "DI_Mask_Aggregates: False \u2192 True", "DI_Save_Images: False \u2192 True"],
+            json.GetProperty("data").GetProperty("ChangedSettings").EnumerateArray().Select(e => e.GetString()));
+        var saved = DORNEVIA.Seg.Segmentation.CreateCropSettings(DORNEVIA.Seg.Segmentation.RunSettings.Load(di));
+        Assert.Equal((true, 2, 1, true, "TIFF"), (saved.DI_Mask_Aggregates, saved.DI_Baseline_Start_Timepoint, saved.DI_BinFactor, saved.DI_Save_Images, saved.DI_Image_Format));
+    }
+
+    [Fact]
+    public void BatchDi_WithAdvancedDiSettings_WritesIntactAreasAtTheDiBinAndImages()
+    {
+        // One field at three time points; nothing counts as fragmented or misshapen, so the discs are all intact area.
+        string dir = Directory.CreateDirectory(Path.Combine(_plate.Dir, "tl")).FullName;
+        FIVE.Tests.Mcp.TimePointCommandTests.WritePlate(dir);
+        string plain = Path.Combine(dir, "plain.json"), advanced = Path.Combine(dir, "advanced.json");
+        Assert.Equal(0, Run("degeneration-index-settings-create", Path.Combine(dir, "seg.json"), "--output", plain, "--di-wavelength", "1", "--di-compactness", "0.99", "--di-min-perimeter-density", "0.01").Code);
+        Assert.Equal(0, Run(["degeneration-index-settings-create", plain, "--output", advanced, .. AdvancedDiSettings]).Code);
+
+        (string[] Table, string[] Images) BatchDi(string settings)
+        {
+            var (code, json, err) = Run("batch-di", settings, dir);
+            Assert.True(code == 0, json.ToString() + err);
+            string output = json.GetProperty("data").GetProperty("Folders")[0].GetProperty("OutputFolder").GetString()!;
+            var table = File.ReadAllLines(Directory.GetFiles(output, "SegDI_*").Single());
+            string images = Path.Combine(output, "DI_Images");
+            // Each row from its TIMEPOINT on, in time order.
+            return ([table[0], .. table.Skip(1).Select(r => string.Join('\t', r.Split('\t')[3..])).Order()], Directory.Exists(images) ? Directory.GetFiles(images).Select(Path.GetFileName).Order().ToArray()! : []);
+        }
+
+        var (table, images) = BatchDi(plain);
+        Assert.EndsWith("\tCh\tFAA\tTAA\tDI", table[0]);
+        Assert.Equal(["1\tWV1\t0\t337\t0", "2\tWV1\t0\t328\t0", "3\tWV1\t0\t324\t0"], table.Skip(1));
+        Assert.Empty(images);
+        (table, images) = BatchDi(advanced);
+        // At DI bin 1 the areas are four times those at the segmentation bin 2; the baseline starts at time point 2.
+        Assert.EndsWith("\tCh\tFAA\tTAA\tDI\tAGGREGATE AREA\tIAA\tIAA RETAINED", table[0]);
+        Assert.Equal(["1\tWV1\t0\t1263\t0\t0\t1263", "2\tWV1\t0\t1250\t0\t0\t1250\t1.0004", "3\tWV1\t0\t1249\t0\t0\t1249\t0.9996"], table.Skip(1));
+        Assert.Equal(["B - 3(fld 1 wv DAPI - DAPI time 1).tif", "B - 3(fld 1 wv DAPI - DAPI time 2).tif", "B - 3(fld 1 wv DAPI - DAPI time 3).tif"], images);
+    }
+
     private void WriteWavelengthXml() =>
         Assert.Equal(0, Run("create-wavelength-settings", _plate.Dir, "--settings", WriteSpec()).Code);
 
