@@ -114,4 +114,36 @@ public sealed class RaftJobsTests
             finally { window.Close(); }
         });
     }
+
+    /// <summary>Plates > Calibrate on a made time-series plate (App.TestPlate) opens the window; the body runs once a tile has loaded.</summary>
+    static Task OnTimeSeriesPlate(int timePoints, Func<RaftCalibrationViewModel, string, Task> body) => CommandRun.OnUi(async () =>
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints);
+        // Closing confirms dropping unsaved ROIs.
+        var vm = PlateLibrary.NewViewModel(new NoDialogs { Confirm = true });
+        vm.Plates.Add(new PlateRow(plate.Open()) { IsSelected = true });
+        RaftCalibrationViewModel? raft = null;
+        vm.OpenRaftCalibrationRequested += r => raft = r;
+        await vm.CalibrateCommand.RunAsync();
+        var window = new RaftCalibrationWindow { DataContext = raft };
+        window.Show();
+        try
+        {
+            for (int i = 0; i < 400 && !(raft!.HasTimeSeries && raft.Tiles.Any(t => t.ImageBuffer is not null)); i++) await Task.Delay(25);
+            await body(raft!, plate.Dir);
+        }
+        finally { window.Close(); }
+    });
+
+    [Fact]
+    public Task Rois_are_drawn_on_the_tiles_rebuilt_for_the_next_time_point() => OnTimeSeriesPlate(2, async (raft, dir) =>
+    {
+        string rois = Path.Combine(dir, "rois.json");
+        File.WriteAllText(rois, """{"Regions":[{"Id":1,"Well":"B - 3","Fov":0,"ImageWidth":64,"ImageHeight":64,"Shape":"Rectangle","Vertices":[[5,5],[30,5],[30,30],[5,30]]}]}""");
+        raft.ImportTimeRegionDefinition(rois, replace: true, loadSettings: false);
+        raft.NextTimePointCommand.Execute(null);
+        Func<RaftTilePreview, bool> drawn = t => t.TimePoint == 2 && t.ImageBuffer is not null && t.TimeRegionCommands.Count > 0;
+        for (int i = 0; i < 200 && !raft.Tiles.Any(drawn); i++) await Task.Delay(25);
+        Assert.True(raft.Tiles.Any(drawn), raft.Status);
+    });
 }

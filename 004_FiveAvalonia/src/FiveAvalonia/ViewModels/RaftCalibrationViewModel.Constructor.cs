@@ -58,6 +58,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         MetadataConditions = new ObservableCollection<MetadataWellFilterOption>();
         Wavelengths = new ObservableCollection<WavelengthRow>();
         Tiles = new ObservableCollection<RaftTilePreview>();
+        Tiles.CollectionChanged += Tiles_CollectionChangedForTimeRegions;
         AnnotationChoices = new ObservableCollection<string>();
         AnnotationScopeChoices = new ObservableCollection<ImageCheckScope>();
         AnnotationShapeChoices = Enum.GetValues<ImageCheckShape>();
