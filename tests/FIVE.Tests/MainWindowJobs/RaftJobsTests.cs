@@ -146,4 +146,20 @@ public sealed class RaftJobsTests
         for (int i = 0; i < 200 && !raft.Tiles.Any(drawn); i++) await Task.Delay(25);
         Assert.True(raft.Tiles.Any(drawn), raft.Status);
     });
+
+    [Fact]
+    public Task Zoom_starts_at_scale_one_with_zoom_in_and_out_enabled() => OnTimeSeriesPlate(2, (raft, _) =>
+    {
+        Assert.Equal((1.0, true, true), (raft.ZoomScale, raft.ZoomInCommand.CanExecute(null), raft.ZoomOutCommand.CanExecute(null)));
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task Slide_show_moves_at_most_one_time_point_in_its_first_300_ms() => OnTimeSeriesPlate(8, async (raft, _) =>
+    {
+        raft.ToggleSlideShowCommand.Execute(null);
+        await Task.Delay(300);
+        Assert.True(raft.IsSlideShowRunning && raft.TimePoint <= 2, raft.Status);
+        raft.ToggleSlideShowCommand.Execute(null);
+    });
 }

@@ -64,6 +64,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         AnnotationShapeChoices = Enum.GetValues<ImageCheckShape>();
         TimeRegionShapeChoices = new[] { TimeRegionTriangle, TimeRegionRectangle, TimeRegionNGon, TimeRegionCircle, TimeRegionEllipse, TimeRegionLine };
 
+        _zoomScale = 1;
+        _slideShowIntervalMs = 1000;
         _zoomHoverTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ZoomHoverTimerIntervalMilliseconds) };
         _zoomHoverTimer.Tick += ZoomHoverTimer_Tick;
         _segmentationPreviewDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SegmentationPreviewDebounceMilliseconds) };
