@@ -58,11 +58,14 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         MetadataConditions = new ObservableCollection<MetadataWellFilterOption>();
         Wavelengths = new ObservableCollection<WavelengthRow>();
         Tiles = new ObservableCollection<RaftTilePreview>();
+        Tiles.CollectionChanged += Tiles_CollectionChangedForTimeRegions;
         AnnotationChoices = new ObservableCollection<string>();
         AnnotationScopeChoices = new ObservableCollection<ImageCheckScope>();
         AnnotationShapeChoices = Enum.GetValues<ImageCheckShape>();
         TimeRegionShapeChoices = new[] { TimeRegionTriangle, TimeRegionRectangle, TimeRegionNGon, TimeRegionCircle, TimeRegionEllipse, TimeRegionLine };
 
+        _zoomScale = 1;
+        _slideShowIntervalMs = 1000;
         _zoomHoverTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ZoomHoverTimerIntervalMilliseconds) };
         _zoomHoverTimer.Tick += ZoomHoverTimer_Tick;
         _segmentationPreviewDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(SegmentationPreviewDebounceMilliseconds) };
