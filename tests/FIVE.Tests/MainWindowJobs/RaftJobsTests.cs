@@ -114,4 +114,40 @@ public sealed class RaftJobsTests
             finally { window.Close(); }
         });
     }
+
+    /// <summary>Opens the plate window as Plates > Calibrate does, on the plate, and waits for its first field.</summary>
+    private static async Task<(MainWindow Main, RaftCalibrationWindow Window, RaftCalibrationViewModel Raft)> OpenPlateWindow(FIVE.Tests.App.TestPlate plate)
+    {
+        var main = new MainWindow();
+        var vm = (MainWindowViewModel)main.DataContext!;
+        main.Show();
+        vm.Plates.Clear();
+        vm.Plates.Add(new PlateRow(plate.Open()) { IsSelected = true });
+        vm.CalibrateCommand.Execute(null);
+        for (int i = 0; i < 400 && main.OwnedWindows.Count == 0; i++) await Task.Delay(25);
+        var window = Assert.IsType<RaftCalibrationWindow>(Assert.Single(main.OwnedWindows));
+        var raft = (RaftCalibrationViewModel)window.DataContext!;
+        for (int i = 0; i < 400 && !(raft.HasTimeSeries && raft.Tiles.Count > 0 && raft.Tiles[0].ImageBuffer is not null); i++) await Task.Delay(25);
+        window.UpdateLayout();
+        return (main, window, raft);
+    }
+
+    [Fact]
+    public async Task Rois_box_in_the_windowed_rail_is_ticked_by_a_mouse_click()
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints: 2);
+        await CommandRun.OnUi(async () =>
+        {
+            var (main, window, raft) = await OpenPlateWindow(plate);
+            try
+            {
+                var rois = window.GetVisualDescendants().OfType<Avalonia.Controls.CheckBox>().Single(c => c.Content as string == "ROIs");
+                var centre = Avalonia.VisualExtensions.TranslatePoint(rois, new Avalonia.Point(rois.Bounds.Width / 2, rois.Bounds.Height / 2), window)!.Value;
+                window.MouseDown(centre, MouseButton.Left);
+                window.MouseUp(centre, MouseButton.Left);
+                Assert.True(raft.TimeRegionsMode, $"{raft.Status} ROIs at {centre}, rail {raft.LeftRailWidth}");
+            }
+            finally { main.Close(); }
+        });
+    }
 }
