@@ -1,5 +1,6 @@
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using FIVE.RaftCal.Primitives;
 using FiveAvalonia;
@@ -132,6 +133,10 @@ public sealed class RaftJobsTests
         return (main, window, raft);
     }
 
+    private static void Menu(RaftCalibrationWindow window, string header) =>
+        window.GetLogicalDescendants().OfType<Avalonia.Controls.MenuItem>().First(m => m.Header as string == header)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.MenuItem.ClickEvent));
+
     [Fact]
     public async Task Rois_box_in_the_windowed_rail_is_ticked_by_a_mouse_click()
     {
@@ -146,6 +151,92 @@ public sealed class RaftJobsTests
                 window.MouseDown(centre, MouseButton.Left);
                 window.MouseUp(centre, MouseButton.Left);
                 Assert.True(raft.TimeRegionsMode, $"{raft.Status} ROIs at {centre}, rail {raft.LeftRailWidth}");
+            }
+            finally { main.Close(); }
+        });
+    }
+
+    [Fact]
+    public async Task Wavelength_format_toggles_switch_each_editor_and_the_drop_down_and_sliders_set_what_the_boxes_show()
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints: 2);
+        await CommandRun.OnUi(async () =>
+        {
+            var (main, window, raft) = await OpenPlateWindow(plate);
+            try
+            {
+                var row = raft.Wavelengths[0];
+                List<T> Shown<T>() where T : Avalonia.Controls.Control
+                {
+                    window.UpdateLayout();
+                    return window.GetVisualDescendants().OfType<T>().Where(c => c.DataContext == row && c.IsEffectivelyVisible).ToList();
+                }
+                string Box(string tag) => Shown<Avalonia.Controls.TextBox>().Single(b => b.Tag as string == tag).Text!;
+
+                // The row opens with the colour drop-down and the threshold, max and background sliders, no raw box.
+                Assert.Empty(Shown<Avalonia.Controls.TextBox>().Where(b => b.Tag as string != "BrightnessEdit"));
+                Shown<Avalonia.Controls.ComboBox>().Single().SelectedIndex = 2;
+                var sliders = Shown<Avalonia.Controls.Slider>();
+                Assert.Equal(3, sliders.Count);
+                sliders[2].Value = 1;
+                sliders[0].Value = 120;
+
+                Menu(window, "Toggle Color Format");
+                Assert.Empty(Shown<Avalonia.Controls.ComboBox>());
+                Assert.Equal("FF0000", Box("ColorHexEdit"));
+                Menu(window, "Toggle Threshold Format");
+                Assert.Empty(Shown<Avalonia.Controls.Slider>());
+                Assert.Equal(("120/7", "7"), (Box("ThresholdEdit"), Box("BackgroundSubtractionEdit")));
+                Menu(window, "Toggle Threshold Format");
+                Menu(window, "Toggle Background Subtraction Format");
+                Assert.Equal(2, Shown<Avalonia.Controls.Slider>().Count);
+                Assert.Equal("7", Box("BackgroundSubtractionEdit"));
+                Assert.DoesNotContain(Shown<Avalonia.Controls.TextBox>(), b => b.Tag as string == "ThresholdEdit");
+            }
+            finally { main.Close(); }
+        });
+    }
+
+    [Fact]
+    public async Task Clip_settings_typed_in_the_rail_preview_and_apply_clipping()
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints: 2);
+        // The first time point's field: a dim top half, a bright bottom half that the positive clip keeps.
+        using (var field = new Mat(64, 64, MatType.CV_16UC1, new Scalar(8000)))
+        {
+            field.RowRange(32, 64).SetTo(new Scalar(30000));
+            Cv2.ImWrite(Path.Combine(plate.Dir, "B - 3(fld 1 wv DAPI - t0).tif"), field);
+        }
+        static (byte Top, byte Bottom) Halves(ImageBuffer b) =>
+            (b.Pixels[b.Height / 4 * b.Stride + b.Width / 2 * b.BytesPerPixel], b.Pixels[b.Height * 3 / 4 * b.Stride + b.Width / 2 * b.BytesPerPixel]);
+        await CommandRun.OnUi(async () =>
+        {
+            var (main, window, raft) = await OpenPlateWindow(plate);
+            try
+            {
+                var before = Halves(raft.Tiles[0].ImageBuffer!);
+                Assert.True(before.Top > 0 && before.Bottom > before.Top, $"{before}");
+
+                window.GetVisualDescendants().OfType<Avalonia.Controls.CheckBox>().Single(c => c.Content as string == "Clipping").IsChecked = true;
+                window.UpdateLayout();
+                foreach (var (tip, text) in new[] { ("Positive clip wavelength", "1"), ("Positive clip threshold", "128"), ("Positive clip expansion", "2") })
+                {
+                    var box = window.GetVisualDescendants().OfType<Avalonia.Controls.TextBox>().Single(t => (Avalonia.Controls.ToolTip.GetTip(t) as string ?? "").StartsWith(tip));
+                    box.Focus();
+                    box.SelectAll();
+                    window.KeyTextInput(text);
+                }
+
+                Menu(window, "Preview Clipping");
+                // The preview's second tile holds the clipped pixels: the dim half is cleared.
+                Assert.Equal("Clipping preview displayed.", raft.Status);
+                var clipped = Halves(raft.Tiles[1].ImageBuffer!);
+                Assert.True(clipped.Top == 0 && clipped.Bottom > 0, $"{clipped}");
+
+                Menu(window, "Apply Clipping");
+                for (int i = 0; i < 400 && !(raft.Tiles.Count > 0 && raft.Tiles[0].ImageBuffer is { } b && Halves(b).Top == 0); i++) await Task.Delay(25);
+                var after = Halves(raft.Tiles[0].ImageBuffer!);
+                Assert.True(after.Top == 0 && after.Bottom > 0, $"{after} {raft.Status}");
             }
             finally { main.Close(); }
         });
