@@ -1,5 +1,6 @@
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using FIVE.RaftCal.Primitives;
 using FiveAvalonia;
@@ -115,28 +116,143 @@ public sealed class RaftJobsTests
         });
     }
 
-    /// <summary>Plates > Calibrate on a made time-series plate (App.TestPlate) opens the window; the body runs once a tile has loaded.</summary>
-    static Task OnTimeSeriesPlate(int timePoints, Func<RaftCalibrationViewModel, string, Task> body) => CommandRun.OnUi(async () =>
+    /// <summary>Opens the plate window as Plates > Calibrate does, on the plate, and waits for its first field.</summary>
+    private static async Task<(MainWindow Main, RaftCalibrationWindow Window, RaftCalibrationViewModel Raft)> OpenPlateWindow(FIVE.Tests.App.TestPlate plate)
+    {
+        var main = new MainWindow();
+        var vm = (MainWindowViewModel)main.DataContext!;
+        main.Show();
+        vm.Plates.Clear();
+        vm.Plates.Add(new PlateRow(plate.Open()) { IsSelected = true });
+        vm.CalibrateCommand.Execute(null);
+        for (int i = 0; i < 400 && main.OwnedWindows.Count == 0; i++) await Task.Delay(25);
+        var window = Assert.IsType<RaftCalibrationWindow>(Assert.Single(main.OwnedWindows));
+        var raft = (RaftCalibrationViewModel)window.DataContext!;
+        for (int i = 0; i < 400 && !(raft.HasTimeSeries && raft.Tiles.Count > 0 && raft.Tiles[0].ImageBuffer is not null); i++) await Task.Delay(25);
+        window.UpdateLayout();
+        return (main, window, raft);
+    }
+
+    private static void Menu(RaftCalibrationWindow window, string header) =>
+        window.GetLogicalDescendants().OfType<Avalonia.Controls.MenuItem>().First(m => m.Header as string == header)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.MenuItem.ClickEvent));
+
+    [Fact]
+    public async Task Rois_box_in_the_windowed_rail_is_ticked_by_a_mouse_click()
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints: 2);
+        await CommandRun.OnUi(async () =>
+        {
+            var (main, window, raft) = await OpenPlateWindow(plate);
+            try
+            {
+                var rois = window.GetVisualDescendants().OfType<Avalonia.Controls.CheckBox>().Single(c => c.Content as string == "ROIs");
+                var centre = Avalonia.VisualExtensions.TranslatePoint(rois, new Avalonia.Point(rois.Bounds.Width / 2, rois.Bounds.Height / 2), window)!.Value;
+                window.MouseDown(centre, MouseButton.Left);
+                window.MouseUp(centre, MouseButton.Left);
+                Assert.True(raft.TimeRegionsMode, $"{raft.Status} ROIs at {centre}, rail {raft.LeftRailWidth}");
+            }
+            finally { main.Close(); }
+        });
+    }
+
+    [Fact]
+    public async Task Wavelength_format_toggles_switch_each_editor_and_the_drop_down_and_sliders_set_what_the_boxes_show()
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints: 2);
+        await CommandRun.OnUi(async () =>
+        {
+            var (main, window, raft) = await OpenPlateWindow(plate);
+            try
+            {
+                var row = raft.Wavelengths[0];
+                List<T> Shown<T>() where T : Avalonia.Controls.Control
+                {
+                    window.UpdateLayout();
+                    return window.GetVisualDescendants().OfType<T>().Where(c => c.DataContext == row && c.IsEffectivelyVisible).ToList();
+                }
+                string Box(string tag) => Shown<Avalonia.Controls.TextBox>().Single(b => b.Tag as string == tag).Text!;
+
+                // The row opens with the colour drop-down and the threshold, max and background sliders, no raw box.
+                Assert.Empty(Shown<Avalonia.Controls.TextBox>().Where(b => b.Tag as string != "BrightnessEdit"));
+                Shown<Avalonia.Controls.ComboBox>().Single().SelectedIndex = 2;
+                var sliders = Shown<Avalonia.Controls.Slider>();
+                Assert.Equal(3, sliders.Count);
+                sliders[2].Value = 1;
+                sliders[0].Value = 120;
+
+                Menu(window, "Toggle Color Format");
+                Assert.Empty(Shown<Avalonia.Controls.ComboBox>());
+                Assert.Equal("FF0000", Box("ColorHexEdit"));
+                Menu(window, "Toggle Threshold Format");
+                Assert.Empty(Shown<Avalonia.Controls.Slider>());
+                Assert.Equal(("120/7", "7"), (Box("ThresholdEdit"), Box("BackgroundSubtractionEdit")));
+                Menu(window, "Toggle Threshold Format");
+                Menu(window, "Toggle Background Subtraction Format");
+                Assert.Equal(2, Shown<Avalonia.Controls.Slider>().Count);
+                Assert.Equal("7", Box("BackgroundSubtractionEdit"));
+                Assert.DoesNotContain(Shown<Avalonia.Controls.TextBox>(), b => b.Tag as string == "ThresholdEdit");
+            }
+            finally { main.Close(); }
+        });
+    }
+
+    [Fact]
+    public async Task Clip_settings_typed_in_the_rail_preview_and_apply_clipping()
+    {
+        using var plate = new FIVE.Tests.App.TestPlate(timePoints: 2);
+        // The first time point's field: a dim top half, a bright bottom half that the positive clip keeps.
+        using (var field = new Mat(64, 64, MatType.CV_16UC1, new Scalar(8000)))
+        {
+            field.RowRange(32, 64).SetTo(new Scalar(30000));
+            Cv2.ImWrite(Path.Combine(plate.Dir, "B - 3(fld 1 wv DAPI - t0).tif"), field);
+        }
+        static (byte Top, byte Bottom) Halves(ImageBuffer b) =>
+            (b.Pixels[b.Height / 4 * b.Stride + b.Width / 2 * b.BytesPerPixel], b.Pixels[b.Height * 3 / 4 * b.Stride + b.Width / 2 * b.BytesPerPixel]);
+        await CommandRun.OnUi(async () =>
+        {
+            var (main, window, raft) = await OpenPlateWindow(plate);
+            try
+            {
+                var before = Halves(raft.Tiles[0].ImageBuffer!);
+                Assert.True(before.Top > 0 && before.Bottom > before.Top, $"{before}");
+
+                window.GetVisualDescendants().OfType<Avalonia.Controls.CheckBox>().Single(c => c.Content as string == "Clipping").IsChecked = true;
+                window.UpdateLayout();
+                foreach (var (tip, text) in new[] { ("Positive clip wavelength", "1"), ("Positive clip threshold", "128"), ("Positive clip expansion", "2") })
+                {
+                    var box = window.GetVisualDescendants().OfType<Avalonia.Controls.TextBox>().Single(t => (Avalonia.Controls.ToolTip.GetTip(t) as string ?? "").StartsWith(tip));
+                    box.Focus();
+                    box.SelectAll();
+                    window.KeyTextInput(text);
+                }
+
+                Menu(window, "Preview Clipping");
+                // The preview's second tile holds the clipped pixels: the dim half is cleared.
+                Assert.Equal("Clipping preview displayed.", raft.Status);
+                var clipped = Halves(raft.Tiles[1].ImageBuffer!);
+                Assert.True(clipped.Top == 0 && clipped.Bottom > 0, $"{clipped}");
+
+                Menu(window, "Apply Clipping");
+                for (int i = 0; i < 400 && !(raft.Tiles.Count > 0 && raft.Tiles[0].ImageBuffer is { } b && Halves(b).Top == 0); i++) await Task.Delay(25);
+                var after = Halves(raft.Tiles[0].ImageBuffer!);
+                Assert.True(after.Top == 0 && after.Bottom > 0, $"{after} {raft.Status}");
+            }
+            finally { main.Close(); }
+        });
+    }
+
+    /// <summary>Runs the body on the plate window of a made time-series plate.</summary>
+    private static Task OnPlateWindow(int timePoints, Func<RaftCalibrationViewModel, string, Task> body) => CommandRun.OnUi(async () =>
     {
         using var plate = new FIVE.Tests.App.TestPlate(timePoints);
-        // Closing confirms dropping unsaved ROIs.
-        var vm = PlateLibrary.NewViewModel(new NoDialogs { Confirm = true });
-        vm.Plates.Add(new PlateRow(plate.Open()) { IsSelected = true });
-        RaftCalibrationViewModel? raft = null;
-        vm.OpenRaftCalibrationRequested += r => raft = r;
-        await vm.CalibrateCommand.RunAsync();
-        var window = new RaftCalibrationWindow { DataContext = raft };
-        window.Show();
-        try
-        {
-            for (int i = 0; i < 400 && !(raft!.HasTimeSeries && raft.Tiles.Any(t => t.ImageBuffer is not null)); i++) await Task.Delay(25);
-            await body(raft!, plate.Dir);
-        }
-        finally { window.Close(); }
+        var (main, _, raft) = await OpenPlateWindow(plate);
+        try { await body(raft, plate.Dir); }
+        finally { main.Close(); }
     });
 
     [Fact]
-    public Task Rois_are_drawn_on_the_tiles_rebuilt_for_the_next_time_point() => OnTimeSeriesPlate(2, async (raft, dir) =>
+    public Task Rois_are_drawn_on_the_tiles_rebuilt_for_the_next_time_point() => OnPlateWindow(2, async (raft, dir) =>
     {
         string rois = Path.Combine(dir, "rois.json");
         File.WriteAllText(rois, """{"Regions":[{"Id":1,"Well":"B - 3","Fov":0,"ImageWidth":64,"ImageHeight":64,"Shape":"Rectangle","Vertices":[[5,5],[30,5],[30,30],[5,30]]}]}""");
@@ -148,14 +264,14 @@ public sealed class RaftJobsTests
     });
 
     [Fact]
-    public Task Zoom_starts_at_scale_one_with_zoom_in_and_out_enabled() => OnTimeSeriesPlate(2, (raft, _) =>
+    public Task Zoom_starts_at_scale_one_with_zoom_in_and_out_enabled() => OnPlateWindow(2, (raft, _) =>
     {
         Assert.Equal((1.0, true, true), (raft.ZoomScale, raft.ZoomInCommand.CanExecute(null), raft.ZoomOutCommand.CanExecute(null)));
         return Task.CompletedTask;
     });
 
     [Fact]
-    public Task Slide_show_moves_at_most_one_time_point_in_its_first_300_ms() => OnTimeSeriesPlate(8, async (raft, _) =>
+    public Task Slide_show_moves_at_most_one_time_point_in_its_first_300_ms() => OnPlateWindow(8, async (raft, _) =>
     {
         raft.ToggleSlideShowCommand.Execute(null);
         await Task.Delay(300);
