@@ -57,13 +57,7 @@ public sealed class AnnotationJobsTests
             var dialogs = new NoDialogs();
             var vm = PlateLibrary.NewViewModel(dialogs);
             vm.SelectedFolderPath = lib.Root;
-            await vm.RefreshLibraryCommand.RunAsync();
-            vm.SelectOnlyPlate(vm.Plates.Single());
-            RaftCalibrationViewModel? raft = null;
-            vm.OpenRaftCalibrationRequested += r => raft = r;
-            await vm.CalibrateCommand.RunAsync();
-            var window = new RaftCalibrationWindow { DataContext = raft };
-            window.Show();
+            var (window, raft) = await PlateLibrary.Calibrate(vm);
             try
             {
                 var combo = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.Name == "AnnotationChoiceCombo");
@@ -71,12 +65,12 @@ public sealed class AnnotationJobsTests
                 foreach (var added in new[] { "Pcls", "Qcls" })
                 {
                     dialogs.FieldValues = new Dictionary<string, string> { ["Annotation"] = added };
-                    await raft!.AddCustomAnnotationCommand.RunAsync();
+                    await raft.AddCustomAnnotationCommand.RunAsync();
                     Assert.Equal(added, raft.SelectedAnnotationLabel);
                     Assert.Equal(added, combo.SelectedItem);
                 }
                 combo.SelectedItem = "Pcls";
-                Assert.Equal("Pcls", raft!.SelectedAnnotationLabel);
+                Assert.Equal("Pcls", raft.SelectedAnnotationLabel);
             }
             finally { window.Close(); }
         });

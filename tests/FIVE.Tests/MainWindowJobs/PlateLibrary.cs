@@ -34,6 +34,19 @@ internal sealed class PlateLibrary : IDisposable
     public static MainWindowViewModel NewViewModel(IDialogService? dialogs = null) =>
         new(((FiveAvalonia.App)Avalonia.Application.Current!).Backend, dialogs ?? new NoDialogs());
 
+    /// <summary>Plates > Calibrate on the library's only plate (after a refresh): its plate window, shown.</summary>
+    public static async Task<(FiveAvalonia.RaftCalibrationWindow Window, RaftCalibrationViewModel Raft)> Calibrate(MainWindowViewModel vm)
+    {
+        await vm.RefreshLibraryCommand.RunAsync();
+        vm.SelectOnlyPlate(vm.Plates.Single());
+        RaftCalibrationViewModel? raft = null;
+        vm.OpenRaftCalibrationRequested += r => raft = r;
+        await vm.CalibrateCommand.RunAsync();
+        var window = new FiveAvalonia.RaftCalibrationWindow { DataContext = raft };
+        window.Show();
+        return (window, raft!);
+    }
+
     // The jobs save settings to the user's settings file; it is put back as it was.
     private readonly string _settings = DORNEVIA.Store_Validation_Parameters.DefaultPath;
     private readonly string? _savedSettings = File.Exists(DORNEVIA.Store_Validation_Parameters.DefaultPath) ? File.ReadAllText(DORNEVIA.Store_Validation_Parameters.DefaultPath) : null;

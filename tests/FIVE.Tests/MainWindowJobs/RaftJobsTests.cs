@@ -34,19 +34,13 @@ public sealed class RaftJobsTests
             var vm = PlateLibrary.NewViewModel(new NoDialogs { FieldValues = new Dictionary<string, string> { ["Output Folder"] = output } });
             vm.SelectedFolderPath = lib.Root;
             vm.OutputFolderPath = output;
-            await vm.RefreshLibraryCommand.RunAsync();
-            vm.SelectOnlyPlate(vm.Plates.Single());
-            RaftCalibrationViewModel? raft = null;
-            vm.OpenRaftCalibrationRequested += r => raft = r;
-            await vm.CalibrateCommand.RunAsync();
-            var window = new RaftCalibrationWindow { DataContext = raft };
-            window.Show();
+            var (window, raft) = await PlateLibrary.Calibrate(vm);
             try
             {
                 async Task<RaftTilePreview> Loaded(Func<RaftTilePreview, bool> done)
                 {
-                    for (int i = 0; i < 400 && !raft!.Tiles.Any(t => t.ImageBuffer is not null && done(t)); i++) await Task.Delay(25);
-                    return raft!.Tiles.First(t => t.ImageBuffer is not null && done(t));
+                    for (int i = 0; i < 400 && !raft.Tiles.Any(t => t.ImageBuffer is not null && done(t)); i++) await Task.Delay(25);
+                    return raft.Tiles.First(t => t.ImageBuffer is not null && done(t));
                 }
                 var tile = await Loaded(_ => true);
 
