@@ -45,6 +45,8 @@ public sealed class ToolJobsTests
         string dir = Directory.CreateTempSubdirectory("five-share-").FullName;
         try
         {
+            // As FiveAvalonia.Program does at start (no upload target yet): this names the session's log file.
+            ExceptionHelper.InitExceptionUploadFromConfig(appName: "FiveAvalonia");
             await CommandRun.OnUi(async () =>
             {
                 var vm = PlateLibrary.NewViewModel(dialogs);
