@@ -948,7 +948,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                 edit => AnnotationCheckService.BuildRecordKey(edit.Record),
                 edit => edit.CurrentAnnotation,
                 StringComparer.OrdinalIgnoreCase);
-            var progress = new Progress<string>(message => StatusText = message);
+            var progress = new Progress<string>(message => { if (IsBusy) StatusText = message; });
             StatusText = $"Exporting {query.Records.Count} annotation crop(s)...";
             var saveResult = await Task.Run(() => _service.ExportAnnotations(
                 new AnnotationExportRequest(
@@ -1339,7 +1339,7 @@ public sealed class AnnotationCheckViewModel : ObservableObject
                 edit => AnnotationCheckService.BuildRecordKey(edit.Record),
                 edit => edit.CurrentAnnotation,
                 StringComparer.OrdinalIgnoreCase);
-            var progress = new Progress<string>(message => StatusText = message);
+            var progress = new Progress<string>(message => { if (IsBusy) StatusText = message; });
             StatusText = $"Exporting {sources.Count} selected annotation crop(s)...";
             var result = await Task.Run(() => _service.ExportAnnotations(
                 new AnnotationExportRequest(
