@@ -62,7 +62,7 @@ public static class DebugImageViewer
 			// Min-max maps the lowest pixel to 0 and the highest to 255. A 16-bit range of
 			// 100..4100 becomes 0..255, so relative brightness survives but absolute values are
 			// lost.
-			Cv2.Normalize(image, stretched8, 0d, 255d, NormTypes.MinMax);
+			Cv2.Normalize(image, stretched8, 0d, 255d, NormTypes.MinMax, MatType.CV_8U);
 			return Cv2.ImEncode(".png", stretched8, out var png) ? png : null;
 		}
 		catch (OpenCVException ex)
