@@ -63,6 +63,18 @@ public sealed class ImageQueue : IEnumerable<Mat>, IDisposable
 			}
 		}
 
+		public Mat? TryMaterialize(Func<Mat, Mat> materialize)
+		{
+			lock (_ownershipLock)
+			{
+				if (IsDisposed || Status != ImgQueueLoadStatus.Loaded || Mat == null || Mat.Empty())
+					return null;
+
+				Touch();
+				return materialize(Mat);
+			}
+		}
+
 		private void TrySignal()
 		{
 			try
@@ -230,18 +242,13 @@ public sealed class ImageQueue : IEnumerable<Mat>, IDisposable
 			return null;
 
 		var key = ImageQueueKey.From(image, parameters);
-		if (!_cache.TryGetValue(key, out var cached) ||
-			cached.IsDisposed ||
-			cached.Status != ImgQueueLoadStatus.Loaded ||
-			cached.Mat == null ||
-			cached.Mat.Empty())
+		if (!_cache.TryGetValue(key, out var cached))
 		{
 			return null;
 		}
 
-		cached.Touch();
 		// Callers get a copy, so eviction cannot dispose an image they are still using.
-		return cached.Mat.Clone();
+		return cached.TryMaterialize(m => m.Clone());
 	}
 
 	public (Mat image, bool fromCache) CombinedBMAPMat(XDCE_ImageGroup well, XDCE_Image image, wvDisplayParams parameters, bool backgroundProcess = false, bool nonAlgorithmicBrightness = true, Action<string, TimeSpan>? profiler = null, Func<Size, Rect>? regionSelector = null)
@@ -280,11 +287,12 @@ public sealed class ImageQueue : IEnumerable<Mat>, IDisposable
 			{
 				case ImgQueueLoadStatus.Loaded when !cached.IsDisposed && cached.Mat != null && !cached.Mat.Empty():
 				{
-					cached.Touch();
 					var cacheHitCloneStart = ProfileStart(profiler);
-					var cachedImage = MaterializeOut(cached.Mat);
+					var cachedImage = cached.TryMaterialize(MaterializeOut);
 					ProfileStop(profiler, "ImageQueue cache hit clone", cacheHitCloneStart);
-					return (cachedImage, true);
+					if (cachedImage != null)
+						return (cachedImage, true);
+					goto default;
 				}
 				case ImgQueueLoadStatus.Loading:
 				{
