@@ -1193,6 +1193,13 @@ public static class MasksHelper
         if (source.Channels() == 1) Cv2.CvtColor(source, bgr, ColorConversionCodes.GRAY2BGR);
         else if (source.Channels() == 4) Cv2.CvtColor(source, bgr, ColorConversionCodes.BGRA2BGR);
         else source.ConvertTo(bgr, MatType.CV_8UC3);
+        if (bgr.Depth() == MatType.CV_16U)
+        {
+            var eightBit = new Mat();
+            bgr.ConvertTo(eightBit, MatType.CV_8UC3, 255.0 / 65535.0);
+            bgr.Dispose();
+            return eightBit;
+        }
         return bgr;
     }
 
