@@ -387,13 +387,13 @@ namespace DORNEVIA.Seg
 
             var binWriteIndices = new int[RadialBins];
             rawIdx = 0;
-            // Second pass maps each centred-grid position to the unshifted FFT layout: adding c
+            // Second pass maps each centred-grid position to the unshifted FFT layout: subtracting c
             // modulo size undoes the quadrant swap, so zero lag lands at raw index 0. Example with
             // size 64, c 32: the centre (32,32) maps to (0,0), and (0,0) maps to (32,32).
             for (int y = 0; y < size; y++)
             {
-                int sy = y + c;
-                if (sy >= size) sy -= size;
+                int sy = y - c;
+                if (sy < 0) sy += size;
                 for (int x = 0; x < size; x++)
                 {
                     if (_radialBinIndex[rawIdx] < 0)
@@ -402,8 +402,8 @@ namespace DORNEVIA.Seg
                     }
                     else
                     {
-                        int sx = x + c;
-                        if (sx >= size) sx -= size;
+                        int sx = x - c;
+                        if (sx < 0) sx += size;
                         int shiftIdx = sy * size + sx;
                         _shiftedToRawIndex[rawIdx] = shiftIdx;
 
