@@ -523,9 +523,11 @@ internal sealed class SpotProminenceTree : IDisposable
             if (node < 0)
             {
                 for (int root = 0; root < _rootCount; root++) search[searchCount++] = _roots[root];
-                continue;
             }
-            search[searchCount++] = node;
+            else
+            {
+                search[searchCount++] = node;
+            }
             while (searchCount > 0)
             {
                 int current = search[--searchCount];
