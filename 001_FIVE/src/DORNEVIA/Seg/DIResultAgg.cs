@@ -71,6 +71,10 @@ namespace DORNEVIA.Seg
                            bool includeTimepoint = false)
         {
             AggKey = BuildAggKey(xI, RaftID, Channel, includeTimepoint);
+            Plate = xI.Parent.PlateID;
+            WellLabel = xI.WellLabel;
+            FOV = xI.FOV;
+            this.Channel = Channel;
             TimePoint = xI.TimeSeriesOrder;
             IncludeTimepoint = includeTimepoint;
             KVPs = new Dictionary<string, double>();
