@@ -67,7 +67,15 @@ public static class FlushManager
                 DrainAndRestart();
                 _q!.Add((batchDir, batchNum, destDir));
             }
+            TransferQueued(_q!);
         }
+    }
+
+    private static void TransferQueued(BlockingCollection<(string dir, int batchNum, string destDir)> q)
+    {
+        while (q.TryTake(out var item))
+            _pendingBatches.Add(new FlushBatch(item.dir, item.batchNum, item.destDir, 0));
+        if (_pendingBatches.Count > 0) EnsureWorkerRunning();
     }
 
     private static void DrainAndRestart()
@@ -77,6 +85,7 @@ public static class FlushManager
         {
             if (_q == null) return;
             var oldQ = _q;
+            TransferQueued(oldQ);
             var oldWorker = _worker;
             _q = null;
             _worker = null;
