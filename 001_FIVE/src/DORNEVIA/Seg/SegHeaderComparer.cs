@@ -144,7 +144,8 @@ internal sealed class SegHeaderComparer : IComparer<string>
         if (BaseHeaderOrder.TryGetValue(h, out int baseOrder))
             return new HeaderKey(0, baseOrder, "", -1, -1, -1);
 
-        if (TryParseRegionMetric(h, out var wavelength, out var region, out var metric))
+        if (!h.StartsWith("NUCLEI ACF INTENSITY ", StringComparison.OrdinalIgnoreCase)
+            && TryParseRegionMetric(h, out var wavelength, out var region, out var metric))
         {
             // Unknown regions or metrics take 999 and sort after known ones within the same
             // wavelength.
@@ -223,7 +224,7 @@ internal sealed class SegHeaderComparer : IComparer<string>
         // The wavelength is the text before the first underscore; the kind is the text between it
         // and the suffix.
         int us = h.IndexOf('_');
-        if (us <= 0) return false;
+        if (us <= 0 || us >= h.Length - polaritySuffix.Length) return false;
 
         wavelength = h[..us];
         kind = h[(us + 1)..^polaritySuffix.Length];
