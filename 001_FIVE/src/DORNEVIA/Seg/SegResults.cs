@@ -846,7 +846,7 @@ namespace DORNEVIA.Seg
         public void ExportSpotRegions(string regionsFolder)
         {
             // Writes one spot-region JSON file per well, keeping crop/region metadata out of the
-            // object/spot columns. Fields of a well must appear grouped in the spool.
+            // object/spot columns. Each well is gathered from the whole spool, so chunks may split it.
             try
             {
                 // A blank folder disables region export.
@@ -915,7 +915,20 @@ namespace DORNEVIA.Seg
                 }
                 try
                 {
-                    foreach (SpilledSpotRow spot in EnumerateSpilledSpots())
+                    // A checkpoint can split a well across spool chunks, so each well's spots are
+                    // read from the whole spool and grouped by field before being written.
+                    foreach (string wellKey in timepointsByWell.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase))
+                    {
+                    bool wellMultipleTimepoints = timepointsByWell[wellKey].Count > 1;
+                    foreach (SpilledSpotRow spot in EnumerateSpilledSpots()
+                        .Where(s => s.ShapePixels != null && s.ShapePixels.Length > 0 &&
+                                    string.Equals(s.WellLabel ?? "", wellKey, StringComparison.OrdinalIgnoreCase))
+                        .OrderBy(s => s.FOV)
+                        .ThenBy(s => s.TimePoint)
+                        .ThenBy(s => s.ObjectID)
+                        .ThenBy(s => s.SpotIndex)
+                        .GroupBy(s => BuildSpotRegionFieldKey(s, wellMultipleTimepoints), StringComparer.Ordinal)
+                        .SelectMany(g => g))
                     {
                         if (spot.ShapePixels == null || spot.ShapePixels.Length == 0) continue;
                         string well = spot.WellLabel ?? "";
@@ -956,6 +969,7 @@ namespace DORNEVIA.Seg
                         // Spot shapes are serialized one at a time, so only one spot's runs is
                         // held in memory.
                         JsonSerializer.Serialize(writer, CreateSpotRegionShape(spot), jsonOptions);
+                    }
                     }
                 }
                 finally { CloseWell(); }
