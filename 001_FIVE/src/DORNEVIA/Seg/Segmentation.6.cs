@@ -319,10 +319,10 @@ namespace DORNEVIA.Seg
                         // The slot is taken only after an index is claimed, so a worker that has
                         // run past the end never holds a slot that the committing loop would have
                         // to release.
-                        window.Wait();
                         FieldCommitBuffer buffer;
                         try
                         {
+                            window.Wait(stop.Token);
                             buffer = segment(timepoints[t]);
                         }
                         catch (OperationCanceledException) when (stop.IsCancellationRequested)
