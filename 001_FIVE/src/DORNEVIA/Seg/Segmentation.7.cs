@@ -351,6 +351,7 @@ public static partial class Segmentation
             spotPassEnabled = false;
         }
 
+        try
         {
             SizeF pixelDims;
             // With a raft ID, the field is skipped when the raft rectangle is degenerate or
@@ -740,8 +741,8 @@ public static partial class Segmentation
                     {
                         // With one object or none, no de-overlap is done. The overlap search area
                         // is the crop size in threshold-grid units.
-                        IEnumerable<SegObject> deOverlapped = All_Objects.Count <= 1
-                            ? All_Objects
+                        IEnumerable<SegObject> deOverlapped = checkedObjects.Length <= 1
+                            ? checkedObjects
                             : SegObjects.DeOverlap(
                                 checkedObjects,
                                 Settings.MaxOverlapAllowed,
@@ -881,6 +882,10 @@ public static partial class Segmentation
                     localBackgroundContext?.Dispose();
                 }
             }
+        }
+        finally
+        {
+            bmap?.Dispose();
         }
     }
 }
