@@ -40,7 +40,7 @@ public static class SegmentationMaskAdjustments
             // Legacy Collar_Pixels remains authoritative when the key is absent. Blank units stores Pixels.
             var parsed = string.IsNullOrWhiteSpace(collarOffset) ? settings.Seg_Collar_Pixels : ParseOffset(collarOffset);
             // Zero, or a whole-pixel amount that fits in an int, goes to the legacy integer field
-            // and leaves Seg_Collar_Offset untouched. Anything else, such as 2.5 px or any µm or %
+            // and clears Seg_Collar_Offset. Anything else, such as 2.5 px or any µm or %
             // value, is stored in the nullable offset.
             if (parsed == 0d || (units == "px" && parsed == Math.Truncate(parsed) && parsed >= int.MinValue && parsed <= int.MaxValue))
             {
@@ -75,7 +75,7 @@ public static class SegmentationMaskAdjustments
     /// </summary>
     public static string NormalizeUnits(string? units) => (units?.Trim()) switch
     {
-        "Pixels" or "px" or "" => "px",
+        "Pixels" or "px" or "" or null => "px",
         "um" or "μm" or "µm" or "Microns" => "µm",
         "%" or "Percentage" => "%",
         _ => throw new ArgumentException("Mask adjustment units must be Pixels, µm or %.")
