@@ -370,7 +370,7 @@ namespace DORNEVIA.Seg
                     double needed = binSize * (bin + 1) - binFilled;
                     // A single histogram level may be split across several bins when its count is
                     // larger than the room left in the current bin.
-                    int assign = Math.Min(remaining, (int)Math.Ceiling(needed));
+                    int assign = bin == 31 ? remaining : Math.Min(remaining, (int)Math.Ceiling(needed));
                     counts[bin] += assign;
                     binFilled += assign;
                     remaining -= assign;
