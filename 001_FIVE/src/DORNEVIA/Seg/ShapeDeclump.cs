@@ -70,7 +70,7 @@ public static partial class ShapeDeclump
             {
                 return;
             }
-            byte[]? rescue = rescueOversized!(oversized);
+            byte[]? rescue = rescueOversized!(oversized.AsSpan(0, pixelCount).ToArray());
             // Rescue is skipped when the callback returns null, a different length, or an all-zero
             // mask.
             if (rescue == null || rescue.Length != pixelCount || rescue.AsSpan(0, pixelCount).IndexOfAnyExcept((byte)0) < 0)
@@ -1525,7 +1525,7 @@ public static partial class ShapeDeclump
         double maximum = AddNoise(distance, GetNoise(n), n);
         byte[] maxima = ws.Bytes(n);
         for (int index = 0; index < n; index++)
-        { maxima[index] = foreground[index] == 1 && centers[index] != 0 ? (byte)1 : (byte)0; }
+        { maxima[index] = foreground[index] != 0 && centers[index] != 0 ? (byte)1 : (byte)0; }
         var result = new int[n];
         using var runs = new Runs();
         LabelRuns(maxima, width, height, result, runs);
