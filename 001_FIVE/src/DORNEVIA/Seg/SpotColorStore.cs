@@ -166,10 +166,17 @@ namespace DORNEVIA.Seg
         }
 
         /// <summary>
-        /// Only checks length, not that the characters are hex digits.
+        /// Checks that at least six characters remain and that the first six are hex digits.
         /// </summary>
         private static bool IsHex(string? s)
-            => !string.IsNullOrWhiteSpace(s) && s.Trim().TrimStart('#').Length >= 6;
+        {
+            if (string.IsNullOrWhiteSpace(s)) return false;
+            string t = s.Trim().TrimStart('#');
+            if (t.Length < 6) return false;
+            for (int i = 0; i < 6; i++)
+                if (!Uri.IsHexDigit(t[i])) return false;
+            return true;
+        }
 
         private static string Normalize(string? s)
         {
