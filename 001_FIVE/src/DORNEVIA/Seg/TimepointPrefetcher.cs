@@ -57,9 +57,9 @@ internal sealed class TimepointPrefetcher : IDisposable
                 // The shared counter hands each timepoint to exactly one reader.
                 int i = Interlocked.Increment(ref next);
                 if (i >= filesByTimepoint.Count) return;
-                // A timepoint already committed is skipped; its slot is returned because
+                // A timepoint already committed is skipped; the slot just taken is kept because
                 // TimepointDone already released one for it.
-                if (Volatile.Read(in finished[i]) != 0) { window.Release(); continue; }
+                if (Volatile.Read(in finished[i]) != 0) { continue; }
                 cache.Prefetch(filesByTimepoint[i]);
             }
         } catch (OperationCanceledException) when (token.IsCancellationRequested) {
