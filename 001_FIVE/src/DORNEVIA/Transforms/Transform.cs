@@ -315,9 +315,9 @@ namespace DORNEVIA.Transforms
             //Create the corners in microns of (x,y) coordinate of the 4 primary points for this raft.
             RR.RaftCorners = FindRaftCornersMicrons(t, RR);
 
-            // Out-of-range indexes replace the ID with "XXXX"; only negatives or values above 260
-            // trigger this, so 0 or 101 to 260 still produce an encoded ID.
-            if (u.RowRaft < 0 || u.ColRaft < 0 || u.RowRaft > 260 || u.ColRaft > 260)
+            // Out-of-range indexes replace the ID with "XXXX"; anything below 1 or above 100
+            // lies outside the 100x100 grid.
+            if (u.RowRaft < 1 || u.ColRaft < 1 || u.RowRaft > 100 || u.ColRaft > 100)
             {
                 RaftID = "XXXX";
             }
