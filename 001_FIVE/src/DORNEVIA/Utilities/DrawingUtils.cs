@@ -630,7 +630,7 @@ namespace DORNEVIA.Utilities
         private static string ExpectedTimePointPath(XDCE_Image image)
         {
             // An image's own FullPath takes priority over the folder of the plate it belongs to.
-            string folderPath = image.FullPath ?? (image.Parent.ParentFolder.FullPath ?? image.Parent.FolderPath);
+            string folderPath = image.FullPath ?? Path.Combine(image.Parent.ParentFolder.FullPath ?? image.Parent.FolderPath, image.FileName);
 
             // Default expected path. For new format (Archive.zip), metadata says timepoint0 on disk.
             string tpPath = folderPath;
