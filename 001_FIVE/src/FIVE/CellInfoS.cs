@@ -1,6 +1,7 @@
 using FIVE;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using FIVE.Geometry;
@@ -59,10 +60,10 @@ namespace FIVE
             // An empty L leaves R as the default rectangle, so the cell has no geometry.
             if (L == "") return;
 
-            var cL = float.Parse(L);
-            var cT = float.Parse(T);
-            var cW = float.Parse(W);
-            var cH = float.Parse(H);
+            var cL = float.Parse(L, CultureInfo.InvariantCulture);
+            var cT = float.Parse(T, CultureInfo.InvariantCulture);
+            var cW = float.Parse(W, CultureInfo.InvariantCulture);
+            var cH = float.Parse(H, CultureInfo.InvariantCulture);
 
             R = new RectangleF(cL, cT, cW, cH);
 
@@ -128,7 +129,7 @@ namespace FIVE
                         {
                             // A missing annotation column is dropped quietly, but any other
                             // missing column ends the load with ParseError set and null returned.
-                            if (c == ColumnNameForAnnotation.ToUpper())
+                            if (requiredColumns[i] == ColumnNameForAnnotation.ToUpper())
                             {
                                 requiredColumns.Remove(ColumnNameForAnnotation.ToUpper());
                                 ColumnNameForAnnotation = "";
@@ -183,9 +184,8 @@ namespace FIVE
             double distMin = double.MaxValue;
             foreach (var nn in listA)
             {
-                // This measures distance from this cell to nn, not from target, so the target
-                // argument has no effect.
-                double dist = DistanceTo(nn);
+                // This measures distance from target to the centre of nn.
+                double dist = Math.Sqrt(Math.Pow(target.X - nn.CenterPoint.X, 2) + Math.Pow(target.Y - nn.CenterPoint.Y, 2));
                 if (dist < distMin)
                 {
                     distMin = dist;
