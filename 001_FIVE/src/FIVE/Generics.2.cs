@@ -83,9 +83,16 @@ namespace FIVE
 
                 foreach (var entry in entries)
                 {
-                    // CreateEntry takes a key. Each entry is passed here as that key, so no values
-                    // are copied into the cache.
-                    _memoryCache.CreateEntry(entry);
+                    // CreateEntry takes a key. Each entry's key and value are copied into a new
+                    // entry, which is committed when it is disposed.
+                    using (var newEntry = _memoryCache.CreateEntry(entry.Key))
+                    {
+                        newEntry.Value = entry.Value;
+                        newEntry.AbsoluteExpiration = entry.AbsoluteExpiration;
+                        newEntry.SlidingExpiration = entry.SlidingExpiration ?? _defaultSlidingExpiration;
+                        newEntry.Priority = entry.Priority;
+                        newEntry.Size = 1;
+                    }
                 }
 
                 return true;
