@@ -254,7 +254,7 @@ namespace FIVE
                     original = Interlocked.CompareExchange(ref target, 0D, 0D);  // Atomic read
                     desired = Function(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
+                while (BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref target, desired, original)) != BitConverter.DoubleToInt64Bits(original));  // Swap only if matched
             }
 
             public static void AtomicMath(ref object target, Func<BigInteger, BigInteger> Function)
@@ -292,7 +292,7 @@ namespace FIVE
                     original = Interlocked.CompareExchange(ref temp, 0D, 0D);  // Atomic read
                     desired = Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
+                while (BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref temp, desired, original)) != BitConverter.DoubleToInt64Bits(original));  // Swap only if matched
                 target = temp;  // Update original
             }
 
@@ -305,7 +305,7 @@ namespace FIVE
                     original = Interlocked.CompareExchange(ref temp, 0f, 0f);  // Atomic read
                     desired = MathF.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
+                while (BitConverter.SingleToInt32Bits(Interlocked.CompareExchange(ref temp, desired, original)) != BitConverter.SingleToInt32Bits(original));  // Swap only if matched
                 target = temp;  // Update original
             }
 
@@ -396,7 +396,7 @@ namespace FIVE
                     original = Interlocked.CompareExchange(ref target, 0f, 0f);  // Atomic read
                     desired = Function(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
+                while (BitConverter.SingleToInt32Bits(Interlocked.CompareExchange(ref target, desired, original)) != BitConverter.SingleToInt32Bits(original));  // Swap only if matched
             }
             public static void AtomicSqrt(ref short target)
             {
@@ -612,7 +612,7 @@ namespace FIVE
                     original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = MathF.Sqrt(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
+                while (BitConverter.SingleToInt32Bits(Interlocked.CompareExchange(ref target, desired, original)) != BitConverter.SingleToInt32Bits(original));  // Swap only if matched
             }
             public static void AtomicMin(ref float target, float value)
             {
@@ -640,7 +640,7 @@ namespace FIVE
                     original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = Math.Sqrt(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
+                while (BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref target, desired, original)) != BitConverter.DoubleToInt64Bits(original));  // Swap only if matched
             }
             public static void AtomicMin(ref double target, double value)
             {
@@ -653,7 +653,7 @@ namespace FIVE
             }
             public static void AtomicMin(ref DateTime target, DateTime value)
             {
-                long temp = value.Ticks;
+                long temp = Unsafe.As<DateTime, long>(ref value);
                 long original;
                 do
                 {
@@ -661,17 +661,17 @@ namespace FIVE
                     // operate on it. The swap itself compares and replaces all 64 bits at once.
                     original = Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), 0, 0);
                 }
-                while (temp < original && Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), temp, original) != original);
+                while (value.Ticks < Unsafe.As<long, DateTime>(ref original).Ticks && Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), temp, original) != original);
             }
             public static void AtomicMax(ref DateTime target, DateTime value)
             {
-                long temp = value.Ticks;
+                long temp = Unsafe.As<DateTime, long>(ref value);
                 long original;
                 do
                 {
                     original = Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), 0, 0);
                 }
-                while (temp > original && Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), temp, original) != original);
+                while (value.Ticks > Unsafe.As<long, DateTime>(ref original).Ticks && Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), temp, original) != original);
             }
             public static void AtomicDateSubtract(ref DateTime target, TimeSpan value)
             {
@@ -683,12 +683,15 @@ namespace FIVE
                     // The new value is computed from the value read in this pass. If another
                     // thread changed the field, the compare fails and the delta is applied again
                     // to the fresh value.
-                    newValue = original - delta;
+                    var current = Unsafe.As<long, DateTime>(ref original);
+                    newValue = current.Ticks - delta;
                     // The range check runs before any swap, so if it throws, target is left
                     // unchanged. Example: subtracting one tick from DateTime.MinValue throws
                     // instead of wrapping around.
                     if (newValue < DateTime.MinValue.Ticks)
                         throw new ArgumentOutOfRangeException(nameof(target), "Resulting DateTime is out of range.");
+                    var next = new DateTime(newValue, current.Kind);
+                    newValue = Unsafe.As<DateTime, long>(ref next);
                 }
                 while (Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), newValue, original) != original);
             }
@@ -699,11 +702,14 @@ namespace FIVE
                 do
                 {
                     original = Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), 0, 0);
-                    newValue = original + delta;
+                    var current = Unsafe.As<long, DateTime>(ref original);
+                    newValue = current.Ticks + delta;
                     // Example: adding one day to a value less than one day before
                     // DateTime.MaxValue throws, and nothing is stored.
                     if (newValue > DateTime.MaxValue.Ticks)
                         throw new ArgumentOutOfRangeException(nameof(target), "Resulting DateTime is out of range.");
+                    var next = new DateTime(newValue, current.Kind);
+                    newValue = Unsafe.As<DateTime, long>(ref next);
                 }
                 while (Interlocked.CompareExchange(ref Unsafe.As<DateTime, long>(ref target), newValue, original) != original);
             }
@@ -794,10 +800,9 @@ namespace FIVE
                     // Try numeric underlying type
                     var underlying = Enum.GetUnderlyingType(targetType);
                     // Numbers are checked against the defined members, so 7 for an enum without a
-                    // member 7 fails this path. A string is IConvertible too, so "Red" reaches
-                    // Convert first; that fails and ends in the catch before the name parsing
-                    // below is reached.
-                    if (value.GetType() == underlying || value is IConvertible)
+                    // member 7 fails this path. Strings skip this path and go to the name parsing
+                    // below.
+                    if (value is not string && (value.GetType() == underlying || value is IConvertible))
                     {
                         var underlyingValue = Convert.ChangeType(value, underlying);
                         if (Enum.IsDefined(targetType, underlyingValue))
@@ -820,7 +825,7 @@ namespace FIVE
                 }
 
                 // Handle Guid
-                if (value is string guidStr && Guid.TryParse(guidStr, out var guid))
+                if (value is string guidStr && targetType.IsAssignableFrom(typeof(Guid)) && Guid.TryParse(guidStr, out var guid))
                 {
                     result = (T)(object)guid;
                     return true;
