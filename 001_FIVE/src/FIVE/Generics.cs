@@ -478,7 +478,9 @@ namespace FIVE
 
                 return new DataGenerator
                 {
-                    Lookups = (Lookup<object, object>)(object)lookup,
+                    Lookups = (Lookup<object, object>)lookup
+                        .SelectMany(g => g, (g, v) => new { Key = (object)g.Key!, Value = (object)v! })
+                        .ToLookup(p => p.Key, p => p.Value),
                     NumberOfItems = numberOfItems
                 };
             }
