@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using FIVE.Geometry;
@@ -139,7 +140,7 @@ namespace FIVE
             for (int rowI = minR; rowI<=maxR; rowI += 2)
             {
                 int nextStep = 2;
-                int startStep = minC - 2, endStep = maxC + 1;
+                int startStep = minC - 2, endStep = maxC + 1 - (maxC - minC + 1) % 2;
                 double heyt= (rowI - minR) * 0.5;
                 // heyt counts row pairs, so the direction flips every pair. Pair 0 runs up the
                 // columns and pair 1 runs down.
@@ -208,7 +209,7 @@ namespace FIVE
                     var array = DividePoints[i].Split('\"');
                     cor = new sCoordinate()
                     { FOV_20x = Counter20x++,
-                      x = float.Parse(array[1]), y = float.Parse(array[3]) };
+                      x = float.Parse(array[1], CultureInfo.InvariantCulture), y = float.Parse(array[3], CultureInfo.InvariantCulture) };
                     Solution.Add(cor);
                 }
             }
