@@ -288,9 +288,8 @@ namespace FIVE.ImageCheck
 
             int w = right - left;
             int h = bottom - top;
-            // FromLTRB takes right and bottom as its third and fourth arguments; here width and
-            // height are passed in those places.
-            return Rectangle.FromLTRB(left, top, w, h);
+            // FromLTRB takes right and bottom as its third and fourth arguments.
+            return Rectangle.FromLTRB(left, top, right, bottom);
         }
 
         public override string ToString()
@@ -312,9 +311,8 @@ namespace FIVE.ImageCheck
         public string Result()
         {
 
-            // Joins label values with spaces; Aggregate throws when there are no annotations.
-            object V = (from x in Annotations select x.Value).
-                Aggregate((v1, v2) => string.Format("{0} {1}", v1, v2));
+            // Joins label values with spaces; empty when there are no annotations.
+            object V = string.Join(" ", from x in Annotations select x.Value);
             return V.ToString();
         }
 
