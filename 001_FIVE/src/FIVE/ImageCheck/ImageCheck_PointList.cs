@@ -229,7 +229,7 @@ namespace FIVE.ImageCheck
             var distinctValues = new HashSet<string>();
             foreach (var item in ListReturn)
                 foreach (var annotation in item.Annotations)
-                    distinctValues.Add(annotation.Value.ToString());
+                    distinctValues.Add(annotation.Value?.ToString() ?? "");
             string CombinedString = string.Join(" ", distinctValues);
             if (CombinedString.Length == 0) return "";
             return CombinedString;
@@ -336,7 +336,9 @@ namespace FIVE.ImageCheck
                     foreach (string WellField in WellFieldNames)
                     {
                         XI = XIG.GetImage_FromWellFOV(WellField);
-                        ICPL.Add(ImageCheck_Point.FromImage(XI, RaftID));
+                        ImageCheck_Point ICP = ImageCheck_Point.FromImage(XI, RaftID);
+                        ICP.Annotations.Add(new ImageCheck_Annotation() { Value = RaftInfo.ClassLabel });
+                        ICPL.Add(ICP);
                     }
                 }
             }
