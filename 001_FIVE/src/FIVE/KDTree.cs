@@ -53,10 +53,12 @@ namespace FIVE
         {
             while (start <= end)
             {
-                // Ranges of three or fewer are not sorted. group[k] is returned as it stands, so
-                // the split is only close to the median there.
+                // Ranges of three or fewer are sorted on the axis, so group[k] is the exact
+                // median there.
                 if (end - start <= 2)
                 {
+                    Array.Sort(group, start, end - start, Comparer<CellInfoS>.Create((a, b) =>
+                        axis == 0 ? a.R.Left.CompareTo(b.R.Left) : a.R.Top.CompareTo(b.R.Top)));
                     return group[k]; // Base case: Directly return the median
                 }
 
@@ -207,7 +209,8 @@ namespace FIVE
             }
 
             // Search the second subtree if it could contain a closer point
-            if (Math.Abs(axisDist) < maxDist)
+            // Left subtree centers may lie past the split, so only the right subtree can be skipped.
+            if (!goLeft || Math.Abs(axisDist) < maxDist)
             {
                 var fartherNode = FindNearest(secondSearch, target, maxDist);
                 if (fartherNode != null)
