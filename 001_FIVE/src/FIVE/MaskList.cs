@@ -185,6 +185,7 @@ namespace FIVE
 
             foreach (XDCE_ImageGroup img in folderToPass.XDCE.Wells.Values)
             {
+                if (img.ImageCheck_PointsList == null) continue;
                 string plateId = img.PlateID;
                 var rafts = new HashSet<RaftInfoS>(
                     img.ImageCheck_PointsList.Points
@@ -235,8 +236,9 @@ namespace FIVE
 
                         SetRaft = Dict[plateID];
 
-                        // Unlike FromAnnotationsMinotro, a point with null Annotations throws
+                        // As in FromAnnotationsMinotro, a point with null Annotations is skipped
                         // here.
+                        if (point?.Annotations == null) continue;
                         foreach (var annotation in point.Annotations)
                         {
                             if (annotation == null || IsPickPlateMarker(annotation))
