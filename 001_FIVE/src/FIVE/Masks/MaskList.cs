@@ -168,15 +168,15 @@ namespace FIVE.Masks
             INCELL_Folder.ErrorLog += $"\r\n Entries count {_entries.Count}\r\n";
         }
         /// <summary>
-        /// Looks each feature up under its enum name, ignoring case; "WV1" in a header is rewritten
-        /// to "WVH" before the lookup. For a repeated header the last column wins.
+        /// Looks each feature up under its column name for wavelength 1, ignoring case and
+        /// surrounding spaces. For a repeated header the last column wins.
         /// </summary>
         private void SetupHeader_Lookup(string[] headers)
         {
             var headerIndexByName = new Dictionary<string, int>(headers.Length, StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < headers.Length; i++)
             {
-                var headerName = headers[i].Replace("WV1", "WVH").Trim();
+                var headerName = headers[i].Trim();
                 headerIndexByName[headerName] = i;
             }
 
@@ -184,7 +184,7 @@ namespace FIVE.Masks
             var missingHeaders = new List<string>();
             foreach (MaskFeatureEnum feature in Enum.GetValues(typeof(MaskFeatureEnum)).Cast<MaskFeatureEnum>())
             {
-                var featureName = feature.ToString();
+                var featureName = FeatureNameLookup.TryGetValue(feature, out var nameFactory) ? nameFactory(1) : feature.ToString();
                 if (headerIndexByName.TryGetValue(featureName, out var idx))
                     FeatureIndex[feature] = idx;
                 else
