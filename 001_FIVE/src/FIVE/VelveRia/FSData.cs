@@ -412,7 +412,7 @@ namespace FIVE.VelveRia
 
         public ISimpleBase Parent
         {
-            get { return (ISimpleBase)_Parent; }
+            get { return _Parent as ISimpleBase; }
         }
         public int parentID
         {
