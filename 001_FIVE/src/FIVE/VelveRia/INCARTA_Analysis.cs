@@ -40,7 +40,10 @@ namespace FIVE.VelveRia
         public INCARTA_Analysis(INCARTA_Analysis_Folder folder, System.ComponentModel.BackgroundWorker BW = null)
         {
             // Does not reset the static counters, so they keep adding to the previous totals.
+            CombinedHeaders = new INCARTA_Cell_Headers();
             Cells = LoadFromFolder(folder, BW);
+            if (Cells.Count > 0)
+                CombinedHeaders.AddMerge(Cells.Last().Headers);
         }
 
         private static List<INCARTA_Cell> LoadFromFolder(INCARTA_Analysis_Folder folder, System.ComponentModel.BackgroundWorker BW = null) {
@@ -303,6 +306,8 @@ namespace FIVE.VelveRia
             }
             if (folder.newPaths_CellExport.Count == 0)
             {
+                if (FallBackPath == "")
+                    return PrevHeaders;
                 folder.newPaths_CellExport.Add(FallBackPath);
             }
 
@@ -360,7 +365,7 @@ namespace FIVE.VelveRia
                         else
                             sb.AppendLine("  Zero Extra columns...");
 
-                        BW.ReportProgress(0, sb.ToString());
+                        BW?.ReportProgress(0, sb.ToString());
 
                         foreach (var reader in SRs)
                         {
@@ -372,7 +377,7 @@ namespace FIVE.VelveRia
                 }
                 catch (Exception HidolithalSin)
                 {
-                    BW.ReportProgress(0, "Error, " + HidolithalSin.Message);
+                    BW?.ReportProgress(0, "Error, " + HidolithalSin.Message);
                 }
                 Debugger.Break();
                 // Returning the old header lets later folders still be compared with the first
@@ -392,7 +397,7 @@ namespace FIVE.VelveRia
             bool AExit = false;
             // Rows from the files are joined side by side; as soon as any file runs out, no
             // further rows are joined.
-            while (SRs.Any(sr => !sr.EndOfStream))
+            while (!AExit && SRs.Any(sr => !sr.EndOfStream))
             {
                 string line = "";
 
@@ -539,7 +544,8 @@ namespace FIVE.VelveRia
                     if (BW != null) BW.ReportProgress(0, "!No data found");
                     Debugger.Break();
                 }
-                TargetFiles = Directory.GetFiles(targetDataFolder, "singleTargetData*.csv");
+                else
+                    TargetFiles = Directory.GetFiles(targetDataFolder, "singleTargetData*.csv");
                 TargetFileIdx = 0;
                 if (SR.EndOfStream && TargetFileIdx < TargetFiles.Length)
                 {
