@@ -124,10 +124,9 @@ public class INCELL_Folder
                 _PlateID_NoScanIndex = PlateID;
                 // A trailing "_<integer>" is treated as a scan index and removed. For example,
                 // "ABC_12_3" becomes "ABC_12". With no underscore, LastIndexOf gives -1 and the
-                // whole id is tested as a number. If the id is all digits, Substring(0, -1)
-                // throws.
+                // id is kept whole.
                 int HyphenPosition = PlateID.LastIndexOf("_");
-                if (int.TryParse(PlateID.Substring(HyphenPosition + 1), out int _))
+                if (HyphenPosition >= 0 && int.TryParse(PlateID.Substring(HyphenPosition + 1), out int _))
                     _PlateID_NoScanIndex = PlateID.Substring(0, HyphenPosition);
             }
             return _PlateID_NoScanIndex;
@@ -350,8 +349,8 @@ public class INCELL_Folder
                     parsedWavelength = int.Parse(m.Groups[1].Value);
 
                 // When i * channels + n assignment is made
-                i = (parsedWavelength - 1) / Channels;
-                wv = (short)((parsedWavelength - 1) % Channels);
+                i = (parsedWavelength - 1) / (Channels > 0 ? Channels : 1);
+                wv = (short)((parsedWavelength - 1) % (Channels > 0 ? Channels : 1));
             }
 
             if (wv < 0)
