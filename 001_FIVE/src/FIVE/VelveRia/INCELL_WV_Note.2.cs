@@ -196,6 +196,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _threshold = value;
                 _parsed = true;
                 RebuildRaw();
