@@ -73,7 +73,8 @@ public static class ImageFolderCalibrationDetector
                 ImageWidthPixels = tiff.ImageWidthPixels,
                 ImageHeightPixels = tiff.ImageHeightPixels,
                 Source = "TIFF resolution tags + Leica sidecar",
-                SourceFile = tiff.SourceFile
+                SourceFile = tiff.SourceFile,
+                Warning = tiff.Warning
             };
         }
 
