@@ -53,7 +53,7 @@ public static class ImageFolderMetadataWizard
     /// word or number.
     /// </summary>
     private static readonly Regex WellRegex = new(
-        @"(?i)(?<![a-z0-9])(?<wellprefix>well[- _]?)?(?<row>[a-z]{1,2})(?:[- _]?)(?<column>0?[1-9]|[1-3]\d|4[0-8])(?=$|[- _.])",
+        @"(?i)(?<![a-z0-9])(?:(?<wellprefix>well[- _]?)|(?!(?:t|ch|wv|w)\d))(?<row>[a-z]{1,2})(?:[- _]?)(?<column>0?[1-9]|[1-3]\d|4[0-8])(?=$|[- _.])",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
