@@ -142,9 +142,9 @@ namespace FIVE.VelveRia
                 { 
                     if (KVPs == null) return double.NaN;
                     string temp = (string)KVPs["OBJECTIVECALIBRATION_PIXEL_HEIGHT"];
-                    // Parsed with the current culture. A missing key throws, and a bad value
-                    // throws FormatException.
-                    _PixelHeight_in_um = double.Parse(temp);
+                    // Parsed with the invariant culture first, then the current culture. A missing
+                    // key throws, and a bad value throws FormatException.
+                    _PixelHeight_in_um = double.TryParse(temp, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedHeight) ? parsedHeight : double.Parse(temp);
                 }
                 return _PixelHeight_in_um;
             }
@@ -161,7 +161,7 @@ namespace FIVE.VelveRia
                 {
                     if (KVPs == null) return double.NaN;
                     string temp = (string)KVPs["OBJECTIVECALIBRATION_PIXEL_WIDTH"];
-                    _PixelWidth_in_um = double.Parse(temp);
+                    _PixelWidth_in_um = double.TryParse(temp, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedWidth) ? parsedWidth : double.Parse(temp);
                 }
                 return _PixelWidth_in_um;
             }
@@ -918,6 +918,7 @@ namespace FIVE.VelveRia
             if (Path.GetExtension(FileOrFolder).Equals(".zip", StringComparison.OrdinalIgnoreCase) &&
                 FileOrFolder.Contains("archiv", StringComparison.OrdinalIgnoreCase))
             {
+                isZipped = true;
                 (XDocument, string) ResTuple = findXDCEinZip(FileOrFolder);
                 if (!String.IsNullOrWhiteSpace(ResTuple.Item2))
                 {
@@ -1969,6 +1970,8 @@ namespace FIVE.VelveRia
         {
             if (doc is not null)
             {
+                _PlateXMax_um = _PlateYMax_um = double.MinValue;
+                _PlateXMin_um = _PlateYMin_um = double.MaxValue;
                 LoadFromXML(doc);
                 Loaded = true;
                 return;
@@ -1997,7 +2000,8 @@ namespace FIVE.VelveRia
                 return;
             }
             (XDocument, string) results = GetXMLandPath(FilePath);
-            LoadFromXML(results.Item1);
+            if (results.Item1 is not null)
+                LoadFromXML(results.Item1);
             Loaded = true;
         }
 
