@@ -721,6 +721,10 @@ namespace FIVE.VelveRia
 
             XD.Append((ExportHeader == true ? "PlateID" : PlateID) + Split);
 
+            if (KVPHeaderOrder == null)
+            {
+                KVPHeaderOrder = new List<string>();
+            }
             var needToSetHeader = KVPHeaderOrder.Count == 0;
             if (needToSetHeader)
             {
