@@ -98,9 +98,9 @@ namespace FIVE.VelveRia
         hsMaskFields = new HashSet<int>(MaskFields.Select(x => x.FOV));
       }
 
-      // The target count is capped by the span and, with masks, by the mask field count. This
+      // The target count is capped by the span and, with masks, by the distinct drawable mask FOVs. This
       // keeps the loop below from running forever when fewer candidates exist.
-      int rangeCount = Math.Min((Box.FOV_Max - Box.FOV_Min), (UseMaskFields) ? MaskFields.Count : Box.FOV_Max);
+      int rangeCount = Math.Min((Box.FOV_Max - Box.FOV_Min), (UseMaskFields) ? hsMaskFields.Count(f => f >= Box.FOV_Min && f < Box.FOV_Max) : Box.FOV_Max);
 
       while (Results.Count < Math.Min(FOV_Count, rangeCount))
       {
@@ -974,7 +974,7 @@ namespace FIVE.VelveRia
     public void ClosestPlateCoordinate(double target, bool searchX, out double closest, out double nextClosest, bool allowExactMatch = true)
     {
       closest = nextClosest = double.NaN;
-      double[] arr = searchX ? _X_to_Index.Keys.ToArray() : Y_to_Index.Keys.ToArray();
+      double[] arr = searchX ? X_to_Index.Keys.ToArray() : Y_to_Index.Keys.ToArray();
 
       if (arr.Length == 0)
         return;
