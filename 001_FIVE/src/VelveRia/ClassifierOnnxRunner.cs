@@ -215,7 +215,8 @@ public static partial class ClassifierOnnxRunner
         {
             // Same model and same size reuse the existing pool. Any other combination disposes
             // every session in the bag and rebuilds. Sessions out on rent are not in the bag, so
-            // they are not disposed here, and they join the new bag when returned.
+            // they are not disposed here; when returned, they join the new bag only if it is for
+            // the same model.
             if (_boundPool != null && _boundPoolModelPath == modelPath && _boundPoolSize == workerCount) return;
             DisposeBoundPoolLocked();
             _boundPool = new ConcurrentBag<BoundSession>();
@@ -224,7 +225,7 @@ public static partial class ClassifierOnnxRunner
             for (int i = 0; i < workerCount; i++)
             {
                 var s = CreateFixedBatchSession(modelPath);
-                _boundPool.Add(new BoundSession(s, meta, numClasses));
+                _boundPool.Add(new BoundSession(s, meta, numClasses) { PoolModelPath = modelPath });
             }
         }
     }
@@ -243,17 +244,20 @@ public static partial class ClassifierOnnxRunner
         var meta = GetMeta(metaPath);
         int numClasses = Math.Max(1, meta.Output.ClassNames.Length);
         var s = CreateFixedBatchSession(modelPath);
-        return new BoundSession(s, meta, numClasses);
+        return new BoundSession(s, meta, numClasses) { PoolModelPath = modelPath };
     }
 
     /// <summary>Puts a BoundSession back into the pool. Safe to call from any worker.</summary>
     public static void ReturnBoundSession(BoundSession? bs)
     {
         if (bs is null) return;
-        var bag = _boundPool;
-        // If the pool has been disposed, the session cannot go anywhere, so it is disposed
-        // instead.
-        if (bag != null) { bag.Add(bs); return; }
+        lock (_boundPoolLock)
+        {
+            var bag = _boundPool;
+            // If the pool has been disposed or rewarmed for another model, the session cannot go
+            // anywhere, so it is disposed instead.
+            if (bag != null && bs.PoolModelPath == _boundPoolModelPath) { bag.Add(bs); return; }
+        }
         bs.Dispose();
     }
 
@@ -424,6 +428,7 @@ public static partial class ClassifierOnnxRunner
         public int H { get; }
         public int W { get; }
         public int NumClasses { get; }
+        internal string? PoolModelPath { get; set; }
 
         private readonly float[] _inputBuffer;
         private readonly float[] _outputBuffer;
