@@ -56,6 +56,7 @@ public static class SimpleOnnxRunner
     private static string MaskPoolMetaPath = null;
     private static int MaskPoolSize = 0;
     private static int MaskPoolIntraOpThreads = 0;
+    private static readonly ConcurrentDictionary<InferenceSession, ConcurrentBag<InferenceSession>> MaskSessionOwners = new();
 
     private static readonly object MaskPreviewSessionLock = new();
     private static InferenceSession MaskPreviewSession = null;
@@ -63,6 +64,7 @@ public static class SimpleOnnxRunner
     private static long MaskPreviewModelWriteTicks = 0;
     private static int MaskPreviewIntraOpThreads = 0;
     private static int MaskPreviewInterOpThreads = 0;
+    private static readonly Dictionary<InferenceSession, int> MaskPreviewSessionUsers = new();
 
     // Meta holds the model description read from meta.json
     private sealed class Meta
@@ -168,7 +170,16 @@ public static class SimpleOnnxRunner
 
         // Ensure ORT + session exist once
         EnsureOnnxRuntimeLoaded();
-        ONNXSession ??= new InferenceSession(modelPath);
+        InferenceSession session;
+        lock (OnnxLoadLock)
+        {
+            if (ONNXSession == null || ONNXModelPath != modelPath)
+            {
+                ONNXSession = new InferenceSession(modelPath);
+                ONNXModelPath = modelPath;
+            }
+            session = ONNXSession;
+        }
 
         // Meta once
         var meta = GetMaskMeta(metaJsonPath);
@@ -187,7 +198,7 @@ public static class SimpleOnnxRunner
             }
 
             masks[i] = RunMaskModel(
-                input, ONNXSession, meta,
+                input, session, meta,
                 out _, threshold, targetW, targetH);
         });
 
@@ -834,11 +845,13 @@ public static class SimpleOnnxRunner
                 && MaskPreviewIntraOpThreads == intraOpThreads
                 && MaskPreviewInterOpThreads == interOpThreads)
             {
+                MaskPreviewSessionUsers[MaskPreviewSession] = MaskPreviewSessionUsers.GetValueOrDefault(MaskPreviewSession) + 1;
                 return MaskPreviewSession;
             }
 
-            // The previous session is disposed before it is replaced.
-            MaskPreviewSession?.Dispose();
+            // The previous session is disposed before it is replaced, or once its last user releases it.
+            if (MaskPreviewSession != null && !MaskPreviewSessionUsers.ContainsKey(MaskPreviewSession))
+                MaskPreviewSession.Dispose();
             MaskPreviewSession = new InferenceSession(
                 modelPath,
                 BuildMaskSessionOptions(intraOpThreads, interOpThreads, true));
@@ -846,7 +859,23 @@ public static class SimpleOnnxRunner
             MaskPreviewModelWriteTicks = modelWriteTicks;
             MaskPreviewIntraOpThreads = intraOpThreads;
             MaskPreviewInterOpThreads = interOpThreads;
+            MaskPreviewSessionUsers[MaskPreviewSession] = 1;
             return MaskPreviewSession;
+        }
+    }
+
+    private static void ReleaseMaskPreviewSession(InferenceSession session)
+    {
+        lock (MaskPreviewSessionLock)
+        {
+            int users = MaskPreviewSessionUsers[session] - 1;
+            if (users > 0)
+            {
+                MaskPreviewSessionUsers[session] = users;
+                return;
+            }
+            MaskPreviewSessionUsers.Remove(session);
+            if (!ReferenceEquals(session, MaskPreviewSession)) session.Dispose();
         }
     }
 
@@ -889,7 +918,14 @@ public static class SimpleOnnxRunner
         // first.
         _ = GetMaskMeta(metaJsonPath);
         InferenceSession session = GetMaskPreviewSession(modelPath);
-        return RunToMask(input, session, metaJsonPath, threshold, targetW, targetH);
+        try
+        {
+            return RunToMask(input, session, metaJsonPath, threshold, targetW, targetH);
+        }
+        finally
+        {
+            ReleaseMaskPreviewSession(session);
+        }
     }
 
     private static void ValidateMaskMeta(Meta meta)
@@ -945,7 +981,7 @@ public static class SimpleOnnxRunner
             }
 
             // Only sessions currently in the bag are disposed. Rented ones are disposed when they
-            // come back, because the pool is then null.
+            // come back, because they no longer belong to the current pool.
             DisposeMaskPoolLocked();
 
             MaskSessionPool = new ConcurrentBag<InferenceSession>();
@@ -966,31 +1002,41 @@ public static class SimpleOnnxRunner
     {
         // With CUDA enabled this returns null, which ReturnMaskSession accepts.
         if (LinuxCudaMaskRunner.Enabled) return null;
-        if (MaskSessionPool is null || MaskPoolModelPath != modelPath || MaskPoolMetaPath != metaPath)
+        var pool = MaskSessionPool;
+        if (pool is null || MaskPoolModelPath != modelPath || MaskPoolMetaPath != metaPath)
             throw new InvalidOperationException("Mask session pool not warmed for this model. Call WarmupMaskPool(...) first.");
 
         // When the bag is empty an extra session is created. Once returned it joins the bag, so
         // the pool can grow past workerCount.
-        if (MaskSessionPool.TryTake(out var session))
+        if (pool.TryTake(out var session))
+        {
+            MaskSessionOwners[session] = pool;
             return session;
+        }
 
         // Pool empty, create an extra session:
-        return CreateMaskSession(modelPath, Math.Max(1, MaskPoolIntraOpThreads));
+        session = CreateMaskSession(modelPath, Math.Max(1, MaskPoolIntraOpThreads));
+        MaskSessionOwners[session] = pool;
+        return session;
     }
 
     public static void ReturnMaskSession(InferenceSession session)
     {
         if (session is null) return;
 
-        // If the pool was disposed while this session was rented, the session is disposed instead
+        // If the pool was disposed or rebuilt while this session was rented, the session is disposed instead
         // of being kept.
-        if (MaskSessionPool != null)
+        MaskSessionOwners.TryRemove(session, out var owner);
+        lock (MaskPoolLock)
         {
-            MaskSessionPool.Add(session);
-        }
-        else
-        {
-            session.Dispose();
+            if (MaskSessionPool != null && ReferenceEquals(owner ?? MaskSessionPool, MaskSessionPool))
+            {
+                MaskSessionPool.Add(session);
+            }
+            else
+            {
+                session.Dispose();
+            }
         }
     }
 
