@@ -207,7 +207,9 @@ public sealed class LiveMcpTools(LiveMcpClient client)
         var text = await client.SendCommandJsonAsync("capture_window", new { outputPath, plateIdOrPath }, cancellationToken);
         // The image is read only after the command returns, so this relies on the GUI having
         // finished writing the file before replying. If the GUI reports an error without writing
-        // the file, this read throws and the status text is lost with it.
+        // the file, only the status text is returned.
+        if (!File.Exists(outputPath))
+            return new CallToolResult { Content = [new TextContentBlock { Text = text }] };
         return new CallToolResult { Content = [new TextContentBlock { Text = text }, ImageContentBlock.FromBytes(await File.ReadAllBytesAsync(outputPath, cancellationToken), "image/png")] };
     }
 }
