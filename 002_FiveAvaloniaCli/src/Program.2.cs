@@ -1273,6 +1273,21 @@ internal static class Program
                 {
                     settingsJson = arg;
                 }
+                else if (IsIncartaToSegCommand(command))
+                {
+                    if (settingsJson == null)
+                    {
+                        settingsJson = arg;
+                    }
+                    else if (outputFolder == null)
+                    {
+                        outputFolder = arg;
+                    }
+                    else
+                    {
+                        throw new ArgumentException($"Unexpected InCarta conversion argument '{arg}'.");
+                    }
+                }
                 else if (IsFiveLayoutCommand(command))
                 {
                     if (outputFolder == null)
