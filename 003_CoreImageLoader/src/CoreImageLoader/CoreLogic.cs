@@ -400,13 +400,12 @@ public static class CoreLogic
     public static unsafe (Mat image, Rect rect, ushort black, ushort white, ushort kde_black, ushort kde_white)
      LoadImageMat(FileInfo fi, ushort blackPoint, ushort whitePoint,bool nonAlgorithmicBrightness=true,int waveLength=-1,(float B, float G, float R)? BGR= null,Action<int,ushort,ushort> kdeMeasurementCallback=null,bool returnGray16=false)
     {
+        // If no cache exists yet, the first load sets up this file's folder as the current
+        // cache. This runs outside lockobject so the folder-changed notification does too.
+        if (ByteCache == null || string.IsNullOrEmpty(s_cachedFolder))
+            PingForTemplate(fi.FullName, fi);
         lock (lockobject)
         {
-
-            // If no cache exists yet, the first load sets up this file's folder as the current
-            // cache.
-            if (ByteCache == null || string.IsNullOrEmpty(s_cachedFolder))
-                PingForTemplate(fi.FullName, fi);
             
             // No-kill mode: skip decoding AND leveling entirely, return pristine gray16.
             // whitePoint=0 is our sentinel; levels always have white != 0.
@@ -434,16 +433,20 @@ public static class CoreLogic
             ushort kde_white_point = 0;
 
             // KDE levels are computed only when the caller asks for algorithmic brightness and the
-            // wavelength is still allowed. Otherwise both KDE values stay 0.
-            if (IsValidKdeWavelength(waveLength) && !nonAlgorithmicBrightness)
+            // wavelength is still allowed. With default brightness and a callback, the estimate is
+            // started in the background instead. Otherwise both KDE values stay 0.
+            if (IsValidKdeWavelength(waveLength) && (!nonAlgorithmicBrightness || kdeMeasurementCallback != null))
             {
                 try
                 {
                     uint[] hist = CoreLogicMath.Compute16BitGrayscaleHistogram(
                         (ushort*)unmanagedArray.Ptr, unmanagedArray.Width, unmanagedArray.Height);
                     int generation = Volatile.Read(ref kdeGeneration);
-                    (kde_black_point, kde_white_point)
-                        = GetKdePoints(fi, waveLength, hist, generation);
+                    if (nonAlgorithmicBrightness)
+                        StartKdePrecompute(fi, waveLength, hist, generation, kdeMeasurementCallback);
+                    else
+                        (kde_black_point, kde_white_point)
+                            = GetKdePoints(fi, waveLength, hist, generation);
                 }
                 catch (Exception ex)
                 {
