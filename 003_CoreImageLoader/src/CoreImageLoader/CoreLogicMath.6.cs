@@ -514,11 +514,12 @@ namespace CoreImageLoader
                 if (Avx2.IsSupported)
                 {
                     var acc = Vector256<float>.Zero;
+                    fixed (float* pSurface = surfaceRaw)
                     for (; i + Vector256<float>.Count - 1 < indexCount; i += Vector256<float>.Count)
                     {
                         var idxVec = Vector256.LoadUnsafe(in indicesRef, (nuint)i);
                         var gatherVals = Avx2.GatherVector256(
-                            (float*)Unsafe.AsPointer(in surfaceRef), idxVec, sizeof(float));
+                            pSurface, idxVec, sizeof(float));
                         acc = Vector256.Add(acc, gatherVals);
                     }
                     sum = SumGatherAccumulator(acc);
