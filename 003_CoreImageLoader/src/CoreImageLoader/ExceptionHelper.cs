@@ -977,7 +977,7 @@ namespace CoreImageLoader
                     site,
                     firstFrame
                 });
-                return material;
+                return Redact(material);
             }
 
             private static void TrimSessionLogNoLock()
