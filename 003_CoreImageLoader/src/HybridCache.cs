@@ -1099,7 +1099,8 @@ public class HybridCache
             ptr = NativeMemory.Alloc((nuint)ByteLength);
             // The native allocation is invisible to the GC, so it is reported as pressure and
             // removed again in Dispose.
-            GC.AddMemoryPressure(ByteLength);
+            if (ByteLength > 0)
+                GC.AddMemoryPressure(ByteLength);
         }
 
         // volatile read — Dispose on another thread races this check against the
@@ -1143,7 +1144,8 @@ public class HybridCache
                 try
                 {
                     NativeMemory.Free(p);
-                    GC.RemoveMemoryPressure(ByteLength);
+                    if (ByteLength > 0)
+                        GC.RemoveMemoryPressure(ByteLength);
                 }
                 catch (Exception ex)
                 {
