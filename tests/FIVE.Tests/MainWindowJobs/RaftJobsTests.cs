@@ -74,7 +74,7 @@ public sealed class RaftJobsTests
                                                       (surface.Bounds.Height - image.Height * scale) / 2 + y * scale));
                     said.Add(raft.Status);
                 }
-                Assert.StartsWith("Please select a raft above the previous point", said[2]);
+                Assert.StartsWith("Please select a raft to the right of the previous point", said[2]);
                 Assert.True(raft.HasCompletedCalibration, raft.Status);
 
                 // The overlay (See Calibration) labels every raft of the field from the calibration.

@@ -64,11 +64,11 @@ public sealed class CalibrationRules
             };
             if (!ok)
             {
-                // A FirstPair axis, or a pair sharing no axis, asks for a raft above; only
-                // LastPair asks for one to the right.
+                // A FirstPair axis, or a pair sharing no axis, asks for a raft to the right; only
+                // LastPair asks for one above.
                 return shared != CalibrationSharedAxis.LastPair
-                    ? "Please select a raft above the previous point on the same vertical raft axis."
-                    : "Please select a raft to the right of the previous point on the same horizontal raft axis.";
+                    ? "Please select a raft to the right of the previous point on the same horizontal raft axis."
+                    : "Please select a raft above the previous point on the same vertical raft axis.";
             }
         }
 
