@@ -18,7 +18,7 @@ public sealed class FolderCheckoutService
         {
             var currentOwner = File.ReadAllText(markerPath).Trim();
             if (!string.IsNullOrWhiteSpace(currentOwner) &&
-                !currentOwner.Contains(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(OwnerMachine(currentOwner), Environment.MachineName, StringComparison.OrdinalIgnoreCase))
             {
                 return currentOwner;
             }
@@ -26,6 +26,13 @@ public sealed class FolderCheckoutService
 
         File.WriteAllText(markerPath, $"{Environment.UserName}@{Environment.MachineName} {DateTime.Now:O}");
         return null;
+    }
+
+    private static string OwnerMachine(string owner)
+    {
+        var end = owner.LastIndexOf(' ');
+        var head = end < 0 ? owner : owner.Substring(0, end);
+        return head.Substring(head.LastIndexOf('@') + 1);
     }
 
     /// <summary>
