@@ -421,7 +421,14 @@ public sealed class ExperimentCataloger
             // cleared unseen until the next hit or the final write.
             if (_dirty)
             {
-                WriteCsvAtomic();
+                try
+                {
+                    WriteCsvAtomic();
+                }
+                catch (IOException)
+                {
+                    // The CSV may be locked for a moment; _dirty stays set, so the next tick tries again.
+                }
             }
         }
     }
