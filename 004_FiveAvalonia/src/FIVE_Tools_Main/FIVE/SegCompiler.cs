@@ -211,7 +211,7 @@ namespace FIVE_Tools_Main.FIVE
                 // FOV falls back to "0" and timepoint to "1" when missing or not numeric. Add uses
                 // the same rule for timepoints (at least 1), so both sides produce the same keys.
                 string fov = NormalizeInteger(RowValue(row, index, "FOV"), 0);
-                string timePoint = NormalizeInteger(RowValue(row, index, "TIMEPOINT"), 1);
+                string timePoint = NormalizeTimePoint(RowValue(row, index, "TIMEPOINT"));
                 string objectId = Normalize(RowValue(row, index, "OBJECTID"));
                 string raftId = Normalize(RowValue(row, index, "RAFTID"));
                 string wellRow = Normalize(RowValue(row, index, "ROW"));
@@ -349,6 +349,15 @@ namespace FIVE_Tools_Main.FIVE
                 return int.TryParse(value?.Trim(), out int parsed)
                     ? parsed.ToString(CultureInfo.InvariantCulture)
                     : fallback.ToString(CultureInfo.InvariantCulture);
+            }
+
+            private static string NormalizeTimePoint(string? value)
+            {
+                string tp = (value ?? "").Trim().Trim('"').TrimStart('.');
+                if (tp.StartsWith("T", StringComparison.OrdinalIgnoreCase)) tp = tp.Substring(1);
+                return int.TryParse(tp, out int parsed)
+                    ? Math.Max(1, parsed).ToString(CultureInfo.InvariantCulture)
+                    : "1";
             }
 
             private static string Normalize(string? value) =>
