@@ -60,8 +60,8 @@ namespace FIVE_Tools_Main
                     // The keys whose fluids have the lowest and highest ID bound the random pick
                     // below. The lookups go through the dictionary, so fluidDict must hold at
                     // least one entry when this constructor runs.
-                    MinIndex = (byte)fluidDict.MinBy(t => t.Value.ID).Key;
-                    MaxIndex = (byte)fluidDict.MaxBy(t => t.Value.ID).Key;
+                    MinIndex = fluidDict.MinBy(t => t.Value.ID).Key;
+                    MaxIndex = fluidDict.MaxBy(t => t.Value.ID).Key;
                     // Random.Next excludes its upper bound, so this step lets the highest key be
                     // picked. For example, keys 3 to 7 give Next(3, 8).
                     MaxIndex++;
@@ -140,13 +140,13 @@ namespace FIVE_Tools_Main
                     if (OtherCompounds == null || OtherCompounds.Count <= 0)
                         return "NA,0";
                     var other = OtherCompounds[0];
-                    return $"{other.Item1},{other.Item2}";
+                    return $"{other.Item1},{other.Item2.ToString(CultureInfo.InvariantCulture)}";
                 }
             }
             /// <summary>
             /// The field order must match Headers. The line ends with a trailing comma.
             /// </summary>
-            public string Line => $"{GetRowExport()}, {GetColumnExport()}, {CompoundName},  {CompoundDose}, {CompoundName_NoDiluent}, {OtherCompoundsLine},";
+            public string Line => $"{GetRowExport()}, {GetColumnExport()}, {CompoundName},  {CompoundDose.ToString(CultureInfo.InvariantCulture)}, {CompoundName_NoDiluent}, {OtherCompoundsLine},";
             public override string ToString()
             {
                 return Line;
