@@ -54,20 +54,23 @@ public partial class FiveLayoutsWindow : Window
 
         if (modifier && e.Key == Key.V && isEntryTextBox)
         {
-            // The key event is not marked handled until after this await, so a single-line paste
-            // has already reached the TextBox by the time the text is read.
+            // The key event is marked handled before this await, so the TextBox does not paste on
+            // its own while the text is read.
+            var entryTextBox = e.Source as TextBox;
+            e.Handled = true;
             var clipboardText = await ReadClipboardTextAsync();
             if (string.IsNullOrWhiteSpace(clipboardText))
             {
+                entryTextBox?.Paste();
                 return;
             }
-            // Text with no line break or tab falls through to the TextBox's own paste; only
+            // Text with no line break or tab goes to the TextBox's own paste; only
             // multi-line or tabbed text is split into several names.
             if (!clipboardText.Contains('\n') && !clipboardText.Contains('\r') && !clipboardText.Contains('\t'))
             {
+                entryTextBox?.Paste();
                 return;
             }
-            e.Handled = true;
             viewModel.IsEntryListSelected = false;
             viewModel.PasteNamesCommand.Execute(null);
             return;
