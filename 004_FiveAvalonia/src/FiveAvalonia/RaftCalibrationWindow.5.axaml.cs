@@ -117,7 +117,7 @@ public partial class RaftCalibrationWindow : Window
         ToolTip.SetTip(heldChannels, "These channels have no frame at this timepoint, so their latest earlier frame is shown. Measurements never use held frames.");
         header.Children.Add(heldChannels);
 
-        var rotateButton = new Button { Content = "Rotate 90" };
+        var rotateButton = new Button { Content = "Rotate 90", Tag = row };
         Grid.SetColumn(rotateButton, 4);
         rotateButton.Classes.Add("tileRotate");
         // The null! placeholder fills the class-binding parameter; only the "rotated" class
