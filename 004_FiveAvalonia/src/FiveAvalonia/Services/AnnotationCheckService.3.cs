@@ -408,7 +408,7 @@ public sealed partial class AnnotationCheckService
                 {
                     if (group != null)
                     {
-                        string wKey = sourceRecord.Folder.PlateID + "." + group.NameAtLevel;
+                        string wKey = sourceRecord.Folder.FullPath + "|" + sourceRecord.Folder.PlateID + "." + group.NameAtLevel;
                         changedWells[wKey] = group;
                     }
                 }
@@ -560,7 +560,7 @@ public sealed partial class AnnotationCheckService
                 {
                     // Only groups that hold a tagged point are queued for saving.
                     well.ImageCheck_PointsList.Dirty_Saved = true;
-                    changedWells[record.Folder.PlateID + "." + well.NameAtLevel] = well;
+                    changedWells[record.Folder.FullPath + "|" + record.Folder.PlateID + "." + well.NameAtLevel] = well;
                 }
             }
         }
