@@ -196,8 +196,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
                 backgroundText = thresholdPart.Substring(slash + 1);
             }
 
-            // Defaults used when the range text is absent. A failed TryParse writes 0 into low or
-            // high, and ClampThreshold then bounds it.
+            // Defaults used when the range text is absent. A failed TryParse inside a range writes
+            // 0 into low or high, and ClampThreshold then bounds it.
             int low = 10;
             int high = 0;
             int dots = rangeText.IndexOf("..", StringComparison.Ordinal);
@@ -210,7 +210,8 @@ public sealed partial class AvaloniaDialogService : IDialogService
             }
             else
             {
-                int.TryParse(rangeText, out low);
+                if (!int.TryParse(rangeText, out low))
+                    low = 10;
             }
 
             low = ClampThreshold(low);
