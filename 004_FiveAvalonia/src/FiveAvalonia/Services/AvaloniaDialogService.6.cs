@@ -677,7 +677,19 @@ namespace FiveAvalonia.Services
                 // If nothing is selected, the reader falls back to the combo box text, and then to
                 // an empty string.
                 readers["Extension"] = () => extensionBox.SelectedItem as string ?? extensionBox.Text ?? "";
-                writers["Extension"] = value => extensionBox.SelectedItem = value ?? "jpeg";
+                writers["Extension"] = value =>
+                {
+                    var extension = value ?? "jpeg";
+                    if (!string.IsNullOrWhiteSpace(extension) &&
+                        !extensionOptions.Contains(extension, StringComparer.OrdinalIgnoreCase))
+                    {
+                        extensionOptions.Insert(0, extension);
+                        extensionBox.ItemsSource = null;
+                        extensionBox.ItemsSource = extensionOptions;
+                    }
+                    extensionBox.SelectedItem = extensionOptions.FirstOrDefault(option =>
+                        option.Equals(extension, StringComparison.OrdinalIgnoreCase)) ?? extensionOptions.FirstOrDefault();
+                };
                 readers["Seg Collar Pixels"] = () => segCollarBox.Text ?? "";
                 writers["Seg Collar Pixels"] = value => segCollarBox.Text = value ?? "";
                 // The underscore spelling is an alias that shares the same delegates. Either key
