@@ -512,11 +512,10 @@ public static class CmsPickListExporter
         var sb = new StringBuilder();
         sb.AppendLine("FIVNumber\tBlabLongID\tArrayNumber\tPickPlate\tmlClassLayout\tRaftID\tPredictedClass\tScore\tCellsPerRaft\tArrayID\tWell\tModelAtPick");
 
-        // The index counts across the whole list rather than within each sub-plate, so the Well
-        // here comes from a raft's position in the full list.
+        // The Well counts within each sub-plate, matching the plate map written for that sub-plate.
         foreach (var (row, index) in rows.Select((row, index) => (row, index)))
         {
-            var well = DestinationWell(index);
+            var well = DestinationWell(rows.Take(index).Count(r => Equals(r.PickSubPlate, row.PickSubPlate)));
             sb.Append(fivId).Append('\t')
                 .Append(fivId).Append('A').Append(row.MlPlateIndex).Append('P').Append(row.PickSubPlate).Append('\t')
                 .Append(row.MlPlateIndex).Append('\t')
