@@ -134,7 +134,7 @@ public sealed class DatabaseLoaderService
 internal sealed class DatabaseRefreshProcessOptions
 {
     public TimeSpan NoProgressTimeout { get; init; } = TimeSpan.FromSeconds(30);
-    public TimeSpan AbsoluteTimeout { get; init; } = TimeSpan.FromSeconds(100);
+    public TimeSpan AbsoluteTimeout { get; init; } = TimeSpan.FromMinutes(100);
     public TimeSpan PollInterval { get; init; } = TimeSpan.FromMilliseconds(250);
     public int? ParentProcessId { get; init; }
     public bool PublishDatabase { get; init; } = true;
