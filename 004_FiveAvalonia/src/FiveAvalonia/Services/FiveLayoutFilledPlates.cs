@@ -293,6 +293,11 @@ public sealed class FiveLayoutFilledPlates
             {
                 int previewHeight = Math.Max(1, plateImages[k].Rows * maxWidth / Math.Max(1, plateImages[k].Cols));
                 int x = margin + k * (maxWidth + margin);
+                if (x + maxWidth > width)
+                {
+                    break;
+                }
+
                 // Clamp the preview height so the copy region stays inside the image, since a Rect
                 // past the edge would make the sub-Mat fail.
                 if (y2 + previewHeight >= height)
