@@ -11,6 +11,8 @@ public sealed class FiveLayoutTable : System.Collections.Generic.IEnumerable<Fiv
 {
     private readonly List<Color> _colorsUsed = new();
     private readonly Random _random;
+    private FiveLayoutSettings? _abPlateSettings;
+    private int _abPlateDestPlates;
 
     public List<FiveLayoutEntry> List { get; } = new();
     public List<FiveLayoutEntry> ListFull { get; } = new();
@@ -42,6 +44,9 @@ public sealed class FiveLayoutTable : System.Collections.Generic.IEnumerable<Fiv
 
     public FiveLayoutFilledPlates FillPlates(FiveLayoutSettings settings, Random random)
     {
+        if (ReferenceEquals(settings, _abPlateSettings) && settings.DestPlates == _abPlateDestPlates)
+            settings.DestPlates--;
+        _abPlateSettings = null;
         LastSettings = settings;
         // Destinations are cleared on every entry, including those that aren't main, so a refill
         // starts from empty plates.
@@ -92,9 +97,11 @@ public sealed class FiveLayoutTable : System.Collections.Generic.IEnumerable<Fiv
         if (settings.AbPlateUse)
         {
             int abPlate = plates;
-            // This changes the settings object itself, so calling FillPlates again with the same
-            // settings adds one more plate each time.
+            // This changes the settings object itself; calling FillPlates again with the same
+            // settings first takes this extra plate back off.
             settings.DestPlates++;
+            _abPlateSettings = settings;
+            _abPlateDestPlates = settings.DestPlates;
             int orderedRow = settings.RowFirst - 1;
             int orderedCol = settings.AbPlateStartCol;
             foreach (var entry in ListFull)
