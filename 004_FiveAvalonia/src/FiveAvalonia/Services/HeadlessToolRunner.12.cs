@@ -46,7 +46,7 @@ namespace FiveAvalonia.Services
         {
             var candidates = new List<(string, CropImageSettings, wvDisplayParams)>();
             // Null selects Adaptive; 80/90/100/110 are fixed Traditional thresholds.
-            int?[] traditional = { 80, 90, DefaultSegmentationPreviewMinArea, 110, null };
+            int?[] traditional = { 80, 90, 100, 110, null };
 
             foreach (var threshold in traditional)
             {
@@ -432,8 +432,12 @@ namespace FiveAvalonia.Services
             // settings stay with the existing row.
             if (existingSpotRow != null)
             {
-                // Carry forward the existing row's detection mode, scale, organelle and compartments.
+                // Carry forward the existing row's detection mode, scale, organelle, compartments
+                // and spot tuning.
                 row.ThresholdMode = existingSpotRow.ThresholdMode;
+                row.DenseSpots = existingSpotRow.DenseSpots;
+                row.MaxSeedGrowth = existingSpotRow.MaxSeedGrowth;
+                row.SpotMinAbove = existingSpotRow.SpotMinAbove;
                 row.RawThresholdScale = existingSpotRow.RawThresholdScale;
                 row.Organelle = existingSpotRow.Organelle;
                 row.SpotCompartments = existingSpotRow.SpotCompartments;
