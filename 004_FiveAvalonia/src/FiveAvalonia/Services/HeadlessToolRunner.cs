@@ -371,14 +371,23 @@ public sealed partial class HeadlessToolRunner
         // The order is the search-precedence order. The environment root, experiment roots, source
         // folder, recent folders, catalog roots and finally the current directory. Later
         // duplicates are dropped by the full-path set.
-        Add(environmentRoots);
-        Add(Environment.GetEnvironmentVariable("FIVE_EXPERIMENT_ROOTS"));
+        foreach (var root in SplitRootList(environmentRoots))
+        {
+            Add(root);
+        }
+        foreach (var root in SplitRootList(Environment.GetEnvironmentVariable("FIVE_EXPERIMENT_ROOTS")))
+        {
+            Add(root);
+        }
         Add(settings?.HCS_Image_SourceFolder);
         foreach (var folder in settings?.MRU_FolderPaths ?? [])
         {
             Add(folder);
         }
-        Add(settings?.ExperimentCatalogRoots);
+        foreach (var root in SplitRootList(settings?.ExperimentCatalogRoots))
+        {
+            Add(root);
+        }
         Add(currentDirectory);
         return roots;
     }
