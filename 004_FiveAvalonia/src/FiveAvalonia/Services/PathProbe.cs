@@ -57,7 +57,7 @@ public static class PathProbe
         CancellationToken cancellationToken = default)
         => RunInProcessAsync(
             () => Directory.EnumerateFileSystemEntries(path).ToList(),
-            null,
+            [],
             timeout,
             cancellationToken);
 
