@@ -98,7 +98,7 @@ namespace FiveAvalonia.ViewModels
             // SetOptions guarantees the list holds the chosen label, so the lookup normally
             // succeeds; Math.Max only guards the index against -1 before it is used.
             _annotationIndex = Math.Max(0, _annotations.ToList().FindIndex(a =>
-                string.Equals(a, annotation, StringComparison.OrdinalIgnoreCase)));
+                string.Equals(a?.Trim(), annotation?.Trim(), StringComparison.OrdinalIgnoreCase)));
             _annotation = _annotations[_annotationIndex];
             _effectiveAnnotation = EffectiveAnnotationFromLabel(_annotation);
             // A decoded buffer is used in preference to PNG bytes. If neither is present,
@@ -171,7 +171,7 @@ namespace FiveAvalonia.ViewModels
         /// </summary>
         public bool IsAnnotationChanged =>
             Record is not null &&
-            !string.Equals(EffectiveAnnotation, Record.OriginalAnnotation, StringComparison.OrdinalIgnoreCase);
+            !string.Equals(EffectiveAnnotation, EffectiveAnnotationFromLabel(Record.OriginalAnnotation), StringComparison.OrdinalIgnoreCase);
 
         public bool IsScopeChanged =>
             Record is not null && Scope != Record.Raft.Scope;
