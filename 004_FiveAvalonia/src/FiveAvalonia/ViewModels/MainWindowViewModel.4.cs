@@ -88,10 +88,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var token = _activeWorkCts!.Token;
             await Task.Run(() =>
             {
-                // The folder picked by the user is only recorded in OutputFolderPath and reported
-                // at the end; the files go to the common parent of the selected analyses, and the
-                // picked folder is used only when no such parent exists.
-                var effectiveOutput = ResolveCompilationOutputFolder(selectedIncarta, selectedSeg);
+                // The files go to the folder picked by the user, which is also recorded in
+                // OutputFolderPath and reported at the end.
+                var effectiveOutput = output;
                 if (selectedIncarta.Count > 0)
                 {
                     // The database was checked before the picker opened, but it is read again here
