@@ -337,7 +337,8 @@ namespace FiveAvalonia.ViewModels.MetadataEditor
             var external = _working.Values.Select(layout => layout.Reference)
                 .FirstOrDefault(reference => reference is not null
                     && !string.IsNullOrWhiteSpace(reference.FilePath));
-            var shared = external is null ? null : new ScanLayout { Reference = external };
+            var shared = external is null ? null : _working.Values.First(layout => layout.Reference is not null
+                && !string.IsNullOrWhiteSpace(layout.Reference.FilePath));
             if (shared?.Reference is not null)
             {
                 SharedPlateMapPath = shared.Reference.FilePath;
@@ -843,6 +844,7 @@ namespace FiveAvalonia.ViewModels.MetadataEditor
                 _working[folder] = layout;
             }
 
+            Rows.Clear();
             RebuildRows();
             StatusText = $"Shared reference is ready for {_folders.Count} plate(s). Click OK to save it; the source plate map is not copied.";
         }
