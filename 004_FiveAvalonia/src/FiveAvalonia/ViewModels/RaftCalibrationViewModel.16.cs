@@ -74,7 +74,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             SpotCompartments = SpotCompartmentScopes.Effective(channel.SpotCompartments),
             DenseSpots = channel.DenseSpots,
             HessianFilter = channel.HessianFilter,
-            HessianStrength = channel.HessianStrength
+            HessianStrength = channel.HessianStrength,
+            ThresholdMode = channel.ThresholdMode,
+            RawThresholdScale = channel.RawThresholdScale,
+            Organelle = channel.Organelle
         };
     }
 
