@@ -217,7 +217,10 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
             }
 
             var wv = folder.InCell_Wavelength_Notes;
-            wv.DisplayParams = wvParams;
+            if (wv != null)
+            {
+                wv.DisplayParams = wvParams;
+            }
 
             try
             {
