@@ -246,6 +246,12 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
                 TimeRegionStatus = $"{region.DisplayName} will be deleted on Measure & Save (right-click it again to keep it).";
             }
         }
+        else if (_timeRegionsInSave?.Exists(pair => pair.Old == region) == true)
+        {
+            // An unsaved region that the running save measures stays until that save ends.
+            TimeRegionStatus = $"{region.DisplayName} can be removed once Measure & Save finishes.";
+            return;
+        }
         else
         {
             _timeRegions.Remove(region);
@@ -384,6 +390,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     /// PNGs. The raft calibration state is untouched, so the tool keeps working
     /// afterwards.
     /// </summary>
+    private List<(TimeRegion Old, TimeRegion NewRegion)>? _timeRegionsInSave;
+
     private async Task SaveTimeRegionsAsync()
     {
         ClearTimeRegionSaveResult();
@@ -447,6 +455,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // Stored so a cancel command can reach this save; the finally block clears it before the
         // source is disposed.
         _timeRegionOperationCancellation = cancellation;
+        _timeRegionsInSave = kept;
         TimeRegionProgress = TimeRegionBatchProgress.Busy("Preparing measurements");
         IsSavingTimeRegions = true;
         TimeRegionStatus = $"Measuring {regions.Count} ROI(s) across all wells...";
@@ -544,6 +553,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         finally
         {
             _timeRegionOperationCancellation = null;
+            _timeRegionsInSave = null;
             IsSavingTimeRegions = false;
             RefreshTimeRegionOverlays();
         }
