@@ -391,7 +391,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         // If no histogram can be read, the step is allowed as proposed. The guard only holds a
         // step when there is evidence of saturation.
-        if (!TryEvaluateDisplaySaturation(row, safeWhite, safeBlack, out var saturation) || !saturation.IsSaturated)
+        // A downward step never adds clipping, so it is always allowed.
+        if (direction < 0 || !TryEvaluateDisplaySaturation(row, safeWhite, safeBlack, out var saturation) || !saturation.IsSaturated)
             return true;
 
         blockedReason = saturation.Reason;
