@@ -201,7 +201,10 @@ public sealed partial class RaftCalibrationViewModel
         // The current FOV may not be in the list, so the page start is the first FOV >= current.
         // Example: FOVs 1,2,3,5,6,7,8 and current 4 give index 3; +4 then gives index 7, which is
         // out of range, so the move goes to the next well.
-        int target = FindFovPageStartIndex(fovs, CurrentFov) + (delta < 0 ? -4 : 4);
+        int start = FindFovPageStartIndex(fovs, CurrentFov);
+        int target = start + (delta < 0 ? -4 : 4);
+        if (target < 0 && start > 0)
+            target = 0;
         if (target >= 0 && target < fovs.Count)
         {
             CurrentFov = fovs[target];
