@@ -633,12 +633,11 @@ public sealed class WavelengthRow : ObservableObject {
 
             var parts = text.Split('/', 2, StringSplitOptions.TrimEntries);
             var mainPart = parts.Length > 0 ? parts[0] : DefaultThreshold;
-            // A missing or empty part after the slash falls back to radius 10 rather than off; for
-            // example "85" becomes 85/10. This differs from the summary above, which says a single
-            // value turns background subtraction off.
+            // A missing or empty part after the slash means background subtraction is off; for
+            // example "85" keeps background off, as the summary above says.
             var backgroundPart = parts.Length > 1 && !string.IsNullOrWhiteSpace(parts[1])
                 ? parts[1]
-                : DefaultBackgroundSubtraction;
+                : BackgroundSubtractionOffIndex.ToString(CultureInfo.InvariantCulture);
             var split = SplitThresholdRangeText(mainPart);
             var maxThreshold = split.MaxValue;
             SetThresholdParts(split.MainValue, backgroundPart, maxThreshold, syncSliders: true);
@@ -733,7 +732,7 @@ public sealed class WavelengthRow : ObservableObject {
                     // Written to the field directly so that BackgroundSubtraction's normalise and
                     // sync path does not fight the slider change in progress.
                     SetProperty(ref this._backgroundSubtraction, BackgroundTextFromSliderIndex(snapped), nameof(BackgroundSubtraction));
-                    ApplyThresholdSlidersToRaw();
+                    SetThresholdParts(this._threshold, this._backgroundSubtraction, SnapMaxThreshold(this._maxThresholdValue), syncSliders: false);
                 }
                 NotifyThresholdControlsChanged();
             }
