@@ -315,11 +315,11 @@ public sealed class ImageQueue : IEnumerable<Mat>, IDisposable
 
 					if (loaded && !cached.IsDisposed && cached.Status == ImgQueueLoadStatus.Loaded && cached.Mat != null && !cached.Mat.Empty())
 					{
-						cached.Touch();
 						var waitedCloneStart = ProfileStart(profiler);
-						var waitedImage = MaterializeOut(cached.Mat);
+						var waitedImage = cached.TryMaterialize(MaterializeOut);
 						ProfileStop(profiler, "ImageQueue cache hit clone", waitedCloneStart);
-						return (waitedImage, true);
+						if (waitedImage != null)
+							return (waitedImage, true);
 					}
 
 					if (_cache.TryRemove(key, out var staleCachedEntry))
