@@ -59,4 +59,17 @@ public class SegmentationPiecesTests
         Assert.Equal(idx.Length, result.PixelCount);
         Assert.Equal(idx.Order(), result.PixelIndices.Take(result.PixelCount).Order());
     }
+
+    [Fact]
+    public void Oversized_spot_is_cut_to_its_prominent_peak_not_lost()
+    {
+        const int w = 40, h = 24;
+        var (fg, idx, intensity) = Blob(w, h, false);
+
+        // One smooth peak, larger than the maximum area: the prominence split keeps its top.
+        var result = DenseSpotProcessor.LabelComponents(fg, idx, idx.Length, w, h, 5, 100, intensity, w, h, 400);
+
+        Assert.Equal(1, result.ComponentCount);
+        Assert.InRange(result.PixelCount, 5, 100);
+    }
 }
