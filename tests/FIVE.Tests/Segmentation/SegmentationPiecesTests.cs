@@ -72,4 +72,27 @@ public class SegmentationPiecesTests
         Assert.Equal(1, result.ComponentCount);
         Assert.InRange(result.PixelCount, 5, 100);
     }
+
+    [Fact]
+    public void Spot_regions_keep_every_field_of_a_well_split_by_a_checkpoint()
+    {
+        using var plate = new FIVE.Tests.Cli.CliPlate();
+        var xdce = new FIVE.VelveRia.INCELL_Folder(plate.Xdce).XDCE;
+        xdce.CheckLoad();
+        var results = new SegResults(4) { TextFolder = plate.Dir };
+        void Add(string well, int fov) => results.BagSpots.Enqueue(new SegSpotResult(
+            xdce.Images.Single(i => i.WellLabel == well && i.FOV == fov), 0, 0, "", "DAPI", new SegObject(),
+            new SegSpotDetection { ShapePixels = [0], ShapeGridWidth = 1, ShapeGridHeight = 1 }, 1));
+
+        // B - 3 field 1 and C - 4 reach the spool at a checkpoint; B - 3 field 2 comes after it.
+        Add("B - 3", 0);
+        Add("C - 4", 0);
+        results.SpillCompletedRowsAtSafeBoundary();
+        Add("B - 3", 1);
+        string regions = Path.Combine(plate.Dir, "regions");
+        results.ExportSpotRegions(regions);
+
+        using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(regions, "B*").Single()));
+        Assert.Equal(2, json.RootElement.GetProperty("Fields").EnumerateObject().Count());
+    }
 }
