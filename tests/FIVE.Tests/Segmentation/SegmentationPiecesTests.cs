@@ -95,4 +95,16 @@ public class SegmentationPiecesTests
         using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(regions, "B*").Single()));
         Assert.Equal(2, json.RootElement.GetProperty("Fields").EnumerateObject().Count());
     }
+
+    [Fact]
+    public void Acf_zero_lag_lands_in_the_first_radial_bin_for_an_odd_pad()
+    {
+        // A 41-pixel crop pads to 45; the surface holds only its zero lag, at raw index 0.
+        var extractor = new ACFProfileExtractor(41, 32);
+        var surface = new float[extractor.PadSize * extractor.PadSize];
+        surface[0] = 1;
+
+        Assert.Equal(45, extractor.PadSize);
+        Assert.Equal(1f, extractor.ComputeMaskProfileFromSurface(surface)[0]);
+    }
 }
