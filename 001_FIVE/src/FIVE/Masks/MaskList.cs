@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
 using FIVE.Geometry;
@@ -212,13 +213,13 @@ namespace FIVE.Masks
 
             // A missing required feature throws KeyNotFoundException, and an unparsable number
             // throws; both are caught by the constructor.
-            Entry.Left_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.X_pix]]);
-            Entry.Top_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Y_pix]]);
-            Entry.Width_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Width_pix]]);
-            Entry.Height_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Height_pix]]);
-            Entry.majorAxisLength_um = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.MajorAxis_um]]);
-            Entry.minorAxisLength_um = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.MinorAxis_um]]);
-            Entry.axisAngle_deg = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.AxisAngle_Deg]]);
+            Entry.Left_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.X_pix]], CultureInfo.InvariantCulture);
+            Entry.Top_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Y_pix]], CultureInfo.InvariantCulture);
+            Entry.Width_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Width_pix]], CultureInfo.InvariantCulture);
+            Entry.Height_pix = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Height_pix]], CultureInfo.InvariantCulture);
+            Entry.majorAxisLength_um = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.MajorAxis_um]], CultureInfo.InvariantCulture);
+            Entry.minorAxisLength_um = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.MinorAxis_um]], CultureInfo.InvariantCulture);
+            Entry.axisAngle_deg = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.AxisAngle_Deg]], CultureInfo.InvariantCulture);
             // The file's one-based field becomes zero-based: file value 1 is stored as 0.
             Entry.FOV = int.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.FOV]]) - 1;
             Entry.WellLabel = cols[(int)Parent.FeatureIndex[MaskFeatureEnum.WellLabel]];
@@ -230,7 +231,7 @@ namespace FIVE.Masks
             // exist too.
             if (Parent.FeatureIndex.ContainsKey(MaskFeatureEnum.Intensity_Method))
             {
-                Entry.Intensity = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Intensity]]);
+                Entry.Intensity = float.Parse(cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Intensity]], CultureInfo.InvariantCulture);
                 Entry.Intensity_Method = cols[(int)Parent.FeatureIndex[MaskFeatureEnum.Intensity_Method]].Trim().ToUpper();
             }
 
