@@ -75,4 +75,38 @@ public sealed class BatchSegmentationRunTests : IDisposable
         Assert.Equal(4, di.Count);
         Assert.All(di, line => Assert.Equal("1", line.Split('\t')[^1]));
     }
+
+    [Fact]
+    public async Task A_field_whose_only_object_fails_the_shape_filter_gets_no_region()
+    {
+        // One 256x256 field holding one thin bar (6x60 px, height-to-width ratio 0.1, below 0.25).
+        using (var image = new Mat(256, 256, MatType.CV_16UC1, new Scalar(200)))
+        {
+            Cv2.Rectangle(image, new Rect(100, 98, 60, 6), new Scalar(3000), -1);
+            Cv2.ImWrite(Path.Combine(_dir, "B - 3(fld 1 wv DAPI).tif"), image);
+        }
+        string xdcePath = Path.Combine(_dir, "PLATE1.xdce");
+        File.WriteAllText(xdcePath, """
+            <ImageStack PlateID="PLATE1">
+              <AutoLeadAcquisitionProtocol>
+                <Camera><Size height="256" width="256"/></Camera>
+                <ObjectiveCalibration pixel_width="0.5" pixel_height="0.5" unit="um"/>
+              </AutoLeadAcquisitionProtocol>
+              <Images><Image filename="B - 3(fld 1 wv DAPI).tif" timestamp_sec="1">
+                <Well label="B - 3"><Row number="2"/><Column number="3"/></Well>
+                <FocusPosition unit="um" z="10"/><PlatePosition_um x="100" y="200"/>
+                <Identifier field_index="0" time_index="0" wave_index="0" z_index="0"/>
+              </Image></Images>
+            </ImageStack>
+            """);
+        var channel = new wvDisplayParam { wvIdx = 0, Active = true, ObjectAnalysis = true, Brightness = 1, Color = "0000FF", Threshold = 4 };
+        string jsonPath = Path.Combine(_dir, "seg.json");
+        Seg.CreateRunSettings(new DORNEVIA.Seg.CropImageSettings(true), new wvDisplayParams { List = [channel] }).Save(jsonPath);
+        var folder = new INCELL_Folder(xdcePath);
+
+        var result = await new BackendServices().BatchSegmentation.RunFromJsonAsync([folder], [jsonPath]);
+
+        Assert.True(result.ProcessedFolders == 1, string.Join("\n", result.Folders!.Select(f => f.Message)));
+        Assert.Empty(folder.XDCE.Wells.Values.Single().Images.Single().Rafts);
+    }
 }
