@@ -216,6 +216,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _maxThreshold = value;
                 _parsed = true;
                 RebuildRaw();
@@ -236,6 +237,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _bgCorrectUse = value;
                 _parsed = true;
                 RebuildRaw();
@@ -252,6 +254,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _bgRadius = value;
                 _parsed = true;
                 RebuildRaw();
@@ -319,6 +322,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _bg_MinAbove = value;
                 _parsed = true;
                 RebuildRaw();
