@@ -288,7 +288,7 @@ namespace FIVE.VelveRia
                     }
                     else
                     {
-                        _x = double.Parse(KVPs["OFFSETFROMWELLCENTER_X"] as string);
+                        _x = double.TryParse(KVPs["OFFSETFROMWELLCENTER_X"] as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedX) ? parsedX : double.Parse(KVPs["OFFSETFROMWELLCENTER_X"] as string);
                     }
                 }
                 return _x;
@@ -306,7 +306,7 @@ namespace FIVE.VelveRia
                     }
                     else
                     {
-                        _y = double.Parse(KVPs["OFFSETFROMWELLCENTER_Y"] as string);
+                        _y = double.TryParse(KVPs["OFFSETFROMWELLCENTER_Y"] as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedY) ? parsedY : double.Parse(KVPs["OFFSETFROMWELLCENTER_Y"] as string);
                     }
                 }
                 return _y;
@@ -319,7 +319,7 @@ namespace FIVE.VelveRia
             {
                 if (double.IsNaN(_z))
                 {
-                    _z = double.Parse(KVPs["FOCUSPOSITION_Z"] as string);
+                    _z = double.TryParse(KVPs["FOCUSPOSITION_Z"] as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedZ) ? parsedZ : double.Parse(KVPs["FOCUSPOSITION_Z"] as string);
                 }
                 return _z;
             }
@@ -372,8 +372,8 @@ namespace FIVE.VelveRia
                 _PlateY_um = -1;
                 return;
             }
-            double StageX = double.Parse(KVPs[plposNameX] as string);
-            double StageY = double.Parse(KVPs[plposNameY] as string);
+            double StageX = double.TryParse(KVPs[plposNameX] as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedStageX) ? parsedStageX : double.Parse(KVPs[plposNameX] as string);
+            double StageY = double.TryParse(KVPs[plposNameY] as string, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedStageY) ? parsedStageY : double.Parse(KVPs[plposNameY] as string);
             _PlateX_um = Parent.MeasuredOffsets.Transform_x(this.Width_microns, StageX, StageY);
             _PlateY_um = Parent.MeasuredOffsets.Transform_y(this.Height_microns, StageX, StageY);
         }
