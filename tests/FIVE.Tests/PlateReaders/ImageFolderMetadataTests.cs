@@ -58,4 +58,14 @@ public sealed class ImageFolderMetadataTests : IDisposable
         metadata.Save(created.OutputPath);
         Assert.Throws<InvalidDataException>(() => INCELL_Folder.CreateWithImageFolderMetadata(created.OutputPath, _dir));
     }
+
+    [Fact]
+    public void Time_and_channel_tokens_are_not_read_as_a_well()
+    {
+        WriteImages("run_t1_ch1.png", "run_t2_ch1.png", "run_t1_ch2.png");
+
+        var preview = ImageFolderMetadataWizard.Preview(_dir, new ImageFolderMetadataCreationAnswers { PixelWidthUm = 0.5 });
+        // No token names a well, so the well is asked for.
+        Assert.Contains(preview.Questions, q => q.Key == "defaultWellLabel" && q.Required);
+    }
 }
