@@ -66,4 +66,30 @@ public sealed class XdcePlateTests : IDisposable
         Assert.True(xdce.Wells.ContainsKey("B - 3"));
         Assert.Equal(2, xdce.Wells["B - 3"].GetImages_FromWellFOV("B - 3.1").Count);
     }
+
+    [Fact]
+    public void A_comma_decimal_culture_reads_the_pixel_size_and_stage_position_alike()
+    {
+        WriteTiff("B - 3(fld 1 wv DAPI).tif");
+        string xdcePath = Path.Combine(_dir, "PLATE1.xdce");
+        File.WriteAllText(xdcePath, $"""
+            <ImageStack PlateID="PLATE1">
+              <AutoLeadAcquisitionProtocol>
+                <Camera><Size height="4" width="4"/></Camera>
+                <ObjectiveCalibration pixel_width="0.65" pixel_height="0.65" unit="um"/>
+              </AutoLeadAcquisitionProtocol>
+              <Images>{ImageXml("B - 3(fld 1 wv DAPI).tif", 0, 0, 100.5, 12.5)}</Images>
+            </ImageStack>
+            """);
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var xdce = new INCELL_Folder(xdcePath).XDCE;
+            xdce.CheckLoad();
+            Assert.Equal((0.65, 0.65), (xdce.PixelWidth_in_um, xdce.PixelHeight_in_um));
+            Assert.Equal(100.5, xdce.Images[0].PlateX_um);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
 }
