@@ -1531,6 +1531,21 @@ internal static class Program
                 continue;
             }
 
+            if (IsIncartaToSegCommand(command))
+            {
+                if (settingsJson == null)
+                {
+                    settingsJson = arg;
+                    continue;
+                }
+                if (outputFolder == null)
+                {
+                    outputFolder = arg;
+                    continue;
+                }
+                throw new ArgumentException($"Unexpected InCarta conversion argument '{arg}'.");
+            }
+
             // After the settings JSON, a layout command takes one output positional and no
             // folders.
             if (IsFiveLayoutCommand(command))
