@@ -220,7 +220,7 @@ public sealed partial class AnnotationCheckService
                     // The key combines plate and group name, so a group changed by several rafts
                     // is saved only once, and groups with the same name on different plates stay
                     // separate.
-                    groupsToSave[r.Folder.PlateID + "." + changedGroup.NameAtLevel] = changedGroup;
+                    groupsToSave[r.Folder.FullPath + "|" + r.Folder.PlateID + "." + changedGroup.NameAtLevel] = changedGroup;
                 }
             }
         }
