@@ -40,4 +40,34 @@ public class TecanDecodeTests
             folder.Delete(recursive: true);
         }
     }
+
+    [Fact]
+    public void Decode_OnACommaDecimalLocale_KeepsDosesInTheirColumns()
+    {
+        var folder = Directory.CreateTempSubdirectory("five-tecan-");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            // A German desktop writes 1,5 for 1.5, which would split a dose into two CSV columns.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            string protocol = Path.Combine(folder.FullName, "run.tdd");
+            File.WriteAllText(protocol, """
+                <Root><Protocol>
+                  <Fluids><Fluid ID="1"><Name>DrugA</Name></Fluid><Fluid ID="2"><Name>DrugB</Name></Fluid></Fluids>
+                  <Plates><Plate><Rows>1</Rows><Cols>1</Cols><Name>P1</Name>
+                    <Wells><Well Row="0" Col="0"><Fluid ID="1">1.5</Fluid><Fluid ID="2">0.25</Fluid></Well></Wells>
+                  </Plate></Plates>
+                </Protocol></Root>
+                """);
+
+            var result = new TecanProcessingService().DecodeToCsv(protocol, folder.FullName);
+
+            Assert.Equal("A, 1, DrugA,  1.5, DrugA, DrugB,0.25,", File.ReadAllLines(result.PreCsvPath).Where(l => l.Length > 0).ElementAt(1));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            folder.Delete(recursive: true);
+        }
+    }
 }
