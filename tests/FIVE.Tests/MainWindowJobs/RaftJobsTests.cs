@@ -110,6 +110,22 @@ public sealed class RaftJobsTests
         });
     }
 
+    [Fact]
+    public void Folder_checked_out_by_a_machine_whose_name_extends_this_ones_stays_theirs()
+    {
+        var folder = Directory.CreateTempSubdirectory("five-checkout-");
+        try
+        {
+            // Lab machines PC1 and PC12: PC12's checkout is not this machine's own.
+            string marker = Path.Combine(folder.FullName, ".FIVTools_RaftCal.checkout");
+            string theirs = $"pat@{Environment.MachineName}2 2024-05-01T09:00:00.0000000+00:00";
+            File.WriteAllText(marker, theirs);
+            Assert.Equal(theirs, new FIVE.RaftCal.Services.FolderCheckoutService().TryCheckOut(folder.FullName));
+            Assert.Equal(theirs, File.ReadAllText(marker));
+        }
+        finally { folder.Delete(recursive: true); }
+    }
+
     /// <summary>Opens the plate window as Plates > Calibrate does, on the plate, and waits for its first field.</summary>
     private static async Task<(MainWindow Main, RaftCalibrationWindow Window, RaftCalibrationViewModel Raft)> OpenPlateWindow(FIVE.Tests.App.TestPlate plate)
     {
