@@ -48,6 +48,17 @@ public sealed class HeadlessToolRunnerRulesTests : IDisposable
     }
 
     [Fact]
+    public void ApresSearchRoots_SearchEachRootOfASemicolonList()
+    {
+        var a = Plate("RootA");
+        var b = Plate("RootB");
+        var roots = HeadlessToolRunner.BuildApresPlateSearchRoots(null,
+            new DORNEVIA.Store_Validation_Parameters { ExperimentCatalogRoots = a + ";" + b }, _root, null);
+        Assert.Contains(a, roots);
+        Assert.Contains(b, roots);
+    }
+
+    [Fact]
     public void RepresentativeField_SkipsEmptyAndCrowdedFields()
     {
         Assert.Equal(-1, HeadlessToolRunner.SelectRepresentativeIndex(Array.Empty<(int, int)>()));
