@@ -252,6 +252,17 @@ public sealed class RaftJobsTests
         });
     }
 
+    [Fact]
+    public void Background_slider_off_keeps_the_typed_threshold_and_its_saved_text_reads_back_off()
+    {
+        var row = new WavelengthRow { ThresholdRaw = "100/10" };
+        row.BackgroundSliderIndex = 0;
+        Assert.Equal("100", row.ThresholdRaw);
+        // The saved text "100" is loaded back with background subtraction still off.
+        var loaded = new WavelengthRow { ThresholdRaw = row.ThresholdRaw };
+        Assert.Equal(("100", "0"), (loaded.ThresholdRaw, loaded.BackgroundSubtraction));
+    }
+
     /// <summary>Runs the body on the plate window of a made time-series plate.</summary>
     private static Task OnPlateWindow(int timePoints, Func<RaftCalibrationViewModel, string, Task> body) => CommandRun.OnUi(async () =>
     {
