@@ -49,9 +49,9 @@ public sealed class AnalysisJobsTests
             Assert.Equal(seg.Folder.FolderPath, copied);
 
             await vm.CompileSelectedCommand.RunAsync();
-            // The tables go beside the analyses (their common parent), the picked folder is only reported.
+            // The tables go to the picked folder, which the completion message names.
             Assert.StartsWith("Compile complete", vm.StatusMessage);
-            var cells = File.ReadAllLines(Directory.GetFiles(lib.Root, "SEG_Compilation_*.txt", SearchOption.AllDirectories).Single());
+            var cells = File.ReadAllLines(Directory.GetFiles(compiled, "SEG_Compilation_*.txt", SearchOption.AllDirectories).Single());
             Assert.Equal(2, cells.Length - 1); // one nucleus in each of the two wells
 
             string segFolder = seg.Folder.FolderPath;
