@@ -74,7 +74,7 @@ public sealed class RaftJobsTests
                                                       (surface.Bounds.Height - image.Height * scale) / 2 + y * scale));
                     said.Add(raft.Status);
                 }
-                Assert.StartsWith("Please select a raft above the previous point", said[2]);
+                Assert.StartsWith("Please select a raft to the right of the previous point", said[2]);
                 Assert.True(raft.HasCompletedCalibration, raft.Status);
 
                 // The overlay (See Calibration) labels every raft of the field from the calibration.
@@ -108,6 +108,22 @@ public sealed class RaftJobsTests
             }
             finally { window.Close(); }
         });
+    }
+
+    [Fact]
+    public void Folder_checked_out_by_a_machine_whose_name_extends_this_ones_stays_theirs()
+    {
+        var folder = Directory.CreateTempSubdirectory("five-checkout-");
+        try
+        {
+            // Lab machines PC1 and PC12: PC12's checkout is not this machine's own.
+            string marker = Path.Combine(folder.FullName, ".FIVTools_RaftCal.checkout");
+            string theirs = $"pat@{Environment.MachineName}2 2024-05-01T09:00:00.0000000+00:00";
+            File.WriteAllText(marker, theirs);
+            Assert.Equal(theirs, new FIVE.RaftCal.Services.FolderCheckoutService().TryCheckOut(folder.FullName));
+            Assert.Equal(theirs, File.ReadAllText(marker));
+        }
+        finally { folder.Delete(recursive: true); }
     }
 
     /// <summary>Opens the plate window as Plates > Calibrate does, on the plate, and waits for its first field.</summary>
@@ -234,6 +250,17 @@ public sealed class RaftJobsTests
             }
             finally { main.Close(); }
         });
+    }
+
+    [Fact]
+    public void Background_slider_off_keeps_the_typed_threshold_and_its_saved_text_reads_back_off()
+    {
+        var row = new WavelengthRow { ThresholdRaw = "100/10" };
+        row.BackgroundSliderIndex = 0;
+        Assert.Equal("100", row.ThresholdRaw);
+        // The saved text "100" is loaded back with background subtraction still off.
+        var loaded = new WavelengthRow { ThresholdRaw = row.ThresholdRaw };
+        Assert.Equal(("100", "0"), (loaded.ThresholdRaw, loaded.BackgroundSubtraction));
     }
 
     /// <summary>Runs the body on the plate window of a made time-series plate.</summary>

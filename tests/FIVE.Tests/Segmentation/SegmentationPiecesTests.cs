@@ -59,4 +59,52 @@ public class SegmentationPiecesTests
         Assert.Equal(idx.Length, result.PixelCount);
         Assert.Equal(idx.Order(), result.PixelIndices.Take(result.PixelCount).Order());
     }
+
+    [Fact]
+    public void Oversized_spot_is_cut_to_its_prominent_peak_not_lost()
+    {
+        const int w = 40, h = 24;
+        var (fg, idx, intensity) = Blob(w, h, false);
+
+        // One smooth peak, larger than the maximum area: the prominence split keeps its top.
+        var result = DenseSpotProcessor.LabelComponents(fg, idx, idx.Length, w, h, 5, 100, intensity, w, h, 400);
+
+        Assert.Equal(1, result.ComponentCount);
+        Assert.InRange(result.PixelCount, 5, 100);
+    }
+
+    [Fact]
+    public void Spot_regions_keep_every_field_of_a_well_split_by_a_checkpoint()
+    {
+        using var plate = new FIVE.Tests.Cli.CliPlate();
+        var xdce = new FIVE.VelveRia.INCELL_Folder(plate.Xdce).XDCE;
+        xdce.CheckLoad();
+        var results = new SegResults(4) { TextFolder = plate.Dir };
+        void Add(string well, int fov) => results.BagSpots.Enqueue(new SegSpotResult(
+            xdce.Images.Single(i => i.WellLabel == well && i.FOV == fov), 0, 0, "", "DAPI", new SegObject(),
+            new SegSpotDetection { ShapePixels = [0], ShapeGridWidth = 1, ShapeGridHeight = 1 }, 1));
+
+        // B - 3 field 1 and C - 4 reach the spool at a checkpoint; B - 3 field 2 comes after it.
+        Add("B - 3", 0);
+        Add("C - 4", 0);
+        results.SpillCompletedRowsAtSafeBoundary();
+        Add("B - 3", 1);
+        string regions = Path.Combine(plate.Dir, "regions");
+        results.ExportSpotRegions(regions);
+
+        using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(regions, "B*").Single()));
+        Assert.Equal(2, json.RootElement.GetProperty("Fields").EnumerateObject().Count());
+    }
+
+    [Fact]
+    public void Acf_zero_lag_lands_in_the_first_radial_bin_for_an_odd_pad()
+    {
+        // A 41-pixel crop pads to 45; the surface holds only its zero lag, at raw index 0.
+        var extractor = new ACFProfileExtractor(41, 32);
+        var surface = new float[extractor.PadSize * extractor.PadSize];
+        surface[0] = 1;
+
+        Assert.Equal(45, extractor.PadSize);
+        Assert.Equal(1f, extractor.ComputeMaskProfileFromSurface(surface)[0]);
+    }
 }

@@ -196,6 +196,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _threshold = value;
                 _parsed = true;
                 RebuildRaw();
@@ -215,6 +216,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _maxThreshold = value;
                 _parsed = true;
                 RebuildRaw();
@@ -235,6 +237,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _bgCorrectUse = value;
                 _parsed = true;
                 RebuildRaw();
@@ -251,6 +254,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _bgRadius = value;
                 _parsed = true;
                 RebuildRaw();
@@ -318,6 +322,7 @@ namespace FIVE.VelveRia
             }
             set
             {
+                EnsureParsed();
                 _bg_MinAbove = value;
                 _parsed = true;
                 RebuildRaw();
