@@ -14,7 +14,7 @@ namespace FiveAvalonia.ViewModels
 {
     public sealed partial class RaftCalibrationViewModel : ObservableObject
     {
-        // SegEllipseDrawCacheKey (RaftCalibrationViewModel.27.cs) is a positional record struct: its
+        // SegEllipseDrawCacheKey (RaftCalibrationViewModel.StitchedPreviewWindow.cs) is a positional record struct: its
         // generated Equals compares the well key ordinally and each of the six integers exactly, so a
         // change in source or target size gives a new cache entry.
 
