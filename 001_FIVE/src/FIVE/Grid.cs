@@ -35,8 +35,8 @@ namespace FIVE
                         colsSorted.Add(item.x);
                         rowsSorted.Add(item.y);
                     }
-                    var colsSorted2 = new float[colsSorted.Count];
-                    colsSorted.CopyTo(colsSorted2);
+                    var colsArray = new float[colsSorted.Count];
+                    colsSorted.CopyTo(colsArray);
 
 
                     var rowsArray = new float[rowsSorted.Count];
@@ -53,7 +53,7 @@ namespace FIVE
 
 
                     minC = 0;
-                    maxC = (int)colsSorted2.Length;
+                    maxC = (int)colsArray.Length;
                     minR = 0;
                     maxR = (int)rowsArray.Length;
 
@@ -65,7 +65,7 @@ namespace FIVE
                         // BinarySearch finds each one exactly because the values come from the
                         // same sorted set.
                         item.row = Array.BinarySearch(rowsArray, item.y);
-                        item.col = Array.BinarySearch(colsSorted2, item.x);
+                        item.col = Array.BinarySearch(colsArray, item.x);
 
                         // Two coordinates with the same x and y map to the same Point, and the
                         // last one wins.
@@ -141,10 +141,10 @@ namespace FIVE
             {
                 int nextStep = 2;
                 int startStep = minC - 2, endStep = maxC + 1 - (maxC - minC + 1) % 2;
-                double heyt= (rowI - minR) * 0.5;
-                // heyt counts row pairs, so the direction flips every pair. Pair 0 runs up the
+                double rowPair= (rowI - minR) * 0.5;
+                // rowPair counts row pairs, so the direction flips every pair. Pair 0 runs up the
                 // columns and pair 1 runs down.
-                bool isEvenL = Math.Abs(heyt % 2) == 0;
+                bool isEvenL = Math.Abs(rowPair % 2) == 0;
                 int startCol = isEvenL ? startStep : endStep;
                 int endcol = isEvenL ? endStep : startStep;
                 int distance = isEvenL ? nextStep : -nextStep;

@@ -1843,12 +1843,12 @@ namespace DORNEVIA.Utilities
 
             public static CoreLogic.ColorCalculationType GetColorCalcFromString(string CCType)
             {
-                CoreLogic.ColorCalculationType CCCTE;
+                CoreLogic.ColorCalculationType colorCalculationType;
                 // A failed parse is ignored and leaves the default enum value, so unknown names
                 // fall back to that mode.
-                Enum.TryParse(CCType, true, out CCCTE);
+                Enum.TryParse(CCType, true, out colorCalculationType);
 
-                return CCCTE;
+                return colorCalculationType;
             }
         }
 

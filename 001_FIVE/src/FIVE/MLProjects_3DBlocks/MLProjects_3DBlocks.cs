@@ -271,7 +271,7 @@ namespace FIVE.MLProjects_3DBlocks
 
 
     /// <summary>
-    /// Each value must keep a matching entry in Side.Cognate, and SetupSides relies on there being
+    /// Each value must keep a matching entry in Side.Conjugate, and SetupSides relies on there being
     /// exactly six values numbered 0 to 5.
     /// </summary>
     public enum BlockSideType { u, d, l, r, f, b } // up, down, left, right, front, back
@@ -351,7 +351,7 @@ namespace FIVE.MLProjects_3DBlocks
             XYZ = Neighborside.NeighborXYZ;
             SetupSides();
 
-            AddNeighbor(Side.Cognate[Neighborside.SType], Neighborside.Parent); // Conjugate of a u is d, for instance
+            AddNeighbor(Side.Conjugate[Neighborside.SType], Neighborside.Parent); // Conjugate of a u is d, for instance
         }
 
         public void AddNeighbor(BlockSideType SType, Block NewNeighbor)
@@ -365,7 +365,7 @@ namespace FIVE.MLProjects_3DBlocks
             Parent.Sides_Connected.Add(s);
             // The check stops the mutual call from recursing forever; the second call registers
             // the reverse link.
-            if (!NewNeighbor.Neighbors.ContainsValue(this)) { NewNeighbor.AddNeighbor(Side.Cognate[SType], this); }
+            if (!NewNeighbor.Neighbors.ContainsValue(this)) { NewNeighbor.AddNeighbor(Side.Conjugate[SType], this); }
         }
 
         public string Export(bool Headers = false)
@@ -396,7 +396,7 @@ namespace FIVE.MLProjects_3DBlocks
         public Block Parent;
         public const int BlockSideCount = 6;
         public BlockSideType SType;
-        public static Dictionary<BlockSideType, BlockSideType> Cognate = new Dictionary<BlockSideType, BlockSideType>()
+        public static Dictionary<BlockSideType, BlockSideType> Conjugate = new Dictionary<BlockSideType, BlockSideType>()
         { { BlockSideType.u , BlockSideType.d }, { BlockSideType.d , BlockSideType.u },
             { BlockSideType.l , BlockSideType.r }, { BlockSideType.r , BlockSideType.l },
             { BlockSideType.b , BlockSideType.f }, { BlockSideType.f , BlockSideType.b }};

@@ -375,9 +375,9 @@ namespace FIVE.VelveRia
 
 
                 }
-                catch (Exception HidolithalSin)
+                catch (Exception ex)
                 {
-                    BW?.ReportProgress(0, "Error, " + HidolithalSin.Message);
+                    BW?.ReportProgress(0, "Error, " + ex.Message);
                 }
                 Debugger.Break();
                 // Returning the old header lets later folders still be compared with the first
