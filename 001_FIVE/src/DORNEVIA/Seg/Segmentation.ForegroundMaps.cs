@@ -363,8 +363,7 @@ namespace DORNEVIA.Seg
             var invalid = Path.GetInvalidFileNameChars();
             // Each character that is invalid in a file name is replaced one for one by an
             // underscore, so the length is kept.
-            var builder = new string(name.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray());
-            return builder;
+            return new string(name.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray());
         }
 
         // ------------------------------------------------------------------

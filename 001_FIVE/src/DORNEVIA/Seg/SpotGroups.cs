@@ -33,8 +33,7 @@ public static class SpotCompartmentScopes
             SpotCompartmentScope.Extended | SpotCompartmentScope.Bounding;
         // Unknown bits are dropped here, so a value holding only unknown bits comes back as None
         // rather than falling back to the legacy default.
-        var filtered = scope & knownBits;
-        return filtered;
+        return scope & knownBits;
     }
 
     /// <summary>

@@ -633,8 +633,7 @@ public class INCELL_Folder
 
     public override string ToString()
     {
-        string s = PlateID;
-        return s;
+        return PlateID;
     }
     public static string ErrorLog { get; set; }
 
