@@ -53,9 +53,9 @@ namespace FIVE
 
 
                     minC = 0;
-                    maxC = (int)colsArray.Length;
+                    maxC = colsArray.Length;
                     minR = 0;
-                    maxR = (int)rowsArray.Length;
+                    maxR = rowsArray.Length;
 
                     _Dict = new Dictionary<Point, sCoordinate>(List.Count);
 

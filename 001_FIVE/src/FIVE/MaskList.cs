@@ -88,7 +88,7 @@ namespace FIVE
             // An empty file has no lines[0] and throws; a row with fewer cells than a needed
             // column index throws too.
             var lines = System.IO.File.ReadAllLines(Path);
-            HeaderList = lines[0].Split('\t').ToList().ToList();
+            HeaderList = lines[0].Split('\t').ToList();
             for (int i = 0; i < HeaderList.Count; i++) { Headers.TryAdd(HeaderList[i].ToUpper(), i); }
 
             for (int i = 0; i < strs.Length; i++)
