@@ -463,8 +463,8 @@ namespace FIVE.VelveRia {
 
             // The offsets and byte counts are always rewritten, which is why those tags are not in
             // CopiedTags.
-            copied.Add(((ushort)(tiled ? 324 : 273), 4, (uint)newOffsets.Length, EncodeLongs(newOffsets, little)));
-            copied.Add(((ushort)(tiled ? 325 : 279), 4, (uint)counts.Length,     EncodeLongs(counts.Select(c => checked((uint)c)).ToArray(), little)));
+            copied.Add((tiled ? TiffStructure.TagTileOffsets : TiffStructure.TagStripOffsets, 4, (uint)newOffsets.Length, EncodeLongs(newOffsets, little)));
+            copied.Add((tiled ? TiffStructure.TagTileByteCounts : TiffStructure.TagStripByteCounts, 4, (uint)counts.Length,     EncodeLongs(counts.Select(c => checked((uint)c)).ToArray(), little)));
 
             FinishTiff(output, copied, description, little);
             return output.Length;
