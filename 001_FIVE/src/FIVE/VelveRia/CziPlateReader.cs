@@ -374,7 +374,7 @@ internal static class CziPlateReader
         stream.Position = block.FilePosition;
         // 32-byte segment header followed by the block's metadata size (int32 at 32) and data size
         // (int64 at 40).
-        var header = new byte[32 + 16];
+        var header = new byte[SegmentHeaderSize + 16];
         ReadExactly(stream, header);
         if (!Encoding.ASCII.GetString(header, 0, 16).TrimEnd('\0').StartsWith("ZISRAWSUBBLOCK", StringComparison.Ordinal))
             throw new InvalidDataException("'" + Path.GetFileName(stream.Name) + "' has no image block at byte " +
@@ -535,12 +535,12 @@ internal static class CziPlateReader
 
         // File segment: 32-byte header plus 80 bytes of data; the directory position sits at data
         // offset 52 and the metadata position at offset 60.
-        var file = new byte[32 + 80];
+        var file = new byte[SegmentHeaderSize + 80];
         ReadExactly(stream, file);
         if (Encoding.ASCII.GetString(file, 0, 16).TrimEnd('\0') != FileSegment)
             throw new InvalidDataException("'" + Path.GetFileName(path) + "' is not a CZI file.");
-        long directoryPosition = BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(32 + 52));
-        long metadataPosition = BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(32 + 60));
+        long directoryPosition = BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(SegmentHeaderSize + 52));
+        long metadataPosition = BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(SegmentHeaderSize + 60));
 
         var metadata = ReadMetadata(stream, metadataPosition, path);
         // With withBlocks false the directory is never read, so a header peek costs only the file
@@ -615,11 +615,11 @@ internal static class CziPlateReader
     {
         // Also rejects positions too close to the end of the file to hold a 32-byte segment
         // header.
-        if (position <= 0 || position + 32 > stream.Length)
+        if (position <= 0 || position + SegmentHeaderSize > stream.Length)
             throw new InvalidDataException("'" + Path.GetFileName(path) + "' has no " + id +
                 " segment (the file may be incomplete).");
         stream.Position = position;
-        var header = new byte[32];
+        var header = new byte[SegmentHeaderSize];
         ReadExactly(stream, header);
         if (Encoding.ASCII.GetString(header, 0, 16).TrimEnd('\0') != id)
             throw new InvalidDataException("'" + Path.GetFileName(path) + "' has a damaged " + id + " segment.");
