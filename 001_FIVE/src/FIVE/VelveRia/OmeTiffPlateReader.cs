@@ -608,7 +608,7 @@ static internal class OmeTiffPlateReader
 
 			// Only values from 0.02 to 20 µm are taken as a pixel size; anything else is treated
 			// as some other measurement.
-			if (value is < 0.02 or > 20)
+			if (value is < MinPixelUm or > MaxPixelUm)
 			{
 				continue;
 			}
@@ -701,7 +701,7 @@ static internal class OmeTiffPlateReader
 			var height = yResolution > 0 ? unitMicrons / yResolution : width;
 			// Either axis outside 0.02 to 20 µm discards both, so the common 72 dpi default (about
 			// 353 µm) is never taken as a calibration.
-			if (width is < 0.02 or > 20 || height is < 0.02 or > 20)
+			if (width is < MinPixelUm or > MaxPixelUm || height is < MinPixelUm or > MaxPixelUm)
 			{
 				return false;
 			}
