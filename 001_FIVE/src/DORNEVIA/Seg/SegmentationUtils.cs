@@ -331,7 +331,7 @@ namespace DORNEVIA.Seg
 
             // The loop runs over exactly 32 bins, which matches the array built by
             // TryCreateLinearHistogramBins.
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < HistogramBinCount; i++)
             {
                 // Keys are the prefix plus a two-digit index, 00 to 31, so SortedList orders them
                 // numerically.
@@ -350,7 +350,7 @@ namespace DORNEVIA.Seg
             // = 0.03125 of the total.
             double binSize = validCount / 32.0; // exact count of pixels per bin
             double binValue = 1.0 / validCount; // fraction value assigned to each bin
-            Span<double> counts = stackalloc double[32];
+            Span<double> counts = stackalloc double[HistogramBinCount];
             counts.Clear();
 
             // Two-pointer greedy fill: walk histogram bins and distribute counts sequentially
@@ -363,7 +363,7 @@ namespace DORNEVIA.Seg
                 if (cnt == 0) continue;
 
                 int remaining = cnt;
-                while (remaining > 0 && bin < 32)
+                while (remaining > 0 && bin < HistogramBinCount)
                 {
                     // The cumulative target for the current bin minus what has been filled so far.
                     // The cumulative form stops rounding errors from piling up across bins.
@@ -386,7 +386,7 @@ namespace DORNEVIA.Seg
                     counts[31] += remaining; // overflow to last bin
             }
 
-            for (int i = 0; i < 32; i++)
+            for (int i = 0; i < HistogramBinCount; i++)
             {
                 binIntensities[$"{prefix}{i:D2}"] = (float)(counts[i] * binValue);
             }
@@ -403,7 +403,7 @@ namespace DORNEVIA.Seg
             // On failure, values is left as an empty array, never null.
             if (validCount == 0 || max <= min) return false;
 
-            values = new float[32];
+            values = new float[HistogramBinCount];
             // Divides the inclusive range [min, max] into 32 equal widths. For example, min = 0
             // and max = 255 give a width of 8, so value 17 falls in bin 2. With min = 0 and max =
             // 40 the width is 1.28125, and value 40 maps to 31.2, which becomes bin 31.
@@ -411,7 +411,7 @@ namespace DORNEVIA.Seg
             // Each count becomes a fraction of validCount. The 32 values sum to 1 only when
             // validCount equals the number of pixels in [min, max].
             double binValue = 1.0 / validCount;
-            Span<int> counts = stackalloc int[32];
+            Span<int> counts = stackalloc int[HistogramBinCount];
             counts.Clear();
 
             for (int i = min; i <= max; i++)
@@ -420,11 +420,11 @@ namespace DORNEVIA.Seg
                 if (cnt == 0) continue;
                 int targetBin = (int)((i - min) / binWidth);
                 // Clamps the top value in case floating-point division lands exactly on 32.
-                if (targetBin >= 32) targetBin = 31;
+                if (targetBin >= HistogramBinCount) targetBin = 31;
                 counts[targetBin] += cnt;
             }
 
-            for (int i = 0; i < 32; i++) values[i] = (float)(counts[i] * binValue);
+            for (int i = 0; i < HistogramBinCount; i++) values[i] = (float)(counts[i] * binValue);
             return true;
         }
 
