@@ -311,7 +311,7 @@ namespace FIVE.MLProjects_3DBlocks
 
         private void SetupSides()
         {
-            for (int s = 0; s < 6; s++) // Sides c.sType enumerate to 6
+            for (int s = 0; s < Side.BlockSideCount; s++) // Sides c.sType enumerate to 6
             {
                 Side NS = new Side(this, (BlockSideType)s);
                 Sides.Add(NS.SType, NS);
