@@ -10,14 +10,14 @@ namespace FiveAvalonia
 {
     public partial class AnnotationCheckWindow : Window
     {
-        private partial class XamlClosure_1
+        private partial class AnnotationTileTemplate
         {
             /// <summary>
             /// Builds one entry's visual tree; every binding resolves against that entry's data
             /// context, so the entry type must expose ThumbnailSize, FileName, ToolTipText,
             /// BorderThickness, BorderBrush, Thumbnail, HasManualClick, StatusText and StatusBrush.
             /// </summary>
-            public static object? Build_6(IServiceProvider? serviceProvider)
+            public static object? BuildTile(IServiceProvider? serviceProvider)
             {
                 StackPanel stackPanel = new StackPanel();
                 stackPanel.Bind(Layoutable.WidthProperty, new Binding("ThumbnailSize"));

@@ -279,9 +279,9 @@ public sealed partial class AnnotationCheckService
             if (image == null || width <= 1 || height <= 1)
                 return true;
             var calibration = ResolveCalibrationSnapshot(well);
-            if (!TryResolveRaftGeometry(well, image, point, calibration, out var garo)
-                || garo == null
-                || !TryGetProjectedRaftBounds(image, garo, new SizeF(width, height), out var projectedBounds))
+            if (!TryResolveRaftGeometry(well, image, point, calibration, out var geometry)
+                || geometry == null
+                || !TryGetProjectedRaftBounds(image, geometry, new SizeF(width, height), out var projectedBounds))
                 return true;
             // The percentage becomes a fraction: a minimum of 75 keeps a raft only if at least
             // 0.75 of its projected bounds fall inside the image.
