@@ -23,7 +23,7 @@ public partial class RaftCalibrationWindow : Window
         // The first tick waits 300 ms and later ticks come every 80 ms. A one-second hold gives
         // one immediate step plus ticks at 300, 380 … 940 ms, so 10 steps in all.
         _zoomRepeatFirstTick = true;
-        _zoomRepeatTimer.Interval = TimeSpan.FromMilliseconds(300);
+        _zoomRepeatTimer.Interval = TimeSpan.FromMilliseconds(ZoomRepeatDelayMs);
         _zoomRepeatTimer.Start();
         // Capturing the pointer sends the release to this control, so the repeat stops even if the
         // button is let go elsewhere.
@@ -36,7 +36,7 @@ public partial class RaftCalibrationWindow : Window
         if (_zoomRepeatFirstTick)
         {
             _zoomRepeatFirstTick = false;
-            _zoomRepeatTimer.Interval = TimeSpan.FromMilliseconds(80);
+            _zoomRepeatTimer.Interval = TimeSpan.FromMilliseconds(ZoomRepeatIntervalMs);
         }
 
         var command = _zoomRepeatCommand;
