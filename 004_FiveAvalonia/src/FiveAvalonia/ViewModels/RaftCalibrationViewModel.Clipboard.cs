@@ -641,7 +641,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         byte[] destPixels = buffer.Pixels!;
         // The same 0.1 to 8 clamp is applied in ZoomSourceOrigin. Changing one range without the
         // other would make the computed origin and the sampled pixels disagree.
-        double zoom = Math.Clamp(zoomScale, 0.1, 8);
+        double zoom = Math.Clamp(zoomScale, ZoomScaleMin, ZoomScaleMax);
         // The locked center remains in the middle of the enlarged preview for every
         // zoom level. When the preview exceeds the source image, the outside remains
         // pure black through every resampling path below.
@@ -731,7 +731,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         int centerY,
         double zoomScale)
     {
-        double zoom = Math.Clamp(zoomScale, 0.1, 8);
+        double zoom = Math.Clamp(zoomScale, ZoomScaleMin, ZoomScaleMax);
         // Ceiling keeps the visible span covering the whole preview at fractional zoom. For
         // example, a 300-pixel preview at zoom 8 spans ceil(37.5) = 38 source pixels, and the
         // origin then sits 19 pixels left of center. The exact widths come from ZoomPreviewWidth

@@ -38,8 +38,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // then divided by ZoomScale to reach image pixels. With width 478, x=100 and ZoomScale 2,
         // localX is 50 and imageX is _zoomSourceLeft + 25. Math.Max keeps a zero scale from
         // dividing by zero.
-        var scaleX = 239.0 / width;
-        var scaleY = 207.0 / height;
+        var scaleX = ZoomPreviewWidth / width;
+        var scaleY = ZoomPreviewHeight / height;
         var localX = x * scaleX;
         var localY = y * scaleY;
         var imageX = _zoomSourceLeft + localX / Math.Max(0.001, ZoomScale);

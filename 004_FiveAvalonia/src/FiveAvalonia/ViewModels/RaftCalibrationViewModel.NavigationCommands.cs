@@ -133,9 +133,9 @@ public sealed partial class RaftCalibrationViewModel : Mvvm.ObservableObject
     /// Zoom stays between 0.1 and 8; both ends are exclusive, so at exactly 8 zooming in is
     /// disabled.
     /// </summary>
-    private bool CanZoomIn() => ZoomScale < 8d;
+    private bool CanZoomIn() => ZoomScale < ZoomScaleMax;
 
-    private bool CanZoomOut() => ZoomScale > 0.1;
+    private bool CanZoomOut() => ZoomScale > ZoomScaleMin;
 
     private bool CanResetZoom() => IsZoomAdjusted;
 

@@ -41,11 +41,11 @@ public sealed partial class RaftCalibrationViewModel : FiveAvalonia.Mvvm.Observa
 
         // The scale is clamped to 0.1–8, so the crop window is always between about 30 and 2390
         // source pixels wide.
-        float scale = (float)Math.Clamp(zoomScale, 0.1, 8.0);
+        float scale = (float)Math.Clamp(zoomScale, ZoomScaleMin, ZoomScaleMax);
         // The crop size is the zoom view's fixed 239×207 surface divided by the scale. At scale 2
         // it is 119.5×103.5 source pixels, starting at sourceLeft/sourceTop.
-        float cropWidth = 239f / scale;
-        float cropHeight = 207f / scale;
+        float cropWidth = ZoomPreviewWidth / scale;
+        float cropHeight = ZoomPreviewHeight / scale;
         float sourceRight = sourceLeft + cropWidth;
         float sourceBottom = sourceTop + cropHeight;
         var projected = new List<DrawCommand>(sourceCommands.Count);

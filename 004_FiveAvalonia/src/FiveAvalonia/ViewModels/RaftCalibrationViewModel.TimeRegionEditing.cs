@@ -113,12 +113,12 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         (int fieldWidth, int fieldHeight) = FieldPixelSize(tile);
         double scaleX = (double)fieldWidth / buffer.Width;
         double scaleY = (double)fieldHeight / buffer.Height;
-        double zoom = Math.Clamp(ZoomScale, 0.1, 8.0);
+        double zoom = Math.Clamp(ZoomScale, ZoomScaleMin, ZoomScaleMax);
         // 239 by 207 is treated as the visible zoom area in screen units; dividing by zoom and
         // scaling to field pixels gives how much of the field it shows. At zoom 2 and scale 4 that
         // is about 478 by 414 field pixels.
-        double screenWidth = 239.0 / zoom * scaleX;
-        double screenHeight = 207.0 / zoom * scaleY;
+        double screenWidth = ZoomPreviewWidth / zoom * scaleX;
+        double screenHeight = ZoomPreviewHeight / zoom * scaleY;
         // The smaller side is used so a square always fits the visible area whichever way it is
         // narrower.
         double screenArea = Math.Min(screenWidth, screenHeight);
@@ -715,7 +715,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         double toBufferY = (double)buffer.Height / fieldHeight;
         // The same clamp as the default box, so the overlays and the default box agree on the zoom
         // factor.
-        float scale = (float)Math.Clamp(ZoomScale, 0.1, 8.0);
+        float scale = (float)Math.Clamp(ZoomScale, ZoomScaleMin, ZoomScaleMax);
         float left = _zoomSourceLeft;
         float top = _zoomSourceTop;
 

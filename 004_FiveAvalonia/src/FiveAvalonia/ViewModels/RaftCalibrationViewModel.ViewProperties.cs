@@ -533,8 +533,8 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         }
     }
 
-    public double ZoomImageWidth => 239;
-    public double ZoomImageHeight => 207;
+    public double ZoomImageWidth => ZoomPreviewWidth;
+    public double ZoomImageHeight => ZoomPreviewHeight;
     public double ZoomScale => _zoomScale;
     // Effective magnification shown to the user: the configured default magnification
     // times the current mouse-wheel scale, rounded to one decimal.

@@ -246,11 +246,11 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
         // The zoom view spans a 239 x 207 source window; source offset =
         // _zoomSource + dest * (239 / width, 207 / height) / _zoomScale.
-        double scale = Math.Clamp(ZoomScale, 0.1, 8.0);
+        double scale = Math.Clamp(ZoomScale, ZoomScaleMin, ZoomScaleMax);
         // Source pixels per destination pixel at scale 1. A 478-px-wide view gives 239 / 478 =
         // 0.5.
-        double sourcePerDestX = 239.0 / width;
-        double sourcePerDestY = 207.0 / height;
+        double sourcePerDestX = ZoomPreviewWidth / width;
+        double sourcePerDestY = ZoomPreviewHeight / height;
         double bufferX = Math.Clamp(_zoomSourceLeft + x * sourcePerDestX / scale, 0, buffer.Width - 1);
         double bufferY = Math.Clamp(_zoomSourceTop + y * sourcePerDestY / scale, 0, buffer.Height - 1);
 

@@ -439,7 +439,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject {
 
     private static double RoundDefaultZoomMagnification(double magnification) {
         if (magnification <= 0 || double.IsNaN(magnification) || double.IsInfinity(magnification)) {
-            return 5.0;
+            return ZoomDefaultMagnificationFallback;
         }
 
         // Rounds to the nearest 0.5 with a 0.5 floor, e.g. 3.74 -> 3.5 and 3.75 -> 4.0. Invalid
@@ -538,7 +538,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject {
 
     private void SetZoomScale(double value) {
         // The scale is limited to 0.1–8 times the default magnification.
-        double clamped = Math.Clamp(value, 0.1, 8.0);
+        double clamped = Math.Clamp(value, ZoomScaleMin, ZoomScaleMax);
         // SetProperty returns false when the value is unchanged, so the dependent notifications
         // and re-render are skipped.
         if (!SetProperty(ref _zoomScale, clamped, nameof(ZoomScale))) {
