@@ -248,7 +248,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         {
             // Jumping to step 8 fills the bar on failure. FormLoadingCompleted is raised only on
             // success.
-            ReportStartupProgress(8, "RaftCalibrationForm load failed.");
+            ReportStartupProgress(RaftCalibrationStartupSteps, "RaftCalibrationForm load failed.");
             Status = $"RaftCalibrationForm load failed: {ex.Message}";
             AppendOutput(Status);
         }
@@ -269,7 +269,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
     private void ReportStartupProgress(int step, string message)
     {
         // Steps are counted out of 8, and the percentage shown comes from these args.
-        FormLoadingProgressEventArgs args = new(step, 8, message);
+        FormLoadingProgressEventArgs args = new(step, RaftCalibrationStartupSteps, message);
         if (!string.IsNullOrWhiteSpace(args.Message))
         {
             Status = args.Message;
@@ -298,7 +298,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
 
     private void CompleteStartupProgress()
     {
-        ReportStartupProgress(8, "Ready.");
+        ReportStartupProgress(RaftCalibrationStartupSteps, "Ready.");
         FormLoadingCompleted?.Invoke(this, EventArgs.Empty);
     }
 

@@ -703,7 +703,7 @@ public sealed partial class RaftCalibrationViewModel : FiveAvalonia.Mvvm.Observa
     {
         // Short enough that a pause feels immediate, long enough that a fast drag
         // loads one grid rather than one per timepoint passed.
-        var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
+        var timer = new Avalonia.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(TimePointScrubSettleMilliseconds) };
         timer.Tick += (_, _) => CommitTimePointScrub();
         return timer;
     }

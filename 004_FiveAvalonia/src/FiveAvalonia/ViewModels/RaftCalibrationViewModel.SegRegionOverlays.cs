@@ -467,7 +467,7 @@ public sealed partial class RaftCalibrationViewModel
     {
         // The cache holds at most 64 entries, and the oldest ones are evicted first, following the
         // insertion queue. Keys already removed by Clear simply dequeue with no effect.
-        while (_segEllipseDrawCache.Count > 64
+        while (_segEllipseDrawCache.Count > MaxSegEllipseDrawCacheEntries
                && _segEllipseDrawCacheOrder.TryDequeue(out SegEllipseDrawCacheKey key))
         {
             _segEllipseDrawCache.TryRemove(key, out _);
@@ -719,7 +719,7 @@ public sealed partial class RaftCalibrationViewModel
 
     private void TrimSegMaskDrawCache()
     {
-        while (_segMaskDrawCache.Count > 64
+        while (_segMaskDrawCache.Count > MaxSegMaskDrawCacheEntries
                && _segMaskDrawCacheOrder.TryDequeue(out SegMaskDrawCacheKey key))
         {
             _segMaskDrawCache.TryRemove(key, out _);

@@ -681,7 +681,7 @@ public sealed partial class RaftCalibrationViewModel : ObservableObject
         // and text about 9 screen units whatever the tile size; the floor avoids dividing by zero.
         double displayScale = Math.Min(widthScale / buffer.Width, heightScale / buffer.Height);
         float thickness = (float)(2.0 / Math.Max(0.000001, displayScale));
-        float fontSize = (float)(9.0 / Math.Max(0.000001, displayScale));
+        float fontSize = (float)(TimeRegionLabelScreenSize / Math.Max(0.000001, displayScale));
 
         List<DrawCommand> commands = new();
         AddTimeRegionCommands(
