@@ -203,7 +203,7 @@ public sealed partial class AnnotationCheckService
 
         // Below 128 rafts a plain loop is used; above that the cost of parallel scheduling is
         // worth paying.
-        if (rafts.Count < 128)
+        if (rafts.Count < ParallelClassificationThreshold)
         {
             var records = new List<(INCELL_Folder, RaftInfoS, bool)>(rafts.Count);
             int picked = 0;

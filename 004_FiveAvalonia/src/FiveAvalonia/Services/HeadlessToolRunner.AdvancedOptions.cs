@@ -475,7 +475,7 @@ public sealed partial class HeadlessToolRunner
     /// </summary>
     private static int ValidateAdvancedWavelength(int value, string name)
     {
-        if (value < 0 || value > 8)
+        if (value < 0 || value > MaxSupportedWavelength)
             throw new ArgumentOutOfRangeException(name, value, "Wavelength must be OFF/0 or between 1 and 8.");
 
         return value;

@@ -293,7 +293,7 @@ public sealed partial class HeadlessToolRunner
 
     private static short ToInternalWavelength(int displayWavelength, string parameterName)
     {
-        if (displayWavelength is < 1 or > 8)
+        if (displayWavelength is < 1 or > MaxSupportedWavelength)
             throw new ArgumentOutOfRangeException(parameterName, displayWavelength,
                 "Wavelength must be a user-facing number from 1 to 8.");
         // Display wavelengths start at 1 and internal ones at 0, so display 3 becomes internal 2.
