@@ -89,6 +89,18 @@ public sealed class CliPlateCommandTests : IDisposable
     }
 
     [Fact]
+    public void BatchSegmentation_OfAPlateWithAnAllDigitId_WritesItsRows()
+    {
+        // A barcode plate: folder and PlateID "20240115", no "_<scan index>" to strip.
+        string plate = Directory.CreateDirectory(Path.Combine(_plate.Dir, "20240115")).FullName;
+        foreach (var tif in Directory.GetFiles(_plate.Dir, "*.tif")) File.Copy(tif, Path.Combine(plate, Path.GetFileName(tif)));
+        File.WriteAllText(Path.Combine(plate, "20240115.xdce"), File.ReadAllText(_plate.Xdce).Replace("\"PLATE1\"", "\"20240115\""));
+        var (code, json, err) = Run("batch-segmentation", _plate.Json, plate);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(12, Lines(plate, "SegObjsCell_*").Length);
+    }
+
+    [Fact]
     public void BatchSegmentation_ThenImportSegAnnotations_AgreeOnThePlateId()
     {
         // The plate folder is not named PLATE1, the xdce's PlateID.
