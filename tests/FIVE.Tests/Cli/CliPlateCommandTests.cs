@@ -284,6 +284,15 @@ public sealed class CliPlateCommandTests : IDisposable
     }
 
     [Fact]
+    public void CompileIncarta_OfAnAnalysisThatFoundNoObjects_Succeeds()
+    {
+        string analysis = Directory.CreateDirectory(Path.Combine(_plate.Dir, "Results", "An1")).FullName;
+        File.WriteAllText(Path.Combine(analysis, "PLATE1_Cells_ObjectData.csv"), "WELL LABEL,FOV,Nuclei Area\n");
+        var (code, json, err) = Run("compile-incarta", "--output", Path.Combine(_plate.Dir, "icomp"), _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+    }
+
+    [Fact]
     public void SegmentationSpotPreview_ComparesEachStageOnTheSpotRow()
     {
         WriteWavelengthXml();
