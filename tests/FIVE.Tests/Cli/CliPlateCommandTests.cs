@@ -293,6 +293,23 @@ public sealed class CliPlateCommandTests : IDisposable
     }
 
     [Fact]
+    public void CompileIncarta_OfAWellWithAnEmptiedImageCheckPoint_MarksItsCellsUnannotated()
+    {
+        // A reviewer point whose only annotation was taken off again (Clear picked, undo) stays saved.
+        var folder = new FIVE.VelveRia.INCELL_Folder(_plate.Xdce);
+        folder.XDCE.CheckLoad();
+        var list = new FIVE.ImageCheck.ImageCheck_PointList { Name = _plate.Dir, Well = "B - 3" };
+        list.Add(FIVE.ImageCheck.ImageCheck_Point.FromImage(folder.XDCE.Images[0], ""));
+        list.SaveDefault(_plate.Dir);
+        string analysis = Directory.CreateDirectory(Path.Combine(_plate.Dir, "Results", "An1")).FullName;
+        File.WriteAllText(Path.Combine(analysis, "PLATE1_Cells_ObjectData.csv"), "WELL LABEL,FOV,Nuclei Area\nB - 3,1,450\n");
+        var (code, json, err) = Run("compile-incarta", "--output", Path.Combine(_plate.Dir, "icomp"), _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var lines = File.ReadAllLines(json.GetProperty("data").GetProperty("CsvFiles")[0].GetString()!);
+        Assert.Equal("-", lines[1].Split(',')[lines[0].Split(',').ToList().IndexOf("IMAGECHECK")]);
+    }
+
+    [Fact]
     public void SegmentationSpotPreview_ComparesEachStageOnTheSpotRow()
     {
         WriteWavelengthXml();
