@@ -89,6 +89,18 @@ public sealed class CliPlateCommandTests : IDisposable
     }
 
     [Fact]
+    public void BatchSegmentation_OfAPlateWithAnAllDigitId_WritesItsRows()
+    {
+        // A barcode plate: folder and PlateID "20240115", no "_<scan index>" to strip.
+        string plate = Directory.CreateDirectory(Path.Combine(_plate.Dir, "20240115")).FullName;
+        foreach (var tif in Directory.GetFiles(_plate.Dir, "*.tif")) File.Copy(tif, Path.Combine(plate, Path.GetFileName(tif)));
+        File.WriteAllText(Path.Combine(plate, "20240115.xdce"), File.ReadAllText(_plate.Xdce).Replace("\"PLATE1\"", "\"20240115\""));
+        var (code, json, err) = Run("batch-segmentation", _plate.Json, plate);
+        Assert.True(code == 0, json.ToString() + err);
+        Assert.Equal(12, Lines(plate, "SegObjsCell_*").Length);
+    }
+
+    [Fact]
     public void BatchSegmentation_ThenImportSegAnnotations_AgreeOnThePlateId()
     {
         // The plate folder is not named PLATE1, the xdce's PlateID.
@@ -269,6 +281,32 @@ public sealed class CliPlateCommandTests : IDisposable
         (code, json, _) = Run("compile-incarta", "--output", output, Path.Combine(_plate.Dir, "nope"));
         Assert.Equal(1, code);
         Assert.Equal($"Input folder or metadata path was not found: {Path.Combine(_plate.Dir, "nope")}", json.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void CompileIncarta_OfAnAnalysisThatFoundNoObjects_Succeeds()
+    {
+        string analysis = Directory.CreateDirectory(Path.Combine(_plate.Dir, "Results", "An1")).FullName;
+        File.WriteAllText(Path.Combine(analysis, "PLATE1_Cells_ObjectData.csv"), "WELL LABEL,FOV,Nuclei Area\n");
+        var (code, json, err) = Run("compile-incarta", "--output", Path.Combine(_plate.Dir, "icomp"), _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+    }
+
+    [Fact]
+    public void CompileIncarta_OfAWellWithAnEmptiedImageCheckPoint_MarksItsCellsUnannotated()
+    {
+        // A reviewer point whose only annotation was taken off again (Clear picked, undo) stays saved.
+        var folder = new FIVE.VelveRia.INCELL_Folder(_plate.Xdce);
+        folder.XDCE.CheckLoad();
+        var list = new FIVE.ImageCheck.ImageCheck_PointList { Name = _plate.Dir, Well = "B - 3" };
+        list.Add(FIVE.ImageCheck.ImageCheck_Point.FromImage(folder.XDCE.Images[0], ""));
+        list.SaveDefault(_plate.Dir);
+        string analysis = Directory.CreateDirectory(Path.Combine(_plate.Dir, "Results", "An1")).FullName;
+        File.WriteAllText(Path.Combine(analysis, "PLATE1_Cells_ObjectData.csv"), "WELL LABEL,FOV,Nuclei Area\nB - 3,1,450\n");
+        var (code, json, err) = Run("compile-incarta", "--output", Path.Combine(_plate.Dir, "icomp"), _plate.Dir);
+        Assert.True(code == 0, json.ToString() + err);
+        var lines = File.ReadAllLines(json.GetProperty("data").GetProperty("CsvFiles")[0].GetString()!);
+        Assert.Equal("-", lines[1].Split(',')[lines[0].Split(',').ToList().IndexOf("IMAGECHECK")]);
     }
 
     [Fact]
