@@ -129,6 +129,31 @@ public sealed class WizardMcpToolsTests
     }
 
     /// <summary>
+    /// One plate scanned under two protocols (two folders named PLATE1) picked in one go: each
+    /// folder's rafts are tagged picked in its own ImageCheck file.
+    /// </summary>
+    [Fact]
+    public async Task Stdio_PickPlate_OverTwoScansOfOnePlate_TagsBothFolders()
+    {
+        using var plate = new CliPlate();
+        var scans = new[] { ("10x", "A1B2"), ("20x", "A2B3") }.Select(s =>
+        {
+            var dir = Directory.CreateDirectory(Path.Combine(plate.Dir, s.Item1, "PLATE1")).FullName;
+            foreach (var file in Directory.GetFiles(plate.Dir)) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            var rafts = new ImageCheck_PointList { Name = "PLATE1", Well = "B - 3" };
+            rafts.Add(new ImageCheck_Point { Well_Row = "B", Well_Col = "3", FOV = 0, RaftID = s.Item2, PlateID = "PLATE1",
+                Annotations = [new ImageCheck_Annotation { Name = "Model", Value = "Live" }] });
+            rafts.SaveDefault(dir);
+            return dir;
+        }).ToList();
+        await using var client = await Start();
+        var (made, _) = await Call(client, "pick_plate_create", new() { ["plates"] = string.Join(";", scans), ["className"] = "Live", ["randomSeed"] = 7 });
+        Assert.Equal(2, made.GetProperty("raftsWritten").GetInt32());
+        foreach (var dir in scans)
+            Assert.Contains("PickPlate=", File.ReadAllText(Path.Combine(dir, "ImageCheckList B - 3.XML")));
+    }
+
+    /// <summary>
     /// Inspect the time-lapse plate, find masks, measure them as a background job (the tool forces
     /// the measure operation), then run find+measure as one job; the synchronous wizard refuses "run".
     /// </summary>
