@@ -88,4 +88,33 @@ public sealed class MetadataJobsTests
         Assert.Equal(["Treatment"], saved.Layout.Columns);
         Assert.Equal("Drug", saved.Layout.ResolveValuesForWell("C - 4")["Treatment"]);
     }
+
+    [Fact]
+    public async Task Edit_metadata_on_a_saved_plate_map_reference_keeps_its_columns_when_one_is_added()
+    {
+        using var lib = new PlateLibrary();
+        string plate = lib.AddPlate("PLATE1", "B - 3", "C - 4");
+        string map = Path.Combine(lib.Root, "map.csv");
+        File.WriteAllText(map, "Plate,Well,Treatment,Dose\nPLATE1,B3,DMSO,0\nPLATE1,C04,Drug,10\n");
+        new ScanLayout { PlateId = "PLATE1", Scope = "experiment", Columns = ["Treatment"], GroupingColumns = ["Treatment"],
+            Reference = new() { FilePath = map, Format = "csv", ClassColumn = "Treatment", GroupingColumns = ["Treatment"], Plates = ["PLATE1"] } }.Save(plate);
+        await CommandRun.OnUi(async () =>
+        {
+            var vm = PlateLibrary.NewViewModel();
+            vm.SelectedFolderPath = lib.Root;
+            vm.OutputFolderPath = Path.Combine(lib.Root, "out");
+            await vm.RefreshLibraryCommand.RunAsync();
+            MetadataEditorViewModel? editor = null;
+            vm.OpenMetadataEditorRequested += e => editor = e;
+            vm.SelectOnlyPlate(vm.Plates.Single());
+            vm.EditMetadataCommand.Execute(null);
+            // The saved Treatment column shows ticked; Dose is ticked as well, applied, then OK.
+            editor!.IncludedPlateMapColumns.Single(c => c.Name == "Dose").IsIncluded = true;
+            editor.ApplyPlateMapReferenceCommand.Execute(null);
+            Assert.True(editor.SaveAllWithResult().IsSuccess, editor.StatusText);
+        });
+        var saved = ScanLayout.LoadWithDiagnostics(plate).Layout!;
+        Assert.Equal(["Treatment", "Dose"], saved.Columns);
+        Assert.Equal("Drug", saved.ResolveValuesForWell("C - 4")["Treatment"]);
+    }
 }
