@@ -113,6 +113,15 @@ public sealed class CheckJobsTests
                 await check.ClearPickedCommand.RunAsync();
                 Assert.Equal(4, check.Entries.Count(e => !e.IsHeader));
                 Assert.DoesNotContain("PickPlate=", File.ReadAllText(Path.Combine(plate, "ImageCheckList B - 3.XML")));
+
+                // With the Live class filter on, a tile relabelled Dead but not committed leaves the saved set as it leaves the screen.
+                check.AvailableClasses.Single(c => c.Label == "Live").IsSelected = true;
+                await check.ApplySearchCommand.RunAsync();
+                Assert.True(check.Entries.First(e => !e.IsHeader).SelectAnnotation("Dead"));
+                dialogs.Folder = Path.Combine(lib.Root, "filtered");
+                await check.SaveAnnotationsCommand.RunAsync();
+                Assert.StartsWith("Saved 3 crop image(s)", check.StatusText);
+                Assert.False(Directory.Exists(Path.Combine(dialogs.Folder, "Dead")));
             }
             finally { window.Close(); }
         });

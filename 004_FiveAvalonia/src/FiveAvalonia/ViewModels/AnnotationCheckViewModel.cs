@@ -942,8 +942,9 @@ public sealed class AnnotationCheckViewModel : ObservableObject
             // works from the current set, not just the page currently on screen.
             var filter = BuildFilter();
             // This queries from offset 0 with no limit, so the save covers the whole filtered set
-            // and not just the page on screen.
-            var query = await Task.Run(() => _service.Query(_folders, maxToLoad: int.MaxValue, offset: 0, filter)).ConfigureAwait(true);
+            // and not just the page on screen. Pending edits move records between classes as they
+            // do on screen.
+            var query = await Task.Run(() => QueryWithPendingEdits(pageSize: 0, offset: 0, filter)).ConfigureAwait(true);
             var editedAnnotations = _edits.Values.ToDictionary(
                 edit => AnnotationCheckService.BuildRecordKey(edit.Record),
                 edit => edit.CurrentAnnotation,
