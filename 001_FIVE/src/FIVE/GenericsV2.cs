@@ -87,7 +87,11 @@ namespace FIVE
             public int IndexOf(string value) => IndexOf(sb, value.AsSpan());
             public bool Normalize(RString value)
             {
-                return value.Normalize(this);
+                // Puts value's text in Unicode form C in place and tells whether it changed.
+                string text = value.sb.ToString();
+                if (text.IsNormalized()) return false;
+                value.sb.Clear().Append(text.Normalize());
+                return true;
             }
             public static RString From(char[] chars)
             {
