@@ -744,7 +744,7 @@ namespace FIVE
                     _serializedValue = null;
                 }
             }
-            public string ToString(string format, IFormatProvider formatProvider) => string.Format(formatProvider, format, sb.ToString());
+            public string ToString(string format, IFormatProvider formatProvider) => sb.ToString();
             /// <summary>
             /// Yields one RString per internal chunk, so how the text is split depends on the
             /// builder's chunk layout, not on its content.
