@@ -608,7 +608,7 @@ namespace FIVE
                 }
                 return false;
             }
-            public override int GetHashCode() => sb.GetHashCode();
+            public override int GetHashCode() => sb.ToString().GetHashCode();
 
             public void Add(char item)
             {
@@ -705,7 +705,7 @@ namespace FIVE
                 return 0;
             }
             public bool Equals(RString x, RString y) => x.sb.Equals(y.sb);
-            public int GetHashCode([DisallowNull] RString obj) => obj.sb.GetHashCode();
+            public int GetHashCode([DisallowNull] RString obj) => obj.GetHashCode();
             public bool Equals(RString other) => other.sb.Equals(sb);
 
             /// <summary>
