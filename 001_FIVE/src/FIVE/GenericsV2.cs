@@ -542,11 +542,13 @@ namespace FIVE
             public static bool operator !=(RString r1, string r2) => !r1.sb.Equals(r2.AsSpan());
             public static RString operator +(RString r1, string r2)
             {
+                r1 = new RString(r1);
                 r1.sb.Append(r2);
                 return r1;
             }
             public static RString operator +(RString r1, RString r2)
             {
+                r1 = new RString(r1);
                 r1.sb.Append(r2.sb);
                 return r1;
             }
