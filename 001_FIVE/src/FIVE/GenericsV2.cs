@@ -486,8 +486,8 @@ namespace FIVE
             {
                 get
                 {
-                    int start = range.Start.Value;
-                    int end = range.End.Value;
+                    int start = range.Start.GetOffset(sb.Length);
+                    int end = range.End.GetOffset(sb.Length);
 
                     if (start < 0 || end > sb.Length || start > end)
                     {
@@ -507,8 +507,8 @@ namespace FIVE
                 }
                 set
                 {
-                    int start = range.Start.Value;
-                    int end = range.End.Value;
+                    int start = range.Start.GetOffset(sb.Length);
+                    int end = range.End.GetOffset(sb.Length);
 
                     if (start < 0 || end > sb.Length || start > end)
                     {
