@@ -628,7 +628,7 @@ namespace FIVE
             public bool Contains(string item) => sb.ToString().Contains(item);
             public void CopyTo(char[] array, int arrayIndex)
             {
-                sb.CopyTo(0, array.AsSpan(), arrayIndex);
+                sb.CopyTo(0, array.AsSpan(arrayIndex), sb.Length);
             }
             public bool RemoveAt(int position, out char character)
             {
