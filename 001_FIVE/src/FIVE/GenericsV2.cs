@@ -656,11 +656,11 @@ namespace FIVE
             }
             public bool Remove(string item)
             {
-                for (int i = 0; i < sb.Length; i++)
+                for (int i = 0; i <= sb.Length - item.Length; i++)
                 {
-                    if (sb[i] == item[i])
+                    if (sb.ToString(i, item.Length) == item)
                     {
-                        sb.Remove(i, 1);
+                        sb.Remove(i, item.Length);
                         return true;
                     }
                 }
