@@ -326,13 +326,13 @@ namespace FIVE
             }
             /// <summary>
             /// Finds the first and last characters the predicate keeps, in a single pass over all
-            /// chunks. It returns this unchanged when nothing needs trimming or every character
-            /// would be trimmed.
+            /// chunks. It returns this unchanged when nothing needs trimming, and an empty text when
+            /// every character would be trimmed.
             /// </summary>
             private RString TrimInternal(Predicate<char> shouldTrim)
             {
                 int start = 0;
-                int end = sb.Length - 1;
+                int end = -1;
                 bool foundNonTrimmable = false;
 
                 int index = 0;
@@ -357,7 +357,7 @@ namespace FIVE
                     index += span.Length;
                 }
 
-                if (!foundNonTrimmable || (start == 0 && end == sb.Length - 1))
+                if (start == 0 && end == sb.Length - 1)
                 {
                     return this;
                 }
