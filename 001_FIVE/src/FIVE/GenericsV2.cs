@@ -688,20 +688,15 @@ namespace FIVE
                 if (sb.Length != other.sb.Length)
                     return sb.Length.CompareTo(other.sb.Length);
 
-                // Perform a comparison using the chunks
-                var thisEnumerator = sb.GetChunks();
-                var otherEnumerator = other.sb.GetChunks();
+                // Compares character by character, whatever chunks either builder holds
+                using var thisEnumerator = GetEnumerator();
+                using var otherEnumerator = other.GetEnumerator();
 
                 while (thisEnumerator.MoveNext() && otherEnumerator.MoveNext())
                 {
-                    var thisChunk = thisEnumerator.Current.Span;
-                    var otherChunk = otherEnumerator.Current.Span;
-
-                    // Each pair of chunks is compared as-is. This lines up with the full texts
-                    // only when both builders split into chunks at the same places.
-                    int chunkComparison = thisChunk.SequenceCompareTo(otherChunk);
-                    if (chunkComparison != 0)
-                        return chunkComparison;
+                    int charComparison = thisEnumerator.Current.CompareTo(otherEnumerator.Current);
+                    if (charComparison != 0)
+                        return charComparison;
                 }
 
                 return 0;
