@@ -87,7 +87,11 @@ namespace FIVE
             public int IndexOf(string value) => IndexOf(sb, value.AsSpan());
             public bool Normalize(RString value)
             {
-                return value.Normalize(this);
+                // Puts value's text in Unicode form C in place and tells whether it changed.
+                string text = value.sb.ToString();
+                if (text.IsNormalized()) return false;
+                value.sb.Clear().Append(text.Normalize());
+                return true;
             }
             public static RString From(char[] chars)
             {
@@ -322,13 +326,13 @@ namespace FIVE
             }
             /// <summary>
             /// Finds the first and last characters the predicate keeps, in a single pass over all
-            /// chunks. It returns this unchanged when nothing needs trimming or every character
-            /// would be trimmed.
+            /// chunks. It returns this unchanged when nothing needs trimming, and an empty text when
+            /// every character would be trimmed.
             /// </summary>
             private RString TrimInternal(Predicate<char> shouldTrim)
             {
                 int start = 0;
-                int end = sb.Length - 1;
+                int end = -1;
                 bool foundNonTrimmable = false;
 
                 int index = 0;
@@ -353,7 +357,7 @@ namespace FIVE
                     index += span.Length;
                 }
 
-                if (!foundNonTrimmable || (start == 0 && end == sb.Length - 1))
+                if (start == 0 && end == sb.Length - 1)
                 {
                     return this;
                 }
@@ -482,8 +486,8 @@ namespace FIVE
             {
                 get
                 {
-                    int start = range.Start.Value;
-                    int end = range.End.Value;
+                    int start = range.Start.GetOffset(sb.Length);
+                    int end = range.End.GetOffset(sb.Length);
 
                     if (start < 0 || end > sb.Length || start > end)
                     {
@@ -503,8 +507,8 @@ namespace FIVE
                 }
                 set
                 {
-                    int start = range.Start.Value;
-                    int end = range.End.Value;
+                    int start = range.Start.GetOffset(sb.Length);
+                    int end = range.End.GetOffset(sb.Length);
 
                     if (start < 0 || end > sb.Length || start > end)
                     {
@@ -538,11 +542,13 @@ namespace FIVE
             public static bool operator !=(RString r1, string r2) => !r1.sb.Equals(r2.AsSpan());
             public static RString operator +(RString r1, string r2)
             {
+                r1 = new RString(r1);
                 r1.sb.Append(r2);
                 return r1;
             }
             public static RString operator +(RString r1, RString r2)
             {
+                r1 = new RString(r1);
                 r1.sb.Append(r2.sb);
                 return r1;
             }
@@ -604,7 +610,7 @@ namespace FIVE
                 }
                 return false;
             }
-            public override int GetHashCode() => sb.GetHashCode();
+            public override int GetHashCode() => sb.ToString().GetHashCode();
 
             public void Add(char item)
             {
@@ -622,7 +628,7 @@ namespace FIVE
             public bool Contains(string item) => sb.ToString().Contains(item);
             public void CopyTo(char[] array, int arrayIndex)
             {
-                sb.CopyTo(0, array.AsSpan(), arrayIndex);
+                sb.CopyTo(0, array.AsSpan(arrayIndex), sb.Length);
             }
             public bool RemoveAt(int position, out char character)
             {
@@ -650,11 +656,11 @@ namespace FIVE
             }
             public bool Remove(string item)
             {
-                for (int i = 0; i < sb.Length; i++)
+                for (int i = 0; i <= sb.Length - item.Length; i++)
                 {
-                    if (sb[i] == item[i])
+                    if (sb.ToString(i, item.Length) == item)
                     {
-                        sb.Remove(i, 1);
+                        sb.Remove(i, item.Length);
                         return true;
                     }
                 }
@@ -682,26 +688,21 @@ namespace FIVE
                 if (sb.Length != other.sb.Length)
                     return sb.Length.CompareTo(other.sb.Length);
 
-                // Perform a comparison using the chunks
-                var thisEnumerator = sb.GetChunks();
-                var otherEnumerator = other.sb.GetChunks();
+                // Compares character by character, whatever chunks either builder holds
+                using var thisEnumerator = GetEnumerator();
+                using var otherEnumerator = other.GetEnumerator();
 
                 while (thisEnumerator.MoveNext() && otherEnumerator.MoveNext())
                 {
-                    var thisChunk = thisEnumerator.Current.Span;
-                    var otherChunk = otherEnumerator.Current.Span;
-
-                    // Each pair of chunks is compared as-is. This lines up with the full texts
-                    // only when both builders split into chunks at the same places.
-                    int chunkComparison = thisChunk.SequenceCompareTo(otherChunk);
-                    if (chunkComparison != 0)
-                        return chunkComparison;
+                    int charComparison = thisEnumerator.Current.CompareTo(otherEnumerator.Current);
+                    if (charComparison != 0)
+                        return charComparison;
                 }
 
                 return 0;
             }
             public bool Equals(RString x, RString y) => x.sb.Equals(y.sb);
-            public int GetHashCode([DisallowNull] RString obj) => obj.sb.GetHashCode();
+            public int GetHashCode([DisallowNull] RString obj) => obj.GetHashCode();
             public bool Equals(RString other) => other.sb.Equals(sb);
 
             /// <summary>
@@ -740,7 +741,7 @@ namespace FIVE
                     _serializedValue = null;
                 }
             }
-            public string ToString(string format, IFormatProvider formatProvider) => string.Format(formatProvider, format, sb.ToString());
+            public string ToString(string format, IFormatProvider formatProvider) => sb.ToString();
             /// <summary>
             /// Yields one RString per internal chunk, so how the text is split depends on the
             /// builder's chunk layout, not on its content.
