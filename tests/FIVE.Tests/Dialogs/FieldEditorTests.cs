@@ -69,6 +69,20 @@ public class FieldEditorTests
     }
 
     [Fact]
+    public async Task The_adaptive_background_raw_box_keeps_an_exact_radius_outside_the_slider_presets()
+    {
+        string? shown = null;
+        var (values, _) = await RunEditor([("Segmentation_Wavelength", "Nuclei"), ("Adaptive Otsu Background Subtraction (px)", "30")], null, dialog =>
+        {
+            var raw = dialog.GetLogicalDescendants().OfType<StackPanel>().Single(p => p.Name == "AdaptiveBackground").Children.OfType<TextBox>().Single();
+            shown = raw.Text;
+            raw.Text = "3";
+        });
+
+        Assert.Equal(("30", "3"), (shown, values!["Adaptive Otsu Background Subtraction (px)"]));
+    }
+
+    [Fact]
     public async Task A_failing_validation_keeps_the_dialog_open_and_shows_the_message()
     {
         var (values, messages) = await RunEditor([("Name", "x")], null, _ => { }, _ => "Name is wrong");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
@@ -387,7 +388,7 @@ namespace FiveAvalonia.Services
                     try
                     {
                         adaptiveBsSlider.UpperValue = BackgroundRadiusToSlider(radius);
-                        adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
+                        adaptiveBsRawBox.Text = radius.ToString(CultureInfo.InvariantCulture);
                     }
                     finally
                     {
@@ -396,7 +397,8 @@ namespace FiveAvalonia.Services
                 }
 
                 // Loads a saved adaptive radius under the flag, so loading does not trigger the
-                // text-to-slider sync. A value that does not parse puts the slider back to 0 but
+                // text-to-slider sync. The raw box keeps the exact radius, even one outside the
+                // slider's presets. A value that does not parse puts the slider back to 0 but
                 // keeps the original text in the raw box, so the saved entry is still visible.
                 void ApplyAdaptiveBackgroundValue(string value)
                 {
@@ -406,7 +408,7 @@ namespace FiveAvalonia.Services
                         if (TryParseBackgroundRadius(value, out var radius))
                         {
                             adaptiveBsSlider.UpperValue = BackgroundRadiusToSlider(radius);
-                            adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
+                            adaptiveBsRawBox.Text = radius.ToString(CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -586,7 +588,7 @@ namespace FiveAvalonia.Services
                         if (TryParseBackgroundRadius(adaptiveValue, out var adaptiveRadius))
                         {
                             adaptiveBsSlider.UpperValue = BackgroundRadiusToSlider(adaptiveRadius);
-                            adaptiveBsRawBox.Text = SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
+                            adaptiveBsRawBox.Text = adaptiveRadius.ToString(CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -662,10 +664,12 @@ namespace FiveAvalonia.Services
                     multiLevelBox.IsChecked == true ? "true" : "false";
                 writers["Adaptive Otsu Multi-Level(y)"] = value =>
                     multiLevelBox.IsChecked = IsYesFieldValue(value);
-                // The adaptive radius is read back from the slider position through
-                // SliderToBackgroundRadius, not from the raw text box.
+                // The adaptive radius is read back from the raw text box, which holds the exact
+                // radius; text that does not parse falls back to the slider position.
                 readers["Adaptive Otsu Background Subtraction (px)"] = () =>
-                    SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
+                    TryParseBackgroundRadius(adaptiveBsRawBox.Text, out var radius)
+                        ? radius.ToString(CultureInfo.InvariantCulture)
+                        : SliderToBackgroundRadius(adaptiveBsSlider.UpperValue);
                 // Writing goes through the raw text box. Its TextChanged handler then parses the
                 // value and moves the slider when the text is valid.
                 writers["Adaptive Otsu Background Subtraction (px)"] = value =>
