@@ -322,10 +322,14 @@ public sealed class FiveLayoutFilledPlates
         JsonSerializerOptions options = new JsonSerializerOptions
         {
             WriteIndented = true,
+            // Each destination points back to its source entry, whose list holds the destination,
+            // so repeated objects are written once and then referenced by id.
+            ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.Preserve,
             Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: true) }
         };
-        // TotalSteps is marked JsonIgnore because it is derived from FillHash.
-        return JsonSerializer.Serialize(this, options);
+        // JSON keys must be text, so each (plate, row, column) key is written as "plate,row,column".
+        // TotalSteps is left out because it is derived from FillHash.
+        return JsonSerializer.Serialize(new { Settings, Table, FillHash = FillHash.ToDictionary(x => string.Join(",", x.Key.Item1, x.Key.Item2, x.Key.Item3), x => x.Value) }, options);
     }
 
     private static Scalar ToBgr(Color color)
