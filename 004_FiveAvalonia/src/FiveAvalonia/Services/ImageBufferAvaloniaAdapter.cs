@@ -7,7 +7,7 @@ using FIVE.RaftCal.Primitives;
 namespace FiveAvalonia.Services;
 
 /// <summary>
-/// Converts any supported buffer to a premultiplied BGRA bitmap by rewriting every pixel, unlike
+/// Converts any supported buffer to a straight-alpha BGRA bitmap by rewriting every pixel, unlike
 /// the writeable-bitmap adapter, which keeps the source format where it can.
 /// </summary>
 public static class ImageBufferAvaloniaAdapter
@@ -22,7 +22,8 @@ public static class ImageBufferAvaloniaAdapter
             new Avalonia.PixelSize(buffer.Width, buffer.Height),
             new Avalonia.Vector(96, 96),
             PixelFormat.Bgra8888,
-            AlphaFormat.Premul);
+            // The 32-bit buffers hold straight alpha, as in the writeable-bitmap adapter.
+            AlphaFormat.Unpremul);
 
         // The lock must stay held while copying and be released before the bitmap is returned, so
         // the copy happens inside this using scope.
@@ -105,7 +106,7 @@ public static class ImageBufferAvaloniaAdapter
     }
 
     /// <summary>
-    /// Passes alpha through unchanged, even though the target bitmap is marked premultiplied.
+    /// Passes alpha through unchanged, as the target bitmap keeps straight alpha.
     /// </summary>
     private static unsafe void CopyRgbaToBgra(byte* src, byte* dest, int width)
     {
