@@ -214,12 +214,16 @@ public sealed class CliPlateCommandTests : IDisposable
         // advanced setting must reach the preview.
         (code, json, _) = Run("segmentation-preview", _plate.Json, "--output", output, _plate.Dir);
         Assert.StartsWith("Adaptive window cannot exceed 50% of an image dimension. Window of 150px", json.GetProperty("error").GetString());
+        // A collar of 1 µm keeps its units in the suggested settings.
+        var settings = DORNEVIA.Seg.Segmentation.RunSettings.Load(_plate.Json);
+        (settings with { DictArgs = new Dictionary<string, string>(settings.Args) { ["Seg_Collar_Offset"] = "1", ["Seg_Collar_Units"] = "µm" } }).Save(_plate.Json);
         (code, json, var err) = Run("segmentation-preview", _plate.Json, "--output", output, "--advanced-setting", "AdaptiveOtsuWindow=64", _plate.Dir);
         Assert.True(code == 0, json.ToString() + err);
         var folder = json.GetProperty("data").GetProperty("Folders")[0];
         Assert.Equal("B - 3", folder.GetProperty("RepresentativeWell").GetString());
         Assert.Contains("3 object(s) kept of 3 found", folder.GetProperty("PreviewReport").GetString());
-        Assert.True(File.Exists(folder.GetProperty("SuggestedSettingsJson").GetString()));
+        var suggested = DORNEVIA.Seg.Segmentation.RunSettings.Load(folder.GetProperty("SuggestedSettingsJson").GetString()!);
+        Assert.Equal(("1", "µm"), (suggested["Seg_Collar_Offset"], suggested["Seg_Collar_Units"]));
     }
 
     [Fact]

@@ -191,6 +191,7 @@ namespace DORNEVIA.Seg
         public double AdaptiveOtsuClumpLimit { get; set; } = 20d;
         public string BGMinAboveOverride { get; set; } = "y";
         public string Seg_Nucleus_Units { get; set; } = "px";
+        [JsonPropertyOrder(1)] // written after Seg_Collar_Pixels, whose setter resets it to px on load
         public string Seg_Collar_Units { get; set; } = "px";
         public string Seg_Object_Detection_Model { get; set; } = "";
         public string Seg_Object_Detection_Metadata { get; set; } = "";
@@ -240,6 +241,9 @@ namespace DORNEVIA.Seg
         {
             foreach (PropertyInfo pi in typeof(CropImageSettings).GetProperties())
                 pi.SetValue(this, pi.GetValue(CopyFrom));
+            // The pixel-collar setter resets the collar offset and units, so both are copied again after it.
+            Seg_Collar_Offset = CopyFrom.Seg_Collar_Offset;
+            Seg_Collar_Units = CopyFrom.Seg_Collar_Units;
         }
         /// <summary>
         /// LoadSomeDefaults sets the same values as LoadDefaults except SaveFolder, which stays
