@@ -36,4 +36,25 @@ public sealed class ApresCommandTests : IDisposable
         for (int i = 0; i < 50 && !File.Exists(launched); i++) await Task.Delay(100);
         Assert.Equal(manifestPath, File.ReadAllText(launched).Trim());
     }
+
+    [Fact]
+    public void Open_apres_lists_each_incarta_run_with_its_own_object_table()
+    {
+        // One run sampled cells, the other nuclei; each manifest entry names its own run's table.
+        string plate = TestPlate.Write(_dir);
+        var tables = new List<string>();
+        foreach (var (run, objects) in new[] { ("An1", "Cells"), ("An2", "Nuclei") })
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(plate, "Results", run, "DataSampling")).Parent!.FullName;
+            File.WriteAllText(Path.Combine(folder, "DataSampling", objects + "_data_Sampling.csv"), "x\n1\n");
+            tables.Add(Path.Combine(folder, $"PLATE1_{objects}_ObjectData.csv"));
+            File.WriteAllText(tables[^1], "WELL LABEL,FOV\nB - 3,1\n");
+        }
+
+        string output = Path.Combine(_dir, "apres-out");
+        Assert.Equal("The Apres manifest was written, but the Apres application was not found.", Error("open-apres", plate, "--output", output, "--apres-exe", Path.Combine(_dir, "none")));
+        using var manifest = JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(output).Single()));
+        Assert.Equal(tables, manifest.RootElement.GetProperty("selected_analyses").EnumerateArray()
+            .SelectMany(a => a.GetProperty("feature_table_paths").EnumerateArray().Select(p => p.GetString())).Order());
+    }
 }

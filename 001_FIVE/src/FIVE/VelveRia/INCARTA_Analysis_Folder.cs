@@ -16,8 +16,8 @@ namespace FIVE.VelveRia
         public static string NewCellAnalysisFileContains = "_ObjectData.csv";
 
         /// <summary>
-        /// This list copies the suffix values when the class loads, so the folder scan keeps
-        /// matching plain "_ObjectData.csv" even after Init rewrites NewCellAnalysisFileContains.
+        /// This list copies the suffix values when the class loads, so the folder scan matches
+        /// plain "_ObjectData.csv".
         /// </summary>
         public static List<string> FilesInFolder_INCARTAAnalysis = new(2)
         {  NewCellAnalysisFileContains, CellAnalysisFileContains};
@@ -216,17 +216,13 @@ namespace FIVE.VelveRia
                     if (biggestsamplingfile != null)
                         NewCellAnalysisFileContains_1st = biggestsamplingfile.Name.Replace("_data_Sampling.csv", "", StringComparison.OrdinalIgnoreCase);
                 }
-                // This rewrites a shared static, so only the first instance built in the process
-                // picks the suffix. Afterwards the value no longer equals "_ObjectData.csv", and
-                // later folders reuse the first folder's suffix.
-                if (NewCellAnalysisFileContains == "_ObjectData.csv")
-                {
-                    if (NewCellAnalysisFileContains_1st == "")
-                        NewCellAnalysisFileContains = "_Cells" + NewCellAnalysisFileContains;
-                    else
-                        NewCellAnalysisFileContains = "_" + NewCellAnalysisFileContains_1st + NewCellAnalysisFileContains;
-
-                }
+                // Each folder picks its own suffix from its own sampling file; the shared static
+                // keeps "_ObjectData.csv".
+                string newCellAnalysisFileContains;
+                if (NewCellAnalysisFileContains_1st == "")
+                    newCellAnalysisFileContains = "_Cells" + NewCellAnalysisFileContains;
+                else
+                    newCellAnalysisFileContains = "_" + NewCellAnalysisFileContains_1st + NewCellAnalysisFileContains;
 
 
                 // The first file that matches either suffix wins, in enumeration order. This match
@@ -234,7 +230,7 @@ namespace FIVE.VelveRia
                 // null.
                 foreach (FileInfo FI in DI_Run.GetFiles())
                 {
-                    if (FI.Name.Contains(CellAnalysisFileContains) || FI.Name.Contains(NewCellAnalysisFileContains))
+                    if (FI.Name.Contains(CellAnalysisFileContains) || FI.Name.Contains(newCellAnalysisFileContains))
                     {
                         Path_CellExport = FI.FullName;
                         break;
