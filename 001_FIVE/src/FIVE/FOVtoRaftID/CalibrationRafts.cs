@@ -59,11 +59,10 @@ namespace FIVE.FOVtoRaftID
             CalibrationVersion = "4-Point 01";
             string debug = "";
             KnownRaft[] rafts = new KnownRaft[] { raftOne, raftTwo, raftThree, raftFour };
-            // This is a selection-style sort by X. Parent is set before swaps, and every raft is
-            // visited at index i, so all four get a Parent.
+            // This is a selection-style sort by X. Parent is set after the swaps, on the raft that
+            // stays at index i, so all four get a Parent.
             for (int i = 0; i < rafts.Length; i++)
             {
-                rafts[i].Parent = this; 
                 for (int j = i+1;  j < rafts.Length; j++)
                 {
                     if (rafts[j].X < rafts[i].X)
@@ -75,6 +74,7 @@ namespace FIVE.FOVtoRaftID
                         debug += "ReOr ";
                     }
                 }
+                rafts[i].Parent = this;
             }
 
             ///// Made Assumption that:
