@@ -99,7 +99,7 @@ namespace FIVE
 
         /// <summary>
         /// Builds a Size x Size grid centred on zero in snake order. Even rows run left to right
-        /// and odd rows run right to left. For Size 3, Margin is 1, row 0 has x values 0,1,2 and
+        /// and odd rows run right to left. For Size 3, Margin is 1, row 0 has x values -1,0,1 and
         /// row 1 has x values 1,0,-1.
         /// </summary>
         public static sCoordinateSet CreateGrid(int Size)
@@ -119,7 +119,7 @@ namespace FIVE
                     { 
                         FOV_20x = Ind++,
                         FOV_10x = -1,
-                        x = hey? 1+j - Margin : Margin - j, 
+                        x = hey? Margin - (Size - 1 - j) : Margin - j, 
                         y = YValue
                     };
                 }
