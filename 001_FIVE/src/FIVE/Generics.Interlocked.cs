@@ -85,15 +85,13 @@ namespace FIVE
             // Non-in-place methods: Each for all value types (int to long, int to double, etc.).
             public static void AtomicMath(ref byte target, Func<byte, byte> Function)
             {
-                int temp = target;
-                int original, desired;
+                byte original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = Function((byte)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (byte)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
             public static void AtomicMath(ref Ref<BigInteger> target, Func<BigInteger, Ref<BigInteger>> Function)
             {
@@ -111,15 +109,13 @@ namespace FIVE
 
             public static void AtomicMath(ref sbyte target, Func<sbyte, sbyte> Function)
             {
-                int temp = target;
-                int original, desired;
+                sbyte original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = Function((sbyte)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (sbyte)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicMath<T>(ref T target, Func<T, T> Function) where T : class
@@ -137,28 +133,24 @@ namespace FIVE
 
             public static void AtomicMath(ref short target, Func<short, short> Function)
             {
-                int temp = target;
-                int original, desired;
+                short original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = Function((short)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (short)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicMath(ref ushort target, Func<ushort, ushort> Function)
             {
-                int temp = target;
-                int original, desired;
+                ushort original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = Function((ushort)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (ushort)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicMath(ref object target, Func<object, object> Function)
@@ -272,120 +264,102 @@ namespace FIVE
             }
             public static void AtomicReciprocal(ref ushort target)
             {
-                int temp = target;
-                int original, desired;
+                ushort original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
-                    desired = (int)Math.ReciprocalEstimate((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
+                    desired = (ushort)Math.ReciprocalEstimate((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (ushort)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref double target)
             {
-                double temp = target;
                 double original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0D, 0D);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0D, 0D);  // Atomic read
                     desired = Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref temp, desired, original)) != BitConverter.DoubleToInt64Bits(original));  // Swap only if matched
-                target = temp;  // Update original
+                while (BitConverter.DoubleToInt64Bits(Interlocked.CompareExchange(ref target, desired, original)) != BitConverter.DoubleToInt64Bits(original));  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref float target)
             {
-                float temp = target;
                 float original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0f, 0f);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0f, 0f);  // Atomic read
                     desired = MathF.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (BitConverter.SingleToInt32Bits(Interlocked.CompareExchange(ref temp, desired, original)) != BitConverter.SingleToInt32Bits(original));  // Swap only if matched
-                target = temp;  // Update original
+                while (BitConverter.SingleToInt32Bits(Interlocked.CompareExchange(ref target, desired, original)) != BitConverter.SingleToInt32Bits(original));  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref int target)
             {
-                int temp = target;
                 int original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     // The result is an estimate and is truncated to an integer. Example: 1 stays
                     // 1, while 4 gives about 0.25 and stores 0.
                     desired = (int)Math.ReciprocalEstimate((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref uint target)
             {
-                uint temp = target;
                 uint original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = (uint)Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref long target)
             {
-                long temp = target;
                 long original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = (long)Math.ReciprocalEstimate((double)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref ulong target)
             {
-                ulong temp = target;
                 ulong original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     desired = (ulong)Math.ReciprocalEstimate((double)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicReciprocal(ref short target)
             {
-                int temp = target;
-                int original, desired;
+                short original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
-                    desired = (int)Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
+                    desired = (short)Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (short)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
             public static void AtomicReciprocal(ref byte target)
             {
-                int temp = target;
-                int original, desired;
+                byte original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
-                    desired = (int)Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
+                    desired = (byte)Math.ReciprocalEstimate(original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (byte)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
 
             public static void AtomicMath(ref float target, Func<float, float> Function)
@@ -400,16 +374,14 @@ namespace FIVE
             }
             public static void AtomicSqrt(ref short target)
             {
-                int temp = target;
-                int original, desired;
+                short original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                     // The square root is truncated toward zero. Example: 17 becomes 4.
-                    desired = (int)Math.Sqrt((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
+                    desired = (short)Math.Sqrt((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (short)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
             public static void AtomicMin(ref ushort target, ushort value)
             {
@@ -424,15 +396,13 @@ namespace FIVE
             }
             public static void AtomicSqrt(ref ushort target)
             {
-                int temp = target;
-                int original, desired;
+                ushort original, desired;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
-                    desired = (int)Math.Sqrt((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
+                    desired = (ushort)Math.Sqrt((int)original);  // Extra operation, e.g., multiply by 2 (processor boost)
                 }
-                while (Interlocked.CompareExchange(ref temp, desired, original) != original);  // Swap only if matched
-                target = (ushort)temp;  // Update original
+                while (Interlocked.CompareExchange(ref target, desired, original) != original);  // Swap only if matched
             }
             public static void AtomicMax(ref ushort target, ushort value)
             {
