@@ -385,14 +385,12 @@ namespace FIVE
             }
             public static void AtomicMin(ref ushort target, ushort value)
             {
-                int temp = target;
-                int original;
+                ushort original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value < original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (ushort)temp;  // Update original
+                while (value < original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicSqrt(ref ushort target)
             {
@@ -406,80 +404,66 @@ namespace FIVE
             }
             public static void AtomicMax(ref ushort target, ushort value)
             {
-                int temp = target;
-                int original;
+                ushort original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value > original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (ushort)temp;  // Update original
+                while (value > original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMin(ref short target, short value)
             {
-                int temp = target;
-                int original;
+                short original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value < original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (short)temp;  // Update original
+                while (value < original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMax(ref short target, short value)
             {
-                int temp = target;
-                int original;
+                short original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value > original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (short)temp;  // Update original
+                while (value > original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMin(ref byte target, byte value)
             {
-                int temp = target;
-                int original;
+                byte original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value < original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (byte)temp;  // Update original
+                while (value < original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMax(ref byte target, byte value)
             {
-                int temp = target;
-                int original;
+                byte original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value > original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (byte)temp;  // Update original
+                while (value > original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMin(ref sbyte target, sbyte value)
             {
-                int temp = target;
-                int original;
+                sbyte original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value < original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (sbyte)temp;  // Update original
+                while (value < original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMax(ref sbyte target, sbyte value)
             {
-                int temp = target;
-                int original;
+                sbyte original;
                 do
                 {
-                    original = Interlocked.CompareExchange(ref temp, 0, 0);  // Atomic read
+                    original = Interlocked.CompareExchange(ref target, 0, 0);  // Atomic read
                 }
-                while (value > original && Interlocked.CompareExchange(ref temp, (int)value, original) != original);  // Swap only if matched
-                target = (sbyte)temp;  // Update original
+                while (value > original && Interlocked.CompareExchange(ref target, value, original) != original);  // Swap only if matched
             }
             public static void AtomicMax(ref int target, int value)
             {
