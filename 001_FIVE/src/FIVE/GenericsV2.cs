@@ -238,8 +238,8 @@ namespace FIVE
                 sb.AppendJoin(delimiter, strings);
             }
             /// <summary>
-            /// Keeps the last hit found inside any single chunk. A match that spans two chunks is
-            /// not seen by span.LastIndexOf.
+            /// Keeps the last hit, whether it lies inside one chunk or starts in a chunk and runs on
+            /// into the next.
             /// </summary>
             public int LastIndexOf(string value)
             {
@@ -257,6 +257,8 @@ namespace FIVE
                     {
                         index = globalIndex + found;
                     }
+                    for (int start = globalIndex + Math.Max(0, span.Length - valueSpan.Length + 1); start < globalIndex + span.Length && start + valueSpan.Length <= sb.Length; start++)
+                        if (sb.ToString(start, valueSpan.Length).AsSpan().SequenceEqual(valueSpan)) index = start;
                     globalIndex += span.Length;
                 }
 
